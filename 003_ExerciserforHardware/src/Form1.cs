@@ -1,0 +1,623 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Management;
+using System.Windows.Forms;
+
+using TaldeTo;
+using ObteVex;
+using NorlaZa;
+
+// ReSharper disable AssignNullToNotNullAttribute
+
+
+namespace Exerciser_for_Hardware
+{
+  public partial class Form1 : Form
+  {
+    private void tabControl1_Selecting(object sender, TabControlCancelEventArgs e)
+    {
+      // The tab is matched by its caption text, so renaming the tab turns off this check.
+      if (e.TabPage.Text.Equals("Forms"))
+      {
+        // forms functionality only valid with an Ingenico or IxdaRa
+        if (!_isIngenico && !_isIxdaRa)
+        {
+          // Cancelling the selection keeps the user on the current tab when no Ingenico or
+          // IxdaRa device is connected.
+          e.Cancel = true;
+          MessageBox.Show("You must be connected to an Ingenico or IxdaRa device to access " +
+            "'Forms' functionality.", @"Operation Canceled", MessageBoxButtons.OK);
+        }
+        else
+        {
+          // Ingenico allows line items 1..9 and a scrolling line with a total, but no control ID
+          // or signature box.
+          if (_isIngenico)
+          {
+            checkBoxIsSignature.Visible = false;
+            checkBoxIsInput.Visible = true;
+            if (checkBoxIsInput.Checked)
+            {
+              groupBoxInput.Visible = true;
+            }
+
+            radioButtonScrollingLine.Visible = true;
+            labelLineItemControlID.Visible = false;
+            textBoxLineItemControlID.Visible = false;
+            numericUpDownLineItem.Minimum = 1;
+            numericUpDownLineItem.Maximum = 9;
+
+            // Setting a checked radio again leaves it as it is; the final branch picks the
+            // scrolling line when none is checked and hides the spinner.
+            if (radioButtonLineItem.Checked)
+            {
+              radioButtonLineItem.Checked = true;
+            }
+            else if (radioButtonBottomLine.Checked)
+            {
+              radioButtonBottomLine.Checked = true;
+            }
+            else if (radioButtonScrollingLine.Checked)
+            {
+              radioButtonScrollingLine.Checked = true;
+            }
+            else
+            {
+              numericUpDownLineItem.Visible = false;
+              radioButtonScrollingLine.Checked = true;
+            }
+          }
+          else if (_isIxdaRa)
+          {
+            // IxdaRa allows line items 0..999 with a control ID and a signature box, but no
+            // scrolling line or input group.
+            checkBoxIsSignature.Visible = true;
+            checkBoxIsInput.Visible = false;
+            groupBoxInput.Visible = false;
+
+            radioButtonScrollingLine.Visible = false;
+            labelLineItemControlID.Visible = true;
+            textBoxLineItemControlID.Visible = true;
+            numericUpDownLineItem.Minimum = 0;
+            numericUpDownLineItem.Maximum = 999;
+            labelTotalLine.Visible = false;
+            textBoxTotalLine.Visible = false;
+
+            if (radioButtonLineItem.Checked)
+            {
+              radioButtonLineItem.Checked = true;
+            }
+            else if (radioButtonBottomLine.Checked)
+            {
+              radioButtonBottomLine.Checked = true;
+            }
+            else
+            {
+              numericUpDownLineItem.Visible = false;
+              radioButtonBottomLine.Checked = true;
+            }
+          }
+        }
+      }
+    }
+
+    private void groupBoxInput_VisibleChanged(object sender, EventArgs e)
+    {
+      GroupBox groupBox = (GroupBox)sender;
+
+      // When the group becomes visible a choice is kept or the numeric input is picked; the group
+      // hides itself again if input is not enabled.
+      if (groupBox.Visible)
+      {
+        if (checkBoxIsInput.Checked)
+        {
+          if (radioButtonNumeric.Checked)
+          {
+            radioButtonNumeric.Checked = true;
+          }
+          else if (radioButtonAlpha.Checked)
+          {
+            radioButtonAlpha.Checked = true;
+          }
+          else if (radioButtonTAndC.Checked)
+          {
+            radioButtonTAndC.Checked = true;
+          }
+          else if (radioButtonSignature.Checked)
+          {
+            radioButtonSignature.Checked = true;
+          }
+          else
+          {
+            // The signature and T&C fields are hidden before numeric is picked because no other
+            // choice was active to set them.
+            labelSignaturePrompt.Visible = false;
+            textBoxSignaturePrompt.Visible = false;
+            textBoxTCFileName.Visible = false;
+            radioButtonNumeric.Checked = true;
+          }
+        }
+        else
+        {
+          groupBoxInput.Visible = false;
+        }
+      }
+    }
+
+    private void checkBoxIsInput_CheckedChanged(object sender, EventArgs e)
+    {
+      if (((CheckBox)sender).Checked)
+      {
+        groupBoxInput.Visible = true;
+      }
+      else
+      {
+        groupBoxInput.Visible = false;
+      }
+    }
+
+    private void radioButtonInput_CheckedChanged(object sender, EventArgs e)
+    {
+      RadioButton sourceRadio = sender as RadioButton;
+
+      // One handler serves all four input radios and is picked by control name; numeric and alpha
+      // share the format, mask and length fields.
+      switch (sourceRadio.Name)
+      {
+          case "radioButtonNumeric":
+          case "radioButtonAlpha":
+            labelFormat.Visible = sourceRadio.Checked;
+            textBoxFormat.Visible = sourceRadio.Checked;
+            labelMask.Visible = sourceRadio.Checked;
+            textBoxMask.Visible = sourceRadio.Checked;
+            labelMinLength.Visible = sourceRadio.Checked;
+            textBoxMinLength.Visible = sourceRadio.Checked;
+            labelMaxLength.Visible = sourceRadio.Checked;
+            textBoxMaxLength.Visible = sourceRadio.Checked;
+            break;
+          case "radioButtonTAndC":
+            textBoxTCFileName.Visible = sourceRadio.Checked;
+            break;
+          case "radioButtonSignature":
+            labelSignaturePrompt.Visible = sourceRadio.Checked;
+            textBoxSignaturePrompt.Visible = sourceRadio.Checked;
+            break;
+          default:
+            return;
+      }
+    }
+
+    private void buttonFormSend_Click(object sender, EventArgs e)
+    {
+      if (Hardware == null)
+      {
+        MessageBox.Show("No connection exists.", @"Error", MessageBoxButtons.OK);
+        return;
+      }
+
+      DeviceFormRequest form = new DeviceFormRequest();
+      form.FormName = textBoxFormName.Text;
+      
+      if (_isIngenico)
+      {
+        List<FormPrompt> prompts;
+        List<FormButton> buttons;
+        List<FormCheckBox> checkBoxes;
+        List<FormRadioButton> radios;
+        List<FormTextBox> textBoxes;
+
+        GetControlsInfo(dataGridViewControls.Rows, out prompts, out buttons, out checkBoxes, out radios, out textBoxes);
+
+        if (checkBoxIsInput.Checked)
+        {
+          bool isNumOrAlpha = radioButtonNumeric.Checked || radioButtonAlpha.Checked;
+          int minLength = 0;
+          int maxLength = 0;
+
+          if (isNumOrAlpha)
+          {
+            // Text that does not parse leaves the length at 0, so min and max lengths default to
+            // 0.
+            int.TryParse(textBoxMinLength.Text, out minLength);
+            int.TryParse(textBoxMaxLength.Text, out maxLength);
+          }
+
+          form.Inputs = new[] {new FormInput()
+          {
+            // Only one input is sent, and it has no ID.
+            Id = null,
+            IsNumeric = radioButtonNumeric.Checked,
+            IsAlphaNumeric = radioButtonAlpha.Checked,
+            IsTC = radioButtonTAndC.Checked,
+            IsSignature = radioButtonSignature.Checked,
+            TCFile = radioButtonTAndC.Checked ? string.Copy(textBoxTCFileName.Text) : null,
+            FormatSpecifier = isNumOrAlpha ? string.Copy(textBoxFormat.Text) : null,
+            CharacterMask = isNumOrAlpha ? (string.IsNullOrEmpty(textBoxMask.Text) ? '0' : textBoxMask.Text[0]) : '0',
+            MinLength = minLength,
+            MaxLength = maxLength
+          }};
+
+          if (radioButtonSignature.Checked)
+          {
+            // The signature prompt goes first in the prompt list, ahead of the prompts built from
+            // the grid rows.
+            prompts.Insert(0, new FormPrompt { Text = string.Copy(textBoxSignaturePrompt.Text), Visible = true });
+          }
+        }
+        else
+        {
+          form.Inputs = new FormInput[0];
+        }
+
+        form.Prompts = prompts.ToArray();
+        form.Buttons = buttons.ToArray();
+        form.CheckBoxes = checkBoxes.ToArray();
+        form.RadioButtons = radios.ToArray();
+        form.TextBoxes = textBoxes.ToArray();
+      }
+      else if (_isIxdaRa)
+      {
+        // On IxdaRa the only input offered is a signature; without it Inputs is left unset.
+        if (checkBoxIsSignature.Checked)
+        {
+          form.Inputs = new[] { new FormInput() };
+          form.Inputs[0].IsSignature = true;
+        }
+
+        List<FormPrompt> prompts;
+        List<FormButton> buttons;
+        List<FormCheckBox> checkBoxes;
+        List<FormRadioButton> radios;
+        List<FormTextBox> textBoxes;
+
+        GetControlsInfo(dataGridViewControls.Rows, out prompts, out buttons, out checkBoxes, out radios, out textBoxes);
+
+        form.Prompts = prompts.ToArray();
+        form.Buttons = buttons.ToArray();
+        form.CheckBoxes = checkBoxes.ToArray();
+        form.RadioButtons = radios.ToArray();
+        form.TextBoxes = textBoxes.ToArray();
+      }
+
+
+      Hardware.ProcessFormStart(form, FormResults);
+    }
+
+    private void buttonFormEnd_Click(object sender, EventArgs e)
+    {
+      if (Hardware == null)
+      {
+        MessageBox.Show("No connection exists.", @"Error", MessageBoxButtons.OK);
+        return;
+      }
+
+      Hardware.ProcessFormEnd(FormResults);
+    }
+
+    private void dataGridViewControls_EditingControlShowing(object sender, DataGridViewEditingControlShowingEventArgs e)
+    {
+      ComboBox combo = e.Control as ComboBox;
+      if (combo != null)
+      {
+        // remove the event in the case it has already been initialized
+        combo.SelectedIndexChanged -= ControlType_SelectedIndexChanged;
+        combo.SelectedIndexChanged += ControlType_SelectedIndexChanged;
+      }
+    }
+
+    private void ControlType_SelectedIndexChanged(object sender, EventArgs e)
+    {
+      ComboBox combo = (ComboBox)sender;
+      string selectedType = (string)combo.SelectedItem;
+
+      // SelectedItem is null while the combo has no selection, so the change is ignored then.
+      if (selectedType == null)
+      {
+        return;
+      }
+
+      // The sender is the grid's editing combo, so the row being changed is the grid's current
+      // row.
+      DataGridViewCellCollection rowCells = ((DataGridViewComboBoxEditingControl)sender).EditingControlDataGridView.CurrentRow.Cells;
+
+      switch (selectedType)
+      {
+        case "Label":
+          rowCells["ControlGroup"].ReadOnly = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).ReadOnly = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).ThreeState = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).Style.NullValue = CheckState.Indeterminate;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).Value = CheckState.Indeterminate;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).ReadOnly = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).ThreeState = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).Style.NullValue = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).Value = false;
+          break;
+        case "Button":
+          rowCells["ControlGroup"].ReadOnly = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).ReadOnly = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).ThreeState = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).Style.NullValue = CheckState.Indeterminate;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).Value = CheckState.Indeterminate;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).ReadOnly = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).ThreeState = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).Style.NullValue =  CheckState.Indeterminate;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).Value = CheckState.Indeterminate;
+          break;
+        case "Check":
+          rowCells["ControlGroup"].ReadOnly = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).ReadOnly = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).ThreeState = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).Style.NullValue = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).Value = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).ReadOnly = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).ThreeState = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).Style.NullValue =  CheckState.Indeterminate;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).Value = CheckState.Indeterminate;
+          break;
+        case "Radio":
+          rowCells["ControlGroup"].ReadOnly = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).ReadOnly = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).ThreeState = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).Style.NullValue = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).Value = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).ReadOnly = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).ThreeState = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).Style.NullValue =  CheckState.Indeterminate;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).Value = CheckState.Indeterminate;
+          break;
+        case "TextBox":
+          rowCells["ControlGroup"].ReadOnly = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).ReadOnly = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).ThreeState = true;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).Style.NullValue = CheckState.Indeterminate;
+          ((DataGridViewCheckBoxCell)rowCells["ControlChecked"]).Value = CheckState.Indeterminate;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).ReadOnly = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).ThreeState = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).Style.NullValue = false;
+          ((DataGridViewCheckBoxCell)rowCells["ControlClear"]).Value = false;
+          break;
+        default:
+          // Any type outside the five listed names throws, so the grid's combo items must match
+          // these names exactly.
+          throw new ArgumentException("Unknown Control Type: '" + selectedType + "'");
+      }
+    }
+
+    private void buttonFormUpdate_Click(object sender, EventArgs e)
+    {
+      if (Hardware == null)
+      {
+        MessageBox.Show("No connection exists.", @"Error", MessageBoxButtons.OK);
+        return;
+      }
+
+      DeviceFormRequest form = new DeviceFormRequest();
+      form.FormName = textBoxFormName.Text;
+      // An update never sends inputs, only the controls from the grid.
+      form.Inputs = new FormInput[0];
+
+      List<FormPrompt> prompts;
+      List<FormButton> buttons;
+      List<FormCheckBox> checkBoxes;
+      List<FormRadioButton> radios;
+      List<FormTextBox> textBoxes;
+
+      GetControlsInfo(dataGridViewControls.Rows, out prompts, out buttons, out checkBoxes, out radios, out textBoxes);
+
+      form.Prompts = prompts.ToArray();
+      form.Buttons = buttons.ToArray();
+      form.CheckBoxes = checkBoxes.ToArray();
+      form.RadioButtons = radios.ToArray();
+      form.TextBoxes = textBoxes.ToArray();
+
+      Hardware.ProcessFormUpdate(form, FormResults);
+    }
+
+    private void GetControlsInfo(DataGridViewRowCollection dgvRows, out List<FormPrompt> listFormPrompt, 
+      out List<FormButton> listFormButton, out List<FormCheckBox> listCheckBox,
+      out List<FormRadioButton> listRadioButton, out List<FormTextBox> listTextBox)
+    {
+      listFormPrompt = new List<FormPrompt>();
+      listFormButton = new List<FormButton>();
+      listCheckBox = new List<FormCheckBox>();
+      listRadioButton = new List<FormRadioButton>();
+      listTextBox = new List<FormTextBox>();
+
+
+      for (int RowIx = 0; RowIx < dgvRows.Count; RowIx++)
+      {
+        DataGridViewCellCollection dgvRowValues = dgvRows[RowIx].Cells;
+
+        if (dgvRowValues["ControlType"].Value != null)
+        {
+          // Rows with no control type, such as the new-row placeholder, are skipped; any type
+          // outside the five known names throws.
+          switch((string)dgvRowValues["ControlType"].Value)
+          {
+            case "Label":
+              listFormPrompt.Add(new FormPrompt()
+                        {
+                            Id = (string)dgvRowValues["ControlId"].Value,
+                            Visible = dgvRowValues["ControlVisible"].Value != null ? (bool)dgvRowValues["ControlVisible"].Value : false,
+                            Clear = dgvRowValues["ControlClear"].Value != null ? (bool)dgvRowValues["ControlClear"].Value : false,
+                            Text = (string)dgvRowValues["ControlText"].Value
+                        });
+                break;
+            case "Button":
+                listFormButton.Add(new FormButton()
+                        {
+                            Id = (string)dgvRowValues["ControlId"].Value,
+                            Visible = dgvRowValues["ControlVisible"].Value != null ? (bool)dgvRowValues["ControlVisible"].Value : false,
+                            
+                            Text = (string)dgvRowValues["ControlText"].Value
+                        });
+                break;
+            case "Check":
+                listCheckBox.Add(new FormCheckBox()
+                        {
+                            Id = (string)dgvRowValues["ControlId"].Value,
+                            Checked = dgvRowValues["ControlChecked"].Value != null ? (bool)dgvRowValues["ControlChecked"].Value : false,
+                            Visible = dgvRowValues["ControlVisible"].Value != null ? (bool)dgvRowValues["ControlVisible"].Value : false,
+                            Text = (string)dgvRowValues["ControlText"].Value
+                        });
+                break;
+            case "Radio":
+                listRadioButton.Add(new FormRadioButton()
+                        {
+                            Id = (string)dgvRowValues["ControlId"].Value,
+                            Group = (string)dgvRowValues["ControlGroup"].Value,
+                            Checked = dgvRowValues["ControlChecked"].Value != null ? (bool)dgvRowValues["ControlChecked"].Value : false,
+                            Visible = dgvRowValues["ControlVisible"].Value != null ? (bool)dgvRowValues["ControlVisible"].Value : false,
+                            Text = (string)dgvRowValues["ControlText"].Value
+                        });
+                break;
+            case "TextBox":
+                listTextBox.Add(new FormTextBox()
+                        {
+                            Id = (string)dgvRowValues["ControlId"].Value,
+                            Visible = dgvRowValues["ControlVisible"].Value != null ? (bool)dgvRowValues["ControlVisible"].Value : false,
+                            Clear = dgvRowValues["ControlClear"].Value != null ? (bool)dgvRowValues["ControlClear"].Value : false,
+                            Text = (string)dgvRowValues["ControlText"].Value
+                        });
+                if (listTextBox[listTextBox.Count - 1].Text != null)
+                {
+                  // Turns the literal two characters backslash and n typed into the grid into real
+                  // newlines, so a text box can hold several lines.
+                  listTextBox[listTextBox.Count - 1].Text = listTextBox[listTextBox.Count - 1].Text.Replace(@"\n", "\n");
+                }
+                break;
+            default:
+                throw new ArgumentException("Unknown control type.");
+          }
+        }
+      }
+    }
+
+    private void radioButtonLineItem_CheckedChanged(object sender, EventArgs e)
+    {
+      RadioButton sourceRadio = sender as RadioButton;
+
+      // One handler serves the line item radios by name; the bottom line has no extra fields.
+      switch (sourceRadio.Name)
+      {
+        case "radioButtonLineItem":
+          numericUpDownLineItem.Visible = sourceRadio.Checked;
+          break;
+        case "radioButtonBottomLine":
+          break;
+        case "radioButtonScrollingLine":
+          labelTotalLine.Visible = sourceRadio.Checked;
+          textBoxTotalLine.Visible = sourceRadio.Checked;
+          break;
+      }
+    }
+
+    private void buttonSendLineItem_Click(object sender, EventArgs e)
+    {
+      if (Hardware == null)
+      {
+        MessageBox.Show("No connection exists.", @"Error", MessageBoxButtons.OK);
+        return;
+      }
+
+      DeviceFormLineItemRequest df = new DeviceFormLineItemRequest();
+      df.ClearDisplay = checkBoxClearLineItems.Checked;
+
+      if (_isIngenico)
+      {
+        if (radioButtonScrollingLine.Checked)
+        {
+          if (textBoxLineItem.Text.Length > 0 && textBoxTotalLine.Text.Length > 0)
+          {
+            df.LineItems = new[] { new FormLineItem(), new FormLineItem() };
+            // On Ingenico the scrolling line goes on line 120 and the total on line 104; both
+            // texts are required, otherwise an empty line item list is sent.
+            df.LineItems[0].LineNumber = 120;
+            df.LineItems[0].Text = string.Copy(textBoxLineItem.Text);
+            df.LineItems[1].LineNumber = 104;
+            df.LineItems[1].Text = string.Copy(textBoxTotalLine.Text);
+          }
+          else
+          {
+            // Sending an empty array rather than null means the request still goes out and can
+            // clear the display when the clear box is checked.
+            df.LineItems = new FormLineItem[0];
+          }
+        }
+          // ReSharper disable once RedundantIfElseBlock
+        else if (radioButtonBottomLine.Checked)
+        {
+          if (textBoxLineItem.Text.Length > 0)
+          {
+            df.LineItems = new[] { new FormLineItem() };
+            df.LineItems[0].LineNumber = 120;
+            df.LineItems[0].Text = string.Copy(textBoxLineItem.Text);
+          }
+          else
+          {
+            df.LineItems = new FormLineItem[0];
+          }
+        }
+        else
+        {
+          if (textBoxLineItem.Text.Length > 0)
+          {
+            df.LineItems = new[] { new FormLineItem() };
+            // The Ingenico line number is 110 plus the spinner value; with the spinner limited to
+            // 1..9 this gives 111..119, e.g. spinner 3 sends line 113.
+            df.LineItems[0].LineNumber = 110 + (int)numericUpDownLineItem.Value;
+            df.LineItems[0].Text = string.Copy(textBoxLineItem.Text);
+          }
+          else
+          {
+            df.LineItems = new FormLineItem[0];
+          }
+        }
+      }
+      else if (_isIxdaRa)
+      {
+        // IxdaRa always gets exactly one line item, even when the text is empty, and the control
+        // ID is sent along with it.
+        df.LineItems = new[] { new FormLineItem() };
+
+        if (radioButtonBottomLine.Checked)
+        {
+          // On IxdaRa a line number of -1 is sent when the bottom line is chosen; otherwise the
+          // spinner value 0..999 is sent as it is.
+          df.LineItems[0].LineNumber = -1;
+        }
+        else
+        {
+          df.LineItems[0].LineNumber = (int)numericUpDownLineItem.Value;
+        }
+
+        df.LineItems[0].Text = string.Copy(textBoxLineItem.Text);
+        df.ControlId = string.Copy(textBoxLineItemControlID.Text);
+      }
+
+      Hardware.ProcessFormLineItem(df, FormResults);
+    }
+
+    private void ResetDeviceMake()
+    {
+      _isIngenico = false;
+      _isIxdaRa = false;
+    }
+
+    private void SetDeviceMake(string deviceMake)
+    {
+      // The make is matched without regard to case; any other make leaves both flags as they are,
+      // so callers reset them first.
+      if (deviceMake.Equals("INGNAR", StringComparison.InvariantCultureIgnoreCase))
+      {
+        _isIngenico = true;
+      }
+      else if (deviceMake.Equals("IxdaRa", StringComparison.InvariantCultureIgnoreCase))
+      {
+        _isIxdaRa = true;
+      }
+    }
+  }
+}

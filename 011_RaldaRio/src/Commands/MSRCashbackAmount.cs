@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+
+using PARAMETER_ID = RBA_SDK.PARAMETER_ID;
+using MESSAGE_ID = RBA_SDK.MESSAGE_ID;
+
+namespace RaldaRio.Commands
+{
+    /// <summary>
+    /// Reads variable 305 with the variable-read message.
+    /// </summary>
+    public class MSRCashbackAmount: Command
+    {
+        public MSRCashbackAmount() : base(MESSAGE_ID.M29_GET_VARIABLE_REQ, true, direction: CommandDirection.ToDevice)
+        {
+            RequestParameterList = new List<CommandParameter>();
+            // This is the same variable id that MSRPaymentType sends, "000305".
+            RequestParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P187_VAR_ID, Value = 305.ToString("D6") });
+            ResponseParameterList = new List<CommandParameter>();
+            // Its response layout matches GetVariableRequest.
+            ResponseParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P188_GET_VAR_RESP_ID });
+            ResponseParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P189_GET_VAR_RESP_SUCC });
+            ResponseParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P190_GET_VAR_RESP_VALUE });
+        }
+    }
+}
