@@ -3,7 +3,7 @@ namespace ObteVex {
 /// Settings a host supplies before connecting; the hardware object passes the URLs on to the device
 /// driver at connect time and before each transaction.
 /// </summary>
-public interface IHardware
+public partial interface IHardware
 {
     /// <summary>
     /// Gets or sets a value indicating whether debug will create logs.

@@ -5,7 +5,6 @@ namespace ObteVex {
     using System.Threading;
     using System.IO.Ports;
     using System.Collections.Generic;
-    using Ini;
     using System.Linq;
     using System.Diagnostics;
     using System.Security.AccessControl;
@@ -104,44 +103,8 @@ namespace ObteVex {
     /// and reports through the supplied callbacks, with status text passed as strings along the
     /// way.
     /// </summary>
-    public interface IHardware
+    public partial interface IHardware
     {
-        /// <summary>
-        /// true if transaction messages need to be printed to the console.
-        /// </summary>
-        bool Debug { get; set; }
-        /// <summary>
-        /// Gets or sets the trans URL.
-        /// </summary>
-        /// <value>
-        /// The trans URL.
-        /// </value>
-        string TransUrl { get; set; }
-
-        /// <summary>
-        /// Gets or sets the stats URL.
-        /// </summary>
-        /// <value>
-        /// The stats URL.
-        /// </value>
-        string StatsUrl { get; set; }
-
-        /// <summary>
-        /// Gets or sets the web proxy.
-        /// </summary>
-        /// <value>
-        /// The web proxy.
-        /// </value>
-        IWebProxy WebProxy { get; set; }
-
-        /// <summary>
-        /// Gets or sets a value indicating whether [use pre configuration proxy].
-        /// </summary>
-        /// <value>
-        ///   <c>true</c> if [use pre configuration proxy]; otherwise, <c>false</c>.
-        /// </value>
-        bool UsePreConfigProxy { get; set; }
-
         /// <summary>
         /// Intializes the device host (PinPad,etc.)
         /// </summary>

@@ -57,6 +57,10 @@ namespace NorlaZa
         Disabled = 0,
         Enabled = 1,
         AlwaysOn = 2,
+        Unknown = 3,
+        NotUsed = 4,
+        Optional = 5,
+        Required = 6,
     }
 
     /// <summary>
