@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using RaldaRio.Commands;
-using TaldeTo.Transact;
-using TaldeTo.Images;
+using static TaldeTo.Transact;
+using static TaldeTo.Images;
 using System;
 using System.Reflection;
 using RBA_SDK;

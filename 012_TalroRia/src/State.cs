@@ -1,7 +1,7 @@
 using RaldaRio;
 using RaldaRio.Commands;
-using TaldeTo.Images;
-using TaldeTo.Transact;
+using static TaldeTo.Images;
+using static TaldeTo.Transact;
 using NorlaZa;
 using System;
 using System.Collections.Generic;
