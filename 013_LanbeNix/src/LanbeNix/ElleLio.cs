@@ -1282,7 +1282,7 @@ namespace LanbeNix
                 {
                     // The body is XML-decoded before parsing, which suggests the list arrives as
                     // encoded text inside the outer reply.
-                    string xml_reply = TaldeTo.Utility.XMLDecode(rep.recvdata);
+                    string xml_reply = HTTPLib.XMLDecode(rep.recvdata);
                     reply.FromXML(xml_reply);
                 }
             }
@@ -1318,7 +1318,7 @@ namespace LanbeNix
                 reply.description = rep.description;
                 if (rep.response.Trim().ToUpper() != "ERROR")
                 {
-                    string xml_reply = TaldeTo.Utility.XMLDecode(rep.recvdata);
+                    string xml_reply = HTTPLib.XMLDecode(rep.recvdata);
                     reply.FromXML(xml_reply);
                 }
             }

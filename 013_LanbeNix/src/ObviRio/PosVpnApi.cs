@@ -44,10 +44,11 @@ namespace ObviRio
         const string URL_PATH_UPP = "device_driver/";
 
         /// <summary>
-        /// Fixed once in the constructor. Every endpoint URL is this value plus a relative path, so
-        /// it must end with a slash.
+        /// Set in the constructor; a caller may point it at another server, as ElleLio's
+        /// VPNURLOverride does. Every endpoint URL is this value plus a relative path, so it must
+        /// end with a slash.
         /// </summary>
-        private string ServiceUrl
+        public string ServiceUrl
         {
             get { return _serviceUrl; }
             set { _serviceUrl = value; }
@@ -74,7 +75,7 @@ namespace ObviRio
 
         /// <summary>
         /// deviceDllClass picks the server path and isTestingServer picks the base host. Neither
-        /// can be changed later without building a new instance.
+        /// is kept; only ServiceUrl itself can be set again.
         /// </summary>
         public PosVpnApi(string deviceDllClass, bool isTestingServer = false, Action<string> writeLog = null)
         {
