@@ -1,0 +1,49 @@
+using System;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using DerivedControls;
+using Xunit;
+
+namespace Tests.Libraries
+{
+    /// <summary>NumericTextBox (001): keystrokes as the control gets them, on an STA thread.</summary>
+    public class NumericTextBoxTests
+    {
+        class TypedBox : NumericTextBox
+        {
+            public string Type(string keys)
+            {
+                foreach (char key in keys) OnKeyPress(new KeyPressEventArgs(key));
+                return Text;
+            }
+        }
+
+        [Fact]
+        public void DigitsFillFromTheRightAndSignFlips()
+        {
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    using (var box = new TypedBox { DecimalPositions = 2, AllowEmpty = false })
+                    {
+                        Assert.Equal("0.00", box.Text);
+                        Assert.Equal("12.34", box.Type("1234"));
+                        Assert.Equal("-12.34", box.Type("-"));
+                        Assert.Equal(Color.Red, box.ForeColor);
+                        Assert.Equal("-1.23", box.Type("\b"));
+                        Assert.Equal("1.23", box.Type("+"));
+                        Assert.Equal("0.00", box.Type("\b\b\b\b"));
+                    }
+                }
+                catch (Exception e) { failure = e; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            Assert.Null(failure);
+        }
+    }
+}
