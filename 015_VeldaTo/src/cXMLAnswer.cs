@@ -201,7 +201,7 @@ namespace VeldaTo
                     this.keyed = "No";
                     if (req.pinblock.Length > 0 || req.pinblockdata.Length > 0) this.pindebit = "Yes";
                     else this.pindebit = "No";
-                    this.entrymode = Converters.FromEnumToString(EntryMode.ManualSwip);
+                    this.entrymode = Converters.FromEnumToString(EntryMode.Swiped);
                 }
                 else
                 {
@@ -266,7 +266,7 @@ namespace VeldaTo
                 // Reads the pindebit value set from the request above, so the request block must
                 // run first. With a null request it keeps whatever value the object already held,
                 // which is "" after Clear. A PIN debit sale never asks for a signature, and
-                // doReceipt stays false for it, so its receipt can never be Pending.
+                // doReceipt stays false for it, so its receipt can never be Needed.
                 if(this.pindebit.ToLower() == "yes")
                 {
                     doSignature = false;
@@ -282,23 +282,23 @@ namespace VeldaTo
                 this.cashback = reply.cashback;
                 this.returncheckservicecharge = reply.returncheckservicecharge;
                 // Only "Y" in either case counts as approved. Declined and unknown ("U") answers
-                // get NotRequired for both statuses, whatever was printed or captured.
+                // get NotNeeded for both statuses, whatever was printed or captured.
                 if (this.approved.ToUpper() == "Y")
                 {
                     // Captured or printed wins over the threshold, so a small sale that was still
-                    // signed reads Completed, not NotRequired.
-                    if (signatureCaptured) this.signaturestatus = Converters.FromEnumToString(SignatureStatus.Completed);
-                    else if (doSignature) this.signaturestatus = Converters.FromEnumToString(SignatureStatus.Pending);
-                    else this.signaturestatus = Converters.FromEnumToString(SignatureStatus.NotRequired);
+                    // signed reads Captured, not NotNeeded.
+                    if (signatureCaptured) this.signaturestatus = Converters.FromEnumToString(SignatureStatus.Captured);
+                    else if (doSignature) this.signaturestatus = Converters.FromEnumToString(SignatureStatus.Needed);
+                    else this.signaturestatus = Converters.FromEnumToString(SignatureStatus.NotNeeded);
 
-                    if (receiptPrinted) this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.Completed);
-                    else if (doReceipt) this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.Pending);
-                    else this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.NotRequired);
+                    if (receiptPrinted) this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.Printed);
+                    else if (doReceipt) this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.Needed);
+                    else this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.NotNeeded);
                 }
                 else
                 {
-                    this.signaturestatus = Converters.FromEnumToString(SignatureStatus.NotRequired);
-                    this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.NotRequired);
+                    this.signaturestatus = Converters.FromEnumToString(SignatureStatus.NotNeeded);
+                    this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.NotNeeded);
                 }
             }
         }
@@ -365,19 +365,19 @@ namespace VeldaTo
                 {
                     bool doReceipt = false;
                     // Unlike the gateway path, there is no PIN debit exception here, so any
-                    // approved amount at or above the threshold leaves the receipt Pending until
+                    // approved amount at or above the threshold leaves the receipt Needed until
                     // it is printed.
                     double amt = cUtilities.safe_str_to_double(reply.approvedamt, 0);
                     doReceipt = (amt >= receiptThreshold);
                     if (this.approved.ToUpper() == "Y")
                     { 
-                        if (receiptPrinted) this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.Completed);
-                        else if (doReceipt) this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.Pending);
-                        else this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.NotRequired);
+                        if (receiptPrinted) this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.Printed);
+                        else if (doReceipt) this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.Needed);
+                        else this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.NotNeeded);
                     }
                     else
                     {
-                        this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.NotRequired);
+                        this.receiptstatus = Converters.FromEnumToString(ReceiptStatus.NotNeeded);
                     }
                 }
             }

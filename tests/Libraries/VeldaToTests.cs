@@ -1,0 +1,75 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using GatewayStandIn;
+using TaldeTo;
+using VeldaTo;
+using Xunit;
+
+namespace Tests.Libraries
+{
+    /// <summary>The file-drop interface (015): a cashier program's request file gets its answer file.</summary>
+    public class VeldaToTests
+    {
+        [Fact]
+        public void DroppedRequestGetsItsAnswerFile()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string url = "http://127.0.0.1:" + port;
+            var gateway = new GatewayServer();
+            gateway.Start(port);
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string logonFile = Path.Combine(dir, "XMLLogon.xml");
+                File.WriteAllText(logonFile, "<tblXMLLogon><username>merchant1</username><clientid>12</clientid><password>pw</password>"
+                    + "<autoscan>1</autoscan><scansubfolder>scans</scansubfolder><infile_ext>req</infile_ext><outfile_ext>ans</outfile_ext></tblXMLLogon>");
+                delLog log = (msg, clear) => { };
+                var logon = new cXMLLogon(log);
+                Assert.True(logon.Load(logonFile, false));
+                string scans = FileProcessing.ScanFolderPath(logon);
+
+                // The cashier host: each request runs as a sale on the gateway and is answered.
+                cTaldeToFileWatcher watcher = null;
+                watcher = new cTaldeToFileWatcher(logonFile, logon, logon.username, logon.clientid, true, (file, l, request) =>
+                {
+                    var sale = new Transact.ProcessTransactionRequest
+                    {
+                        username = l.username, password = l.password, transtype = request.transtype, amount = request.amount,
+                        cardnumber = request.cardnumber, expmonth = request.expmonth, expyear = request.expyear
+                    };
+                    var answer = new cXMLAnswer();
+                    answer.FromProcessTransaction(sale, new Transact { transURL = url, statsURL = url }.ProcessTransaction(sale, 10), false, false, 25.0);
+                    watcher.OnResponse(Path.ChangeExtension(file, l.outfile_ext), answer, file);
+                }, () => { }, 3, 1, 3, 10, 0, log);
+
+                File.WriteAllText(Path.Combine(scans, "order1.req"), "<XMLVPOS><amount>30.00</amount><transtype>SALE</transtype>"
+                    + "<cardnumber>4111111111111111</cardnumber><expmonth>12</expmonth><expyear>28</expyear></XMLVPOS>");
+                string answerFile = Path.Combine(scans, "order1.ans");
+                for (int i = 0; i < 100 && !File.Exists(answerFile); i++) Thread.Sleep(100);
+                watcher.Watcher.EnableRaisingEvents = false;
+                watcher.FileHandler.Enabled = false;
+
+                var ans = new cXMLAnswer();
+                ans.Load(answerFile);
+                Assert.Equal("Y", ans.approved);
+                Assert.Equal("30.00", ans.approvedamt);
+                Assert.Equal(("V", "VISA", "1111"), (ans.cardtype, ans.cardname, ans.last4));
+                Assert.Equal(("Yes", "Keyed"), (ans.keyed, ans.entrymode));
+                Assert.Equal(("Needed", "Needed"), (ans.signaturestatus, ans.receiptstatus));
+                Assert.False(File.Exists(Path.Combine(scans, "order1.yyy")));
+            }
+            finally
+            {
+                gateway.Stop();
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
