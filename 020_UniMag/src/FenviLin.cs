@@ -36,7 +36,7 @@ namespace UniMag
         private bool outforprocessing = false;
         private bool cancelled = false;
 
-        public void DeviceUpdateURLs(bool debug, string statsURL, string transURL)
+        public void DeviceUpdateURLs(bool debug, string statsURL, string transURL, bool usePreconfiguredWebProxy = false, System.Net.IWebProxy webProxy = null)
         {
             // Blank URLs keep the current values, so this call can change the debug flag alone.
             if (!String.IsNullOrWhiteSpace(statsURL)) _statsURL = statsURL;
@@ -45,7 +45,7 @@ namespace UniMag
             FenviLin.debug = debug;
         }
 
-        public void DeviceInitialize(string statsURL, string transURL, DeviceDataLists dataLists,  Action<string> logCallback)
+        public void DeviceInitialize(string statsURL, string transURL, DeviceDataLists dataLists,  Action<string> logCallback, bool usePreconfiguredWebProxy = false, System.Net.IWebProxy webProxy = null)
         {
             // The plug-in refuses to start unless its native and SDK libraries sit beside the host
             // executable.
@@ -807,6 +807,66 @@ namespace UniMag
 
         public void DeviceDownload(byte[] data, Action<DeviceDataReply> responseCallback, Action<string> statusCallback)
         {
+        }
+
+        public void DeviceProcessTransaction(DeviceTransactionConfig cfg, DeviceTransactionRequest req, Action<DeviceTransactionReply> replyCallback, Action<string> statusCallback, Func<string, Dictionary<string, string>> iiasCallback)
+        {
+            DeviceProcessTransaction(cfg, req, replyCallback, statusCallback);
+        }
+
+        public void DeviceProcessTransaction(DeviceTransactionConfig cfg, DeviceTransactionRequest req, Action<DeviceTransactionReply> replyCallback, Action<string> statusCallback, Func<Dictionary<string, string>> iiasBINLookupCallback)
+        {
+            DeviceProcessTransaction(cfg, req, replyCallback, statusCallback);
+        }
+
+        public void DeviceProcessKeyedTransaction(DeviceKeyedTransactionConfig cfg, DeviceTransactionRequest req, Action<DeviceTransactionReply> replyCallback, Action<string> statusCallback, Func<string, Dictionary<string, string>> iiasCallback)
+        {
+            DeviceProcessKeyedTransaction(cfg, req, replyCallback, statusCallback);
+        }
+
+        public void DeviceProcessKeyedTransaction(DeviceKeyedTransactionConfig cfg, DeviceTransactionRequest req, Action<DeviceTransactionReply> replyCallback, Action<string> statusCallback, Func<Dictionary<string, string>> iiasBINLookupCallback)
+        {
+            DeviceProcessKeyedTransaction(cfg, req, replyCallback, statusCallback);
+        }
+
+        public void DeviceSetDeferredAmount(DeviceDeferredAmountRequest deferredAmount)
+        {
+        }
+
+        public DeviceResetReply Reset()
+        {
+            return null;
+        }
+
+        public DeviceRebootReply Reboot()
+        {
+            return null;
+        }
+
+        public void DeviceProcessFormStart(DeviceFormRequest formRequest, Action<DeviceFormReplyBase> formCallback)
+        {
+        }
+
+        public void DeviceProcessFormUpdate(DeviceFormRequest formRequest)
+        {
+        }
+
+        public void DeviceProcessFormLineItem(DeviceFormLineItemRequest formLineItemRequest)
+        {
+        }
+
+        public void DeviceProcessFormEnd()
+        {
+        }
+
+        // Detaches the handlers DeviceInitialize attached to the static SDK events, so a new instance
+        // made on reconnect does not log every event twice.
+        public void Dispose()
+        {
+            UniMagSDK.AttachmentEvent -= UniMag_AttachmentEvent;
+            UniMagSDK.ConnectEvent -= UniMag_ConnectEvent;
+            UniMagSDK.TaskEvent -= UniMag_TaskEvent;
+            UniMagSDK.LogEvent -= UniMag_LogEvent;
         }
 
         #endregion
