@@ -129,7 +129,6 @@ namespace UniMagSDK_Desktop {
 
         public void UniMag_Stop() {
             Interlocked.Increment(ref taskId);
-            WaveFrames.state = TaskType.None;
         }
 
         public void UniMag_DisConnect() {
@@ -139,13 +138,12 @@ namespace UniMagSDK_Desktop {
 
         private void Run(TaskType task, Action<int> body) {
             int id = Interlocked.Increment(ref taskId);
-            WaveFrames.state = task;
             Log.I(TAG, "Start {0} ({1})", task, ReaderType);
             new Thread(() => body(id)) { IsBackground = true }.Start();
         }
 
         private bool Stopped(int id) {
-            return id != taskId;
+            return id != Volatile.Read(ref taskId);
         }
 
         private void SetConnected(bool connected) {

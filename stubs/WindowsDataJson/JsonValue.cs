@@ -11,7 +11,8 @@ namespace Windows.Data.Json
 
         internal JsonValue(JToken token) { Token = token; }
 
-        public static JsonValue CreateNumberValue(double value) { return new JsonValue(new JValue(value)); }
+        // Whole numbers are written without a fraction, as the Windows API writes them.
+        public static JsonValue CreateNumberValue(double value) { return new JsonValue(value == Math.Floor(value) && Math.Abs(value) < 1e15 ? new JValue((long)value) : new JValue(value)); }
 
         public static JsonValue CreateBooleanValue(bool value) { return new JsonValue(new JValue(value)); }
 
@@ -39,7 +40,6 @@ namespace Windows.Data.Json
 
         public JsonValue this[string key]
         {
-            get { return new JsonValue(_o[key]); }
             set { _o[key] = value.Token; }
         }
 

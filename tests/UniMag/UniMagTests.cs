@@ -75,7 +75,7 @@ namespace Tests.UniMag
             string log = InWindow(w => w.Connect(_url, "yes") + "\n" + w.Sale("2.50")[4] + "\n" + w.Log);
 
             Assert.StartsWith("Success|Connected to UniMag\n1111\n", log);
-            Assert.Contains("\"Baud\":4800", log);
+            Assert.Contains("\"Baud\":4800,", log);
         }
 
         [Fact]
