@@ -228,7 +228,7 @@ namespace DeviceFramework
                     throw new ErrorException("2", "Error", string.Format("Device API initialization failed, error: {0}", ersEx.Description),
                         ersEx.ResultCode, ersEx.DeviceMessage);
                 throw new ErrorException("2", "Error", string.Format("Device API initialization failed, error: {0}", x.Message),
-                    CommandStatusType.InternalFailure);
+                    CommandStatusType.InternalFailure, null);
             }
         }
 
@@ -258,7 +258,7 @@ namespace DeviceFramework
                     throw new ErrorException("2", "Error", string.Format("Failed to load INI file '{0}', error: {1}", req.configfile, ersEx.Description),
                         ersEx.ResultCode, ersEx.DeviceMessage);
                 throw new ErrorException("2", "Error", string.Format("Failed to load INI file '{0}', error: {1}", req.configfile, x.Message),
-                    CommandStatusType.InternalFailure);
+                    CommandStatusType.InternalFailure, null);
             }
         }
         #endregion

@@ -217,12 +217,10 @@ namespace DeviceFramework
             QuickChipConfirmConvenienceFee = ini.GetBoolean("Device", "QuickChipConfirmConvenienceFee", true);
             QuickChipCashback = ini.GetBoolean("Device", "QuickChipCashback", true);
             QuickChipShowAmount = ini.GetBoolean("Device", "QuickChipShowAmount", true);
-            // The default is the shared static array, so when the key is absent, writing into
-            // TipPercentages changes DefaultTipPercentages for every instance.
-            TipPercentages = ini.GetIntArray("Device", "TipPercentages", DefaultTipPercentages);
-            // When the key is absent, CashbackPresetAmounts may refer to this instance's default
-            // array, so writes to it would show through DefaultCashbackAmounts.
-            CashbackPresetAmounts = ini.GetIntArray("Device", "CashbackPresetAmounts", DefaultCashbackAmounts);
+            // The values are copied, so writing into TipPercentages leaves DefaultTipPercentages as it is.
+            TipPercentages = ini.GetIntArray("Device", "TipPercentages", DefaultTipPercentages).ToArray();
+            // The values are copied, so writes to CashbackPresetAmounts leave DefaultCashbackAmounts as it is.
+            CashbackPresetAmounts = ini.GetIntArray("Device", "CashbackPresetAmounts", DefaultCashbackAmounts).ToArray();
             PinEntryCancelResponseTimeout = ini.GetInt("Device", "PinEntryCancelResponseTimeout", 600);
             // The default of 0 attempts before fallback is passed through unchanged. Interpreting
             // it is left to the consumer.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using TaldeTo;
 using DeviceFramework;
 using DeviceFramework.Data;
-using DeviceFramework.DeviceFramework.Data;
+using DeviceFramework.Data;
 using DeviceFramework.CommonTypes;
 using NorlaZa;
 

@@ -34,7 +34,7 @@ namespace DeviceFramework.BinaryParser
         public ParsingResults TryParse(object dataToParse)
         {
             Log.WriteTrace($"BinaryProtocolParser.TryParse: Searching for unsolicited templates. Calling ParserTemplates.GetTemplates. ", Logger.RecordType.Trace);
-            var templates = ParserTemplates.GetTemplates(TemplateType.Unsolicited);
+            var templates = ParserTemplates.GetTemplates(TemplateType.Unsolicited, null);
             return TryParse(templates, dataToParse);
         }
 

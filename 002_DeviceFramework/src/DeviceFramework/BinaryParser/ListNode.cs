@@ -307,7 +307,7 @@ namespace DeviceFramework.BinaryParser {
             var tagLen = 0;
 
             if (this.Tag != null) {
-                var result = this.Tag.BuildAndSet();
+                var result = this.Tag.BuildAndSet(null);
                 if (result.IsError)
                     return result.PrependMessage(string.Format("Building Tag of the node Id '{0:s}'.", this.Id));
                 tagLen = (int)result.Data;

@@ -8,7 +8,7 @@ namespace DeviceFramework.BinaryParser
     {
         private readonly Lazy<TemplateNode> _rootNode;
 
-        public TemplateType Type { get; private set; } = TemplateType.TemplateCommand;
+        public TemplateType Type { get; private set; } = TemplateType.Command;
 
         public string Id { get; private set; }
 
@@ -77,7 +77,7 @@ namespace DeviceFramework.BinaryParser
             var response = "";
 
             // Every type other than TemplateCommand is labelled as a response.
-            var typeString = (TemplateType.TemplateCommand == Type)
+            var typeString = (TemplateType.Command == Type)
                 ? "Command"
                 : "Response";
 

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.DeviceFramework.Data;
+using DeviceFramework.Data;
 
 namespace DeviceFramework.BinaryParser
 {

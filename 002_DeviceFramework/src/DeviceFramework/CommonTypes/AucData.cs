@@ -1,5 +1,5 @@
 using System;
-using DeviceFramework.DeviceFramework.Data;
+using DeviceFramework.Data;
 
 namespace DeviceFramework.CommonTypes
 {

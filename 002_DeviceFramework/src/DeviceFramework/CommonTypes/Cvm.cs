@@ -10,7 +10,7 @@ namespace DeviceFramework.CommonTypes
             // no listed match returns default(CvmMethodType), the enum's zero value.
             byte selectedCvmAction = (byte)(cvmMethod & 0x3F);
             return new[] {
-                CvmMethodType.FailOrSignature,
+                CvmMethodType.FailCvm,
                 CvmMethodType.PinByIccPlain,
                 CvmMethodType.PinOnlineEnciphered,       
                 CvmMethodType.PinByIccPlainAndSig,

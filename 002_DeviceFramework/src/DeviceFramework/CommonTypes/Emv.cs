@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using DeviceFramework.DeviceFramework.Data;
+using DeviceFramework.Data;
 
 namespace DeviceFramework.CommonTypes
 {

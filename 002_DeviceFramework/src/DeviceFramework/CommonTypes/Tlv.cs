@@ -4,8 +4,7 @@ using System.Linq;
 using System.Text;
 using DeviceFramework.BinaryParser;
 using DeviceFramework.CommandProcessing;
-using DeviceFramework.DeviceFramework.Data;
-using DeviceFramework.Util;
+using DeviceFramework.Data;
 // ReSharper disable CheckNamespace
 
 namespace DeviceFramework.CommonTypes
@@ -327,7 +326,7 @@ namespace DeviceFramework.CommonTypes
 				});
 			TlvTemplate = pt;
 			Templates = new ParserTemplateBuilder(TlvTemplate);
-			Parser = new BinaryProtocolParser(Templates);
+			Parser = new BinaryProtocolParser(Templates, null);
 		}
 	}
 }

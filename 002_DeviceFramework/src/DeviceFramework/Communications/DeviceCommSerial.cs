@@ -11,6 +11,8 @@ namespace DeviceFramework.Communications
 
   using DeviceFramework.CommonTypes;
   using DeviceFramework.Data;
+  using DataReceivedEventHandler = DeviceFramework.CommonTypes.DataReceivedEventHandler;
+  using DataReceivedEventArgs = DeviceFramework.CommonTypes.DataReceivedEventArgs;
 
   /// <summary>
   /// The class that implements the RS232/RS485 communication using the USB Serial Port emulation driver
@@ -530,9 +532,9 @@ namespace DeviceFramework.Communications
               $"{this.SerialConfig.PortName}: DeviceCommSerial.ReadAll: ReceivedDataBuffer.AddRange.",
               Logger.RecordType.Trace);
             // The readSize will be always <= buf.Length. Therefore the entire buffer will be added to RecievedDataBuffer
-            this.ReceivedDataBuffer.AddRange(values: buf,
-                                             totalCount: actuallyReadSize,
-                                             startIndex: 0);
+            this.ReceivedDataBuffer.AddRange(collection: buf,
+                                             count: actuallyReadSize,
+                                             offset: 0);
             this.Log.WriteTrace(
               $"{this.SerialConfig.PortName}: DeviceCommSerial.ReadAll: ReceivedDataBuffer.AddRange. Done.",
               Logger.RecordType.Trace);

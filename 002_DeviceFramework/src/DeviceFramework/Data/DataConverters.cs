@@ -9,7 +9,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using DeviceFramework.BinaryParser;
 using DeviceFramework.CommonTypes;
-using DeviceFramework.DeviceFramework.Data;
+using DeviceFramework.Data;
 
 namespace DeviceFramework.Data
 {
@@ -296,7 +296,7 @@ namespace DeviceFramework.Data
         /// <param name="obj">Object to convert.</param>
         /// <param name="format">Formatting of the object's value.</param>
         /// <returns>Returns string value of the provided object.</returns>
-        public static string ObjectToString(object obj, string format = null)
+        public static string ObjectToString(this object obj, string format = null)
         {
             if (obj == null)
                 return "null";
@@ -321,7 +321,7 @@ namespace DeviceFramework.Data
         /// </summary>
         /// <param name="obj">Object to convert.</param>
         /// <returns>Returns string value of the provided object.</returns>
-        public static ParsingResults ObjectToHexString(object obj)
+        public static ParsingResults ObjectToHexString(this object obj)
         {
             if (obj == null)
                 return ParsingResults.Invalid("Object to HEX string, the parameter is null.");
@@ -457,7 +457,7 @@ namespace DeviceFramework.Data
         /// <param name="value">Object to clone.</param>
         /// <returns>A clone of the provided object. The provided object value types (int, Decimal, byte), returns the same instance of the object, as value types are immutable and Strings are clone using internal string clone method.</returns>
         /// <exception cref="ArgumentException">Thrown when the provided object cannot be cloned.</exception>
-        public static object CloneValue(object value)
+        public static object CloneValue(this object value)
         {
             if (value == null)
                 return null;

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using DeviceFramework.BinaryParser;
-using DeviceFramework.DeviceFramework.Data;
+using DeviceFramework.Data;
 
 namespace DeviceFramework.Data
 {

@@ -416,7 +416,7 @@ namespace DeviceFramework.Data
         /// <param name="paddingByte">The padding character set to remove, null to remove all padding caracters.</param>
         /// <param name="alignValue">The side of the data to align and clean with padding characters.</param>
         /// <returns>The data without the padding character.</returns>
-        public static byte[] RemovePadding(byte[] data, byte? paddingByte, Align alignValue)
+        public static byte[] RemovePadding(this byte[] data, byte? paddingByte, Align alignValue)
         {
             // Removing padding characters
             if (paddingByte.HasValue == false)

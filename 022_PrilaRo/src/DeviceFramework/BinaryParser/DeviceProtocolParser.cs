@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.Data;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.Data;
 
-namespace PrilaRo.DeviceFramework.BinaryParser
+namespace DeviceFramework.BinaryParser
 {
     /// <summary>
     /// Binary Command/Response/Unsolicited Message Parser.

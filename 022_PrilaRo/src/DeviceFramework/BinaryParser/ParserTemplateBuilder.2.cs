@@ -1,4 +1,4 @@
-namespace PrilaRo.DeviceFramework.BinaryParser
+namespace DeviceFramework.BinaryParser
 {
     /// <summary>
     /// Supplies the message templates that the parser uses to encode and decode messages.

@@ -1,9 +1,9 @@
-namespace PrilaRo.DeviceFramework.BinaryParser
+namespace DeviceFramework.BinaryParser
 {
     using System;
     using System.Linq;
     using System.Text;
-    using PrilaRo.DeviceFramework.Data;
+    using DeviceFramework.Data;
 
     /// <summary>
     /// EMV-style TLV length: the short form is a single byte 0x00–0x7F; the long form is 0x8N

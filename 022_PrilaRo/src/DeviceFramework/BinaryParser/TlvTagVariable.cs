@@ -1,9 +1,9 @@
-namespace PrilaRo.DeviceFramework.BinaryParser
+namespace DeviceFramework.BinaryParser
 {
     using System;
     using System.Linq;
     using System.Text;
-    using PrilaRo.DeviceFramework.Data;
+    using DeviceFramework.Data;
 
     /// <summary>
     /// EMV-style TLV tag: the bytes are kept as an uppercase hex string Value, for example 9F 02

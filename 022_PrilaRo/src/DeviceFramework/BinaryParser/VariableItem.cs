@@ -1,10 +1,10 @@
-namespace PrilaRo.DeviceFramework.BinaryParser
+namespace DeviceFramework.BinaryParser
 {
     using System;
     using System.Linq;
     using System.Text;
-    using PrilaRo.DeviceFramework.Data;
-    using Parameter = PrilaRo.DeviceFramework.CommonTypes.Parameter;
+    using DeviceFramework.Data;
+    using Parameter = DeviceFramework.CommonTypes.Parameter;
 
     /// <summary>
     /// One field of a binary message template, used both to parse a received message and to build

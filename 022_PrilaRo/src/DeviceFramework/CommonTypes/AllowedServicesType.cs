@@ -1,9 +1,9 @@
-namespace PrilaRo.DeviceFramework.CommonTypes
+namespace DeviceFramework.CommonTypes
 {
     /// <summary>
     /// Specific limitations, restrictions or service types
     /// </summary>
-    internal enum AllowedServicesType
+    public enum AllowedServicesType
     {
         /// <summary>
         /// Indicates that no restrictions apply to transactions and purchases can be made for goods and services, withdrawal of cash, etc.

@@ -1,10 +1,10 @@
-namespace PrilaRo.DeviceFramework.CommonTypes
+namespace DeviceFramework.CommonTypes
 {
     /// <summary>
     /// This enumeration defines the type/decision for AFD (Authorization and Financial Processing).
     /// ***9223 support***
     /// </summary>
-    internal enum AuthProcessingType
+    public enum AuthProcessingType
     {
         /// <summary>
         /// Below X has restriction information to know decision. This repsone is from the card.

@@ -1,4 +1,4 @@
-namespace PrilaRo.DeviceFramework.CommonTypes
+namespace DeviceFramework.CommonTypes
 {
     /// <summary>
     /// Card Brand
@@ -43,6 +43,8 @@ namespace PrilaRo.DeviceFramework.CommonTypes
         /// <summary>
         /// Defense information systems agency card brand
         /// </summary>
-        DNA
+        DNA,
+
+        Interac
     }
 }

@@ -1,4 +1,4 @@
-namespace PrilaRo.DeviceFramework.CommonTypes
+namespace DeviceFramework.CommonTypes
 {
     /// <summary>
     /// This enum is the result type when trying to read a card

@@ -1,4 +1,4 @@
-namespace PrilaRo.DeviceFramework.CommonTypes
+namespace DeviceFramework.CommonTypes
 {
     /// <summary>
     /// Type of the Card

@@ -1,10 +1,10 @@
-namespace PrilaRo.DeviceFramework.CommonTypes
+namespace DeviceFramework.CommonTypes
 {
     /// <summary>
     /// None means no advice information was given; NoInformationGiven is a separate value that
     /// carries its own meaning, so do not merge the two.
     /// </summary>
-    internal enum CidAdviceType
+    public enum CidAdviceType
     {
         /// <summary>
         /// No advice information given

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 
-namespace PrilaRo.DeviceFramework.CommonTypes
+namespace DeviceFramework.CommonTypes
 {
+    // A twin of CommonTypes/EncryptedPinData.cs in 002 (PinKsn, PinBlock), which is the one built.
+#if PRILARO_ENCRYPTED_PIN_DATA
     public class EncryptedPinData
     {
         public ResultType Result { get; set; }
@@ -14,6 +16,7 @@ namespace PrilaRo.DeviceFramework.CommonTypes
         /// </summary>
         public bool IsPinBypassed { get { return Result.IsCompleted && Ksn == string.Empty && EncryptedPin == string.Empty; } }
     }
+#endif
 
     public class EncryptedData
     {

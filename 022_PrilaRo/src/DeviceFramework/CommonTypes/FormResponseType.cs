@@ -1,4 +1,4 @@
-namespace PrilaRo.DeviceFramework.CommonTypes
+namespace DeviceFramework.CommonTypes
 {
     /// <summary>
     /// Selects which response a form reports: none, the first response, or the keys entered.

@@ -1,9 +1,9 @@
 using System;
 using System.Linq;
-using PrilaRo.DeviceFramework.BinaryParser;
-using PrilaRo.DeviceFramework.CommonTypes;
+using DeviceFramework.BinaryParser;
+using DeviceFramework.CommonTypes;
 
-namespace PrilaRo.DeviceFramework.CommonTypes
+namespace DeviceFramework.CommonTypes
 {
     public struct ResponseDataType
     {
@@ -35,6 +35,40 @@ namespace PrilaRo.DeviceFramework.CommonTypes
         public IniConfig()
         {
             Parameters = new System.Collections.Generic.List<ParameterType>();
+        }
+
+        /// <summary>
+        /// A configuration without entries: every lookup gives its default.
+        /// </summary>
+        public static IniConfig Empty => new IniConfig();
+
+        public IniConfig(string iniFileName, Logger log) : this(iniFileName)
+        {
+            log?.WriteTrace($"IniConfig: '{iniFileName}' loaded, {Parameters.Count} entries.");
+        }
+
+        /// <summary>
+        /// Reads "key,value;key,value" pairs (from the key, else from defaultValue), each value
+        /// converted by the converter. A pair without ',' is skipped.
+        /// </summary>
+        public System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, T>> GetKeyValuePairs<T>(string section, string name, Func<string, T> converter, string defaultValue = null)
+        {
+            var value = GetString(section, name, defaultValue) ?? string.Empty;
+            foreach (var pair in value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var pos = pair.IndexOf(',');
+                if (pos == -1) continue;
+                yield return new System.Collections.Generic.KeyValuePair<string, T>(pair.Substring(0, pos).Trim(), converter(pair.Substring(pos + 1).Trim()));
+            }
+        }
+
+        /// <summary>
+        /// "key,amount;key,amount" pairs as a dictionary; an amount that is not a number throws.
+        /// </summary>
+        public System.Collections.Generic.Dictionary<string, decimal> GetKeyDecimalPairs(string section, string name, string defaultValue = null)
+        {
+            return GetKeyValuePairs(section, name, v => decimal.Parse(v, System.Globalization.CultureInfo.InvariantCulture), defaultValue)
+                .ToDictionary(kvp => kvp.Key, kvp => kvp.Value, StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>

@@ -4,11 +4,11 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.Data;
-using DataReceivedEventArgs = PrilaRo.DeviceFramework.CommonTypes.DataReceivedEventArgs;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.Data;
+using DataReceivedEventArgs = DeviceFramework.CommonTypes.DataReceivedEventArgs;
 
-namespace PrilaRo.DeviceFramework.Communications
+namespace DeviceFramework.Communications
 {
     /// <summary>
     /// The implementation of the byte-oriented BISYNC protocol
@@ -84,12 +84,12 @@ namespace PrilaRo.DeviceFramework.Communications
                         ? "BisyncProtocol."
                         : Comm.Channel.Name + ": BisyncProtocol.";
             TimeSinceDataReceived = new Stopwatch();
-            // Created signaled so that callers may send at once. ResetCurrentCommand below sets
+            // Created signaled so that callers may send at once. Reset below sets
             // CurrentCommand to null, which signals it again.
             ReadyForCommand = new ManualResetEvent(true);
-            // This runs before the timers exist, so ResetCurrentCommand must keep its null checks
+            // This runs before the timers exist, so Reset must keep its null checks
             // on both timers.
-            ResetCurrentCommand();
+            Reset();
 
             Comm.DataReceived += OnDataReceived;
             AckWaitTimer = new EventTimer(Config.AckWaitTimeout, OnAckWaitTimeout);
@@ -282,7 +282,7 @@ namespace PrilaRo.DeviceFramework.Communications
         /// as ready for resending the command in case if its current processing has been
         /// failed with errors.
         /// </summary>
-        public void ResetCurrentCommand()
+        public void Reset()
         {
             // Both locks are taken so that no send or receive handling runs while the state is
             // being cleared.
@@ -291,7 +291,7 @@ namespace PrilaRo.DeviceFramework.Communications
                 {
                     // Pending buffered data from the old exchange is flushed so that it is not
                     // parsed against the next command.
-                    Comm.Flush(false, false);
+                    Comm.Flush();
 
                     if (AckWaitTimer != null)
                         AckWaitTimer.Stop(true);
@@ -454,7 +454,7 @@ namespace PrilaRo.DeviceFramework.Communications
                 {
                     Log.Write(String.Format(LogPrefix + "ProcessReceivedControlMessage: Error. Packet validation of the control ACK/NAK message " +
                                             "failed with the error code: '{0}'.", retValue.Result));
-                    Comm.Flush(true, false);
+                    Comm.Flush();
                     // NotEnoughData is not Success, so the caller finalizes the command as
                     // InvalidResponse.
                     return new ControlMessageResult() {ResultCode = ControlMessageResult.Code.NotEnoughData};
@@ -488,7 +488,7 @@ namespace PrilaRo.DeviceFramework.Communications
                 if (!this.CurrentCommand.IsCommandWithResponse)
                 {
                     this.CurrentCommand.SetFinalized(CommandStatusType.Completed, null);
-                    ResetCurrentCommand();
+                    Reset();
                 }
 
                 return new ControlMessageResult()
@@ -512,7 +512,7 @@ namespace PrilaRo.DeviceFramework.Communications
                 {
                     this.CurrentCommand.SetFinalized(CommandStatusType.Rejected,
                         String.Format("The maximum count of {0} NAKs received to the command retries has been reached", Config.NakReceivedCountToError));
-                    this.ResetCurrentCommand();
+                    this.Reset();
                 }
 
                 return new ControlMessageResult()
@@ -577,7 +577,7 @@ namespace PrilaRo.DeviceFramework.Communications
         /// <param name="responseCode">Status code send with the response</param>
         private void ProcessInvalidResponse(CommandStatusType responseCode)
         {
-            Comm.Flush(false, false);
+            Comm.Flush();
             // With NakSentCountToError 3, up to three NAKs are sent. The next invalid or missing
             // response finalizes the command with the given code.
             if (this.NakSentCounter >= this.Config.NakSentCountToError)
@@ -617,7 +617,7 @@ namespace PrilaRo.DeviceFramework.Communications
         {
             if (this.CurrentCommand != null)
                 this.CurrentCommand.SetFinalized(responseCode, message);
-            this.ResetCurrentCommand();
+            this.Reset();
         }
         
         /// <summary>
@@ -650,12 +650,12 @@ namespace PrilaRo.DeviceFramework.Communications
                 }
 
                 AckWaitTimer.Stop(true);
-                Comm.Flush(true, false);
+                Comm.Flush();
 
                 // The command is kept before the reset clears it. It is finalized after the reset,
                 // so its callback sees a protocol ready for the next command.
                 var item = this.CurrentCommand;
-                ResetCurrentCommand();
+                Reset();
 
                 if (item != null)
                     item.SetFinalized(CommandStatusType.NoResponse, "No response from the device, ACK waiting timeout.");
@@ -739,7 +739,7 @@ namespace PrilaRo.DeviceFramework.Communications
             if (!isFinal)
                 return;
 
-            ResetCurrentCommand();
+            Reset();
         }
 
         /// <summary>

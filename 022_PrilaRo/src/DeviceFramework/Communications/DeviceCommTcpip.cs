@@ -14,19 +14,19 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using PrilaRo.DeviceFramework.CommonTypes;
-using IDeviceComm = PrilaRo.DeviceFramework.CommonTypes.IDeviceComm;
-using Logger = PrilaRo.DeviceFramework.CommonTypes.Logger;
-using LockingList = PrilaRo.DeviceFramework.Data.LockingList<byte>;
-using CommunicationChannel = PrilaRo.DeviceFramework.CommonTypes.CommunicationChannel;
-using EventTimer = PrilaRo.DeviceFramework.CommonTypes.EventTimer;
-using DataReceivedEventArgs = PrilaRo.DeviceFramework.CommonTypes.DataReceivedEventArgs;
-using DataReceivedEventHandler = PrilaRo.DeviceFramework.CommonTypes.DataReceivedEventHandler;
+using DeviceFramework.CommonTypes;
+using IDeviceComm = DeviceFramework.CommonTypes.IDeviceComm;
+using Logger = DeviceFramework.CommonTypes.Logger;
+using LockingList = DeviceFramework.Data.LockingList<byte>;
+using CommunicationChannel = DeviceFramework.CommonTypes.CommunicationChannel;
+using EventTimer = DeviceFramework.CommonTypes.EventTimer;
+using DataReceivedEventArgs = DeviceFramework.CommonTypes.DataReceivedEventArgs;
+using DataReceivedEventHandler = DeviceFramework.CommonTypes.DataReceivedEventHandler;
 using TaskStatus = System.Threading.Tasks.TaskStatus;
 
 #endregion
 
-namespace PrilaRo.DeviceFramework.Communications
+namespace DeviceFramework.Communications
 {
     public class DeviceCommTcpip : IDeviceComm
     {
@@ -560,14 +560,14 @@ namespace PrilaRo.DeviceFramework.Communications
                 return new ConnectionResult
                        {
                            Status = ConnectionStatusType.Disconnected,
-                           Error = error != ConnectionErrorType.None ? error : ConnectionErrorType.Unspecified,
+                           Error = error != ConnectionErrorType.None ? error : ConnectionErrorType.ConnectionFailure,
                            ErrorMessage = (errorMessage != string.Empty) ? errorMessage : "Failed to establish connection."
                        };
             }
 
             // Plain connections raise Connected before starting the receive task. The TLS path
             // below starts the task first.
-            if (Config.Encryption == EncryptionType.None)
+            if (Config.Encryption == System.Security.Authentication.SslProtocols.None)
             {
                 if (ConnectionStatusChanged != null)
                     ConnectionStatusChanged(this, new ConnectionStatusEventArgs(ConnectionStatusType.Connected, "Connected"));
@@ -802,6 +802,8 @@ namespace PrilaRo.DeviceFramework.Communications
         /// <summary>Performs flush on the port buffers. Might reconnect the device.</summary>
         /// <param name="waitForSilence">If provided the flush call will wait for device/line silence before doing actual flushing.</param>
         /// <param name="resetComm">If provided the flush call will also perform reconnect to the device. This operation is usually avoided. In specail cases might be required.</param>
+        public void Flush() => Flush(false);
+
         public void Flush(bool waitForSilence, bool resetComm = false)
         {
             try

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 
-namespace PrilaRo.DeviceFramework.Data
+namespace DeviceFramework.Data
 {
     /// <summary>
     /// Wraps a List&lt;T&gt; so that every member runs under one lock. Compound steps such as
@@ -19,12 +19,20 @@ namespace PrilaRo.DeviceFramework.Data
             RegularList = new List<T>();
         }
 
+        /// <summary>
+        /// Raised after Add or AddRange, outside the lock.
+        /// </summary>
+        public event CountChangedHandler ItemsAdded;
+
         public void Add(T item)
         {
+            int count;
             lock (_accessLockObject)
             {
                 RegularList.Add(item);
+                count = RegularList.Count;
             }
+            ItemsAdded?.Invoke(this, new CountChangedEventArgs(1, count));
         }
 
         /// <summary>
@@ -33,10 +41,15 @@ namespace PrilaRo.DeviceFramework.Data
         /// </summary>
         public void AddRange(IEnumerable<T> collection, int count = Int32.MaxValue, int offset = 0)
         {
+            int added, total;
             lock (_accessLockObject)
             {
+                added = RegularList.Count;
                 RegularList.AddRange(collection.Skip(offset).Take(count));
+                total = RegularList.Count;
+                added = total - added;
             }
+            ItemsAdded?.Invoke(this, new CountChangedEventArgs(added, total));
         }
 
         public T[] ToArray()

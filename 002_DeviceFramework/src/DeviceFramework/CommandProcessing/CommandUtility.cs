@@ -3,7 +3,7 @@ using DeviceFramework.CommonTypes;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace DeviceFramework.DeviceFramework.CommandProcessing
+namespace DeviceFramework.CommandProcessing
 {
   public static class CommandUtility
   {
