@@ -118,6 +118,7 @@ namespace DeviceFramework.Communications
             // A null logger is replaced so that Log is never null.
             Log = log ?? Logger.ToVoid;
             Config = config;
+            Channel = new CommunicationChannel { Id = $"{config.Address}:{config.Port}", Name = config.Address, Description = "TCP/IP" };
             ConnectedEvent = new ManualResetEvent(false);
             // The class subscribes to its own event, so ConnectedEvent follows every status it
             // raises, including the Disconnected raised by the receive loop.
