@@ -230,6 +230,32 @@ namespace Tests.DeviceFramework
         }
 
         [Fact]
+        public void CancelStopsTheCommandInProcessAndRefusesNewOnesUntilCancelEnd()
+        {
+            using (var device = new LoopbackDevice())
+            using (var queue = new CommandQueue(device.Protocol, Messages.Parser()))
+            {
+                var parser = Messages.Parser();
+                var waiting = parser.CreateCommand("M01", new CommandParams(new Parameter("Amount", "1")), responseTimeout: 10000);
+                queue.ProcessCommand(waiting);
+                device.Read(12);
+                device.Send(0x06);
+                Assert.True(SpinWait.SpinUntil(() => waiting.IsDeviceReceivedCommand, 5000));
+
+                Assert.True(queue.CancelBegin().IsCompleted);
+                Assert.Equal(CommandStatusType.Cancelled, waiting.Result.Code);
+                var during = parser.CreateCommand("M01", new CommandParams(new Parameter("Amount", "2")));
+                queue.ProcessCommand(during);
+                Assert.Equal(CommandStatusType.Cancelled, during.Result.Code);
+
+                queue.CancelEnd(Locale.Default());
+                var after = parser.CreateCommand("M01", new CommandParams(new Parameter("Amount", "3")), responseTimeout: 3000);
+                queue.ProcessCommand(after);
+                Assert.Equal(Messages.Frame("01.000003"), device.Read(12));
+            }
+        }
+
+        [Fact]
         public void TimesOutWhenNoResponseComes()
         {
             using (var device = new LoopbackDevice())
