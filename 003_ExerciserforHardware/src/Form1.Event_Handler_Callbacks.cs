@@ -241,9 +241,9 @@ namespace Exerciser_for_Hardware
                 return;
             }
 
-            // Disposing the status dialog closes it, which lets ShowDialog in BtnConfigure_Click
-            // return.
-            PinPadStatus.Dispose();
+            // Closing the status dialog lets ShowDialog in BtnConfigure_Click return (a dialog
+            // disposed inside its own ShowDialog never returns under Mono).
+            PinPadStatus.Close();
             MessageBox.Show("reply.response=" + reply.response + "\r\n" + reply.description, reply.response);
 
             btnConfigure.Enabled = true;
@@ -269,7 +269,7 @@ namespace Exerciser_for_Hardware
             // The body is form-urlencoded to match the content type given to PostAsync.
             string submit = $"deviceMake={cmbMake.Items[cmbMake.SelectedIndex]}&terminalSerialNumber={txtSerialNumber.Text}&processorName={cmbRetrieveConfigProcessor.Items[cmbRetrieveConfigProcessor.SelectedIndex]}";
 
-            var task = Http.PostAsync("http://testdevices.taldeto.com/device.asmx/GenerateConfiguration", submit, CancellationToken.None, "application/x-www-form-urlencoded");
+            var task = Http.PostAsync(System.Configuration.ConfigurationManager.AppSettings["RetrieveConfigUrl"], submit, CancellationToken.None, "application/x-www-form-urlencoded");
 
             // Polls every 10 ms and pumps messages so the window stays responsive; other handlers,
             // this one included, can run while the request is pending.

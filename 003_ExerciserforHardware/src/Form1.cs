@@ -15,6 +15,242 @@ namespace Exerciser_for_Hardware
 {
   public partial class Form1 : Form
   {
+    public Form1()
+    {
+      InitializeComponent();
+
+      // The device lists come from TaldeToDeviceAssembly.config; the INI lists are filled when a
+      // device is chosen.
+      object[] deviceNames = IxlaLor.DeviceAssembly.DeviceNameList.Cast<object>().ToArray();
+      cmbDevice.Items.AddRange(deviceNames);
+      cmbQuickDevice.Items.AddRange(deviceNames);
+
+      // Index 0 is TCP/IP to the typed address, 1 the chosen INI file, then the serial ports.
+      object[] ports = new object[] { "TCP/IP", "INI" }.Concat(System.IO.Ports.SerialPort.GetPortNames()).ToArray();
+      cmbComm.Items.AddRange(ports);
+      cmbComm.SelectedIndex = 1;
+      cmbQuickCOMPort.Items.AddRange(ports);
+      cmbQuickCOMPort.SelectedIndex = 1;
+
+      object[] transTypes = { "Sale", "Auth", "Credit", "Void", "Force", "Incremental", "Update", "TipEdit", "OfflineForce", "Reversal" };
+      foreach (ComboBox combo in new[] { cmbTransType, cmbKeyedTransType, cmbQuickTransType })
+      {
+        combo.Items.AddRange(transTypes);
+        combo.SelectedIndex = 0;
+      }
+
+      foreach (ComboBox combo in new[] { cmbContactless, cmbQuickContactless })
+      {
+        combo.Items.AddRange(new object[] { "None", "EMV", "MSR" });
+        combo.SelectedIndex = 0;
+      }
+
+      cmbMake.Items.AddRange(new object[] { "INGNAR", "IxdaRa", "RalteRen" });
+      cmbRetrieveConfigProcessor.Items.AddRange(new object[] { "FirstData", "Vantiv", "TSYS", "Elavon" });
+    }
+
+    // The connected device; null until Connect is pressed.
+    private Hardware Hardware { get; set; }
+
+    private PinPadStatus PinPadStatus { get; set; }
+
+    private string SelectedDevice { get; set; }
+
+    private bool _isIngenico;
+    private bool _isIxdaRa;
+
+    private void CleanUpGlobalHardwareObject()
+    {
+      ResetDeviceMake();
+      if (Hardware == null)
+        return;
+
+      Hardware.Disconnect();
+      Hardware = null;
+      lblConnectionStatus.Text = "Not Connected";
+      lblConnectionStatus.ForeColor = System.Drawing.Color.Red;
+    }
+
+    private void BtnReconnect_Click(object sender, EventArgs e)
+    {
+      CleanUpGlobalHardwareObject();
+
+      Hardware = new Hardware();
+      Hardware.DeviceInitialize(null, null, null);
+
+      // Built as on the quick tab: 0 TCP/IP, 1 the INI file, higher a serial port. Unchecked
+      // boxes leave auto detect and SSL to the INI file.
+      DeviceConnectRequest connectRequest = new DeviceConnectRequest();
+      connectRequest.DLLclass = SelectedDevice;
+      if (cmbComm.SelectedIndex == 0)
+      {
+        connectRequest.ip = txtIPAddress.Text;
+        connectRequest.connectiontype = "TCP/IP";
+      }
+      else if (cmbComm.SelectedIndex == 1)
+      {
+        connectRequest.configfile = cmbINI.SelectedItem.ToString();
+      }
+      else
+      {
+        connectRequest.connectiontype = "Serial";
+        connectRequest.commport = cmbComm.SelectedItem.ToString();
+      }
+
+      if (int.TryParse(txtPort.Text, out int port))
+        connectRequest.port = port;
+      if (chkAutoDetect.Checked)
+        connectRequest.autodetect = "yes";
+      if (chkBoxSSL.Checked)
+        connectRequest.ssl = true;
+
+      DeviceConnectReply reply = Hardware.Connect(connectRequest);
+      if (reply.response != null && reply.response.Equals("Success", StringComparison.OrdinalIgnoreCase))
+      {
+        lblConnectionStatus.Text = "Connected: " + reply.deviceMake + " " + reply.deviceModel;
+        lblConnectionStatus.ForeColor = System.Drawing.Color.Green;
+        SetDeviceMake(reply.deviceMake ?? string.Empty);
+      }
+      else
+      {
+        lblConnectionStatus.Text = reply.response + ": " + reply.description;
+        lblConnectionStatus.ForeColor = System.Drawing.Color.Red;
+      }
+    }
+
+    private void BtnSubmit_Click(object sender, EventArgs e)
+    {
+      if (Hardware == null)
+      {
+        MessageBox.Show("No connection exists.", @"Error", MessageBoxButtons.OK);
+        return;
+      }
+
+      // The keyed tab sends a keyed sale; otherwise the card sale of the transaction tab is sent.
+      bool keyed = tabControl1.SelectedTab == tabPageKeyed;
+
+      // The device ID is at most the first 8 characters of the machine name, as on the quick tab.
+      string deviceId = Environment.MachineName;
+      var transactionRequest = new DeviceTransactionRequest
+      {
+        username = "YOUR_USERNAME",
+        password = "YOUR_PASSWORD",
+        clientid = 0,
+        siteid = 0,
+        priceid = 74,
+        key = "YOUR_API_KEY",
+        deviceid = deviceId.Substring(0, Math.Min(deviceId.Length, 8)),
+        product = "Hardware DLL Tester",
+        version = "1.0",
+        transtype = keyed ? cmbKeyedTransType.Text : cmbTransType.Text,
+        amount = keyed ? txtKeyedAmount.Text : txtAmount.Text,
+        allow_duplicates = "1"
+      };
+
+      Panel gateIdPanel = keyed ? panelKeyedGateId : panelTxnGateId;
+      if (gateIdPanel.Visible && int.TryParse((keyed ? txtKeyedGateId : txtGateId).Text, out int gateId))
+        transactionRequest.gateid = gateId;
+
+      if (keyed ? cbKeyedAddOptionalData.Checked : cbAddOptionalData.Checked)
+      {
+        transactionRequest.clerkname = (keyed ? txtKeyedClerkName : txtClerkName).Text;
+        transactionRequest.comment = (keyed ? txtKeyedComment : txtComment).Text;
+        transactionRequest.clienttransref = (keyed ? txtKeyedClientTransRef : txtClientTransRef).Text;
+      }
+
+      // The IIAS test answers the device's IIAS lookup with the health amount typed here.
+      Func<string, Dictionary<string, string>> iiasCallback = null;
+      if (keyed ? chkKeyedIIASTest.Checked : chkIIASTest.Checked)
+      {
+        string healthAmount = (keyed ? txtKeyedHealthAmount : txtHealthAmount).Text;
+        iiasCallback = bin => new Dictionary<string, string> { { "AMTHEALTH4S", healthAmount } };
+      }
+
+      btnSubmit.Enabled = false;
+      PinPadStatus = new PinPadStatus(new Control[] { txtAmount, txtGratuity, txtSurcharge }, Hardware);
+
+      if (keyed)
+      {
+        var keyedConfig = new DeviceKeyedTransactionConfig
+        {
+          cfg_credit = "1", cfg_gift = "0", cfg_totals = "1", cfg_signature = "1", cfg_receipt = "0",
+          cfg_tip = "0", cfg_surcharge = "0", cfg_requireEncryption = "0", cfg_addressprompt = "0",
+          cfg_zipprompt = chkKeyedZip.Checked.ToOneOrZero(),
+          cfg_cvv2prompt = chkKeyedCVV2.Checked.ToOneOrZero()
+        };
+        Hardware.ProcessKeyedTransaction(keyedConfig, transactionRequest, TransactionResults, PinPadStatus.UpdateStatusLabel, iiasCallback, null);
+      }
+      else
+      {
+        transactionRequest.gratuity = txtGratuity.Text;
+        transactionRequest.surcharge = txtSurcharge.Text;
+        if (cbAddLevel2Data.Checked)
+        {
+          transactionRequest.po = txtPO.Text;
+          transactionRequest.salestax = txtSalesTax.Text;
+        }
+
+        var transactionConfig = new DeviceTransactionConfig
+        {
+          cfg_emvEnabled = chkEMV.Checked.ToOneOrZero(),
+          cfg_swipeEnabled = chkSwiped.Checked.ToOneOrZero(),
+          cfg_contactlessMode = cmbContactless.SelectedItem.ToString(),
+          cfg_cashback = chkCashback.Checked.ToOneOrZero(),
+          cfg_deferredAmount = chkDeferredAmount.Checked.ToOneOrZero(),
+          cfg_quickchip = chkQuickChip.Checked.ToOneOrZero(),
+          cfg_credit = "1", cfg_PINdebit = "1", cfg_gift = "0", cfg_totals = "1", cfg_signature = "1"
+        };
+        PinPadStatus.IsDeferredAmount = chkDeferredAmount.Checked;
+        PinPadStatus.IsQuickChip = chkQuickChip.Checked;
+        Hardware.ProcessTransaction(transactionConfig, transactionRequest, TransactionResults, PinPadStatus.UpdateStatusLabel, iiasCallback, null);
+      }
+
+      // Blocks here until TransactionResults closes the dialog, or Cancel ends the transaction.
+      PinPadStatus.ShowDialog();
+    }
+
+    private void TransactionResults(DeviceTransactionReply reply)
+    {
+      // The reply arrives on a pool thread; it is shown on the UI thread.
+      if (btnSubmit.InvokeRequired)
+      {
+        btnSubmit.Invoke(new Hardware.ProcessTransactionCallback(TransactionResults), reply);
+        return;
+      }
+
+      // Closing the dialog lets ShowDialog in BtnSubmit_Click return.
+      PinPadStatus.Close();
+      MessageBox.Show(reply.response + Environment.NewLine + reply.description + Environment.NewLine +
+        "approved=" + reply.approved + " approvedamt=" + reply.approvedamt + " authcode=" + reply.authcode + Environment.NewLine +
+        "cardtype=" + reply.cardtype + " last4=" + reply.last4 + " entrymode=" + reply.entrymode + " gateid=" + reply.gateid,
+        reply.response);
+      btnSubmit.Enabled = true;
+    }
+
+    private void FormResults(DeviceFormReplyBase reply)
+    {
+      // The form replies arrive on a pool thread; they are shown on the UI thread.
+      if (InvokeRequired)
+      {
+        BeginInvoke(new Action<DeviceFormReplyBase>(FormResults), reply);
+        return;
+      }
+
+      string text = reply.response + Environment.NewLine + reply.description;
+      if (reply is DeviceFormReply formReply)
+      {
+        text += Environment.NewLine + "ExitType=" + formReply.ExitType + " ExitCode=" + formReply.ExitCode;
+        foreach (FormButtonState button in formReply.ButtonStates ?? new FormButtonState[0])
+          text += Environment.NewLine + button.Id + " checked=" + button.Checked;
+        foreach (FormInputState input in formReply.InputStates ?? new FormInputState[0])
+          text += Environment.NewLine + input.InputId + "=" + input.Text;
+        if (!string.IsNullOrEmpty(formReply.Signature))
+          text += Environment.NewLine + "Signature received";
+      }
+
+      MessageBox.Show(text, reply.response);
+    }
+
     private void tabControl1_Selecting(object sender, TabControlCancelEventArgs e)
     {
       // The tab is matched by its caption text, so renaming the tab turns off this check.
