@@ -75,8 +75,10 @@ namespace Exerciser_for_Hardware
     {
       CleanUpGlobalHardwareObject();
 
+      // The gateway addresses come from the exe's appSettings; a missing one keeps Hardware's own.
       Hardware = new Hardware();
-      Hardware.DeviceInitialize(null, null, null);
+      Hardware.DeviceInitialize(System.Configuration.ConfigurationManager.AppSettings["StatsUrl"],
+        System.Configuration.ConfigurationManager.AppSettings["TransUrl"], null);
 
       // Built as on the quick tab: 0 TCP/IP, 1 the INI file, higher a serial port. Unchecked
       // boxes leave auto detect and SSL to the INI file.
