@@ -39,14 +39,14 @@ namespace ObteVex
       public bool debug = false;
 
       /// <summary>
-      /// The transaction (trans) URL.
+      /// The transaction (trans) URL, from the host's TransUrl setting where it has one.
       /// </summary>
-      public string transURL = @"https://trans.payments.example";
+      public string transURL = System.Configuration.ConfigurationManager.AppSettings["TransUrl"] ?? TRANS_URL;
 
       /// <summary>
-      /// The stats URL.
+      /// The stats URL, from the host's StatsUrl setting where it has one.
       /// </summary>
-      public string statsURL = "https://stats.payments.example";
+      public string statsURL = System.Configuration.ConfigurationManager.AppSettings["StatsUrl"] ?? STATS_URL;
 
       /// <summary>
       /// The web proxy servier information.
