@@ -91,5 +91,8 @@ namespace NorlaZa
 
         [Description("Captured")]
         Captured = 2,
+
+        [Description("NotSupported")]
+        NotSupported = 3,
     }
 }

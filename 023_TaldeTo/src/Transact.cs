@@ -83,6 +83,7 @@ namespace TaldeTo
             public string amount { get; set; } = "";
             public string cashback { get; set; } = "";
             public string surcharge { get; set; } = "";
+            public string conveniencefee { get; set; } = "";
             public string gratuity { get; set; } = "";
             public string salestax { get; set; } = "";
             public string allow_partial { get; set; } = "";

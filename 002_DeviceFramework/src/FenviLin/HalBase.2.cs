@@ -261,7 +261,7 @@ namespace FenviLin
             }
             else
             {
-                statusUpdate(locale.PosCardTypeEntry);
+                statusUpdate.Invoke(locale.PosCardTypeEntry);
                 var response = DeviceApi.GetCardType(txnData, cardData);
 
                 var result = response.Result;
@@ -434,7 +434,7 @@ namespace FenviLin
                 }
                 else
                 {
-                    statusUpdate(locale.PosCardTypeEntry);
+                    statusUpdate.Invoke(locale.PosCardTypeEntry);
                     var response = DeviceApi.GetCardType(txnData, cardData);
                     if (response.Result.IsNotCompleted)
                     {
@@ -546,7 +546,7 @@ namespace FenviLin
             }
             else
             {
-                statusUpdate(locale.PosCardTypeEntry);
+                statusUpdate.Invoke(locale.PosCardTypeEntry);
                 var response = DeviceApi.GetCardType(txnData, cardData);
                 if (response.Result.IsNotCompleted)
                 {
@@ -583,7 +583,7 @@ namespace FenviLin
                     return locale.PosApplicationBlocked;
                 case CardReadResultType.ChipReaderFailure:
                     return locale.PosReaderError;
-                case CardReadResultType.BadCardRead:
+                case CardReadResultType.ChipError:
                     return locale.PosBadCardRead;
                 case CardReadResultType.BadCard:
                     return locale.PosBadCard;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using TaldeTo;
 using DeviceFramework;
 using DeviceFramework.Data;
-using DeviceFramework.Data;
 using DeviceFramework.CommonTypes;
 using NorlaZa;
 
@@ -22,7 +21,7 @@ namespace FenviLin
             // only when the approved amount is below the total.
             if (response.Equals("Success", StringComparison.OrdinalIgnoreCase))
             {
-                return IsApprovedPartially(approvedAmount, totalAmount) ? TransactionResult.PartiallyApproved : TransactionResult.Approved;
+                return IsApprovedPartially(approvedAmount, totalAmount) ? TransactionResult.ApprovedPartially : TransactionResult.Approved;
             }
 
             // A reply that is not a success and has no description cannot be classified, so it
@@ -75,7 +74,7 @@ namespace FenviLin
                 return new SequenceResponse {
                     Result = txnInitRes.Result,
                     TransactionResult = TransactionResult.Error,
-                    SignatureStatus = SignatureStatus.No,
+                    SignatureStatus = SignatureStatus.NotNeeded,
                     TransactionInitiationResponse = txnInitRes,
                     DeviceMessage = locale.TransactionError,
                 };
@@ -125,7 +124,7 @@ namespace FenviLin
                                 Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Device not configured with datakeys"},
                                 GateId = gateId,
                                 TransactionResult = TransactionResult.Error,
-                                SignatureStatus = SignatureStatus.No,
+                                SignatureStatus = SignatureStatus.NotNeeded,
                                 TransactionInitiationResponse = txnInitRes,
                                 DeviceMessage = locale.TransactionError,
                             };
@@ -136,7 +135,7 @@ namespace FenviLin
                                 Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Device not configured for encryption" },
                                 GateId = gateId,
                                 TransactionResult = TransactionResult.Error,
-                                SignatureStatus = SignatureStatus.No,
+                                SignatureStatus = SignatureStatus.NotNeeded,
                                 TransactionInitiationResponse = txnInitRes,
                                 DeviceMessage = locale.TransactionError,
                             };
@@ -149,7 +148,7 @@ namespace FenviLin
                     {
                         Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = ex.Message },
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.No,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         TransactionInitiationResponse = txnInitRes,
                         DeviceMessage = locale.TransactionError,
                     };
@@ -162,7 +161,7 @@ namespace FenviLin
                     {
                         Result = onSubmitTransactionEventResult,
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.No,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         TransactionInitiationResponse = txnInitRes,
                         DeviceMessage = GetDeviceErrorMessage(onSubmitTransactionEventResult.Code, locale),
                     };
@@ -183,7 +182,7 @@ namespace FenviLin
                     {
                         Result = ePinData.Result,
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.No,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         TransactionInitiationResponse = txnInitRes,
                         DeviceMessage = (!string.IsNullOrEmpty(ePinData.DeviceMessage)) ? ePinData.DeviceMessage : locale.TransactionError,
                     };
@@ -210,7 +209,7 @@ namespace FenviLin
                     {
                         Result = txnCompletionResult.Result,
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.No,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         GateId = gateId,
                         TransactionInitiationResponse = txnInitRes,
                         TransactionCompletionResponse = txnCompletionResult,
@@ -234,7 +233,7 @@ namespace FenviLin
                 {
                     Result = new ResultType { Code = CommandStatusType.InvalidResponse, Message = $"Device returned invalid CID2 value '{cid}'" },
                     TransactionResult = TransactionResult.Error,
-                    SignatureStatus = SignatureStatus.No,
+                    SignatureStatus = SignatureStatus.NotNeeded,
                     GateId = gateId,
                     TransactionInitiationResponse = txnInitRes,
                     TransactionCompletionResponse = txnCompletionResult,
@@ -252,7 +251,7 @@ namespace FenviLin
                     {
                         Result = new ResultType { Code = CommandStatusType.InvalidResponse, Message = completionResult.Result.Message },
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.No,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         GateId = gateId,
                         TransactionInitiationResponse = txnInitRes,
                         TransactionCompletionResponse = txnCompletionResult,
@@ -284,7 +283,7 @@ namespace FenviLin
                 {
                     Result = onTransactionResultResult,
                     TransactionResult = TransactionResult.Error,
-                    SignatureStatus = SignatureStatus.No,
+                    SignatureStatus = SignatureStatus.NotNeeded,
                     GateId = gateId,
                     TransactionInitiationResponse = txnInitRes,
                     TransactionCompletionResponse = txnCompletionResult,
@@ -303,9 +302,9 @@ namespace FenviLin
             {
                 // If signature capture is disabled, the need is still recorded as No_DataCapture
                 // instead of being dropped.
-                signatureRequired = txnData.IsSignatureEnabled ? SignatureStatus.Yes : SignatureStatus.No_DataCapture;
+                signatureRequired = txnData.IsSignatureEnabled ? SignatureStatus.Needed : SignatureStatus.NotSupported;
             }else
-                signatureRequired = SignatureStatus.No;
+                signatureRequired = SignatureStatus.NotNeeded;
             Log.Write($"EmvTransactionSequence: Signature required status: {signatureRequired}, " +
                 $"Transaction result: {transactionResult}, " +
                 $"Device signature flag: {txnInitRes.SignatureFlag}, " +
@@ -369,7 +368,7 @@ namespace FenviLin
             if (txnCompletionResult.TSI != null)
                 tags.Add(new Parameter("9B", txnCompletionResult.TSI));
 
-            Parameter? arcParameter;
+            Parameter arcParameter;
             // The card's ARC is used only when it is exactly 2 bytes. Otherwise the host's 8A tag
             // is used, and tag 1011 is the fallback only when the processor requires an ARC.
             if (txnCompletionResult.ARC != null && txnCompletionResult.ARC.Length == 2)
@@ -378,15 +377,15 @@ namespace FenviLin
             }else
                 arcParameter = hostTags?.GetParameter("8A");
 
-            if (!arcParameter.HasValue && Config.ProcessorConfig.IsArcRequiredInCompletion)
+            if (arcParameter == null && Config.ProcessorConfig.IsArcRequiredInCompletion)
                 arcParameter = hostTags?.GetParameter("1011");
 
-            if (arcParameter.HasValue)
+            if (arcParameter != null)
             {
-                var arcBytes = arcParameter.Value.Value as byte[];
+                var arcBytes = arcParameter.Value as byte[];
                 // Whatever its source, an ARC is posted only if it is a 2-byte array.
                 if (arcBytes != null && arcBytes.Length == 2)
-                    tags.Add(arcParameter.Value);
+                    tags.Add(arcParameter);
             }
 
             var scriptResults = txnCompletionResult.ScriptResults;
@@ -401,7 +400,7 @@ namespace FenviLin
                 return DeviceResponseType.Completed;
             }
 
-            statusUpdate(locale.PosCompletingTransaction);
+            statusUpdate.Invoke(locale.PosCompletingTransaction);
             Log.WriteTrace("FenviLin.PostTransactionCompletion: ProcessTransactionCompletion.", Logger.RecordType.Trace);
 
             var commConfig = Config.CommConfig;
@@ -490,7 +489,7 @@ namespace FenviLin
             var locale = txnData.SelectedLocale;
             var statusUpdate = txnData.StatusUpdate;
             Log.WriteTrace("FenviLin.ReenterEmvPin: The entered PIN is invalid. Reenter.", Logger.RecordType.Trace);
-            statusUpdate(locale.PosPinInvalid);
+            statusUpdate.Invoke(locale.PosPinInvalid);
 
             Log.WriteTrace("FenviLin.ReenterEmvPin: OnTransactionEvent. ReenterEmvPin.", Logger.RecordType.Trace);
             var deviceValue = DeviceApi.OnTransactionEvent(TransactionStep.ReenterEmvPin, txnData, cardData);
@@ -511,12 +510,12 @@ namespace FenviLin
             if (pinTryRemainder > 1)
             {
                 Log.Write($"ReenterEmvPin: Invalid PIN entered. Try reminder {pinTryRemainder}.", Logger.RecordType.Information);
-                statusUpdate(locale.PosPinReentry);
+                statusUpdate.Invoke(locale.PosPinReentry);
                 msg = isPinBypassAllowed ? locale.EnterPinCanBypass : locale.EnterPin;
             }else
             {
                 Log.Write("ReenterEmvPin: Invalid PIN entered. Last try.", Logger.RecordType.Information);
-                statusUpdate(locale.PosPinReentryLastTry);
+                statusUpdate.Invoke(locale.PosPinReentryLastTry);
                 msg = isPinBypassAllowed ? locale.EnterPinLastCanBypass : locale.EnterPinLast;
             }
 
@@ -545,7 +544,7 @@ namespace FenviLin
                     txnInitRes.Result = new ResultType(CommandStatusType.Cancelled, locale.PosPinEntryTimeout);
                     break;
 
-                case CardReadResultType.BadCardRead: // chip card processing error
+                case CardReadResultType.ChipError: // chip card processing error
                     ResultType toneResult;
                     // When the error tone is enabled and fails, the tone failure is returned
                     // instead of the chip error.
@@ -584,7 +583,7 @@ namespace FenviLin
             if (response.Result.IsNotCompleted) return response;
 
             var statusMessages = GetStatusMessages(response.TransactionResult, txnData.SelectedLocale);
-            statusUpdate(statusMessages.Pos);
+            statusUpdate.Invoke(statusMessages.Pos);
             var onDeviceResultAsync = DeviceApi.ProcessTransactionResult(txnData, cardData, response.TransactionResult, statusMessages.Device, false,
                 response.DeviceTransactionReply, response.HostTags);
             var onDeviceResult = onDeviceResultAsync;
@@ -595,7 +594,7 @@ namespace FenviLin
             {
                 Result = onDeviceResult,
                 TransactionResult = TransactionResult.Error,
-                SignatureStatus = SignatureStatus.No,
+                SignatureStatus = SignatureStatus.NotNeeded,
                 GateId = response.GateId,
                 DeviceMessage = GetDeviceErrorMessage(onDeviceResult.Code, txnData.SelectedLocale),
             };

@@ -1,4 +1,3 @@
-using TaldeTo.HAL.Interface;
 using NorlaZa;
 using System;
 using System.Collections.Generic;
@@ -16,7 +15,7 @@ namespace FenviLin
     {
         /// <summary>
         /// Submits a swiped or keyed sale that takes no PIN and decides whether a signature is
-        /// needed. Every early exit returns an Error result with SignatureStatus.NotRequired, so
+        /// needed. Every early exit returns an Error result with SignatureStatus.NotNeeded, so
         /// callers never prompt for a signature after a failure.
         /// </summary>
         private SequenceResponse MsrKeyedTransactionNonDebitSequence(HalTransactionData txnData, CardData cardData, List<Parameter> deviceTags, bool isTotalExceedCvmLimit, CallbackAsTask<string> statusUpdate)
@@ -40,7 +39,7 @@ namespace FenviLin
             try
             {
                 // Submit transaction to authorize.
-                statusUpdate(locale.PosProcessing);
+                statusUpdate.Invoke(locale.PosProcessing);
 
                 // The CVM is chosen here only for contactless MSD cards that have none assigned
                 // yet. Under the CVM limit no CVM is needed. Over it, credit gets Signature, debit
@@ -51,7 +50,7 @@ namespace FenviLin
                     if (!isTotalExceedCvmLimit)
                     {
                         // No signature required.
-                        cardData.CardEntryData.SelectedCvm = CvmMethodType.NoCvmRequired;
+                        cardData.CardEntryData.SelectedCvm = CvmMethodType.NoCvm;
                     }
                     else if (cardData.DetectedCardType == CardType.Credit)
                     {
@@ -61,12 +60,12 @@ namespace FenviLin
                     else if (cardData.DetectedCardType == CardType.Debit)
                     {
                         // Need online enciphered PIN entry.
-                        cardData.CardEntryData.SelectedCvm = CvmMethodType.EncipheredPin;
+                        cardData.CardEntryData.SelectedCvm = CvmMethodType.PinOnlineEnciphered;
                     }
                     else
                     {
                         // Other card types, such as gift cards. Default to no CVM.
-                        cardData.CardEntryData.SelectedCvm = CvmMethodType.NoCvmRequired;
+                        cardData.CardEntryData.SelectedCvm = CvmMethodType.NoCvm;
                     }
                 }
 
@@ -92,7 +91,7 @@ namespace FenviLin
                             {
                                 Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Device not configured with datakeys" },
                                 TransactionResult = TransactionResult.Error,
-                                SignatureStatus = SignatureStatus.NotRequired,
+                                SignatureStatus = SignatureStatus.NotNeeded,
                                 DeviceMessage = locale.TransactionError
                             };
                             return seqResponse;
@@ -104,7 +103,7 @@ namespace FenviLin
                             {
                                 Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Device not configured for encryption" },
                                 TransactionResult = TransactionResult.Error,
-                                SignatureStatus = SignatureStatus.NotRequired,
+                                SignatureStatus = SignatureStatus.NotNeeded,
                                 DeviceMessage = locale.TransactionError
                             };
                             return seqResponse;
@@ -120,7 +119,7 @@ namespace FenviLin
                     {
                         // Signature is needed.
                         Log.Write($"{nameof(MsrKeyedTransactionNonDebitSequence)}: Signature is needed. CVM limit exceeded.", Logger.RecordType.Information);
-                        signatureStatus = SignatureStatus.Required;
+                        signatureStatus = SignatureStatus.Needed;
                     }
                     else
                     {
@@ -128,14 +127,14 @@ namespace FenviLin
                         Log.Write($"{nameof(MsrKeyedTransactionNonDebitSequence)}: Signature is needed. Signature capture is not supported, capture will be skipped. CVM limit exceeded.", Logger.RecordType.Information);
                         // The sale still goes through; the caller is told a signature was due but
                         // could not be captured.
-                        signatureStatus = SignatureStatus.RequiredButCaptureIsNotSupported;
+                        signatureStatus = SignatureStatus.NotSupported;
                     }
                 }
                 else
                 {
                     Log.Write($"{nameof(MsrKeyedTransactionNonDebitSequence)}: Signature not needed. CVM limit exceeded: {isTotalExceedCvmLimit}.", Logger.RecordType.Information);
                     // Signature not needed.
-                    signatureStatus = SignatureStatus.NotRequired;
+                    signatureStatus = SignatureStatus.NotNeeded;
                 }
                 // This path never sends PIN data, so the reply is always marked as not PIN debit.
                 transReply.pindebit = "No";
@@ -147,7 +146,7 @@ namespace FenviLin
                     Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = ex.Message },
                     DeviceMessage = locale.TransactionError,
                     TransactionResult = TransactionResult.Error,
-                    SignatureStatus = SignatureStatus.NotRequired,
+                    SignatureStatus = SignatureStatus.NotNeeded,
                     GateId = gateId
                 };
             }
@@ -161,7 +160,7 @@ namespace FenviLin
                 {
                     Result = eventResult,
                     TransactionResult = TransactionResult.Error,
-                    SignatureStatus = SignatureStatus.NotRequired,
+                    SignatureStatus = SignatureStatus.NotNeeded,
                     DeviceMessage = GetDeviceErrorMessage(eventResult.Code, locale)
                 };
             }
@@ -186,7 +185,7 @@ namespace FenviLin
             // Get PIN Try Count form config.
             int maxAttempts = pinCcv.OnlinePinTryCount;
 
-            statusUpdate(locale.PosPinEntry);
+            statusUpdate.Invoke(locale.PosPinEntry);
             int attemptNumber = 0;
             while (true)
             {
@@ -208,14 +207,14 @@ namespace FenviLin
                         {
                             Result = pinData.Result,
                             TransactionResult = TransactionResult.Error,
-                            SignatureStatus = SignatureStatus.NotRequired,
+                            SignatureStatus = SignatureStatus.NotNeeded,
                             DeviceMessage = GetDeviceErrorMessage(pinData.Result.Code, locale)
                         };
                     }
                 }
                 else
                 {
-                    signatureStatus = SignatureStatus.NotRequired;
+                    signatureStatus = SignatureStatus.NotNeeded;
                     Log.Write($"{nameof(MsrKeyedTransactionDebitSequence)}: The total does not exceed CVM limit. Signature not needed.", Logger.RecordType.Information);
                 }
 
@@ -231,7 +230,7 @@ namespace FenviLin
                 List<Parameter> hostTags;
                 try
                 {
-                    statusUpdate(locale.PosProcessing);
+                    statusUpdate.Invoke(locale.PosProcessing);
                     transReply = this.SubmitTransaction(txnData, txnData.Request, deviceTags, pinData, cardData, out hostTags, out transactionResult);
                     // The reply is marked PIN debit exactly when PIN data went with the submit,
                     // which includes a bypassed entry.
@@ -252,7 +251,7 @@ namespace FenviLin
                                 {
                                     Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Device not configured with datakeys" },
                                     TransactionResult = TransactionResult.Error,
-                                    SignatureStatus = SignatureStatus.NotRequired,
+                                    SignatureStatus = SignatureStatus.NotNeeded,
                                     DeviceMessage = locale.TransactionError
                                 };
                                 return seqResponse;
@@ -263,7 +262,7 @@ namespace FenviLin
                                 {
                                     Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Device not configured for encryption" },
                                     TransactionResult = TransactionResult.Error,
-                                    SignatureStatus = SignatureStatus.NotRequired,
+                                    SignatureStatus = SignatureStatus.NotNeeded,
                                     DeviceMessage = locale.TransactionError
                                 };
                                 return seqResponse;
@@ -277,7 +276,7 @@ namespace FenviLin
                         Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = ex.Message },
                         DeviceMessage = locale.TransactionError,
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.NotRequired,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         GateId = gateId
                     };
                 }
@@ -289,7 +288,7 @@ namespace FenviLin
                     {
                         Result = eventResult,
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.NotRequired,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         DeviceMessage = GetDeviceErrorMessage(eventResult.Code, locale)
                     };
                 }
@@ -320,7 +319,7 @@ namespace FenviLin
                         Result = new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosPinInvalid },
                         DeviceMessage = locale.InvalidPinDecline,
                         DeviceTransactionReply = transReply,
-                        SignatureStatus = SignatureStatus.NotRequired,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         GateId = gateId,
                         TransactionResult = transactionResult
                     };
@@ -338,7 +337,7 @@ namespace FenviLin
                     {
                         Result = eventResult,
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.NotRequired,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         GateId = gateId,
                         DeviceMessage = GetDeviceErrorMessage(eventResult.Code, locale)
                     };
@@ -346,7 +345,7 @@ namespace FenviLin
 
                 // The last-try status is shown when exactly one try is left, which matches the
                 // prompt chosen in AcceptDebitPinGetSignatureStatus.
-                statusUpdate(maxAttempts == 1 ? locale.PosPinReentryLastTry : locale.PosPinReentry);
+                statusUpdate.Invoke(maxAttempts == 1 ? locale.PosPinReentryLastTry : locale.PosPinReentry);
             }
         }
 
@@ -369,12 +368,12 @@ namespace FenviLin
             // read Result.
             if (pinData == null)
             {
-                signatureStatus = SignatureStatus.NotRequired;
+                signatureStatus = SignatureStatus.NotNeeded;
                 return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.PosTransactionError } };
             }
             if (pinData.Result.IsNotCompleted)
             {
-                signatureStatus = SignatureStatus.NotRequired;
+                signatureStatus = SignatureStatus.NotNeeded;
                 // A NoResponse code gets a timeout message; other failure codes pass through
                 // unchanged.
                 return new EncryptedPinData
@@ -391,13 +390,13 @@ namespace FenviLin
             {
                 // Need manual signature and mailing.
                 Log.Write($"{nameof(MsrKeyedTransactionSequence)}: PIN bypassed on Debit. Signature is needed.", Logger.RecordType.Information);
-                signatureStatus = SignatureStatus.Required;
+                signatureStatus = SignatureStatus.Needed;
             }
             else
             {
                 // PIN is entered, no signature needed.
                 Log.Write($"{nameof(MsrKeyedTransactionSequence)}: PIN captured. Signature not needed.", Logger.RecordType.Information);
-                signatureStatus = SignatureStatus.NotRequired;
+                signatureStatus = SignatureStatus.NotNeeded;
             }
 
             return pinData;
@@ -428,7 +427,7 @@ namespace FenviLin
                 {
                     Result = selectedCvmReturn.Result,
                     TransactionResult = TransactionResult.Error,
-                    SignatureStatus = SignatureStatus.NotRequired,
+                    SignatureStatus = SignatureStatus.NotNeeded,
                     DeviceMessage = GetDeviceErrorMessage(selectedCvmReturn.Result.Code, locale)
                 };
             }
@@ -468,7 +467,7 @@ namespace FenviLin
                                 {
                                     Result = completeResponse.Result,
                                     TransactionResult = TransactionResult.Error,
-                                    SignatureStatus = SignatureStatus.NotRequired,
+                                    SignatureStatus = SignatureStatus.NotNeeded,
                                     GateId = gateId,
                                     TransactionCompletionResponse = completeResponse,
                                     DeviceMessage = GetDeviceErrorMessage(completeResponse.Result.Code, locale)
@@ -488,7 +487,7 @@ namespace FenviLin
                         {
                             Result = pinData.Result,
                             TransactionResult = TransactionResult.Error,
-                            SignatureStatus = SignatureStatus.NotRequired,
+                            SignatureStatus = SignatureStatus.NotNeeded,
                             DeviceMessage = GetDeviceErrorMessage(pinData.Result.Code, locale)
                         };
                     }
@@ -497,7 +496,7 @@ namespace FenviLin
                 var eventTask = DeviceApi.OnTransactionEventAsync(TransactionStep.SubmitTransaction, txnData, cardData);
                 try
                 {
-                    statusUpdate(locale.PosProcessing);
+                    statusUpdate.Invoke(locale.PosProcessing);
 
                     // Cancellation is turned off just before the submit and turned back on only
                     // after an invalid PIN.
@@ -522,7 +521,7 @@ namespace FenviLin
                                 {
                                     Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Device not configured with datakeys" },
                                     TransactionResult = TransactionResult.Error,
-                                    SignatureStatus = SignatureStatus.NotRequired,
+                                    SignatureStatus = SignatureStatus.NotNeeded,
                                     DeviceMessage = locale.TransactionError
                                 };
                                 return seqResponse;
@@ -533,7 +532,7 @@ namespace FenviLin
                                 {
                                     Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Device not configured for encryption" },
                                     TransactionResult = TransactionResult.Error,
-                                    SignatureStatus = SignatureStatus.NotRequired,
+                                    SignatureStatus = SignatureStatus.NotNeeded,
                                     DeviceMessage = locale.TransactionError
                                 };
                                 return seqResponse;
@@ -549,7 +548,7 @@ namespace FenviLin
                         Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = exe.Message },
                         DeviceMessage = locale.TransactionError,
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.NotRequired,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         EmvFlowBypassedToCapturePin = selectedCvmReturn.CapturePinOutsideEmvFlow,
                         GateId = gateId,
                         HostTags = hostTags
@@ -563,7 +562,7 @@ namespace FenviLin
                     {
                         Result = result,
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.NotRequired,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         DeviceMessage = GetDeviceErrorMessage(result.Code, locale),
                         HostTags = hostTags
                     };
@@ -577,7 +576,7 @@ namespace FenviLin
                     break;
                 }
 
-                statusUpdate(locale.PosPinInvalid);
+                statusUpdate.Invoke(locale.PosPinInvalid);
                 // Enable cancel so user can cancel out.
                 EnableTransactionCancellation(nameof(CtlsOrQuickChipTransactionSequence));
                 // When config requires card re-entry after an invalid PIN, the first invalid PIN
@@ -591,7 +590,7 @@ namespace FenviLin
                         Result = new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosDeclinedInvalidPin },
                         DeviceMessage = locale.InvalidPinDecline,
                         DeviceTransactionReply = transReply,
-                        SignatureStatus = SignatureStatus.NotRequired,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         EmvFlowBypassedToCapturePin = selectedCvmReturn.CapturePinOutsideEmvFlow,
                         GateId = gateId,
                         HostTags = hostTags,
@@ -611,7 +610,7 @@ namespace FenviLin
                     {
                         Result = result,
                         TransactionResult = TransactionResult.Error,
-                        SignatureStatus = SignatureStatus.NotRequired,
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         GateId = gateId,
                         DeviceMessage = GetDeviceErrorMessage(result.Code, locale),
                         HostTags = hostTags
@@ -629,12 +628,12 @@ namespace FenviLin
             bool isBypassedCommonDebit = (pinData != null && pinData.IsPinBypassed) && isCommonDebit;
             // Check if signature is needed.
             var signReq = Emv.IsApproved(transResult) &&
-                         (signatureStatus == SignatureStatus.Required ||
+                         (signatureStatus == SignatureStatus.Needed ||
                          (tagPin == "1E" && !(isCommonDebit && Config.ProcessorConfig.IsCommonDebitIgnoreSelectedCvm)) ||
                          (isBypassedCommonDebit && Config.ProcessorConfig.IsCommonDebitPinBypassToSignature)) &&
                           !selectedCvmReturn.CapturePinOutsideEmvFlow ?
-                          txnData.IsSignatureEnabled ? SignatureStatus.Required : SignatureStatus.RequiredButCaptureIsNotSupported : // Device needs signature but is unable to capture (no signature pad, for example).
-                          SignatureStatus.NotRequired;
+                          txnData.IsSignatureEnabled ? SignatureStatus.Needed : SignatureStatus.NotSupported : // Device needs signature but is unable to capture (no signature pad, for example).
+                          SignatureStatus.NotNeeded;
             
             Log.Write($"{nameof(CtlsOrQuickChipTransactionSequence)}: Signature required status: {signReq}, Transaction result: {transResult}, Selected CVM signature: {signatureStatus}, DF6F type: {tagPin}, Is PIN bypassed on Common Debit: {isBypassedCommonDebit}, Common Debit bypass requires signature: {Config.ProcessorConfig.IsCommonDebitPinBypassToSignature}.", Logger.RecordType.Information);
             var response = new SequenceResponse
@@ -650,7 +649,7 @@ namespace FenviLin
 
             // Post appropriate message.
             var localizedMessages = GetStatusMessages(response.TransactionResult, locale);
-            statusUpdate(localizedMessages.Pos);
+            statusUpdate.Invoke(localizedMessages.Pos);
             // The final result is posted to the device. If that fails, an Error replaces the
             // response but keeps the GateId, because the host may already have approved it.
             var postResult = DeviceApi.ProcessTransactionResult(txnData, cardData, response.TransactionResult, localizedMessages.Device, selectedCvmReturn.CapturePinOutsideEmvFlow, response.DeviceTransactionReply, hostTags);
@@ -660,7 +659,7 @@ namespace FenviLin
                 {
                     Result = postResult,
                     TransactionResult = TransactionResult.Error,
-                    SignatureStatus = SignatureStatus.NotRequired,
+                    SignatureStatus = SignatureStatus.NotNeeded,
                     GateId = response.GateId,
                     DeviceMessage = GetDeviceErrorMessage(postResult.Code, locale),
                     HostTags = hostTags
@@ -694,7 +693,7 @@ namespace FenviLin
         {
             // Bypass follows the per-AID config and is refused whenever a non-zero cashback amount
             // is set.
-            statusUpdate(locale.PosPinEntry);
+            statusUpdate.Invoke(locale.PosPinEntry);
             // For CTL transaction that is a cash back transaction, it's not allowed to bypass.
             bool canPinBypass = Config.ProcessorConfig.IsPinBypassAllowedForAID(cardData.SelectedAid, !cardData.PosEntryMode.IsContactless())
                              && (txnData.CashbackAmount == null || txnData.CashbackAmount.Value == 0);

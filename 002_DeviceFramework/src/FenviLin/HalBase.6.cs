@@ -4,6 +4,7 @@ namespace FenviLin
     using System.Collections.Generic;
     using System.Linq;
     using NorlaZa;
+    using DeviceFramework;
     using DeviceFramework.CommonTypes;
     using DeviceFramework.Data;
 
@@ -56,7 +57,7 @@ namespace FenviLin
         private SelectedCvmResponse GetCtlsOrQcSelectedCvm(HalTransactionData txnData, CardData cardData, CID cid1, bool isCommonDebit)
         {
             bool capturePin = false;
-            SignatureStatus signatureStatus = SignatureStatus.NotProvided;
+            SignatureStatus signatureStatus = SignatureStatus.NotNeeded;
 
             // The application shall request Combined CDCVM (0x06) from the CD terminal only if PIN‐online (0x20)
             // is the selected CVM and ODA did not return AAC.
@@ -139,7 +140,7 @@ namespace FenviLin
                     // The signature flag is set for these methods, including the
                     // PIN-plus-signature ones, even though the offline PIN itself is checked by
                     // the chip.
-                    signatureStatus = SignatureStatus.Provided;
+                    signatureStatus = SignatureStatus.Needed;
                     break;
 
                 // Only the UnionPay CDCVM action code 0x28 is accepted here. It asks for neither
@@ -268,15 +269,15 @@ namespace FenviLin
                 {
                     case PinResultType.PinSuccess:
                         // Display status update.
-                        statusUpdate(locale.PosPinOffline);
+                        statusUpdate.Invoke(locale.PosPinOffline);
                         break;
                     case PinResultType.PinNotEntered:
                         break;
                     case PinResultType.PinFailed:
-                        statusUpdate(locale.PosPinError);
+                        statusUpdate.Invoke(locale.PosPinError);
                         break;
                     case PinResultType.PinBypassed:
-                        statusUpdate(locale.PosPinBypassed);
+                        statusUpdate.Invoke(locale.PosPinBypassed);
                         break;
                 }
 
@@ -292,15 +293,15 @@ namespace FenviLin
                     case PinResultType.PinSuccess:
                         // In this branch isOnlinePin is always true, so PinSuccess always shows
                         // the online PIN message.
-                        statusUpdate(isOnlinePin ? locale.PosPinOnline : locale.PosPinOffline);
+                        statusUpdate.Invoke(isOnlinePin ? locale.PosPinOnline : locale.PosPinOffline);
                         break;
                     case PinResultType.PinNotEntered:
                         break;
                     case PinResultType.PinFailed:
-                        statusUpdate(locale.PosPinError);
+                        statusUpdate.Invoke(locale.PosPinError);
                         break;
                     case PinResultType.PinBypassed:
-                        statusUpdate(locale.PosPinBypassed);
+                        statusUpdate.Invoke(locale.PosPinBypassed);
                         break;
                 }
 

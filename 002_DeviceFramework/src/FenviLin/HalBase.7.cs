@@ -39,7 +39,7 @@ namespace FenviLin {
             // When cashback is enabled and Cashback amount is not defined yet (such as from e2e-transaction),
             // then the request for entering the cashback amount on the device is done.
             var locale = txnData.SelectedLocale;
-            txnData.StatusUpdate(locale.PosCashbackEntry);
+            txnData.StatusUpdate.Invoke(locale.PosCashbackEntry);
             Log.WriteTrace("FenviLin.GetCashback: OnTransactionEvent. GetCashbackBegin.", Logger.RecordType.Trace);
             var res = DeviceApi.OnTransactionEvent(TransactionStep.GetCashbackBegin, txnData, cardData);
             if (res.IsNotCompleted) {
@@ -93,7 +93,7 @@ namespace FenviLin {
                 return ResultType.Completed;
 
             var locale = txnData.SelectedLocale;
-            txnData.StatusUpdate(locale.PosAddressEntry);
+            txnData.StatusUpdate.Invoke(locale.PosAddressEntry);
 
             Log.WriteTrace("FenviLin.GetAddress: OnTransactionEvent. AddressBegin.", Logger.RecordType.Trace);
             var res = DeviceApi.OnTransactionEvent(TransactionStep.AddressBegin, txnData, cardData);
@@ -139,7 +139,7 @@ namespace FenviLin {
                 return ResultType.Completed;
 
             var locale = txnData.SelectedLocale;
-            txnData.StatusUpdate(locale.PosZipEntry);
+            txnData.StatusUpdate.Invoke(locale.PosZipEntry);
 
             Log.WriteTrace("FenviLin.GetZip: OnTransactionEvent. ZipBegin.", Logger.RecordType.Trace);
             var res = DeviceApi.OnTransactionEvent(TransactionStep.ZipBegin, txnData, cardData);
@@ -187,7 +187,7 @@ namespace FenviLin {
                 return ResultType.Completed;
 
             var locale = txnData.SelectedLocale;
-            txnData.StatusUpdate(locale.PosWaitCashier);
+            txnData.StatusUpdate.Invoke(locale.PosWaitCashier);
 
             Log.WriteTrace("FenviLin.WaitForDeferredAmounts: OnTransactionEvent. WaitForDeferredAmounts.", Logger.RecordType.Trace);
             var res = DeviceApi.OnTransactionEvent(TransactionStep.WaitForDeferredAmounts, txnData, cardData);
@@ -273,7 +273,7 @@ namespace FenviLin {
                 return ResultType.Completed;
             }
 
-            statusUpdate(locale.PosConfirmSurcharge);
+            statusUpdate.Invoke(locale.PosConfirmSurcharge);
             Log.WriteTrace("FenviLin.ConfirmSurcharge: OnTransactionEvent. ConfirmSurcharge.", Logger.RecordType.Trace);
             res = DeviceApi.OnTransactionEvent(TransactionStep.ConfirmSurcharge, txnData, cardData);
             if (res.IsNotCompleted) {

@@ -54,7 +54,7 @@ namespace FenviLin
                 return ResultType.Completed;
             }
             // Notify the application about transaction status.
-            callback(locale.PosConfirmConvenienceFee);
+            callback.Invoke(locale.PosConfirmConvenienceFee);
             Log.WriteTrace("FenviLin.ConfirmCharge: OnTransactionEvent. ConfirmConvenienceFee.", Logger.RecordType.Trace);
             ResultType txnEventResult = DeviceApi.OnTransactionEvent(TransactionStep.ConfirmConvenienceFee, txnData, cardData);
             // Checking the result.
@@ -275,7 +275,7 @@ namespace FenviLin
                 return ResultType.Completed;
             }
             // Notify the application about transaction status.
-            callback(locale.PosConfirmCardPresent);
+            callback.Invoke(locale.PosConfirmCardPresent);
             Log.WriteTrace("FenviLin.ConfirmCardPresent: OnTransactionEvent. ConfirmCardPresent.", Logger.RecordType.Trace);
             ResultType txnEventResult = DeviceApi.OnTransactionEvent(TransactionStep.ConfirmCardPresent, txnData, cardData);
             // Checking the result.

@@ -313,7 +313,7 @@ namespace FenviLin
             var transTotalResult = this.DeviceApi.OnTransactionResult(
                 TransactionStep.ConfirmTotal,
                 result,
-                this.GetDeviceErrorMessage(result.Code, locale),
+                GetDeviceErrorMessage(result.Code, locale),
                 txnData,
                 cardData);
 
@@ -345,8 +345,8 @@ namespace FenviLin
                     new SequenceResponse
                     {
                         Result = result,
-                        DeviceMessage = this.GetDeviceErrorMessage(result.Code, locale),
-                        SignatureStatus = SignatureStatus.SignatureNotRequired,
+                        DeviceMessage = GetDeviceErrorMessage(result.Code, locale),
+                        SignatureStatus = SignatureStatus.NotNeeded,
                         TransactionResult = TransactionResult.Undefined
                     });
             }
@@ -420,10 +420,10 @@ namespace FenviLin
                                 new SequenceResponse
                                 {
                                     Result = result,
-                                    DeviceMessage = this.GetDeviceErrorMessage(result.Code, locale),
+                                    DeviceMessage = GetDeviceErrorMessage(result.Code, locale),
                                     DeviceTransactionReply = sequenceResponse.DeviceTransactionReply,
                                     GateId = sequenceResponse.GateId,
-                                    SignatureStatus = SignatureStatus.SignatureNotRequired,
+                                    SignatureStatus = SignatureStatus.NotNeeded,
                                     TransactionResult = TransactionResult.Error,
                                     TransactionInitiationResponse = sequenceResponse.TransactionInitiationResponse,
                                     TransactionCompletionResponse = sequenceResponse.TransactionCompletionResponse
@@ -488,7 +488,7 @@ namespace FenviLin
                                     Message = $"Card entry mode {cardData.PosEntryMode} is not supported."
                                 },
                                 DeviceMessage = locale.TransactionError,
-                                SignatureStatus = SignatureStatus.SignatureNotRequired,
+                                SignatureStatus = SignatureStatus.NotNeeded,
                                 TransactionResult = TransactionResult.Error
                             });
                 }
@@ -513,10 +513,10 @@ namespace FenviLin
                         new SequenceResponse
                         {
                             Result = result,
-                            DeviceMessage = this.GetDeviceErrorMessage(result.Code, locale),
+                            DeviceMessage = GetDeviceErrorMessage(result.Code, locale),
                             DeviceTransactionReply = sequenceResponse.DeviceTransactionReply,
                             GateId = sequenceResponse.GateId,
-                            SignatureStatus = SignatureStatus.SignatureNotRequired,
+                            SignatureStatus = SignatureStatus.NotNeeded,
                             TransactionResult = TransactionResult.Error,
                             TransactionInitiationResponse = sequenceResponse.TransactionInitiationResponse,
                             TransactionCompletionResponse = sequenceResponse.TransactionCompletionResponse
@@ -712,7 +712,7 @@ namespace FenviLin
 
                 if (this.Config.DeviceConfig.IsDeviceSupportSignature == false)
                 {
-                    signatureStatus = SignatureStatus.SignatureNotSupported;
+                    signatureStatus = SignatureStatus.NotSupported;
                     return ResultType.Completed;
                 }
 
@@ -726,7 +726,7 @@ namespace FenviLin
                 if (gateId.HasValue == false || gateId.Value == 0)
                 {
                     this.Log.Write("CaptureAndUploadSignature: Error. Signature capture failed, gateId is invalid.", Logger.RecordType.Error);
-                    signatureStatus = SignatureStatus.SignatureNotSupported;
+                    signatureStatus = SignatureStatus.NotSupported;
                     return new ResultType
                     {
                         Code = CommandStatusType.InvalidRequest,
@@ -739,13 +739,13 @@ namespace FenviLin
                 if (result.IsNotCompleted)
                 {
                     this.Log.Write("PerformTransactionSequence: Error. Signature capture failed. " + result, Logger.RecordType.Error);
-                    signatureStatus = SignatureStatus.SignatureNotSupported;
+                    signatureStatus = SignatureStatus.NotSupported;
 
                     this.Log.WriteTrace("FenviLin.CaptureAndUploadSignature: OnTransactionResult. Signature.");
                     return this.DeviceApi.OnTransactionResult(
                         TransactionStep.Signature,
                         result,
-                        this.GetDeviceErrorMessage(result.Code, locale),
+                        GetDeviceErrorMessage(result.Code, locale),
                         txnData,
                         null);
                 }
@@ -762,7 +762,7 @@ namespace FenviLin
                         this.Log.WriteTrace("FenviLin.CaptureAndUploadSignature: OnTransactionEvent. SignatureCancelled.");
                         if (this.DeviceApi.OnTransactionEvent(TransactionStep.SignatureCancelled, txnData, cardData).IsNotCompleted == false)
                         {
-                            signatureStatus = SignatureStatus.SignatureNotSupported;
+                            signatureStatus = SignatureStatus.NotSupported;
                             return ResultType.Completed;
                         }
                     }
@@ -771,13 +771,13 @@ namespace FenviLin
 
                 if (signature.Result.IsNotCompleted)
                 {
-                    signatureStatus = SignatureStatus.SignatureNotSupported;
+                    signatureStatus = SignatureStatus.NotSupported;
 
                     this.Log.WriteTrace("FenviLin.CaptureAndUploadSignature: OnTransactionResult. Signature.");
                     return this.DeviceApi.OnTransactionResult(
                         TransactionStep.Signature,
                         signature.Result,
-                        this.GetDeviceErrorMessage(signature.Result.Code, locale),
+                        GetDeviceErrorMessage(signature.Result.Code, locale),
                         txnData,
                         null);
                 }
@@ -819,7 +819,7 @@ namespace FenviLin
                     // Every upload failure is reported through the Signature result handler with
                     // the status set to not supported. The transaction itself is not reversed
                     // here.
-                    signatureStatus = SignatureStatus.SignatureNotSupported;
+                    signatureStatus = SignatureStatus.NotSupported;
 
                     this.Log.WriteTrace("FenviLin.CaptureAndUploadSignature: Signature capture failed. Exception: " + Environment.NewLine + ex);
 
@@ -834,7 +834,7 @@ namespace FenviLin
 
                 if (reply.responsecode != "0")
                 {
-                    signatureStatus = SignatureStatus.SignatureNotSupported;
+                    signatureStatus = SignatureStatus.NotSupported;
 
                     this.Log.WriteTrace("FenviLin.CaptureAndUploadSignature: Signature capture failed. " + reply.description);
 
@@ -847,7 +847,7 @@ namespace FenviLin
                         null);
                 }
 
-                signatureStatus = SignatureStatus.SignatureCaptured;
+                signatureStatus = SignatureStatus.Captured;
                 this.Log.WriteTrace("FenviLin.CaptureAndUploadSignature: Signature uploaded.");
                 return ResultType.Completed;
             }

@@ -9,7 +9,6 @@ using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
 using TaldeTo;
 using NorlaZa;
-using CardHolder = DeviceFramework.Data.CardHolder;
 using Transact = TaldeTo.Transact;
 
 namespace FenviLin
@@ -24,17 +23,6 @@ namespace FenviLin
         #region Fields
 
         private ResponseSession _formSession;
-        private IDeviceComm _dev;
-        private IDeviceApi _api;
-        private Configuration _configuration;
-        private Transact _transact;
-        private Reports _reports;
-        private ManualResetEvent _eventPrompt;
-        private DeferredAmountsData _deferredAmountsData;
-        private Semaphore _formLinesSemaphore;
-        private Semaphore _transQueueSemaphore;
-        private bool _cancellationAllowed;
-        private Action<DeviceFormReplyBase> _formReply;
 
         #endregion
 
@@ -306,7 +294,7 @@ namespace FenviLin
                                 return new CardData {Result = result, CardEntryData = cardEntryResult};
                         }
                         else if (cardReadResult == CardReadResultType.ChipReaderFailure
-                                || cardReadResult == CardReadResultType.BadCardRead
+                                || cardReadResult == CardReadResultType.ChipError
                                 || cardReadResult == CardReadResultType.BadCard
                                 || cardReadResult == CardReadResultType.BadTrackData)
                         {
@@ -459,7 +447,7 @@ namespace FenviLin
             CallbackAsTask<string> promptCallback = txnData.StatusUpdate;
             // Shown before waiting for the deferred amounts, so the cashier sees the keyed-entry
             // prompt during the wait.
-            promptCallback(locale.PosKeyedCardEntry);
+            promptCallback.Invoke(locale.PosKeyedCardEntry);
 
             Log.WriteTrace("FenviLin.AcceptKeyedCard: OnTransactionEvent. ReadCardBegin.", Logger.RecordType.Trace);
             var result = DeviceApi.OnTransactionEvent(TransactionStep.ReadCardBegin, txnData, null);
@@ -525,7 +513,7 @@ namespace FenviLin
                 case CardReadResultType.ApplicationBlocked:
                     return new ReplyMessageType { Pos = locale.PosDeclinedAppBlocked, Device = locale.DeclinedAppBlocked };
 
-                case CardReadResultType.BadCardRead:
+                case CardReadResultType.ChipError:
                     return new ReplyMessageType { Pos = locale.PosChipError, Device = locale.BadCardRead };
 
                 case CardReadResultType.ChipReaderFailure:

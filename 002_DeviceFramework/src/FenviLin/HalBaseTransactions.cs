@@ -8,17 +8,13 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
-using System.Web.UI;
 using System.Xml.Linq;
 using System.Xml.XPath;
 using DeviceFramework;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Proxy.Proxy3GRequests;
-using FenviLin.Proxy.Payment;
 using TaldeTo;
 using NorlaZa;
-using SystemDevice;
 using Extensions = DeviceFramework.Data.Extensions;
 
 namespace FenviLin
@@ -47,11 +43,11 @@ namespace FenviLin
                     Log.Write("DeviceSetDeferredAmount: Error. Deferred amount setting method is called, but there is no transaction in progress.", Logger.RecordType.Information);
                     return;
                 }
-                // The device call is made on a pool thread so the caller does not wait on the
-                // device; exceptions from that task are not observed here.
+                // The amounts are handed over on a pool thread so the caller does not wait;
+                // exceptions from that task are not observed here.
                 Task.Run(() =>
                 {
-                    (DeviceApi as TaldeToDevice)?.SetDeferredAmount(deferredAmount);
+                    DeferredAmounts.SetAmounts(deferredAmount);
                 });
             }
             finally
@@ -408,7 +404,7 @@ namespace FenviLin
         {
             // Printing is skipped, and counts as success, when no receipt is requested or the
             // device cannot print.
-            if (txnData.Receipt == ReceiptType.NoReceipt || !Config.DeviceConfig.DeviceCanPrint) return ResultType.Completed;
+            if (txnData.Receipt == ReceiptType.DoNotPrint || !Config.DeviceConfig.DeviceCanPrint) return ResultType.Completed;
 
             var networkParams = Config.CommConfig;
 

@@ -11,7 +11,7 @@ using Logger = DeviceFramework.CommonTypes.Logger;
 
 namespace FenviLin
 {
-    public abstract partial class RendalorBase
+    public abstract partial class HalBase
     {
         /// <summary>
         /// Builds a gateway request from the terminal config, transaction amounts and card read,
@@ -19,7 +19,7 @@ namespace FenviLin
         /// txnResult when it returns; throws ErrorException when there is no reply or the approved
         /// amount is not a number.
         /// </summary>
-        private DeviceTransactionReply SubmitTransaction(RendalorTransactionData txnData,
+        private DeviceTransactionReply SubmitTransaction(HalTransactionData txnData,
                                                          DeviceTransactionRequest request,
                                                          List<Parameter> deviceTags,
                                                          EncryptedPinData acceptPinResponse,
@@ -41,7 +41,7 @@ namespace FenviLin
             txnRequest.readerpresent = deviceConfig.IsMsrReaderPresent ? "yes" : "no";
             txnRequest.chipreaderpresent = deviceConfig.IsIccReaderPresent && txnData.IsEmvEnabled ? "yes" : "no";
             txnRequest.pinpadpresent = deviceConfig.IsPinPadPresent ? "yes" : "no";
-            txnRequest.contactlessreader = txnData.ContactlessMode != RendalorSettings.ModeType.PrepareOnly && txnData.IsEmvEnabled ? "yes" : "no";
+            txnRequest.contactlessreader = txnData.ContactlessMode != ContactlessType.None && txnData.IsEmvEnabled ? "yes" : "no";
             txnRequest.allow_partial = request.allow_partial;
 
             txnRequest.industry_specifics["DeviceFirmware"] = deviceConfig.DeviceFirmwareVersion;
@@ -168,18 +168,18 @@ namespace FenviLin
                     {
                         // A signature CVM is reported as unsupported when signatures are disabled
                         // for this transaction.
-                        if (selectedCvm.Value == CvmMethodType.Signature && !txnData.IsSignatureEnabled) selectedCvm = CvmMethodType.SignatureNotSupported;
+                        if (selectedCvm.Value == CvmMethodType.Signature && !txnData.IsSignatureEnabled) selectedCvm = CvmMethodType.NotPerformed;
 
                         // For contactless entries, plaintext offline PIN is reported as
                         // enciphered. The byte is written as two hex digits.
-                        var value = string.Format("CVMType={0:X2}", (byte)((selectedCvm.Value == CvmMethodType.PinByIccPlain && cardData.PosEntryMode.IsContactless()) ? CvmMethodType.PinByIccCipher : selectedCvm.Value));
+                        var value = string.Format("CVMType={0:X2}", (byte)((selectedCvm.Value == CvmMethodType.PinByIccPlain && cardData.PosEntryMode.IsContactless()) ? CvmMethodType.PinByIccEnciphered : selectedCvm.Value));
                         deviceTags.Add (new Parameter("DF6F", value));
                     }
                 }
 
                 //Verify and attach another tags that is required by the processor and thet actual value was not received from the clisp 
                 if (cardData.PosEntryMode != CardEntryMode.ContactlessMsd && processorConfig.RequiredEmvTags.Contains(0x9F03) && deviceTags.All(tag => tag.Id != "9F03"))
-                    deviceTags.Add(new Parameter ("9F03", (DataConverters.StringToPackedBcd(((txnData.CashbackAmount ?? 0m) * 100m).ToString("F0")).Data ?? new byte[0]).PadLeft (0, 6)));
+                    deviceTags.Add(new Parameter ("9F03", ((byte[])DataConverters.StringToPackedBcd(((txnData.CashbackAmount ?? 0m) * 100m).ToString("F0")).Data ?? new byte[0]).PadLeft (0, 6)));
 
                 // The tags are serialised after the DF6F and 9F03 additions so that both are
                 // included.
@@ -274,20 +274,20 @@ namespace FenviLin
                 switch (cardData.PosEntryMode)
                 {
                     case CardEntryMode.Keyed:
-                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.EMV);
+                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.ChipRead);
                         deviceTxnReply.keyed = "yes";
                         break;
                     case CardEntryMode.Msr:
-                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.MAGSTRIPE);
+                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.Swiped);
                         break;
                     case CardEntryMode.ContactEmv:
-                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.MKE_CONTACT);
+                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.ChipRead);
                         break;
                     case CardEntryMode.ContactlessEmv:
-                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.MKE_CONTACTLESS);
+                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.ContactlessChip);
                         break;
                     case CardEntryMode.ContactlessMsd:
-                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.CONTACTLESS_MSD);
+                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.ContactlessMSR);
                         break;
                     default:
                         deviceTxnReply.entrymode = "Unknown";
@@ -295,7 +295,7 @@ namespace FenviLin
                         break;
                 }
             }
-            else deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.Fallback);
+            else deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.FallbackSwiped);
 
 
             // Get EMV received tags
@@ -351,7 +351,7 @@ namespace FenviLin
             return "C" + deviceConfig.DeviceKernelVersion + string.Join("", deviceConfig.DeviceCtlsVersions.Select(kernelVersion => kernelVersion.Key.ToString().Substring(0, 1) + kernelVersion.Value));
         }
 
-        private DeviceTransactionReply SubmitVoid(RendalorBase.RendalorTransactionData txnData, CardData cardData, List<Parameter> tags, string reversalMode, int? gateId, Locale locale)
+        private DeviceTransactionReply SubmitVoid(HalTransactionData txnData, CardData cardData, List<Parameter> tags, string reversalMode, int? gateId, Locale locale)
         {
             try
             {
@@ -376,7 +376,7 @@ namespace FenviLin
             }
         }
 
-        private DeviceTransactionReply SubmitWithoutCardEntry(RendalorTransactionData txnData)
+        private DeviceTransactionReply SubmitWithoutCardEntry(HalTransactionData txnData)
         {
             var commConfig = Config.CommConfig;
             var deviceConfig = Config.DeviceConfig;
@@ -390,7 +390,7 @@ namespace FenviLin
             txnRequest.readerpresent = deviceConfig.IsMsrReaderPresent ? "yes" : "no";
             txnRequest.chipreaderpresent = deviceConfig.IsIccReaderPresent ? "yes" : "no";
             txnRequest.pinpadpresent = deviceConfig.IsPinPadPresent ? "yes" : "no";
-            txnRequest.contactlessreader = txnData.ContactlessMode == RendalorSettings.ModeType.PrepareOnly ? "no" : "yes";
+            txnRequest.contactlessreader = txnData.ContactlessMode == ContactlessType.None ? "no" : "yes";
             txnRequest.dllversion = string.Format("DLL={0},XPI={1},OS={2},KS={3}",
                                                   Assembly.GetExecutingAssembly().GetName().Version,
                                                   deviceConfig.DeviceFirmwareFullVersion,
@@ -465,7 +465,7 @@ namespace FenviLin
             return true;
         }
 
-        private bool IsHealthCard(RendalorBase.RendalorTransactionData txnData, CardData cardData, Locale locale)
+        private bool IsHealthCard(HalTransactionData txnData, CardData cardData, Locale locale)
         {
             // Build health card request
             var cardTrack = GetTrackInfo(cardData);
@@ -516,7 +516,7 @@ namespace FenviLin
             return reply.HealthCard;
         }
 
-        private TaldeTo.Reports.GetTransactionDetailsReply GetTransactionData(RendalorBase.RendalorTransactionData txnData, int gateId, Locale locale)
+        private TaldeTo.Reports.GetTransactionDetailsReply GetTransactionData(HalTransactionData txnData, int gateId, Locale locale)
         {
             Log.WriteTrace(string.Format("GetTransactionData: Retrieving transaction details from the server, GateId #{0}.", gateId), Logger.RecordType.Trace);
 

@@ -1,6 +1,5 @@
 using DeviceFramework;
 using DeviceFramework.CommonTypes;
-using HalBase;
 
 namespace FenviLin
 {

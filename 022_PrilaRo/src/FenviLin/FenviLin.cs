@@ -6,19 +6,19 @@ using System.Text;
 using System.Threading;
 using TaldeTo;
 using NorlaZa;
-using PrilaRo.DeviceApi;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.Data;
+using DeviceFramework;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.Data;
 
-namespace PrilaRo.FenviLin
+namespace FenviLin
 {
-    public partial class FenviLin : ITaldeToDevice, IDisposable
+    public abstract partial class HalBase : ITaldeToDevice, IDisposable
     {
         public void DeviceUpdateURLs(bool debug, string statsUrl, string transUrl, bool useDefaultProxy = false, IWebProxy proxy = null)
         {
             // The stored configuration is updated first, so the settings survive even if the
             // clients below are rebuilt later.
-            Config.UpdateUrls(transUrl, statsUrl, new ProxySettings { UseDefaultProxy = useDefaultProxy, Proxy = proxy });
+            Config.CommConfig.UpdateUrls(transUrl, statsUrl, new CommConfig.ProxySettings { UseDefaultProxy = useDefaultProxy, Proxy = proxy });
 
             // The clients are created lazily on the first call. Later calls change the existing
             // objects in place, so references to them stay valid.
@@ -61,7 +61,7 @@ namespace PrilaRo.FenviLin
             // connection.
             FinalizeFormProcessIfRunning();
 
-            if (IxdaraApi == null)
+            if (DeviceApi == null)
             {
                 return new DeviceResetReply
                 {
@@ -73,11 +73,9 @@ namespace PrilaRo.FenviLin
 
             try
             {
-                // VX models restart the whole terminal unless forms are preferred. Every other
-                // case restarts only the payment app.
-                var result = !Config.PreferForms && Config.DeviceModel.StartsWith("VX")
-                    ? IxdaraApi.RestartTerminal()
-                    : IxdaraApi.RestartApp();
+                // The device API chooses what a reset restarts (the whole terminal or only the
+                // payment app).
+                var result = DeviceApi.Restart();
 
                 if (result.IsNotCompleted)
                 {
@@ -115,7 +113,7 @@ namespace PrilaRo.FenviLin
             // Any running form session is ended before the reboot, as with Reset.
             FinalizeFormProcessIfRunning();
 
-            if (IxdaraApi == null)
+            if (DeviceApi == null)
             {
                 return new DeviceRebootReply
                 {
@@ -129,7 +127,7 @@ namespace PrilaRo.FenviLin
             {
                 // Unlike Reset, this always restarts the whole terminal, whatever the model or
                 // forms setting.
-                var result = IxdaraApi.RestartTerminal();
+                var result = DeviceApi.Reboot();
 
                 if (result.IsNotCompleted)
                 {
@@ -184,7 +182,7 @@ namespace PrilaRo.FenviLin
 
             try
             {
-                if (IxdaraApi == null)
+                if (DeviceApi == null)
                 {
                     statusCallback("Error. The device is not connected");
                     Log.Write("DeviceConfigure: Error. Device is not connected.");
@@ -211,25 +209,26 @@ namespace PrilaRo.FenviLin
                     throw new ApplicationException("Failed to load configuration XML. " + ex.Message);
                 }
 
-                // The root element must be TaldeToTerminalConfig with a Ixdara child. A config
+                // The root element must be TaldeToTerminalConfig with a child named by the device make. A config
                 // for another device family is rejected here.
-                var commandset = configDoc.SelectSingleNode("/TaldeToTerminalConfig/Ixdara");
+                var make = Config.DeviceConfig.DeviceMake;
+                var commandset = configDoc.SelectSingleNode("/TaldeToTerminalConfig/" + make);
                 if (commandset == null)
                 {
-                    throw new ApplicationException("No 'TaldeToTerminalConfig/Ixdara' section found in the configuration XML.");
+                    throw new ApplicationException($"No 'TaldeToTerminalConfig/{make}' section found in the configuration XML.");
                 }
 
                 var commands = commandset.SelectSingleNode("Commands");
                 if (commands == null)
                 {
-                    throw new ApplicationException("No 'TaldeToTerminalConfig/Ixdara/Commands' section found in the configuration XML.");
+                    throw new ApplicationException($"No 'TaldeToTerminalConfig/{make}/Commands' section found in the configuration XML.");
                 }
 
                 var cmdNodes = commands.SelectNodes("Command");
                 // An empty Commands element is an error rather than a successful no-op.
                 if (cmdNodes == null || cmdNodes.Count == 0)
                 {
-                    throw new ApplicationException("No 'TaldeToTerminalConfig/Ixdara/Commands/Command' nodes found in the configuration XML.");
+                    throw new ApplicationException($"No 'TaldeToTerminalConfig/{make}/Commands/Command' nodes found in the configuration XML.");
                 }
 
                 statusCallback("Processing configuration");
@@ -255,22 +254,22 @@ namespace PrilaRo.FenviLin
                             statusCallback($"Sending command #{commandNumber}");
                             // The command body is hex text. Text that does not parse aborts the
                             // whole configuration through the outer catch.
-                            if (!DataConverters.TryHexToBytes(cmdNode.InnerText, out var cmdData))
+                            if (!cmdNode.InnerText.TryParseHex(out var cmdData))
                             {
                                 throw new ApplicationException($"Command data parsing failed for the command #{commandNumber}.");
                             }
 
                             // A response is always requested for configured commands, but its
                             // content is ignored here. Only the completion status counts.
-                            var result = IxdaraApi.PassthroughCommand(cmdData, true);
-                            if (result.Item1.IsCompleted)
+                            var result = DeviceApi.Passthrough(cmdData, true, false, 0);
+                            if (result.Result.IsCompleted)
                             {
                                 statusCallback($"Command #{commandNumber}. Success");
                                 ++commandNumber;
                             }
                             else
                             {
-                                var errMsg = "Error. " + result.Item1.Message;
+                                var errMsg = "Error. " + result.Result.Message;
                                 statusCallback(errMsg);
                                 responseCallback(new DeviceDataReply
                                 {
@@ -287,7 +286,7 @@ namespace PrilaRo.FenviLin
                         // skipped.
                         case "Reboot":
                         {
-                            var result = IxdaraApi.RestartTerminal();
+                            var result = DeviceApi.Reboot();
                             if (!result.IsNotCompleted)
                             {
                                 statusCallback("Rebooting. Success");
@@ -360,7 +359,7 @@ namespace PrilaRo.FenviLin
             // message.
             const string errorPrefix = "Error. ";
 
-            if (IxdaraApi == null)
+            if (DeviceApi == null)
             {
                 var msg = "Cannot perform device download, the device is not connected.";
                 statusCallbackTask.Invoke(errorPrefix + msg);
@@ -483,7 +482,7 @@ namespace PrilaRo.FenviLin
             {
                 // The file is stored on the terminal under the same name that was supplied. The
                 // progress callback reports percentage status while the transfer runs.
-                result = IxdaraApi.StoreFile(fileName, dataToUpload, true, 480, (cur, total) =>
+                result = DeviceApi.UploadFile(fileName, dataToUpload, null, (cur, total) =>
                 {
                     // The multiplication is done in decimal so that cur * 100 cannot overflow int
                     // on large files. For example, cur 50 and total 200 give 25. A total of zero
@@ -558,7 +557,7 @@ namespace PrilaRo.FenviLin
                 }
 
 
-                if (IxdaraApi == null)
+                if (DeviceApi == null)
                 {
                     throw new ApplicationException("The device is not connected.");
                 }
@@ -592,19 +591,19 @@ namespace PrilaRo.FenviLin
                     throw new ApplicationException("The command data cannot be parsed.");
                 }
 
-                var result = IxdaraApi.PassthroughCommand(commandData, responseExpected);
+                var result = DeviceApi.Passthrough(commandData, responseExpected, false, 0);
                 // A device failure is turned into an exception so that one catch builds every
                 // error reply.
-                if (result.Item1.IsNotCompleted)
+                if (result.Result.IsNotCompleted)
                 {
-                    throw new ApplicationException(result.Item1.Message);
+                    throw new ApplicationException(result.Result.Message);
                 }
 
                 // The response is delivered only through the callback, in escaped form. The
                 // returned reply carries only the status.
                 if (responseExpected)
                 {
-                    callback(DataConverters.ToEscapedString(result.Item2));
+                    callback(DataConverters.ToEscapedString(result.Response));
                 }
 
                 // At most the first 6 command bytes are logged, followed by "..." when the command
@@ -638,154 +637,11 @@ namespace PrilaRo.FenviLin
         }
 
         /// <summary>
-        /// Only the "en" locale is defined. Prompts split lines with '\n'.
-        /// </summary>
-        private void DefineLocale()
-        {
-            // Form names carry a {DeviceModel} placeholder, so one table serves every model.
-            Locale.Define(new[] { new Locale { LocaleId = "en",
-                Welcome = "WELCOME\nPlease wait for cashier",
-                EnterPin = "ENTER PIN",
-                EnterPinCanBypass = "ENTER PIN OR PRESS ENTER TO CONTINUE",
-                EnterPinLast = "ENTER PIN OR PRESS ENTER TO CONTINUE",
-                EnterPinLastCanBypass = "ENTER PIN OR PRESS ENTER TO CONTINUE, LAST TRY",
-                EnterPinProcessing = "",
-                ConfirmSale = "Sale",
-                ConfirmAuth = "Auth",
-                ConfirmVoid = "Void",
-                ConfirmRefund = "Refund",
-                LoadCardEntry = "",
-                ConfirmTotalPrompt = "Confirm Total?",
-                ConfirmSurchargePrompt = "Accept Surcharge?",
-                ProcessingTransaction = "AUTHORIZING\nPLEASE WAIT",
-                RemoveCard = "",
-                ApprovedMessage = "APPROVED",
-                ApprovedPartiallyMessage = "APPROVED\nPARTIALLY",
-                DeclinedMessage = "DECLINED",
-                DeclinedAppBlocked = "BLOCKED\nCARD", 
-                ReversalApproved = "APPROVED\nVOID",
-                ReversalDeclined = "DECLINED\nVOID",
-                InvalidPin = "INVALID PIN",
-                InvalidPinDecline = "DECLINED\nINVALID PIN",
-                PinTryLimitExceeded = "DECLINED\nPIN TRY LIMIT\nEXCEEDED",
-                TotalRejected = "TOTAL REJECTED\nTRANSACTION\nCANCELLED",
-                ChipDecline = "DECLINED\nBY CHIP",
-                TransactionError = "TRANSACTION\nERROR",
-                VoiceReferralDecline = "DECLINED\nVOICE\nREFERRAL",
-                ConnectionErrorDecline = "DECLINED\nCONNECTION\nERROR",
-                SignatureTimeout = "TRANSACTION\nCANCELLED\nSIGNATURE\nTIMED OUT",
-                SignatureError = "DECLINED\nSIGNATURE\nERROR",
-                ConnectionTimeoutError = "TRANSACTION\nERROR\nCONNECTION\nTIMEOUT",
-                TransactionCancelled = "TRANSACTION\nCANCELLED",
-                TransactionCancelledByAttendant = "TRANSACTION\nCANCELLED",
-                PinEntryTimeout = "TRANSACTION\nCANCELLED\nPIN ENTRY\nTIMED OUT",
-                KeyedFormsPromptForPan = "ENTER CARD NUMBER",
-                KeyedFormsPromptForExpDate = "ENTER EXPIRY DATE",
-                KeyedFormsPromptForCvv = "ENTER CVV NUMBER",
-                AllCardTypesDisabled = "CARD\nNOT SUPPORTED",
-                SwipeNotSupported = "ERROR\nSWIPING\nDISABLED",
-                InsertionNotSupported = "ERROR\nINSERTING\nDISABLED",
-                TapNotSupported = "ERROR\nCONTACTLESS\nDISABLED",
-                OtherTipAmount = "OTHER AMOUNT",
-                NoTip = "NO TIP",
-                TipAskPrompt = "Add Tip?",
-                AdditionalTipAskPrompt = "Additional Tip?",
-                TipEntryPrompt = "Enter Tip",
-                CashbackAskPrompt = "Would you like\nCashback?", 
-                CashbackEntryPrompt = "Enter Cashback",
-                AcceptSurcharge = "Accept?",
-                AcceptTotal = "Accept?",
-                CashbackNotSupported = "CANCELLED\nCASHBACK\nNOT SUPPORTED",
-                SignatureRequired = "SIGNATURE\nREQUIRED",
-                TapNotAccepted = "TAP NOT\nACCEPTED\nINSERT OR SWIPE",
-                EmvTapNotSupported = "TAP NOT\nACCEPTED\nINSERT OR SWIPE",
-                SurchargeNotSupported = "CANCELLED\nSURCHARGE\nNOT SUPPORTED",
-                EnterZipPrompt = "ENTER ZIP",
-                InsertPrompt = "Insert Card",
-                SwipePrompt = "Swipe Card",
-                TapPrompt = "Tap Card",
-                InsertSwipePrompt = "Insert or Swipe\nCard",
-                InsertTapPrompt = "Tap or Insert\nCard",
-                SwipeTapPrompt = "Tap or Swipe\nCard", 
-                InsertSwipeTapPrompt = "Tap, Insert\nOr Swipe Card",
-                ButtonOtherAmount = "OTHER",
-                ButtonDebit = "DEBIT",
-                ButtonCredit = "CREDIT",
-                ButtonLoyalty = "REWARDS",
-                ButtonGift = "GIFT",
-                CashbackSelectPrompt = "Please Select\nCashback Amount",
-                TipSelectPrompt = "Please Select\nTip Amount",
-                CardTypeSelectPrompt = "Please Select\nCard Type",
-                ChipError = "DECLINED\nCHIP ERROR",
-                WaitCashier = "PLEASE WAIT\nFOR CASHIER",
-                BadCard = "BAD CARD",
-                TooManyBadSwipes = "TOO MANY\nBAD SWIPES",
-                CardRemoved = "CARD REMOVED",
-                TimeoutError = "TIMEOUT",
-                CandidatesListEmpty = "CANDIDATES\nLIST EMPTY",
-                CardNotSupported = "CARD\nNOT SUPPORTED",
-                CardExpired = "CARD\nEXPIRED",
-                PosProcessing = "Authorizing",
-                PosPinEntry = "PIN Entry",
-                PosPinReentry = "PIN Reentry",
-                PosPinReentryLastTry = "PIN Reentry, Last Try",
-                PosPinInvalid = "Invalid PIN",
-                PosPinOnline = "PIN Entered",
-                PosPinOffline = "PIN OK",
-                PosPinBypassed = "PIN Bypassed",
-                PosPinError = "PIN Error",
-                PosApproved = "Approved", 
-                PosApprovedPartially = "Approved Partially",
-                PosDeclined = "Declined",
-                PosDeclinedByChip = "Declined by Chip",
-                PosDeclinedPinTryLimit = "Declined. PIN Try Limit Exceeded",
-                PosDeclinedBadPin = "Declined. Invalid PIN",
-                PosDeclinedConnectionError = "Declined. Connection Error",
-                PosDeclinedReferral = "Declined. Voice Referral",
-                PosSignatureEntry = "Signature",
-                PosCardTypeEntry = "Card type entry",
-                PosKeyedCardEntry = "Keyed card entry",
-                PosZipEntry = "ZIP entry",
-                PosSwipeFallbackTech = "Swipe Card, Fallback Tech",
-                PosSwipeFallbackMsr = "Swipe Card, Fallback MSR",
-                PosConfirmTotal = "Confirm Total",
-                PosConfirmSurcharge = "Confirm Surcharge",
-                PosCashbackEntry = "Cashback Entry",
-                PosTipEntry = "Tip Entry",
-                PosRemoveCard = "Remove Card",
-                PosCompletingTransaction = "Completing Transaction",
-                PosChipError = "Declined, Chip Error",
-                PosPinEntryTimeout = "PIN Entry Timeout",
-                PosWaitCashier = "Waiting for the Amount",
-                PosInitiateTransaction = "Reading Card",
-                PosDeclinedAppBlocked = "Card application blocked",
-                PosBadCard = "Bad card",
-                PosTooManyBadSwipes = "Too many bad swipes",
-                PosCardRemoved = "Card removed",
-                PosTimeoutError = "Timeout",
-                PosCandidatesListEmpty = "Candidates list empty",
-                PosTransactionCancelled = "Transaction cancelled",
-                PosCardNotSupported = "Card not supported",
-                PosCardExpired = "Card expired",
-                FormCancelYesNoAsk = "{DeviceModel}_OBBEBEX_YES_NO_CANCEL",
-                FormSelectButtons = "{DeviceModel}_OBBEBEX_BTN_SELECT",
-                FormAmountEntry = "{DeviceModel}_OBBEBEX_AMT_ENTRY",
-                FormConfirmAmount = "{DeviceModel}_OBBEBEX_CONFIRM",
-                FormConfirmTotalAmount = "{DeviceModel}_OBBEBEX_TOTAL_CONFIRM",
-                FormSignature = "{DeviceModel}_OBBEBEX_FASIGN",
-                FormSingleLine = "FORM_2LINE20_{DeviceModel}",
-                FormFourLines = "FORM_4LINE20_{DeviceModel}",
-                FormWelcome = "{DeviceModel}_OBBEBEX_WELCOME",
-                FormStartup = "{DeviceModel}_OBBEBEX_STARTUP"
-            } });
-        }
-
-        /// <summary>
         /// Assigning a new session always disposes the previous one first. Dispose errors are
         /// swallowed so that the replacement still happens. Assigning null ends the current
         /// session.
         /// </summary>
-        private FormEventSession FormSession
+        private ResponseSession FormSession
         {
             get => _formSession;
             set
@@ -815,7 +671,7 @@ namespace PrilaRo.FenviLin
                 {
                     // Failures before the session is created leave the current session and
                     // callback as they are.
-                    if (IxdaraApi == null)
+                    if (DeviceApi == null)
                     {
                         Log.Write("DeviceProcessFormStart: Error. The device is not connected.");
                         responseCallback(new DeviceFormReply {responsecode = "2", response = "Error", description = "The device is not connected." });
@@ -833,13 +689,11 @@ namespace PrilaRo.FenviLin
                     }
 
 
-                    // This is a non-blocking probe of the cancellation lock. The lock is released
-                    // at once if it was free, so it is only tested, never held. Monitor is
-                    // re-entrant, so the probe succeeds if the calling thread already owns the
-                    // lock.
-                    if (Monitor.TryEnter(_disableTransactionCancelLock))
+                    // This is a non-blocking probe of the cancellation semaphore. It is released
+                    // at once if it was free, so it is only tested, never held.
+                    if (DeviceTransactionCancelEnabled.WaitOne(0))
                     {
-                        Monitor.Exit(_disableTransactionCancelLock);
+                        DeviceTransactionCancelEnabled.ReleaseOne();
                     }
                     else
                     {
@@ -854,7 +708,7 @@ namespace PrilaRo.FenviLin
                     FormResponseCallback = responseCallback;
                     // This replaces, and so disposes, any session left over from an earlier form
                     // start.
-                    FormSession = IxdaraApi.CreateFormSession(ProcessFormEvent);
+                    FormSession = DeviceApi.CreateFormSession(ProcessFormEvent);
 
                     ResultType result;
                     string controlData;
@@ -870,20 +724,12 @@ namespace PrilaRo.FenviLin
                         // later inputs never choose this path.
                         if (req.Inputs != null && req.Inputs.Length >= 1 && req.Inputs[0].IsSignature)
                         {
-                            var res = IxdaraApi.FormUpdatePropertiesCaptureSignature(
+                            var res = DeviceApi.FormUpdatePropertiesCaptureSignature(
                                 req.FormName,
-                                0,
-                                0,
-                                true,
-                                Config.SignatureLittleEndian,
-                                Config.SignatureFormat,
-                                Config.SignatureBox,
-                                true,
-                                0,
                                 properties.ToArray());
 
-                            result = res.Item1;
-                            controlData = res.Item2;
+                            result = res.Result;
+                            controlData = res.Data;
 
                             Log.Write($"DeviceProcessFormStart: Form '{req.FormName}' with the signature capture successfully displayed.");
                         }
@@ -891,7 +737,7 @@ namespace PrilaRo.FenviLin
                         {
                             // The form is shown without waiting for a response. Input arrives
                             // later as events through ProcessFormEvent.
-                            var res = IxdaraApi.DisplayForm(req.FormName, false, FormResponseType.None,
+                            var res = DeviceApi.DisplayForm(req.FormName, FormResponseType.None,
                                 properties.ToArray());
                             result = res.Result;
                             controlData = res.ControlData;
@@ -934,7 +780,7 @@ namespace PrilaRo.FenviLin
                 {
                     // When the device is not connected, the screen is not cleared and no callback
                     // is made, but the finally block still drops the session.
-                    if (IxdaraApi == null)
+                    if (DeviceApi == null)
                     {
                         Log.Write("DeviceProcessFormEnd: Error. The device is not connected.");
                         return;
@@ -944,7 +790,7 @@ namespace PrilaRo.FenviLin
 
                     // The screen is cleared before the session is released, so the terminal does
                     // not keep showing the form.
-                    var clearScreenResult = IxdaraApi.ClearScreen();
+                    var clearScreenResult = DeviceApi.ClearScreen();
 
                     Log.Write(
                         clearScreenResult.IsCompleted

@@ -9,7 +9,7 @@ namespace DeviceFramework.CommonTypes
     /// four key flags. Byte 3 gives four print and display flags plus two code-table bits. Byte 4
     /// gives eight code-table bits.
     /// </summary>
-    class AdditionalTerminalCapabilities
+    public class AdditionalTerminalCapabilities
     {
         private byte[] _addTerminalCapabilities;
 

@@ -2,7 +2,7 @@ using System.Linq;
 
 namespace DeviceFramework.CommonTypes
 {
-    static class Cvm
+    public static class Cvm
     {
         public static CvmMethodType GetCvmMethod(byte cvmMethod)
         {

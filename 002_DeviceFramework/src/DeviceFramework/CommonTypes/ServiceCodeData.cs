@@ -12,6 +12,7 @@ namespace DeviceFramework.CommonTypes
     {
         public InterchangeType Interchange { get; private set; }
         public TechnologyType Technology { get; private set; }
+        public bool IsWithChip => Technology == TechnologyType.Chip;
         public AuthProcessingType AuthProcessing { get; private set; }
         public AllowedServicesType AllowedServices { get; private set; }
         public PinRequirementsType PinRequirements { get; private set; }

@@ -25,5 +25,10 @@ namespace DeviceFramework.CommonTypes
         CardExpired,
         PromptContactEntry,
         QuickChipFallback,
+        BadTrackData,
+        CardBlocked,
+        ContactlessLimitExceeded,
+        DeclinedByTerminal,
+        TryAnotherInterface,
      }
 }

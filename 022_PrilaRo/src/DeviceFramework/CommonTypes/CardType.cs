@@ -33,6 +33,8 @@ namespace DeviceFramework.CommonTypes
         /// <summary>
         /// Indicates that the card is "Dual" (allows prompt by customer to choose credit or debit or other)
         /// </summary>
-        Dual = 5
+        Dual = 5,
+        EbtCash = 6,
+        EbtFood = 7
     }
 }

@@ -33,11 +33,12 @@ namespace DeviceFramework.CommonTypes
     {
         public ResultType Result { get; set; }
         public string PAN { get; set; }
-        public string ExpirationDate { get; set; }
+        public System.DateTime? ExpirationDate { get; set; }
         public string CVV { get; set; }
         public string Blob { get; set; }
         public string Address { get; set; }
         public string Zip { get; set; }
+        public bool? IsCardPresent { get; set; }
     }
 
     public class EmvTransactionResponse

@@ -1,0 +1,58 @@
+namespace DeviceFramework.CommonTypes
+{
+    /// <summary>
+    /// The step of a transaction that the HAL tells the device API about (OnTransactionEvent,
+    /// OnTransactionResult, OnUpdatedTotal), and the steps a device API raises on its own.
+    /// </summary>
+    public enum TransactionStep
+    {
+        Unknown,
+        PrepareTransaction,
+        BeginTransaction,
+        TransactionSequenceBegin,
+        ReadCardBegin,
+        ReadCardEnd,
+        ConfirmCardPresent,
+        QuickChipReady,
+        QuickChipSequence,
+        WaitForDeferredAmounts,
+        ObtainIiasData,
+        GatheringCollectionsStart,
+        GatheringCollectionsEnd,
+        PreAuthAmountCollectionStart,
+        DataCollectionPrompt,
+        GetTipBegin,
+        GetTipEnd,
+        GetCashbackBegin,
+        GetCashbackEnd,
+        StartSurchargeTask,
+        ConfirmSurcharge,
+        StartConvenienceFeeTask,
+        ConfirmConvenienceFee,
+        ConfirmTotal,
+        ZipBegin,
+        ZipEnd,
+        AddressBegin,
+        AddressEnd,
+        EnteringKeyedCardNumber,
+        EnteringKeyedExpiryDate,
+        EnteringKeyedCvv,
+        EnteringKeyedAmount,
+        InvalidPin,
+        InvalidPinLastTry,
+        FinalInvalidPin,
+        ReenterEmvPin,
+        SubmitTransaction,
+        ProcessTransaction,
+        Signature,
+        SignatureCancelled,
+        PrintCardholderReceipt,
+        PrintMerchantReceipt,
+        PrintXReceipt,
+        PrintZReceipt,
+        TransactionSequenceEnd,
+        TransactionFailed,
+        DeviceCompleted,
+        EndTransaction
+    }
+}
