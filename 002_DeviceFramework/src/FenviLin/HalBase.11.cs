@@ -13,12 +13,18 @@ namespace FenviLin
     /// </summary>
     public abstract partial class HalBase : ITaldeToDevice, IDeviceFactory, IDisposable
     {
+        /// <summary>
+        /// The host's log, told how each connect and disconnect ended.
+        /// </summary>
+        private Action<string> ClientLog { get; set; }
+
         public void DeviceInitialize(string statsURL, string transURL, DeviceDataLists dataLists, Action<string> logCallback, bool usePreconfiguredWebProxy = false, IWebProxy webProxy = null)
         {
             Log.Write("FenviLin.DeviceInitialize: Starting.", Logger.RecordType.Hal);
             DeviceUpdateURLs(Config.IsDebug, statsURL, transURL, usePreconfiguredWebProxy, webProxy);
             // The caller's AID lists come before the INI's and the built-in ones.
             Config.ProcessorConfig.UpdateDataLists(dataLists);
+            ClientLog = logCallback;
             Log.Write("FenviLin.DeviceInitialize: Finished.", Logger.RecordType.Hal);
         }
 
@@ -64,17 +70,20 @@ namespace FenviLin
                         deviceModel = Config.DeviceConfig.DeviceModel
                     };
                     Log.Write($"DeviceConnect: Connected. Make: '{reply.deviceMake}', Model: '{reply.deviceModel}', Serial number: '{Config.DeviceConfig.DeviceSerialNumber}'.", Logger.RecordType.Information);
+                    ClientLog?.Invoke($"{reply.description}: {reply.deviceMake}/{reply.deviceModel} - serial {Config.DeviceConfig.DeviceSerialNumber}");
                     return reply;
                 }
                 catch (ErrorException ex)
                 {
                     Log.Write("DeviceConnect: Error. " + ex.Description, Logger.RecordType.Error);
+                    ClientLog?.Invoke(ex.Description);
                     CloseConnection();
                     return (DeviceConnectReply)ex;
                 }
                 catch (Exception ex)
                 {
                     Log.Write("DeviceConnect: Error. " + ex.Message, Logger.RecordType.Error);
+                    ClientLog?.Invoke(ex.Message);
                     CloseConnection();
                     return new DeviceConnectReply { responsecode = "2", response = "Error", description = "Device connection failed. " + ex.Message };
                 }
