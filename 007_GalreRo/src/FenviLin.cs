@@ -49,6 +49,7 @@ namespace GalreRo
         private bool _transactionInProgress = false;
         private DeviceTransactionReply LastTransactionReply = null;
         private FormProcess _formProcess = null;
+        private DeviceConnectRequest _connectRequest = null;
 
         public FenviLin()
         {
@@ -133,6 +134,7 @@ namespace GalreRo
             reply.deviceMake = "IxdaRa";
 
             inifile = new IniFile(req.configfile);
+            _connectRequest = req;
 
             // connectionstring is used only in the port-open error message; the port itself is
             // opened from req.
@@ -340,6 +342,7 @@ namespace GalreRo
             // copy in the fields that are configurable in a keyed transaction
             fullConfig.cfg_credit = cfg.cfg_credit;
             fullConfig.cfg_gift = cfg.cfg_gift;
+            fullConfig.cfg_loyalty = cfg.cfg_loyalty;
             fullConfig.cfg_receipt = cfg.cfg_receipt;
             fullConfig.cfg_signature = cfg.cfg_signature;
             fullConfig.cfg_surcharge = cfg.cfg_surcharge;
@@ -371,6 +374,7 @@ namespace GalreRo
             // copy in the fields that are configurable in a keyed transaction
             fullConfig.cfg_credit = cfg.cfg_credit;
             fullConfig.cfg_gift = cfg.cfg_gift;
+            fullConfig.cfg_loyalty = cfg.cfg_loyalty;
             fullConfig.cfg_receipt = cfg.cfg_receipt;
             fullConfig.cfg_signature = cfg.cfg_signature;
             fullConfig.cfg_surcharge = cfg.cfg_surcharge;
@@ -401,6 +405,7 @@ namespace GalreRo
             fullConfig.cfg_credit = cfg.cfg_credit;
             fullConfig.cfg_emvEnabled = cfg.cfg_emvEnabled;
             fullConfig.cfg_gift = cfg.cfg_gift;
+            fullConfig.cfg_loyalty = cfg.cfg_loyalty;
             fullConfig.cfg_PINdebit = cfg.cfg_PINdebit;
             fullConfig.cfg_receipt = cfg.cfg_receipt;
             fullConfig.cfg_signature = cfg.cfg_signature;
@@ -432,6 +437,7 @@ namespace GalreRo
             fullConfig.cfg_credit = cfg.cfg_credit;
             fullConfig.cfg_emvEnabled = cfg.cfg_emvEnabled;
             fullConfig.cfg_gift = cfg.cfg_gift;
+            fullConfig.cfg_loyalty = cfg.cfg_loyalty;
             fullConfig.cfg_PINdebit = cfg.cfg_PINdebit;
             fullConfig.cfg_receipt = cfg.cfg_receipt;
             fullConfig.cfg_signature = cfg.cfg_signature;
@@ -577,19 +583,35 @@ namespace GalreRo
         {
             s.mbase.debug = this.debug;
 
-            //
-            // Define stub to return in place of the real device reply.
-            //
-            return null;
+            // The command goes to the device as it is; the device's answer reaches
+            // responseCallback once it arrives.
+            DevicePassThroughReply reply = new DevicePassThroughReply();
+            obbebex915DLLBase.obbebex915ErrorType ret = s.dll.obbebex915PassThrough(command);
+            if (ret != obbebex915DLLBase.obbebex915ErrorType.SUCCESS)
+            {
+                reply.response = "Error";
+                reply.responsecode = "2";
+                reply.description = s.mbase.errorAsVerbage(ret);
+                return reply;
+            }
+            reply.response = "Success";
+            reply.responsecode = "0";
+            reply.description = "OK";
+            if (responseCallback != null)
+                System.Threading.Tasks.Task.Run(() => responseCallback(s.dll.obbebex915GetPassThroughReply()));
+            return reply;
         }
 
         public DeviceCapabilitiesReply DeviceGetCapabilities()
         {
             s.mbase.debug = this.debug;
-            //
-            // Define stub to return in place of the real device reply.
-            //
-            return null;
+            // The terminal as it described itself at connect.
+            obbebex915DLLBase.obbebex915IxdaraDeviceInfo info = s.dll.obbebex915GetDeviceVersionInfo();
+            DeviceCapabilitiesReply reply = new DeviceCapabilitiesReply();
+            reply.response = s.mbase.xpiVerified ? "Success" : "Error";
+            reply.responsecode = s.mbase.xpiVerified ? "0" : "2";
+            reply.description = s.mbase.xpiVerified ? info.deviceModel + " " + info.ApplicationVersion + " EMV " + info.EMVKernelVersion + " S/N " + info.SerialNumber : "Not connected";
+            return reply;
         }
 
         public void DeviceConfigure(string xml, Action<DeviceDataReply> responseCallback, Action<string> statusCallback)
@@ -736,9 +758,44 @@ namespace GalreRo
         {
             s.mbase.debug = this.debug;
 
-            //
-            // Define stub to return in place of the real device reply.
-            //
+            // The package is handed to the terminal's downloader as a file (serial links only).
+            DeviceDataReply reply = new DeviceDataReply();
+            obbebex915DLLBase.obbebex915ErrorType ret;
+            try
+            {
+                string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "IxdaRaDownload.tgz");
+                System.IO.File.WriteAllBytes(file, data);
+                if (statusCallback != null)
+                    statusCallback("Downloading " + data.Length + " bytes");
+                ret = s.dll.obbebex915DoDownloadTGZFile(_connectRequest, file);
+            }
+            catch (Exception ex)
+            {
+                ret = obbebex915DLLBase.obbebex915ErrorType.DOWNLOAD_ERROR;
+                s.dll.errorVerbage = ex.Message;
+            }
+            reply.response = ret == obbebex915DLLBase.obbebex915ErrorType.SUCCESS ? "Success" : "Error";
+            reply.responsecode = ret == obbebex915DLLBase.obbebex915ErrorType.SUCCESS ? "0" : "2";
+            reply.description = ret == obbebex915DLLBase.obbebex915ErrorType.SUCCESS ? "OK" : s.dll.getLastError();
+            if (responseCallback != null)
+                responseCallback(reply);
+        }
+
+        /// <summary>
+        /// The terminal reads the card only once the amount is known, so there is no amount to
+        /// defer: the request is logged and nothing is sent.
+        /// </summary>
+        public void DeviceSetDeferredAmount(DeviceDeferredAmountRequest deferredAmount)
+        {
+            s.cC.Log("DeviceSetDeferredAmount: not supported by " + "IxdaRa" + (deferredAmount == null ? "" : ", amount " + deferredAmount.amount));
+        }
+
+        /// <summary>
+        /// Closes the link when the host drops this adapter.
+        /// </summary>
+        public void Dispose()
+        {
+            s.dll.obbebex915DoDeInitialize();
         }
 
         public DeviceResetReply Reset()
@@ -846,7 +903,7 @@ namespace GalreRo
             if (_formProcess == null)
             {
                 _formProcess = new FormProcess(this.s.mbase.deviceInfo.deviceModel, loggingCallback);
-                _formProcess.S = s;
+                _formProcess.Obbebex915 = s;
                 _formProcess.ClientFormCallback = formCallback;
             }
             else if (formCallback != null)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using FenviLin;
 using NorlaZa;
 
 namespace GalreRo
@@ -23,9 +22,9 @@ namespace GalreRo
 			set { _clientFormCallback = value; }
 		}
 
-		private SU _obbebex915;
+		private FenviLin.SU _obbebex915;
 
-		internal SU Obbebex915
+		internal FenviLin.SU Obbebex915
 		{
 			get { return _obbebex915; }
 			set { _obbebex915 = value; }

@@ -1630,7 +1630,7 @@ namespace GalreRo
                         break;
                     case "91":
                         cC.Log("Contactless MSD");
-                        reply.entrymode = Converters.FromEnumToString(EntryMode.ContactlessMSD);
+                        reply.entrymode = Converters.FromEnumToString(EntryMode.ContactlessMSR);
                         break;
                     default:
                         cC.Log("Entry mode Unknown");

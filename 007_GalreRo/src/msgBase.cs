@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Timers;
 using System.Threading;
-using EMV;
 using System.IO;
 using System.IO.Ports;
 using System.Net.Sockets;
@@ -2706,7 +2705,7 @@ namespace GalreRo
         /// Response codes 98 always become "2". Code 99 becomes "2" only when encryption is
         /// required. Codes 0, 1 and 2 pass through unchanged.
         /// </summary>
-        internal NorlaZa.DeviceTransactionReply SubmitTransactionRequest(NorlaZa.InternalDeviceTransactionConfig cfg, NorlaZa.DeviceTransactionRequest req,EncryptedDataType encryptedCardData)
+        internal NorlaZa.DeviceTransactionReply SubmitTransactionRequest(NorlaZa.InternalDeviceTransactionConfig cfg, NorlaZa.DeviceTransactionRequest req,EMV.EncryptedDataType encryptedCardData)
         {
             NorlaZa.DeviceTransactionReply reply = trans.SubmitTransaction(cfg, req, encryptedCardData);
             mbase.hasProcessed = true;

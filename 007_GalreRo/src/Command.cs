@@ -1,0 +1,15 @@
+namespace GalreRo
+{
+    /// <summary>
+    /// Holder of the shared component references, created and set up with the others in FenviLin.
+    /// </summary>
+    public class Command
+    {
+        private FenviLin.SU x;
+
+        public void setupParms(FenviLin.SU s)
+        {
+            x = s;
+        }
+    }
+}
