@@ -1,0 +1,268 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using GatewayStandIn;
+using IxdaRaDevice;
+using NorlaZa;
+using ObteVex;
+using Xunit;
+
+namespace Tests.IxdaRa
+{
+    /// <summary>
+    /// The IxdaRa plug-in (007) through ObteVex.Hardware as the window calls it, on the terminal
+    /// stand-in and the gateway stand-in, both started here on free ports. IxlaLor loads one plug-in
+    /// per process, so the window's calls run in an AppDomain of their own.
+    /// </summary>
+    public class IxdaRaTests : IDisposable
+    {
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly GatewayServer _gateway = new GatewayServer();
+        private readonly string _url;
+        private readonly string _settingsFile = Path.GetTempFileName();
+        private DeviceServer _device;
+
+        public IxdaRaTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _gateway.Start(port);
+            _url = "http://127.0.0.1:" + port;
+        }
+
+        public void Dispose()
+        {
+            _gateway.Stop();
+            _device?.Stop();
+            File.Delete(_settingsFile);
+        }
+
+        /// <summary>Starts the terminal with the shipped settings, changed as given ("Key=Value").</summary>
+        private int Device(params string[] changes)
+        {
+            string settings = File.ReadAllText(Path.Combine(Bin, "IxdaRaDevice.ini"));
+            foreach (string change in changes)
+                settings = Regex.Replace(settings, "(?m)^" + change.Split('=')[0] + "=.*$", change);
+            File.WriteAllText(_settingsFile, settings);
+            _device = new DeviceServer(_settingsFile);
+            _device.Start(0);
+            return _device.Port;
+        }
+
+        private T InWindow<T>(int port, Func<Window, T> run)
+        {
+            var domain = AppDomain.CreateDomain("IxdaRa", null, new AppDomainSetup { ApplicationBase = Bin });
+            try
+            {
+                var window = (Window)domain.CreateInstanceAndUnwrap(typeof(Window).Assembly.FullName, typeof(Window).FullName);
+                Assert.Equal("Success|OK|MX915", window.Connect(_url, port));
+                return run(window);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private string[] Received() { lock (_device.Received) return _device.Received.ToArray(); }
+
+        [Fact]
+        public void ConnectAsksTheTerminalWhoItIs()
+        {
+            InWindow(Device(), w => 0);
+
+            Assert.Equal(new[] { "72", "72", "S95\x1C" + "01", "XVER", "S09\x1C", "S14 \x1CWELCOME\x1C \x1C " }, Received());
+        }
+
+        [Fact]
+        public void SwipedSaleIsApprovedByTheGateway()
+        {
+            string[] reply = InWindow(Device(), w => w.Sale(Config(emv: false), "SALE", "12.34", 0));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "12.34", "5454", "Swiped", "No" }, reply);
+            Assert.Contains(Received(), c => c.StartsWith("S160\x1C" + "0112"));
+        }
+
+        [Fact]
+        public void ChipSaleGoesOnlineAndTheCardConfirms()
+        {
+            string[] reply = InWindow(Device(), w => w.Sale(Config(emv: true), "SALE", "20.00", 0));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "20.00", "0434", "Chip Read", "No" }, reply);
+            string[] sent = Received();
+            Assert.Equal(new[] { "C30", "C32", "C36", "C34", "I02" }, sent.Where(c => c.StartsWith("C3") || c == "I02").Select(c => c.Substring(0, 3)).ToArray());
+            // The host's approval code (8A "00") reaches the card in C34.
+            Assert.Contains("\x8A\x02" + "00", sent.First(c => c.StartsWith("C34")));
+        }
+
+        [Fact]
+        public void ChipCardDeclinesOfflineWithoutGoingOnline()
+        {
+            string[] reply = InWindow(Device("ChipDeclines=1"), w => w.Sale(Config(emv: true), "SALE", "20.00", 0));
+
+            Assert.Equal(new[] { "Fail", "1", "N" }, reply.Take(3).ToArray());
+            Assert.DoesNotContain(Received(), c => c.StartsWith("C34"));
+        }
+
+        [Fact]
+        public void KeyedSaleSendsTheCardNumber()
+        {
+            string[] reply = InWindow(Device(), w => w.Keyed("5.00"));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "5.00", "1111", "Keyed", "No" }, reply);
+            Assert.Contains(Received(), c => c.StartsWith("S160\x1C" + "0111\x1C" + "1"));
+        }
+
+        [Fact]
+        public void VoidOfAnUnknownSaleIsDeclined()
+        {
+            string[] reply = InWindow(Device(), w => w.Sale(Config(emv: false), "VOID", "1.00", 999));
+
+            Assert.Equal(new[] { "Fail", "1", "N" }, reply.Take(3).ToArray());
+        }
+
+        [Fact]
+        public void CancelWhileWaitingForTheCardEndsTheSale()
+        {
+            string[] reply = InWindow(Device("CardDelayMs=15000"), w =>
+            {
+                w.StartSale(Config(emv: false), "SALE", "3.00");
+                Thread.Sleep(2500);
+                string cancel = w.Cancel();
+                return new[] { cancel }.Concat(w.WaitSale()).ToArray();
+            });
+
+            Assert.Equal(new[] { "Success|Transaction Cancelled", "Error", "2" }, reply.Take(3).ToArray());
+            Assert.Contains(Received(), c => c == "S00");
+        }
+
+        [Fact]
+        public void ResetAndConfigureAreAnsweredByTheTerminal()
+        {
+            string[] replies = InWindow(Device(), w => new[]
+            {
+                w.Reset(),
+                w.Configure("<TaldeToTerminalConfig><IxdaRa><Commands><Command action=\"Send\">44303131</Command><Command action=\"Reboot\"/></Commands></IxdaRa></TaldeToTerminalConfig>"),
+                w.Configure("<TaldeToTerminalConfig><IxdaRa><Commands><Command action=\"Erase\"/></Commands></IxdaRa></TaldeToTerminalConfig>")
+            });
+
+            Assert.Equal(new[] { "SUCCESS|OK", "Success|OK", "Error|Error On Command #1, Invalid Command" }, replies);
+            Assert.Contains(Received(), c => c == "XRSTAPP");
+            Assert.Contains(Received(), c => c == "D011");
+        }
+
+        [Fact]
+        public void FormIsShownItsButtonReportedItsLinesAddedAndItEnds()
+        {
+            string log = InWindow(Device(), w => w.Form());
+
+            Assert.StartsWith("SUCCESS|'CommandBatch'", log);
+            Assert.Contains("Received: XEVT", log);
+            string[] sent = Received();
+            Assert.Contains(sent, c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER"));
+            Assert.Contains(sent, c => c == "XALI\x1Clist\x1C" + "1\x1CCoffee 2.50\x1C" + "1");
+            Assert.Equal("XCLS", sent.Last());
+        }
+
+        private static DeviceTransactionConfig Config(bool emv)
+        {
+            return new DeviceTransactionConfig
+            {
+                cfg_credit = "1", cfg_PINdebit = "0", cfg_gift = "0", cfg_loyalty = "0", cfg_emvEnabled = emv ? "1" : "0", cfg_swipeEnabled = "1",
+                cfg_contactlessMode = "None", cfg_cashback = "0", cfg_tip = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0",
+                cfg_surcharge = "0", cfg_requireEncryption = "0", cfg_emvMerchantDecision = "0", cfg_emvConnectivityStatus = ""
+            };
+        }
+
+        /// <summary>The window's calls, made in the test's AppDomain.</summary>
+        public class Window : MarshalByRefObject
+        {
+            private readonly Hardware _hardware = new Hardware();
+            private readonly StringBuilder _log = new StringBuilder();
+            private DeviceTransactionReply _reply;
+            private readonly ManualResetEvent _done = new ManualResetEvent(false);
+
+            public string Connect(string gatewayUrl, int port)
+            {
+                IxlaLor.DeviceAssembly.SelectedDeviceName = "IxdaRa";
+                _hardware.DeviceInitialize(gatewayUrl, gatewayUrl, m => { lock (_log) _log.AppendLine(m); });
+                var reply = _hardware.Connect(new DeviceConnectRequest { DLLclass = "IxdaRa", configfile = "IxdaRa.ini", ip = "127.0.0.1", port = port });
+                return reply.response + "|" + reply.description + "|" + reply.deviceModel;
+            }
+
+            public void StartSale(DeviceTransactionConfig cfg, string transtype, string amount, int gateid = 0)
+            {
+                _done.Reset();
+                _hardware.ProcessTransaction(cfg, new DeviceTransactionRequest { transtype = transtype, amount = amount, gateid = gateid },
+                    r => { _reply = r; _done.Set(); }, s => { });
+            }
+
+            public string[] WaitSale()
+            {
+                _done.WaitOne(30000);
+                return _reply == null ? new string[0] : new[] { _reply.response, _reply.responsecode, _reply.approved, _reply.approvedamt, _reply.last4, _reply.entrymode, _reply.keyed };
+            }
+
+            public string[] Sale(DeviceTransactionConfig cfg, string transtype, string amount, int gateid)
+            {
+                StartSale(cfg, transtype, amount, gateid);
+                return WaitSale();
+            }
+
+            public string[] Keyed(string amount)
+            {
+                _done.Reset();
+                var cfg = new DeviceKeyedTransactionConfig { cfg_credit = "1", cfg_gift = "0", cfg_loyalty = "0", cfg_receipt = "0", cfg_signature = "0", cfg_surcharge = "0",
+                    cfg_tip = "0", cfg_totals = "0", cfg_addressprompt = "0", cfg_zipprompt = "0", cfg_cvv2prompt = "1", cfg_requireEncryption = "0" };
+                _hardware.ProcessKeyedTransaction(cfg, new DeviceTransactionRequest { transtype = "SALE", amount = amount }, r => { _reply = r; _done.Set(); }, s => { });
+                return WaitSale();
+            }
+
+            public string Cancel()
+            {
+                var reply = _hardware.TransactionCancel();
+                return reply.response + "|" + reply.description;
+            }
+
+            public string Reset()
+            {
+                var reply = _hardware.Reset();
+                return reply.response + "|" + reply.description;
+            }
+
+            public string Configure(string xml)
+            {
+                var reply = _hardware.Configure(xml);
+                return reply.response + "|" + reply.description;
+            }
+
+            public string Form()
+            {
+                DeviceFormReplyBase started = null;
+                using (var shown = new ManualResetEvent(false))
+                {
+                    _hardware.ProcessFormStart(new DeviceFormRequest
+                    {
+                        FormName = "ORDER", Prompts = new[] { new FormPrompt { Id = "title", Text = "Your order", Visible = true } },
+                        Buttons = new[] { new FormButton { Id = "1", Text = "OK", Visible = true } },
+                        CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0]
+                    }, r => { started = r; shown.Set(); });
+                    shown.WaitOne(10000);
+                }
+                Thread.Sleep(1500);     // the customer presses the button
+                _hardware.ProcessFormLineItem(new DeviceFormLineItemRequest { ControlId = "list", LineItems = new[] { new FormLineItem { LineNumber = 1, Text = "Coffee 2.50" } } }, r => { });
+                Thread.Sleep(1000);
+                _hardware.ProcessFormEnd(r => { });
+                Thread.Sleep(1000);
+                lock (_log) return started.response + "|" + started.description + "\n" + _log;
+            }
+        }
+    }
+}
