@@ -84,7 +84,7 @@ namespace Tests.IxdaRa
         [Fact]
         public void SwipedSaleIsApprovedByTheGateway()
         {
-            string[] reply = InWindow(Device(), w => w.Sale(Config(emv: false), "SALE", "12.34", 0));
+            string[] reply = InWindow(Device(), w => w.Sale(false, "SALE", "12.34", 0));
 
             Assert.Equal(new[] { "Success", "0", "Y", "12.34", "5454", "Swiped", "No" }, reply);
             Assert.Contains(Received(), c => c.StartsWith("S160\x1C" + "0112"));
@@ -93,7 +93,7 @@ namespace Tests.IxdaRa
         [Fact]
         public void ChipSaleGoesOnlineAndTheCardConfirms()
         {
-            string[] reply = InWindow(Device(), w => w.Sale(Config(emv: true), "SALE", "20.00", 0));
+            string[] reply = InWindow(Device(), w => w.Sale(true, "SALE", "20.00", 0));
 
             Assert.Equal(new[] { "Success", "0", "Y", "20.00", "0434", "Chip Read", "No" }, reply);
             string[] sent = Received();
@@ -105,7 +105,7 @@ namespace Tests.IxdaRa
         [Fact]
         public void ChipCardDeclinesOfflineWithoutGoingOnline()
         {
-            string[] reply = InWindow(Device("ChipDeclines=1"), w => w.Sale(Config(emv: true), "SALE", "20.00", 0));
+            string[] reply = InWindow(Device("ChipDeclines=1"), w => w.Sale(true, "SALE", "20.00", 0));
 
             Assert.Equal(new[] { "Fail", "1", "N" }, reply.Take(3).ToArray());
             Assert.DoesNotContain(Received(), c => c.StartsWith("C34"));
@@ -116,14 +116,14 @@ namespace Tests.IxdaRa
         {
             string[] reply = InWindow(Device(), w => w.Keyed("5.00"));
 
-            Assert.Equal(new[] { "Success", "0", "Y", "5.00", "1111", "Keyed", "No" }, reply);
+            Assert.Equal(new[] { "Success", "0", "Y", "5.00", "1111", "Keyed", "Yes" }, reply);
             Assert.Contains(Received(), c => c.StartsWith("S160\x1C" + "0111\x1C" + "1"));
         }
 
         [Fact]
         public void VoidOfAnUnknownSaleIsDeclined()
         {
-            string[] reply = InWindow(Device(), w => w.Sale(Config(emv: false), "VOID", "1.00", 999));
+            string[] reply = InWindow(Device(), w => w.Sale(false, "VOID", "1.00", 999));
 
             Assert.Equal(new[] { "Fail", "1", "N" }, reply.Take(3).ToArray());
         }
@@ -133,7 +133,7 @@ namespace Tests.IxdaRa
         {
             string[] reply = InWindow(Device("CardDelayMs=15000"), w =>
             {
-                w.StartSale(Config(emv: false), "SALE", "3.00");
+                w.StartSale(false, "SALE", "3.00");
                 Thread.Sleep(2500);
                 string cancel = w.Cancel();
                 return new[] { cancel }.Concat(w.WaitSale()).ToArray();
@@ -166,7 +166,7 @@ namespace Tests.IxdaRa
             Assert.StartsWith("SUCCESS|'CommandBatch'", log);
             Assert.Contains("Received: XEVT", log);
             string[] sent = Received();
-            Assert.Contains(sent, c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER"));
+            Assert.True(sent.Any(c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER")), string.Join("|", sent) + log);
             Assert.Contains(sent, c => c == "XALI\x1Clist\x1C" + "1\x1CCoffee 2.50\x1C" + "1");
             Assert.Equal("XCLS", sent.Last());
         }
@@ -197,10 +197,10 @@ namespace Tests.IxdaRa
                 return reply.response + "|" + reply.description + "|" + reply.deviceModel;
             }
 
-            public void StartSale(DeviceTransactionConfig cfg, string transtype, string amount, int gateid = 0)
+            public void StartSale(bool emv, string transtype, string amount, int gateid = 0)
             {
                 _done.Reset();
-                _hardware.ProcessTransaction(cfg, new DeviceTransactionRequest { transtype = transtype, amount = amount, gateid = gateid },
+                _hardware.ProcessTransaction(Config(emv), new DeviceTransactionRequest { transtype = transtype, amount = amount, gateid = gateid },
                     r => { _reply = r; _done.Set(); }, s => { });
             }
 
@@ -210,9 +210,9 @@ namespace Tests.IxdaRa
                 return _reply == null ? new string[0] : new[] { _reply.response, _reply.responsecode, _reply.approved, _reply.approvedamt, _reply.last4, _reply.entrymode, _reply.keyed };
             }
 
-            public string[] Sale(DeviceTransactionConfig cfg, string transtype, string amount, int gateid)
+            public string[] Sale(bool emv, string transtype, string amount, int gateid)
             {
-                StartSale(cfg, transtype, amount, gateid);
+                StartSale(emv, transtype, amount, gateid);
                 return WaitSale();
             }
 
