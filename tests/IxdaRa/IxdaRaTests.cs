@@ -166,8 +166,8 @@ namespace Tests.IxdaRa
             Assert.StartsWith("SUCCESS|'CommandBatch'", log);
             Assert.Contains("Received: XEVT", log);
             string[] sent = Received();
-            Assert.True(sent.Any(c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER")), string.Join("|", sent) + log);
-            Assert.Contains(sent, c => c == "XALI\x1Clist\x1C" + "1\x1CCoffee 2.50\x1C" + "1");
+            Assert.Contains(sent, c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER"));
+            Assert.Contains("XALI\x1Clist\x1C" + "1\x1C" + "Coffee 2.50\x1C" + "1", sent);
             Assert.Equal("XCLS", sent.Last());
         }
 
