@@ -86,7 +86,7 @@ namespace Tests.IxdaRa
         {
             string[] reply = InWindow(Device(), w => w.Sale(false, "SALE", "12.34", 0));
 
-            Assert.Equal(new[] { "Success", "0", "Y", "12.34", "5454", "Swiped", "No" }, reply);
+            Assert.Equal(new[] { "Success", "0", "Y", "12.34", "5454", "Swiped", "No", "No" }, reply);
             Assert.Contains(Received(), c => c.StartsWith("S160\x1C" + "0112"));
         }
 
@@ -95,7 +95,7 @@ namespace Tests.IxdaRa
         {
             string[] reply = InWindow(Device(), w => w.Sale(true, "SALE", "20.00", 0));
 
-            Assert.Equal(new[] { "Success", "0", "Y", "20.00", "0434", "Chip Read", "No" }, reply);
+            Assert.Equal(new[] { "Success", "0", "Y", "20.00", "0434", "Chip Read", "No", "No" }, reply);
             string[] sent = Received();
             Assert.Equal(new[] { "C30", "C32", "C36", "C34", "I02" }, sent.Where(c => c.StartsWith("C3") || c == "I02").Select(c => c.Substring(0, 3)).ToArray());
             // The host's approval code (8A "00") reaches the card in C34.
@@ -116,7 +116,7 @@ namespace Tests.IxdaRa
         {
             string[] reply = InWindow(Device(), w => w.Keyed("5.00"));
 
-            Assert.Equal(new[] { "Success", "0", "Y", "5.00", "1111", "Keyed", "Yes" }, reply);
+            Assert.Equal(new[] { "Success", "0", "Y", "5.00", "1111", "Keyed", "Yes", "No" }, reply);
             Assert.Contains(Received(), c => c.StartsWith("S160\x1C" + "0111\x1C" + "1"));
         }
 
@@ -171,11 +171,34 @@ namespace Tests.IxdaRa
             Assert.Equal("XCLS", sent.Last());
         }
 
-        private static DeviceTransactionConfig Config(bool emv)
+        [Fact]
+        public void DebitChosenAtTheMenuAsksForThePin()
+        {
+            string[] reply = InWindow(Device("MenuKey=12"), w => w.Sale(false, "SALE", "7.00", 0, debit: true));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "7.00" }, reply.Take(4).ToArray());
+            Assert.Equal("Yes", reply[7]);
+            Assert.Contains(Received(), c => c == "Z62.5454545454545454\x1C" + "0412NENTER PIN\x1C\x1CPROCESSING...");
+        }
+
+        [Fact]
+        public void HealthCardAmountsFromThePosReplaceTheSaleOrRefuseIt()
+        {
+            string[][] replies = InWindow(Device(), w => new[]
+            {
+                w.Sale(false, "SALE", "10.00", 0, iias: "Amount=8.00,AmtPrescr4U=6.00"),
+                w.Sale(false, "SALE", "10.00", 0, iias: "Amount=8.00,AmtPrescr4U=9.00")
+            });
+
+            Assert.Equal(new[] { "Success", "0", "Y", "8.00" }, replies[0].Take(4).ToArray());
+            Assert.Equal(new[] { "Error", "2" }, replies[1].Take(2).ToArray());
+        }
+
+        private static DeviceTransactionConfig Config(bool emv, bool debit = false)
         {
             return new DeviceTransactionConfig
             {
-                cfg_credit = "1", cfg_PINdebit = "0", cfg_gift = "0", cfg_loyalty = "0", cfg_emvEnabled = emv ? "1" : "0", cfg_swipeEnabled = "1",
+                cfg_credit = "1", cfg_PINdebit = debit ? "1" : "0", cfg_gift = "0", cfg_loyalty = "0", cfg_emvEnabled = emv ? "1" : "0", cfg_swipeEnabled = "1",
                 cfg_contactlessMode = "None", cfg_cashback = "0", cfg_tip = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0",
                 cfg_surcharge = "0", cfg_requireEncryption = "0", cfg_emvMerchantDecision = "0", cfg_emvConnectivityStatus = ""
             };
@@ -197,22 +220,24 @@ namespace Tests.IxdaRa
                 return reply.response + "|" + reply.description + "|" + reply.deviceModel;
             }
 
-            public void StartSale(bool emv, string transtype, string amount, int gateid = 0)
+            public void StartSale(bool emv, string transtype, string amount, int gateid = 0, bool debit = false, string iias = null)
             {
                 _done.Reset();
-                _hardware.ProcessTransaction(Config(emv), new DeviceTransactionRequest { transtype = transtype, amount = amount, gateid = gateid },
-                    r => { _reply = r; _done.Set(); }, s => { });
+                _reply = null;
+                _hardware.ProcessTransaction(Config(emv, debit), new DeviceTransactionRequest { transtype = transtype, amount = amount, gateid = gateid },
+                    r => { _reply = r; _done.Set(); }, s => { },
+                    iias == null ? null : (Func<string, System.Collections.Generic.Dictionary<string, string>>)(bin => iias.Split(',').ToDictionary(p => p.Split('=')[0], p => p.Split('=')[1])), null);
             }
 
             public string[] WaitSale()
             {
                 _done.WaitOne(30000);
-                return _reply == null ? new string[0] : new[] { _reply.response, _reply.responsecode, _reply.approved, _reply.approvedamt, _reply.last4, _reply.entrymode, _reply.keyed };
+                return _reply == null ? new string[0] : new[] { _reply.response, _reply.responsecode, _reply.approved, _reply.approvedamt, _reply.last4, _reply.entrymode, _reply.keyed, _reply.pindebit };
             }
 
-            public string[] Sale(bool emv, string transtype, string amount, int gateid)
+            public string[] Sale(bool emv, string transtype, string amount, int gateid, bool debit = false, string iias = null)
             {
-                StartSale(emv, transtype, amount, gateid);
+                StartSale(emv, transtype, amount, gateid, debit, iias);
                 return WaitSale();
             }
 
