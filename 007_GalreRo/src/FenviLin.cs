@@ -763,6 +763,10 @@ namespace GalreRo
             obbebex915DLLBase.obbebex915ErrorType ret;
             try
             {
+                // The terminal's downloader (DDL.EXE) takes over the COM port, so a TCP link has
+                // none to lend it.
+                if (_connectRequest == null || _connectRequest.connectiontype.ToLower() != "serial")
+                    throw new NotSupportedException("Download needs a serial connection.");
                 string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "IxdaRaDownload.tgz");
                 System.IO.File.WriteAllBytes(file, data);
                 if (statusCallback != null)
@@ -787,7 +791,7 @@ namespace GalreRo
         /// </summary>
         public void DeviceSetDeferredAmount(DeviceDeferredAmountRequest deferredAmount)
         {
-            s.cC.Log("DeviceSetDeferredAmount: not supported by " + "IxdaRa" + (deferredAmount == null ? "" : ", amount " + deferredAmount.amount));
+            s.cC.Log("DeviceSetDeferredAmount: not supported by IxdaRa" + (deferredAmount == null ? "" : ", amount " + deferredAmount.amount));
         }
 
         /// <summary>
