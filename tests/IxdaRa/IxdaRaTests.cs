@@ -112,6 +112,15 @@ namespace Tests.IxdaRa
         }
 
         [Fact]
+        public void TappedCardIsReadWithSwipeOrTap()
+        {
+            string[] reply = InWindow(Device("Tapped=1"), w => w.Sale(false, "SALE", "4.00", 0, tap: true));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "4.00", "5454", "Contactless MSR" }, reply.Take(6).ToArray());
+            Assert.Contains(Received(), c => c == "S20\x1C" + "4.00");
+        }
+
+        [Fact]
         public void KeyedSaleSendsTheCardNumber()
         {
             string[] reply = InWindow(Device(), w => w.Keyed("5.00"));
@@ -194,12 +203,12 @@ namespace Tests.IxdaRa
             Assert.Equal(new[] { "Error", "2" }, replies[1].Take(2).ToArray());
         }
 
-        private static DeviceTransactionConfig Config(bool emv, bool debit = false)
+        private static DeviceTransactionConfig Config(bool emv, bool debit = false, bool tap = false)
         {
             return new DeviceTransactionConfig
             {
                 cfg_credit = "1", cfg_PINdebit = debit ? "1" : "0", cfg_gift = "0", cfg_loyalty = "0", cfg_emvEnabled = emv ? "1" : "0", cfg_swipeEnabled = "1",
-                cfg_contactlessMode = "None", cfg_cashback = "0", cfg_tip = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0",
+                cfg_contactlessMode = tap ? "MSD" : "None", cfg_cashback = "0", cfg_tip = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0",
                 cfg_surcharge = "0", cfg_requireEncryption = "0", cfg_emvMerchantDecision = "0", cfg_emvConnectivityStatus = ""
             };
         }
@@ -220,11 +229,11 @@ namespace Tests.IxdaRa
                 return reply.response + "|" + reply.description + "|" + reply.deviceModel;
             }
 
-            public void StartSale(bool emv, string transtype, string amount, int gateid = 0, bool debit = false, string iias = null)
+            public void StartSale(bool emv, string transtype, string amount, int gateid = 0, bool debit = false, string iias = null, bool tap = false)
             {
                 _done.Reset();
                 _reply = null;
-                _hardware.ProcessTransaction(Config(emv, debit), new DeviceTransactionRequest { transtype = transtype, amount = amount, gateid = gateid },
+                _hardware.ProcessTransaction(Config(emv, debit, tap), new DeviceTransactionRequest { transtype = transtype, amount = amount, gateid = gateid },
                     r => { _reply = r; _done.Set(); }, s => { },
                     iias == null ? null : (Func<string, System.Collections.Generic.Dictionary<string, string>>)(bin => iias.Split(',').ToDictionary(p => p.Split('=')[0], p => p.Split('=')[1])), null);
             }
@@ -235,9 +244,9 @@ namespace Tests.IxdaRa
                 return _reply == null ? new string[0] : new[] { _reply.response, _reply.responsecode, _reply.approved, _reply.approvedamt, _reply.last4, _reply.entrymode, _reply.keyed, _reply.pindebit };
             }
 
-            public string[] Sale(bool emv, string transtype, string amount, int gateid, bool debit = false, string iias = null)
+            public string[] Sale(bool emv, string transtype, string amount, int gateid, bool debit = false, string iias = null, bool tap = false)
             {
-                StartSale(emv, transtype, amount, gateid, debit, iias);
+                StartSale(emv, transtype, amount, gateid, debit, iias, tap);
                 return WaitSale();
             }
 
