@@ -4,9 +4,10 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Xml.Linq;
-using TaldeTo.Devices;
+using RaldaRio;
+using RaldaRio.Commands;
 using NorlaZa;
-using IngenicoCommands;
+using TalroRia;
 
 namespace IngenicoFenviLin
 {
@@ -15,7 +16,7 @@ namespace IngenicoFenviLin
     /// connection (_commands), one running sale (_transaction) and one open form session
     /// (_formProcess). Sales and form sessions exclude each other.
     /// </summary>
-    public class FenviLin : ITaldeToDevice
+    public partial class FenviLin : ITaldeToDevice
     {
         /// <summary>
         /// Static, so the URLs are shared by every FenviLin instance; the last non-blank value
@@ -23,11 +24,11 @@ namespace IngenicoFenviLin
         /// </summary>
         internal static string _statsURL;
         internal static string _transURL;
-        internal Commands _commands = null;
+        internal CommandManager _commands = null;
         private bool _debug = false;
         private Transaction _transaction = null;
         private Action<string> _clientLogCallback = null;
-        private FormProcess _formProcess = null;
+        private GalvaTix.FormProcess _formProcess = null;
         private IWebProxy _webProxy = null;
         private bool _usePreconfiguredWebProxy = false;
 
@@ -63,9 +64,7 @@ namespace IngenicoFenviLin
             // Transaction, so they apply to every sale started afterwards from any instance.
             if (dataLists != null)
             {
-                Transaction._debitAID = dataLists.DebitAID;
-                Transaction._dualAID = dataLists.DualAID;
-                Transaction._RIDsBrand = dataLists.RIDsBrand;
+                Transaction.Initialize(dataLists.DebitAID, dataLists.DualAID, dataLists.RIDsBrand);
             }
 
             _usePreconfiguredWebProxy = usePreconfiguredWebProxy;
@@ -159,13 +158,13 @@ namespace IngenicoFenviLin
                 {
                     // A fresh Commands is built on every attempt. After a failed connect _commands
                     // is non-null but not connected, so a retry passes the check above.
-                    _commands = new IngenicoCommands.Commands();
+                    _commands = new CommandManager((msg, isWriteLog) => _clientLogCallback?.Invoke(msg));
                     _commands.Connect(cs);
                     if (!_commands.Connected)
                     {
                         reply.response = "Fail";
                         reply.responsecode = "1";
-                        reply.description = _commands.NotConnectedMessage;
+                        reply.description = _commands.ConnectedMessage;
                         _clientLogCallback(reply.description);
                     }
                     else
@@ -186,14 +185,14 @@ namespace IngenicoFenviLin
                         }
                         // Sets the idle screen to a Welcome prompt as soon as the link is up;
                         // Reset issues the same call after a hard reset.
-                        _commands.FormEntryRequest("MSG.K3Z", "PROMPTLINE1", "Welcome");
-                        car = _commands.GetCaracteristics();
+                        _commands.EnqueueRequest(new FormEntryRequest("MSG.K3Z", "PROMPTLINE1", "Welcome"));
+                        car = _commands.DeviceCaracteristics;
                         // First throws if the key is absent, and the indexer below throws
                         // KeyNotFoundException. Either lands in the catch, so the reply says
                         // "Error" even though _commands is already connected.
-                        reply.deviceMake = car.Where(x => x.Key.Equals("Manufacturer")).First().Value;
-                        reply.deviceModel = car.Where(x => x.Key.Equals("Device")).First().Value;
-                        _clientLogCallback(string.Format("{0}: {1}/{2} - serial {3} - RBA {4}", reply.description, reply.deviceMake, reply.deviceModel, car["ManufacturerSerialNumber"], car["ApplicationVersion"]));
+                        reply.deviceMake = car.Where(x => x.Key.Equals("MANUFACTURE")).First().Value;
+                        reply.deviceModel = car.Where(x => x.Key.Equals("DEVICE")).First().Value;
+                        _clientLogCallback(string.Format("{0}: {1}/{2} - serial {3} - RBA {4}", reply.description, reply.deviceMake, reply.deviceModel, car["MANUFACTURING_SERIAL_NUMBER"], _commands.RBAVersion.Version));
                     }
                 }
                 catch (Exception ex)
@@ -230,6 +229,7 @@ namespace IngenicoFenviLin
                 try
                 {
                     _commands.Disconnect();
+                    _commands.Dispose();
                     reply.response = "Success";
                     reply.responsecode = "0";
                     reply.description = "Disconnected";
@@ -407,11 +407,11 @@ namespace IngenicoFenviLin
 			}
 			else
 			{
-                _transaction = new Transaction(_commands, _debug, _statsURL, _transURL, _usePreconfiguredWebProxy, _webProxy, _clientLogCallback);
-                _transaction.Process(cfg, req, transactionCallback, statusCallback, iiasCallback, iiasBINLookupCallback);
+                _transaction = new Transaction(new Context { IsDebug = _debug, StatsURL = _statsURL, TransURL = _transURL, UsePreconfiguredProxy = _usePreconfiguredWebProxy, WebProxy = _webProxy, TransactionConfiguration = cfg, TransactionRequest = req, ReplyCallback = transactionCallback, StatusCallback = statusCallback, IIASCallback = iiasCallback, IIASBINLookupCallback = iiasBINLookupCallback }, _commands);
+                _transaction.Go();
                 // _transaction is set only while Process runs. The form methods read it to refuse
                 // work during a sale, and clearing it here lets forms run again.
-                _transaction.End();
+                _transaction.Dispose();
                 _transaction = null;
             }
         }
@@ -440,7 +440,7 @@ namespace IngenicoFenviLin
 			{
 				// A sale that has started or finished posting is never passed to Cancel; only one
 				// still collecting card data can be cancelled.
-				if (_transaction.IsPosting || _transaction.HasPosted)
+				if (_transaction.State.IsPosting || _transaction.State.HasPosted)
 				{
 					reply.response = "Fail";
 					reply.responsecode = "1";
@@ -448,7 +448,7 @@ namespace IngenicoFenviLin
 				}
 				else
 				{
-                    _transaction.Cancel();
+                    _transaction.Cancel(null);
                     reply.response = "Success";
                     reply.responsecode = "0";
                     reply.description = "Cancelled";
@@ -501,10 +501,10 @@ namespace IngenicoFenviLin
                     {
                         statusCallback("Configuring DFS parameters");
                     }
-                    _commands.Configure(_commands.BuildIngenicoConfig(configParms.Value));
+                    Configure(configParms.Value);
                     // Every configuration step ends with Offline, the same way Reset follows
                     // HardReset.
-                    _commands.Offline();
+                    _commands.EnqueueRequest(new Offline());
                     message = "Config";
                     if (statusCallback != null)
                     {
@@ -518,8 +518,8 @@ namespace IngenicoFenviLin
                     {
                         statusCallback("Uploading EMVCONTACT.XML");
                     }
-                    _commands.Download("EMVCONTACT.XML", _commands.EncodeFileContents(Encoding.UTF8.GetBytes(emvContact.Value)), true);
-                    _commands.Offline();
+                    Download("EMVCONTACT.XML", Encoding.UTF8.GetBytes(emvContact.Value));
+                    _commands.EnqueueRequest(new Offline());
                     message += string.IsNullOrWhiteSpace(message) ? "Contact" : ", Contact";
                     if (statusCallback != null)
                     {
@@ -536,8 +536,8 @@ namespace IngenicoFenviLin
                     {
                         statusCallback("Uploading EMVCLESS.XML");
                     }
-                    _commands.Download("EMVCLESS.XML", _commands.EncodeFileContents(Encoding.UTF8.GetBytes(emvContactless.Value)), true);
-                    _commands.Offline();
+                    Download("EMVCLESS.XML", Encoding.UTF8.GetBytes(emvContactless.Value));
+                    _commands.EnqueueRequest(new Offline());
                     message += string.IsNullOrWhiteSpace(message) ? "Contactless" : ", Contactless";
                     if (statusCallback != null)
                     {
@@ -602,10 +602,10 @@ namespace IngenicoFenviLin
             {
                 // The hard reset is bracketed by Online and Offline, and the Welcome prompt is
                 // restored afterwards.
-                _commands.Online();
-                _commands.HardReset();
-                _commands.Offline();
-                _commands.FormEntryRequest("MSG.K3Z", "PROMPTLINE1", "Welcome");
+                _commands.EnqueueRequest(new Online());
+                _commands.EnqueueRequest(new HardReset(CommandDirection.ToDevice));
+                _commands.EnqueueRequest(new Offline());
+                _commands.EnqueueRequest(new FormEntryRequest("MSG.K3Z", "PROMPTLINE1", "Welcome"));
                 reply.response = "Success";
                 reply.responsecode = "0";
                 reply.description = "Hard Reset";
@@ -664,12 +664,11 @@ namespace IngenicoFenviLin
 			// only when a new one is given.
 			if (_formProcess == null)
 			{
-				_formProcess = new FormProcess(_commands, _clientLogCallback);
-				_formProcess.ClientFormCallback = formCallback;
+				_formProcess = new GalvaTix.FormProcess(_commands, formCallback, _clientLogCallback);
 			}
 			else if (formCallback != null)
 			{
-				_formProcess.ClientFormCallback = formCallback;
+				_formProcess = new GalvaTix.FormProcess(_commands, formCallback, _clientLogCallback);
 			}
 
 			_formProcess.Start(formRequest);

@@ -1,5 +1,6 @@
 using RBA_SDK;
 using RaldaRio;
+using Commands = RaldaRio.Commands;
 using System;
 using System.Linq;
 

@@ -12,7 +12,8 @@ namespace RaldaRio
         public enum Format
         {
             Canonical,
-            Ingenico
+            Ingenico,
+            RBASend = Ingenico
         }
 
         char _tagPrefix;

@@ -13,6 +13,8 @@ namespace RaldaRio
     {
         Off,
         On,
+        OFF = Off,
+        ON = On,
     }
 
     /// <summary>
@@ -50,6 +52,9 @@ namespace RaldaRio
         None,
         XonXoff,
         Hardware,
+        NONE = None,
+        XONXOFF = XonXoff,
+        RTSCTS = Hardware,
     }
 
     /// <summary>
@@ -69,6 +74,8 @@ namespace RaldaRio
     {
         TextField = 'T',
         Button = 'B',
+        Text = TextField,
+        TA_BUTTON = Button,
     }
 
     public enum StateManagement
@@ -76,6 +83,10 @@ namespace RaldaRio
         Save = 0,
         Restore = 1,
         Clear = 2,
+        PROCESSING = 3,
+        IDLE = 4,
+        Display = 5,
+        CONTINUE_CMD = 6,
     }
 
     public enum CommandDirection
@@ -84,7 +95,11 @@ namespace RaldaRio
         ToDevice,
         FromDevice,
         ToService,
-        FromService
+        FromService,
+        Unspecified,
+        FromHost = ToDevice,
+        SENT_FROM_HOST = ToDevice,
+        ResponseFROM = FromDevice,
     }
 
     public enum TransactionType
@@ -93,6 +108,9 @@ namespace RaldaRio
         Void = 2,
         Return = 3,
         VoidReturn = 4,
+        CREDIT_INCREMENTAL = 5,
+        Refund = Return,
+        REFUND = Return,
     }
 
     /// <summary>
@@ -168,7 +186,20 @@ namespace RaldaRio
         SIGNATURE_BLOCKS = 712,
         SIGNATURE_BYTES = 713,
         KSN_KCV_Keys = 810,
-
+        WWOUI_INIT = 850,
+        COMMON_COMMANDSET_2_4 = 851,
+        PV_CARD_STRIPE_INFO_PAN = PAN,
+        PV_TRACK2_SERVICE_CODE = SERVICE_CODE,
+        PV_CLESS_CARD_STRIPE_INFO_AID = CLESS_MAGSTRIPE_AID,
+        PV_CLESS_CARD_STRIPE_INFO_DEVICE_TYPE = CLESS_MAGSTRIPE_DEVICE_TYPE,
+        PV_SIGNATURE_CAPTURE_OPTIONS = SIGNATURE_BYTES,
+        PV_SIGNATURE_CAPTURE_RESPONSE = SIGNATURE_BLOCKS,
+        SIGNWGHT = SIGNATURE_BYTES,
+        SIGNATURE_BLOCK_SIZE = SIGNATURE_BYTES,
+        SIGNCHKS = SIGNATURE_BLOCKS,
+        ARR_SIGNATURE_BLOCK = SIGNATURE_BLOCKS,
+        SIGNATURE_BLOCK_FIRST = SIGNATURE_BLOCK_1,
+        SIGNATURE_BLOCK_LAST = SIGNATURE_BLOCK_10,
     }
 
     /// <summary>
@@ -185,7 +216,18 @@ namespace RaldaRio
         PINTryExceeded = 6,
         VoiceReferral = 7,
         UnableToConnect = 8,
-        Error = 99
+        Error = 99,
+        TIMEDOUT = 9,
+        APPROVED_VOICE = 10,
+        DECLINED_UNKNOWN = 11,
+        DECLINED_CHIP = 12,
+        NONE = UNKNOWN,
+        APPROVED = Approved,
+        DECLINED_HARD = Declined,
+        DECLINED_PIN = BadPIN,
+        REFERRAL = VoiceReferral,
+        COMM_ERROR = UnableToConnect,
+        Failed = Error,
     }
 
     /// <summary>
@@ -200,7 +242,24 @@ namespace RaldaRio
         MANUAL_ENTRY = 0x48,                                // 'H'
         MSR = 0x4D,                                         // 'M'
         EMV = 0x53,                                         // 'S'
-        COMBO_ERROR = 0x5A                                  // 'Z'
+        COMBO_ERROR = 0x5A,                                 // 'Z'
+        NO_CARD_SOURCE = UNKNOWN,
+        NONE = UNKNOWN,
+        ICC_CONTACT_SLOT = EMV,
+        EMVContact = EMV,
+        USB_CONTACTLESS_CARD_READER = EMV_CLESS,
+        EMVContactLess = EMV_CLESS,
+        CTLS_EMV = EMV_CLESS,
+        CL_EMV = EMV_CLESS,
+        CTLS = EMV_CLESS,
+        CLESS_INTERFACE = CLESS,
+        CTLS_Track = CLESS,
+        CL_MSR = CLESS,
+        MAG_STRIPE_CARD_READER = MSR,
+        MSR_Swipe = MSR,
+        MANUAL = MANUAL_ENTRY,
+        KeyedEntry = MANUAL_ENTRY,
+        MSR_Key = MANUAL_ENTRY,
     }
 
     public enum ResetType
@@ -214,7 +273,14 @@ namespace RaldaRio
         StopAction = 6,
         ResetPIN = 7,
         ClearLineItemDisplay = 8,
-        ClearDataNoStateChange = 9
+        ClearDataNoStateChange = 9,
+        ResetToFormEntry = 10,
+        RESET_CENTRAL_APP = 11,
+        RESTART_TO_APPLICATION = 12,
+        REMOVE_CARD = 13,
+        BackToAppSelection = 14,
+        All = 15,
+        RESUME_TO_LAST_CONDITION = ContinueAction,
     }
 
     /// <summary>
@@ -240,7 +306,16 @@ namespace RaldaRio
         StoreCharge = 0x45,
         Loyalty = 0x46,
         PayPal = 0x47,
-        Gift = 0x48
+        Gift = 0x48,
+        DEBIT = Debit,
+        CREDIT = Credit,
+        GIFT = Gift,
+        EBT = EBTCash,
+        EBT_Cash = EBTCash,
+        EBT_CASH = EBTCash,
+        EBT_Food = EBTFoodstamps,
+        EBT_FOOD = EBTFoodstamps,
+        StoreCard = StoreCharge,
     }
 
     public enum BeepTone
@@ -273,12 +348,19 @@ namespace RaldaRio
         A,
         FS,
         FC,
-        FM
+        FM,
+        CARD_READ_OR_TRANSACTION_STATUS = T,
+        EMV_STATUS = T,
+        Reset = R,
+        DEFERRED_ACCEPT = C,
+        ABORT_SDK_LIBRARY = A,
+        SURCHARGE_ACCEPTED = FS,
     }
 
     public enum ForcePaymentType
     {
         Unconditional = 0,
-        Conditional = 1
+        Conditional = 1,
+        BY_CARD = Conditional,
     }
 }

@@ -2567,8 +2567,8 @@ namespace TalroRia
                                 {
                                     _state.DispositionHost = Disposition.COMM_ERROR;
 
-                                    var exName = ((EMVAuthorizationSvcResult) cmd).Ex.GetType().Name;
-                                    var myMsg = ((EMVAuthorizationSvcResult) cmd).Ex.Message;
+                                    var exName = ((EMVReverseAuthorizationSvcResult) cmd).Ex.GetType().Name;
+                                    var myMsg = ((EMVReverseAuthorizationSvcResult) cmd).Ex.Message;
                                     cmd = new FormEntryRequest("MSG.K3Z", "PROMPTLINE1", "An ERROR ocurred while posting");
                                     _cmdMgr.EnqueueRequest(cmd);
                                     Thread.Sleep(3000);
@@ -2602,8 +2602,8 @@ namespace TalroRia
                                 {
                                     _state.DispositionHost = Disposition.COMM_ERROR;
 
-                                    var exName = ((EMVAuthorizationSvcResult) cmd).Ex.GetType().Name;
-                                    var myMsg = ((EMVAuthorizationSvcResult) cmd).Ex.Message;
+                                    var exName = ((EMVOfflineChipDeclinedSvcResult) cmd).Ex.GetType().Name;
+                                    var myMsg = ((EMVOfflineChipDeclinedSvcResult) cmd).Ex.Message;
                                     cmd = new FormEntryRequest("MSG.K3Z", "PROMPTLINE1", "An ERROR ocurred while posting");
                                     _cmdMgr.EnqueueRequest(cmd);
                                     Thread.Sleep(3000);

@@ -31,6 +31,16 @@ namespace NorlaZa
 
         [Description("Fallback Keyed")]
         FallbackKeyed = 6,
+        [Description("Keyed")]
+        KEYED = Keyed,
+        [Description("Swiped")]
+        MSR = Swiped,
+        [Description("Chip Read")]
+        ICC = ChipRead,
+        [Description("Contactless Chip")]
+        CTLS = ContactlessChip,
+        [Description("Contactless MSR")]
+        CTLS_MSR = ContactlessMSR,
     }
 
     /// <summary>
@@ -76,6 +86,8 @@ namespace NorlaZa
 
         [Description("Printed")]
         Printed = 2,
+        [Description("Printed")]
+        SUCCESS = Printed,
     }
 
     /// <summary>
@@ -91,5 +103,11 @@ namespace NorlaZa
 
         [Description("Captured")]
         Captured = 2,
+        [Description("NotNeeded")]
+        NONE = NotNeeded,
+        [Description("Needed")]
+        DELAYED = Needed,
+        [Description("Captured")]
+        PRESENT = Captured,
     }
 }

@@ -292,6 +292,10 @@ namespace RaldaRio.Commands
         /// request and response fields. The command type is sent as its enum name via ToString, so
         /// renaming an enum member changes what goes on the wire.
         /// </summary>
+        public EMVSetTagData(EMVCommandType emvCommandType) : this(emvCommandType, null)
+        {
+        }
+
         public EMVSetTagData(EMVCommandType emvCommandType, List<EMVTag> emvTags) : base(MESSAGE_ID.M33_09_EMV_SET_TAG_DATA, true, CommandDirection.ToDevice)
         {
             this.RequestParameterList = new List<CommandParameter>
