@@ -282,6 +282,8 @@ namespace IngenicoFenviLin
             cfgInternal.cfg_totals = cfg.cfg_totals;
             cfgInternal.cfg_requireEncryption = cfg.cfg_requireEncryption;
             cfgInternal.cfg_manualEnabled = "1";
+            cfgInternal.cfg_deferredAmount = "0";
+            cfgInternal.cfg_quickchip = "0";
             cfgInternal.cfg_addressprompt = cfg.cfg_addressprompt;
             cfgInternal.cfg_zipprompt = cfg.cfg_zipprompt;
             cfgInternal.cfg_cvv2prompt = cfg.cfg_cvv2prompt;
@@ -315,6 +317,8 @@ namespace IngenicoFenviLin
             cfgInternal.cfg_totals = cfg.cfg_totals;
             cfgInternal.cfg_requireEncryption = cfg.cfg_requireEncryption;
             cfgInternal.cfg_manualEnabled = "1";
+            cfgInternal.cfg_deferredAmount = "0";
+            cfgInternal.cfg_quickchip = "0";
             cfgInternal.cfg_addressprompt = cfg.cfg_addressprompt;
             cfgInternal.cfg_zipprompt = cfg.cfg_zipprompt;
             cfgInternal.cfg_cvv2prompt = cfg.cfg_cvv2prompt;
@@ -353,6 +357,8 @@ namespace IngenicoFenviLin
             cfgInternal.cfg_requireEncryption = cfg.cfg_requireEncryption;
             cfgInternal.cfg_emvConnectivityStatus = cfg.cfg_emvConnectivityStatus;
             cfgInternal.cfg_emvMerchantDecision = cfg.cfg_emvMerchantDecision;
+            cfgInternal.cfg_deferredAmount = cfg.cfg_deferredAmount;
+            cfgInternal.cfg_quickchip = cfg.cfg_quickchip;
             cfgInternal.cfg_manualEnabled = "0";
             cfgInternal.cfg_addressprompt = "0";
             cfgInternal.cfg_zipprompt = "0";
@@ -384,6 +390,8 @@ namespace IngenicoFenviLin
             cfgInternal.cfg_requireEncryption = cfg.cfg_requireEncryption;
             cfgInternal.cfg_emvConnectivityStatus = cfg.cfg_emvConnectivityStatus;
             cfgInternal.cfg_emvMerchantDecision = cfg.cfg_emvMerchantDecision;
+            cfgInternal.cfg_deferredAmount = cfg.cfg_deferredAmount;
+            cfgInternal.cfg_quickchip = cfg.cfg_quickchip;
             cfgInternal.cfg_manualEnabled = "0";
             cfgInternal.cfg_addressprompt = "0";
             cfgInternal.cfg_zipprompt = "0";

@@ -10,7 +10,7 @@ namespace RaldaRio.Commands
     /// </summary>
     public class DeviceState : Command
     {
-        public DeviceState(StateManagement state) : base(MESSAGE_ID.MSG_DEVICE_STATE, false, CommandDirection.ToDevice)
+        public DeviceState(StateManagement state) : base(MESSAGE_ID.MSG_DEVICE_STATE, true, CommandDirection.ToDevice)
         {
             RequestParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P_DEVICE_STATE, Value = ((int)state).ToString() });
         }

@@ -15,7 +15,7 @@ namespace RaldaRio.Commands
         {
         }
 
-        public Offline(CommandDirection direction) : base(MESSAGE_ID.MSG_OFFLINE_CMDS, false, direction)
+        public Offline(CommandDirection direction) : base(MESSAGE_ID.MSG_OFFLINE_CMDS, direction != CommandDirection.FromDevice, direction)
         {
         }
     }

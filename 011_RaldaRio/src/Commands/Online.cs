@@ -10,7 +10,7 @@ namespace RaldaRio.Commands
     /// </summary>
     public class Online : Command
     {
-        public Online() : base(MESSAGE_ID.M01_ONLINE, false, CommandDirection.ToDevice)
+        public Online() : base(MESSAGE_ID.M01_ONLINE, true, CommandDirection.ToDevice)
         {
         }
     }

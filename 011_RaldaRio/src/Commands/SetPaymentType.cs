@@ -11,7 +11,7 @@ namespace RaldaRio.Commands
     /// </summary>
     public class SetPaymentType : Command
     {
-        public SetPaymentType(ForcePaymentType forcePaymentType, PaymentType paymentType) : base(MESSAGE_ID.M04_SET_PAYMENT_TYPE, false, CommandDirection.ToDevice)
+        public SetPaymentType(ForcePaymentType forcePaymentType, PaymentType paymentType) : base(MESSAGE_ID.M04_SET_PAYMENT_TYPE, true, CommandDirection.ToDevice)
         {
             RequestParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P04_REQ_FORCE_PAYMENT_TYPE, Value = ((int)forcePaymentType).ToString() });
             RequestParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P04_REQ_PAYMENT_TYPE, Value = ((char)paymentType).ToString() });

@@ -1,0 +1,209 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using GatewayStandIn;
+using NorlaZa;
+using ObteVex;
+using Xunit;
+
+namespace Tests.Ingenico
+{
+    /// <summary>
+    /// The Ingenico plug-in through ObteVex.Hardware as the window calls it, on the RBA_SDK stand-in's
+    /// pad and the gateway stand-in. Each test runs the host in its own AppDomain (IxlaLor loads one
+    /// plug-in per domain); the card the pad presents comes from its settings file.
+    /// </summary>
+    [Collection("Ingenico")]
+    public class IngenicoTests : IDisposable
+    {
+        private static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(IngenicoTests).Assembly.CodeBase).LocalPath);
+        private static readonly string PadSettings = Path.Combine(Bin, "Ingenico", "RBA_SDK.ini");
+        private readonly string _settings = File.ReadAllText(PadSettings);
+        private readonly GatewayServer _gateway = new GatewayServer();
+        private AppDomain _domain;
+        private Host _host;
+
+        public void Dispose()
+        {
+            if (_host != null) _host.Disconnect();
+            if (_domain != null) AppDomain.Unload(_domain);
+            _gateway.Stop();
+            File.WriteAllText(PadSettings, _settings);
+        }
+
+        private Host Connect(string card = "M", int cardDelay = 300)
+        {
+            File.WriteAllText(PadSettings, _settings.Replace("Source=M", "Source=" + card).Replace("Delay=300", "Delay=" + cardDelay));
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _gateway.Start(port);
+            _domain = AppDomain.CreateDomain("Ingenico", null, new AppDomainSetup { ApplicationBase = Bin, PrivateBinPath = "Ingenico" });
+            _host = (Host)_domain.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName);
+            var reply = _host.Connect("http://127.0.0.1:" + port + "/");
+            Assert.True(reply[0] == "Success", reply[1]);
+            Assert.Equal("INGENICO", reply[2]);
+            Assert.Equal("iPP350", reply[3]);
+            return _host;
+        }
+
+        [Fact]
+        public void SwipedSaleIsApproved()
+        {
+            var reply = Connect("M").Sale("12.34");
+            Assert.True(reply[0] == "Success", reply[1]);
+            Assert.Equal("Y", reply[2]);
+            Assert.Equal("12.34", reply[3]);
+            Assert.Equal("1111", reply[4]);
+        }
+
+        [Fact]
+        public void ChipSaleIsApproved()
+        {
+            var reply = Connect("S").Sale("20.00");
+            Assert.True(reply[0] == "Success", reply[1]);
+            Assert.Equal("Y", reply[2]);
+            Assert.Equal("20.00", reply[3]);
+        }
+
+        [Fact]
+        public void SaleTheGatewayRefusesIsDeclined()
+        {
+            var reply = Connect("M").Sale("0.00");
+            Assert.Equal("Fail", reply[0]);
+            Assert.NotEqual("Y", reply[2]);
+        }
+
+        [Fact]
+        public void CancelDuringCardEntryEndsTheSale()
+        {
+            var host = Connect("M", 10000);
+            var reply = host.SaleCancelledAfter(1000);
+            Assert.Equal("Success", reply[5]);
+            Assert.Equal("Fail", reply[0]);
+            Assert.Equal("Cancelled by attendant", reply[1]);
+        }
+
+        [Fact]
+        public void FormIsStartedAnsweredAndEnded()
+        {
+            var host = Connect();
+            var reply = host.NumericForm("AGE.K3Z", "Amount?");
+            Assert.True(reply[0] == "Success", reply[1]);
+            Assert.Equal("1250", reply[2]);
+            Assert.Null(host.FormEnd());
+        }
+
+        [Fact]
+        public void ConfigureResetAndReboot()
+        {
+            var host = Connect();
+            var configured = host.Configure("<Ingenico><Config>0007,0029,1</Config><Contact>&lt;EMV/&gt;</Contact></Ingenico>");
+            Assert.True(configured[0] == "Success", configured[1]);
+            Assert.Equal("Items configured: Config, Contact - Rebooted device", configured[1]);
+            var connected = host.Reconnect();
+            Assert.True(connected[0] == "Success", connected[1]);
+            Assert.Equal("Hard Reset", host.Reset());
+            Assert.Equal("Rebooting", host.Reboot());
+        }
+
+        /// <summary>
+        /// The host side, in the test's AppDomain: ObteVex.Hardware with the Ingenico device chosen.
+        /// </summary>
+        public class Host : MarshalByRefObject
+        {
+            private readonly Hardware _hardware = new Hardware();
+
+            public string[] Connect(string url)
+            {
+                IxlaLor.DeviceAssembly.SelectedDeviceName = "Ingenico";
+                _hardware.DeviceInitialize(url, url, m => { lock (this) File.AppendAllText("/tmp/ing.log", m + "\n"); });
+                return Reconnect();
+            }
+
+            public string[] Reconnect()
+            {
+                var r = _hardware.Connect(new DeviceConnectRequest { DLLclass = "Ingenico", configfile = "Ingenico.ini" });
+                return new[] { r.response, r.description, r.deviceMake, r.deviceModel };
+            }
+
+            public void Disconnect()
+            {
+                _hardware.Dispose();
+            }
+
+            private static DeviceTransactionConfig Config()
+            {
+                var cfg = new DeviceTransactionConfig();
+                foreach (var property in typeof(DeviceTransactionConfig).GetProperties())
+                    property.SetValue(cfg, "0");
+                cfg.cfg_credit = cfg.cfg_swipeEnabled = cfg.cfg_emvEnabled = "1";
+                cfg.cfg_contactlessMode = cfg.cfg_EBT = "None";
+                return cfg;
+            }
+
+            private static string[] Fields(DeviceTransactionReply r, string cancel = null)
+            {
+                return new[] { r.response, r.description, r.approved, r.approvedamt, r.last4, cancel };
+            }
+
+            public string[] Sale(string amount)
+            {
+                return Fields(_hardware.ProcessTransaction(Config(), new DeviceTransactionRequest { transtype = "SALE", amount = amount }));
+            }
+
+            public string[] SaleCancelledAfter(int milliseconds)
+            {
+                DeviceTransactionReply result = null;
+                var done = new ManualResetEvent(false);
+                _hardware.ProcessTransaction(Config(), new DeviceTransactionRequest { transtype = "SALE", amount = "5.00" }, r => { result = r; done.Set(); }, _ => { });
+                Thread.Sleep(milliseconds);
+                var cancel = _hardware.TransactionCancel();
+                done.WaitOne(10000);
+                return Fields(result, cancel.response);
+            }
+
+            public string[] NumericForm(string formName, string prompt)
+            {
+                DeviceFormReply result = null;
+                var done = new ManualResetEvent(false);
+                var request = new DeviceFormRequest
+                {
+                    FormName = formName,
+                    Inputs = new[] { new FormInput { IsNumeric = true, CharacterMask = '0', MinLength = 1, MaxLength = 4, FormatSpecifier = "3" } },
+                    Prompts = new[] { new FormPrompt { Id = "PROMPT1", Text = prompt } }
+                };
+                _hardware.ProcessFormStart(request, r => { result = r as DeviceFormReply; done.Set(); });
+                done.WaitOne(10000);
+                return new[] { result.response, result.description, result.InputStates?[0].Text };
+            }
+
+            public string FormEnd()
+            {
+                DeviceFormReplyBase result = null;
+                _hardware.ProcessFormEnd(r => result = r);
+                Thread.Sleep(500);
+                return result?.description;
+            }
+
+            public string[] Configure(string xml)
+            {
+                var r = _hardware.Configure(xml);
+                return new[] { r.response, r.description };
+            }
+
+            public string Reset()
+            {
+                return _hardware.Reset().description;
+            }
+
+            public string Reboot()
+            {
+                return _hardware.Reboot().description;
+            }
+        }
+    }
+}
