@@ -13,7 +13,7 @@ namespace RaldaRio
         {
             Canonical,
             Ingenico,
-            RBASend = Ingenico
+            RBASend = Canonical
         }
 
         char _tagPrefix;

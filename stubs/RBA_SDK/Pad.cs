@@ -260,6 +260,8 @@ namespace RBA_SDK
                     Raise(() => _sdk.Disconnect());
                     break;
                 case MESSAGE_ID.MID_EMV_TRANSACTION_INITIATION:
+                    reply.Add(PARAMETER_ID.PID_EMV_TRANSACTION_RESULT_STEP_A_TAG_DF1F, "0").Add(PARAMETER_ID.PID_RETURN_CODE_TAG_DF8A, "0").Add(PARAMETER_ID.PID_EMV_NEXT_STEP_LIST, "");
+                    _quickChip = Value(request, PARAMETER_ID.PID_EMV_SUSPEND_STEP_LIST).Contains("U");
                     Emv();
                     break;
                 case MESSAGE_ID.M33_09_EMV_SET_TAG_DATA:
@@ -354,6 +356,7 @@ namespace RBA_SDK
         #region EMV
 
         private int _emvStep;
+        private bool _quickChip;
 
         private Reply Status(string step)
         {
@@ -401,6 +404,8 @@ namespace RBA_SDK
             if (_emvStep != 1) return;
             _emvStep = 2;
             Raise(MESSAGE_ID.MSG_EMV_EVENT_STATUS_34, Status("I"));
+            if (_quickChip)
+                Raise(MESSAGE_ID.MSG_EMV_EVENT_STATUS_68, Confirmation("C", "Z3"));
             Raise(() =>
             {
                 var amount = ((long)(_amount * 100)).ToString("D12");
@@ -411,7 +416,13 @@ namespace RBA_SDK
                 try { _sdk.pinpadHandler?.Invoke(MESSAGE_ID.MSG_EMV_EVENT_STATUS_50); }
                 finally { _event = null; }
             });
-            Raise(MESSAGE_ID.MSG_EMV_EVENT_STATUS_34, Status("R"));
+            Raise(MESSAGE_ID.MSG_EMV_EVENT_STATUS_34, Status(_quickChip ? "U" : "R"));
+        }
+
+        private Reply Confirmation(string decision, string code)
+        {
+            return new Reply().Add(PARAMETER_ID.P506_TIMEOUT, "0").Add(PARAMETER_ID.P507_OPTIONS, "0").Add(PARAMETER_ID.P508_CONFIRMATION_CODE, decision)
+                .Tag(0x1003, Hex(decision)).Tag(0x1010, Hex(decision == "D" ? "DECLN" : "APPRV")).Tag(0x8A, Hex(code)).Tag(0x95, "0000000000").Tag(0x9F27, decision == "A" ? "40" : decision == "C" ? "80" : "00").Tag(0x9A, DateTime.Now.ToString("yyMMdd"));
         }
 
         /// <summary>
@@ -424,8 +435,7 @@ namespace RBA_SDK
             _emvStep = 3;
             var code = tags.Where(t => t.Key == 0x8A).Select(t => Encoding.ASCII.GetString(t.Value)).FirstOrDefault() ?? "";
             bool approved = code == "00";
-            Raise(MESSAGE_ID.MSG_EMV_EVENT_STATUS_68, new Reply().Add(PARAMETER_ID.P506_TIMEOUT, "0").Add(PARAMETER_ID.P507_OPTIONS, "0").Add(PARAMETER_ID.P508_CONFIRMATION_CODE, approved ? "A" : "D")
-                .Tag(0x1003, Hex(approved ? "A" : "D")).Tag(0x1010, Hex(approved ? "APPRV" : "DECLN")).Tag(0x8A, Hex(code.PadLeft(2, 'Z'))).Tag(0x95, "0000000000").Tag(0x9F27, approved ? "40" : "00"));
+            Raise(MESSAGE_ID.MSG_EMV_EVENT_STATUS_68, Confirmation(approved ? "A" : "D", code.PadLeft(2, 'Z')));
         }
 
         #endregion

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Threading;
 using GatewayStandIn;
 using NorlaZa;
@@ -35,7 +36,7 @@ namespace Tests.Ingenico
 
         private Host Connect(string card = "M", int cardDelay = 300)
         {
-            File.WriteAllText(PadSettings, _settings.Replace("Source=M", "Source=" + card).Replace("Delay=300", "Delay=" + cardDelay));
+            File.WriteAllText(PadSettings, Regex.Replace(Regex.Replace(_settings, "(?m)^Source=.*$", "Source=" + card), "(?m)^Delay=.*$", "Delay=" + cardDelay));
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -63,7 +64,7 @@ namespace Tests.Ingenico
         [Fact]
         public void ChipSaleIsApproved()
         {
-            var reply = Connect("S").Sale("20.00");
+            var reply = Connect("S").Sale("20.00", quickChip: true);
             Assert.True(reply[0] == "Success", reply[1]);
             Assert.Equal("Y", reply[2]);
             Assert.Equal("20.00", reply[3]);
@@ -101,7 +102,7 @@ namespace Tests.Ingenico
         public void ConfigureResetAndReboot()
         {
             var host = Connect();
-            var configured = host.Configure("<Ingenico><Config>0007,0029,1</Config><Contact>&lt;EMV/&gt;</Contact></Ingenico>");
+            var configured = host.Configure("<Device><Ingenico><Config>0007,0029,1</Config><Contact>&lt;EMV/&gt;</Contact></Ingenico></Device>");
             Assert.True(configured[0] == "Success", configured[1]);
             Assert.Equal("Items configured: Config, Contact - Rebooted device", configured[1]);
             var connected = host.Reconnect();
@@ -120,7 +121,7 @@ namespace Tests.Ingenico
             public string[] Connect(string url)
             {
                 IxlaLor.DeviceAssembly.SelectedDeviceName = "Ingenico";
-                _hardware.DeviceInitialize(url, url, m => { lock (this) File.AppendAllText("/tmp/ing.log", m + "\n"); });
+                _hardware.DeviceInitialize(url, url, _ => { });
                 return Reconnect();
             }
 
@@ -135,13 +136,14 @@ namespace Tests.Ingenico
                 _hardware.Dispose();
             }
 
-            private static DeviceTransactionConfig Config()
+            private static DeviceTransactionConfig Config(bool quickChip = false)
             {
                 var cfg = new DeviceTransactionConfig();
                 foreach (var property in typeof(DeviceTransactionConfig).GetProperties())
                     property.SetValue(cfg, "0");
                 cfg.cfg_credit = cfg.cfg_swipeEnabled = cfg.cfg_emvEnabled = "1";
                 cfg.cfg_contactlessMode = cfg.cfg_EBT = "None";
+                cfg.cfg_quickchip = quickChip ? "1" : "0";
                 return cfg;
             }
 
@@ -150,9 +152,9 @@ namespace Tests.Ingenico
                 return new[] { r.response, r.description, r.approved, r.approvedamt, r.last4, cancel };
             }
 
-            public string[] Sale(string amount)
+            public string[] Sale(string amount, bool quickChip = false)
             {
-                return Fields(_hardware.ProcessTransaction(Config(), new DeviceTransactionRequest { transtype = "SALE", amount = amount }));
+                return Fields(_hardware.ProcessTransaction(Config(quickChip), new DeviceTransactionRequest { transtype = "SALE", amount = amount }));
             }
 
             public string[] SaleCancelledAfter(int milliseconds)

@@ -385,6 +385,12 @@ namespace GatewayStandIn
             {
                 return new Card { Pan = track2.Groups[1].Value, ExpYear = track2.Groups[2].Value, ExpMonth = track2.Groups[3].Value, FirstName = Field(form, "firstname"), LastName = Field(form, "lastname") };
             }
+            // A chip sale carries the card in its EMV tags: 57, the track 2 equivalent data.
+            Match emv = Regex.Match(Field(form, "emvtags"), @"57[0-9A-Fa-f]{2}(\d{12,19})D(\d{2})(\d{2})");
+            if (emv.Success)
+            {
+                return new Card { Pan = emv.Groups[1].Value, ExpYear = emv.Groups[2].Value, ExpMonth = emv.Groups[3].Value, FirstName = Field(form, "firstname"), LastName = Field(form, "lastname") };
+            }
             string pan = Field(form, "cardnumber");
             if (Regex.IsMatch(pan, @"^\d{12,19}$"))
             {
