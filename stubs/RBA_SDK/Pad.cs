@@ -242,6 +242,17 @@ namespace RBA_SDK
                         Raise(MESSAGE_ID.MSG_E_SIGNATURE, new Reply().Add(PARAMETER_ID.SIGNATURE_STATUS, "0"));
                     }
                     break;
+                case MESSAGE_ID.M31_PIN_ENTRY:
+                    {
+                        // The PIN block (the PIN field XOR the account field, ISO format 0) followed by
+                        // the 20-digit KSN of the settings.
+                        string pin = Setting("Keys", "PIN", "1234"), account = Value(request, PARAMETER_ID.P195_KEK_ID);
+                        string pinField = ("0" + pin.Length.ToString("X") + pin).PadRight(16, 'F');
+                        string accountField = ("0000" + account.Substring(Math.Max(0, account.Length - 13), Math.Min(12, Math.Max(0, account.Length - 1)))).PadRight(16, '0');
+                        string block = string.Concat(Enumerable.Range(0, 16).Select(i => (Convert.ToInt32(pinField.Substring(i, 1), 16) ^ Convert.ToInt32(accountField.Substring(i, 1), 16)).ToString("X")));
+                        Raise(MESSAGE_ID.MSG_PIN_ENTRY, new Reply().Add(PARAMETER_ID.PID_PI_STATUS, "0").Add(PARAMETER_ID.P197_ENCRYPTED_PIN, block + Setting("Keys", "KSN", "FFFF9876543210E00001")).Add(PARAMETER_ID.P198_KSNID, ""));
+                    }
+                    break;
                 case MESSAGE_ID.M62_FILE_WRITE:
                     {
                         var option = Value(request, PARAMETER_ID.P286_FILE_OPTION);

@@ -20,7 +20,7 @@ namespace Tests.Ingenico
     public class IngenicoTests : IDisposable
     {
         private static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(IngenicoTests).Assembly.CodeBase).LocalPath);
-        private static readonly string PadSettings = Path.Combine(Bin, "Ingenico", "RBA_SDK.ini");
+        private static readonly string PadSettings = Path.Combine(Bin, "RBA_SDK.ini");
         private readonly string _settings = File.ReadAllText(PadSettings);
         private readonly GatewayServer _gateway = new GatewayServer();
         private AppDomain _domain;
@@ -42,7 +42,7 @@ namespace Tests.Ingenico
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             _gateway.Start(port);
-            _domain = AppDomain.CreateDomain("Ingenico", null, new AppDomainSetup { ApplicationBase = Bin, PrivateBinPath = "Ingenico" });
+            _domain = AppDomain.CreateDomain("Ingenico", null, new AppDomainSetup { ApplicationBase = Bin });
             _host = (Host)_domain.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName);
             var reply = _host.Connect("http://127.0.0.1:" + port + "/");
             Assert.True(reply[0] == "Success", reply[1]);

@@ -28,6 +28,7 @@ namespace RaldaRio.Commands
         {
             // The reply holds the encrypted PIN block followed by the KSN id.
             ResponseParameterList = new List<CommandParameter>();
+            ResponseParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.PID_PI_STATUS });
             ResponseParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P197_ENCRYPTED_PIN });
             ResponseParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P198_KSNID });
         }
