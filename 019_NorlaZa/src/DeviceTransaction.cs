@@ -161,6 +161,7 @@ namespace NorlaZa
 
         public DeviceTransactionConfig()
         {
+            ConfigDefaults.Set(this);
         }
 
         public DeviceTransactionConfig(DeviceTransactionConfig source)
@@ -217,6 +218,26 @@ namespace NorlaZa
         public string cfg_addressprompt { get; set; }
         public string cfg_zipprompt { get; set; }
         public string cfg_cvv2prompt { get; set; }
+
+        public DeviceKeyedTransactionConfig()
+        {
+            ConfigDefaults.Set(this);
+        }
+    }
+
+    /// <summary>
+    /// What a host leaves unset is off: switches and thresholds "0", modes "None", labels empty.
+    /// </summary>
+    internal static class ConfigDefaults
+    {
+        internal static void Set(object config)
+        {
+            foreach (var property in config.GetType().GetProperties())
+            {
+                property.SetValue(config, property.Name == "cfg_EBT" || property.Name == "cfg_contactlessMode" ? "None"
+                    : property.Name.EndsWith("Label") ? "" : "0", null);
+            }
+        }
     }
 
     /// <summary>

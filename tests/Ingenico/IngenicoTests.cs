@@ -25,6 +25,7 @@ namespace Tests.Ingenico
         private readonly GatewayServer _gateway = new GatewayServer();
         private AppDomain _domain;
         private Host _host;
+        private string _url;
 
         public void Dispose()
         {
@@ -44,7 +45,8 @@ namespace Tests.Ingenico
             _gateway.Start(port);
             _domain = AppDomain.CreateDomain("Ingenico", null, new AppDomainSetup { ApplicationBase = Bin });
             _host = (Host)_domain.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName);
-            var reply = _host.Connect("http://127.0.0.1:" + port + "/");
+            _url = "http://127.0.0.1:" + port + "/";
+            var reply = _host.Connect(_url);
             Assert.True(reply[0] == "Success", reply[1]);
             Assert.Equal("INGENICO", reply[2]);
             Assert.Equal("iPP350", reply[3]);
@@ -52,9 +54,9 @@ namespace Tests.Ingenico
         }
 
         [Fact]
-        public void SwipedSaleIsApproved()
+        public void QuickSwipedSaleIsApproved()
         {
-            var reply = Connect("M").Sale("12.34");
+            var reply = Connect("M").QuickSale(_url, "12.34");
             Assert.True(reply[0] == "Success", reply[1]);
             Assert.Equal("Y", reply[2]);
             Assert.Equal("12.34", reply[3]);
@@ -138,13 +140,19 @@ namespace Tests.Ingenico
 
             private static DeviceTransactionConfig Config(bool quickChip = false)
             {
-                var cfg = new DeviceTransactionConfig();
-                foreach (var property in typeof(DeviceTransactionConfig).GetProperties())
-                    property.SetValue(cfg, "0");
-                cfg.cfg_credit = cfg.cfg_swipeEnabled = cfg.cfg_emvEnabled = "1";
-                cfg.cfg_contactlessMode = cfg.cfg_EBT = "None";
-                cfg.cfg_quickchip = quickChip ? "1" : "0";
-                return cfg;
+                return new DeviceTransactionConfig { cfg_credit = "1", cfg_swipeEnabled = "1", cfg_emvEnabled = "1", cfg_quickchip = quickChip ? "1" : "0" };
+            }
+
+            /// <summary>
+            /// The quick tab's one-shot sale: connect, sale and disconnect on a new Hardware, with only the
+            /// switches that tab sets.
+            /// </summary>
+            public string[] QuickSale(string url, string amount)
+            {
+                _hardware.Disconnect();
+                var config = new DeviceTransactionConfig { cfg_emvEnabled = "1", cfg_swipeEnabled = "1", cfg_cashback = "0", cfg_contactlessMode = "None", cfg_credit = "1", cfg_PINdebit = "1", cfg_gift = "0", cfg_totals = "1", cfg_signature = "1" };
+                var request = new DeviceTransactionRequest { transtype = "Sale", amount = amount, allow_duplicates = "1" };
+                return Fields(new Hardware { TransUrl = url, StatsUrl = url }.ProcessTransaction(new DeviceConnectRequest { DLLclass = "Ingenico", configfile = "Ingenico.ini" }, config, request));
             }
 
             private static string[] Fields(DeviceTransactionReply r, string cancel = null)
