@@ -1,6 +1,6 @@
-using PrilaRo.DeviceFramework.BinaryParser;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.Data;
+using DeviceFramework.BinaryParser;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.Data;
 
 namespace PrilaRo.DeviceApi
 {

@@ -5,20 +5,10 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using PrilaRo.DeviceApi.Configs;
-using PrilaRo.DeviceFramework;
-using PrilaRo.DeviceFramework.BinaryParser;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.Data;
-using PrilaRo.DeviceFramework.InteropExchange;
-using PrilaRo.DeviceFramework.ProtocolParser;
-using PrilaRo.DeviceFramework.ProtocolParser.XbatchResponse;
-using PrilaRo.DeviceFramework.TextParser;
-using PrilaRo.DeviceFramework.TextProtocol;
-using PrilaRo.DeviceFramework.TextProtocol.CommandValidation;
-using PrilaRo.DeviceFramework.TextProtocol.FilterResponse.Xbatch;
-using PrilaRo.DeviceFramework.XpiBatch;
-using PrilaRo.DeviceFramework.Logger;
+using DeviceFramework;
+using DeviceFramework.BinaryParser;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.Data;
 
 namespace PrilaRo.DeviceApi
 {

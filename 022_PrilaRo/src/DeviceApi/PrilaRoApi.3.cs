@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using PrilaRo.DeviceFramework.BinaryParser;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.Data;
-using Parameter = PrilaRo.DeviceFramework.CommonTypes.Parameter;
+using DeviceFramework.BinaryParser;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.Data;
+using Parameter = DeviceFramework.CommonTypes.Parameter;
 
 namespace PrilaRo.DeviceApi
 {
@@ -288,10 +288,9 @@ namespace PrilaRo.DeviceApi
                 // This uses the same extra 72_WITH_RESPONSE command and cancel timeout as
                 // AcceptCardAsync.
                 var result = await ProcessCommand("EnableEmvEntryAsync", "C30", OnC30Response, false, 0,
-                    new ICommand[] { BinaryParser.CreateCommand(commandName: "72_WITH_RESPONSE",
-                                                                commandParams: new CommandParams(),
-                                                                isSendImmediately: true,
-                                                                customResponsePeriod: Config.AcceptCardCancelResponseTimeout) },
+                    new ICommand[] { BinaryParser.CreateCommand(id: "72_WITH_RESPONSE",
+                                                                cmdParams: new CommandParams(),
+                                                                responseTimeout: Config.AcceptCardCancelResponseTimeout) },
                     paramList.ToArray());
 
                 var resp = result.GetLastResponse<CardEntryResult>();
@@ -425,7 +424,7 @@ namespace PrilaRo.DeviceApi
                     // dropped, and all tags are joined into one hex string. For example 0x9F02
                     // gives bytes 00 00 9F 02, which becomes "9F02". A tag of 0 yields no bytes at
                     // all.
-                    if (!DataConverters.TryHexToBytes(string.Join("", emvTags.Select(tag => BitConverter.GetBytes(tag).Reverse().SkipWhile(bt => bt == byte.MinValue).ToArray().ToHexString())), out byte[] tags))
+                    if (!Extensions.TryParseHex(string.Join("", emvTags.Select(tag => BitConverter.GetBytes(tag).Reverse().SkipWhile(bt => bt == byte.MinValue).ToArray().ToHex())), out byte[] tags))
                         return new CardEntryResult() { Result = new ResultType() { Code = CommandStatusType.InvalidRequest, Message = "Tags received from POS has an invalid format and cannot be converted from hex to bytes" }, CardReadResult = CardReadResultType.Error };
 
                     // The joined tag bytes are sent as one value with no separators, so each tag
@@ -436,10 +435,9 @@ namespace PrilaRo.DeviceApi
                 // The extra command named 72_WITH_RESPONSE is built to be sent immediately, with a
                 // response period taken from the accept-card cancel timeout setting.
                 var result = await ProcessCommand("AcceptCardAsync", "F30", OnF30Response, false, 0,
-                    new ICommand[] { BinaryParser.CreateCommand(commandName: "72_WITH_RESPONSE",
-                                                                commandParams: new CommandParams(),
-                                                                isSendImmediately: true,
-                                                                customResponsePeriod: Config.AcceptCardCancelResponseTimeout) },
+                    new ICommand[] { BinaryParser.CreateCommand(id: "72_WITH_RESPONSE",
+                                                                cmdParams: new CommandParams(),
+                                                                responseTimeout: Config.AcceptCardCancelResponseTimeout) },
                     new Parameter("Tags", Tlv.ToTlvBytes(paramList)));
 
                 // When the device returns no parsed card result, a fresh result is built that

@@ -8,10 +8,9 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Timers;
-using PrilaRo.DeviceFramework.BinaryParser;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.Data;
-using PrilaRo.DeviceFramework.Utilities;
+using DeviceFramework.BinaryParser;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.Data;
 using Timer = System.Timers.Timer;
 
 namespace PrilaRo.DeviceApi
@@ -108,7 +107,7 @@ namespace PrilaRo.DeviceApi
 				// so 1.005 formats as "100" or "101" depending on rounding, not a truncated value.
 				// The invariant culture keeps the digits free of group separators on any locale.
 				var amountBytes = DataConverters.StringToPackedBcd((amount * 100).ToString(@"0", CultureInfo.InvariantCulture));
-				if (amountBytes.Code != ParsingResultCode.NoError)
+				if (amountBytes.Code != ParsingResult.Complete)
 				{
 					return new EmvTransactionResponse
 					{
@@ -132,7 +131,7 @@ namespace PrilaRo.DeviceApi
 					 DataConverters.StringToPackedBcd(((amountOther ?? 0M) * 100).ToString(@"0", CultureInfo.InvariantCulture));
 				// This check mirrors the amount check, so a bad cash back value stops the request
 				// before anything is sent to the device.
-				if (amountOtherBytes.Code != ParsingResultCode.NoError)
+				if (amountOtherBytes.Code != ParsingResult.Complete)
 				{
 					return new EmvTransactionResponse
 					{
@@ -164,9 +163,9 @@ namespace PrilaRo.DeviceApi
 					// Each tag int is turned into its big-endian bytes with the leading zero bytes
 					// dropped, so 0x9F38 becomes "9F38" and 0x5A becomes "5A". The hex strings are
 					// joined with no separator into one byte list, and a tag of 0 adds nothing.
-					if (!DataConverters.TryHexToBytes(
+					if (!Extensions.TryParseHex(
 						string.Join("", emvTags.Select(
-							tag => BitConverter.GetBytes(tag).Reverse().SkipWhile(bt => bt == 0).ToArray().ToHexString(""))
+							tag => BitConverter.GetBytes(tag).Reverse().SkipWhile(bt => bt == 0).ToArray().ToHex())
 							.ToArray()),
 						out tagsArray))
 					{
@@ -284,7 +283,7 @@ namespace PrilaRo.DeviceApi
 				byte[] tags;
 				// A host tag string that is not valid hex is reported as InvalidResponse, since
 				// the fault lies in the host's data, not in the caller's request.
-				if (!DataConverters.TryHexToBytes(tagsFromHost, out tags))
+				if (!Extensions.TryParseHex(tagsFromHost, out tags))
 				{
 					return new EmvOnlineTransactionResponse
 					{

@@ -4,14 +4,9 @@ using System.Linq;
 using System.Globalization;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
-using PrilaRo.DeviceFramework;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.BinaryParser;
-using PrilaRo.DeviceFramework.BinaryParser.Implementation;
-using PrilaRo.DeviceFramework.Communication;
-using PrilaRo.DeviceFramework.Communication.CommConfigModules;
-using PrilaRo.DeviceApi.Base;
-using PrilaRo.DeviceApi.SessionResumption;
+using DeviceFramework;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.BinaryParser;
 
 namespace PrilaRo.DeviceApi
 {
@@ -592,7 +587,7 @@ namespace PrilaRo.DeviceApi
             // Success is taken to mean that the connection dropped, since the restarting
             // application closes it. Any other outcome, Completed included, is reported as
             // Rejected.
-            if (cmd.Result.Code == CommandStatusType.LostConnection)
+            if (cmd.Result.Code == CommandStatusType.ConnectionLost)
                return ResultType.Completed; // successful stop
             else
                return new ResultType { Code = CommandStatusType.Rejected };

@@ -1,9 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using PrilaRo.DeviceFramework.BinaryParser;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.Data;
+using DeviceFramework.BinaryParser;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.Data;
 
 namespace PrilaRo.DeviceApi
 {
@@ -32,7 +32,7 @@ namespace PrilaRo.DeviceApi
 
                 // get the response code.
                 #region Check the command result
-                string respCode = arg.RootNode.GetVariableNodeValueRef<string>("ResponseCode", required: true);
+                string respCode = arg.RootNode.GetVariableNodeValueRef<string>("ResponseCode", isRequired: true);
 
                 // C33 and C33_PIN share the C31 result code table. The order of the checks below
                 // sets the reported status: a timeout becomes InvalidResponse, while a chip error
@@ -61,7 +61,7 @@ namespace PrilaRo.DeviceApi
                 // PinResult arrives as decimal text. It is parsed to an int and later narrowed to
                 // a byte before being cast to PinResultType, so values above 255 wrap around and
                 // are not rejected.
-                var pinResultString = arg.RootNode.GetVariableNodeValueRef<string>("PinResult", required: true);
+                var pinResultString = arg.RootNode.GetVariableNodeValueRef<string>("PinResult", isRequired: true);
 
                 if (!int.TryParse(pinResultString, out pinResultValue))
                 {
@@ -77,8 +77,8 @@ namespace PrilaRo.DeviceApi
                 {
                     Result = ResultType.Completed,
                     ResponseCode = cardReadResult,
-                    SignatureFlag = arg.RootNode.GetVariableNodeValue<int>("SignatureFlag", required: true).Value == 1,
-                    LanguageCode = arg.RootNode.GetVariableNodeValueRef<string>("LanguageCode", required: true),
+                    SignatureFlag = arg.RootNode.GetVariableNodeValue<int>("SignatureFlag", isRequired: true).Value == 1,
+                    LanguageCode = arg.RootNode.GetVariableNodeValueRef<string>("LanguageCode", isRequired: true),
                     TVR = tags.Where(tag => tag.Id == "95").Select(tag => (Byte[])tag.Value).FirstOrDefault() ?? new byte[0],
                     TSI = tags.Where(tag => tag.Id == "9B").Select(tag => (Byte[])tag.Value).FirstOrDefault() ?? new byte[0],
                     CID = tags.Where(tag => tag.Id == "9F27").Select(tag => (Byte[])tag.Value).FirstOrDefault() ?? new byte[0],
@@ -147,7 +147,7 @@ namespace PrilaRo.DeviceApi
 
                 // get the response code.
                 #region Check the command result
-                cardReadResult = ResultCodes.GetCardEntryResultF30(responseData.RootNode.GetVariableNodeValueRef<string>("ResponseCode", required: true, acceptEmptyValue : true));
+                cardReadResult = ResultCodes.GetCardEntryResultF30(responseData.RootNode.GetVariableNodeValueRef<string>("ResponseCode", isRequired: true, isNotNull: false));
 
                 // parse tlv tags.
                 var respTags = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("Tags");
@@ -319,7 +319,7 @@ namespace PrilaRo.DeviceApi
 
                 // get the response code.
                 #region Check the command result
-                respCode = responseData.RootNode.GetVariableNodeValueRef<string>("ResponseCode", required: true);
+                respCode = responseData.RootNode.GetVariableNodeValueRef<string>("ResponseCode", isRequired: true);
                 // Both 00 and 21 count as approval. Code 21 means the final results are given and
                 // the reply may carry extra fields. Any other code is rejected, and its text comes
                 // from the C31 message table.
@@ -339,13 +339,13 @@ namespace PrilaRo.DeviceApi
                 {
                     Result = ResultType.Completed,
                     ResponseCode = respCode,
-                    TVR = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("TVR", required: true, acceptEmptyValue: true),
-                    TSI = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("TSI", required: true, acceptEmptyValue: true),
-                    CID = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("CID", required: true, acceptEmptyValue: true),
-                    ARC = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("ARC", required: true),
-                    AC = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("AC", required: true, acceptEmptyValue: true),
-                    ATC = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("ATC", required: true, acceptEmptyValue: true),
-                    IAD = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("IAD", required: true, acceptEmptyValue: true),
+                    TVR = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("TVR", isRequired: true, isNotNull: false),
+                    TSI = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("TSI", isRequired: true, isNotNull: false),
+                    CID = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("CID", isRequired: true, isNotNull: false),
+                    ARC = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("ARC", isRequired: true),
+                    AC = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("AC", isRequired: true, isNotNull: false),
+                    ATC = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("ATC", isRequired: true, isNotNull: false),
+                    IAD = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("IAD", isRequired: true, isNotNull: false),
                     Scripts = responseData.RootNode.GetTlvParamsList("Script"),
                 });
 
@@ -394,7 +394,7 @@ namespace PrilaRo.DeviceApi
                 #endregion Validate the command and parse the response xml
 
                 #region Check the command result
-                respCode = responseData.RootNode.GetVariableNodeValueRef<string>("ResponseCode", required: true);
+                respCode = responseData.RootNode.GetVariableNodeValueRef<string>("ResponseCode", isRequired: true);
                 // For S95, only 00 is success. The error text reuses the C31 message table.
                 if (respCode != "00")
                 {
@@ -407,15 +407,15 @@ namespace PrilaRo.DeviceApi
                 {
                     Result = ResultType.Completed,
                     ResponseCode = respCode,
-                    TerminalName = responseData.RootNode.GetVariableNodeValueRef<string>("TerminalName", required : true),
-                    AppVersion = responseData.RootNode.GetVariableNodeValueRef<string>("AppVersion", required: true),
-                    CoreLibVersion = responseData.RootNode.GetVariableNodeValueRef<string>("CoreLibVersion", required: true),
-                    EmvKernelVersion = responseData.RootNode.GetVariableNodeValueRef<string>("EmvKernelVersion", required: true),
-                    PinPadSerialNumber = responseData.RootNode.GetVariableNodeValueRef<string>("PinPadSerialNumber", required: true),
-                    RomOsVersion = responseData.RootNode.GetVariableNodeValueRef<string>("RomOsVersion", required: true),
-                    CtlsFirmwareVersion = responseData.RootNode.GetVariableNodeValueRef<string>("CtlsFirmwareVersion", required: true),
-                    PinPadSerialNumberReadable = responseData.RootNode.GetVariableNodeValueRef<string>("PinPadSerialNumberReadable", required: false),
-                    PinPadPartNumber = responseData.RootNode.GetVariableNodeValueRef<string>("PinPadPartNumber", required: true),
+                    TerminalName = responseData.RootNode.GetVariableNodeValueRef<string>("TerminalName", isRequired: true),
+                    AppVersion = responseData.RootNode.GetVariableNodeValueRef<string>("AppVersion", isRequired: true),
+                    CoreLibVersion = responseData.RootNode.GetVariableNodeValueRef<string>("CoreLibVersion", isRequired: true),
+                    EmvKernelVersion = responseData.RootNode.GetVariableNodeValueRef<string>("EmvKernelVersion", isRequired: true),
+                    PinPadSerialNumber = responseData.RootNode.GetVariableNodeValueRef<string>("PinPadSerialNumber", isRequired: true),
+                    RomOsVersion = responseData.RootNode.GetVariableNodeValueRef<string>("RomOsVersion", isRequired: true),
+                    CtlsFirmwareVersion = responseData.RootNode.GetVariableNodeValueRef<string>("CtlsFirmwareVersion", isRequired: true),
+                    PinPadSerialNumberReadable = responseData.RootNode.GetVariableNodeValueRef<string>("PinPadSerialNumberReadable", isRequired: false),
+                    PinPadPartNumber = responseData.RootNode.GetVariableNodeValueRef<string>("PinPadPartNumber", isRequired: true),
                 });
 
                 // command completed
@@ -493,7 +493,7 @@ namespace PrilaRo.DeviceApi
                 {
                     // get the response code.
                     #region Check the command result
-                    var respCodeString = responseData.RootNode.GetVariableNodeValueRef<string>("RetVal", required: true);
+                    var respCodeString = responseData.RootNode.GetVariableNodeValueRef<string>("RetVal", isRequired: true);
                     int respCode;
                     // RetVal must parse as an int. Text that does not parse is reported as
                     // InvalidResponse and is not treated as a pending data reply.
@@ -513,7 +513,7 @@ namespace PrilaRo.DeviceApi
 
                     if (respCodeString == "0")
                     {
-                        throw new ResultException(CommandStatusType.Rejected, responseData.RootNode.GetVariableNodeValueRef<string>("RetValString", required: true) ?? "");
+                        throw new ResultException(CommandStatusType.Rejected, responseData.RootNode.GetVariableNodeValueRef<string>("RetValString", isRequired: true) ?? "");
                     }
 
                     // An empty byte array is added so the waiting command still receives a
@@ -570,7 +570,7 @@ namespace PrilaRo.DeviceApi
                 // RetVal "0" marks an error here. Any other value, even an empty one, counts as
                 // success. RetValString is optional and becomes an empty message when it is
                 // absent.
-                if (responseData.RootNode.GetVariableNodeValueRef<string>("RetVal", required: true, acceptEmptyValue: true) == "0")
+                if (responseData.RootNode.GetVariableNodeValueRef<string>("RetVal", isRequired: true, isNotNull: false) == "0")
                 {
                     // error
                     throw new ResultException(CommandStatusType.Rejected, responseData.RootNode.GetVariableNodeValueRef<string>("RetValString") ?? "");
@@ -625,10 +625,10 @@ namespace PrilaRo.DeviceApi
                 #region Check the command result
                 // RetVal "0" is the only failure value. An empty RetVal is accepted and treated as
                 // success.
-                if (responseData.RootNode.GetVariableNodeValueRef<string>("RetVal", required: true, acceptEmptyValue: true) == "0")
+                if (responseData.RootNode.GetVariableNodeValueRef<string>("RetVal", isRequired: true, isNotNull: false) == "0")
                 {
                     // error
-                    throw new ResultException(CommandStatusType.Rejected, responseData.RootNode.GetVariableNodeValueRef<string>("RetValString", required: false) ?? "");
+                    throw new ResultException(CommandStatusType.Rejected, responseData.RootNode.GetVariableNodeValueRef<string>("RetValString", isRequired: false) ?? "");
                 }
                 #endregion Check the command result
 

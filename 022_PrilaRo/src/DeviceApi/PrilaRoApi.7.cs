@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using PrilaRo.DeviceFramework;
-using PrilaRo.DeviceFramework.BinaryParser;
-using PrilaRo.DeviceFramework.Communications;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.CommandProcessing;
+using DeviceFramework;
+using DeviceFramework.BinaryParser;
+using DeviceFramework.Communications;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.CommandProcessing;
 
 namespace PrilaRo.DeviceApi
 {
@@ -205,7 +205,7 @@ namespace PrilaRo.DeviceApi
                 // FirstResponse is mandatory, so a reply without it throws here instead of
                 // producing an empty result list. The repeated Response values follow it in the
                 // order received.
-                parts.Add(rootNode.GetVariableNodeValueRef<string>("FirstResponse", isMandatory: true));
+                parts.Add(rootNode.GetVariableNodeValueRef<string>("FirstResponse", isRequired: true));
                 parts.AddRange(rootNode.GetValueList<string>("Response").ToArray());
                 this.Results = parts.Select(resp =>
                 {
@@ -661,8 +661,8 @@ namespace PrilaRo.DeviceApi
                     // This branch runs only on the first non-connected status. Repeated disconnect
                     // notifications keep the first message and do not signal the waiter again.
                     this.IsConnectionError = true;
-                    this.ErrorMessage = !string.IsNullOrEmpty(ea.ErrorMessage) ? 
-                        ea.ErrorMessage : "Disconnected.";
+                    this.ErrorMessage = !string.IsNullOrEmpty(ea.Message) ? 
+                        ea.Message : "Disconnected.";
                     // The event is set only when something is waiting. A Set with no waiter would
                     // otherwise release the next command's wait early, although ProcessCommand
                     // also resets it before each use.
@@ -750,7 +750,7 @@ namespace PrilaRo.DeviceApi
         /// </summary>
         public void CancelEnd()
         {
-            this.CmdQueue.CancelEnd();
+            this.CmdQueue.CancelEnd(Locale.Default());
         }
 
         #region Events
@@ -814,7 +814,7 @@ namespace PrilaRo.DeviceApi
             try
             {
                 var template = this.GetMessageTemplateFromResponse(sender, out command);
-                command.AddResponse(template.RootNode.GetVariableNodeValueRef<string>("ResponseCode", isMandatory: true), true);
+                command.AddResponse(template.RootNode.GetVariableNodeValueRef<string>("ResponseCode", isRequired: true), true);
                 command.SetFinalized(CommandStatusType.Completed);
             }
             catch (Exception e)
@@ -870,8 +870,8 @@ namespace PrilaRo.DeviceApi
         {
             try
             {
-                var controlType = rootNode.GetVariableNodeValueRef<string>("ControlType", isMandatory: true);
-                var controlId = rootNode.GetVariableNodeValueRef<string>("ControlId", isMandatory: true);
+                var controlType = rootNode.GetVariableNodeValueRef<string>("ControlType", isRequired: true);
+                var controlId = rootNode.GetVariableNodeValueRef<string>("ControlId", isRequired: true);
                 string controlData;
                 string formName;
 
@@ -884,13 +884,13 @@ namespace PrilaRo.DeviceApi
                 */
                 if (controlType != "0")
                 {
-                    controlData = rootNode.GetVariableNodeValueRef<string>("ControlData", isMandatory: true);
-                    formName = rootNode.GetVariableNodeValueRef<string>("FormName", isMandatory: false);
+                    controlData = rootNode.GetVariableNodeValueRef<string>("ControlData", isRequired: true);
+                    formName = rootNode.GetVariableNodeValueRef<string>("FormName", isRequired: false);
                 }
                 else
                 {
-                    controlData = rootNode.GetVariableNodeValueRef<string>("FormName", isMandatory: false);
-                    formName = rootNode.GetVariableNodeValueRef<string>("LastParam", isMandatory: false);
+                    controlData = rootNode.GetVariableNodeValueRef<string>("FormName", isRequired: false);
+                    formName = rootNode.GetVariableNodeValueRef<string>("LastParam", isRequired: false);
                 }
 
                 return new FormEventData
@@ -929,7 +929,7 @@ namespace PrilaRo.DeviceApi
                         $"The id of the response '{template.Id}' does not match the the expected '{command.Name}'. Not a standard response.");
                 }
 
-                var responseCode = template.RootNode.GetVariableNodeValueRef<string>("ResponseCode", isMandatory: true);
+                var responseCode = template.RootNode.GetVariableNodeValueRef<string>("ResponseCode", isRequired: true);
                 // Only "00" goes on to read the amounts. Codes "02" and "03" map to Cancelled, and
                 // every other code maps to Rejected with its own message.
                 switch (responseCode)
@@ -961,7 +961,7 @@ namespace PrilaRo.DeviceApi
                 }
                 // Only the flag value "1" counts as surcharge accepted. Any other present value
                 // counts as not accepted. SurchargeAmount is never set here, so it stays 0.
-                var surchargeFlag = template.RootNode.GetVariableNodeValueRef<string>("SurchargeFlag", isMandatory: true);
+                var surchargeFlag = template.RootNode.GetVariableNodeValueRef<string>("SurchargeFlag", isRequired: true);
 
                 var result = new TotalCashbackTipSurchargeResult
                 {
@@ -1032,7 +1032,7 @@ namespace PrilaRo.DeviceApi
                         isReconnectAttempted = true;
                         if (!reconnected)
                         {
-                            command.SetFinalized(CommandStatusType.LostConnection, "Connection error. " + this.ErrorMessage);
+                            command.SetFinalized(CommandStatusType.ConnectionLost, "Connection error. " + this.ErrorMessage);
                             return command;
                         }
                     }
@@ -1040,7 +1040,7 @@ namespace PrilaRo.DeviceApi
                     // command is finalized without ever being queued, so there is no wait.
                     if (!this.Comm.IsConnected)
                     {
-                        command.SetFinalized(CommandStatusType.LostConnection, "Device is not connected, command cancelled.");
+                        command.SetFinalized(CommandStatusType.ConnectionLost, "Device is not connected, command cancelled.");
                         return command;
                     }
 
@@ -1083,7 +1083,7 @@ namespace PrilaRo.DeviceApi
                     // A retry happens only for a lost connection, no response, a connection error
                     // flag, or a timeout flag. Any other result, including a rejection from the
                     // device, ends the loop with that result.
-                    if (command.Result.Code == CommandStatusType.LostConnection ||
+                    if (command.Result.Code == CommandStatusType.ConnectionLost ||
                         command.Result.Code == CommandStatusType.NoResponse || this.IsConnectionError || this.IsTimeout)
                     {
                         isReconnectAttempted = true;
@@ -1108,7 +1108,7 @@ namespace PrilaRo.DeviceApi
                 // LostConnection or NoResponse.
                 if (this.IsConnectionError)
                 {
-                    command.SetFinalized(CommandStatusType.LostConnection, "Connection error, command cancelled. " + this.ErrorMessage);
+                    command.SetFinalized(CommandStatusType.ConnectionLost, "Connection error, command cancelled. " + this.ErrorMessage);
                 }
                 else if (this.IsTimeout)
                 {
@@ -1134,11 +1134,11 @@ namespace PrilaRo.DeviceApi
             {
                 // The protocol's current command is reset before the link drops, so the
                 // reconnected session does not continue a half-sent exchange.
-                this.CommandProtocol.ResetCurrentCommand();
+                this.CommandProtocol.Reset();
                 this.Comm.Disconnect();
                 // A completed Connect is not enough on its own. An error event raised during the
                 // attempt leaves IsConnectionError set and makes this return false.
-                return this.Comm.Connect().Status == CommandStatusType.Completed && !this.IsConnectionError;
+                return this.Comm.Connect().Status == ConnectionStatusType.Connected && !this.IsConnectionError;
             }
             finally
             {

@@ -1,5 +1,5 @@
 using System;
-using PrilaRo.DeviceFramework.CommonTypes;
+using DeviceFramework.CommonTypes;
 
 namespace PrilaRo.DeviceApi
 {
@@ -119,7 +119,8 @@ namespace PrilaRo.DeviceApi
             NoScreenChange = 0,
             DisplayWelcomeVx = 1,
             ClearScreen = 2,
-            DisplayAdsScreenDesktop = 3
+            DisplayAdsScreenDesktop = 3,
+            CustomScreen = 4
         }
         #endregion
 

@@ -5,8 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Globalization;
 using System.Security;
-using PrilaRo.DeviceFramework.CommonTypes;
-using PrilaRo.DeviceFramework.Data;
+using DeviceFramework.CommonTypes;
+using DeviceFramework.Data;
 
 namespace PrilaRo.DeviceApi
 {
@@ -15,11 +15,6 @@ namespace PrilaRo.DeviceApi
     /// </summary>
     public partial class PrilaRoApi : IDisposable
     {
-        /// <summary>
-        /// Get PrilaRo API service configurations.
-        /// </summary>
-        private IIxdaraApiConfig Config { get; set; }
-
         #region Work-Flow Helpers
 
         /// <summary>

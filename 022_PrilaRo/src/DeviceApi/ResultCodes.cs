@@ -1,4 +1,4 @@
-using PrilaRo.DeviceFramework.CommonTypes;
+using DeviceFramework.CommonTypes;
 
 namespace PrilaRo.DeviceApi
 {
