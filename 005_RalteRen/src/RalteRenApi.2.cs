@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using DeviceFramework;
 using DeviceFramework.BinaryParser;
 using DeviceFramework.CommonTypes;
-using DeviceFramework.Logging;
 using NorlaZa;
 
 namespace RalteRen
@@ -26,7 +25,7 @@ namespace RalteRen
         /// <summary>
         /// Constructor that nitializes the processing objects
         /// </summary>
-        public RalteRenApi(Configuration config, List<MessageTemplate> messageTemplates, IDeviceProtocolParser deviceProtocolParser, ICommandProtocol commandProtocol, ICommandQueue commandQueue, ILogger log) : base(config, messageTemplates, deviceProtocolParser, commandProtocol, commandQueue, log)
+        public RalteRenApi(Configuration config, List<MessageTemplate> messageTemplates, IDeviceProtocolParser deviceProtocolParser, ICommandProtocol commandProtocol, ICommandQueue commandQueue, Logger log) : base(config, messageTemplates, deviceProtocolParser, commandProtocol, commandQueue, log)
         {
             RalteRenConfig = new RalteRenConfig();
             UnsolicitedMessage += OnUnsolicitedMessage;
@@ -42,7 +41,7 @@ namespace RalteRen
         /// <summary>
         /// Constructor that nitializes the processing objects
         /// </summary>
-        public RalteRenApi(IDeviceComm comm, List<MessageTemplate> messageTemplates, IDeviceProtocolParser deviceProtocolParser, ICommandProtocol commandProtocol, ICommandQueue commandQueue, ILogger log) : base(comm, messageTemplates, deviceProtocolParser, commandProtocol, commandQueue, log)
+        public RalteRenApi(IDeviceComm comm, List<MessageTemplate> messageTemplates, IDeviceProtocolParser deviceProtocolParser, ICommandProtocol commandProtocol, ICommandQueue commandQueue, Logger log) : base(comm, messageTemplates, deviceProtocolParser, commandProtocol, commandQueue, log)
         {
             RalteRenConfig = new RalteRenConfig();
             UnsolicitedMessage += OnUnsolicitedMessage;
@@ -62,7 +61,7 @@ namespace RalteRen
             var execTime = new ExecutionTime();
             try
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.InitDeviceSequence: Starting.");
+                Log.WriteTrace($"RalteRenApi.InitDeviceSequence: Starting.");
 
                 // Clearing the screen and going offline first leaves the terminal idle before any
                 // other command is sent during startup.
@@ -147,7 +146,7 @@ namespace RalteRen
                 // Warn if we determined an unknown encryption type
                 var encryption = RalteRenConfig.EncryptionType;
                 if (encryption == EncryptionType.EncryptionUnknown)
-                    Log.Write($"RalteRenApi.InitDeviceSequence: Warning: The device is encrypted with an unknown encryption type '{encryption}'. See the configuration parameter 0091_0001.", LogLevel.Warning);
+                    Log.Write($"RalteRenApi.InitDeviceSequence: Warning: The device is encrypted with an unknown encryption type '{encryption}'. See the configuration parameter 0091_0001.", Logger.RecordType.Warning);
 
                 // Confirm keys exist if the device expects keys to be there
                 var ksnListResponse = GetVariable("810");
@@ -167,7 +166,7 @@ namespace RalteRen
 
                 // Warn if we determined an unknown encryption type
                 if (encryption == EncryptionType.EncryptionUnknown)
-                    Log.Write($"RalteRenApi.InitDeviceSequence: Warning: The device is encrypted with an unknown encryption type '{encryption}'. See the configuration parameter 0091_0001.", LogLevel.Warning);
+                    Log.Write($"RalteRenApi.InitDeviceSequence: Warning: The device is encrypted with an unknown encryption type '{encryption}'. See the configuration parameter 0091_0001.", Logger.RecordType.Warning);
 
                 // Display the welcome form
                 var formInfo = Locale.Default();
@@ -250,14 +249,14 @@ namespace RalteRen
             {
                 // The transaction context is reset on every exit, whether initialization
                 // succeeded, returned an error or threw.
-                TraceLog.WriteTrace(Log, "RalteRenApi.InitDeviceSequence: TransactionContext.Reset.");
+                Log.WriteTrace("RalteRenApi.InitDeviceSequence: TransactionContext.Reset.");
                 lock (TransactionContextLock)
                 {
                     TransactionContext.Reset();
                 }
 
-                TraceLog.WriteTrace(Log, "RalteRenApi.InitDeviceSequence: " + execTime.Elapsed(), LogLevel.Performance);
-                TraceLog.WriteTrace(Log, "RalteRenApi.InitDeviceSequence: Finished.");
+                Log.WriteTrace("RalteRenApi.InitDeviceSequence: " + execTime.Elapsed(), Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.InitDeviceSequence: Finished.");
             }
         }
 
@@ -432,10 +431,10 @@ namespace RalteRen
             {
                 var setTimeResult = SetVariable("201", now.ToString("HHmmss")); // HHmmss
                 if (setTimeResult.IsNotCompleted)
-                    Log.Write($"RalteRen.InitDeviceSequence: Warning: Failed to set the device time. {setTimeResult.Message}", LogLevel.Warning);
+                    Log.Write($"RalteRen.InitDeviceSequence: Warning: Failed to set the device time. {setTimeResult.Message}", Logger.RecordType.Warning);
             }
             else
-                Log.Write($"RalteRen.InitDeviceSequence: Warning: Failed to set the device date. {setDateResult.Message}", LogLevel.Warning);
+                Log.Write($"RalteRen.InitDeviceSequence: Warning: Failed to set the device date. {setDateResult.Message}", Logger.RecordType.Warning);
         }
 
         /// <summary>

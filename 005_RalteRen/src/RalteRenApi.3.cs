@@ -307,7 +307,7 @@ namespace RalteRen
             ResultType result;
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: Starting.");
+                Log.WriteTrace("RalteRenApi.TransactionCompletion: Starting.");
 
                 var locale = txnData.SelectedLocale;
                 Parameter[] oldTags = null;
@@ -340,7 +340,7 @@ namespace RalteRen
 
                     AddModifiedArcIngenicoTag(cardData, transactionResult, tagsFromHost);
 
-                    TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: SendAuthResponseToTerminal.");
+                    Log.WriteTrace("RalteRenApi.TransactionCompletion: SendAuthResponseToTerminal.");
                     lock (TransactionContextLock)
                     {
                         // Non-blocking check: if the auth confirmation was already signalled by an
@@ -373,15 +373,15 @@ namespace RalteRen
 
                     if (rtAuth.IsNotCompleted)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: SendAuthResponseToTerminal failed; " + rtAuth);
+                        Log.WriteTrace("RalteRenApi.TransactionCompletion: SendAuthResponseToTerminal failed; " + rtAuth);
                         return new TransactionCompletionResponse { Result = rtAuth };
                     }
 
-                    TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: TransactionContext.AuthConfirmEvent.Wait.");
+                    Log.WriteTrace("RalteRenApi.TransactionCompletion: TransactionContext.AuthConfirmEvent.Wait.");
                     // Blocks until the terminal confirms the authorization response; connection
                     // loss and cancellation are checked only after this wait returns.
                     WaitForEvent(TransactionContext.AuthConfirmEvent, "TransactionContext.AuthConfirmEvent");
-                    TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: TransactionContext.AuthConfirmEvent.Wait finished.");
+                    Log.WriteTrace("RalteRenApi.TransactionCompletion: TransactionContext.AuthConfirmEvent.Wait finished.");
 
                     if (!Comm.IsConnected || IsConnectionError)
                     {
@@ -479,7 +479,7 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: Finished.");
+                Log.WriteTrace("RalteRenApi.TransactionCompletion: Finished.");
             }
         }
 
@@ -571,7 +571,7 @@ namespace RalteRen
                 return parameter.Value.Value as byte[];
 
             if (errorMessage != null)
-                Log.Write($"GetTagValue: Warning: {errorMessage}.", LogLevel.Information);
+                Log.Write($"GetTagValue: Warning: {errorMessage}.", Logger.RecordType.Information);
 
             return null;
         }
@@ -616,7 +616,7 @@ namespace RalteRen
         {
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.ProcessTransactionResult: Starting.");
+                Log.WriteTrace("RalteRenApi.ProcessTransactionResult: Starting.");
 
                 var locale = txnData.SelectedLocale;
                 // Captured before the finish sequence and beep so the later delay counts from the
@@ -670,7 +670,7 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.ProcessTransactionResult: Finished.");
+                Log.WriteTrace("RalteRenApi.ProcessTransactionResult: Finished.");
             }
         }
 

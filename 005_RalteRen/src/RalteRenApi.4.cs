@@ -9,7 +9,6 @@ using FenviLin;
 using DeviceFramework;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 
 namespace RalteRen
 {
@@ -74,14 +73,14 @@ namespace RalteRen
 
 				if(response.Result.IsNotCompleted)
 				{
-					Log.Write("FinishSequence: Error. Failed to finish the transaction. " + response.Result, LogLevel.Error);
+					Log.Write("FinishSequence: Error. Failed to finish the transaction. " + response.Result, Logger.RecordType.Error);
 					return response.Result;
 				}
 				else
 					Log.Write(
 						string.Format("FinishSequence: Transaction finished. CID: '{0}', TSI: '{1}', TVR: '{2}', ARC: '{3}', Scripts: {4}.",
 						response.CID.ToHex(), response.TSI.ToHex() ?? "[null]", response.TVR.ToHex(), response.ARC.ToAsciiString(),
-						response.ScriptResults != null), LogLevel.Info);
+						response.ScriptResults != null), Logger.RecordType.Information);
 			}
 
 			// The line items are cleared first; if that fails, the stop reset is not attempted and
@@ -90,7 +89,7 @@ namespace RalteRen
 
 			if(resetResult.IsNotCompleted)
 			{
-				Log.Write("Error. Failed to clear the screen after the transaction cancellation.", LogLevel.Error);
+				Log.Write("Error. Failed to clear the screen after the transaction cancellation.", Logger.RecordType.Error);
 				return resetResult;
 			}
 
@@ -99,7 +98,7 @@ namespace RalteRen
 			resetResult = SoftReset(SoftResetType.StopActionDoNotDisplayOffline);
 
 			if(resetResult.IsNotCompleted)
-				Log.Write("Error. Failed to reset after the transaction cancellation.", LogLevel.Error);
+				Log.Write("Error. Failed to reset after the transaction cancellation.", Logger.RecordType.Error);
 
 			return resetResult;
 		}
@@ -132,13 +131,13 @@ namespace RalteRen
 		{
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.RemoveCard: Starting.", LogLevel.All);
+				Log.WriteTrace("RalteRenApi.RemoveCard: Starting.", Logger.RecordType.Trace);
 				var result = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
 				return result;
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.RemoveCard: Finished.", LogLevel.All);
+				Log.WriteTrace("RalteRenApi.RemoveCard: Finished.", Logger.RecordType.Trace);
 			}
 		}
 
@@ -169,7 +168,7 @@ namespace RalteRen
 			// the error can arrive before the exit type is checked.
 			if(result.IsNotCompleted && !result.IsCancelled)
 			{
-				Log.Write($"RalteRenApi.GetTags: Wait possible card removal event after error: {1000:N0} ms.", LogLevel.Warning);
+				Log.Write($"RalteRenApi.GetTags: Wait possible card removal event after error: {1000:N0} ms.", Logger.RecordType.Warning);
 				TransactionContext.CardRemovedEvent.WaitOne(1000);
 			}
 
@@ -229,7 +228,7 @@ namespace RalteRen
 
 		private EncryptedPinData GetContactEmvPinData(Locale locale, List<Parameter> hostTags)
 		{
-			TraceLog.WriteTrace(Log, "RalteRenApi.AcceptAndEncryptPin: TransactionContext.AuthRequestOrError.Reset.", LogLevel.All);
+			Log.WriteTrace("RalteRenApi.AcceptAndEncryptPin: TransactionContext.AuthRequestOrError.Reset.", Logger.RecordType.Trace);
 			// The event must be reset before the auth response is sent, otherwise a signal left
 			// from an earlier step would let the wait below return at once.
 			TransactionContext.AuthRequestOrError.Reset();
@@ -396,7 +395,7 @@ namespace RalteRen
 			// next PIN request.
 			if(pinPrompt == locale.EnterPinLast || pinPrompt == locale.EnterPinLastCanBypass)
 			{
-				Log.Write($@"DisplayForm: {locale.FormSeveralLines}; {pinPrompt.Replace("\n", "\\n")}", LogLevel.Info);
+				Log.Write($@"DisplayForm: {locale.FormSeveralLines}; {pinPrompt.Replace("\n", "\\n")}", Logger.RecordType.Information);
 
 				var displayFormResponse =
 					DisplayForm(locale.FormSeveralLines, false, false, locale, new FormElement(FormElementType.Text, "PROMPTLINE1", pinPrompt));
@@ -407,7 +406,7 @@ namespace RalteRen
 				}
 				else
 				{
-					Log.Write($"Error. Failed to display the authorization wait form {locale.FormSeveralLines}.", LogLevel.Error);
+					Log.Write($"Error. Failed to display the authorization wait form {locale.FormSeveralLines}.", Logger.RecordType.Error);
 				}
 			}
 
@@ -416,7 +415,7 @@ namespace RalteRen
 			if(pinStatusResult.Result.IsNotCompleted)
 				return pinStatusResult;
 
-			Log.Write($@"DisplayForm: {locale.FormSeveralLines}; 309", LogLevel.Info);
+			Log.Write($@"DisplayForm: {locale.FormSeveralLines}; 309", Logger.RecordType.Information);
 			var displayResponse = DisplayForm(locale.FormSeveralLines, false, false, locale, new FormElement(FormElementType.Text, "PROMPTLINE1", "309"));
 
 			// The PIN is returned only if the follow-up form shows; a display failure discards the
@@ -424,13 +423,13 @@ namespace RalteRen
 			if(displayResponse.Result.IsCompleted)
 				return pinStatusResult;
 
-			Log.Write($"Error. Failed to display the authorization wait form {locale.FormSeveralLines}.", LogLevel.Error);
+			Log.Write($"Error. Failed to display the authorization wait form {locale.FormSeveralLines}.", Logger.RecordType.Error);
 			return new EncryptedPinData { Result = displayResponse.Result };
 		}
 
 		public override ResultType OnUpdatedTotal(TransactionStep step, TransactionData txnData, CardData cardData = null)
 		{
-			Log.Write(string.Format("OnUpdatedTotal: Step: {0}", step), LogLevel.Info);
+			Log.Write(string.Format("OnUpdatedTotal: Step: {0}", step), Logger.RecordType.Information);
 			// Without card data, the screen is left unchanged when amounts are deferred or when
 			// neither tip nor cashback is collected before card entry.
 			return cardData == null && (txnData.IsDeferredAmounts ||
@@ -441,16 +440,16 @@ namespace RalteRen
 
 		private ResultType UpdateListOfCharges(TransactionData txnData)
 		{
-			Log.Write($"UpdateListOfCharges: Starting.", LogLevel.Info);
+			Log.Write($"UpdateListOfCharges: Starting.", Logger.RecordType.Information);
 
-			TraceLog.WriteTrace(Log, "RalteRenApi.UpdateListOfCharges: SoftReset. ClearLineItem.", LogLevel.All);
+			Log.WriteTrace("RalteRenApi.UpdateListOfCharges: SoftReset. ClearLineItem.", Logger.RecordType.Trace);
 			// The existing lines are cleared first so the new list does not append to the old one.
 			var result = SoftReset(SoftResetType.ClearLineItem);
 
 			if(result.IsNotCompleted)
 				return result;
 
-			TraceLog.WriteTrace(Log, "RalteRenApi.UpdateListOfCharges: SetListOrChargesOnCardReadScreen.", LogLevel.All);
+			Log.WriteTrace("RalteRenApi.UpdateListOfCharges: SetListOrChargesOnCardReadScreen.", Logger.RecordType.Trace);
 			return SetListOrChargesOnCardReadScreen(txnData);
 		}
 

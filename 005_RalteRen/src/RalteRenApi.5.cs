@@ -1,6 +1,5 @@
 using DeviceFramework;
 using FenviLin;
-using SlimDLLCTypes;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,12 +7,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 using DeviceFramework.CommonTypes;
 using DevResult = DeviceFramework.CommonTypes.ResultType;
 using static DeviceFramework.Data.Extensions;
-using static DeviceFramework.Logging.TraceLog;
-using static DeviceFramework.Logging.StackLog;
 using static DeviceFramework.CommonTypes.TransactionSubType;
 using static DeviceFramework.CommonTypes.TransactionType;
 using static DeviceFramework.CommonTypes.CommandStatusType;
@@ -35,7 +31,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.DisplayLines: Starting.");
+                Log.WriteTrace("RalteRenApi.DisplayLines: Starting.");
 
                 int indent = RalteRenConfig.DeviceScreen.HorizontalIndent;
                 int depth = RalteRenConfig.DeviceScreen.Height;
@@ -47,7 +43,7 @@ namespace RalteRen
                 LineItem[] arrLines = lines.ToArray();
                 if (arrLines.Length > depth)
                 {
-                    Log.Write("RalteRenApi.DisplayLines: Warning. The count of the items to display is greater than the screen height, the excess items will be ignored.", LogLevel.Warning);
+                    Log.Write("RalteRenApi.DisplayLines: Warning. The count of the items to display is greater than the screen height, the excess items will be ignored.", Logger.RecordType.Warning);
                     // Anything past the screen height is dropped, so firstLine stays at 111 and
                     // every row is filled.
                     arrLines = arrLines.SubArray(0, depth).ToArray();
@@ -143,9 +139,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log,
-                    "RalteRenApi.DisplayLines: " + executionTime.Elapsed(), LogLevel.Verbose);
-                TraceLog.WriteTrace(Log, "RalteRenApi.DisplayLines: Finished.");
+                Log.WriteTrace("RalteRenApi.DisplayLines: " + executionTime.Elapsed(), Logger.RecordType.Trace);
+                Log.WriteTrace("RalteRenApi.DisplayLines: Finished.");
             }
         }
 
@@ -169,11 +164,11 @@ namespace RalteRen
             // display error is returned.
             if ((r = ShowStatus(formName, message, locale)).IsNotCompleted)
             {
-                Log.Write($"ShowStatusAndDelay: Error. DisplayForm: {r}", LogLevel.Error);
+                Log.Write($"ShowStatusAndDelay: Error. DisplayForm: {r}", Logger.RecordType.Error);
                 return r;
             }
 
-            TraceLog.WriteTrace(Log, "RalteRenApi.ShowStatusAndDelay: DelayAfterShowingTxnStatus.");
+            Log.WriteTrace("RalteRenApi.ShowStatusAndDelay: DelayAfterShowingTxnStatus.");
 
             // A delay of -1 means use the configured DelayAfterShowingTxnStatus. Any other value
             // is used as milliseconds.
@@ -207,7 +202,7 @@ namespace RalteRen
             var r = DisplayForm(formName, false, true, locale, new FormElement(FormElementType.Text, "PROMPTLINE1", message));
             if (r.Result.IsCompleted)
                 return DevResult.Completed;
-            Log.Write($"ShowStatus: Error. DisplayForm: {r.Result}", LogLevel.Error);
+            Log.Write($"ShowStatus: Error. DisplayForm: {r.Result}", Logger.RecordType.Error);
             return r.Result;
         }
 
@@ -246,7 +241,7 @@ namespace RalteRen
         {
             try
             {
-                Log.Write($"{caller ?? "Delay"}: Delay: {delay:N0} ms.", LogLevel.Verbose);
+                Log.Write($"{caller ?? "Delay"}: Delay: {delay:N0} ms.", Logger.RecordType.Trace);
 
                 // This blocks the calling thread for the whole delay. Task.Delay treats -1 as an
                 // infinite wait and throws for other negative values.
@@ -257,7 +252,7 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"{caller ?? "Delay"}: Done.");
+                Log.WriteTrace($"{caller ?? "Delay"}: Done.");
             }
         }
 
@@ -275,7 +270,7 @@ namespace RalteRen
             // return value alone.
             ConnectionErrorEventHandler handler = (sender, args) =>
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.WaitForEvent: {eventName}.Wait.");
+                Log.WriteTrace($"RalteRenApi.WaitForEvent: {eventName}.Wait.");
                 eventObj.Set();
             };
             try
@@ -283,7 +278,7 @@ namespace RalteRen
                 // The handler is subscribed only for the length of the wait and is always removed
                 // in finally, so handlers do not pile up across calls.
                 Comm.ConnectionError += handler;
-                TraceLog.WriteTrace(Log, $"RalteRenApi.WaitForEvent: {eventName}.Wait.");
+                Log.WriteTrace($"RalteRenApi.WaitForEvent: {eventName}.Wait.");
                 // A timeout of -1 waits forever.
                 return eventObj.WaitOne(waitTimeout);
             }

@@ -7,9 +7,8 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using DeviceFramework;
 using DeviceFramework.CommonTypes;
-using DeviceFramework.CommonTypes.Msr;
+using static DeviceFramework.CommonTypes.Msr;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 using FenviLin;
 
 namespace RalteRen
@@ -565,7 +564,7 @@ namespace RalteRen
             try
             {
 
-                TraceLog.WriteTrace(Log, "FenviLin.PrepareDeviceForTransaction: GetTxnAndCardStatus.");
+                Log.WriteTrace("FenviLin.PrepareDeviceForTransaction: GetTxnAndCardStatus.");
                 // The card and step status is read before the soft reset, because the reset stops
                 // whatever action the device is running.
                 var resp = GetTxnAndCardStatus();
@@ -573,10 +572,10 @@ namespace RalteRen
                 result = resp.Result;
                 if (result.IsNotCompleted) return resp.Result;
 
-                TraceLog.WriteTrace(Log, "FenviLin.PrepareDeviceForTransaction: SoftReset.");
+                Log.WriteTrace("FenviLin.PrepareDeviceForTransaction: SoftReset.");
                 result = SoftReset(SoftResetType.StopActionDoNotDisplayOffline);
                 if (result.IsNotCompleted) return result;
-                TraceLog.WriteTrace(Log, "FenviLin.PrepareDeviceForTransaction: SoftReset successful.");
+                Log.WriteTrace("FenviLin.PrepareDeviceForTransaction: SoftReset successful.");
 
                 // An earlier transaction is ended only when a card is still inserted and the
                 // device reports a known step.

@@ -5,7 +5,6 @@ using System.Text;
 using DeviceFramework;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 using FenviLin;
 
 namespace RalteRen
@@ -47,8 +46,8 @@ namespace RalteRen
         /// </summary>
         private ResultType TerminatePreviousTransaction()
         {
-            TraceLog.WriteTrace(Log, "FenviLin.TerminatePreviousTransaction: WaitForCardRemoval.",
-                LogLevel.Verbose);
+            Log.WriteTrace("FenviLin.TerminatePreviousTransaction: WaitForCardRemoval.",
+                Logger.RecordType.Trace);
             ResultType rt = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
 
             if (rt.IsNotCompleted)
@@ -288,7 +287,7 @@ namespace RalteRen
             // The status is stored in the transaction context so later steps, such as
             // GetConfirmResponseEmv, can read it.
             TransactionContext.TotalConfirmStatus = confirmStatus;
-            Log.Write($"Total amount confirmation status: {confirmStatus}", LogLevel.Info);
+            Log.Write($"Total amount confirmation status: {confirmStatus}", Logger.RecordType.Information);
 
             switch (confirmStatus)
             {
@@ -397,13 +396,13 @@ namespace RalteRen
             // command must be reported as a removal even when the command itself also failed.
             if (TransactionContext.ReadCardExitType == ReadCardExitType.CardRemoved)
             {
-                Log.Write("ConfirmAmountEmvSequence: Error. Card removed while setting payment type.", LogLevel.Error);
+                Log.Write("ConfirmAmountEmvSequence: Error. Card removed while setting payment type.", Logger.RecordType.Error);
                 return new ConfirmResponse() { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosCardRemoved } };
             }
 
             if (rt.IsNotCompleted)
             {
-                Log.Write($"ConfirmAmountEmvSequence: Error. Failed to set the payment type. {rt}", LogLevel.Error);
+                Log.Write($"ConfirmAmountEmvSequence: Error. Failed to set the payment type. {rt}", Logger.RecordType.Error);
                 return new ConfirmResponse()
                 {
                     Result = new ResultType { Code = rt.Code, Message = $"Failed to set the card type. {rt.Message}" }
@@ -418,7 +417,7 @@ namespace RalteRen
             {
                 Log.Write(
                     "ConfirmAmountEmvSequence: Error. Card removed while setting transaction status variable '25'.",
-                    LogLevel.Error);
+                    Logger.RecordType.Error);
                 return new ConfirmResponse() { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosCardRemoved } };
             }
 
@@ -426,14 +425,14 @@ namespace RalteRen
             {
                 Log.Write(
                     $"ConfirmAmountEmvSequence: Error. Failed to set the transaction status user variable '25'. {rt}",
-                    LogLevel.Error);
+                    Logger.RecordType.Error);
                 return new ConfirmResponse()
                 {
                     Result = new ResultType { Code = rt.Code, Message = $"Failed to set the transaction status. {rt.Message}" }
                 };
             }
 
-            TraceLog.WriteTrace(Log, "RalteRenApi.ConfirmAmountEmvSequence: SetAmount.", LogLevel.Verbose);
+            Log.WriteTrace("RalteRenApi.ConfirmAmountEmvSequence: SetAmount.", Logger.RecordType.Trace);
             // Example: total 50.00 with cashback 10.00 sends 40.00 as the amount and 10.00 as
             // cashback. A null cashback counts as zero.
             rt = SetAmount(
@@ -448,13 +447,13 @@ namespace RalteRen
                 // For refunds the card-removed check is skipped here; a removal during a
                 // non-full-EMV refund is handled below by waiting for removal and turning a
                 // CardRemoved confirm status back into Accepted.
-                Log.Write("ConfirmAmountEmvSequence: Error. Card removed while setting the transaction amount.", LogLevel.Error);
+                Log.Write("ConfirmAmountEmvSequence: Error. Card removed while setting the transaction amount.", Logger.RecordType.Error);
                 return new ConfirmResponse() { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosCardRemoved } };
             }
 
             if (rt.IsNotCompleted)
             {
-                Log.Write($"ConfirmAmountEmvSequence: Error. Failed to set the transaction amount. {rt}", LogLevel.Error);
+                Log.Write($"ConfirmAmountEmvSequence: Error. Failed to set the transaction amount. {rt}", Logger.RecordType.Error);
                 return new ConfirmResponse() { Result = rt };
             }
 
@@ -489,7 +488,7 @@ namespace RalteRen
             {
                 Log.Write(
                     "ConfirmAmountEmvSequence: Error. Connection lost while waiting for authorization response from " +
-                    "the device.", LogLevel.Error);
+                    "the device.", Logger.RecordType.Error);
                 return new ConfirmResponse()
                 {
                     Result = new ResultType { Code = CommandStatusType.ConnectionLost, Message = locale.PosDeviceConnectionLost }
@@ -559,7 +558,7 @@ namespace RalteRen
             }
 
             statusUpdate(locale.PosRemoveCard);
-            Log.Write($"GetConfirmResponse: Error. {posErrText}.", LogLevel.Error);
+            Log.Write($"GetConfirmResponse: Error. {posErrText}.", Logger.RecordType.Error);
             // The card has to come out before the PIN-timeout text is shown; otherwise the removal
             // prompt and the error would compete on screen.
             ResultType rt = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
@@ -599,7 +598,7 @@ namespace RalteRen
                 cardData.PosEntryMode == CardEntryMode.Contactless && !ctlsProcessingMessageOverridden)
                 return ResultType.Completed;
 
-            Log.Write($"DisplayForm: {locale.FormSeveralLines}; 309", LogLevel.Info);
+            Log.Write($"DisplayForm: {locale.FormSeveralLines}; 309", Logger.RecordType.Information);
             // The form is sent at once only for QuickChip and refunds; otherwise it is queued with
             // sendFormNow false.
             bool sendFormNow = cardData.IsQuickChip || txnData.TransactionType == "credit";

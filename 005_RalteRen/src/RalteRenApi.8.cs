@@ -5,11 +5,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using DeviceFramework;
 using DeviceFramework.BinaryParser;
-using DeviceFramework.CardReaderConfiguration;
 using DeviceFramework.CommandProcessing;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 
 namespace RalteRen
 {
@@ -185,15 +183,15 @@ namespace RalteRen
 			{
 				var result = GoOffline();
 				if (result.Result.IsNotCompleted)
-					Log.Write("RalteRenApi.OnDisconnect: Offline command error: " + result.Result.Message, LogLevel.Error);
+					Log.Write("RalteRenApi.OnDisconnect: Offline command error: " + result.Result.Message, Logger.RecordType.Error);
 				// The reason code is checked on its own, because a command can complete and still
 				// report an offline error.
 				if (result.ReasonCode != OfflineReasonCode.NoErrorsPresent)
-					Log.Write("RalteRenApi.OnDisconnect: Offline command returned an error code: " + result.ReasonCode, LogLevel.Error);
+					Log.Write("RalteRenApi.OnDisconnect: Offline command returned an error code: " + result.ReasonCode, Logger.RecordType.Error);
 			}
 			catch (Exception ex)
 			{
-				Log.Write("RalteRenApi.OnDisconnect: Offline command exception: " + ex.Message, LogLevel.Error);
+				Log.Write("RalteRenApi.OnDisconnect: Offline command exception: " + ex.Message, Logger.RecordType.Error);
 			}
 		}
 
@@ -236,7 +234,7 @@ namespace RalteRen
 			var execTime = new ExecutionTime();
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.InitiateTransactionAsync: Starting.");
+				Log.WriteTrace("RalteRenApi.InitiateTransactionAsync: Starting.");
 
 				var command = await ProcessCommand("InitiateTransactionAsync", "M33_00_EMV_TRANSACTION_INITIATION", OnInitiateTransactionResponse, false, 0, new ICommand[0], CancellationToken.None,
 								new Parameter("P33_00_REQ_UPDATE_STEP_LIST", updateStepList),
@@ -248,8 +246,8 @@ namespace RalteRen
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.InitiateTransactionAsync: " + execTime.Elapsed(), LogLevel.Trace);
-				TraceLog.WriteTrace(Log, "RalteRenApi.InitiateTransactionAsync: Finished.");
+				Log.WriteTrace("RalteRenApi.InitiateTransactionAsync: " + execTime.Elapsed(), Logger.RecordType.Trace);
+				Log.WriteTrace("RalteRenApi.InitiateTransactionAsync: Finished.");
 			}
 		}
 
@@ -258,7 +256,7 @@ namespace RalteRen
 			ICommand command = null;
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnInitiateTransactionResponse: Starting.");
+				Log.WriteTrace("RalteRen.OnInitiateTransactionResponse: Starting.");
 
 				command = CommandUtility.UnboxCommand(sender);
 				var response = CommandUtility.GetLastResponseMessageTemplate(command);
@@ -270,7 +268,7 @@ namespace RalteRen
 				var status = GetStatusCode(response, "P33_00_RES_STATUS");
 				if (status != StatusCode.Success)
 				{
-					TraceLog.WriteTrace(Log, "RalteRen.OnInitiateTransactionResponse: Transaction initiation response indicates failure. Code: " + status);
+					Log.WriteTrace("RalteRen.OnInitiateTransactionResponse: Transaction initiation response indicates failure. Code: " + status);
 					command.SetFinalized(CommandStatusType.TransactionError, "Transaction initiation failed");
 					return;
 				}
@@ -285,11 +283,11 @@ namespace RalteRen
 				if (command != null)
 					command.SetFinalized(resultEx.Code, resultEx.Message);
 				else
-					Log.Write("RalteRen.OnInitiateTransactionResponse: Error. " + resultEx, LogLevel.Error);
+					Log.Write("RalteRen.OnInitiateTransactionResponse: Error. " + resultEx, Logger.RecordType.Error);
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnInitiateTransactionResponse: Finished.");
+				Log.WriteTrace("RalteRen.OnInitiateTransactionResponse: Finished.");
 			}
 		}
 
@@ -338,7 +336,7 @@ namespace RalteRen
 			var execTime = new ExecutionTime();
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetPaymentTypeAsync: Starting.");
+				Log.WriteTrace("RalteRenApi.SetPaymentTypeAsync: Starting.");
 
 				var command = await ProcessCommand("SetPaymentTypeAsync", "M04_SET_PAYMENT_TYPE", OnSetPaymentTypeResponse, false, 0, null, CancellationToken.None,
 								new Parameter("P04_REQ_FORCE_PAYMENT_TYPE", new string((char)forcePaymentType, 1)),
@@ -353,8 +351,8 @@ namespace RalteRen
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetPaymentTypeAsync: " + execTime.Elapsed(), LogLevel.Trace);
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetPaymentTypeAsync: Finished.");
+				Log.WriteTrace("RalteRenApi.SetPaymentTypeAsync: " + execTime.Elapsed(), Logger.RecordType.Trace);
+				Log.WriteTrace("RalteRenApi.SetPaymentTypeAsync: Finished.");
 			}
 		}
 
@@ -363,7 +361,7 @@ namespace RalteRen
 			ICommand command = null;
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnSetPaymentTypeResponse: Starting.");
+				Log.WriteTrace("RalteRen.OnSetPaymentTypeResponse: Starting.");
 
 				command = CommandUtility.UnboxCommand(sender);
 				var response = CommandUtility.GetLastResponseMessageTemplate(command);
@@ -383,11 +381,11 @@ namespace RalteRen
 				if (command != null)
 					command.SetFinalized(resultEx.Code, resultEx.Message);
 				else
-					Log.Write("RalteRen.OnSetPaymentTypeResponse: Error. " + resultEx, LogLevel.Error);
+					Log.Write("RalteRen.OnSetPaymentTypeResponse: Error. " + resultEx, Logger.RecordType.Error);
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnSetPaymentTypeResponse: Finished.");
+				Log.WriteTrace("RalteRen.OnSetPaymentTypeResponse: Finished.");
 			}
 		}
 
@@ -421,7 +419,7 @@ namespace RalteRen
 			var execTime = new ExecutionTime();
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetAmountAsync: Starting.");
+				Log.WriteTrace("RalteRenApi.SetAmountAsync: Starting.");
 
 				var parameters = new List<Parameter>
 				{
@@ -438,8 +436,8 @@ namespace RalteRen
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetAmountAsync: " + execTime.Elapsed(), LogLevel.Trace);
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetAmountAsync: Finished.");
+				Log.WriteTrace("RalteRenApi.SetAmountAsync: " + execTime.Elapsed(), Logger.RecordType.Trace);
+				Log.WriteTrace("RalteRenApi.SetAmountAsync: Finished.");
 			}
 		}
 
@@ -471,7 +469,7 @@ namespace RalteRen
 			var execTime = new ExecutionTime();
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetTransactionTypeAsync: Starting.");
+				Log.WriteTrace("RalteRenApi.SetTransactionTypeAsync: Starting.");
 
 				var command = await ProcessCommand("SetTransactionTypeAsync", "M14_SET_TXN_TYPE", null, false, 0, null, CancellationToken.None,
 													new Parameter("P14_REQ_TXN_TYPE", ((int)txnType).ToString("00")));
@@ -480,8 +478,8 @@ namespace RalteRen
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetTransactionTypeAsync: " + execTime.Elapsed(), LogLevel.Trace);
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetTransactionTypeAsync: Finished.");
+				Log.WriteTrace("RalteRenApi.SetTransactionTypeAsync: " + execTime.Elapsed(), Logger.RecordType.Trace);
+				Log.WriteTrace("RalteRenApi.SetTransactionTypeAsync: Finished.");
 			}
 		}
 
@@ -517,7 +515,7 @@ namespace RalteRen
 			var execTime = new ExecutionTime();
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardAsync: Starting.");
+				Log.WriteTrace("RalteRenApi.ReadCardAsync: Starting.");
 
 				var command = await ProcessCommand("ReadCardAsync", "M23_CARD_READ_REQUEST_ON_DEMAND", OnReadCardResponse, false, 0, new ICommand[0], CancellationToken.None,
 						new[] {
@@ -540,8 +538,8 @@ namespace RalteRen
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardAsync: " + execTime.Elapsed(), LogLevel.Trace);
-				TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardAsync: Finished.");
+				Log.WriteTrace("RalteRenApi.ReadCardAsync: " + execTime.Elapsed(), Logger.RecordType.Trace);
+				Log.WriteTrace("RalteRenApi.ReadCardAsync: Finished.");
 			}
 		}
 
@@ -550,7 +548,7 @@ namespace RalteRen
 			ICommand command = null;
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnAcceptCardResponse: Starting.");
+				Log.WriteTrace("RalteRen.OnAcceptCardResponse: Starting.");
 
 				command = CommandUtility.UnboxCommand(sender);
 				var response = CommandUtility.GetLastResponseMessageTemplate(command);
@@ -566,11 +564,11 @@ namespace RalteRen
 				if (command != null)
 					command.SetFinalized(resultEx.Code, resultEx.Message);
 				else
-					Log.Write("RalteRen.OnAcceptCardResponse: Error. " + resultEx, LogLevel.Error);
+					Log.Write("RalteRen.OnAcceptCardResponse: Error. " + resultEx, Logger.RecordType.Error);
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnAcceptCardResponse: Finished.");
+				Log.WriteTrace("RalteRen.OnAcceptCardResponse: Finished.");
 			}
 		}
 

@@ -3,20 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Tasks;
-using RalteRen.BinaryMessages;
 using DeviceFramework;
 using DeviceFramework.CommonTypes;
-using DeviceFramework.CommunicationProtocol;
-using DeviceFramework.CommunicationProtocol.Template;
-using DeviceFramework.DeviceProtocol;
-using DeviceFramework.DeviceSetting;
-using DeviceFramework.Logging;
 using System.Linq;
 using DeviceFramework.CommandProcessing;
 using DeviceFramework.BinaryParser;
 using System.Diagnostics;
-using DeviceFramework.ConfigurationFile;
-using DeviceFramework.Xml;
 using NorlaZa;
 
 namespace RalteRen
@@ -167,7 +159,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.GetTagDataAsync: Starting.");
+                Log.WriteTrace("RalteRenApi.GetTagDataAsync: Starting.");
 
                 var parameters = new List<Parameter>
                 {
@@ -186,8 +178,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.GetTagDataAsync: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.GetTagDataAsync: Finished.");
+                Log.WriteTrace($"RalteRenApi.GetTagDataAsync: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.GetTagDataAsync: Finished.");
             }
         }
 
@@ -241,7 +233,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRen.OnGetTagDataResponse: Starting.");
+                Log.WriteTrace("RalteRen.OnGetTagDataResponse: Starting.");
 
                 command = CommandProcessing.CommandUtility.UnboxCommand(sender);
                 var messageTemplate = CommandProcessing.CommandUtility.GetLastResponseMessageTemplate(command);
@@ -278,12 +270,12 @@ namespace RalteRen
                 }
                 else
                 {
-                    Log.Write("RalteRen.OnGetTagDataResponse: Error. " + resultException, Logging.LogLevel.Error);
+                    Log.Write("RalteRen.OnGetTagDataResponse: Error. " + resultException, Logger.RecordType.Error);
                 }
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRen.OnGetTagDataResponse: Finished.");
+                Log.WriteTrace("RalteRen.OnGetTagDataResponse: Finished.");
             }
         }
 
@@ -312,7 +304,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.SetTagDataAsync: Starting.");
+                Log.WriteTrace("RalteRenApi.SetTagDataAsync: Starting.");
                 var parameters = new List<Parameter>
                 {
                     new Parameter("P33_09_REQ_COMMAND_TYPE", GetCommandType(cmdType, fallbackType)),
@@ -325,8 +317,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.SetTagDataAsync: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.SetTagDataAsync: Finished.");
+                Log.WriteTrace($"RalteRenApi.SetTagDataAsync: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.SetTagDataAsync: Finished.");
             }
         }
 
@@ -336,7 +328,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRen.OnSetTagDataResponse: Starting.");
+                Log.WriteTrace("RalteRen.OnSetTagDataResponse: Starting.");
 
                 command = CommandProcessing.CommandUtility.UnboxCommand(sender);
                 var messageTemplate = CommandProcessing.CommandUtility.GetLastResponseMessageTemplate(command);
@@ -365,12 +357,12 @@ namespace RalteRen
                 }
                 else
                 {
-                    Log.Write("RalteRen.OnSetTagDataResponse: Error. " + resultException, Logging.LogLevel.Error);
+                    Log.Write("RalteRen.OnSetTagDataResponse: Error. " + resultException, Logger.RecordType.Error);
                 }
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRen.OnSetTagDataResponse: Finished.");
+                Log.WriteTrace("RalteRen.OnSetTagDataResponse: Finished.");
             }
         }
 
@@ -423,7 +415,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.AuthorizationResponseToTerminalAsync: Starting.");
+                Log.WriteTrace("RalteRenApi.AuthorizationResponseToTerminalAsync: Starting.");
                 // Every tag uses the same parameter id, with no separate first-tag id. A null tags
                 // sequence throws inside the async method and reaches the caller as an
                 // UnknownError result through SendAuthResponseToTerminal.
@@ -435,8 +427,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.AuthorizationResponseToTerminalAsync: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.AuthorizationResponseToTerminalAsync: Finished.");
+                Log.WriteTrace($"RalteRenApi.AuthorizationResponseToTerminalAsync: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.AuthorizationResponseToTerminalAsync: Finished.");
             }
         }
 
@@ -446,7 +438,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemoval: Starting.");
+                Log.WriteTrace("RalteRenApi.WaitForCardRemoval: Starting.");
 
                 // The first wait uses the whole interval. After a beep, the time the beep took is
                 // taken off the next wait so each cycle stays close to statusCheckInterval. For
@@ -471,7 +463,7 @@ namespace RalteRen
 
                     if (cardRemovedEvent)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemoval: Card removal detected.");
+                        Log.WriteTrace("RalteRenApi.WaitForCardRemoval: Card removal detected.");
                         return ResultType.Completed;
                     }
 
@@ -485,12 +477,12 @@ namespace RalteRen
 
                     var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
-                    TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemoval: BeepMessage.");
+                    Log.WriteTrace("RalteRenApi.WaitForCardRemoval: BeepMessage.");
                     var beepResult = BeepMessage(ToneFrequency.LowTone4200Hz, ToneDuration.Short500Ms);
 
                     if (beepResult.IsNotCompleted)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemoval: Beep failed. Breaking the wait for the card removal.");
+                        Log.WriteTrace("RalteRenApi.WaitForCardRemoval: Beep failed. Breaking the wait for the card removal.");
                         return beepResult;
                     }
 
@@ -504,8 +496,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.WaitForCardRemoval: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemoval: Finished.");
+                Log.WriteTrace($"RalteRenApi.WaitForCardRemoval: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.WaitForCardRemoval: Finished.");
             }
         }
 
@@ -521,7 +513,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemovedStatus: Starting.");
+                Log.WriteTrace("RalteRenApi.WaitForCardRemovedStatus: Starting.");
                 while (true)
                 {
                     var stopwatch = System.Diagnostics.Stopwatch.StartNew();
@@ -534,7 +526,7 @@ namespace RalteRen
                         return cardStatus.Result;
                     }
 
-                    TraceLog.WriteTrace(Log, $"RalteRenApi.WaitForCardRemovedStatus: Card Status: {cardStatus.CardStatus}");
+                    Log.WriteTrace($"RalteRenApi.WaitForCardRemovedStatus: Card Status: {cardStatus.CardStatus}");
 
                     // Only the status "I" keeps the loop going. Any other value, including an
                     // empty or unexpected one, ends the wait as Completed.
@@ -551,7 +543,7 @@ namespace RalteRen
                         // without sound.
                         if (beepResult.IsNotCompleted)
                         {
-                            TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemovedStatus: Beep failed. Breaking the wait for the card removal.");
+                            Log.WriteTrace("RalteRenApi.WaitForCardRemovedStatus: Beep failed. Breaking the wait for the card removal.");
                             return beepResult;
                         }
                     }
@@ -564,7 +556,7 @@ namespace RalteRen
 
                     if (delay > 0)
                     {
-                        TraceLog.WriteTrace(Log, $"RalteRenApi.WaitForCardRemovedStatus: Delay {delay}ms after beep.");
+                        Log.WriteTrace($"RalteRenApi.WaitForCardRemovedStatus: Delay {delay}ms after beep.");
                         using (var t = Task.Delay(delay))
                         {
                             t.Wait();
@@ -572,15 +564,15 @@ namespace RalteRen
                     }
                     else
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemovedStatus: Delay skipped.");
+                        Log.WriteTrace("RalteRenApi.WaitForCardRemovedStatus: Delay skipped.");
                     }
 
                 }
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.WaitForCardRemovedStatus: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemovedStatus: Finished.");
+                Log.WriteTrace($"RalteRenApi.WaitForCardRemovedStatus: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.WaitForCardRemovedStatus: Finished.");
             }
         }
 
@@ -617,7 +609,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.GetCardStatusAsync: Starting.");
+                Log.WriteTrace("RalteRenApi.GetCardStatusAsync: Starting.");
 
                 var command = await ProcessCommand("GetCardStatusAsync", "M33_01_EMV_STATUS", OnGetCardStatusResponse, retryCounter: 0);
 
@@ -629,8 +621,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.GetCardStatusAsync: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.GetCardStatusAsync: Finished.");
+                Log.WriteTrace($"RalteRenApi.GetCardStatusAsync: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.GetCardStatusAsync: Finished.");
             }
         }
     }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 using FenviLin;
 
 namespace RalteRen
@@ -37,7 +36,7 @@ namespace RalteRen
                     TransactionContext.OnStatusUpdate = txnData.StatusUpdate;
                 }
 
-                TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardImpl: Starting.", LogLevel.Verbose);
+                Log.WriteTrace("RalteRenApi.ReadCardImpl: Starting.", Logger.RecordType.Trace);
 
                 // indicates whether the `Please Insert...` prompt has been displayed before, in which case `Please Swipe...` must not ne displayed.
                 var isInsertPromptDisplayed = false;
@@ -63,7 +62,7 @@ namespace RalteRen
                     if (posCardEntryMessage != string.Empty)
                         statusUpdate(posCardEntryMessage);
 
-                    TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardImpl: TransactionContext.CardRemovedEvent.Reset.", LogLevel.Verbose);
+                    Log.WriteTrace("RalteRenApi.ReadCardImpl: TransactionContext.CardRemovedEvent.Reset.", Logger.RecordType.Trace);
                     lock (TransactionContextLock)
                     {
                         TransactionContext.CardRemovedEvent.Reset();
@@ -80,7 +79,7 @@ namespace RalteRen
                     // null cashback counts as zero.
                     if (badReadHappened || fallback == FallbackType.Swipe)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardImpl: SetAmount.", LogLevel.Verbose);
+                        Log.WriteTrace("RalteRenApi.ReadCardImpl: SetAmount.", Logger.RecordType.Trace);
                         var result = SetAmount(txnData.TotalAmount - (txnData.CashbackAmount ?? 0.0M), txnData.CashbackAmount);
                         if (result.IsNotCompleted)
                             return GetCardEntryResult(new ReadCardResponse { Result = result }, CardReadResultType.NoResult, locale, result);
@@ -130,7 +129,7 @@ namespace RalteRen
                             return GetCardEntryResult(readResult, CardReadResultType.FallbackNoResult, locale, ResultType.Completed);
 
                         // Fallback is allowed, however, try reading again at most ChipReadAttemptsBeforeFallback times.
-                        Log.Write("Error. Unable to read the card. Try again.", LogLevel.Warning);
+                        Log.Write("Error. Unable to read the card. Try again.", Logger.RecordType.Warning);
                         // This remembers the mode of this failure so the next bad read can tell
                         // whether the customer changed entry method.
                         badReadEntryMode = posEntryMode;
@@ -228,7 +227,7 @@ namespace RalteRen
                                                 Track3 = readResult.Track3
                                             };
 
-                                        Log.Write("Chip card swiped. Prompting to insert.", LogLevel.Warning);
+                                        Log.Write("Chip card swiped. Prompting to insert.", Logger.RecordType.Warning);
                                         var result = ShowStatusAndDelay(locale.FormSeveralLines, locale.ChipCardSwiped, locale, Config.TransConfig.DelayAfterChipCardSwiped, "DelayAfterChipCardSwiped");
                                         if (result.IsNotCompleted)
                                             return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, result);
@@ -270,7 +269,7 @@ namespace RalteRen
                                     // configured, every AID is accepted.
                                     if (!string.IsNullOrEmpty(ctlsMsdAid) && rawCtlsMsdAidsAllowed != null && rawCtlsMsdAidsAllowed.All(aid => !ctlsMsdAid.StartsWith(aid, StringComparison.OrdinalIgnoreCase)))
                                     {
-                                        Log.Write("RalteRenApi.ReadCardImpl: Contactless MSD is not supported for the card AID.", LogLevel.Warning);
+                                        Log.Write("RalteRenApi.ReadCardImpl: Contactless MSD is not supported for the card AID.", Logger.RecordType.Warning);
                                         return ProcessNotGoodRead(readResult, ReadCardExitType.CandidatesListEmpty, statusUpdate, locale);
                                     }
                                 }
@@ -366,7 +365,7 @@ namespace RalteRen
 
                 if (cardSource == CardSource.ContactlessEmv)
                 {
-                    TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: TransactionContext.AuthRequestOrError.Wait.", LogLevel.Verbose);
+                    Log.WriteTrace("RalteRenApi.AcceptCardImpl: TransactionContext.AuthRequestOrError.Wait.", Logger.RecordType.Trace);
                     // Contactless EMV must also wait for the authorization request or an error
                     // before its tags and outcome can be read.
                     WaitForEvent(TransactionContext.AuthRequestOrError, "TransactionContext.AuthRequestOrError", Timeout.Infinite);
@@ -394,7 +393,7 @@ namespace RalteRen
                 // ran, not from the read response.
                 if (exitType != ReadCardExitType.GoodRead)
                 {
-                    TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCard: TxnInitFinished. TransactionContext.ReadCardExitType: " + exitType, LogLevel.Verbose);
+                    Log.WriteTrace("RalteRenApi.AcceptCard: TxnInitFinished. TransactionContext.ReadCardExitType: " + exitType, Logger.RecordType.Trace);
                     cardReadResult = GetCardReadResult(exitType);
                     var cardReadResultAndResult = ReadCardExitTypeToResultType(cardReadResult, posEntryMode, locale);
 
@@ -428,7 +427,7 @@ namespace RalteRen
                     // returning. This is skipped when the exit was card removal itself.
                     if (posEntryMode == CardEntryMode.Contact && exitType != ReadCardExitType.CardRemoved)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: WaitForCardRemoval.", LogLevel.Verbose);
+                        Log.WriteTrace("RalteRenApi.AcceptCardImpl: WaitForCardRemoval.", Logger.RecordType.Trace);
 
                         var result = cardReadResultAndResult = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
 
@@ -519,8 +518,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: " + elapsedTime.Elapsed(), LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: Finished.", LogLevel.Verbose);
+                Log.WriteTrace("RalteRenApi.AcceptCardImpl: " + elapsedTime.Elapsed(), Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.AcceptCardImpl: Finished.", Logger.RecordType.Trace);
             }
         }
         /// <summary>

@@ -1,6 +1,4 @@
 using DeviceFramework.CommonTypes;
-using DeviceFramework.DeviceResponses;
-using DeviceFramework.Logging;
 using FenviLin;
 using System;
 using System.Collections.Generic;
@@ -9,9 +7,6 @@ using System.Threading;
 using System.Timers;
 using NorlaZa;
 using DeviceFramework;
-using DeviceFramework.State;
-using DeviceFramework.CommonStates;
-using static RalteRen.RalteRenDefines;
 
 namespace RalteRen
 {
@@ -23,32 +18,32 @@ namespace RalteRen
         {
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.CancelBegin: Starting.");
-                TraceLog.WriteTrace(Log, "RalteRenApi.CancelBegin: CmdQueue.CancelBegin.");
+                Log.WriteTrace("RalteRenApi.CancelBegin: Starting.");
+                Log.WriteTrace("RalteRenApi.CancelBegin: CmdQueue.CancelBegin.");
                 var result = CmdQueue.CancelBegin();
-                TraceLog.WriteTrace(Log, "RalteRenApi.CancelBegin: CmdQueue.CancelBegin Result: " + result);
+                Log.WriteTrace("RalteRenApi.CancelBegin: CmdQueue.CancelBegin Result: " + result);
                 // While the queue has not finished cancelling, the waiting events are left unset
                 // and that result is returned to the caller.
                 if (result.IsNotCompleted)
                     return result;
 
-                TraceLog.WriteTrace(Log, "RalteRenApi.SetAllAwaitableEvents: CmdQueue.IsCommandInProcess is false. SetAllAwaitableEvents.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: CmdQueue.IsCommandInProcess is false. SetAllAwaitableEvents.");
                 // Waiting transaction steps are woken only after the command queue reports that
                 // cancellation completed.
                 SetAllAwaitableEvents();
 
-                TraceLog.WriteTrace(Log, "RalteRenApi.CancelBegin: Return: ResultType.Completed.");
+                Log.WriteTrace("RalteRenApi.CancelBegin: Return: ResultType.Completed.");
                 return ResultType.Completed;
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.CancelBegin: Finished.");
+                Log.WriteTrace("RalteRenApi.CancelBegin: Finished.");
             }
         }
 
         public override void CancelEnd(ResultType cancelBeginResult, Locale locale)
         {
-            TraceLog.WriteTrace(Log, "RalteRenApi.CancelEnd: CmdQueue.CancelEnd.");
+            Log.WriteTrace("RalteRenApi.CancelEnd: CmdQueue.CancelEnd.");
             CmdQueue.CancelEnd(locale);
 
             // if cancel command was done right or if an error occurs while canceling, need to reset the state to prevent freezing
@@ -86,7 +81,7 @@ namespace RalteRen
             if (result.IsNotCompleted)
                 return;
 
-            Log.Write($"DisplayForm: {locale.FormWelcome}; {locale.Welcome.Replace("\n", "\\n")}", LogLevel.Flow);
+            Log.Write($"DisplayForm: {locale.FormWelcome}; {locale.Welcome.Replace("\n", "\\n")}", Logger.RecordType.Hal);
             DisplayForm(
                 locale.FormWelcome, false, true, locale,
                 new FormElement(FormElementType.Text, "PROMPTLINE1", locale.Welcome));
@@ -100,35 +95,25 @@ namespace RalteRen
         /// </summary>
         private void SetAllAwaitableEvents()
         {
-            TraceLog.WriteTrace(
-                Log, "RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Lock.");
+            Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Lock.");
 
             lock (TransactionContextLock)
             {
-                TraceLog.WriteTrace(
-                    Log, "RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Locked.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Locked.");
 
-                TraceLog.WriteTrace(
-                    Log,
-                    "RalteRenApi.SetAllAwaitableEvents: TransactionContext.IsCancellationRequested = true.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContext.IsCancellationRequested = true.");
 
                 TransactionContext.IsCancellationRequested = true;
 
-                TraceLog.WriteTrace(
-                    Log,
-                    "RalteRenApi.SetAllAwaitableEvents: TransactionContext.AuthRequestOrError.Set.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContext.AuthRequestOrError.Set.");
 
                 TransactionContext.AuthRequestOrError.Set();
 
-                TraceLog.WriteTrace(
-                    Log,
-                    "RalteRenApi.SetAllAwaitableEvents: TransactionContext.TxnInitFinished.Set.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContext.TxnInitFinished.Set.");
 
                 TransactionContext.TxnInitFinished.Set();
 
-                TraceLog.WriteTrace(
-                    Log,
-                    "RalteRenApi.SetAllAwaitableEvents: TransactionContext.AuthConfirmEvent.Set.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContext.AuthConfirmEvent.Set.");
 
                 TransactionContext.AuthConfirmEvent.Set();
             }
@@ -145,8 +130,7 @@ namespace RalteRen
                 }
             }
 
-            TraceLog.WriteTrace(
-                Log, "RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Unlocked.");
+            Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Unlocked.");
         }
 
         public override CardTypeResponse GetCardType(TransactionData txnData, CardData cardData)
@@ -213,7 +197,7 @@ namespace RalteRen
                 Delay(delay, "RalteRenApi.GetCardType: After card reading, before prompting to select card type");
             }
 
-            Log.Write($"DisplayForm: {locale.FormCardType}; {locale.CardTypeSelectPrompt.Replace("\n", "\\n")}", LogLevel.Flow);
+            Log.Write($"DisplayForm: {locale.FormCardType}; {locale.CardTypeSelectPrompt.Replace("\n", "\\n")}", Logger.RecordType.Hal);
             DisplayFormResponse response = DisplayForm(locale.FormCardType, true, hideCancel, locale,
                 promptItems.ToArray());
 
@@ -261,7 +245,7 @@ namespace RalteRen
                 case "\u001B":
                     var errorMessage = locale.TransactionCancelled;
                     Log.Write($"DisplayForm: {locale.FormSeveralLines}; {errorMessage.Replace("\n", "\\n")}",
-                        LogLevel.Flow);
+                        Logger.RecordType.Hal);
                     var res = DisplayForm(locale.FormSeveralLines, false, hideCancel, locale,
                         new FormElement(FormElementType.Text, "PROMPTLINE1", errorMessage));
                     result = res.Result;
@@ -278,7 +262,7 @@ namespace RalteRen
                         };
                     }
 
-                    Log.Write($"GetCardType: Error. DisplayForm: {res.Result}", LogLevel.Error);
+                    Log.Write($"GetCardType: Error. DisplayForm: {res.Result}", Logger.RecordType.Error);
                     return new CardTypeResponse
                     {
                         Result = res.Result,
@@ -572,7 +556,7 @@ namespace RalteRen
             // device system type is Upp. Otherwise it is shown.
             formElements.Add(new FormElement(FormElementType.Button, "btno", hasZeroPercentageTip && existRequestTipAmount ? "H" : "S"));
 
-            Log.Write($"DisplayForm: {locale.FormTipEntry}; {locale.TipSelectPrompt.Replace("\n", "\\n")}", LogLevel.Flow);
+            Log.Write($"DisplayForm: {locale.FormTipEntry}; {locale.TipSelectPrompt.Replace("\n", "\\n")}", Logger.RecordType.Hal);
             DisplayFormResponse response = DisplayForm(locale.FormTipEntry, true, hideCancel, locale, formElements.ToArray());
             ResultType result = response.Result;
 

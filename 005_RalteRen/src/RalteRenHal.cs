@@ -4,7 +4,6 @@ using DeviceFramework.BinaryParser;
 using DeviceFramework.CommandProcessing;
 using DeviceFramework.Communications;
 using DeviceFramework.CommonTypes;
-using DeviceFramework.Logging;
 using FenviLin;
 
 namespace RalteRen
@@ -20,7 +19,7 @@ namespace RalteRen
       /// Builds the communication stack from the bottom up: parser, Bisync protocol, then a command
       /// queue over both. The same parser and protocol instances are also passed to the API.
       /// </summary>
-      public override IDeviceApi CreateDeviceApi (IniConfig ini, CommConfig commConfig, ILogger log)
+      public override IDeviceApi CreateDeviceApi (IniConfig ini, CommConfig commConfig, Logger log)
       {
          var builder = new ParserTemplateBuilder(ProtocolMessages.Templates);
          var parser = new BinaryProtocolParser(builder, log);

@@ -6,7 +6,6 @@ using System.Text;
 using System.Xml.Linq;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 
 namespace RalteRen
 {
@@ -22,7 +21,7 @@ namespace RalteRen
         /// before anything prints. A copy is offered only when printDouble is set and the first
         /// print completed.
         /// </summary>
-        public static ResultType Print(RalteRenApi deviceApi, XElement receiptElement, bool printDouble, ILogger log, Locale locale)
+        public static ResultType Print(RalteRenApi deviceApi, XElement receiptElement, bool printDouble, Logger log, Locale locale)
         {
             var uploadImages = new List<KeyValuePair<string, byte[]>>();
             string receipt = ReceiptToString(receiptElement, uploadImages);
@@ -36,19 +35,19 @@ namespace RalteRen
 
             foreach (KeyValuePair<string, byte[]> pair in uploadImages)
             {
-                log.Write("Receipt.Print: Uploading the signature image to the device.", LogLevel.Info);
+                log.Write("Receipt.Print: Uploading the signature image to the device.", Logger.RecordType.Information);
                 ResultType result = deviceApi.UploadFile(pair.Key, pair.Value, null, null);
                 if (result.IsNotCompleted)
                     return result;
             }
 
-            log.Write("Receipt.Print: Printing the receipt.", LogLevel.Info);
+            log.Write("Receipt.Print: Printing the receipt.", Logger.RecordType.Information);
             ResultType res = deviceApi.PrintMessage(receipt);
 
             if (res.IsNotCompleted || !printDouble)
                 return res;
 
-            log.Write("Receipt.Print: Confirming if we need to print the receipt duplicate.", LogLevel.Info);
+            log.Write("Receipt.Print: Confirming if we need to print the receipt duplicate.", Logger.RecordType.Information);
 #pragma warning disable RA0002
             var confirmResult = deviceApi.ConfirmUsingForms(locale.FormCancelYesNoAsk, locale.PromptPrintCopy, true, locale);
 #pragma warning restore RA0002
@@ -59,11 +58,11 @@ namespace RalteRen
             // still counts as Completed.
             if (confirmResult.ConfirmStatus != ConfirmStatus.Accepted)
             {
-                log.Write("Receipt.Print: The receipt duplicate printing declined.", LogLevel.Info);
+                log.Write("Receipt.Print: The receipt duplicate printing declined.", Logger.RecordType.Information);
                 return ResultType.Completed;
             }
 
-            log.Write("Receipt.Print: Printing the receipt duplicate.", LogLevel.Info);
+            log.Write("Receipt.Print: Printing the receipt duplicate.", Logger.RecordType.Information);
             // Reprints the same string. The images are already on the device and are not uploaded
             // again.
             return deviceApi.PrintMessage(receipt);
