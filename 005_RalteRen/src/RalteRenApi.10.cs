@@ -316,7 +316,7 @@ namespace RalteRen
         {
             public ResultType                Result { get; set; }
             public CardStatusType            CardStatus { get; set; }
-            public IngenicoTransactionStep   TransactionStep { get; set; }
+            public SybenoTransactionStep   TransactionStep { get; set; }
         }
 
 

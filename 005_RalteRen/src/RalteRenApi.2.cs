@@ -86,12 +86,12 @@ namespace RalteRen
                 // The device reports "ALERT" in place of the serial number after a tamper event;
                 // initialization stops here so a disabled terminal is never reported as ready.
                 if (unitDataResponse.ManufacturingSerialNumber == "ALERT")
-                    return new InitDeviceResponse { Result = new ResultType { Code = CommandStatusType.Err_ConfigurationInvalid, Message = "The device tamper alert has been triggered, the device is disabled." } };
+                    return new InitDeviceResponse { Result = new ResultType { Code = CommandStatusType.Rejected, Message = "The device tamper alert has been triggered, the device is disabled." } };
 
                 var deviceInfo = RalteRenConfig.GetDeviceCapabilities(unitDataResponse.Device);
                 var deviceSystem = deviceInfo.SystemType;
                 if (deviceSystem == DeviceSystemType.Unknown)
-                    return new InitDeviceResponse { Result = new ResultType { Code = CommandStatusType.Err_ConfigurationInvalid, Message = $"The device model '{unitDataResponse.Device}' is not supported or recognized." } };
+                    return new InitDeviceResponse { Result = new ResultType { Code = CommandStatusType.Rejected, Message = $"The device model '{unitDataResponse.Device}' is not supported or recognized." } };
 
                 HealthStatsResponse healthStatsResponse = null;
                 // Health stats are only requested on this system type; on others null is passed on
@@ -145,7 +145,7 @@ namespace RalteRen
 
                 // Warn if we determined an unknown encryption type
                 var encryption = RalteRenConfig.EncryptionType;
-                if (encryption == EncryptionType.EncryptionUnknown)
+                if (encryption == EncryptionType.Unknown)
                     Log.Write($"RalteRenApi.InitDeviceSequence: Warning: The device is encrypted with an unknown encryption type '{encryption}'. See the configuration parameter 0091_0001.", Logger.RecordType.Warning);
 
                 // Confirm keys exist if the device expects keys to be there
@@ -157,15 +157,15 @@ namespace RalteRen
                 var ksnList = GetKsnList(ksnListResponse.Value);
                 // A device with no keys is only accepted when encryption is off; with encryption
                 // on, or of an unknown type, an empty key list fails the initialization.
-                if (ksnList.Count == 0 && encryption != EncryptionType.EncryptionNone)
-                    return new InitDeviceResponse { Result = new ResultType { Code = CommandStatusType.Err_ConfigurationInvalid, Message = "The device encryption is enabled, but the device does not have any encryption keys injected." } };
+                if (ksnList.Count == 0 && encryption != EncryptionType.NoEncryption)
+                    return new InitDeviceResponse { Result = new ResultType { Code = CommandStatusType.Rejected, Message = "The device encryption is enabled, but the device does not have any encryption keys injected." } };
 
                 // Update the device time to match the system time
                 if (Config.CommConfig.SyncTimeOnConnect)
                     SetDeviceTime();
 
                 // Warn if we determined an unknown encryption type
-                if (encryption == EncryptionType.EncryptionUnknown)
+                if (encryption == EncryptionType.Unknown)
                     Log.Write($"RalteRenApi.InitDeviceSequence: Warning: The device is encrypted with an unknown encryption type '{encryption}'. See the configuration parameter 0091_0001.", Logger.RecordType.Warning);
 
                 // Display the welcome form
@@ -191,7 +191,7 @@ namespace RalteRen
                     DeviceFirmwareFullVersion = unitDataResponse.ApplicationVersion,
                     DeviceOsVersion = unitDataResponse.OsVersion,
                     DeviceProcessorName = RalteRenConfig.ProcessorSchemaName,
-                    IsDeviceEncrypted = encryption != EncryptionType.EncryptionNone,
+                    IsDeviceEncrypted = encryption != EncryptionType.NoEncryption,
                     DeviceEncryptionType = encryption,
                     IsDeviceConfigured = deviceIsConfigured,
                     IsMsrReaderPresent = true,
@@ -236,10 +236,10 @@ namespace RalteRen
                 // A contactless kernel version is only recorded for a brand whose version string
                 // is not blank.
                 if (!string.IsNullOrWhiteSpace(unitDataResponse.ClessVisaPaywaveKernelType)) deviceConfig.DeviceCtlsVersions[Brand.Visa] = unitDataResponse.ClessVisaPaywaveKernelType;
-                if (!string.IsNullOrWhiteSpace(unitDataResponse.ClessPaypassV3KernelType)) deviceConfig.DeviceCtlsVersions[Brand.MasterCard] = unitDataResponse.ClessPaypassV3KernelType;
+                if (!string.IsNullOrWhiteSpace(unitDataResponse.ClessPaypassV3KernelType)) deviceConfig.DeviceCtlsVersions[Brand.Mastercard] = unitDataResponse.ClessPaypassV3KernelType;
                 if (!string.IsNullOrWhiteSpace(unitDataResponse.ClessDpasKernelType)) deviceConfig.DeviceCtlsVersions[Brand.Discover] = unitDataResponse.ClessDpasKernelType;
                 if (!string.IsNullOrWhiteSpace(unitDataResponse.ClessExpresspayV3KernelType)) deviceConfig.DeviceCtlsVersions[Brand.Amex] = unitDataResponse.ClessExpresspayV3KernelType;
-                if (!string.IsNullOrWhiteSpace(unitDataResponse.ClessJspeedyKernelType)) deviceConfig.DeviceCtlsVersions[Brand.Jcb] = unitDataResponse.ClessJspeedyKernelType;
+                if (!string.IsNullOrWhiteSpace(unitDataResponse.ClessJspeedyKernelType)) deviceConfig.DeviceCtlsVersions[Brand.JCB] = unitDataResponse.ClessJspeedyKernelType;
                 if (!string.IsNullOrWhiteSpace(unitDataResponse.ClessUpiKernelType)) deviceConfig.DeviceCtlsVersions[Brand.UnionPay] = unitDataResponse.ClessUpiKernelType;
                 if (!string.IsNullOrWhiteSpace(unitDataResponse.ClessInteracKernelType)) deviceConfig.DeviceCtlsVersions[Brand.Interac] = unitDataResponse.ClessInteracKernelType;
 
@@ -318,30 +318,30 @@ namespace RalteRen
             // Extract the encryption configuration setting and toggle for encryption on or off
             var encryptionConfig = string.Empty;
             if (!GetConfigParamValue(configParams, 91, 1, out encryptionConfig))
-                return new ResultType { Code = CommandStatusType.Err_InvalidData, Message = "Failed to obtain the device encryption parameter." };
+                return new ResultType { Code = CommandStatusType.InvalidResponse, Message = "Failed to obtain the device encryption parameter." };
 
             // Only "11", "2" and "0" are recognized; any other value, including an empty one,
             // gives EncryptionUnknown and startup continues with a warning.
             switch (encryptionConfig)
             {
                 case "11":
-                    RalteRenConfig.EncryptionType = EncryptionType.EncryptionDukpt2Pinblock3Ksn;
+                    RalteRenConfig.EncryptionType = EncryptionType.IngenicoTDES;
                     break;
                 case "2":
-                    RalteRenConfig.EncryptionType = EncryptionType.EncryptionDukpt2;
+                    RalteRenConfig.EncryptionType = EncryptionType.IngenicoTDES;
                     break;
                 case "0":
-                    RalteRenConfig.EncryptionType = EncryptionType.EncryptionNone;
+                    RalteRenConfig.EncryptionType = EncryptionType.NoEncryption;
                     break;
                 default:
-                    RalteRenConfig.EncryptionType = EncryptionType.EncryptionUnknown;
+                    RalteRenConfig.EncryptionType = EncryptionType.Unknown;
                     break;
             }
 
             // Update the processor name that we just obtained
             var processorName = string.Empty;
             if (!GetConfigParamValue(configParams, 14, 4, out processorName))
-                return new ResultType { Code = CommandStatusType.Err_InvalidData, Message = "Failed to obtain the processor name user parameter." };
+                return new ResultType { Code = CommandStatusType.InvalidResponse, Message = "Failed to obtain the processor name user parameter." };
 
             RalteRenConfig.ProcessorSchemaName = processorName;
 

@@ -11,7 +11,6 @@ namespace RalteRen
 
     using DeviceFramework.Data;
 
-    using DeviceFramework.Logging;
 
     using FenviLin;
 
@@ -26,7 +25,7 @@ namespace RalteRen
     public partial class RalteRenApi : DeviceBase, IDisposable
     {
         /// <inheritdoc />
-        public override EncryptedData GetEncryptedData(TransactionData txnData, CardData cardData)
+        public EncryptedData GetEncryptedData(TransactionData txnData, CardData cardData)
         {
             // Returns null rather than an empty result when the device is not set up for
             // encryption; callers must handle null.
@@ -45,7 +44,7 @@ namespace RalteRen
                 {
                     Result = ResultType.Completed,
                     Encryption = encryptionType,
-                    ReturnedDataType = EncryptionDataType.Data,
+                    ReturnedDataType = EncryptionDataType.EmvData,
                     Blob1 = keyedData.Blob,
                     IsBlobContainEncryptedData = !String.IsNullOrEmpty(keyedData.Blob)
                 };
@@ -56,15 +55,15 @@ namespace RalteRen
 
             switch (reply.PosEntryMode)
             {
-                case CardEntryMode.Chip:
-                case CardEntryMode.Contactless:
+                case CardEntryMode.ContactEmv:
+                case CardEntryMode.ContactlessEmv:
                     {
                         List<Parameter> tags = reply.ResponseList;
 
                         Parameter[] encDataTags;
                         // Ingenico DUKPT carries the encrypted card data in tag FF1F, other
                         // encryption types in FF21. Only the first matching tag is used.
-                        if (encryptionType == EncryptionType.IngenicoDukpt)
+                        if (encryptionType == EncryptionType.IngenicoTDES)
                         {
                             if (tags == null ||
                                 (encDataTags = tags.Where(tag => tag.Id == "FF1F").ToArray()).Length == 0)
@@ -107,16 +106,16 @@ namespace RalteRen
 
                         // Chip and contactless data is reported as Track2, swipe and fallback as
                         // Track1, with the blob taken from Track3.
-                        returnedDataType = EncryptionDataType.Track2;
+                        returnedDataType = EncryptionDataType.TrackData;
                     }
                     break;
-                case CardEntryMode.Swipe:
+                case CardEntryMode.Msr:
                     encryptedData = reply.Track3;
-                    returnedDataType = EncryptionDataType.Track1;
+                    returnedDataType = EncryptionDataType.TrackData;
                     break;
                 case CardEntryMode.Fallback:
                     encryptedData = reply.Track3;
-                    returnedDataType = EncryptionDataType.Track1;
+                    returnedDataType = EncryptionDataType.TrackData;
 
                     // Fallback merges the collected EMV tags into the card-entry response list;
                     // this throws if ResponseList is null.
@@ -139,7 +138,7 @@ namespace RalteRen
         }
 
         /// <inheritdoc />
-        public override TransactionInitiationResponse TransactionInitiation(TransactionData txnData, CardData cardData, IEnumerable<int> emvTags = null)
+        public TransactionInitiationResponse TransactionInitiation(TransactionData txnData, CardData cardData, IEnumerable<int> emvTags = null)
         {
             Locale l = txnData.SelectedLocale;
 
@@ -157,7 +156,7 @@ namespace RalteRen
                 if (param == null || param.Value.Value == null)
                 {
                     if (isSale)
-                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidData, "TVR tag 95 is missing in the 1st GEN AC results", l.TransactionError, l);
+                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, "TVR tag 95 is missing in the 1st GEN AC results", l.TransactionError, l);
 
                     tvr = null;
                 }
@@ -170,7 +169,7 @@ namespace RalteRen
                 if (param == null || param.Value.Value == null)
                 {
                     if (isSale)
-                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidData, "TSI tag 9B is missing in the 1st GEN AC results", l.TransactionError, l);
+                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, "TSI tag 9B is missing in the 1st GEN AC results", l.TransactionError, l);
 
                     tsi = null;
                 }
@@ -182,7 +181,7 @@ namespace RalteRen
                 if (param == null || param.Value.Value == null)
                 {
                     if (isSale)
-                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidData, "CID tag 9F27 is missing in the 1st GEN AC results", l.TransactionError, l);
+                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, "CID tag 9F27 is missing in the 1st GEN AC results", l.TransactionError, l);
 
                     cid = null;
                 }
@@ -236,7 +235,7 @@ namespace RalteRen
             {
                 // Any exception here, including bad tag casts, is turned into an InvalidData
                 // response after the device recovery steps.
-                return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidData, ex.Message, l.TransactionError, l);
+                return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, ex.Message, l.TransactionError, l);
             }
         }
 
@@ -276,7 +275,7 @@ namespace RalteRen
             {
                 // Only inserted chip cards wait for removal; tapped or swiped cards have nothing
                 // left in the reader.
-                if (cardData != null && cardData.PosEntryMode == CardEntryMode.Chip)
+                if (cardData != null && cardData.PosEntryMode == CardEntryMode.ContactEmv)
                     rt = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
 
                 if (rt.IsCompleted)
@@ -301,7 +300,7 @@ namespace RalteRen
         }
 
         /// <inheritdoc />
-        public override TransactionCompletionResponse TransactionCompletion(TransactionData txnData, CardData cardData,
+        public TransactionCompletionResponse TransactionCompletion(TransactionData txnData, CardData cardData,
             TransactionResult transactionResult, decimal approvedAmount, List<Parameter> tagsFromHost)
         {
             ResultType result;
@@ -312,7 +311,7 @@ namespace RalteRen
                 var locale = txnData.SelectedLocale;
                 Parameter[] oldTags = null;
 
-                if (transactionResult == TransactionResult.PartiallyApproved &&
+                if (transactionResult == TransactionResult.ApprovedPartially &&
                     (result = ProcessPartialApproval(approvedAmount, locale)).IsNotCompleted)
                 {
                     return new TransactionCompletionResponse { Result = result };
@@ -333,7 +332,7 @@ namespace RalteRen
                 // full EMV refund flow or when the card was tapped; other credits skip the
                 // authorization response step.
                 if (isSale || isAuth || isLoad ||
-                    isCredit && (!refundNonEmvFlow || cardData.PosEntryMode == CardEntryMode.Contactless))
+                    isCredit && (!refundNonEmvFlow || cardData.PosEntryMode == CardEntryMode.ContactlessEmv))
                 {
                     if (tagsFromHost == null)
                         tagsFromHost = new List<Parameter>();
@@ -387,7 +386,7 @@ namespace RalteRen
                     {
                         return new TransactionCompletionResponse
                         {
-                            Result = new ResultType {Code = CommandStatusType.LostDeviceConnection, Message = locale.PosDeviceConnectionLost}
+                            Result = new ResultType {Code = CommandStatusType.ConnectionLost, Message = locale.PosDeviceConnectionLost}
                         };
                     }
 
@@ -402,7 +401,7 @@ namespace RalteRen
 
                 // Contactless always resumes the kernel after the host answer, even when the
                 // host-response branch above was skipped.
-                if (cardData.PosEntryMode == CardEntryMode.Contactless && (result = OnClessEmvStepU(cardData, transactionResult)).IsNotCompleted)
+                if (cardData.PosEntryMode == CardEntryMode.ContactlessEmv && (result = OnClessEmvStepU(cardData, transactionResult)).IsNotCompleted)
                 {
                     return new TransactionCompletionResponse { Result = result };
                 }
@@ -424,7 +423,7 @@ namespace RalteRen
                     {
                         return new TransactionCompletionResponse
                         {
-                            Result = new ResultType { Code = CommandStatusType.Error, Message = "Error code " + TransactionContext.ReadCardExitType }
+                            Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Error code " + TransactionContext.ReadCardExitType }
                         };
                     }
                 }
@@ -474,7 +473,7 @@ namespace RalteRen
             {
                 return new TransactionCompletionResponse
                 {
-                    Result = new ResultType { Code = CommandStatusType.InvalidData, Message = ex.Message }
+                    Result = new ResultType { Code = CommandStatusType.InvalidResponse, Message = ex.Message }
                 };
             }
             finally
@@ -600,7 +599,7 @@ namespace RalteRen
             }
 
             // Contactless cards and a null cardData keep the host's 8A unchanged.
-            if (cardData == null || cardData.PosEntryMode == CardEntryMode.Contactless)
+            if (cardData == null || cardData.PosEntryMode == CardEntryMode.ContactlessEmv)
                 return;
 
             // For chip and swipe entry, an ASCII ARC "55" is rewritten in place to "05"; other
@@ -610,7 +609,7 @@ namespace RalteRen
         }
 
         /// <inheritdoc/>
-        public override ResultType ProcessTransactionResult(TransactionData txnData, CardData cardData,
+        public ResultType ProcessTransactionResult(TransactionData txnData, CardData cardData,
             TransactionResult txnResult, string deviceMessage, bool emvFlowBypassedToCapturePin,
             DeviceTransactionReply serverResponse = null, List<Parameter> hostTags = null)
         {
@@ -637,14 +636,14 @@ namespace RalteRen
 
                 if (IsBeepOnResult(txnData, cardData, txnResult, emvFlowBypassedToCapturePin))
                 {
-                    result = SoundTone(txnResult.IsApproved() ? ToneType.Correct : ToneType.Error);
+                    result = SoundTone(txnResult.IsApproved() ? ToneType.Approval : ToneType.Error);
                     if (result.IsNotCompleted)
                         return result;
                 }
 
                 // Tapped cards that are not quick chip leave the screen to the kernel unless the
                 // result is Error, which shows the status after a delay.
-                if (posEntryMode == CardEntryMode.Contactless && !cardData.IsQuickChip)
+                if (posEntryMode == CardEntryMode.ContactlessEmv && !cardData.IsQuickChip)
                 {
                     if (txnResult != TransactionResult.Error)
                         return ResultType.Completed;
@@ -652,7 +651,7 @@ namespace RalteRen
                     DelayAfterShowingTxnStatus(endCardReadTime);
                 }
 
-                if (posEntryMode == CardEntryMode.Chip && !cardData.IsQuickChip)
+                if (posEntryMode == CardEntryMode.ContactEmv && !cardData.IsQuickChip)
                 {
                     // A chip card stays in the reader for approvals and is only waited out on
                     // Error or Declined, before the status is shown.
@@ -681,7 +680,7 @@ namespace RalteRen
 
             switch (cardData.PosEntryMode)
             {
-                case CardEntryMode.Chip:
+                case CardEntryMode.ContactEmv:
                     if (cardData.IsQuickChip)
                     {
                         // Beep all time for quick chip
@@ -698,13 +697,13 @@ namespace RalteRen
                         : !txnData.IsFullEmvRefundFlowOnCredit;
 
                     return refundNonEmvFlow;
-                case CardEntryMode.Contactless:
-                    return txnResult == TransactionResult.OfflineApproved
-                           || txnResult == TransactionResult.PartiallyApproved
+                case CardEntryMode.ContactlessEmv:
+                    return txnResult == TransactionResult.ApprovedByChip
+                           || txnResult == TransactionResult.ApprovedPartially
                            || txnResult == TransactionResult.ErrorSeePhone
                            || emvFlowBypassedToCapturePin;
-                case CardEntryMode.Swipe:
-                case CardEntryMode.Manual:
+                case CardEntryMode.Msr:
+                case CardEntryMode.Keyed:
                 case CardEntryMode.Fallback:
                     return true;
                 default:

@@ -20,7 +20,7 @@ namespace RalteRen
 		{
 			// An offline chip decline already ended on the card, so there is nothing to complete
 			// or reset.
-			if(cardData.PosEntryMode == CardEntryMode.Contact && cardData.IsOfflineChipDecline)
+			if(cardData.PosEntryMode == CardEntryMode.ContactEmv && cardData.IsOfflineChipDecline)
 				return ResultType.Completed;
 
 			var paymentType = CardTypeToPaymentType(cardData.DetectedCardType);
@@ -33,9 +33,9 @@ namespace RalteRen
 
 			// Contact and swiped cards outside the refund flow need no completion step here; only
 			// a quick chip partial approval still has work to do.
-			if(cardData.PosEntryMode != CardEntryMode.Contactless && !refundFlow)
+			if(cardData.PosEntryMode != CardEntryMode.ContactlessEmv && !refundFlow)
 			{
-				if(!cardData.IsQuickChip || txnResult != TransactionResult.ApprovedWithPartialAmount)
+				if(!cardData.IsQuickChip || txnResult != TransactionResult.ApprovedPartially)
 					return ResultType.Completed;
 
 				decimal approvedAmount;
@@ -54,7 +54,7 @@ namespace RalteRen
 
 			// When PIN capture bypassed the EMV flow, or a non-contactless refund is in progress,
 			// the kernel has no transaction to complete, so only a status screen is shown.
-			if(emvFlowBypassedToCapturePin || (refundFlow && cardData.PosEntryMode != CardEntryMode.Contactless))
+			if(emvFlowBypassedToCapturePin || (refundFlow && cardData.PosEntryMode != CardEntryMode.ContactlessEmv))
 			{
 				var locale = txnData.SelectedLocale;
 
@@ -123,11 +123,11 @@ namespace RalteRen
 			}
 			catch(Exception ex)
 			{
-				return new ResultType(CommandStatusType.UnknownError, ex.Message);
+				return new ResultType(CommandStatusType.InternalFailure, ex.Message);
 			}
 		}
 
-		public override ResultType RemoveCard(TransactionData txnData, CardData cardData)
+		public ResultType RemoveCard(TransactionData txnData, CardData cardData)
 		{
 			try
 			{
@@ -149,7 +149,7 @@ namespace RalteRen
 
 			// A timed-out read is retried exactly once; any other result, including a second
 			// timeout, is returned as is.
-			return result.Result.Code != CommandStatusType.TimedOut
+			return result.Result.Code != CommandStatusType.NoResponse
 				? result
 				: GetTagsAttempt(tags, locale);
 		}
@@ -182,7 +182,7 @@ namespace RalteRen
 				: new TagsResponse { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosCardRemoved } };
 		}
 
-		public override EncryptedPinData EnterPin(TransactionData txnData, CardData cardData, int attemptNumber, bool pinBypassAllowed, string pinPrompt,
+		public EncryptedPinData EnterPin(TransactionData txnData, CardData cardData, int attemptNumber, bool pinBypassAllowed, string pinPrompt,
 			string processingMessage, List<Parameter> hostTags = null)
 		{
 			try
@@ -191,13 +191,13 @@ namespace RalteRen
 
 				switch(cardData.PosEntryMode)
 				{
-				case CardEntryMode.Contact:
+				case CardEntryMode.ContactEmv:
 					return GetContactEmvPinData(locale, hostTags);
 
-				case CardEntryMode.Contactless:
+				case CardEntryMode.ContactlessEmv:
 					return GetContactlessPin(cardData, pinPrompt, locale);
 
-				case CardEntryMode.MSR:
+				case CardEntryMode.Msr:
 				case CardEntryMode.ManualMSR:
 				case CardEntryMode.CheckReader:
 					return GetPinDataUsingForms(cardData, pinPrompt, locale);
@@ -208,7 +208,7 @@ namespace RalteRen
 			}
 			catch(Exception ex)
 			{
-				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.GeneralError, Message = "Failed to obtain PIN. " + ex.Message } };
+				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Failed to obtain PIN. " + ex.Message } };
 			}
 		}
 
@@ -222,7 +222,7 @@ namespace RalteRen
 			// Only the first status check uses the tag snapshot taken under the lock; the online
 			// branch reads TransactionContext.EmvTags again unlocked, so it can see a newer tag
 			// set than the one that chose the branch.
-			return pinStatus == PinResultType.NotEntered ? GetPinDataUsingForms(cardData, pinPrompt, locale) :
+			return pinStatus == PinResultType.PinNotEntered ? GetPinDataUsingForms(cardData, pinPrompt, locale) :
 				GetOnlinePinDataFromTags(GetPinStatus(TransactionContext.EmvTags), TransactionContext.EmvTags);
 		}
 
@@ -262,7 +262,7 @@ namespace RalteRen
 			// The wait can end because the connection dropped, so the link is checked before any
 			// context state is trusted.
 			if(!Comm.IsConnected || IsConnectionError)
-				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.CommError, Message = locale.PosDeviceConnectionLost } };
+				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.ConnectionLost, Message = locale.PosDeviceConnectionLost } };
 
 			lock(TransactionContextLock)
 				exitType = TransactionContext.ReadCardExitType;
@@ -271,7 +271,7 @@ namespace RalteRen
 				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosCardRemoved } };
 
 			if(TransactionContext.IsCancellationRequested)
-				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.Aborted, Message = locale.PosTransactionCancelledByAttendant } };
+				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByAttendant } };
 
 			exitType = GetExitType();
 
@@ -303,13 +303,13 @@ namespace RalteRen
 
 		private static EncryptedPinData GetOnlinePinDataFromTags(PinResultType pinResult, Parameter[] tags)
 		{
-			if(pinResult == PinResultType.NoPinEntryRequired)
+			if(pinResult == PinResultType.PinBypassed)
 				return new EncryptedPinData { Result = ResultType.Completed, PinKsn = String.Empty, PinBlock = String.Empty };
 
-			if(pinResult == PinResultType.Fail)
-				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.TimedOut, Message = "PIN entry failed" } };
+			if(pinResult == PinResultType.PinFailed)
+				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.NoResponse, Message = "PIN entry failed" } };
 
-			if(pinResult == PinResultType.NotEntered || tags == null)
+			if(pinResult == PinResultType.PinNotEntered || tags == null)
 				return null;
 
 			var ksnPinBlockTag = tags.GetParameter("99");
@@ -327,7 +327,7 @@ namespace RalteRen
 				       {
 					       Result = new ResultType
 					                {
-						                Code = CommandStatusType.InvalidData,
+						                Code = CommandStatusType.InvalidResponse,
 						                Message = "The terminal has returned the PIN data in an invalid format, the value is too small, parsing failed"
 					                }
 				       }
@@ -345,7 +345,7 @@ namespace RalteRen
 				       {
 					       Result = new ResultType
 					                {
-						                Code = CommandStatusType.InvalidData,
+						                Code = CommandStatusType.InvalidResponse,
 						                Message = "The terminal has returned the PIN data in an invalid format, parsing failed. " + ex.Message
 					                }
 				       };
@@ -377,7 +377,7 @@ namespace RalteRen
 			}
 
 			if(!pinPresent)
-				return PinResultType.NotEntered;
+				return PinResultType.PinNotEntered;
 
 			// A present, non-empty bypass tag whose first byte is not '1' means a PIN was entered
 			// yet none is required; a missing or empty tag counts as success.
@@ -385,8 +385,8 @@ namespace RalteRen
 
 			return pinBypassStatus.HasValue && pinBypassStatus.Value.Value != null &&
 					((byte[])pinBypassStatus.Value.Value).Length > 0 && ((byte[])pinBypassStatus.Value.Value)[0] != 0x31
-				? PinResultType.NoPinEntryRequired
-				: PinResultType.Success;
+				? PinResultType.PinBypassed
+				: PinResultType.PinSuccess;
 		}
 
 		private EncryptedPinData GetPinDataUsingForms(CardData cardData, string pinPrompt, Locale locale)
@@ -427,7 +427,7 @@ namespace RalteRen
 			return new EncryptedPinData { Result = displayResponse.Result };
 		}
 
-		public override ResultType OnUpdatedTotal(TransactionStep step, TransactionData txnData, CardData cardData = null)
+		public ResultType OnUpdatedTotal(TransactionStep step, TransactionData txnData, CardData cardData = null)
 		{
 			Log.Write(string.Format("OnUpdatedTotal: Step: {0}", step), Logger.RecordType.Information);
 			// Without card data, the screen is left unchanged when amounts are deferred or when

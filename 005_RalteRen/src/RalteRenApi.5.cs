@@ -10,10 +10,7 @@ using DeviceFramework.Data;
 using DeviceFramework.CommonTypes;
 using DevResult = DeviceFramework.CommonTypes.ResultType;
 using static DeviceFramework.Data.Extensions;
-using static DeviceFramework.CommonTypes.TransactionSubType;
-using static DeviceFramework.CommonTypes.TransactionType;
 using static DeviceFramework.CommonTypes.CommandStatusType;
-using static DeviceFramework.CommonTypes.CardEntryModeType;
 
 namespace RalteRen
 {
@@ -64,7 +61,7 @@ namespace RalteRen
                 if (maxRightItemLength > printableArea)
                     return new DevResult
                     {
-                        Code = InvalidInputParameter,
+                        Code = InvalidRequest,
                         Message = "The right line item length is the greater than it can fit on the device screen"
                     };
 
@@ -296,7 +293,7 @@ namespace RalteRen
         /// </param>
         /// <param name="fallback"></param>
         /// <param name="posCardEntryMessage"></param>
-        public override CardEntryResult ReadCard(TransactionData txnData, FallbackType fallback, string posCardEntryMessage)
+        public CardEntryResult ReadCard(TransactionData txnData, FallbackType fallback, string posCardEntryMessage)
         {
             return ReadCardImpl(txnData, fallback, false, posCardEntryMessage);
         }
@@ -304,11 +301,11 @@ namespace RalteRen
         /// <summary>
         /// Read manually entered card data.
         /// </summary>
-        public override KeyedData ReadKeyedCard(TransactionData txnData)
+        public KeyedData ReadKeyedCard(TransactionData txnData)
         {
             // Keyed entry runs the same read path with fallback turned off and the keyed flag set.
             // The CVV is always returned empty, and Track3 is passed on as the Blob.
-            var resultObj = ReadCardImpl(txnData, FallbackType.NO_FALLBACK, true, string.Empty);
+            var resultObj = ReadCardImpl(txnData, FallbackType.None, true, string.Empty);
             return new KeyedData
             {
                 Result = resultObj.Result,

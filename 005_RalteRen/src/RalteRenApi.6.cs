@@ -29,9 +29,9 @@ namespace RalteRen
             //If the remaining attempts is zero, then the terminal creates a candidate list without any opos application. 
             if (tags.GetParameter("101D") is Parameter oposFlag && Encoding.ASCII.GetString(oposFlag.Value) == "1") return CvmMethodType.Opos;
             if (tags.GetParameter("101C") is Parameter cdcvmFlag && Encoding.ASCII.GetString(cdcvmFlag.Value) == "1") return CvmMethodType.Cdcvm;
-            if (tags.GetParameter("101B") is Parameter onlinePinFlag && Encoding.ASCII.GetString(onlinePinFlag.Value) == "1") return CvmMethodType.OnlinePin;
-            if (tags.GetParameter("1002") is Parameter sigFlag && Encoding.ASCII.GetString(sigFlag.Value) == "1") return CvmMethodType.Sig;
-            if (tags.GetParameter("100F") is Parameter offlinePinFlag && Encoding.ASCII.GetString(offlinePinFlag.Value) == "1") return CvmMethodType.OfflinePin;
+            if (tags.GetParameter("101B") is Parameter onlinePinFlag && Encoding.ASCII.GetString(onlinePinFlag.Value) == "1") return CvmMethodType.PinOnlineEnciphered;
+            if (tags.GetParameter("1002") is Parameter sigFlag && Encoding.ASCII.GetString(sigFlag.Value) == "1") return CvmMethodType.Signature;
+            if (tags.GetParameter("100F") is Parameter offlinePinFlag && Encoding.ASCII.GetString(offlinePinFlag.Value) == "1") return CvmMethodType.PinByIccEnciphered;
 
             //If we get here then the CVM might potentially be one of:
             //- no cvm required
@@ -43,7 +43,7 @@ namespace RalteRen
             var cvmPerformed = IsCvmWasPerformed(tags);
             // Only an explicit false gives Fail. A null from a missing or malformed 9B tag falls
             // through to null, the same as a performed CVM.
-            if (cvmPerformed == false) return CvmMethodType.Fail;
+            if (cvmPerformed == false) return CvmMethodType.FailCvm;
 
             //Otherwise it's one of the remaining CVM types. Setting to NA.
             return null;
@@ -80,7 +80,7 @@ namespace RalteRen
         {
             if (resultType == CardReadResultType.BrandCtlsLimitExceeded) result = new ResultType
             {
-                Code = CommandStatusType.Aborted,
+                Code = CommandStatusType.Cancelled,
                 Message = locale.PosCtlsTxnLimitExceeded
             };
 
@@ -92,7 +92,7 @@ namespace RalteRen
 
             if (resultType == CardReadResultType.DisabledReader) result = new ResultType
             {
-                Code = CommandStatusType.Aborted,
+                Code = CommandStatusType.Cancelled,
                 Message = locale.PosReaderError
             };
             return new CardEntryResult
@@ -314,16 +314,16 @@ namespace RalteRen
             {
                 case CardSource.ContactQuickChip:
                 case CardSource.ContactEmv:
-                    return CardEntryMode.InsertedChip;
+                    return CardEntryMode.ContactEmv;
                 case CardSource.ContactlessEmv:
                 case CardSource.ContactlessQuickChip:
-                    return CardEntryMode.ContactlessChip;
+                    return CardEntryMode.ContactlessEmv;
                 case CardSource.ContactlessMsd:
                     return CardEntryMode.ContactlessMsd;
                 case CardSource.Keyed:
-                    return CardEntryMode.ManualEntry;
+                    return CardEntryMode.Keyed;
                 case CardSource.Msr:
-                    return CardEntryMode.Swiped;
+                    return CardEntryMode.Msr;
             }
 
             return CardEntryMode.Unknown;
@@ -363,7 +363,7 @@ namespace RalteRen
             bool isKeyedEntry)
         {
             if (isKeyedEntry) return new[] { EntryModeType.Keyed };
-            if (isCombinedReader && (fallback == FallbackType.Contactless || fallback == FallbackType.MsrFromChip))
+            if (isCombinedReader && (fallback == FallbackType.FallbackTech || fallback == FallbackType.FallbackMSR))
                 return new[] { EntryModeType.Msr };
             var entryModes = new List<EntryModeType>();
             if (txnData.IsMsrEnabled) entryModes.Add((EntryModeType)'M');
@@ -381,7 +381,7 @@ namespace RalteRen
             if (!track2.EndsWith("?")) track2 += "?";
             return track2;
         }
-        public override ResultType OnTransactionEvent(TransactionStep step, TransactionData txnData = null, CardData cardData = null)
+        public ResultType OnTransactionEvent(TransactionStep step, TransactionData txnData = null, CardData cardData = null)
         {
             Log.Write($"OnTransactionEvent: Step: {step}");
             // Steps may arrive without transaction data, so the default locale stands in for the
@@ -516,20 +516,20 @@ namespace RalteRen
             var result = cardData.CardEntryData;
             switch (cardData.PosEntryMode)
             {
-                case CardEntryMode.ContactlessChip:
+                case CardEntryMode.ContactlessEmv:
                     if (result != null && (result.CardReadResult == CardReadResultType.AppBlocked ||
                                            result.CardReadResult == CardReadResultType.CardBlocked))
                         DelayAfterShowingTxnStatus();//We give a chance to the customer to read the blocked message.
 
                     break;
-                case CardEntryMode.Swiped:
+                case CardEntryMode.Msr:
                     if (result.CardReadResult == CardReadResultType.FallbackNotAllowed)
                     {
                         var locale = txnData.SelectedLocale;
                         var status = ShowStatus(locale.FormSingleLine, locale.FallbackNotAllowed, locale);
                         if (status.IsNotCompleted) return status;
                         DelayAfterShowingTxnStatus();//We give a chance to the customer to read the fallback message.
-                        return new ResultType(CommandStatusType.Aborted, locale.PosFallbackNotAllowed);//the fallback inputs are also handled in this flow
+                        return new ResultType(CommandStatusType.Cancelled, locale.PosFallbackNotAllowed);//the fallback inputs are also handled in this flow
                     }
                     break;
             }
@@ -550,7 +550,7 @@ namespace RalteRen
                     return IngenicoTransactionType.Return;
                 case TransType.SaleCompletion:
                     return IngenicoTransactionType.Sale;
-                case TransType.Void:
+                case TransType.VoidSale:
                     return IngenicoTransactionType.Void;
                 case TransType.VoidRefund:
                     return IngenicoTransactionType.VoidReturn;
@@ -579,7 +579,7 @@ namespace RalteRen
 
                 // An earlier transaction is ended only when a card is still inserted and the
                 // device reports a known step.
-                if (resp.CardStatus == CardStatusType.Inserted && resp.TransactionStep != IngenicoTransactionStep.Unknown)
+                if (resp.CardStatus == CardStatusType.Inserted && resp.TransactionStep != SybenoTransactionStep.Unknown)
                 {
                     result = TerminatePreviousTransaction();
                     if (result.IsNotCompleted) return result;
@@ -591,7 +591,7 @@ namespace RalteRen
             {
                 // Any exception becomes an Error result, so the caller always gets a ResultType
                 // back.
-                return new ResultType { Code = CommandStatusType.Error, Message = e.Message };
+                return new ResultType { Code = CommandStatusType.InternalFailure, Message = e.Message };
             }
         }
         /// <summary>

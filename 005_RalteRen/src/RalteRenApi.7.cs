@@ -60,8 +60,8 @@ namespace RalteRen
                 TransactionContext.AuthConfirmEvent.Reset();
                 TransactionContext.AuthRequestOrError.Reset();
                 TransactionContext.TxnInitFinished.Reset();
-                TransactionContext.State.CardStatus = CardStatusType.NoCard;
-                TransactionContext.ReadCardExitType = ReadCardExitType.Unknown;
+                TransactionContext.State.CardStatus = CardStatusType.NotInserted;
+                TransactionContext.ReadCardExitType = ReadCardExitType.UnknownFailure;
                 // This starts as Accepted so that flows which never run a total confirmation read
                 // as accepted.
                 TransactionContext.TotalConfirmStatus = ConfirmStatus.Accepted;
@@ -106,7 +106,7 @@ namespace RalteRen
 
             txnData.StatusUpdate(locale.PosTransactionError);
             rt = ShowStatusAndDelay(locale.FormSeveralLines, locale.TransactionCancelled, locale);
-            return rt.IsCompleted ? new ResultType { Code = CommandStatusType.Error, Message = locale.TransactionError } : rt;
+            return rt.IsCompleted ? new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.TransactionError } : rt;
         }
 
         private ResultType OnConfirmSurchargeEvent(TransactionData txnData, CardData cardData)
@@ -151,7 +151,7 @@ namespace RalteRen
                 return rt;
 
             if (chargeName == null)
-                return new ResultType { Code = CommandStatusType.InvalidParameter, Message = "The provided name of the charge is null" };
+                return new ResultType { Code = CommandStatusType.InvalidRequest, Message = "The provided name of the charge is null" };
 
             if (chargeName.EndsWith(":"))
                 chargeName = chargeName.TrimEnd(':');
@@ -207,7 +207,7 @@ namespace RalteRen
             txnData.StatusUpdate(locale.PosTransactionError);
             rt = ShowStatusAndDelay(locale.FormSeveralLines, locale.TransactionCancelled, locale);
             return rt.IsCompleted
-                ? new ResultType { Code = CommandStatusType.Error, Message = locale.TransactionError }
+                ? new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.TransactionError }
                 : rt;
         }
 
@@ -295,7 +295,7 @@ namespace RalteRen
                     return ResultType.Completed;
 
                 case ConfirmStatus.Declined:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosTotalRejected };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosTotalRejected };
 
                 case ConfirmStatus.Cancelled:
                     return new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByCustomer };
@@ -304,13 +304,13 @@ namespace RalteRen
                     return new ResultType { Code = CommandStatusType.CancelledByAttendant, Message = locale.PosTransactionCancelledByAttendant };
 
                 case ConfirmStatus.CardRemoved:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosCardRemoved };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosCardRemoved };
 
                 case ConfirmStatus.Timeout:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosTimeoutError };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosTimeoutError };
             }
 
-            return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosTransactionError };
+            return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosTransactionError };
         }
 
         private void SetCardDataOfflineChipIndicators(CardData cardData)
@@ -366,19 +366,19 @@ namespace RalteRen
         {
             switch (posEntryModeCode)
             {
-                case CardEntryMode.EmvContact:
+                case CardEntryMode.ContactEmv:
                     return CardSource.ContactEmv;
 
-                case CardEntryMode.Contactless:
+                case CardEntryMode.ContactlessEmv:
                     return CardSource.ContactlessEmv;
 
                 case CardEntryMode.ContactlessMsd:
                     return CardSource.ContactlessMsd;
 
-                case CardEntryMode.Manual:
+                case CardEntryMode.Keyed:
                     return CardSource.Keyed;
 
-                case CardEntryMode.MagStripe:
+                case CardEntryMode.Msr:
                     return CardSource.Msr;
 
                 default:
@@ -390,7 +390,7 @@ namespace RalteRen
             TransactionData txnData, CardData cardData, Locale locale)
         {
             ResultType rt = SetPaymentType(
-                CardTypeToPaymentType(cardData.DetectedCardType), ForcePaymentType.ForceCardProcessing, null);
+                CardTypeToPaymentType(cardData.DetectedCardType), ForcePaymentType.Unconditional, null);
 
             // The card-removed check comes before the result check. A card pulled during a device
             // command must be reported as a removal even when the command itself also failed.
@@ -557,7 +557,7 @@ namespace RalteRen
                     return new ConfirmResponse() { Result = ResultType.Completed, ConfirmStatus = confirmStatus };
             }
 
-            statusUpdate(locale.PosRemoveCard);
+            statusUpdate.Invoke(locale.PosRemoveCard);
             Log.Write($"GetConfirmResponse: Error. {posErrText}.", Logger.RecordType.Error);
             // The card has to come out before the PIN-timeout text is shown; otherwise the removal
             // prompt and the error would compete on screen.
@@ -574,7 +574,7 @@ namespace RalteRen
                     return new ConfirmResponse() { Result = rt, ConfirmStatus = confirmStatus };
             }
 
-            return new ConfirmResponse() { Result = new ResultType { Code = CommandStatusType.Failed, Message = posErrText }, ConfirmStatus = confirmStatus };
+            return new ConfirmResponse() { Result = new ResultType { Code = CommandStatusType.Rejected, Message = posErrText }, ConfirmStatus = confirmStatus };
         }
 
         private ResultType OnSubmitTransactionEvent(TransactionData txnData, CardData cardData)
@@ -592,10 +592,10 @@ namespace RalteRen
             // replaced by the wait-cashier screen, keep the device's own screen. Every other case
             // shows message 309.
             if (
-                cardData.PosEntryMode == CardEntryMode.EmvContact &&
+                cardData.PosEntryMode == CardEntryMode.ContactEmv &&
                 txnData.TransactionType != "credit" &&
                 !cardData.IsQuickChip ||
-                cardData.PosEntryMode == CardEntryMode.Contactless && !ctlsProcessingMessageOverridden)
+                cardData.PosEntryMode == CardEntryMode.ContactlessEmv && !ctlsProcessingMessageOverridden)
                 return ResultType.Completed;
 
             Log.Write($"DisplayForm: {locale.FormSeveralLines}; 309", Logger.RecordType.Information);
@@ -618,7 +618,7 @@ namespace RalteRen
 
             // In contactless, terminate the transaction. The emv kernel doesn't behave well otherwise and
             // questions might be displayed on the device after getting the transaction result.
-            if (cardData.PosEntryMode == CardEntryMode.Contactless)
+            if (cardData.PosEntryMode == CardEntryMode.ContactlessEmv)
             {
                 // Under contactless the transaction is ended as declined with a zero amount. Field
                 // 1011 carries the two bytes given here.
@@ -654,7 +654,7 @@ namespace RalteRen
 
             // The invalid-PIN message is shown again only on the last contactless try, because
             // completion already replaced the screen.
-            if (cardData.PosEntryMode != CardEntryMode.Contactless || !isLastTry)
+            if (cardData.PosEntryMode != CardEntryMode.ContactlessEmv || !isLastTry)
                 return rt;
 
             rt = ShowStatus(locale.FormSingleLine, deviceMessage, locale);
@@ -670,7 +670,7 @@ namespace RalteRen
         {
             // Full contact EMV is skipped because the kernel owns the screen there. A null card
             // also needs no wait screen.
-            if (cardData == null || cardData.PosEntryMode == CardEntryMode.EmvContact && !cardData.IsQuickChip)
+            if (cardData == null || cardData.PosEntryMode == CardEntryMode.ContactEmv && !cardData.IsQuickChip)
                 return ResultType.Completed;
 
             var locale = txnData.SelectedLocale;

@@ -25,7 +25,7 @@ namespace RalteRen
         {
             byte[] cid = null;
 
-            var result = SetPaymentType(PaymentType.CREDIT, ForcePaymentType.Unconditional);
+            var result = SetPaymentType(PaymentType.Credit, ForcePaymentType.Unconditional);
             if (result.IsNotCompleted) return result;
 
             result = SetAmount(1.00m, txnData.CashbackAmount);
@@ -49,7 +49,7 @@ namespace RalteRen
             if (!Comm.IsConnected || IsConnectionError)
                 return new ResultType
                 {
-                    Code = CommandStatusType.DeviceNotConnected,
+                    Code = CommandStatusType.ConnectionLost,
                     Message = txnData.SelectedLocale.PosDeviceConnectionLost
                 };
 
@@ -91,13 +91,13 @@ namespace RalteRen
                 if (!Comm.IsConnected || IsConnectionError)
                     return new ResultType
                     {
-                        Code = CommandStatusType.DeviceNotConnected,
+                        Code = CommandStatusType.ConnectionLost,
                         Message = txnData.SelectedLocale.PosDeviceConnectionLost
                     };
 
                 // Determine if the trans was common debit and pin was collected and complete trans as GenericDebit
                 if (Config.TransConfig.IsCommonDebitAID(cardData.SelectedAid) &&
-                    GetPinStatus(emvTags) == PinResultType.Entered)
+                    GetPinStatus(emvTags) == PinResultType.PinSuccess)
                     cardData.CardEntryData.SelectedCvm = CvmMethodType.CommonDebit;
 
                 if (!posEntryMode.IsContactless())
@@ -160,7 +160,7 @@ namespace RalteRen
 
             // Only an inserted chip card needs a removal wait. Contactless and swipe entries
             // return at once.
-            if (posEntryMode == CardEntryMode.Chip)
+            if (posEntryMode == CardEntryMode.ContactEmv)
             {
                 result = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
                 if (result.IsNotCompleted) return result;
@@ -266,20 +266,20 @@ namespace RalteRen
 					return; // this isn't our response message
 
 				var status = GetStatusCode(response, "P33_00_RES_STATUS");
-				if (status != StatusCode.Success)
+				if (status != StatusCode.Ok)
 				{
 					Log.WriteTrace("RalteRen.OnInitiateTransactionResponse: Transaction initiation response indicates failure. Code: " + status);
-					command.SetFinalized(CommandStatusType.TransactionError, "Transaction initiation failed");
+					command.SetFinalized(CommandStatusType.InternalFailure, "Transaction initiation failed");
 					return;
 				}
 
-				command.SetFinalized(CommandStatusType.SuccessProcessing, null);
+				command.SetFinalized(CommandStatusType.Completed, null);
 			}
 			catch (Exception ex)
 			{
-				// Non-result exceptions become CommandStatusType.Exception. If the sender could
+				// Non-result exceptions become CommandStatusType.InternalFailure. If the sender could
 				// not be unboxed there is no command to finalize, so the error is only logged.
-				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.Exception, ex.Message);
+				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.InternalFailure, ex.Message);
 				if (command != null)
 					command.SetFinalized(resultEx.Code, resultEx.Message);
 				else
@@ -299,7 +299,7 @@ namespace RalteRen
 			// A missing or non-numeric status becomes a ResultException, which the calling handler
 			// turns into a finalized error.
 			if (!int.TryParse(strVal, out codeVal))
-				throw new ResultException(CommandStatusType.Error, string.Format("Invalid status code value received in {0}", statusCodeParamName));
+				throw new ResultException(CommandStatusType.InternalFailure, string.Format("Invalid status code value received in {0}", statusCodeParamName));
 
 			return (StatusCode)codeVal;
 		}
@@ -347,7 +347,7 @@ namespace RalteRen
 					return result;
 
 				var response = command.GetLastResponse<string>();
-				return response != "1" ? ResultType.Completed : new ResultType { Code = CommandStatusType.TransactionError, Message = "Failed to set the payment type" };
+				return response != "1" ? ResultType.Completed : new ResultType { Code = CommandStatusType.InternalFailure, Message = "Failed to set the payment type" };
 			}
 			finally
 			{
@@ -369,15 +369,15 @@ namespace RalteRen
 				// This handler finalizes only a response whose id matches the command name. Any
 				// other id becomes an error.
 				if (response.Id != command.Name)
-					throw new ResultException(CommandStatusType.Error, string.Format("The id of the response '{0}' does not match the name of the command '{1}'.", response.Id, command.Name));
+					throw new ResultException(CommandStatusType.InternalFailure, string.Format("The id of the response '{0}' does not match the name of the command '{1}'.", response.Id, command.Name));
 
 				var forcePaymentType = response.RootNode.GetVariableNodeValueRef<string>("P04_RES_FORCE_PAYMENT_TYPE", true, true);
 				command.AddResponse(forcePaymentType, true);
-				command.SetFinalized(CommandStatusType.SuccessProcessing, null);
+				command.SetFinalized(CommandStatusType.Completed, null);
 			}
 			catch (Exception ex)
 			{
-				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.Exception, ex.Message);
+				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.InternalFailure, ex.Message);
 				if (command != null)
 					command.SetFinalized(resultEx.Code, resultEx.Message);
 				else
@@ -532,9 +532,9 @@ namespace RalteRen
 					return response; // Return the response only for passthrough WCF api
 
 				var result = command.Result;
-				return (result.IsCancelled || (result.Code == CommandStatusType.DeviceNotConnected))
+				return (result.IsCancelled || (result.Code == CommandStatusType.ConnectionLost))
 						? new ReadCardResponse { Result = command.Result }
-						: new ReadCardResponse { Result = new ResultType { Code = CommandStatusType.Error, Message = "Error while reading the card. " + result.Message } };
+						: new ReadCardResponse { Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Error while reading the card. " + result.Message } };
 			}
 			finally
 			{
@@ -553,14 +553,14 @@ namespace RalteRen
 				command = CommandUtility.UnboxCommand(sender);
 				var response = CommandUtility.GetLastResponseMessageTemplate(command);
 				if (response.Id != "M23_CARD_READ_REQUEST_ON_DEMAND")
-					throw new ResultException(CommandStatusType.Error, string.Format("The id of the response '{0}' is unexpected.", response.Id));
+					throw new ResultException(CommandStatusType.InternalFailure, string.Format("The id of the response '{0}' is unexpected.", response.Id));
 
 				command.AddResponse(GetReadCardResponse(response), true);
-				command.SetFinalized(CommandStatusType.SuccessProcessing, null);
+				command.SetFinalized(CommandStatusType.Completed, null);
 			}
 			catch (Exception ex)
 			{
-				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.Exception, ex.Message);
+				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.InternalFailure, ex.Message);
 				if (command != null)
 					command.SetFinalized(resultEx.Code, resultEx.Message);
 				else
@@ -576,9 +576,9 @@ namespace RalteRen
 		{
 			var cardSourceStrVal = responseData.RootNode.GetVariableNodeValueRef<string>("P23_RES_CARD_SOURCE", true);
 			// A missing card source, or one that is not exactly one character long, becomes
-			// CardSource.None.
+			// CardSource.Unknown.
 			var cardSource = (cardSourceStrVal == null || cardSourceStrVal.Length != 1)
-					? CardSource.None
+					? CardSource.Unknown
 					: (CardSource)cardSourceStrVal[0];
 
 			// The exit type is required and only its first character is used. An empty value

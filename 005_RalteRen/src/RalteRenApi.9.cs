@@ -7,6 +7,7 @@ using DeviceFramework;
 using DeviceFramework.CommonTypes;
 using System.Linq;
 using DeviceFramework.CommandProcessing;
+using CommandProcessing = DeviceFramework.CommandProcessing;
 using DeviceFramework.BinaryParser;
 using System.Diagnostics;
 using NorlaZa;
@@ -16,7 +17,7 @@ namespace RalteRen
     /// <summary>Class containing methods to handle Ingenico devices using the UPP communication standard protocol.</summary>
     public partial class RalteRenApi : DeviceBase
     {
-        private TransactionContext TransactionContext { get; }
+        private TransactionContext TransactionContext { get; } = new TransactionContext();
 
         /// <summary>
         /// Maps the terminal's exit code text to an exit type. Matching is exact and
@@ -79,53 +80,53 @@ namespace RalteRen
                 case ReadCardExitType.GoodRead:
                     return ResultType.Completed;
                 case ReadCardExitType.BadRead:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.BadCardRead };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.BadCardRead };
                 case ReadCardExitType.Cancelled:
                     return new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByCustomer };
                 case ReadCardExitType.ButtonPressed:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError + ". Button pressed" };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError + ". Button pressed" };
                 case ReadCardExitType.BrandCtlsLimitExceeded:
                 case ReadCardExitType.MaxCtlsLimitExceeded:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosCtlsTxnLimitExceeded };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosCtlsTxnLimitExceeded };
                 case ReadCardExitType.InvalidPrompt:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError + ". Invalid prompt" };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError + ". Invalid prompt" };
                 case ReadCardExitType.EncryptionFailed:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosEncryptionError };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosEncryptionError };
                 case ReadCardExitType.BadKeyCard:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosBadCard };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosBadCard };
                 case ReadCardExitType.InvalidRequest:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError + ". Invalid request" };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError + ". Invalid request" };
                 case ReadCardExitType.ApplicationBlocked:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosDeclinedAppBlocked };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosDeclinedAppBlocked };
                 case ReadCardExitType.InvalidForm:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError + ". Invalid form" };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError + ". Invalid form" };
                 case ReadCardExitType.TryAnotherInterface:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TryAnotherInterface };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TryAnotherInterface };
                 case ReadCardExitType.CandidatesListEmpty:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosCandidatesListEmpty };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosCandidatesListEmpty };
                 case ReadCardExitType.DisabledReader:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError + ". Disabled reader" };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError + ". Disabled reader" };
                 case ReadCardExitType.CardBlocked:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosDeclinedAppBlocked };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosDeclinedAppBlocked };
                 // A PIN that was not entered is reported as Completed, not Failed, so callers
                 // carry on with the transaction. The message still records the outcome.
                 case ReadCardExitType.PinNotEntered:
                     return new ResultType { Code = CommandStatusType.Completed, Message = "PIN not entered" };
                 case ReadCardExitType.CardRemoved:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosCardRemoved };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosCardRemoved };
                 case ReadCardExitType.CardExpired:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosCardExpired };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosCardExpired };
                 case ReadCardExitType.CardDataInvalid:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosBadCard };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosBadCard };
                 case ReadCardExitType.Timeout:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosTimeoutError };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosTimeoutError };
                 case ReadCardExitType.Track2ConsistencyFailed:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosBadCard };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosBadCard };
             }
 
             // Exit types with no case here, such as UnknownFailure, get a Failed result with the
             // generic transaction-error message.
-            return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError };
+            return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError };
         }
 
         /// <summary>
@@ -242,13 +243,13 @@ namespace RalteRen
                 // a different request and is rejected as an Error.
                 if (messageTemplate.Id != command.Name)
                 {
-                    throw new ResultException(CommandStatusType.Error, $"The id of the response '{messageTemplate.Id}' does not match the name of the command '{command.Name}'.");
+                    throw new ResultException(CommandStatusType.InternalFailure, $"The id of the response '{messageTemplate.Id}' does not match the name of the command '{command.Name}'.");
                 }
 
                 var status = GetStatusCode(messageTemplate, "P33_10_RES_STATUS");
-                if (status != StatusCode.Okay)
+                if (status != StatusCode.Ok)
                 {
-                    throw new ResultException(CommandStatusType.Failed, "Failed to obtain the tags");
+                    throw new ResultException(CommandStatusType.Rejected, "Failed to obtain the tags");
                 }
 
                 var tags = Tlv.ParseIngenico(messageTemplate.RootNode.GetValueList<string>("P33_10_RES_EMV_TAG")).ToArray();
@@ -263,7 +264,7 @@ namespace RalteRen
                 // Exceptions that are not ResultException become UnknownError results. If the
                 // command could not be unboxed, nothing can be finalized, so the error is only
                 // logged.
-                var resultException = e as ResultException ?? new ResultException(CommandStatusType.UnknownError, e.Message);
+                var resultException = e as ResultException ?? new ResultException(CommandStatusType.InternalFailure, e.Message);
                 if (command != null)
                 {
                     command.SetFinalized(resultException.Code, resultException.Message);
@@ -337,20 +338,20 @@ namespace RalteRen
                 // same rule as for get-data.
                 if (messageTemplate.Id != command.Name)
                 {
-                    throw new ResultException(CommandStatusType.Error, $"The id of the response '{messageTemplate.Id}' does not match the name of the command '{command.Name}'.");
+                    throw new ResultException(CommandStatusType.InternalFailure, $"The id of the response '{messageTemplate.Id}' does not match the name of the command '{command.Name}'.");
                 }
 
                 var status = GetStatusCode(messageTemplate, "P33_09_RES_STATUS");
-                if (status != StatusCode.Okay)
+                if (status != StatusCode.Ok)
                 {
-                    throw new ResultException(CommandStatusType.Failed, "Transaction initiation failed");
+                    throw new ResultException(CommandStatusType.Rejected, "Transaction initiation failed");
                 }
 
                 command.SetFinalized(CommandStatusType.Completed);
             }
             catch (Exception e)
             {
-                var resultException = e as ResultException ?? new ResultException(CommandStatusType.UnknownError, e.Message);
+                var resultException = e as ResultException ?? new ResultException(CommandStatusType.InternalFailure, e.Message);
                 if (command != null)
                 {
                     command.SetFinalized(resultException.Code, resultException.Message);
@@ -403,7 +404,7 @@ namespace RalteRen
             }
             catch (AggregateException e)
             {
-                response = new ResultType { Code = CommandStatusType.UnknownError, Message = e.Flatten().InnerExceptions[0].Message };
+                response = new ResultType { Code = CommandStatusType.InternalFailure, Message = e.Flatten().InnerExceptions[0].Message };
             }
 
             return response;
@@ -595,7 +596,7 @@ namespace RalteRen
             {
                 response = new GetCardStatusResponse
                 {
-                    Result = new ResultType { Code = CommandStatusType.UnknownError, Message = e.Flatten().InnerExceptions[0].Message }
+                    Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = e.Flatten().InnerExceptions[0].Message }
                 };
 
             }

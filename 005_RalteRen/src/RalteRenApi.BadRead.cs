@@ -60,7 +60,7 @@ namespace RalteRen
                 while (true)
                 {
                     if (posCardEntryMessage != string.Empty)
-                        statusUpdate(posCardEntryMessage);
+                        statusUpdate.Invoke(posCardEntryMessage);
 
                     Log.WriteTrace("RalteRenApi.ReadCardImpl: TransactionContext.CardRemovedEvent.Reset.", Logger.RecordType.Trace);
                     lock (TransactionContextLock)
@@ -77,7 +77,7 @@ namespace RalteRen
                     // the terminal again before the next read. The value sent excludes cashback,
                     // for example a total of 50.00 with 10.00 cashback sends 40.00 and 10.00. A
                     // null cashback counts as zero.
-                    if (badReadHappened || fallback == FallbackType.Swipe)
+                    if (badReadHappened || fallback == FallbackType.FallbackMSR)
                     {
                         Log.WriteTrace("RalteRenApi.ReadCardImpl: SetAmount.", Logger.RecordType.Trace);
                         var result = SetAmount(txnData.TotalAmount - (txnData.CashbackAmount ?? 0.0M), txnData.CashbackAmount);
@@ -179,7 +179,7 @@ namespace RalteRen
                                     return GetCardEntryResult(readResult, CardReadResultType.TrackNoChecksMatch, locale,
                                         !result.IsCompleted
                                             ? result
-                                            : new ResultType { Code = CommandStatusType.Failed, Message = locale.BadCard }
+                                            : new ResultType { Code = CommandStatusType.Rejected, Message = locale.BadCard }
                                        );
 
                                 }
@@ -198,7 +198,7 @@ namespace RalteRen
                                     return GetCardEntryResult(readResult, CardReadResultType.TrackNoChecksMatch, locale,
                                         !result.IsCompleted
                                             ? result
-                                            : new ResultType { Code = CommandStatusType.Failed, Message = locale.BadCard }
+                                            : new ResultType { Code = CommandStatusType.Rejected, Message = locale.BadCard }
                                        );
 
                                 }
@@ -250,7 +250,7 @@ namespace RalteRen
                                         return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
                                             new ResultType
                                             {
-                                                Code = CommandStatusType.Failed,
+                                                Code = CommandStatusType.Rejected,
                                                 Message = "The terminal returned an invalid application id"
                                             }
                                         );
@@ -320,7 +320,7 @@ namespace RalteRen
                         // A lost connection or timeout is returned as it is. Any other failure
                         // resets the terminal, waits for card removal and shows the status, and
                         // that result is returned.
-                        var result = initTransactionResult.Code == CommandStatusType.NotConnected || initTransactionResult.Code == CommandStatusType.Timeout
+                        var result = initTransactionResult.Code == CommandStatusType.ConnectionLost || initTransactionResult.Code == CommandStatusType.NoResponse
                             ? initTransactionResult
                             : ResetWaitCardRemovalShowStatus(locale);
 
@@ -345,7 +345,7 @@ namespace RalteRen
                     return
                         new CardEntryResult
                         {
-                            Result = new ResultType { Code = CommandStatusType.NotConnected, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
+                            Result = new ResultType { Code = CommandStatusType.ConnectionLost, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
                             PosEntryMode = GetPosEntryModeCode(cardSource),
                             CardReadTime = readResult.ResponseTime,
                             Track1 = readResult.Track1,
@@ -373,7 +373,7 @@ namespace RalteRen
                     if (!Comm.IsConnected || IsConnectionError)
                         return new CardEntryResult
                         {
-                            Result = new ResultType { Code = CommandStatusType.NotConnected, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
+                            Result = new ResultType { Code = CommandStatusType.ConnectionLost, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
                             CardReadTime = readResult.ResponseTime
                         };
                 }
@@ -425,7 +425,7 @@ namespace RalteRen
 
                     // A contact card still in the reader is waited on until removed before
                     // returning. This is skipped when the exit was card removal itself.
-                    if (posEntryMode == CardEntryMode.Contact && exitType != ReadCardExitType.CardRemoved)
+                    if (posEntryMode == CardEntryMode.ContactEmv && exitType != ReadCardExitType.CardRemoved)
                     {
                         Log.WriteTrace("RalteRenApi.AcceptCardImpl: WaitForCardRemoval.", Logger.RecordType.Trace);
 
@@ -454,7 +454,7 @@ namespace RalteRen
                     return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
                         new ResultType
                         {
-                            Code = CommandStatusType.Failed,
+                            Code = CommandStatusType.Rejected,
                             Message = "Unable to locate the Selected AID tag 84"
                         }
                     );
@@ -467,7 +467,7 @@ namespace RalteRen
                     return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
                         new ResultType
                         {
-                            Code = CommandStatusType.Failed,
+                            Code = CommandStatusType.Rejected,
                             Message = "Unable to locate the PAN"
                         }
                     );
@@ -476,7 +476,7 @@ namespace RalteRen
                     return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
                         new ResultType
                         {
-                            Code = CommandStatusType.Failed,
+                            Code = CommandStatusType.Rejected,
                             Message = "Unable to locale the card expiration date"
                         }
                     );
@@ -535,7 +535,7 @@ namespace RalteRen
             // The POS message comes from the exit type. The terminal message and the final result
             // may differ from it.
             var result = ReadCardExitTypeToResultType(exitType, locale);
-            statusUpdate(result.Message);
+            statusUpdate.Invoke(result.Message);
 
             string deviceMessage = GetDeviceErrorMessage(exitType, locale);
 
@@ -574,7 +574,7 @@ namespace RalteRen
                 case CardReadResultType.GoodMsrRead:
                     return ResultType.Completed;
                 case CardReadResultType.CardRemoved:
-                    return new ResultType { Code = CommandStatusType.Error, Message = locale.PosCardRemoved };
+                    return new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.PosCardRemoved };
                 case CardReadResultType.GoodChipRead:
                 case CardReadResultType.FallbackSwipe:
                 case CardReadResultType.OnlinePinBlockNotSupported:
@@ -585,11 +585,11 @@ namespace RalteRen
                 case CardReadResultType.EmvNoChecksMatchTrack2NoChecksMatch:
                     return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosBadCard };
                 case CardReadResultType.Cancelled:
-                    return new ResultType { Code = CommandStatusType.Aborted, Message = entryMode == CardEntryMode.Online
+                    return new ResultType { Code = CommandStatusType.Cancelled, Message = entryMode == CardEntryMode.Online
                         ? locale.PosTransactionCancelledOrTimeout
                         : locale.PosTransactionCancelledByCustomer };
                 default:
-                    return new ResultType { Code = CommandStatusType.Error, Message = locale.TransactionError };
+                    return new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.TransactionError };
             }
         }
 
@@ -610,7 +610,7 @@ namespace RalteRen
             switch (readCardResponse.CardSource)
             {
                 case CardSource.ContactEmv:
-                    statusUpdate(locale.PosBadCardRead + ". " + locale.PosRemoveCard);
+                    statusUpdate.Invoke(locale.PosBadCardRead + ". " + locale.PosRemoveCard);
 
                     var showStatusResponse = result = ShowStatus(locale.FormSeveralLines, deviceMessage + "\n" + locale.RemoveCard, locale);
                     if (showStatusResponse.IsNotCompleted)
@@ -622,12 +622,12 @@ namespace RalteRen
                     break;
 
                 case CardSource.ContactlessMsd:
-                    statusUpdate(locale.PosBadCardRead);
+                    statusUpdate.Invoke(locale.PosBadCardRead);
                     DelayAfterShowingTxnStatus();
                     break;
 
                 case CardSource.Msr:
-                    statusUpdate(locale.PosBadCardRead);
+                    statusUpdate.Invoke(locale.PosBadCardRead);
 
                     var acceptCardErrorStatus = result = ShowStatus(locale.FormSeveralLines, deviceMessage, locale);
                     if (acceptCardErrorStatus.IsNotCompleted)
@@ -638,7 +638,7 @@ namespace RalteRen
                     break;
 
                 default:
-                    statusUpdate(locale.PosBadCardRead);
+                    statusUpdate.Invoke(locale.PosBadCardRead);
                     break;
             }
 
@@ -660,15 +660,15 @@ namespace RalteRen
             ResultType result;
 
             // A contact card is removed before the bad card message is shown on the terminal.
-            if (entryMode == CardEntryMode.Contact)
+            if (entryMode == CardEntryMode.ContactEmv)
             {
-                statusUpdate(locale.PosBadCard + ". " + locale.PosRemoveCard);
+                statusUpdate.Invoke(locale.PosBadCard + ". " + locale.PosRemoveCard);
                 var waitCardRemoval = result = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
                 if (waitCardRemoval.IsNotCompleted)
                     return result;
             }
             else
-                statusUpdate(locale.PosBadCard);
+                statusUpdate.Invoke(locale.PosBadCard);
 
             var displayStatus = result = ShowStatus(locale.FormSeveralLines, deviceMessage, locale);
             if (displayStatus.IsNotCompleted)

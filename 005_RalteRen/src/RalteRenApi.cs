@@ -47,8 +47,8 @@ namespace RalteRen
             CmdQueue.CancelEnd(locale);
 
             // if cancel command was done right or if an error occurs while canceling, need to reset the state to prevent freezing
-            if (cancelBeginResult.Code == CommandStatusType.DeviceConnectionLost
-                || cancelBeginResult.Code == CommandStatusType.NotConnected
+            if (cancelBeginResult.Code == CommandStatusType.ConnectionLost
+                || cancelBeginResult.Code == CommandStatusType.ConnectionLost
                 || !Comm.IsConnected
                 || IsConnectionError)
                 return;
@@ -65,7 +65,7 @@ namespace RalteRen
                 mode = TransactionContext.CardEntryMode;
             }
 
-            if (mode == CardEntryMode.ContactlessChip && Comm.IsConnected && !IsConnectionError)
+            if (mode == CardEntryMode.ContactlessEmv && Comm.IsConnected && !IsConnectionError)
             {
                 // This wait has no timeout, so CancelEnd blocks until the card-removed event is
                 // set.
@@ -133,7 +133,7 @@ namespace RalteRen
             Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Unlocked.");
         }
 
-        public override CardTypeResponse GetCardType(TransactionData txnData, CardData cardData)
+        public CardTypeResponse GetCardType(TransactionData txnData, CardData cardData)
         {
             Locale locale = txnData.SelectedLocale;
 
@@ -151,7 +151,7 @@ namespace RalteRen
             };
 
             // The Cancel button is shown only for contactless entry.
-            var hideCancel = cardData.PosEntryMode != CardEntryMode.ContactlessChip;
+            var hideCancel = cardData.PosEntryMode != CardEntryMode.ContactlessEmv;
             List<CardType> orderedCardTypes = null;
             var selectCardTypeFormUseList = RalteRenConfig.SelectCardTypeFormUseList;
 
@@ -209,10 +209,10 @@ namespace RalteRen
                 {
                     Result = new ResultType
                     {
-                        Code = CommandStatusType.DeviceConnectionLost,
+                        Code = CommandStatusType.ConnectionLost,
                         Message = locale.PosDeviceConnectionLost
                     },
-                    CardType = CardType.None
+                    CardType = CardType.Undefined
                 };
             }
 
@@ -229,10 +229,10 @@ namespace RalteRen
                 {
                     Result = new ResultType
                     {
-                        Code = CommandStatusType.InvalidResponseReceived,
+                        Code = CommandStatusType.InvalidResponse,
                         Message = "Terminal returned invalid response"
                     },
-                    CardType = CardType.None
+                    CardType = CardType.Undefined
                 };
             }
 
@@ -255,10 +255,10 @@ namespace RalteRen
                         {
                             Result = new ResultType
                             {
-                                Code = CommandStatusType.CancelledByCustomer,
+                                Code = CommandStatusType.Cancelled,
                                 Message = locale.PosTransactionCancelledByCustomer
                             },
-                            CardType = CardType.None
+                            CardType = CardType.Undefined
                         };
                     }
 
@@ -266,7 +266,7 @@ namespace RalteRen
                     return new CardTypeResponse
                     {
                         Result = res.Result,
-                        CardType = CardType.None
+                        CardType = CardType.Undefined
                     };
 
                 // A bare Enter with a button-state count other than two is taken as Credit. With
@@ -351,31 +351,31 @@ namespace RalteRen
         /// </summary>
         private static CardTypeResponse GetCardTypeError(ResultType result, Locale locale)
         {
-            if (result.Code == CommandStatusType.TerminalEntryCanceled ||
-                result.Code == CommandStatusType.CancelledByCustomer)
+            if (result.Code == CommandStatusType.CancelledByAttendant ||
+                result.Code == CommandStatusType.Cancelled)
             {
                 return new CardTypeResponse
                 {
                     Result = new ResultType
                     {
-                        Code = CommandStatusType.TerminalEntryCanceled,
+                        Code = CommandStatusType.CancelledByAttendant,
                         Message = locale.PosTransactionCancelledByAttendant
                     },
-                    CardType = CardType.None
+                    CardType = CardType.Undefined
                 };
             }
 
-            if (result.Code == CommandStatusType.DeviceConnectionLost
-                || result.Code == CommandStatusType.NotConnected)
+            if (result.Code == CommandStatusType.ConnectionLost
+                || result.Code == CommandStatusType.ConnectionLost)
             {
                 return new CardTypeResponse
                 {
                     Result = new ResultType
                     {
-                        Code = CommandStatusType.DeviceConnectionLost,
+                        Code = CommandStatusType.ConnectionLost,
                         Message = locale.PosDeviceConnectionLost
                     },
-                    CardType = CardType.None
+                    CardType = CardType.Undefined
                 };
             }
 
@@ -383,10 +383,10 @@ namespace RalteRen
             {
                 Result = new ResultType
                 {
-                    Code = CommandStatusType.Failure,
+                    Code = CommandStatusType.Rejected,
                     Message = "Error while waiting for the selection of the card type"
                 },
-                CardType = CardType.None
+                CardType = CardType.Undefined
             };
         }
 
@@ -397,11 +397,11 @@ namespace RalteRen
         private static CardType GetCardTypeByListItemNumber(IReadOnlyList<CardType> cardTypes, string cardTypeId)
         {
             if (cardTypes == null || cardTypes.Count == 0)
-                return CardType.None;
+                return CardType.Undefined;
 
             return int.TryParse(cardTypeId, out var number) && number <= cardTypes.Count && number > 0
                 ? cardTypes[number - 1]
-                : CardType.None;
+                : CardType.Undefined;
         }
 
         private static CardType GetCardTypeById(string cardTypeId, bool giftCardEnabled)
@@ -416,11 +416,11 @@ namespace RalteRen
                 // the single btne button, which is labelled Loyalty first and Gift only when
                 // loyalty is off.
                 case "E": return giftCardEnabled ? CardType.Gift : CardType.Loyalty;
-                default: return CardType.None;
+                default: return CardType.Undefined;
             }
         }
 
-        public override AmountResponse GetTip(TransactionData txnData, CardData cardData = null)
+        public AmountResponse GetTip(TransactionData txnData, CardData cardData = null)
         {
             try
             {
@@ -460,12 +460,12 @@ namespace RalteRen
                         {
                             Result = new ResultType
                             {
-                                Code = CommandStatusType.CancelledByCustomer,
+                                Code = CommandStatusType.Cancelled,
                                 Message = locale.PosTransactionCancelledByCustomer,
                             }
                         };
 
-                    case ConfirmStatus.Confirmed:
+                    case ConfirmStatus.Accepted:
                         break;
 
                     // Any other confirm status is reported as Timeout.
@@ -474,7 +474,7 @@ namespace RalteRen
                         {
                             Result = new ResultType
                             {
-                                Code = CommandStatusType.Timeout,
+                                Code = CommandStatusType.NoResponse,
                                 Message = locale.TransactionError
                             }
                         };
@@ -500,7 +500,7 @@ namespace RalteRen
                 {
                     Result = new ResultType
                     {
-                        Code = CommandStatusType.Timeout,
+                        Code = CommandStatusType.NoResponse,
                         Message = exception.Message
                     }
                 };
@@ -591,7 +591,7 @@ namespace RalteRen
                     {
                         Result = new ResultType
                         {
-                            Code = CommandStatusType.CancelledByCustomer,
+                            Code = CommandStatusType.Cancelled,
                             Message = locale.PosTransactionCancelledByCustomer,
                         }
                     };
@@ -609,7 +609,7 @@ namespace RalteRen
                             {
                                 Result = new ResultType
                                 {
-                                    Code = CommandStatusType.InvalidResponseReceived,
+                                    Code = CommandStatusType.InvalidResponse,
                                     Message = $"Tip selection is invalid"
                                 }
                             };

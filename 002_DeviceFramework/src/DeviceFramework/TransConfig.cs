@@ -5,7 +5,7 @@ using DeviceFramework.CommonTypes;
 
 namespace DeviceFramework
 {
-    public class TransConfig
+    public partial class TransConfig
     {
         /// <summary>
         /// Per-instance cashback presets used when CashbackPresetAmounts is not configured. The
