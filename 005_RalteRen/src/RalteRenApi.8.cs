@@ -5,11 +5,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using DeviceFramework;
 using DeviceFramework.BinaryParser;
-using DeviceFramework.CardReaderConfiguration;
 using DeviceFramework.CommandProcessing;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 
 namespace RalteRen
 {
@@ -27,7 +25,7 @@ namespace RalteRen
         {
             byte[] cid = null;
 
-            var result = SetPaymentType(PaymentType.CREDIT, ForcePaymentType.Unconditional);
+            var result = SetPaymentType(PaymentType.Credit, ForcePaymentType.Unconditional);
             if (result.IsNotCompleted) return result;
 
             result = SetAmount(1.00m, txnData.CashbackAmount);
@@ -51,7 +49,7 @@ namespace RalteRen
             if (!Comm.IsConnected || IsConnectionError)
                 return new ResultType
                 {
-                    Code = CommandStatusType.DeviceNotConnected,
+                    Code = CommandStatusType.ConnectionLost,
                     Message = txnData.SelectedLocale.PosDeviceConnectionLost
                 };
 
@@ -93,13 +91,13 @@ namespace RalteRen
                 if (!Comm.IsConnected || IsConnectionError)
                     return new ResultType
                     {
-                        Code = CommandStatusType.DeviceNotConnected,
+                        Code = CommandStatusType.ConnectionLost,
                         Message = txnData.SelectedLocale.PosDeviceConnectionLost
                     };
 
                 // Determine if the trans was common debit and pin was collected and complete trans as GenericDebit
                 if (Config.TransConfig.IsCommonDebitAID(cardData.SelectedAid) &&
-                    GetPinStatus(emvTags) == PinResultType.Entered)
+                    GetPinStatus(emvTags) == PinResultType.PinSuccess)
                     cardData.CardEntryData.SelectedCvm = CvmMethodType.CommonDebit;
 
                 if (!posEntryMode.IsContactless())
@@ -162,7 +160,7 @@ namespace RalteRen
 
             // Only an inserted chip card needs a removal wait. Contactless and swipe entries
             // return at once.
-            if (posEntryMode == CardEntryMode.Chip)
+            if (posEntryMode == CardEntryMode.ContactEmv)
             {
                 result = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
                 if (result.IsNotCompleted) return result;
@@ -185,15 +183,15 @@ namespace RalteRen
 			{
 				var result = GoOffline();
 				if (result.Result.IsNotCompleted)
-					Log.Write("RalteRenApi.OnDisconnect: Offline command error: " + result.Result.Message, LogLevel.Error);
+					Log.Write("RalteRenApi.OnDisconnect: Offline command error: " + result.Result.Message, Logger.RecordType.Error);
 				// The reason code is checked on its own, because a command can complete and still
 				// report an offline error.
 				if (result.ReasonCode != OfflineReasonCode.NoErrorsPresent)
-					Log.Write("RalteRenApi.OnDisconnect: Offline command returned an error code: " + result.ReasonCode, LogLevel.Error);
+					Log.Write("RalteRenApi.OnDisconnect: Offline command returned an error code: " + result.ReasonCode, Logger.RecordType.Error);
 			}
 			catch (Exception ex)
 			{
-				Log.Write("RalteRenApi.OnDisconnect: Offline command exception: " + ex.Message, LogLevel.Error);
+				Log.Write("RalteRenApi.OnDisconnect: Offline command exception: " + ex.Message, Logger.RecordType.Error);
 			}
 		}
 
@@ -236,7 +234,7 @@ namespace RalteRen
 			var execTime = new ExecutionTime();
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.InitiateTransactionAsync: Starting.");
+				Log.WriteTrace("RalteRenApi.InitiateTransactionAsync: Starting.");
 
 				var command = await ProcessCommand("InitiateTransactionAsync", "M33_00_EMV_TRANSACTION_INITIATION", OnInitiateTransactionResponse, false, 0, new ICommand[0], CancellationToken.None,
 								new Parameter("P33_00_REQ_UPDATE_STEP_LIST", updateStepList),
@@ -248,8 +246,8 @@ namespace RalteRen
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.InitiateTransactionAsync: " + execTime.Elapsed(), LogLevel.Trace);
-				TraceLog.WriteTrace(Log, "RalteRenApi.InitiateTransactionAsync: Finished.");
+				Log.WriteTrace("RalteRenApi.InitiateTransactionAsync: " + execTime.Elapsed(), Logger.RecordType.Trace);
+				Log.WriteTrace("RalteRenApi.InitiateTransactionAsync: Finished.");
 			}
 		}
 
@@ -258,7 +256,7 @@ namespace RalteRen
 			ICommand command = null;
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnInitiateTransactionResponse: Starting.");
+				Log.WriteTrace("RalteRen.OnInitiateTransactionResponse: Starting.");
 
 				command = CommandUtility.UnboxCommand(sender);
 				var response = CommandUtility.GetLastResponseMessageTemplate(command);
@@ -268,28 +266,28 @@ namespace RalteRen
 					return; // this isn't our response message
 
 				var status = GetStatusCode(response, "P33_00_RES_STATUS");
-				if (status != StatusCode.Success)
+				if (status != StatusCode.Ok)
 				{
-					TraceLog.WriteTrace(Log, "RalteRen.OnInitiateTransactionResponse: Transaction initiation response indicates failure. Code: " + status);
-					command.SetFinalized(CommandStatusType.TransactionError, "Transaction initiation failed");
+					Log.WriteTrace("RalteRen.OnInitiateTransactionResponse: Transaction initiation response indicates failure. Code: " + status);
+					command.SetFinalized(CommandStatusType.InternalFailure, "Transaction initiation failed");
 					return;
 				}
 
-				command.SetFinalized(CommandStatusType.SuccessProcessing, null);
+				command.SetFinalized(CommandStatusType.Completed, null);
 			}
 			catch (Exception ex)
 			{
-				// Non-result exceptions become CommandStatusType.Exception. If the sender could
+				// Non-result exceptions become CommandStatusType.InternalFailure. If the sender could
 				// not be unboxed there is no command to finalize, so the error is only logged.
-				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.Exception, ex.Message);
+				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.InternalFailure, ex.Message);
 				if (command != null)
 					command.SetFinalized(resultEx.Code, resultEx.Message);
 				else
-					Log.Write("RalteRen.OnInitiateTransactionResponse: Error. " + resultEx, LogLevel.Error);
+					Log.Write("RalteRen.OnInitiateTransactionResponse: Error. " + resultEx, Logger.RecordType.Error);
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnInitiateTransactionResponse: Finished.");
+				Log.WriteTrace("RalteRen.OnInitiateTransactionResponse: Finished.");
 			}
 		}
 
@@ -301,7 +299,7 @@ namespace RalteRen
 			// A missing or non-numeric status becomes a ResultException, which the calling handler
 			// turns into a finalized error.
 			if (!int.TryParse(strVal, out codeVal))
-				throw new ResultException(CommandStatusType.Error, string.Format("Invalid status code value received in {0}", statusCodeParamName));
+				throw new ResultException(CommandStatusType.InternalFailure, string.Format("Invalid status code value received in {0}", statusCodeParamName));
 
 			return (StatusCode)codeVal;
 		}
@@ -338,7 +336,7 @@ namespace RalteRen
 			var execTime = new ExecutionTime();
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetPaymentTypeAsync: Starting.");
+				Log.WriteTrace("RalteRenApi.SetPaymentTypeAsync: Starting.");
 
 				var command = await ProcessCommand("SetPaymentTypeAsync", "M04_SET_PAYMENT_TYPE", OnSetPaymentTypeResponse, false, 0, null, CancellationToken.None,
 								new Parameter("P04_REQ_FORCE_PAYMENT_TYPE", new string((char)forcePaymentType, 1)),
@@ -349,12 +347,12 @@ namespace RalteRen
 					return result;
 
 				var response = command.GetLastResponse<string>();
-				return response != "1" ? ResultType.Completed : new ResultType { Code = CommandStatusType.TransactionError, Message = "Failed to set the payment type" };
+				return response != "1" ? ResultType.Completed : new ResultType { Code = CommandStatusType.InternalFailure, Message = "Failed to set the payment type" };
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetPaymentTypeAsync: " + execTime.Elapsed(), LogLevel.Trace);
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetPaymentTypeAsync: Finished.");
+				Log.WriteTrace("RalteRenApi.SetPaymentTypeAsync: " + execTime.Elapsed(), Logger.RecordType.Trace);
+				Log.WriteTrace("RalteRenApi.SetPaymentTypeAsync: Finished.");
 			}
 		}
 
@@ -363,7 +361,7 @@ namespace RalteRen
 			ICommand command = null;
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnSetPaymentTypeResponse: Starting.");
+				Log.WriteTrace("RalteRen.OnSetPaymentTypeResponse: Starting.");
 
 				command = CommandUtility.UnboxCommand(sender);
 				var response = CommandUtility.GetLastResponseMessageTemplate(command);
@@ -371,23 +369,23 @@ namespace RalteRen
 				// This handler finalizes only a response whose id matches the command name. Any
 				// other id becomes an error.
 				if (response.Id != command.Name)
-					throw new ResultException(CommandStatusType.Error, string.Format("The id of the response '{0}' does not match the name of the command '{1}'.", response.Id, command.Name));
+					throw new ResultException(CommandStatusType.InternalFailure, string.Format("The id of the response '{0}' does not match the name of the command '{1}'.", response.Id, command.Name));
 
 				var forcePaymentType = response.RootNode.GetVariableNodeValueRef<string>("P04_RES_FORCE_PAYMENT_TYPE", true, true);
 				command.AddResponse(forcePaymentType, true);
-				command.SetFinalized(CommandStatusType.SuccessProcessing, null);
+				command.SetFinalized(CommandStatusType.Completed, null);
 			}
 			catch (Exception ex)
 			{
-				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.Exception, ex.Message);
+				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.InternalFailure, ex.Message);
 				if (command != null)
 					command.SetFinalized(resultEx.Code, resultEx.Message);
 				else
-					Log.Write("RalteRen.OnSetPaymentTypeResponse: Error. " + resultEx, LogLevel.Error);
+					Log.Write("RalteRen.OnSetPaymentTypeResponse: Error. " + resultEx, Logger.RecordType.Error);
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnSetPaymentTypeResponse: Finished.");
+				Log.WriteTrace("RalteRen.OnSetPaymentTypeResponse: Finished.");
 			}
 		}
 
@@ -421,7 +419,7 @@ namespace RalteRen
 			var execTime = new ExecutionTime();
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetAmountAsync: Starting.");
+				Log.WriteTrace("RalteRenApi.SetAmountAsync: Starting.");
 
 				var parameters = new List<Parameter>
 				{
@@ -438,8 +436,8 @@ namespace RalteRen
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetAmountAsync: " + execTime.Elapsed(), LogLevel.Trace);
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetAmountAsync: Finished.");
+				Log.WriteTrace("RalteRenApi.SetAmountAsync: " + execTime.Elapsed(), Logger.RecordType.Trace);
+				Log.WriteTrace("RalteRenApi.SetAmountAsync: Finished.");
 			}
 		}
 
@@ -471,7 +469,7 @@ namespace RalteRen
 			var execTime = new ExecutionTime();
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetTransactionTypeAsync: Starting.");
+				Log.WriteTrace("RalteRenApi.SetTransactionTypeAsync: Starting.");
 
 				var command = await ProcessCommand("SetTransactionTypeAsync", "M14_SET_TXN_TYPE", null, false, 0, null, CancellationToken.None,
 													new Parameter("P14_REQ_TXN_TYPE", ((int)txnType).ToString("00")));
@@ -480,8 +478,8 @@ namespace RalteRen
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetTransactionTypeAsync: " + execTime.Elapsed(), LogLevel.Trace);
-				TraceLog.WriteTrace(Log, "RalteRenApi.SetTransactionTypeAsync: Finished.");
+				Log.WriteTrace("RalteRenApi.SetTransactionTypeAsync: " + execTime.Elapsed(), Logger.RecordType.Trace);
+				Log.WriteTrace("RalteRenApi.SetTransactionTypeAsync: Finished.");
 			}
 		}
 
@@ -517,7 +515,7 @@ namespace RalteRen
 			var execTime = new ExecutionTime();
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardAsync: Starting.");
+				Log.WriteTrace("RalteRenApi.ReadCardAsync: Starting.");
 
 				var command = await ProcessCommand("ReadCardAsync", "M23_CARD_READ_REQUEST_ON_DEMAND", OnReadCardResponse, false, 0, new ICommand[0], CancellationToken.None,
 						new[] {
@@ -534,14 +532,14 @@ namespace RalteRen
 					return response; // Return the response only for passthrough WCF api
 
 				var result = command.Result;
-				return (result.IsCancelled || (result.Code == CommandStatusType.DeviceNotConnected))
+				return (result.IsCancelled || (result.Code == CommandStatusType.ConnectionLost))
 						? new ReadCardResponse { Result = command.Result }
-						: new ReadCardResponse { Result = new ResultType { Code = CommandStatusType.Error, Message = "Error while reading the card. " + result.Message } };
+						: new ReadCardResponse { Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Error while reading the card. " + result.Message } };
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardAsync: " + execTime.Elapsed(), LogLevel.Trace);
-				TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardAsync: Finished.");
+				Log.WriteTrace("RalteRenApi.ReadCardAsync: " + execTime.Elapsed(), Logger.RecordType.Trace);
+				Log.WriteTrace("RalteRenApi.ReadCardAsync: Finished.");
 			}
 		}
 
@@ -550,27 +548,27 @@ namespace RalteRen
 			ICommand command = null;
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnAcceptCardResponse: Starting.");
+				Log.WriteTrace("RalteRen.OnAcceptCardResponse: Starting.");
 
 				command = CommandUtility.UnboxCommand(sender);
 				var response = CommandUtility.GetLastResponseMessageTemplate(command);
 				if (response.Id != "M23_CARD_READ_REQUEST_ON_DEMAND")
-					throw new ResultException(CommandStatusType.Error, string.Format("The id of the response '{0}' is unexpected.", response.Id));
+					throw new ResultException(CommandStatusType.InternalFailure, string.Format("The id of the response '{0}' is unexpected.", response.Id));
 
 				command.AddResponse(GetReadCardResponse(response), true);
-				command.SetFinalized(CommandStatusType.SuccessProcessing, null);
+				command.SetFinalized(CommandStatusType.Completed, null);
 			}
 			catch (Exception ex)
 			{
-				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.Exception, ex.Message);
+				var resultEx = ex as ResultException ?? new ResultException(CommandStatusType.InternalFailure, ex.Message);
 				if (command != null)
 					command.SetFinalized(resultEx.Code, resultEx.Message);
 				else
-					Log.Write("RalteRen.OnAcceptCardResponse: Error. " + resultEx, LogLevel.Error);
+					Log.Write("RalteRen.OnAcceptCardResponse: Error. " + resultEx, Logger.RecordType.Error);
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRen.OnAcceptCardResponse: Finished.");
+				Log.WriteTrace("RalteRen.OnAcceptCardResponse: Finished.");
 			}
 		}
 
@@ -578,9 +576,9 @@ namespace RalteRen
 		{
 			var cardSourceStrVal = responseData.RootNode.GetVariableNodeValueRef<string>("P23_RES_CARD_SOURCE", true);
 			// A missing card source, or one that is not exactly one character long, becomes
-			// CardSource.None.
+			// CardSource.Unknown.
 			var cardSource = (cardSourceStrVal == null || cardSourceStrVal.Length != 1)
-					? CardSource.None
+					? CardSource.Unknown
 					: (CardSource)cardSourceStrVal[0];
 
 			// The exit type is required and only its first character is used. An empty value

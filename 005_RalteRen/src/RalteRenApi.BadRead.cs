@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 using FenviLin;
 
 namespace RalteRen
@@ -37,7 +36,7 @@ namespace RalteRen
                     TransactionContext.OnStatusUpdate = txnData.StatusUpdate;
                 }
 
-                TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardImpl: Starting.", LogLevel.Verbose);
+                Log.WriteTrace("RalteRenApi.ReadCardImpl: Starting.", Logger.RecordType.Trace);
 
                 // indicates whether the `Please Insert...` prompt has been displayed before, in which case `Please Swipe...` must not ne displayed.
                 var isInsertPromptDisplayed = false;
@@ -61,9 +60,9 @@ namespace RalteRen
                 while (true)
                 {
                     if (posCardEntryMessage != string.Empty)
-                        statusUpdate(posCardEntryMessage);
+                        statusUpdate.Invoke(posCardEntryMessage);
 
-                    TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardImpl: TransactionContext.CardRemovedEvent.Reset.", LogLevel.Verbose);
+                    Log.WriteTrace("RalteRenApi.ReadCardImpl: TransactionContext.CardRemovedEvent.Reset.", Logger.RecordType.Trace);
                     lock (TransactionContextLock)
                     {
                         TransactionContext.CardRemovedEvent.Reset();
@@ -78,9 +77,9 @@ namespace RalteRen
                     // the terminal again before the next read. The value sent excludes cashback,
                     // for example a total of 50.00 with 10.00 cashback sends 40.00 and 10.00. A
                     // null cashback counts as zero.
-                    if (badReadHappened || fallback == FallbackType.Swipe)
+                    if (badReadHappened || fallback == FallbackType.FallbackMSR)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardImpl: SetAmount.", LogLevel.Verbose);
+                        Log.WriteTrace("RalteRenApi.ReadCardImpl: SetAmount.", Logger.RecordType.Trace);
                         var result = SetAmount(txnData.TotalAmount - (txnData.CashbackAmount ?? 0.0M), txnData.CashbackAmount);
                         if (result.IsNotCompleted)
                             return GetCardEntryResult(new ReadCardResponse { Result = result }, CardReadResultType.NoResult, locale, result);
@@ -130,7 +129,7 @@ namespace RalteRen
                             return GetCardEntryResult(readResult, CardReadResultType.FallbackNoResult, locale, ResultType.Completed);
 
                         // Fallback is allowed, however, try reading again at most ChipReadAttemptsBeforeFallback times.
-                        Log.Write("Error. Unable to read the card. Try again.", LogLevel.Warning);
+                        Log.Write("Error. Unable to read the card. Try again.", Logger.RecordType.Warning);
                         // This remembers the mode of this failure so the next bad read can tell
                         // whether the customer changed entry method.
                         badReadEntryMode = posEntryMode;
@@ -180,7 +179,7 @@ namespace RalteRen
                                     return GetCardEntryResult(readResult, CardReadResultType.TrackNoChecksMatch, locale,
                                         !result.IsCompleted
                                             ? result
-                                            : new ResultType { Code = CommandStatusType.Failed, Message = locale.BadCard }
+                                            : new ResultType { Code = CommandStatusType.Rejected, Message = locale.BadCard }
                                        );
 
                                 }
@@ -199,7 +198,7 @@ namespace RalteRen
                                     return GetCardEntryResult(readResult, CardReadResultType.TrackNoChecksMatch, locale,
                                         !result.IsCompleted
                                             ? result
-                                            : new ResultType { Code = CommandStatusType.Failed, Message = locale.BadCard }
+                                            : new ResultType { Code = CommandStatusType.Rejected, Message = locale.BadCard }
                                        );
 
                                 }
@@ -228,7 +227,7 @@ namespace RalteRen
                                                 Track3 = readResult.Track3
                                             };
 
-                                        Log.Write("Chip card swiped. Prompting to insert.", LogLevel.Warning);
+                                        Log.Write("Chip card swiped. Prompting to insert.", Logger.RecordType.Warning);
                                         var result = ShowStatusAndDelay(locale.FormSeveralLines, locale.ChipCardSwiped, locale, Config.TransConfig.DelayAfterChipCardSwiped, "DelayAfterChipCardSwiped");
                                         if (result.IsNotCompleted)
                                             return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, result);
@@ -251,7 +250,7 @@ namespace RalteRen
                                         return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
                                             new ResultType
                                             {
-                                                Code = CommandStatusType.Failed,
+                                                Code = CommandStatusType.Rejected,
                                                 Message = "The terminal returned an invalid application id"
                                             }
                                         );
@@ -270,7 +269,7 @@ namespace RalteRen
                                     // configured, every AID is accepted.
                                     if (!string.IsNullOrEmpty(ctlsMsdAid) && rawCtlsMsdAidsAllowed != null && rawCtlsMsdAidsAllowed.All(aid => !ctlsMsdAid.StartsWith(aid, StringComparison.OrdinalIgnoreCase)))
                                     {
-                                        Log.Write("RalteRenApi.ReadCardImpl: Contactless MSD is not supported for the card AID.", LogLevel.Warning);
+                                        Log.Write("RalteRenApi.ReadCardImpl: Contactless MSD is not supported for the card AID.", Logger.RecordType.Warning);
                                         return ProcessNotGoodRead(readResult, ReadCardExitType.CandidatesListEmpty, statusUpdate, locale);
                                     }
                                 }
@@ -321,7 +320,7 @@ namespace RalteRen
                         // A lost connection or timeout is returned as it is. Any other failure
                         // resets the terminal, waits for card removal and shows the status, and
                         // that result is returned.
-                        var result = initTransactionResult.Code == CommandStatusType.NotConnected || initTransactionResult.Code == CommandStatusType.Timeout
+                        var result = initTransactionResult.Code == CommandStatusType.ConnectionLost || initTransactionResult.Code == CommandStatusType.NoResponse
                             ? initTransactionResult
                             : ResetWaitCardRemovalShowStatus(locale);
 
@@ -346,7 +345,7 @@ namespace RalteRen
                     return
                         new CardEntryResult
                         {
-                            Result = new ResultType { Code = CommandStatusType.NotConnected, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
+                            Result = new ResultType { Code = CommandStatusType.ConnectionLost, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
                             PosEntryMode = GetPosEntryModeCode(cardSource),
                             CardReadTime = readResult.ResponseTime,
                             Track1 = readResult.Track1,
@@ -366,7 +365,7 @@ namespace RalteRen
 
                 if (cardSource == CardSource.ContactlessEmv)
                 {
-                    TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: TransactionContext.AuthRequestOrError.Wait.", LogLevel.Verbose);
+                    Log.WriteTrace("RalteRenApi.AcceptCardImpl: TransactionContext.AuthRequestOrError.Wait.", Logger.RecordType.Trace);
                     // Contactless EMV must also wait for the authorization request or an error
                     // before its tags and outcome can be read.
                     WaitForEvent(TransactionContext.AuthRequestOrError, "TransactionContext.AuthRequestOrError", Timeout.Infinite);
@@ -374,7 +373,7 @@ namespace RalteRen
                     if (!Comm.IsConnected || IsConnectionError)
                         return new CardEntryResult
                         {
-                            Result = new ResultType { Code = CommandStatusType.NotConnected, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
+                            Result = new ResultType { Code = CommandStatusType.ConnectionLost, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
                             CardReadTime = readResult.ResponseTime
                         };
                 }
@@ -394,7 +393,7 @@ namespace RalteRen
                 // ran, not from the read response.
                 if (exitType != ReadCardExitType.GoodRead)
                 {
-                    TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCard: TxnInitFinished. TransactionContext.ReadCardExitType: " + exitType, LogLevel.Verbose);
+                    Log.WriteTrace("RalteRenApi.AcceptCard: TxnInitFinished. TransactionContext.ReadCardExitType: " + exitType, Logger.RecordType.Trace);
                     cardReadResult = GetCardReadResult(exitType);
                     var cardReadResultAndResult = ReadCardExitTypeToResultType(cardReadResult, posEntryMode, locale);
 
@@ -426,9 +425,9 @@ namespace RalteRen
 
                     // A contact card still in the reader is waited on until removed before
                     // returning. This is skipped when the exit was card removal itself.
-                    if (posEntryMode == CardEntryMode.Contact && exitType != ReadCardExitType.CardRemoved)
+                    if (posEntryMode == CardEntryMode.ContactEmv && exitType != ReadCardExitType.CardRemoved)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: WaitForCardRemoval.", LogLevel.Verbose);
+                        Log.WriteTrace("RalteRenApi.AcceptCardImpl: WaitForCardRemoval.", Logger.RecordType.Trace);
 
                         var result = cardReadResultAndResult = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
 
@@ -455,7 +454,7 @@ namespace RalteRen
                     return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
                         new ResultType
                         {
-                            Code = CommandStatusType.Failed,
+                            Code = CommandStatusType.Rejected,
                             Message = "Unable to locate the Selected AID tag 84"
                         }
                     );
@@ -468,7 +467,7 @@ namespace RalteRen
                     return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
                         new ResultType
                         {
-                            Code = CommandStatusType.Failed,
+                            Code = CommandStatusType.Rejected,
                             Message = "Unable to locate the PAN"
                         }
                     );
@@ -477,7 +476,7 @@ namespace RalteRen
                     return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
                         new ResultType
                         {
-                            Code = CommandStatusType.Failed,
+                            Code = CommandStatusType.Rejected,
                             Message = "Unable to locale the card expiration date"
                         }
                     );
@@ -519,8 +518,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: " + elapsedTime.Elapsed(), LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: Finished.", LogLevel.Verbose);
+                Log.WriteTrace("RalteRenApi.AcceptCardImpl: " + elapsedTime.Elapsed(), Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.AcceptCardImpl: Finished.", Logger.RecordType.Trace);
             }
         }
         /// <summary>
@@ -536,7 +535,7 @@ namespace RalteRen
             // The POS message comes from the exit type. The terminal message and the final result
             // may differ from it.
             var result = ReadCardExitTypeToResultType(exitType, locale);
-            statusUpdate(result.Message);
+            statusUpdate.Invoke(result.Message);
 
             string deviceMessage = GetDeviceErrorMessage(exitType, locale);
 
@@ -575,7 +574,7 @@ namespace RalteRen
                 case CardReadResultType.GoodMsrRead:
                     return ResultType.Completed;
                 case CardReadResultType.CardRemoved:
-                    return new ResultType { Code = CommandStatusType.Error, Message = locale.PosCardRemoved };
+                    return new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.PosCardRemoved };
                 case CardReadResultType.GoodChipRead:
                 case CardReadResultType.FallbackSwipe:
                 case CardReadResultType.OnlinePinBlockNotSupported:
@@ -586,11 +585,11 @@ namespace RalteRen
                 case CardReadResultType.EmvNoChecksMatchTrack2NoChecksMatch:
                     return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosBadCard };
                 case CardReadResultType.Cancelled:
-                    return new ResultType { Code = CommandStatusType.Aborted, Message = entryMode == CardEntryMode.Online
+                    return new ResultType { Code = CommandStatusType.Cancelled, Message = entryMode == CardEntryMode.Online
                         ? locale.PosTransactionCancelledOrTimeout
                         : locale.PosTransactionCancelledByCustomer };
                 default:
-                    return new ResultType { Code = CommandStatusType.Error, Message = locale.TransactionError };
+                    return new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.TransactionError };
             }
         }
 
@@ -611,7 +610,7 @@ namespace RalteRen
             switch (readCardResponse.CardSource)
             {
                 case CardSource.ContactEmv:
-                    statusUpdate(locale.PosBadCardRead + ". " + locale.PosRemoveCard);
+                    statusUpdate.Invoke(locale.PosBadCardRead + ". " + locale.PosRemoveCard);
 
                     var showStatusResponse = result = ShowStatus(locale.FormSeveralLines, deviceMessage + "\n" + locale.RemoveCard, locale);
                     if (showStatusResponse.IsNotCompleted)
@@ -623,12 +622,12 @@ namespace RalteRen
                     break;
 
                 case CardSource.ContactlessMsd:
-                    statusUpdate(locale.PosBadCardRead);
+                    statusUpdate.Invoke(locale.PosBadCardRead);
                     DelayAfterShowingTxnStatus();
                     break;
 
                 case CardSource.Msr:
-                    statusUpdate(locale.PosBadCardRead);
+                    statusUpdate.Invoke(locale.PosBadCardRead);
 
                     var acceptCardErrorStatus = result = ShowStatus(locale.FormSeveralLines, deviceMessage, locale);
                     if (acceptCardErrorStatus.IsNotCompleted)
@@ -639,7 +638,7 @@ namespace RalteRen
                     break;
 
                 default:
-                    statusUpdate(locale.PosBadCardRead);
+                    statusUpdate.Invoke(locale.PosBadCardRead);
                     break;
             }
 
@@ -661,15 +660,15 @@ namespace RalteRen
             ResultType result;
 
             // A contact card is removed before the bad card message is shown on the terminal.
-            if (entryMode == CardEntryMode.Contact)
+            if (entryMode == CardEntryMode.ContactEmv)
             {
-                statusUpdate(locale.PosBadCard + ". " + locale.PosRemoveCard);
+                statusUpdate.Invoke(locale.PosBadCard + ". " + locale.PosRemoveCard);
                 var waitCardRemoval = result = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
                 if (waitCardRemoval.IsNotCompleted)
                     return result;
             }
             else
-                statusUpdate(locale.PosBadCard);
+                statusUpdate.Invoke(locale.PosBadCard);
 
             var displayStatus = result = ShowStatus(locale.FormSeveralLines, deviceMessage, locale);
             if (displayStatus.IsNotCompleted)

@@ -1,6 +1,4 @@
 using DeviceFramework.CommonTypes;
-using DeviceFramework.DeviceResponses;
-using DeviceFramework.Logging;
 using FenviLin;
 using System;
 using System.Collections.Generic;
@@ -9,9 +7,6 @@ using System.Threading;
 using System.Timers;
 using NorlaZa;
 using DeviceFramework;
-using DeviceFramework.State;
-using DeviceFramework.CommonStates;
-using static RalteRen.RalteRenDefines;
 
 namespace RalteRen
 {
@@ -23,37 +18,37 @@ namespace RalteRen
         {
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.CancelBegin: Starting.");
-                TraceLog.WriteTrace(Log, "RalteRenApi.CancelBegin: CmdQueue.CancelBegin.");
+                Log.WriteTrace("RalteRenApi.CancelBegin: Starting.");
+                Log.WriteTrace("RalteRenApi.CancelBegin: CmdQueue.CancelBegin.");
                 var result = CmdQueue.CancelBegin();
-                TraceLog.WriteTrace(Log, "RalteRenApi.CancelBegin: CmdQueue.CancelBegin Result: " + result);
+                Log.WriteTrace("RalteRenApi.CancelBegin: CmdQueue.CancelBegin Result: " + result);
                 // While the queue has not finished cancelling, the waiting events are left unset
                 // and that result is returned to the caller.
                 if (result.IsNotCompleted)
                     return result;
 
-                TraceLog.WriteTrace(Log, "RalteRenApi.SetAllAwaitableEvents: CmdQueue.IsCommandInProcess is false. SetAllAwaitableEvents.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: CmdQueue.IsCommandInProcess is false. SetAllAwaitableEvents.");
                 // Waiting transaction steps are woken only after the command queue reports that
                 // cancellation completed.
                 SetAllAwaitableEvents();
 
-                TraceLog.WriteTrace(Log, "RalteRenApi.CancelBegin: Return: ResultType.Completed.");
+                Log.WriteTrace("RalteRenApi.CancelBegin: Return: ResultType.Completed.");
                 return ResultType.Completed;
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.CancelBegin: Finished.");
+                Log.WriteTrace("RalteRenApi.CancelBegin: Finished.");
             }
         }
 
         public override void CancelEnd(ResultType cancelBeginResult, Locale locale)
         {
-            TraceLog.WriteTrace(Log, "RalteRenApi.CancelEnd: CmdQueue.CancelEnd.");
+            Log.WriteTrace("RalteRenApi.CancelEnd: CmdQueue.CancelEnd.");
             CmdQueue.CancelEnd(locale);
 
             // if cancel command was done right or if an error occurs while canceling, need to reset the state to prevent freezing
-            if (cancelBeginResult.Code == CommandStatusType.DeviceConnectionLost
-                || cancelBeginResult.Code == CommandStatusType.NotConnected
+            if (cancelBeginResult.Code == CommandStatusType.ConnectionLost
+                || cancelBeginResult.Code == CommandStatusType.ConnectionLost
                 || !Comm.IsConnected
                 || IsConnectionError)
                 return;
@@ -70,7 +65,7 @@ namespace RalteRen
                 mode = TransactionContext.CardEntryMode;
             }
 
-            if (mode == CardEntryMode.ContactlessChip && Comm.IsConnected && !IsConnectionError)
+            if (mode == CardEntryMode.ContactlessEmv && Comm.IsConnected && !IsConnectionError)
             {
                 // This wait has no timeout, so CancelEnd blocks until the card-removed event is
                 // set.
@@ -86,7 +81,7 @@ namespace RalteRen
             if (result.IsNotCompleted)
                 return;
 
-            Log.Write($"DisplayForm: {locale.FormWelcome}; {locale.Welcome.Replace("\n", "\\n")}", LogLevel.Flow);
+            Log.Write($"DisplayForm: {locale.FormWelcome}; {locale.Welcome.Replace("\n", "\\n")}", Logger.RecordType.Hal);
             DisplayForm(
                 locale.FormWelcome, false, true, locale,
                 new FormElement(FormElementType.Text, "PROMPTLINE1", locale.Welcome));
@@ -100,35 +95,25 @@ namespace RalteRen
         /// </summary>
         private void SetAllAwaitableEvents()
         {
-            TraceLog.WriteTrace(
-                Log, "RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Lock.");
+            Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Lock.");
 
             lock (TransactionContextLock)
             {
-                TraceLog.WriteTrace(
-                    Log, "RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Locked.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Locked.");
 
-                TraceLog.WriteTrace(
-                    Log,
-                    "RalteRenApi.SetAllAwaitableEvents: TransactionContext.IsCancellationRequested = true.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContext.IsCancellationRequested = true.");
 
                 TransactionContext.IsCancellationRequested = true;
 
-                TraceLog.WriteTrace(
-                    Log,
-                    "RalteRenApi.SetAllAwaitableEvents: TransactionContext.AuthRequestOrError.Set.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContext.AuthRequestOrError.Set.");
 
                 TransactionContext.AuthRequestOrError.Set();
 
-                TraceLog.WriteTrace(
-                    Log,
-                    "RalteRenApi.SetAllAwaitableEvents: TransactionContext.TxnInitFinished.Set.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContext.TxnInitFinished.Set.");
 
                 TransactionContext.TxnInitFinished.Set();
 
-                TraceLog.WriteTrace(
-                    Log,
-                    "RalteRenApi.SetAllAwaitableEvents: TransactionContext.AuthConfirmEvent.Set.");
+                Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContext.AuthConfirmEvent.Set.");
 
                 TransactionContext.AuthConfirmEvent.Set();
             }
@@ -145,11 +130,10 @@ namespace RalteRen
                 }
             }
 
-            TraceLog.WriteTrace(
-                Log, "RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Unlocked.");
+            Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Unlocked.");
         }
 
-        public override CardTypeResponse GetCardType(TransactionData txnData, CardData cardData)
+        public CardTypeResponse GetCardType(TransactionData txnData, CardData cardData)
         {
             Locale locale = txnData.SelectedLocale;
 
@@ -167,7 +151,7 @@ namespace RalteRen
             };
 
             // The Cancel button is shown only for contactless entry.
-            var hideCancel = cardData.PosEntryMode != CardEntryMode.ContactlessChip;
+            var hideCancel = cardData.PosEntryMode != CardEntryMode.ContactlessEmv;
             List<CardType> orderedCardTypes = null;
             var selectCardTypeFormUseList = RalteRenConfig.SelectCardTypeFormUseList;
 
@@ -213,7 +197,7 @@ namespace RalteRen
                 Delay(delay, "RalteRenApi.GetCardType: After card reading, before prompting to select card type");
             }
 
-            Log.Write($"DisplayForm: {locale.FormCardType}; {locale.CardTypeSelectPrompt.Replace("\n", "\\n")}", LogLevel.Flow);
+            Log.Write($"DisplayForm: {locale.FormCardType}; {locale.CardTypeSelectPrompt.Replace("\n", "\\n")}", Logger.RecordType.Hal);
             DisplayFormResponse response = DisplayForm(locale.FormCardType, true, hideCancel, locale,
                 promptItems.ToArray());
 
@@ -225,10 +209,10 @@ namespace RalteRen
                 {
                     Result = new ResultType
                     {
-                        Code = CommandStatusType.DeviceConnectionLost,
+                        Code = CommandStatusType.ConnectionLost,
                         Message = locale.PosDeviceConnectionLost
                     },
-                    CardType = CardType.None
+                    CardType = CardType.Undefined
                 };
             }
 
@@ -245,10 +229,10 @@ namespace RalteRen
                 {
                     Result = new ResultType
                     {
-                        Code = CommandStatusType.InvalidResponseReceived,
+                        Code = CommandStatusType.InvalidResponse,
                         Message = "Terminal returned invalid response"
                     },
-                    CardType = CardType.None
+                    CardType = CardType.Undefined
                 };
             }
 
@@ -261,7 +245,7 @@ namespace RalteRen
                 case "\u001B":
                     var errorMessage = locale.TransactionCancelled;
                     Log.Write($"DisplayForm: {locale.FormSeveralLines}; {errorMessage.Replace("\n", "\\n")}",
-                        LogLevel.Flow);
+                        Logger.RecordType.Hal);
                     var res = DisplayForm(locale.FormSeveralLines, false, hideCancel, locale,
                         new FormElement(FormElementType.Text, "PROMPTLINE1", errorMessage));
                     result = res.Result;
@@ -271,18 +255,18 @@ namespace RalteRen
                         {
                             Result = new ResultType
                             {
-                                Code = CommandStatusType.CancelledByCustomer,
+                                Code = CommandStatusType.Cancelled,
                                 Message = locale.PosTransactionCancelledByCustomer
                             },
-                            CardType = CardType.None
+                            CardType = CardType.Undefined
                         };
                     }
 
-                    Log.Write($"GetCardType: Error. DisplayForm: {res.Result}", LogLevel.Error);
+                    Log.Write($"GetCardType: Error. DisplayForm: {res.Result}", Logger.RecordType.Error);
                     return new CardTypeResponse
                     {
                         Result = res.Result,
-                        CardType = CardType.None
+                        CardType = CardType.Undefined
                     };
 
                 // A bare Enter with a button-state count other than two is taken as Credit. With
@@ -367,31 +351,31 @@ namespace RalteRen
         /// </summary>
         private static CardTypeResponse GetCardTypeError(ResultType result, Locale locale)
         {
-            if (result.Code == CommandStatusType.TerminalEntryCanceled ||
-                result.Code == CommandStatusType.CancelledByCustomer)
+            if (result.Code == CommandStatusType.CancelledByAttendant ||
+                result.Code == CommandStatusType.Cancelled)
             {
                 return new CardTypeResponse
                 {
                     Result = new ResultType
                     {
-                        Code = CommandStatusType.TerminalEntryCanceled,
+                        Code = CommandStatusType.CancelledByAttendant,
                         Message = locale.PosTransactionCancelledByAttendant
                     },
-                    CardType = CardType.None
+                    CardType = CardType.Undefined
                 };
             }
 
-            if (result.Code == CommandStatusType.DeviceConnectionLost
-                || result.Code == CommandStatusType.NotConnected)
+            if (result.Code == CommandStatusType.ConnectionLost
+                || result.Code == CommandStatusType.ConnectionLost)
             {
                 return new CardTypeResponse
                 {
                     Result = new ResultType
                     {
-                        Code = CommandStatusType.DeviceConnectionLost,
+                        Code = CommandStatusType.ConnectionLost,
                         Message = locale.PosDeviceConnectionLost
                     },
-                    CardType = CardType.None
+                    CardType = CardType.Undefined
                 };
             }
 
@@ -399,10 +383,10 @@ namespace RalteRen
             {
                 Result = new ResultType
                 {
-                    Code = CommandStatusType.Failure,
+                    Code = CommandStatusType.Rejected,
                     Message = "Error while waiting for the selection of the card type"
                 },
-                CardType = CardType.None
+                CardType = CardType.Undefined
             };
         }
 
@@ -413,11 +397,11 @@ namespace RalteRen
         private static CardType GetCardTypeByListItemNumber(IReadOnlyList<CardType> cardTypes, string cardTypeId)
         {
             if (cardTypes == null || cardTypes.Count == 0)
-                return CardType.None;
+                return CardType.Undefined;
 
             return int.TryParse(cardTypeId, out var number) && number <= cardTypes.Count && number > 0
                 ? cardTypes[number - 1]
-                : CardType.None;
+                : CardType.Undefined;
         }
 
         private static CardType GetCardTypeById(string cardTypeId, bool giftCardEnabled)
@@ -432,11 +416,11 @@ namespace RalteRen
                 // the single btne button, which is labelled Loyalty first and Gift only when
                 // loyalty is off.
                 case "E": return giftCardEnabled ? CardType.Gift : CardType.Loyalty;
-                default: return CardType.None;
+                default: return CardType.Undefined;
             }
         }
 
-        public override AmountResponse GetTip(TransactionData txnData, CardData cardData = null)
+        public AmountResponse GetTip(TransactionData txnData, CardData cardData = null)
         {
             try
             {
@@ -476,12 +460,12 @@ namespace RalteRen
                         {
                             Result = new ResultType
                             {
-                                Code = CommandStatusType.CancelledByCustomer,
+                                Code = CommandStatusType.Cancelled,
                                 Message = locale.PosTransactionCancelledByCustomer,
                             }
                         };
 
-                    case ConfirmStatus.Confirmed:
+                    case ConfirmStatus.Accepted:
                         break;
 
                     // Any other confirm status is reported as Timeout.
@@ -490,7 +474,7 @@ namespace RalteRen
                         {
                             Result = new ResultType
                             {
-                                Code = CommandStatusType.Timeout,
+                                Code = CommandStatusType.NoResponse,
                                 Message = locale.TransactionError
                             }
                         };
@@ -516,7 +500,7 @@ namespace RalteRen
                 {
                     Result = new ResultType
                     {
-                        Code = CommandStatusType.Timeout,
+                        Code = CommandStatusType.NoResponse,
                         Message = exception.Message
                     }
                 };
@@ -572,7 +556,7 @@ namespace RalteRen
             // device system type is Upp. Otherwise it is shown.
             formElements.Add(new FormElement(FormElementType.Button, "btno", hasZeroPercentageTip && existRequestTipAmount ? "H" : "S"));
 
-            Log.Write($"DisplayForm: {locale.FormTipEntry}; {locale.TipSelectPrompt.Replace("\n", "\\n")}", LogLevel.Flow);
+            Log.Write($"DisplayForm: {locale.FormTipEntry}; {locale.TipSelectPrompt.Replace("\n", "\\n")}", Logger.RecordType.Hal);
             DisplayFormResponse response = DisplayForm(locale.FormTipEntry, true, hideCancel, locale, formElements.ToArray());
             ResultType result = response.Result;
 
@@ -607,7 +591,7 @@ namespace RalteRen
                     {
                         Result = new ResultType
                         {
-                            Code = CommandStatusType.CancelledByCustomer,
+                            Code = CommandStatusType.Cancelled,
                             Message = locale.PosTransactionCancelledByCustomer,
                         }
                     };
@@ -625,7 +609,7 @@ namespace RalteRen
                             {
                                 Result = new ResultType
                                 {
-                                    Code = CommandStatusType.InvalidResponseReceived,
+                                    Code = CommandStatusType.InvalidResponse,
                                     Message = $"Tip selection is invalid"
                                 }
                             };
