@@ -84,7 +84,7 @@ namespace PrilaRo.DeviceApi
                     CID = tags.Where(tag => tag.Id == "9F27").Select(tag => (Byte[])tag.Value).FirstOrDefault() ?? new byte[0],
                     PinResult = (PinResultType)(byte)pinResultValue,
                     Tags = tags,
-                });
+                }, true);
 
                 // command completed
                 iCmd.SetFinalized(CommandStatusType.Completed, null);
@@ -104,7 +104,7 @@ namespace PrilaRo.DeviceApi
                     {
                         Result = resultEx.Result,
                         ResponseCode = cardReadResult
-                    });
+                    }, true);
 
                     // Every error path finalizes the command with the exception's code and
                     // message, so the waiting caller is always released once iCmd is known.
@@ -262,7 +262,7 @@ namespace PrilaRo.DeviceApi
                     CID = rawCid,
                     PinResult = pinResult,
                     Tags = tags,
-                });
+                }, true);
 
 
                 // command completed
@@ -281,7 +281,7 @@ namespace PrilaRo.DeviceApi
                     {
                         Result = resultEx.Result,
                         ResponseCode = cardReadResult
-                    });
+                    }, true);
 
                     iCmd.SetFinalized(resultEx.Code, resultEx.Message);
                 }
@@ -347,7 +347,7 @@ namespace PrilaRo.DeviceApi
                     ATC = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("ATC", isRequired: true, isNotNull: false),
                     IAD = responseData.RootNode.GetVariableNodeValueRef<Byte[]>("IAD", isRequired: true, isNotNull: false),
                     Scripts = responseData.RootNode.GetTlvParamsList("Script"),
-                });
+                }, true);
 
 
                 // command completed
@@ -365,7 +365,7 @@ namespace PrilaRo.DeviceApi
                     iCmd.AddResponse(new EmvTransactionResponse()
                     {
                         Result = resultEx.Result
-                    });
+                    }, true);
 
                     iCmd.SetFinalized(resultEx.Code, resultEx.Message);
                 }
@@ -416,7 +416,7 @@ namespace PrilaRo.DeviceApi
                     CtlsFirmwareVersion = responseData.RootNode.GetVariableNodeValueRef<string>("CtlsFirmwareVersion", isRequired: true),
                     PinPadSerialNumberReadable = responseData.RootNode.GetVariableNodeValueRef<string>("PinPadSerialNumberReadable", isRequired: false),
                     PinPadPartNumber = responseData.RootNode.GetVariableNodeValueRef<string>("PinPadPartNumber", isRequired: true),
-                });
+                }, true);
 
                 // command completed
                 iCmd.SetFinalized(CommandStatusType.Completed, null);
@@ -434,7 +434,7 @@ namespace PrilaRo.DeviceApi
                     {
                         Result = resultEx.Result,
                         ResponseCode = respCode
-                    });
+                    }, true);
 
                     iCmd.SetFinalized(resultEx.Code, resultEx.Message);
                 }
@@ -484,7 +484,7 @@ namespace PrilaRo.DeviceApi
                     }
 
                     // this is the last XDAT - pass the data to the command response.
-                    iCmd.AddResponse(iCmd.JoinResponseData("Data"));
+                    iCmd.AddResponse(iCmd.JoinResponseData("Data"), true);
 
                     // command completed
                     iCmd.SetFinalized(CommandStatusType.Completed, null);
@@ -518,7 +518,7 @@ namespace PrilaRo.DeviceApi
 
                     // An empty byte array is added so the waiting command still receives a
                     // response when no data packets came.
-                    iCmd.AddResponse(new byte[0]);
+                    iCmd.AddResponse(new byte[0], true);
 
                     // command completed
                     iCmd.SetFinalized(CommandStatusType.Completed, null);
@@ -696,7 +696,7 @@ namespace PrilaRo.DeviceApi
 
                 // The list is added as the response before finalizing, so it is there when the
                 // waiting command resumes.
-                iCmd.AddResponse(respPayload);
+                iCmd.AddResponse(respPayload, true);
 
                 // command completed
                 iCmd.SetFinalized(CommandStatusType.Completed, null);

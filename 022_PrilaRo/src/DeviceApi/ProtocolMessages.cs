@@ -25,12 +25,12 @@ namespace PrilaRo.DeviceApi
         /// A text field: after an FS when separated, ending at the next FS (or the message end)
         /// unless it has a fixed size.
         /// </summary>
-        private static VariableNode Field(string id, bool separated = true, int? size = null, bool optional = false, string format = null, byte? padding = null, string prefix = null) => new VariableNode
+        private static VariableNode Field(string id, bool separated = true, int? size = null, bool optional = false, string format = null, byte? padding = null, string prefix = null, byte[] stop = null) => new VariableNode
         {
             Id = id,
             Optional = optional ? "" : null,
             Tag = separated || prefix != null ? new VariableItem { Size = (prefix ?? "\x1C").Length, Value = prefix ?? "\x1C" } : null,
-            Variable = new VariableItem { Size = size, StopBytes = size == null ? new[] { Fs, Rs } : null, Format = format, PaddingByte = padding }
+            Variable = new VariableItem { Size = size, StopBytes = size == null ? (stop != null ? new[] { stop } : new[] { Fs, Rs }) : null, Format = format, PaddingByte = padding }
         };
 
         /// <summary>
@@ -134,6 +134,8 @@ namespace PrilaRo.DeviceApi
             Command("XRST", Head("XRST")),
             Command("M42", Head("M42")),
             Command("XRSTAPP", Head("XRSTAPP")),
+            // The application answers only when it does not restart; a restart drops the link.
+            Response("XRSTAPP", new[] { "XRSTAPP" }, Head("XRSTAPP"), Field("RetVal")),
 
             // Screens, prompts and sounds.
             Command("S00", Head("S00"), Field("ScreenDirective", false, 1), Field("EmvFallbackMode", false, 1), Field("KeyboardStatus", false, 1, true)),
@@ -141,7 +143,7 @@ namespace PrilaRo.DeviceApi
             Command("S14", Head("S14"), Field("Timeout", optional: true), Field("Line1"), Field("Line2"), Field("Line3", optional: true), Field("Line4", optional: true)),
             Command("S13", Head("S13"), Field("Line1"), Field("Line2"), Field("Choice1"), Field("Choice2"), Field("Choice3"), Field("Choice4"), Field("DoNotReturnToIdle", optional: true)),
             Response("S13", new[] { "S13" }, Field("ResponseCode", false, 2)),
-            Command("S21_AMOUNT_ENTRY", Head("S210"), Field("Mode", prefix: "\x1C", size: 3), Field("PromptText")),
+            Command("S21_AMOUNT_ENTRY", Head("S210"), new VariableNode { Id = "Mode", Tag = new VariableItem { Size = 1, Value = "\x1C" }, Variable = new VariableItem { Size = 3, Value = "020" } }, Field("PromptText")),
             Response("S21_AMOUNT_ENTRY", new[] { "S21_AMOUNT_ENTRY" }, Field("Status", false, 2), Field("ResponseCode")),
             Command("S11", Head("S11"), Field("Line1"), Field("Line2"), Field("Line3"), Field("Line4")),
             Response("S11", new[] { "S11" }, Field("ResponseCode", false, 2)),
@@ -184,10 +186,10 @@ namespace PrilaRo.DeviceApi
                     TemplateNodes = new List<TemplateNode> { Field("DisplayCardDecision", false, 1), Field("DisplayPinTryExceeded", false, 1), Field("DisplayAmount", false, 1), Field("DisplayAppExpired", false, 1) } },
                 TlvItem("IssuerRecord", "C6"), TlvItem("AcquirerRecord", "C7"),
                 new ListNode { Id = "TagIds", Optional = "", Tag = new VariableItem { Size = 1, Value = new byte[] { 0xC3 }, Encoding = DataEncodingType.Binary }, Length = new TlvLengthVariable(), WhatToCount = CountType.Bytes, RepeatContent = -1,
-                    TemplateNodes = new List<TemplateNode> { new VariableNode { Id = "TagId", Variable = new VariableItem { Encoding = DataEncodingType.Hex } } } })),
-            Response("C33_PIN", new[] { "C32" }, Head("C33"), Field("ResponseCode", false, 2), EmvBody(TlvItem("SignatureFlag", "C1"), TlvItem("LanguageCode", "C2"),
+                    TemplateNodes = new List<TemplateNode> { new VariableNode { Id = "TagId", Variable = new VariableItem { Encoding = DataEncodingType.IntegerBigEnd } } } })),
+            Response("C33_PIN", new[] { "C32" }, Head("C33"), Field("ResponseCode", false, 2), EmvBody(TlvItem("SignatureFlag", "C1", format: "float:0"), TlvItem("LanguageCode", "C2"),
                 TlvItem("PinResult", "C3"), TlvItem("PinKsn", "C4"), TlvItem("PinBlock", "C5"), TlvList("TlvTag"))),
-            Response("C33", new[] { "C32" }, Head("C33"), Field("ResponseCode", false, 2), EmvBody(TlvItem("SignatureFlag", "C1"), TlvItem("LanguageCode", "C2"),
+            Response("C33", new[] { "C32" }, Head("C33"), Field("ResponseCode", false, 2), EmvBody(TlvItem("SignatureFlag", "C1", format: "float:0"), TlvItem("LanguageCode", "C2"),
                 TlvItem("PinResult", "C3"), TlvList("TlvTag"))),
             Command("C34", Head("C34"), EmvBody(TlvItem("HostDecision", "C1", size: 2, padding: (byte)'0'), TlvItem("DisplayResultsStatus", "C2"),
                 TlvItem("CardRemovalRequestLine1", "C3", optional: true), TlvItem("CardRemovalRequestLine2", "C4", optional: true),
@@ -227,16 +229,16 @@ namespace PrilaRo.DeviceApi
             // Forms: one batch initialises the form, sets its properties and shows it; the
             // customer's touches come back unsolicited, as XEVT.
             Command("XBATCH", Head("XBATCH"), Field("FormName", prefix: "\x1CXIFM\x1C"), FormProperties(),
-                new VariableNode { Id = "Show", Variable = new VariableItem { Size = 7, Value = "\x1EXSFM\x1C1" } }),
+                new VariableNode { Id = "Show", Variable = new VariableItem { Size = 7, Value = "\u001EXSFM\u001C1" } }),
             Command("UPDATE_PROPERTIES_CAPTURE_SIGNATURE", Head("XBATCH"), Field("FormName", prefix: "\x1CXIFM\x1C"), Field("DisableFormAfterOneEvent"), Field("PresentationMode"),
                 FormProperties(),
                 Field("SigningBeginTimeout", prefix: "\x1ES03"), Field("AfterSigningTimeout"), Field("DisplayMode"), Field("Endianness"), Field("Resolution"), Field("SaveMode"),
                 Field("StartX", prefix: "\x1ES04"), Field("StartY"), Field("EndX"), Field("EndY"), Field("ClearAreaFlag"),
-                new VariableNode { Id = "Show", Variable = new VariableItem { Size = 7, Value = "\x1EXSFM\x1C1" } }),
-            Response("XBATCH", new[] { "XBATCH", "UPDATE_PROPERTIES_CAPTURE_SIGNATURE" }, Head("XBATCH"), Field("FirstResponse"), new ListNode
+                new VariableNode { Id = "Show", Variable = new VariableItem { Size = 7, Value = "\u001EXSFM\u001C1" } }),
+            Response("XBATCH", new[] { "XBATCH", "UPDATE_PROPERTIES_CAPTURE_SIGNATURE" }, Head("XBATCH"), Field("FirstResponse", stop: Rs), new ListNode
             {
                 Id = "Responses", Optional = "", RepeatContent = -1,
-                TemplateNodes = new List<TemplateNode> { Field("Response", prefix: "\x1E") }
+                TemplateNodes = new List<TemplateNode> { Field("Response", prefix: "\x1E", stop: Rs) }
             }),
             Unsolicited("XEVT", Head("XEVT"), Field("ControlType"), Field("ControlId"), Field("ControlData", optional: true), Field("FormName", optional: true), Field("LastParam", optional: true)),
 

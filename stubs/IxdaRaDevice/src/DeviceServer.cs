@@ -159,7 +159,7 @@ namespace IxdaRaDevice
         void Answer(string cmd)
         {
             string[] f = cmd.Split(FS);
-            if (cmd == "S95" + FS + "01")
+            if (cmd.StartsWith("S95"))
                 Later("00" + Setting("Model") + " XPI" + FS + Setting("AppVersion") + FS + "CORE 1.00" + Setting("EmvKernel").PadRight(9).Substring(0, 9) + Setting("Serial").PadRight(16)
                     + FS + "\tQT50010 " + "CTLS 3.2.1".PadRight(21) + FS, false);
             else if (cmd == "XVER")
@@ -188,17 +188,84 @@ namespace IxdaRaDevice
                 if (lastCommand.StartsWith("S03"))
                     Signature();
             }
-            else if (cmd.StartsWith("C30"))
-                Emv("C31", "00", Tlv("4F", Setting("ChipAid")) + Tlv("50", Hex(Setting("ChipLabel"))) + Tlv("57", Setting("ChipTrack2"))
-                    + Tlv("5A", ChipPan().PadRight(ChipPan().Length + ChipPan().Length % 2, 'F')) + Tlv("5F24", ChipExpiry() + "31") + Tlv("5F20", Hex(Setting("ChipName"))) + Tlv("9F12", Hex(Setting("ChipLabel"))), true);
+            else if (cmd == "E00")
+                Later("E01" + Setting("EncryptionStatus"), false);
+            else if (cmd.StartsWith("XGPV"))
+                Later(Variable(f[1]), false);
+            else if (cmd.StartsWith("XGCD"))
+                Later("XGCD" + FS + "1" + FS + Setting("KeyedPan") + FS + Setting("KeyedExpiry") + FS + Setting("KeyedCvv"), true);
+            else if (cmd.StartsWith("SFL"))
+                Later(StoreFile(f), false);
+            else if (cmd.StartsWith("C21") || cmd.StartsWith("C25"))
+                Later(cmd.Substring(0, 3) + "00", false);
+            else if (cmd.StartsWith("F30"))
+                Emv("F31", "00", CardTags(), true);
+            else if (cmd.StartsWith("F32"))
+                FirstCryptogram(Tags(cmd), "F33");
+            else if (cmd == "XRST" || cmd == "XRSTAPP")
+                Restart();
+            else if (cmd.StartsWith("C30") || cmd.StartsWith("U00"))
+                Emv("C31", "00", CardTags(), true);
             else if (cmd.StartsWith("C32"))
                 FirstCryptogram(Tags(cmd));
             else if (cmd.StartsWith("C36"))
                 Emv("C36", "00", RequestedTags(cmd), false);
             else if (cmd.StartsWith("C34"))
                 SecondCryptogram(Tags(cmd));
-            // Everything else (72, S09, S14, S0020, S0000, S03, S04, I02, XRST, XRSTAPP) is done on
+            // Everything else (72, S09, S14, S0020, S0000, S03, S04, I02, XSDT, XBEL) is done on
             // the ACK alone.
+        }
+
+        /// <summary>
+        /// The chip card's data as the card read gives it.
+        /// </summary>
+        string CardTags()
+        {
+            return Tlv("4F", Setting("ChipAid")) + Tlv("50", Hex(Setting("ChipLabel"))) + Tlv("57", Setting("ChipTrack2"))
+                + Tlv("5A", ChipPan().PadRight(ChipPan().Length + ChipPan().Length % 2, 'F')) + Tlv("5F24", ChipExpiry() + "31") + Tlv("5F20", Hex(Setting("ChipName"))) + Tlv("9F12", Hex(Setting("ChipLabel")));
+        }
+
+        /// <summary>
+        /// XGPV file;key: the key's value from the settings, as key=value.
+        /// </summary>
+        string Variable(string name)
+        {
+            string key = name.Substring(name.IndexOf(';') + 1);
+            return settings.ContainsKey(key) ? "XGPV" + FS + "1" + FS + key + "=" + Setting(key) : "XGPV" + FS + "0";
+        }
+
+        /// <summary>
+        /// SFL name, overwrite, offset, total, Base64 packet: the packet joins the file at its
+        /// offset; a packet out of order is refused.
+        /// </summary>
+        string StoreFile(string[] f)
+        {
+            byte[] packet = Convert.FromBase64String(f.Length > 5 ? f[5] : "");
+            byte[] file;
+            if (f[2] == "1" || !Files.TryGetValue(f[1], out file))
+                file = new byte[0];
+            if (int.Parse(f[3]) != file.Length)
+                return "SFL" + FS + "0" + FS + "Packet out of order.";
+            Files[f[1]] = file.Concat(packet).ToArray();
+            return "SFL" + FS + "1";
+        }
+
+        /// <summary>
+        /// The files stored on the terminal, by name.
+        /// </summary>
+        public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+
+        /// <summary>
+        /// A terminal or its application restarting drops the link shortly after the ACK.
+        /// </summary>
+        void Restart()
+        {
+            Stream s = link;
+            new Thread(() =>
+            {
+                Thread.Sleep(300);
+                try { s.Close(); } catch { }
+            }) { IsBackground = true }.Start();
         }
 
         string FormAnswer(string command)
@@ -241,17 +308,20 @@ namespace IxdaRaDevice
             }) { IsBackground = true }.Start();
         }
 
-        void FirstCryptogram(Dictionary<string, string> tags)
+        void FirstCryptogram(Dictionary<string, string> tags, string answer = "C33")
         {
             atc++;
             bool decline = Setting("ChipDeclines") == "1";
             string amount = tags.ContainsKey("9F02") ? tags["9F02"] : "000000000000";
-            string tlv = Tlv("9F27", decline ? "00" : "80") + Tlv("9F26", Cryptogram(amount)) + Tlv("95", "0000008000") + Tlv("9B", "E800")
-                + Tlv("9F36", atc.ToString("X4")) + Tlv("9F34", Setting("ChipPin") == "1" ? "420300" : Setting("ChipSignature") == "1" ? "1E0300" : "1F0302")
-                + Tlv("C1", Hex(Setting("ChipSignature"))) + Tlv("C2", Hex("EN"));
-            if (Setting("ChipPin") == "1")
-                tlv += Tlv("C3", Hex("1")) + Tlv("C4", Hex(Setting("Ksn"))) + Tlv("C5", Hex(PinBlock(ChipPan())));
-            Emv("C33", "00", tlv, true);
+            // Signature flag, language, PIN result (0 entered, 1 not) and the PIN's KSN and block
+            // come first, then the card's answer.
+            bool pin = Setting("ChipPin") == "1";
+            string tlv = Tlv("C1", Hex(Setting("ChipSignature"))) + Tlv("C2", Hex("EN")) + Tlv("C3", Hex(pin ? "0" : "1"))
+                + (pin ? Tlv("C4", Hex(Setting("Ksn"))) + Tlv("C5", Hex(PinBlock(ChipPan()))) : "")
+                + Tlv("9F27", decline ? "00" : "80") + Tlv("9F26", Cryptogram(amount)) + Tlv("95", "0000008000") + Tlv("9B", "E800")
+                + Tlv("9F36", atc.ToString("X4")) + Tlv("9F34", pin ? "420300" : Setting("ChipSignature") == "1" ? "1E0300" : "1F0302")
+                + Tlv("9FA006", Hex(pin ? "0" : "1"));
+            Emv(answer, "00", tlv, true);
         }
 
         void SecondCryptogram(Dictionary<string, string> tags)
@@ -259,7 +329,8 @@ namespace IxdaRaDevice
             // The card approves when the host did (C1 "00") with response code 8A "00".
             bool approved = tags.ContainsKey("C1") && tags["C1"] == Hex("00") && tags.ContainsKey("8A") && tags["8A"] == Hex("00");
             Emv("C34", approved ? "00" : "21", Tlv("9F27", approved ? "40" : "00") + Tlv("9F26", Cryptogram(tags.ContainsKey("8A") ? tags["8A"] : "0000")) + Tlv("95", "0000008000")
-                + Tlv("9B", "F800") + Tlv("9F36", atc.ToString("X4")) + Tlv("8A", tags.ContainsKey("8A") ? tags["8A"] : Hex("Z3")), false);
+                + Tlv("9B", "F800") + Tlv("9F36", atc.ToString("X4")) + Tlv("8A", tags.ContainsKey("8A") ? tags["8A"] : Hex("Z3"))
+                + Tlv("9F10", "0110A00003220000000000000000000000FF"), false);
         }
 
         string RequestedTags(string cmd)
@@ -304,7 +375,11 @@ namespace IxdaRaDevice
             byte[] b = Latin1.GetBytes(cmd.Substring(5));
             for (int pos = 0; pos < b.Length;)
             {
-                int tagLen = (b[pos] & 0x1F) == 0x1F ? 2 : 1;
+                // A tag goes on past its first byte when that ends in 1F, and past each later byte
+                // whose top bit is set.
+                int tagLen = 1;
+                if ((b[pos] & 0x1F) == 0x1F)
+                    while (pos + tagLen < b.Length && (b[pos + tagLen++] & 0x80) != 0) { }
                 string tag = BitConverter.ToString(b, pos, Math.Min(tagLen, b.Length - pos)).Replace("-", "");
                 pos += tagLen;
                 if (pos >= b.Length) break;
