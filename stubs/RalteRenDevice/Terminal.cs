@@ -27,6 +27,9 @@ namespace RalteRenDevice
         private readonly object _sendLock = new object();
         private readonly AutoResetEvent _ackReceived = new AutoResetEvent(false);
         private volatile bool _nakReceived;
+        private readonly Queue<string> _notifications = new Queue<string>();
+        private int _pendingAnswers;
+        private DateTime _lastHostFrame = DateTime.UtcNow;
         private bool _cardInserted;
         private string _emvStage = "";
         private int _swipes, _inserts;
@@ -98,6 +101,8 @@ namespace RalteRenDevice
                     }
                     stream.Write(new[] { Codec.Ack }, 0, 1);
                     lock (Received) Received.Add(message);
+                    _lastHostFrame = DateTime.UtcNow;
+                    Interlocked.Increment(ref _pendingAnswers);
                     ThreadPool.QueueUserWorkItem(_ => Answer(message));
                     while (buffer.Count > 0 && (buffer[0] == Codec.Ack || buffer[0] == Codec.Nak))
                     {
@@ -109,12 +114,53 @@ namespace RalteRenDevice
             }
         }
 
-        /// <summary>Sends a message and waits for its ACK; a NAK sends it again, up to three times.</summary>
+        /// <summary>Sends a reply and waits for its ACK; a NAK sends it again, up to three times.</summary>
         private void Send(string id, params string[] fields)
+        {
+            SendFrame(Codec.Join(id, fields));
+        }
+
+        /// <summary>
+        /// Queues a message the terminal sends on its own. It goes out once the host has been quiet
+        /// for a moment and every message received is answered, so it does not cross a command.
+        /// </summary>
+        private void Notify(string id, params string[] fields)
+        {
+            lock (_notifications)
+            {
+                _notifications.Enqueue(Codec.Join(id, fields));
+                if (_notifications.Count == 1)
+                    ThreadPool.QueueUserWorkItem(_ => SendNotifications());
+            }
+        }
+
+        private void SendNotifications()
+        {
+            while (true)
+            {
+                while (Volatile.Read(ref _pendingAnswers) > 0 || DateTime.UtcNow - _lastHostFrame < TimeSpan.FromMilliseconds(150))
+                    Thread.Sleep(20);
+                string message;
+                lock (_notifications)
+                {
+                    if (_notifications.Count == 0) return;
+                    message = _notifications.Peek();
+                }
+                try { SendFrame(message); }
+                catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException) { }
+                lock (_notifications)
+                {
+                    _notifications.Dequeue();
+                    if (_notifications.Count == 0) return;
+                }
+            }
+        }
+
+        private void SendFrame(string message)
         {
             lock (_sendLock)
             {
-                var frame = Codec.Frame(Codec.Join(id, fields));
+                var frame = Codec.Frame(message);
                 for (int attempt = 0; attempt < 3; attempt++)
                 {
                     _ackReceived.Reset();
@@ -132,6 +178,7 @@ namespace RalteRenDevice
             {
                 try { AnswerMessage(message); }
                 catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException) { }
+                finally { Interlocked.Decrement(ref _pendingAnswers); }
             }
         }
 
@@ -181,7 +228,7 @@ namespace RalteRenDevice
                     if (F(1) == "1")
                     {
                         var key = FormKey(F(0)).Split(',');
-                        Send("24.", key);
+                        Notify("24.", key);
                     }
                     break;
                 case "28.":
@@ -283,7 +330,7 @@ namespace RalteRenDevice
             _tags["82"] = "1800";
             _tags["9F36"] = "0001";
             _emvStage = "prepared";
-            Send("33.02.", new[] { "0" }.Concat(new[] { "5A", "57", "5F24", "5F30", "5F20", "84", "4F" }.Select(t => Codec.Tag(t, _tags[t]))).ToArray());
+            Notify("33.02.", new[] { "0" }.Concat(new[] { "5A", "57", "5F24", "5F30", "5F20", "84", "4F" }.Select(t => Codec.Tag(t, _tags[t]))).ToArray());
         }
 
         /// <summary>After the host resumed the flow with the amount set: the authorization request (33.03).</summary>
@@ -300,7 +347,7 @@ namespace RalteRenDevice
             if (!_tags.ContainsKey("9C")) _tags["9C"] = "00";
             _emvStage = "authorization";
             var sent = new[] { "9F02", "9F03", "9F26", "9F27", "95", "9B", "9F10", "9F36", "9F37", "9A", "9C", "5F2A", "9F1A", "82" };
-            Send("33.03.", new[] { "0" }.Concat(sent.Where(_tags.ContainsKey).Select(t => Codec.Tag(t, _tags[t]))).ToArray());
+            Notify("33.03.", new[] { "0" }.Concat(sent.Where(_tags.ContainsKey).Select(t => Codec.Tag(t, _tags[t]))).ToArray());
         }
 
         /// <summary>The card's decision (33.05): approved (TC) when the host answered "00", else declined (AAC); then the card is removed (09).</summary>
@@ -312,9 +359,9 @@ namespace RalteRenDevice
             _tags["1003"] = approved ? "41" : "44";
             _emvStage = "";
             var sent = new[] { "8A", "9F27", "9F26", "95", "9B", "1003" };
-            Send("33.05.", new[] { "0" }.Concat(sent.Where(_tags.ContainsKey).Select(t => Codec.Tag(t, _tags[t]))).ToArray());
+            Notify("33.05.", new[] { "0" }.Concat(sent.Where(_tags.ContainsKey).Select(t => Codec.Tag(t, _tags[t]))).ToArray());
             _cardInserted = false;
-            Send("09.", "R");
+            Notify("09.", "R");
         }
 
         /// <summary>An 8-byte cryptogram made from the card's key, the amount and the decision.</summary>
