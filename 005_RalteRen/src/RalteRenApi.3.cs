@@ -25,7 +25,7 @@ namespace RalteRen
     public partial class RalteRenApi : DeviceBase, IDisposable
     {
         /// <inheritdoc />
-        public EncryptedData GetEncryptedData(TransactionData txnData, CardData cardData)
+        public override EncryptedData GetEncryptedData(TransactionData txnData, CardData cardData)
         {
             // Returns null rather than an empty result when the device is not set up for
             // encryption; callers must handle null.
@@ -113,7 +113,7 @@ namespace RalteRen
                     encryptedData = reply.Track3;
                     returnedDataType = EncryptionDataType.TrackData;
                     break;
-                case CardEntryMode.Fallback:
+                case CardEntryMode.Unknown:
                     encryptedData = reply.Track3;
                     returnedDataType = EncryptionDataType.TrackData;
 
@@ -138,7 +138,7 @@ namespace RalteRen
         }
 
         /// <inheritdoc />
-        public TransactionInitiationResponse TransactionInitiation(TransactionData txnData, CardData cardData, IEnumerable<int> emvTags = null)
+        public override TransactionInitiationResponse TransactionInitiation(TransactionData txnData, CardData cardData, IEnumerable<int> emvTags = null)
         {
             Locale l = txnData.SelectedLocale;
 
@@ -153,7 +153,7 @@ namespace RalteRen
                 byte[] tvr;
                 // TVR, TSI and CID are required only for sale. Other transaction types go on with
                 // null values.
-                if (param == null || param.Value.Value == null)
+                if (param == null || param.Value == null)
                 {
                     if (isSale)
                         return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, "TVR tag 95 is missing in the 1st GEN AC results", l.TransactionError, l);
@@ -161,12 +161,12 @@ namespace RalteRen
                     tvr = null;
                 }
                 else
-                    tvr = (byte[])param.Value.Value;
+                    tvr = (byte[])param.Value;
 
                 // Check whether Transaction Status Information is received
                 param = tags.GetParameter("9B");
                 byte[] tsi;
-                if (param == null || param.Value.Value == null)
+                if (param == null || param.Value == null)
                 {
                     if (isSale)
                         return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, "TSI tag 9B is missing in the 1st GEN AC results", l.TransactionError, l);
@@ -174,11 +174,11 @@ namespace RalteRen
                     tsi = null;
                 }
                 else
-                    tsi = (byte[])param.Value.Value;
+                    tsi = (byte[])param.Value;
 
                 param = tags.GetParameter("9F27");
                 byte[] cid;
-                if (param == null || param.Value.Value == null)
+                if (param == null || param.Value == null)
                 {
                     if (isSale)
                         return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, "CID tag 9F27 is missing in the 1st GEN AC results", l.TransactionError, l);
@@ -186,7 +186,7 @@ namespace RalteRen
                     cid = null;
                 }
                 else
-                    cid = (byte[])param.Value.Value;
+                    cid = (byte[])param.Value;
 
                 // Set PIN status (in case the cardholder verification method is online PIN)
                 PinResultType pinStatus = GetPinStatus(tags);
@@ -219,7 +219,7 @@ namespace RalteRen
                 return new TransactionInitiationResponse
                 {
                     Result = ResultType.Completed,
-                    ResponseCode = CardReadResultType.CardRead,
+                    ResponseCode = CardReadResultType.Success,
                     SignatureFlag = sigFlag,
                     LanguageCode = langCode,
                     PinResult = pinStatus,
@@ -288,19 +288,19 @@ namespace RalteRen
                 return new TransactionInitiationResponse
                 {
                     Result = rt,
-                    ResponseCode = CardReadResultType.CardReadProcessingError
+                    ResponseCode = CardReadResultType.Error
                 };
             }
 
             return new TransactionInitiationResponse
             {
                 Result = new ResultType { Code = code, Message = posMessage },
-                ResponseCode = CardReadResultType.CardReadProcessingError
+                ResponseCode = CardReadResultType.Error
             };
         }
 
         /// <inheritdoc />
-        public TransactionCompletionResponse TransactionCompletion(TransactionData txnData, CardData cardData,
+        public override TransactionCompletionResponse TransactionCompletion(TransactionData txnData, CardData cardData,
             TransactionResult transactionResult, decimal approvedAmount, List<Parameter> tagsFromHost)
         {
             ResultType result;
@@ -487,7 +487,7 @@ namespace RalteRen
             // Discover with ErrorSeePhone skips the built-in screen only when the Z3 check shows
             // its own message. Otherwise non-approved results run the built-in screen and approved
             // ones skip it.
-            TagDataCommandType tagDataCommandType = transactionResult == TransactionResult.ErrorSeePhone &&
+            TagDataCommandType tagDataCommandType = transactionResult == TransactionResult.VoiceReferral &&
                                                     cardData.CardBrand == Brand.Discover &&
                                                     OnClessEmvStepUDiscoverZ3(cardData.SelectedLocale)
                 ? TagDataCommandType.ResumeAndSkipBuiltInScreen
@@ -567,7 +567,7 @@ namespace RalteRen
         {
             Parameter? parameter = tags.GetParameter(tagId);
             if (parameter != null)
-                return parameter.Value.Value as byte[];
+                return parameter.Value as byte[];
 
             if (errorMessage != null)
                 Log.Write($"GetTagValue: Warning: {errorMessage}.", Logger.RecordType.Information);
@@ -588,14 +588,14 @@ namespace RalteRen
             if (param8A == null)
             {
                 // Add my own tag in case host did not return 8A.
-                tagsFromHost.Add(transactionResult == TransactionResult.ErrorSeePhone
+                tagsFromHost.Add(transactionResult == TransactionResult.VoiceReferral
                     ? new Parameter("1004", new byte[1])
                     : new Parameter("1011", transactionResult.ToArcBytes()));
             }
             else
             {
                 // Handle 8A as I will be changing it.
-                tag8A = param8A.Value.Value as byte[];
+                tag8A = param8A.Value as byte[];
             }
 
             // Contactless cards and a null cardData keep the host's 8A unchanged.
@@ -609,7 +609,7 @@ namespace RalteRen
         }
 
         /// <inheritdoc/>
-        public ResultType ProcessTransactionResult(TransactionData txnData, CardData cardData,
+        public override ResultType ProcessTransactionResult(TransactionData txnData, CardData cardData,
             TransactionResult txnResult, string deviceMessage, bool emvFlowBypassedToCapturePin,
             DeviceTransactionReply serverResponse = null, List<Parameter> hostTags = null)
         {
@@ -700,11 +700,11 @@ namespace RalteRen
                 case CardEntryMode.ContactlessEmv:
                     return txnResult == TransactionResult.ApprovedByChip
                            || txnResult == TransactionResult.ApprovedPartially
-                           || txnResult == TransactionResult.ErrorSeePhone
+                           || txnResult == TransactionResult.VoiceReferral
                            || emvFlowBypassedToCapturePin;
                 case CardEntryMode.Msr:
                 case CardEntryMode.Keyed:
-                case CardEntryMode.Fallback:
+                case CardEntryMode.Unknown:
                     return true;
                 default:
                     return false;

@@ -127,7 +127,7 @@ namespace RalteRen
 			}
 		}
 
-		public ResultType RemoveCard(TransactionData txnData, CardData cardData)
+		public override ResultType RemoveCard(TransactionData txnData, CardData cardData)
 		{
 			try
 			{
@@ -182,7 +182,7 @@ namespace RalteRen
 				: new TagsResponse { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosCardRemoved } };
 		}
 
-		public EncryptedPinData EnterPin(TransactionData txnData, CardData cardData, int attemptNumber, bool pinBypassAllowed, string pinPrompt,
+		public override EncryptedPinData EnterPin(TransactionData txnData, CardData cardData, int attemptNumber, bool pinBypassAllowed, string pinPrompt,
 			string processingMessage, List<Parameter> hostTags = null)
 		{
 			try
@@ -198,8 +198,8 @@ namespace RalteRen
 					return GetContactlessPin(cardData, pinPrompt, locale);
 
 				case CardEntryMode.Msr:
-				case CardEntryMode.ManualMSR:
-				case CardEntryMode.CheckReader:
+				case CardEntryMode.Keyed:
+				case CardEntryMode.ContactlessMsd:
 					return GetPinDataUsingForms(cardData, pinPrompt, locale);
 
 				default:
@@ -238,7 +238,7 @@ namespace RalteRen
 
 			// Tag 1011 is always sent with the same two-byte value, replacing any value supplied
 			// by the host.
-			if(hostTags.GetParameter("1011").HasValue)
+			if((hostTags.GetParameter("1011") != null))
 				hostTags = hostTags.MergeParameters(new[] { new Parameter("1011", new byte[] { 0x35, 0x35 }) });
 			else
 				hostTags.Add(new Parameter("1011", new byte[] { 0x35, 0x35 }));
@@ -298,7 +298,7 @@ namespace RalteRen
 				return ReadCardExitType.GoodRead;
 
 			var exitTypeTag = emvTags.GetParameter("1010");
-			return exitTypeTag.HasValue ? GetReadCardExitType(System.Text.Encoding.ASCII.GetString((byte[])exitTypeTag.Value.Value)) : ReadCardExitType.GoodRead;
+			return (exitTypeTag != null) ? GetReadCardExitType(System.Text.Encoding.ASCII.GetString((byte[])exitTypeTag.Value)) : ReadCardExitType.GoodRead;
 		}
 
 		private static EncryptedPinData GetOnlinePinDataFromTags(PinResultType pinResult, Parameter[] tags)
@@ -314,10 +314,10 @@ namespace RalteRen
 
 			var ksnPinBlockTag = tags.GetParameter("99");
 
-			if(!ksnPinBlockTag.HasValue)
+			if(!(ksnPinBlockTag != null))
 				return null;
 
-			var data = ksnPinBlockTag.Value.Value as byte[];
+			var data = ksnPinBlockTag.Value as byte[];
 
 			// Anything shorter than 16 bytes cannot hold the PIN block, so it is rejected before
 			// Substring would throw.
@@ -337,7 +337,7 @@ namespace RalteRen
 			string value;
 			try
 			{
-				value = System.Text.Encoding.ASCII.GetString((byte[])ksnPinBlockTag.Value.Value);
+				value = System.Text.Encoding.ASCII.GetString((byte[])ksnPinBlockTag.Value);
 			}
 			catch(Exception ex)
 			{
@@ -370,10 +370,10 @@ namespace RalteRen
 			// Tag 1001 is preferred and 101B is the fallback; a first byte of ASCII '1' means a
 			// PIN was entered.
 			var pinEnteredStatus = tags.GetParameter("1001") ?? tags.GetParameter("101B");
-			if(pinEnteredStatus.HasValue && pinEnteredStatus.Value.Value != null && ((byte[])pinEnteredStatus.Value.Value).Length > 0)
+			if((pinEnteredStatus != null) && pinEnteredStatus.Value != null && ((byte[])pinEnteredStatus.Value).Length > 0)
 			{
 				// '1' if PIN entered
-				pinPresent = ((byte[])pinEnteredStatus.Value.Value)[0] == 0x31;
+				pinPresent = ((byte[])pinEnteredStatus.Value)[0] == 0x31;
 			}
 
 			if(!pinPresent)
@@ -383,8 +383,8 @@ namespace RalteRen
 			// yet none is required; a missing or empty tag counts as success.
 			var pinBypassStatus = tags.GetParameter("100F");
 
-			return pinBypassStatus.HasValue && pinBypassStatus.Value.Value != null &&
-					((byte[])pinBypassStatus.Value.Value).Length > 0 && ((byte[])pinBypassStatus.Value.Value)[0] != 0x31
+			return (pinBypassStatus != null) && pinBypassStatus.Value != null &&
+					((byte[])pinBypassStatus.Value).Length > 0 && ((byte[])pinBypassStatus.Value)[0] != 0x31
 				? PinResultType.PinBypassed
 				: PinResultType.PinSuccess;
 		}
@@ -427,7 +427,7 @@ namespace RalteRen
 			return new EncryptedPinData { Result = displayResponse.Result };
 		}
 
-		public ResultType OnUpdatedTotal(TransactionStep step, TransactionData txnData, CardData cardData = null)
+		public override ResultType OnUpdatedTotal(TransactionStep step, TransactionData txnData, CardData cardData = null)
 		{
 			Log.Write(string.Format("OnUpdatedTotal: Step: {0}", step), Logger.RecordType.Information);
 			// Without card data, the screen is left unchanged when amounts are deferred or when

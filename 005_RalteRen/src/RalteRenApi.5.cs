@@ -293,7 +293,7 @@ namespace RalteRen
         /// </param>
         /// <param name="fallback"></param>
         /// <param name="posCardEntryMessage"></param>
-        public CardEntryResult ReadCard(TransactionData txnData, FallbackType fallback, string posCardEntryMessage)
+        public override CardEntryResult ReadCard(TransactionData txnData, FallbackType fallback, string posCardEntryMessage)
         {
             return ReadCardImpl(txnData, fallback, false, posCardEntryMessage);
         }
@@ -301,7 +301,7 @@ namespace RalteRen
         /// <summary>
         /// Read manually entered card data.
         /// </summary>
-        public KeyedData ReadKeyedCard(TransactionData txnData)
+        public override KeyedData ReadKeyedCard(TransactionData txnData)
         {
             // Keyed entry runs the same read path with fallback turned off and the keyed flag set.
             // The CVV is always returned empty, and Track3 is passed on as the Blob.

@@ -27,11 +27,11 @@ namespace RalteRen
             //We do not want to distinguish between the scenarios where offline pin was requested and one where it was not,
             //but was allowed and the card supports it, as in both cases the conditions are the same.
             //If the remaining attempts is zero, then the terminal creates a candidate list without any opos application. 
-            if (tags.GetParameter("101D") is Parameter oposFlag && Encoding.ASCII.GetString(oposFlag.Value) == "1") return CvmMethodType.Opos;
-            if (tags.GetParameter("101C") is Parameter cdcvmFlag && Encoding.ASCII.GetString(cdcvmFlag.Value) == "1") return CvmMethodType.Cdcvm;
-            if (tags.GetParameter("101B") is Parameter onlinePinFlag && Encoding.ASCII.GetString(onlinePinFlag.Value) == "1") return CvmMethodType.PinOnlineEnciphered;
-            if (tags.GetParameter("1002") is Parameter sigFlag && Encoding.ASCII.GetString(sigFlag.Value) == "1") return CvmMethodType.Signature;
-            if (tags.GetParameter("100F") is Parameter offlinePinFlag && Encoding.ASCII.GetString(offlinePinFlag.Value) == "1") return CvmMethodType.PinByIccEnciphered;
+            if (tags.GetParameter("101D") is Parameter oposFlag && Encoding.ASCII.GetString((byte[])oposFlag.Value) == "1") return CvmMethodType.NotPerformed;
+            if (tags.GetParameter("101C") is Parameter cdcvmFlag && Encoding.ASCII.GetString((byte[])cdcvmFlag.Value) == "1") return CvmMethodType.NoCvm;
+            if (tags.GetParameter("101B") is Parameter onlinePinFlag && Encoding.ASCII.GetString((byte[])onlinePinFlag.Value) == "1") return CvmMethodType.PinOnlineEnciphered;
+            if (tags.GetParameter("1002") is Parameter sigFlag && Encoding.ASCII.GetString((byte[])sigFlag.Value) == "1") return CvmMethodType.Signature;
+            if (tags.GetParameter("100F") is Parameter offlinePinFlag && Encoding.ASCII.GetString((byte[])offlinePinFlag.Value) == "1") return CvmMethodType.PinByIccEnciphered;
 
             //If we get here then the CVM might potentially be one of:
             //- no cvm required
@@ -55,7 +55,7 @@ namespace RalteRen
         /// </summary>
         private static bool? IsCvmWasPerformed(List<Parameter> tags)
         {
-            var tvr = tags.GetParameter("9B")?.Value;
+            var tvr = tags.GetParameterValue<byte[]>("9B");
             return tvr?.Length != 2 ? null : (bool?)((tvr[0] & (1 << 6)) != 0);
         }
         /// <summary>
@@ -78,19 +78,19 @@ namespace RalteRen
         private static CardEntryResult GetCardEntryResult(ReadCardResponse response, CardReadResultType resultType,
             Locale locale, ResultType result)
         {
-            if (resultType == CardReadResultType.BrandCtlsLimitExceeded) result = new ResultType
+            if (resultType == CardReadResultType.ContactlessLimitExceeded) result = new ResultType
             {
                 Code = CommandStatusType.Cancelled,
                 Message = locale.PosCtlsTxnLimitExceeded
             };
 
-            if (resultType == CardReadResultType.Cancelled) result = new ResultType
+            if (resultType == CardReadResultType.CancelledByCustomer) result = new ResultType
             {
                 Code = CommandStatusType.Cancelled,
                 Message = locale.PosTransactionCancelledByCustomer
             };
 
-            if (resultType == CardReadResultType.DisabledReader) result = new ResultType
+            if (resultType == CardReadResultType.ChipReaderFailure) result = new ResultType
             {
                 Code = CommandStatusType.Cancelled,
                 Message = locale.PosReaderError
@@ -116,11 +116,11 @@ namespace RalteRen
         {
             // Drops the trailing F padding nibble from an odd-length PAN. For example,
             // "4761739001010119F" becomes "4761739001010119".
-            var pan = tags.GetParameter("5A")?.Value.ToHex().TrimEnd('F');
+            var pan = tags.GetParameterValue<byte[]>("5A")?.ToHex().TrimEnd('F');
             // A 2-byte service code gives 4 hex digits. The leading digit is dropped, so "0201"
             // becomes "201".
-            var serviceCode = tags.GetParameter("5F30")?.Value.ToHex().Substring(1);
-            var expiry = tags.GetParameter("5F24")?.Value.GetExpiryDateTime();
+            var serviceCode = tags.GetParameterValue<byte[]>("5F30")?.ToHex().Substring(1);
+            var expiry = Emv.GetExpiryDateTime(tags.GetParameterValue<byte[]>("5F24"));
 
             if (pan != null && serviceCode != null && expiry.HasValue)
                 return new TrackParameters
@@ -130,7 +130,7 @@ namespace RalteRen
                     ExpiryDate = expiry
                 };
 
-            var track2 = tags.GetParameter("FF1F") is Parameter track2Param ? Encoding.ASCII.GetString(track2Param.Value) : null;
+            var track2 = tags.GetParameter("FF1F") is Parameter track2Param ? Encoding.ASCII.GetString((byte[])track2Param.Value) : null;
             if (track2 != null)
             {
                 var track2T = new Track2(track2);
@@ -152,13 +152,13 @@ namespace RalteRen
                 }
             }
 
-            var track2Data = tags.GetParameter("57")?.Value.ToHex();
+            var track2Data = tags.GetParameterValue<byte[]>("57")?.ToHex();
             if (track2Data != null)
             {
                 var data = new Track2EquivalentData(track2Data);
-                if (data.IsValid)
+                if (data.PAN != null)
                 {
-                    if (pan == null) pan = data.Pan.TrimEnd('F');
+                    if (pan == null) pan = data.PAN.TrimEnd('F');
                     if (serviceCode == null) serviceCode = data.ServiceCode;
                     if (expiry == null && data.ExpirationDate != default(DateTime)) expiry = data.ExpirationDate;
 
@@ -236,25 +236,25 @@ namespace RalteRen
             switch (exitType)
             {
                 case ReadCardExitType.GoodRead:
-                    return CardReadResultType.Read;
+                    return CardReadResultType.Success;
                 case ReadCardExitType.BadRead:
-                    return CardReadResultType.CardDataError;
+                    return CardReadResultType.BadCard;
                 case ReadCardExitType.Cancelled:
-                    return CardReadResultType.Cancelled;
+                    return CardReadResultType.CancelledByCustomer;
                 case ReadCardExitType.InvalidPrompt:
-                    return CardReadResultType.Unknown;
+                    return CardReadResultType.Error;
                 case ReadCardExitType.BadKeyCard:
-                    return CardReadResultType.UnsupportedCardError;
+                    return CardReadResultType.CardNotSupported;
                 case ReadCardExitType.InvalidRequest:
-                    return CardReadResultType.Unknown;
+                    return CardReadResultType.Error;
                 case ReadCardExitType.ApplicationBlocked:
-                    return CardReadResultType.AppBlocked;
+                    return CardReadResultType.ApplicationBlocked;
                 case ReadCardExitType.TryAnotherInterface:
                     return CardReadResultType.TryAnotherInterface;
                 case ReadCardExitType.CandidatesListEmpty:
-                    return CardReadResultType.EmvOptionNotSupported;
+                    return CardReadResultType.CardNotSupported;
                 case ReadCardExitType.DisabledReader:
-                    return CardReadResultType.DisabledReader;
+                    return CardReadResultType.ChipReaderFailure;
                 case ReadCardExitType.CardBlocked:
                     return CardReadResultType.CardBlocked;
                 case ReadCardExitType.CardRemoved:
@@ -262,20 +262,20 @@ namespace RalteRen
                 case ReadCardExitType.CardExpired:
                     return CardReadResultType.CardExpired;
                 case ReadCardExitType.CardDataInvalid:
-                    return CardReadResultType.InvalidCardData;
+                    return CardReadResultType.BadCard;
                 case ReadCardExitType.Timeout:
-                    return CardReadResultType.Timeout;
+                    return CardReadResultType.TimedOut;
                 case ReadCardExitType.BrandCtlsLimitExceeded:
-                    return CardReadResultType.BrandCtlsLimitExceeded;
+                    return CardReadResultType.ContactlessLimitExceeded;
                 case ReadCardExitType.MaxCtlsLimitExceeded:
-                    return CardReadResultType.BrandCtlsLimitExceeded;
+                    return CardReadResultType.ContactlessLimitExceeded;
                 case ReadCardExitType.Track2ConsistencyFailed:
-                    return CardReadResultType.DirtyRead;
+                    return CardReadResultType.BadCard;
                 case ReadCardExitType.EncryptionFailed:
-                    return CardReadResultType.InternalError;
+                    return CardReadResultType.Error;
             }
 
-            return CardReadResultType.Unknown;
+            return CardReadResultType.Error;
         }
         /// <summary>
         /// The bytes become their hex digits, two per byte, with no BCD check. Any length other
@@ -381,7 +381,7 @@ namespace RalteRen
             if (!track2.EndsWith("?")) track2 += "?";
             return track2;
         }
-        public ResultType OnTransactionEvent(TransactionStep step, TransactionData txnData = null, CardData cardData = null)
+        public override ResultType OnTransactionEvent(TransactionStep step, TransactionData txnData = null, CardData cardData = null)
         {
             Log.Write($"OnTransactionEvent: Step: {step}");
             // Steps may arrive without transaction data, so the default locale stands in for the
@@ -392,21 +392,21 @@ namespace RalteRen
             {
                 // Steps that only break fall through to Completed, so the transaction flow is
                 // never held up by them.
-                case TransactionStep.TransactionStarted:
+                case TransactionStep.BeginTransaction:
                     break;
                 case TransactionStep.PrepareTransaction:
                     return OnPrepareTransactionEvent(txnData);
-                case TransactionStep.TipCollectionStart:
+                case TransactionStep.GetTipBegin:
                     return OnTipBeginEvent(txnData, cardData);
-                case TransactionStep.TipCollectionEnd:
+                case TransactionStep.GetTipEnd:
                     break;
-                case TransactionStep.CashBackCollectionStart:
+                case TransactionStep.GetCashbackBegin:
                     return OnCashbackBeginEvent(txnData, cardData);
-                case TransactionStep.CashBackCollectionEnd:
+                case TransactionStep.GetCashbackEnd:
                     break;
-                case TransactionStep.CardReadStart:
+                case TransactionStep.ReadCardBegin:
                     return OnReadCardBeginEvent(txnData, cardData);
-                case TransactionStep.CardReadEnd:
+                case TransactionStep.ReadCardEnd:
                     return OnReadCardEndEvent(txnData, cardData);
                 case TransactionStep.ConfirmCardPresent:
                     return OnConfirmCardPresent(txnData, cardData);
@@ -424,7 +424,7 @@ namespace RalteRen
                     return OnConfirmSurchargeEvent(txnData, cardData);
                 case TransactionStep.ConfirmConvenienceFee:
                     return OnConfirmConvenienceFeeEvent(txnData, cardData);
-                case TransactionStep.ConfirmTotalAmount:
+                case TransactionStep.ConfirmTotal:
                     return OnConfirmTotalEvent(txnData, cardData);
                 case TransactionStep.PreAuthAmountCollectionStart:
                     break;
@@ -445,7 +445,7 @@ namespace RalteRen
                     break;
                 case TransactionStep.PrintZReceipt:
                     break;
-                case TransactionStep.TransactionEnded:
+                case TransactionStep.EndTransaction:
                     break;
                 case TransactionStep.DeviceCompleted:
                     OnDisconnect();
@@ -517,13 +517,13 @@ namespace RalteRen
             switch (cardData.PosEntryMode)
             {
                 case CardEntryMode.ContactlessEmv:
-                    if (result != null && (result.CardReadResult == CardReadResultType.AppBlocked ||
+                    if (result != null && (result.CardReadResult == CardReadResultType.ApplicationBlocked ||
                                            result.CardReadResult == CardReadResultType.CardBlocked))
                         DelayAfterShowingTxnStatus();//We give a chance to the customer to read the blocked message.
 
                     break;
                 case CardEntryMode.Msr:
-                    if (result.CardReadResult == CardReadResultType.FallbackNotAllowed)
+                    if (result.CardReadResult == CardReadResultType.TooManyBadSwipes)
                     {
                         var locale = txnData.SelectedLocale;
                         var status = ShowStatus(locale.FormSingleLine, locale.FallbackNotAllowed, locale);
@@ -548,7 +548,7 @@ namespace RalteRen
                     return IngenicoTransactionType.Sale;
                 case TransType.Refund:
                     return IngenicoTransactionType.Return;
-                case TransType.SaleCompletion:
+                case TransType.Cashback:
                     return IngenicoTransactionType.Sale;
                 case TransType.VoidSale:
                     return IngenicoTransactionType.Void;

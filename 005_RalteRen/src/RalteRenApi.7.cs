@@ -98,13 +98,13 @@ namespace RalteRen
                     return ResultType.Completed;
 
                 case ConfirmStatus.Cancelled:
-                    txnData.StatusUpdate(locale.PosTransactionCancelledByCustomer);
+                    txnData.StatusUpdate.Invoke(locale.PosTransactionCancelledByCustomer);
                     rt = ShowStatusAndDelay(locale.FormSeveralLines, locale.TransactionCancelled, locale);
                     return rt.IsCompleted ? 
                         new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByCustomer } : rt;
             }
 
-            txnData.StatusUpdate(locale.PosTransactionError);
+            txnData.StatusUpdate.Invoke(locale.PosTransactionError);
             rt = ShowStatusAndDelay(locale.FormSeveralLines, locale.TransactionCancelled, locale);
             return rt.IsCompleted ? new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.TransactionError } : rt;
         }
@@ -190,21 +190,21 @@ namespace RalteRen
                     return ResultType.Completed;
 
                 case ConfirmStatus.Declined:
-                    txnData.StatusUpdate(rejectionPosMessage);
+                    txnData.StatusUpdate.Invoke(rejectionPosMessage);
                     rt = ShowStatusAndDelay(locale.FormSeveralLines, rejectionDeviceMessage, locale);
                     return rt.IsCompleted
                         ? new ResultType { Code = CommandStatusType.Cancelled, Message = rejectionPosMessage }
                         : rt;
 
                 case ConfirmStatus.Cancelled:
-                    txnData.StatusUpdate(locale.PosTransactionCancelledByCustomer);
+                    txnData.StatusUpdate.Invoke(locale.PosTransactionCancelledByCustomer);
                     rt = ShowStatusAndDelay(locale.FormSeveralLines, locale.TransactionCancelled, locale);
                     return rt.IsCompleted
                         ? new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByCustomer }
                         : rt;
             }
 
-            txnData.StatusUpdate(locale.PosTransactionError);
+            txnData.StatusUpdate.Invoke(locale.PosTransactionError);
             rt = ShowStatusAndDelay(locale.FormSeveralLines, locale.TransactionCancelled, locale);
             return rt.IsCompleted
                 ? new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.TransactionError }
@@ -326,11 +326,11 @@ namespace RalteRen
             {
                 // Tag 8A is the EMV authorisation response code. Only a two-byte value is decoded
                 // as ASCII; any other length leaves both offline flags unchanged.
-                var tempValue = param1.Value.Value as byte[];
+                var tempValue = param1.Value as byte[];
 
                 if (tempValue?.Length == 2)
                 {
-                    string arc = Encoding.ASCII.GetString((byte[])param1.Value.Value);
+                    string arc = Encoding.ASCII.GetString((byte[])param1.Value);
 
                     // Z1 and Y1 mark an offline decline or approval in every case. Z3 and Y3 count
                     // only outside QuickChip, where the card finished its own decision.
@@ -350,7 +350,7 @@ namespace RalteRen
 
             if (param2 != null)
             {
-                if (param2.Value.Value is byte[] tag9F27 && tag9F27.Length == 1)
+                if (param2.Value is byte[] tag9F27 && tag9F27.Length == 1)
                 {
                     var cid = new CID(tag9F27[0]);
 
@@ -508,7 +508,7 @@ namespace RalteRen
                 case CardType.Debit:
                     return PaymentType.Debit;
 
-                case CardType.Ebt:
+                case CardType.EbtFood:
                     return PaymentType.EbtFoodStamps;
 
                 case CardType.EbtCash:
@@ -608,7 +608,7 @@ namespace RalteRen
         }
 
         private ResultType OnInvalidPinEvent(
-            TransactionData txnData, CardData cardData, string deviceMessage, bool isLastTry, bool isDeclined)
+            TransactionData txnData, CardData cardData, string deviceMessage, bool isLastTry = false, bool isDeclined = false)
         {
             if (cardData?.CardEntryData == null)
                 return ResultType.Completed;

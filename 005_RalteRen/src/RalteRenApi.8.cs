@@ -98,7 +98,7 @@ namespace RalteRen
                 // Determine if the trans was common debit and pin was collected and complete trans as GenericDebit
                 if (Config.TransConfig.IsCommonDebitAID(cardData.SelectedAid) &&
                     GetPinStatus(emvTags) == PinResultType.PinSuccess)
-                    cardData.CardEntryData.SelectedCvm = CvmMethodType.CommonDebit;
+                    cardData.CardEntryData.SelectedCvm = CvmMethodType.PinOnlineEnciphered;
 
                 if (!posEntryMode.IsContactless())
                 {
@@ -111,7 +111,7 @@ namespace RalteRen
                 var cid9f27 = emvTags.GetParameter("9F27");
                 // Tag 9F27 (EMV cryptogram information data) is used only when it holds exactly
                 // one byte. Any other length falls through to tag 1003.
-                if (cid9f27.HasValue && cid9f27.Value.Value != null && ((cid = (byte[])cid9f27.Value.Value).Length == 1))
+                if ((cid9f27 != null) && cid9f27.Value != null && ((cid = (byte[])cid9f27.Value).Length == 1))
                 {
                     var cidValue = new CID(cid[0]);
                     // An AAC cryptogram marks an offline decline and a TC marks an offline
@@ -124,7 +124,7 @@ namespace RalteRen
                     var tag1003 = emvTags.GetParameter("1003");
                     // This is the fallback when 9F27 is absent or malformed. If 1003 is also
                     // absent or not one byte long, both offline flags keep their earlier values.
-                    if (tag1003.HasValue && tag1003.Value.Value != null && ((cid = (byte[])tag1003.Value.Value).Length == 1))
+                    if ((tag1003 != null) && tag1003.Value != null && ((cid = (byte[])tag1003.Value).Length == 1))
                     {
                         var tag1003Value = cid[0];
                         cardData.IsOfflineChipDecline = (tag1003Value == 68); // 'D'

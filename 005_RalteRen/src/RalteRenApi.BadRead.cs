@@ -49,7 +49,7 @@ namespace RalteRen
                 var entryModes = GetEntryModes(txnData, fallback, RalteRenConfig.IsCombinedReader, isKeyedEntry);
 
                 CardEntryMode? badReadEntryMode = null;
-                CardReadResultType cardReadResult = CardReadResultType.NoResult;
+                CardReadResultType cardReadResult = CardReadResultType.Error;
                 bool badReadHappened = false;
 
                 ReadCardResponse readResult;
@@ -82,7 +82,7 @@ namespace RalteRen
                         Log.WriteTrace("RalteRenApi.ReadCardImpl: SetAmount.", Logger.RecordType.Trace);
                         var result = SetAmount(txnData.TotalAmount - (txnData.CashbackAmount ?? 0.0M), txnData.CashbackAmount);
                         if (result.IsNotCompleted)
-                            return GetCardEntryResult(new ReadCardResponse { Result = result }, CardReadResultType.NoResult, locale, result);
+                            return GetCardEntryResult(new ReadCardResponse { Result = result }, CardReadResultType.Error, locale, result);
                     }
 
                     // With no fallback the prompt can change once the insert prompt has been
@@ -104,7 +104,7 @@ namespace RalteRen
                     Delay(RalteRenConfig.DelayAfterReadingCard, "RalteRenApi.ReadCardImpl: After card reading");
 
                     if (readResult.Result.IsNotCompleted)
-                        return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, readResult.Result);
+                        return GetCardEntryResult(readResult, CardReadResultType.Error, locale, readResult.Result);
 
                     lock (TransactionContextLock)
                         exitType = readResult.ExitType;
@@ -126,7 +126,7 @@ namespace RalteRen
                         // A bad keyed entry is never retried here. It goes straight to the
                         // fallback result, whatever retries remain.
                         if (chipReadAttemptsBeforeFallback <= 0 || posEntryMode == CardEntryMode.Keyed)
-                            return GetCardEntryResult(readResult, CardReadResultType.FallbackNoResult, locale, ResultType.Completed);
+                            return GetCardEntryResult(readResult, CardReadResultType.ChipError, locale, ResultType.Completed);
 
                         // Fallback is allowed, however, try reading again at most ChipReadAttemptsBeforeFallback times.
                         Log.Write("Error. Unable to read the card. Try again.", Logger.RecordType.Warning);
@@ -161,7 +161,7 @@ namespace RalteRen
                             card = trackData != null ? trackData.Item1 : string.Empty;
                         }
                         else
-                            cardReadResult = CardReadResultType.GoodMsrRead;
+                            cardReadResult = CardReadResultType.Success;
 
                         // Swiped, contactless MSD and keyed cards are fully handled inside the
                         // loop and return from here. Only a good chip read, contact or contactless
@@ -176,7 +176,7 @@ namespace RalteRen
                                 {
                                     // Service Code read from Track 2 is empty.
                                     var result = ShowStatusAndDelay(locale.FormSeveralLines, locale.BadCard, locale);
-                                    return GetCardEntryResult(readResult, CardReadResultType.TrackNoChecksMatch, locale,
+                                    return GetCardEntryResult(readResult, CardReadResultType.BadTrackData, locale,
                                         !result.IsCompleted
                                             ? result
                                             : new ResultType { Code = CommandStatusType.Rejected, Message = locale.BadCard }
@@ -195,7 +195,7 @@ namespace RalteRen
                                 {
                                     // bad service code
                                     var result = ShowStatusAndDelay(locale.FormSeveralLines, locale.BadCard, locale);
-                                    return GetCardEntryResult(readResult, CardReadResultType.TrackNoChecksMatch, locale,
+                                    return GetCardEntryResult(readResult, CardReadResultType.BadTrackData, locale,
                                         !result.IsCompleted
                                             ? result
                                             : new ResultType { Code = CommandStatusType.Rejected, Message = locale.BadCard }
@@ -220,7 +220,7 @@ namespace RalteRen
                                                 PAN = card,
                                                 ServiceCode = serviceCode,
                                                 CardReadTime = readResult.ResponseTime,
-                                                CardReadResult = CardReadResultType.MsrFallback,
+                                                CardReadResult = CardReadResultType.PromptContactEntry,
                                                 PosEntryMode = GetPosEntryModeCode(CardSource.Msr),
                                                 Track1 = readResult.Track1,
                                                 Track2 = readResult.Track2,
@@ -230,7 +230,7 @@ namespace RalteRen
                                         Log.Write("Chip card swiped. Prompting to insert.", Logger.RecordType.Warning);
                                         var result = ShowStatusAndDelay(locale.FormSeveralLines, locale.ChipCardSwiped, locale, Config.TransConfig.DelayAfterChipCardSwiped, "DelayAfterChipCardSwiped");
                                         if (result.IsNotCompleted)
-                                            return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, result);
+                                            return GetCardEntryResult(readResult, CardReadResultType.Error, locale, result);
 
                                         isInsertPromptDisplayed = true;
                                         continue; // try to read the card again
@@ -241,13 +241,13 @@ namespace RalteRen
                                     var getVariableResponse = GetVariable("605");
                                     var result = getVariableResponse.Result;
                                     if (result.IsNotCompleted)
-                                        return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, getVariableResponse.Result);
+                                        return GetCardEntryResult(readResult, CardReadResultType.Error, locale, getVariableResponse.Result);
 
                                     byte[] ctlsMsdAidBytes;
                                     // The value must be non-empty, even in length and valid hex
                                     // before it is used as the AID bytes.
                                     if (string.IsNullOrEmpty(getVariableResponse.Value) || getVariableResponse.Value.Length % 2 != 0 || !getVariableResponse.Value.TryParseHex(out ctlsMsdAidBytes))
-                                        return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
+                                        return GetCardEntryResult(readResult, CardReadResultType.Error, locale,
                                             new ResultType
                                             {
                                                 Code = CommandStatusType.Rejected,
@@ -276,7 +276,7 @@ namespace RalteRen
 
                                 // When gift or loyalty only forces the track path, this line is
                                 // skipped, but the result was already set to GoodMsrRead before.
-                                cardReadResult = CardReadResultType.GoodMsrRead;
+                                cardReadResult = CardReadResultType.Success;
                             }
 
                             var cardEntryResult = new CardEntryResult
@@ -328,7 +328,7 @@ namespace RalteRen
                         {
                             Result = result,
                             CardReadTime = readResult.ResponseTime,
-                            CardReadResult = CardReadResultType.NoResult,
+                            CardReadResult = CardReadResultType.Error,
                             PosEntryMode = GetPosEntryModeCode(cardSource),
                             Track1 = readResult.Track1,
                             Track2 = readResult.Track2,
@@ -358,7 +358,7 @@ namespace RalteRen
                 if (TransactionContext.IsCancellationRequested)
                     return GetCardEntryResult(
                         readResult,
-                        CardReadResultType.CancelledByAttendant,
+                        CardReadResultType.CancelledByCustomer,
                         locale,
                         new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByAttendant }
                     );
@@ -381,7 +381,7 @@ namespace RalteRen
                 if (TransactionContext.IsCancellationRequested)
                     return GetCardEntryResult(
                         readResult,
-                        CardReadResultType.CancelledByAttendant,
+                        CardReadResultType.CancelledByCustomer,
                         locale,
                         new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByAttendant }
                     );
@@ -404,7 +404,7 @@ namespace RalteRen
                     {
                         var result = cardReadResultAndResult = ProcessBadCard(posEntryMode, locale.BadCard, statusUpdate, locale);
                         if (result.IsNotCompleted)
-                            return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, cardReadResultAndResult);
+                            return GetCardEntryResult(readResult, CardReadResultType.Error, locale, cardReadResultAndResult);
                     }
 
                     var res = GetCardEntryResult(readResult, cardReadResult, locale, cardReadResultAndResult);
@@ -420,7 +420,7 @@ namespace RalteRen
                         // and then the Activate command to the view manager application would send decide PIN command with the data from the Resume command.
                         var result = cardReadResultAndResult = SetTagData(TagDataCommandType.ResumeAndRunBuiltInScreen);
                         if (result.IsNotCompleted)
-                            return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, cardReadResultAndResult);
+                            return GetCardEntryResult(readResult, CardReadResultType.Error, locale, cardReadResultAndResult);
                     }
 
                     // A contact card still in the reader is waited on until removed before
@@ -432,7 +432,7 @@ namespace RalteRen
                         var result = cardReadResultAndResult = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
 
                         if (result.IsNotCompleted)
-                            return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, cardReadResultAndResult);
+                            return GetCardEntryResult(readResult, CardReadResultType.Error, locale, cardReadResultAndResult);
                     }
 
                     return res;
@@ -451,7 +451,7 @@ namespace RalteRen
                 // Tag 84 is required because SelectedAid is built from its bytes, written as hex
                 // with no dashes.
                 if (selectedAidTagOpt == null)
-                    return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
+                    return GetCardEntryResult(readResult, CardReadResultType.Error, locale,
                         new ResultType
                         {
                             Code = CommandStatusType.Rejected,
@@ -464,7 +464,7 @@ namespace RalteRen
                 // PAN is mandatory for financial transactions. Card expiration date is mandatory if at least one of the "Expiration Date Check" CVM or
                 // "Enciphered PIN Verified Online" CVM is supported. 
                 if (trackParameters.Pan == null)
-                    return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
+                    return GetCardEntryResult(readResult, CardReadResultType.Error, locale,
                         new ResultType
                         {
                             Code = CommandStatusType.Rejected,
@@ -473,7 +473,7 @@ namespace RalteRen
                     );
 
                 if (trackParameters.ExpiryDate == null)
-                    return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
+                    return GetCardEntryResult(readResult, CardReadResultType.Error, locale,
                         new ResultType
                         {
                             Code = CommandStatusType.Rejected,
@@ -492,7 +492,7 @@ namespace RalteRen
                     // For contactless EMV, a normal decline outcome still counts as a good read,
                     // so the decline result goes back with the card data.
                     cardReadResult = contactlessOutcome == ContactlessOutcome.NormalDecline
-                        ? CardReadResultType.GoodRead
+                        ? CardReadResultType.Success
                         : GetCardReadResult(readResult.ExitType);
                 }
                 else
@@ -507,7 +507,7 @@ namespace RalteRen
                     PAN = trackParameters.Pan,
                     ServiceCode = trackParameters.ServiceCode,
                     PosEntryMode = posEntryMode,
-                    SelectedAid = BitConverter.ToString((byte[])selectedAidTagOpt.Value.Value).Replace("-", string.Empty),
+                    SelectedAid = BitConverter.ToString((byte[])selectedAidTagOpt.Value).Replace("-", string.Empty),
                     Track1 = readResult.Track1,
                     Track2 = readResult.Track2,
                     Track3 = readResult.Track3,
@@ -571,21 +571,14 @@ namespace RalteRen
             // message for the Online entry mode. Any unlisted result becomes a generic error.
             switch (cardReadResult)
             {
-                case CardReadResultType.GoodMsrRead:
+                case CardReadResultType.Success:
                     return ResultType.Completed;
                 case CardReadResultType.CardRemoved:
                     return new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.PosCardRemoved };
-                case CardReadResultType.GoodChipRead:
-                case CardReadResultType.FallbackSwipe:
-                case CardReadResultType.OnlinePinBlockNotSupported:
-                case CardReadResultType.ReadWarning:
-                case CardReadResultType.Warning104:
-                    return ResultType.Completed;
-                case CardReadResultType.TrackNoChecksMatch:
-                case CardReadResultType.EmvNoChecksMatchTrack2NoChecksMatch:
+                case CardReadResultType.BadTrackData:
                     return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosBadCard };
-                case CardReadResultType.Cancelled:
-                    return new ResultType { Code = CommandStatusType.Cancelled, Message = entryMode == CardEntryMode.Online
+                case CardReadResultType.CancelledByCustomer:
+                    return new ResultType { Code = CommandStatusType.Cancelled, Message = entryMode == CardEntryMode.Unknown
                         ? locale.PosTransactionCancelledOrTimeout
                         : locale.PosTransactionCancelledByCustomer };
                 default:
@@ -614,11 +607,11 @@ namespace RalteRen
 
                     var showStatusResponse = result = ShowStatus(locale.FormSeveralLines, deviceMessage + "\n" + locale.RemoveCard, locale);
                     if (showStatusResponse.IsNotCompleted)
-                        return GetCardEntryResult(readCardResponse, CardReadResultType.NoResult, locale, result);
+                        return GetCardEntryResult(readCardResponse, CardReadResultType.Error, locale, result);
 
                     var waitCardRemovalResult = result = WaitForCardRemoval(true, Config.TransConfig.CardRemovalStatusCheckInterval);
                     if (waitCardRemovalResult.IsNotCompleted)
-                        return GetCardEntryResult(readCardResponse, CardReadResultType.NoResult, locale, result);
+                        return GetCardEntryResult(readCardResponse, CardReadResultType.Error, locale, result);
                     break;
 
                 case CardSource.ContactlessMsd:
@@ -631,7 +624,7 @@ namespace RalteRen
 
                     var acceptCardErrorStatus = result = ShowStatus(locale.FormSeveralLines, deviceMessage, locale);
                     if (acceptCardErrorStatus.IsNotCompleted)
-                        return GetCardEntryResult(readCardResponse, CardReadResultType.NoResult, locale, result);
+                        return GetCardEntryResult(readCardResponse, CardReadResultType.Error, locale, result);
 
                     // Give the customer time to eventually read the prompt
                     DelayAfterShowingTxnStatus();

@@ -133,7 +133,7 @@ namespace RalteRen
             Log.WriteTrace("RalteRenApi.SetAllAwaitableEvents: TransactionContextLock Unlocked.");
         }
 
-        public CardTypeResponse GetCardType(TransactionData txnData, CardData cardData)
+        public override CardTypeResponse GetCardType(TransactionData txnData, CardData cardData)
         {
             Locale locale = txnData.SelectedLocale;
 
@@ -420,7 +420,7 @@ namespace RalteRen
             }
         }
 
-        public AmountResponse GetTip(TransactionData txnData, CardData cardData = null)
+        public override AmountResponse GetTip(TransactionData txnData, CardData cardData = null)
         {
             try
             {

@@ -4,19 +4,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using DeviceFramework.BinaryParser;
 using DeviceFramework.CommonTypes;
+using FenviLin;
 using NorlaZa;
 
 namespace DeviceFramework
 {
-    /// <summary>
-    /// The tone a device sounds for a transaction result.
-    /// </summary>
-    public enum ToneType
-    {
-        Error = 0,
-        Approval = 1,
-    }
-
     /// <summary>
     /// The device-independent half of a device API: it holds the communication stack (comm, command
     /// protocol, parser and command queue), sends commands through the queue and waits for them to be
@@ -229,6 +221,55 @@ namespace DeviceFramework
         public abstract EntryResponse FormUpdatePropertiesCaptureSignature(string formName, params FormProperty[] properties);
         public abstract EntryResponse UpdateFormProperties(params FormProperty[] properties);
         public abstract EntryResponse AddFormListItems(bool isClearList, params FormListItem[] listItems);
+
+        public abstract CardEntryResult ReadCard(TransactionData txnData, FallbackType fallback, string posCardEntryMessage);
+        public abstract KeyedData ReadKeyedCard(TransactionData txnData);
+        public abstract CardTypeResponse GetCardType(TransactionData txnData, CardData cardData);
+        public abstract EncryptedData GetEncryptedData(TransactionData txnData, CardData cardData);
+        public abstract AmountResponse GetTip(TransactionData txnData, CardData cardData = null);
+        public abstract EncryptedPinData EnterPin(TransactionData txnData, CardData cardData, int attemptNumber, bool pinBypassAllowed, string pinPrompt,
+            string processingMessage, List<Parameter> hostTags = null);
+        public abstract TransactionInitiationResponse TransactionInitiation(TransactionData txnData, CardData cardData, IEnumerable<int> emvTags = null);
+        public abstract TransactionCompletionResponse TransactionCompletion(TransactionData txnData, CardData cardData, TransactionResult transactionResult,
+            decimal approvedAmount, List<Parameter> tagsFromHost);
+        public abstract ResultType ProcessTransactionResult(TransactionData txnData, CardData cardData, TransactionResult txnResult, string deviceMessage,
+            bool emvFlowBypassedToCapturePin, DeviceTransactionReply serverResponse = null, List<Parameter> hostTags = null);
+        public abstract ResultType RemoveCard(TransactionData txnData, CardData cardData);
+        public abstract ResultType OnTransactionEvent(TransactionStep step, TransactionData txnData = null, CardData cardData = null);
+        public abstract ResultType OnUpdatedTotal(TransactionStep step, TransactionData txnData, CardData cardData = null);
+
+        // The steps a device may leave to these defaults: no cashback, ZIP, address or signature
+        // prompt of its own, the event run on a pool thread, and the result passed on unchanged.
+
+        public virtual AmountResponse GetCashback(TransactionData txnData)
+        {
+            return new AmountResponse { Result = ResultType.Completed };
+        }
+
+        public virtual EntryResponse GetZip(TransactionData txnData)
+        {
+            return new EntryResponse { Result = ResultType.Completed, Data = string.Empty };
+        }
+
+        public virtual EntryResponse GetAddress(TransactionData txnData)
+        {
+            return new EntryResponse { Result = ResultType.Completed, Data = string.Empty };
+        }
+
+        public virtual EntryResponse GetSignature(TransactionData txnData)
+        {
+            return new EntryResponse { Result = ResultType.Completed };
+        }
+
+        public virtual Task<ResultType> OnTransactionEventAsync(TransactionStep step, TransactionData txnData = null, CardData cardData = null)
+        {
+            return Task.Run(() => OnTransactionEvent(step, txnData, cardData));
+        }
+
+        public virtual ResultType OnTransactionResult(TransactionStep step, ResultType result, string message, TransactionData txnData = null, CardData cardData = null)
+        {
+            return result;
+        }
 
         #endregion
     }

@@ -1,8 +1,8 @@
 namespace DeviceFramework
 {
     /// <summary>
-    /// The card type a swiped card is taken as, when the device has a preference of its own and the
-    /// INI file names none (RalteRen's device settings).
+    /// Settings a device reads from itself (RalteRen's device configuration): the card type a swiped
+    /// card is taken as when the INI file names none, and the terminal's entry capability.
     /// </summary>
     public partial class TransConfig
     {
@@ -16,5 +16,8 @@ namespace DeviceFramework
         public bool MsrPreferredCardTypeSetInIni { get; set; }
 
         public PreferredCardType MsrPreferredCardType { get; set; }
+
+        /// <summary>The terminal's POS entry capability, as the device's configuration gives it.</summary>
+        public string TerminalType { get; set; }
     }
 }
