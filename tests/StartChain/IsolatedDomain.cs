@@ -15,6 +15,12 @@ namespace Tests.StartChain
             Directory.CreateDirectory(dir);
             foreach (var file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
                 if (!file.EndsWith(".config")) File.Copy(file, Path.Combine(dir, Path.GetFileName(file)));
+            // The plug-in folders (bin/<folderName>/) go along.
+            foreach (var folder in Directory.GetDirectories(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                string target = Directory.CreateDirectory(Path.Combine(dir, Path.GetFileName(folder))).FullName;
+                foreach (var file in Directory.GetFiles(folder)) File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
+            }
             File.WriteAllText(Path.Combine(dir, "TaldeToDeviceAssembly.config"), config);
             foreach (var (name, text) in files) File.WriteAllText(Path.Combine(dir, name), text);
             var domain = AppDomain.CreateDomain(dir, null, new AppDomainSetup { ApplicationBase = dir });

@@ -1,0 +1,115 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using IxlaLor;
+using NorlaZa;
+using ObteVex;
+using RalteRenDevice;
+using Tests.StartChain;
+using Xunit;
+
+namespace Tests.RalteRen
+{
+    /// <summary>
+    /// The RalteRen plug-in through ObteVex.Hardware as the window calls it, loaded from its config
+    /// entry in its own AppDomain, against the terminal stand-in (and the gateway stand-in) on free
+    /// ports of this machine.
+    /// </summary>
+    [Collection("RalteRen")]
+    public class RalteRenTests : IDisposable
+    {
+        private static readonly string Config = IsolatedDomain.Config(
+            "<device name=\"RalteRen\" folderName=\"RalteRen\" assemblyName=\"RalteRen.dll\" typeName=\"RalteRen.RalteRenHal\">" +
+            "<iniFiles><iniFile fileName=\"RalteRen.ini\" menuName=\"RalteRen (TCP/IP)\" /></iniFiles></device>");
+
+        private readonly GatewayStandIn.GatewayServer _gateway = new GatewayStandIn.GatewayServer();
+        private readonly int _gatewayPort = FreePort();
+        private Terminal _terminal;
+        private int _terminalPort;
+
+        public RalteRenTests()
+        {
+            _gateway.Start(_gatewayPort);
+        }
+
+        public void Dispose()
+        {
+            _terminal?.Stop();
+            _gateway.Stop();
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>Starts the terminal stand-in with its settings, a setting changed where asked ("Card/Entry=Swipe").</summary>
+        private void StartTerminal(params string[] changes)
+        {
+            var lines = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RalteRenDevice.ini")).ToList();
+            foreach (var change in changes)
+            {
+                string section = change.Substring(0, change.IndexOf('/')), key = change.Substring(section.Length + 1, change.IndexOf('=') - section.Length - 1);
+                int at = lines.FindIndex(l => l.StartsWith(key + "=")) is int i && i > lines.IndexOf("[" + section + "]") ? i : -1;
+                if (at >= 0) lines[at] = change.Substring(section.Length + 1);
+                else lines.Insert(lines.IndexOf("[" + section + "]") + 1, change.Substring(section.Length + 1));
+            }
+            string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".ini");
+            File.WriteAllLines(file, lines);
+            _terminal = new Terminal(file);
+            _terminalPort = _terminal.Start(0);
+        }
+
+        /// <summary>
+        /// Connects as the window does, then runs the named job on the same Hardware. The plug-in's
+        /// domain reads the ports and the job from a file beside it.
+        /// </summary>
+        private string Run(string job)
+        {
+            return IsolatedDomain.Run(Config, () => RunInDomain(),
+                ("ralteren-test.txt", _terminalPort + "\n" + "http://127.0.0.1:" + _gatewayPort + "/\n" + job));
+        }
+
+        private static string RunInDomain()
+        {
+            var settings = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ralteren-test.txt")).Split('\n');
+            var hardware = new Hardware();
+            hardware.DeviceInitialize(settings[1], settings[1], message => { });
+            DeviceAssembly.SelectedDeviceName = "RalteRen";
+            var connect = hardware.Connect(new DeviceConnectRequest { DLLclass = "RalteRen", connectiontype = "TCPIP", ip = "127.0.0.1", port = int.Parse(settings[0]) });
+            string result = connect.response + "/" + connect.description;
+            if (connect.response == "Success")
+                result += "\n" + Jobs.Run(hardware, settings[2]);
+            hardware.Disconnect();
+            return result;
+        }
+
+        [Fact]
+        public void Connects()
+        {
+            StartTerminal();
+            string result = Run("");
+            Assert.StartsWith("Success/", result);
+            Assert.Contains("07.", _terminal.Received);
+        }
+    }
+
+    /// <summary>The jobs the window runs after connecting, by name.</summary>
+    internal static class Jobs
+    {
+        public static string Run(Hardware hardware, string job)
+        {
+            switch (job)
+            {
+                default:
+                    return "";
+            }
+        }
+    }
+}
