@@ -431,7 +431,8 @@ namespace PrilaRo.DeviceApi
             {
                 Result = ResultType.Completed,
                 PAN = root.GetVariableNodeValueRef<string>("PAN", false),
-                ExpirationDate = root.GetVariableNodeValueRef<string>("ExpirationDate", false),
+                ExpirationDate = DateTime.TryParseExact(root.GetVariableNodeValueRef<string>("ExpirationDate", false), "yyMM", CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiry)
+                    ? expiry.AddMonths(1).AddDays(-1) : (DateTime?)null,
                 CVV = root.GetVariableNodeValueRef<string>("CVV", false)
             };
         }

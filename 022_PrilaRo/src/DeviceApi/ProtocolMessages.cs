@@ -235,7 +235,8 @@ namespace PrilaRo.DeviceApi
                 Field("SigningBeginTimeout", prefix: "\x1ES03"), Field("AfterSigningTimeout"), Field("DisplayMode"), Field("Endianness"), Field("Resolution"), Field("SaveMode"),
                 Field("StartX", prefix: "\x1ES04"), Field("StartY"), Field("EndX"), Field("EndY"), Field("ClearAreaFlag"),
                 new VariableNode { Id = "Show", Variable = new VariableItem { Size = 7, Value = "\u001EXSFM\u001C1" } }),
-            Response("XBATCH", new[] { "XBATCH", "UPDATE_PROPERTIES_CAPTURE_SIGNATURE" }, Head("XBATCH"), Field("FirstResponse", stop: Rs), new ListNode
+            Command("UPDATE_PROPERTIES", Head("XBATCH"), FormProperties()),
+            Response("XBATCH", new[] { "XBATCH", "UPDATE_PROPERTIES_CAPTURE_SIGNATURE", "UPDATE_PROPERTIES" }, Head("XBATCH"), Field("FirstResponse", stop: Rs), new ListNode
             {
                 Id = "Responses", Optional = "", RepeatContent = -1,
                 TemplateNodes = new List<TemplateNode> { Field("Response", prefix: "\x1E", stop: Rs) }

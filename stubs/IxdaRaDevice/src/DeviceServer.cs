@@ -202,8 +202,10 @@ namespace IxdaRaDevice
                 Emv("F31", "00", CardTags(), true);
             else if (cmd.StartsWith("F32"))
                 FirstCryptogram(Tags(cmd), "F33");
-            else if (cmd == "XRST" || cmd == "XRSTAPP")
+            else if ((cmd == "XRST" || cmd == "XRSTAPP") && Setting("RestartDropsLink") == "1")
                 Restart();
+            else if (cmd.StartsWith("C30") && Setting("Card") == "swipe")
+                Emv("C31", "21", "", true);     // swiped: the tracks are read with S20
             else if (cmd.StartsWith("C30") || cmd.StartsWith("U00"))
                 Emv("C31", "00", CardTags(), true);
             else if (cmd.StartsWith("C32"))
@@ -212,7 +214,8 @@ namespace IxdaRaDevice
                 Emv("C36", "00", RequestedTags(cmd), false);
             else if (cmd.StartsWith("C34"))
                 SecondCryptogram(Tags(cmd));
-            // Everything else (72, S09, S14, S0020, S0000, S03, S04, I02, XSDT, XBEL) is done on
+            // Everything else (72, S09, S14, S0020, S0000, S03, S04, I02, XSDT, XBEL, and XRST and
+            // XRSTAPP on a terminal whose settings keep the link) is done on
             // the ACK alone.
         }
 
@@ -256,7 +259,8 @@ namespace IxdaRaDevice
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
 
         /// <summary>
-        /// A terminal or its application restarting drops the link shortly after the ACK.
+        /// A terminal or its application restarting drops the link shortly after the ACK (when
+        /// the settings say RestartDropsLink=1).
         /// </summary>
         void Restart()
         {

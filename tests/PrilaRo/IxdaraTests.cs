@@ -1,0 +1,253 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using GatewayStandIn;
+using IxdaRaDevice;
+using NorlaZa;
+using ObteVex;
+using Xunit;
+
+namespace Tests.Ixdara
+{
+    /// <summary>
+    /// The Ixdara plug-in (022, PrilaRoHal over PrilaRoApi) through ObteVex.Hardware as the window
+    /// calls it, on the terminal stand-in (with its Ixdara settings) and the gateway stand-in, both
+    /// started here on free ports. IxlaLor loads one plug-in per process, so the window's calls run
+    /// in an AppDomain of their own.
+    /// </summary>
+    [Collection("Ixdara")]
+    public class IxdaraTests : IDisposable
+    {
+        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly GatewayServer _gateway = new GatewayServer();
+        private readonly string _url;
+        private readonly string _settingsFile = Path.GetTempFileName();
+        private DeviceServer _device;
+
+        public IxdaraTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _gateway.Start(port);
+            _url = "http://127.0.0.1:" + port;
+        }
+
+        public void Dispose()
+        {
+            _gateway.Stop();
+            _device?.Stop();
+            File.Delete(_settingsFile);
+        }
+
+        /// <summary>Starts the terminal with the Ixdara settings, changed as given ("Key=Value").</summary>
+        private int Device(params string[] changes)
+        {
+            string settings = File.ReadAllText(Path.Combine(Bin, "IxdaraTerminal.ini"));
+            foreach (string change in changes)
+                settings = Regex.Replace(settings, "(?m)^" + change.Split('=')[0] + "=.*$", change);
+            File.WriteAllText(_settingsFile, settings);
+            _device = new DeviceServer(_settingsFile);
+            _device.Start(0);
+            return _device.Port;
+        }
+
+        private T InWindow<T>(int port, Func<Window, T> run)
+        {
+            var domain = AppDomain.CreateDomain("Ixdara", null, new AppDomainSetup { ApplicationBase = Bin });
+            try
+            {
+                var window = (Window)domain.CreateInstanceAndUnwrap(typeof(Window).Assembly.FullName, typeof(Window).FullName);
+                string connect = window.Connect(_url, port);
+                Assert.True(connect == "Success|Ixdara|MX915 XPI", connect);
+                return run(window);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private string[] Received() { lock (_device.Received) return _device.Received.ToArray(); }
+
+        [Fact]
+        public void ConnectReadsTheTerminalsIdentity()
+        {
+            InWindow(Device(), w => 0);
+
+            Assert.Equal(new[] { "72", "E00", "XGPV\x1Ctaldeto;processor", "S95\x1C" + "10" }, Received().Take(4).ToArray());
+        }
+
+        [Fact]
+        public void ChipSaleIsApprovedByTheGatewayAndTheCard()
+        {
+            string[] reply = InWindow(Device(), w => w.Sale("SALE", "20.00"));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "20.00", "0434" }, reply.Take(5).ToArray());
+            Assert.Equal(new[] { "C30", "C32", "C34" }, Received().Where(c => c.StartsWith("C3")).Select(c => c.Substring(0, 3)).Distinct().ToArray());
+        }
+
+        [Fact]
+        public void SwipedSaleIsApprovedByTheGateway()
+        {
+            string[] reply = InWindow(Device("Card=swipe"), w => w.Sale("SALE", "12.34"));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "12.34", "5454" }, reply.Take(5).ToArray());
+            Assert.Contains(Received(), c => c.StartsWith("S20"));
+        }
+
+        [Fact]
+        public void ChipCardDeclinesWithoutTheSecondCryptogram()
+        {
+            string[] reply = InWindow(Device("ChipDeclines=1"), w => w.Sale("SALE", "20.00"));
+
+            Assert.NotEqual("Y", reply[2]);
+            Assert.DoesNotContain(Received(), c => c.StartsWith("C34"));
+        }
+
+        [Fact]
+        public void CancelWhileWaitingForTheCardEndsTheSale()
+        {
+            string[] reply = InWindow(Device("CardDelayMs=15000"), w =>
+            {
+                w.StartSale("SALE", "3.00");
+                Thread.Sleep(2500);
+                string cancel = w.Cancel();
+                return new[] { cancel }.Concat(w.WaitSale()).ToArray();
+            });
+
+            Assert.StartsWith("Success", reply[0]);
+            Assert.NotEqual("Y", reply[3]);
+        }
+
+        [Fact]
+        public void DeviceJobsReachTheTerminal()
+        {
+            string[] replies = InWindow(Device(), w => w.Jobs());
+
+            Assert.Equal("Success", replies[0].Split('|')[0]);                          // configure
+            Assert.StartsWith("Success", replies[1]);                                  // download
+            Assert.Equal("XCLS\\x1c1", replies[2]);                                   // pass-through, answered
+            Assert.StartsWith("0|", replies[3]);                                       // reboot
+            Assert.Equal(new byte[] { 1, 2, 3 }, _device.Files["logo.bin"]);
+            Assert.Contains(Received(), c => c == "M42");
+        }
+
+        [Fact]
+        public void ResetRestartsTheApplication()
+        {
+            string reset = InWindow(Device(), w => w.Reset());
+
+            Assert.StartsWith("0|", reset);
+            Assert.Contains(Received(), c => c == "XRSTAPP");
+        }
+
+        [Fact]
+        public void FormIsShownItsEventAnsweredAndItEnds()
+        {
+            string events = InWindow(Device(), w => w.Form());
+
+            Assert.StartsWith("0|", events);
+            Assert.Contains("ExitCode 1", events);
+            Assert.Contains(Received(), c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER"));
+        }
+
+        private static DeviceTransactionConfig Config()
+        {
+            return new DeviceTransactionConfig
+            {
+                cfg_credit = "1", cfg_PINdebit = "0", cfg_gift = "0", cfg_loyalty = "0", cfg_emvEnabled = "1", cfg_swipeEnabled = "1",
+                cfg_contactlessMode = "None", cfg_cashback = "0", cfg_tip = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0",
+                cfg_surcharge = "0", cfg_requireEncryption = "0", cfg_emvMerchantDecision = "0", cfg_emvConnectivityStatus = ""
+            };
+        }
+
+        /// <summary>The window's calls, made in the test's AppDomain.</summary>
+        public class Window : MarshalByRefObject
+        {
+            private readonly Hardware _hardware = new Hardware();
+            private DeviceTransactionReply _reply;
+            private readonly ManualResetEvent _done = new ManualResetEvent(false);
+
+            public string Connect(string gatewayUrl, int port)
+            {
+                IxlaLor.DeviceAssembly.SelectedDeviceName = "Ixdara";
+                _hardware.DeviceInitialize(gatewayUrl, gatewayUrl, m => { });
+                var reply = _hardware.Connect(new DeviceConnectRequest { DLLclass = "Ixdara", configfile = "Ixdara.ini", connectiontype = "TCPIP", ip = "127.0.0.1", port = port });
+                return reply.response + "|" + reply.deviceMake + "|" + reply.deviceModel + (reply.response == "Success" ? "" : "|" + reply.description);
+            }
+
+            public void StartSale(string transtype, string amount)
+            {
+                _done.Reset();
+                _hardware.ProcessTransaction(Config(), new DeviceTransactionRequest { transtype = transtype, amount = amount },
+                    r => { _reply = r; _done.Set(); }, s => { });
+            }
+
+            public string[] WaitSale()
+            {
+                _done.WaitOne(30000);
+                return _reply == null ? new string[0] : new[] { _reply.response, _reply.responsecode, _reply.approved, _reply.approvedamt, _reply.last4, _reply.description };
+            }
+
+            public string[] Sale(string transtype, string amount)
+            {
+                StartSale(transtype, amount);
+                return WaitSale();
+            }
+
+            public string Cancel()
+            {
+                var reply = _hardware.TransactionCancel();
+                return reply.response + "|" + reply.description;
+            }
+
+            public string Reset()
+            {
+                var reply = _hardware.Reset();
+                return reply.responsecode + "|" + reply.description;
+            }
+
+            /// <summary>Configure (a command sent as hex), download (name length, name, data), a pass-through with its answer, then reboot.</summary>
+            public string[] Jobs()
+            {
+                var configure = _hardware.Configure("<TaldeToTerminalConfig><Ixdara><Commands><Command action=\"Send\">58434C53</Command></Commands></Ixdara></TaldeToTerminalConfig>");
+                var name = Encoding.ASCII.GetBytes("logo.bin");
+                var download = _hardware.Download(new byte[] { 0, (byte)name.Length }.Concat(name).Concat(new byte[] { 1, 2, 3 }).ToArray());
+                string passThrough = _hardware.SendPassThroughCommand("1,XCLS", s => { });
+                var reboot = _hardware.Reboot();
+                return new[] { configure.response + "|" + configure.description, download.response + "|" + download.description, passThrough, reboot.responsecode + "|" + reboot.description };
+            }
+
+            public string Form()
+            {
+                var events = new StringBuilder();
+                DeviceFormReplyBase started = null;
+                using (var shown = new ManualResetEvent(false))
+                {
+                    _hardware.ProcessFormStart(new DeviceFormRequest
+                    {
+                        FormName = "ORDER", Prompts = new[] { new FormPrompt { Id = "title", Text = "Your order", Visible = true } },
+                        Buttons = new[] { new FormButton { Id = "1", Text = "OK", Visible = true } },
+                        CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0]
+                    }, r =>
+                    {
+                        lock (events) events.Append("|" + r.responsecode + " " + (r as DeviceFormReply)?.ExitType + " ExitCode " + (r as DeviceFormReply)?.ExitCode);
+                        started = started ?? r;
+                        shown.Set();
+                    });
+                    shown.WaitOne(10000);
+                }
+                Thread.Sleep(1500);     // the customer presses the button
+                _hardware.ProcessFormEnd(r => { });
+                lock (events) return started?.responsecode + "|" + events;
+            }
+        }
+    }
+}
