@@ -90,7 +90,7 @@ namespace Tests.Ixdara
             string[] reply = InWindow(Device(), w => w.Sale("SALE", "20.00"));
 
             Assert.Equal(new[] { "Success", "0", "Y", "20.00", "0434" }, reply.Take(5).ToArray());
-            Assert.Equal(new[] { "C30", "C32", "C34" }, Received().Where(c => c.StartsWith("C3")).Select(c => c.Substring(0, 3)).Distinct().ToArray());
+            Assert.Equal(new[] { "C30", "C32", "C34" }, Received().Select(c => c.Substring(0, Math.Min(3, c.Length))).Where(c => c == "C30" || c == "C32" || c == "C34").ToArray());
         }
 
         [Fact]

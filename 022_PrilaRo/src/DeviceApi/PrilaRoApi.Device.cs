@@ -58,6 +58,8 @@ namespace PrilaRo.DeviceApi
             deviceConfig.IsDeviceEncrypted = Value("EncryptionType") == "00";
             deviceConfig.DeviceEncryptionType = deviceConfig.IsDeviceEncrypted ? EncryptionType.VSP : EncryptionType.NoEncryption;
             deviceConfig.PreferForms = Config.PreferForms;
+            // The terminal is set up for this gateway when its processor variable is set.
+            deviceConfig.IsDeviceConfigured = !string.IsNullOrEmpty(Value("Processor"));
             return new InitDeviceResponse { Result = ResultType.Completed, DeviceConfig = deviceConfig };
         }
 
@@ -331,7 +333,11 @@ namespace PrilaRo.DeviceApi
         {
             var decision = transactionResult.IsApproved() ? HostDecision.HostAuthorized
                 : transactionResult == TransactionResult.UnableToConnect || transactionResult == TransactionResult.Error ? (HostDecision)2 : HostDecision.HostDeclined;
-            var response = SecondGenAcRequest(decision, false, tagsFromHost != null && tagsFromHost.Count > 0 ? Tlv.ToTlvString(tagsFromHost) : "");
+            // Without the host's response code (8A) the card gets the one of the host's decision.
+            var hostTags = new List<Parameter>(tagsFromHost ?? new List<Parameter>());
+            if (hostTags.GetTagValue<byte[]>("8A") == null)
+                hostTags.Add(new Parameter("8A", System.Text.Encoding.ASCII.GetBytes(decision == HostDecision.HostAuthorized ? "00" : "05")));
+            var response = SecondGenAcRequest(decision, false, Tlv.ToTlvString(hostTags));
             return new TransactionCompletionResponse
             {
                 Result = response.Result, ResponseCode = response.ResponseCode, TVR = response.TVR, TSI = response.TSI, CID = response.CID,
@@ -374,7 +380,7 @@ namespace PrilaRo.DeviceApi
         /// </summary>
         public async Task<ResultType> OnTransactionEventAsync(TransactionStep step, TransactionData txnData = null, CardData cardData = null)
         {
-            if (step != TransactionStep.ConfirmTotal || txnData == null)
+            if (step != TransactionStep.ConfirmTotal || txnData == null || !txnData.IsConfirmTotal)
                 return ResultType.Completed;
             var locale = txnData.SelectedLocale;
             try

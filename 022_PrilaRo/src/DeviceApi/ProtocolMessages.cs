@@ -66,7 +66,7 @@ namespace PrilaRo.DeviceApi
         private static ListNode EmvBody(params TemplateNode[] nodes) => new ListNode
         {
             Id = "Body",
-            Length = new VariableItem { Size = 2, Encoding = DataEncodingType.IntegerBigEnd, PaddingByte = 0 },
+            Length = new VariableItem { Size = 2, Encoding = DataEncodingType.IntegerBigEnd },
             WhatToCount = CountType.Bytes,
             TemplateNodes = nodes.ToList()
         };
@@ -146,7 +146,7 @@ namespace PrilaRo.DeviceApi
             Command("S21_AMOUNT_ENTRY", Head("S210"), new VariableNode { Id = "Mode", Tag = new VariableItem { Size = 1, Value = "\x1C" }, Variable = new VariableItem { Size = 3, Value = "020" } }, Field("PromptText")),
             Response("S21_AMOUNT_ENTRY", new[] { "S21_AMOUNT_ENTRY" }, Field("Status", false, 2), Field("ResponseCode")),
             Command("S11", Head("S11"), Field("Line1"), Field("Line2"), Field("Line3"), Field("Line4")),
-            Response("S11", new[] { "S11" }, Field("ResponseCode", false, 2)),
+            Response("S11", new[] { "S11" }, Field("ResponseCode", false)),
             Command("D30", Head("D30"), Field("IncludeAmountLine1", size: 1), Field("IncludeAmountLine2", false, 1), Field("IncludeAmountLine3", false, 1),
                 Field("IncludeAmountLine4", false, 1), Field("TextLine1"), Field("TextLine2"), Field("TextLine3"), Field("TextLine4"), Field("DisplayCommand")),
             Response("D30", new[] { "D30" }, Head("D30"), Field("ResponseCode", false, 2)),

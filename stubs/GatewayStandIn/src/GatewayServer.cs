@@ -357,8 +357,9 @@ namespace GatewayStandIn
         }
 
         /// <summary>
-        /// The card from trackdata (track 1 or 2, also as hex of the track text) or from
-        /// cardnumber with expmonth/expyear; null when there is none.
+        /// The card from trackdata (track 1 or 2, also as hex of the track text), from the track 2
+        /// equivalent data (57) in emvtags, or from cardnumber with expmonth/expyear; null when
+        /// there is none.
         /// </summary>
         private static Card ReadCard(Dictionary<string, string> form)
         {
@@ -366,6 +367,27 @@ namespace GatewayStandIn
             if (track.Length % 2 == 0 && Regex.IsMatch(track, "^([0-9A-Fa-f]{2})+$") && !Regex.IsMatch(track, @"^\d+$"))
             {
                 track = Encoding.ASCII.GetString(Enumerable.Range(0, track.Length / 2).Select(i => Convert.ToByte(track.Substring(i * 2, 2), 16)).ToArray());
+            }
+            if (track == "")
+            {
+                // A chip card: its track 2 equivalent data (tag 57) among the EMV tags.
+                string tags = Field(form, "emvtags");
+                for (int pos = 0; pos + 4 <= tags.Length;)
+                {
+                    // A tag goes on past a first byte ending in 1F, and past each later byte with
+                    // its top bit set.
+                    int tagLength = 2;
+                    if ((Convert.ToByte(tags.Substring(pos, 2), 16) & 0x1F) == 0x1F)
+                        while (pos + tagLength + 2 <= tags.Length && (Convert.ToByte(tags.Substring(pos + (tagLength += 2) - 2, 2), 16) & 0x80) != 0) { }
+                    if (pos + tagLength + 2 > tags.Length) break;
+                    string tag = tags.Substring(pos, tagLength);
+                    int length = Convert.ToByte(tags.Substring(pos + tagLength, 2), 16);
+                    if (length == 0x81 && pos + tagLength + 4 <= tags.Length)
+                        length = Convert.ToByte(tags.Substring(pos + (tagLength += 2), 2), 16);
+                    if (tag == "57" && pos + tagLength + 2 + length * 2 <= tags.Length)
+                        track = tags.Substring(pos + tagLength + 2, length * 2).ToUpperInvariant().TrimEnd('F');
+                    pos += tagLength + 2 + length * 2;
+                }
             }
             Match track1 = Regex.Match(track, @"B(\d{12,19})\^([^^]*)\^(\d{2})(\d{2})");
             if (track1.Success)

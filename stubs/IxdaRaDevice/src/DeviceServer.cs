@@ -178,6 +178,8 @@ namespace IxdaRaDevice
                 Later("73.00000" + Setting("Ksn") + PinBlock(f[0].Substring(4)), true);
             else if (cmd.StartsWith("S21"))
                 Later(f[1] == "010" ? "00" + FS + Setting("CashbackCents") + FS : f[1] == "020" ? "00" + FS + Setting("TipCents") + FS : "00", true);
+            else if (cmd.StartsWith("S11"))
+                Later(Setting("ConfirmKey"), true);
             else if (cmd.StartsWith("S13"))
                 Later(Setting("MenuKey"), true);
             else if (cmd == "E06")
@@ -324,7 +326,8 @@ namespace IxdaRaDevice
                 + (pin ? Tlv("C4", Hex(Setting("Ksn"))) + Tlv("C5", Hex(PinBlock(ChipPan()))) : "")
                 + Tlv("9F27", decline ? "00" : "80") + Tlv("9F26", Cryptogram(amount)) + Tlv("95", "0000008000") + Tlv("9B", "E800")
                 + Tlv("9F36", atc.ToString("X4")) + Tlv("9F34", pin ? "420300" : Setting("ChipSignature") == "1" ? "1E0300" : "1F0302")
-                + Tlv("9FA006", Hex(pin ? "0" : "1"));
+                + Tlv("9FA006", Hex(pin ? "0" : "1"))
+                + (tags.ContainsKey("C3") ? KnownTags(tags["C3"]) : "");   // the card's data the terminal asked for
             Emv(answer, "00", tlv, true);
         }
 
@@ -339,15 +342,23 @@ namespace IxdaRaDevice
 
         string RequestedTags(string cmd)
         {
+            return KnownTags(Latin1.GetBytes(cmd.Substring(5)).Aggregate("", (a, b) => a + b.ToString("X2")));
+        }
+
+        /// <summary>
+        /// The card's data for each tag in the hex list of tag ids that the card has.
+        /// </summary>
+        string KnownTags(string hex)
+        {
             // The card's data (as C31 gives it) for each tag asked for that the card has.
             Dictionary<string, string> known = new Dictionary<string, string>
             {
                 { "4F", Setting("ChipAid") }, { "50", Hex(Setting("ChipLabel")) }, { "57", Setting("ChipTrack2") }, { "5A", ChipPan() },
                 { "5F24", ChipExpiry() + "31" }, { "5F20", Hex(Setting("ChipName")) }, { "5F2A", "0840" }, { "5F34", "01" }, { "82", "5C00" },
                 { "84", Setting("ChipAid") }, { "95", "0000008000" }, { "9A", DateTime.Now.ToString("yyMMdd") }, { "9C", "00" }, { "9F1A", "0840" },
-                { "9F36", atc.ToString("X4") }, { "9F37", (Setting("Serial") + "00000000").Substring(0, 8) }
+                { "9F36", atc.ToString("X4") }, { "9F37", (Setting("Serial") + "00000000").Substring(0, 8) },
+                { "9F07", "FF00" }, { "5F28", "0840" }, { "5F2D", Hex("en") }, { "9F33", "E0F8C8" }, { "9F40", "F000F0A001" }
             };
-            string hex = Latin1.GetBytes(cmd.Substring(5)).Aggregate("", (a, b) => a + b.ToString("X2"));
             StringBuilder tlv = new StringBuilder();
             for (int pos = 0; pos + 2 <= hex.Length;)
             {
