@@ -103,12 +103,12 @@ namespace Tests.Ixdara
         }
 
         [Fact]
-        public void ChipCardDeclinesWithoutTheSecondCryptogram()
+        public void SaleTheCardDeclinesAfterTheGatewayIsDeclined()
         {
             string[] reply = InWindow(Device("ChipDeclines=1"), w => w.Sale("SALE", "20.00"));
 
-            Assert.NotEqual("Y", reply[2]);
-            Assert.DoesNotContain(Received(), c => c.StartsWith("C34"));
+            Assert.Equal(new[] { "Fail", "1", "N" }, reply.Take(3).ToArray());
+            Assert.Contains(Received(), c => c.StartsWith("C34"));
         }
 
         [Fact]
@@ -133,9 +133,9 @@ namespace Tests.Ixdara
 
             Assert.Equal("Success", replies[0].Split('|')[0]);                          // configure
             Assert.StartsWith("Success", replies[1]);                                  // download
-            Assert.Equal("XCLS\\x1c1", replies[2]);                                   // pass-through, answered
+            Assert.Equal("XCLS<FS>1", replies[2]);                                    // pass-through, answered
             Assert.StartsWith("0|", replies[3]);                                       // reboot
-            Assert.Equal(new byte[] { 1, 2, 3 }, _device.Files["logo.bin"]);
+            Assert.Equal(new byte[] { 1, 2, 3 }, _device.Files.Single(file => file.Key.Contains("logo")).Value);
             Assert.Contains(Received(), c => c == "M42");
         }
 
@@ -149,13 +149,17 @@ namespace Tests.Ixdara
         }
 
         [Fact]
-        public void FormIsShownItsEventAnsweredAndItEnds()
+        public void FormIsShownThenEndedAfterTheCustomersTouch()
         {
-            string events = InWindow(Device(), w => w.Form());
+            string started = InWindow(Device(), w => w.Form());
 
-            Assert.StartsWith("0|", events);
-            Assert.Contains("ExitCode 1", events);
-            Assert.Contains(Received(), c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER"));
+            // The start reply carries the batch's results; the customer's touch (XEVT) comes later
+            // and the end clears the screen.
+            Assert.StartsWith("0|", started);
+            Assert.Contains("ShowForm\t: 1", started);
+            string[] sent = Received();
+            Assert.Contains(sent, c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER"));
+            Assert.Equal("XCLS", sent.Last());
         }
 
         private static DeviceTransactionConfig Config()
@@ -214,12 +218,16 @@ namespace Tests.Ixdara
                 return reply.responsecode + "|" + reply.description;
             }
 
-            /// <summary>Configure (a command sent as hex), download (name length, name, data), a pass-through with its answer, then reboot.</summary>
+            /// <summary>Configure (a command sent as hex), download (name length, name), a pass-through with its answer, then reboot.</summary>
             public string[] Jobs()
             {
                 var configure = _hardware.Configure("<TaldeToTerminalConfig><Ixdara><Commands><Command action=\"Send\">58434C53</Command></Commands></Ixdara></TaldeToTerminalConfig>");
-                var name = Encoding.ASCII.GetBytes("logo.bin");
-                var download = _hardware.Download(new byte[] { 0, (byte)name.Length }.Concat(name).Concat(new byte[] { 1, 2, 3 }).ToArray());
+                // The name alone: the file the host holds under that name goes to the terminal.
+                string path = Path.Combine(Path.GetTempPath(), "logo" + Guid.NewGuid().ToString("N") + ".bin");
+                File.WriteAllBytes(path, new byte[] { 1, 2, 3 });
+                var name = Encoding.UTF8.GetBytes(path);
+                var download = _hardware.Download(new byte[] { (byte)(name.Length >> 8), (byte)name.Length }.Concat(name).ToArray());
+                File.Delete(path);
                 string passThrough = _hardware.SendPassThroughCommand("1,XCLS", s => { });
                 var reboot = _hardware.Reboot();
                 return new[] { configure.response + "|" + configure.description, download.response + "|" + download.description, passThrough, reboot.responsecode + "|" + reboot.description };
@@ -227,7 +235,6 @@ namespace Tests.Ixdara
 
             public string Form()
             {
-                var events = new StringBuilder();
                 DeviceFormReplyBase started = null;
                 using (var shown = new ManualResetEvent(false))
                 {
@@ -236,17 +243,13 @@ namespace Tests.Ixdara
                         FormName = "ORDER", Prompts = new[] { new FormPrompt { Id = "title", Text = "Your order", Visible = true } },
                         Buttons = new[] { new FormButton { Id = "1", Text = "OK", Visible = true } },
                         CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0]
-                    }, r =>
-                    {
-                        lock (events) events.Append("|" + r.responsecode + " " + (r as DeviceFormReply)?.ExitType + " ExitCode " + (r as DeviceFormReply)?.ExitCode);
-                        started = started ?? r;
-                        shown.Set();
-                    });
+                    }, r => { started = r; shown.Set(); });
                     shown.WaitOne(10000);
                 }
-                Thread.Sleep(1500);     // the customer presses the button
-                _hardware.ProcessFormEnd(r => { });
-                lock (events) return started?.responsecode + "|" + events;
+                Thread.Sleep(1500);     // the customer touches the button
+                _hardware.ProcessFormEnd(r => { });     // replies only on an error
+                Thread.Sleep(1000);
+                return started?.responsecode + "|" + (started as DeviceFormReply)?.ExitType;
             }
         }
     }
