@@ -1,4 +1,5 @@
-// Stand-in for the IxdaRa payment terminal, for runs and tests on this machine: a TCP server on
+// Stand-in for the IxdaRa payment terminal (and the Ixdara of the same family, 022, with its own
+// settings file), for runs and tests on this machine: a TCP server on
 // 127.0.0.1 that speaks the terminal's framing (2-byte length prefix, then STX + payload + ETX +
 // LRC, or a lone ACK/NAK) and answers each command from what the command carries and from its
 // settings file (the card presented, the keys pressed, the terminal's identity).
@@ -122,7 +123,10 @@ namespace IxdaRaDevice
             framed[1] = (byte)(unit.Length % 256);
             Array.Copy(unit, 0, framed, 2, unit.Length);
             lock (sendLock)
-                link.Write(framed, 0, framed.Length);
+            {
+                try { link.Write(framed, 0, framed.Length); }
+                catch (Exception) { }   // the link has dropped (a restart); the answer is lost
+            }
         }
 
         /// <summary>
@@ -333,8 +337,9 @@ namespace IxdaRaDevice
 
         void SecondCryptogram(Dictionary<string, string> tags)
         {
-            // The card approves when the host did (C1 "00") with response code 8A "00".
-            bool approved = tags.ContainsKey("C1") && tags["C1"] == Hex("00") && tags.ContainsKey("8A") && tags["8A"] == Hex("00");
+            // The card approves when the host did (C1 "00") with response code 8A "00", unless it
+            // declines on its own.
+            bool approved = tags.ContainsKey("C1") && tags["C1"] == Hex("00") && tags.ContainsKey("8A") && tags["8A"] == Hex("00") && Setting("ChipDeclines") != "1";
             Emv("C34", approved ? "00" : "21", Tlv("9F27", approved ? "40" : "00") + Tlv("9F26", Cryptogram(tags.ContainsKey("8A") ? tags["8A"] : "0000")) + Tlv("95", "0000008000")
                 + Tlv("9B", "F800") + Tlv("9F36", atc.ToString("X4")) + Tlv("8A", tags.ContainsKey("8A") ? tags["8A"] : Hex("Z3"))
                 + Tlv("9F10", "0110A00003220000000000000000000000FF"), false);
