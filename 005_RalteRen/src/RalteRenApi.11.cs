@@ -517,7 +517,7 @@ namespace RalteRen
 			{
 				var response = _formEntryResponseQueue.Take(waitCancel.Token);
 				var states = new List<Parameter> { new Parameter("KEY", response.RootNode.GetVariableNodeValueRef<string>("P24_RES_KEY", false) ?? string.Empty) };
-				var values = response.RootNode.GetValueList<string>("P24_RES_VALUE").ToArray();
+				var values = response.RootNode.GetValueList<string>("P24_RES_VALUE").Where(value => value != null).ToArray();
 				for (var i = 0; i < values.Length; i++)
 					states.Add(new Parameter("VALUE" + (i + 1), values[i]));
 				return new DisplayFormResponse(ResultType.Completed, states.ToArray());
@@ -619,7 +619,7 @@ namespace RalteRen
 		private void OnEmvMessage(MessageTemplate message, string prefix, Action<TransactionContext> wake)
 		{
 			var status = GetStatusCode(message, prefix + "_RES_STATUS");
-			var tags = Tlv.ParseIngenico(message.RootNode.GetValueList<string>(prefix + "_RES_EMV_TAG")).ToArray();
+			var tags = Tlv.ParseIngenico(message.RootNode.GetValueList<string>(prefix + "_RES_EMV_TAG").Where(tag => !string.IsNullOrEmpty(tag))).ToArray();
 			lock (TransactionContextLock)
 			{
 				var known = TransactionContext.EmvTags ?? new Parameter[0];

@@ -325,10 +325,10 @@ namespace RalteRen
             switch (encryptionConfig)
             {
                 case "11":
-                    RalteRenConfig.EncryptionType = EncryptionType.IngenicoTDES;
+                    RalteRenConfig.EncryptionType = EncryptionType.IngenicoOnGuard;
                     break;
                 case "2":
-                    RalteRenConfig.EncryptionType = EncryptionType.IngenicoTDES;
+                    RalteRenConfig.EncryptionType = EncryptionType.IngenicoOnGuard;
                     break;
                 case "0":
                     RalteRenConfig.EncryptionType = EncryptionType.NoEncryption;

@@ -252,7 +252,7 @@ namespace RalteRen
                     throw new ResultException(CommandStatusType.Rejected, "Failed to obtain the tags");
                 }
 
-                var tags = Tlv.ParseIngenico(messageTemplate.RootNode.GetValueList<string>("P33_10_RES_EMV_TAG")).ToArray();
+                var tags = Tlv.ParseIngenico(messageTemplate.RootNode.GetValueList<string>("P33_10_RES_EMV_TAG").Where(tag => !string.IsNullOrEmpty(tag))).ToArray();
                 // The parsed tags are stored as the command's response before finalizing, so
                 // GetTagDataAsync can read them with GetLastResponse once the command is
                 // Completed.

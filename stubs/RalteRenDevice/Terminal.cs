@@ -206,6 +206,7 @@ namespace RalteRenDevice
                 case "13.": // amount
                     _tags["9F02"] = long.Parse(F(0) == "" ? "0" : F(0)).ToString("D12");
                     _tags["9F03"] = long.Parse(F(1) == "" ? "0" : F(1)).ToString("D12");
+                    if (_emvStage == "prepared") RequestAuthorization(); // the card data is read: the amount lets the flow go on
                     break;
                 case "14.": // transaction type
                     _tags["9C"] = F(0) == "03" ? "20" : "00";
@@ -327,6 +328,7 @@ namespace RalteRenDevice
             _tags["5F30"] = "0" + Setting("Card", "ServiceCode");
             _tags["5F20"] = string.Concat(Encoding.ASCII.GetBytes(Setting("Card", "Name")).Select(b => b.ToString("X2")));
             _tags["84"] = _tags["4F"] = _tags["9F06"] = Setting("Card", "Aid");
+            foreach (var tag in Section("Tags")) _tags[tag.Key] = tag.Value;
             _tags["82"] = "1800";
             _tags["9F36"] = "0001";
             _emvStage = "prepared";

@@ -98,6 +98,19 @@ namespace Tests.RalteRen
             Assert.StartsWith("Success/", result);
             Assert.Contains("07.", _terminal.Received);
         }
+
+        [Fact]
+        public void ChipSaleApprovedWithTheReplyTagsSentToTheCard()
+        {
+            StartTerminal();
+            string result = Run("sale");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.Contains("Chip", result);
+            // The gateway's reply tags went back to the card: the approval (8A "00") and the issuer data (91).
+            string authorizationResponse = _terminal.Received.Single(m => m.StartsWith("33.04."));
+            Assert.Contains("T8A:02:h3030", authorizationResponse);
+            Assert.Contains("T91:0A:h", authorizationResponse);
+        }
     }
 
     /// <summary>The jobs the window runs after connecting, by name.</summary>
@@ -107,6 +120,16 @@ namespace Tests.RalteRen
         {
             switch (job)
             {
+                case "sale":
+                    var cfg = new DeviceTransactionConfig
+                    {
+                        cfg_credit = "1", cfg_gift = "0", cfg_loyalty = "0", cfg_EBT = "0", cfg_FoodStamps = "0", cfg_WIC = "0", cfg_tip = "0",
+                        cfg_surcharge = "0", cfg_convenienceFee = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0", cfg_requireEncryption = "0",
+                        cfg_PINdebit = "0", cfg_emvEnabled = "1", cfg_swipeEnabled = "1", cfg_contactlessMode = "0", cfg_cashback = "0",
+                        cfg_deferredAmount = "0", cfg_quickchip = "0", cfg_emvConnectivityStatus = "1", cfg_emvMerchantDecision = "0"
+                    };
+                    var reply = hardware.ProcessTransaction(cfg, new DeviceTransactionRequest { transtype = "sale", amount = "12.34" });
+                    return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description;
                 default:
                     return "";
             }

@@ -150,7 +150,35 @@ namespace GatewayStandIn
                 new XElement("lastname", card.LastName),
                 new XElement("cashback", Field(form, "cashback")),
                 new XElement("tip", Field(form, "gratuity")));
+            string arqc = EmvTag(Field(form, "emvtags"), "9F26");
+            if (arqc != null)
+            {
+                // The issuer's answer for the card: ARC "00" and the authentication data (91),
+                // made from the card's cryptogram and the auth code.
+                string arpc = string.Concat(arqc.Zip((sale.AuthCode + "0000000000").Select(c => (int)c),
+                    (a, b) => ((Convert.ToInt32(a.ToString(), 16) ^ b) & 0xF).ToString("X")));
+                reply.Add(new XElement("emvreplytags", "8A023030" + "910A" + arpc.Substring(0, 16) + "3030"));
+            }
             return reply;
+        }
+
+        /// <summary>The hex value of a tag in a BER-TLV list (hex), or null.</summary>
+        private static string EmvTag(string tlv, string tag)
+        {
+            int i = 0;
+            while (i + 4 <= tlv.Length)
+            {
+                int tagLength = (Convert.ToByte(tlv.Substring(i, 2), 16) & 0x1F) == 0x1F ? 4 : 2;
+                string id = tlv.Substring(i, tagLength);
+                i += tagLength;
+                int length = Convert.ToByte(tlv.Substring(i, 2), 16);
+                i += 2;
+                if (length == 0x81) { length = Convert.ToByte(tlv.Substring(i, 2), 16); i += 2; }
+                if (i + length * 2 > tlv.Length) return null;
+                if (id.Equals(tag, StringComparison.OrdinalIgnoreCase)) return tlv.Substring(i, length * 2);
+                i += length * 2;
+            }
+            return null;
         }
 
         private XElement Void(Dictionary<string, string> form)
@@ -366,6 +394,11 @@ namespace GatewayStandIn
             if (track.Length % 2 == 0 && Regex.IsMatch(track, "^([0-9A-Fa-f]{2})+$") && !Regex.IsMatch(track, @"^\d+$"))
             {
                 track = Encoding.ASCII.GetString(Enumerable.Range(0, track.Length / 2).Select(i => Convert.ToByte(track.Substring(i * 2, 2), 16)).ToArray());
+            }
+            if (track == "")
+            {
+                // A chip card's data comes in its EMV tags: the track 2 equivalent (57).
+                track = EmvTag(Field(form, "emvtags"), "57") ?? "";
             }
             Match track1 = Regex.Match(track, @"B(\d{12,19})\^([^^]*)\^(\d{2})(\d{2})");
             if (track1.Success)
