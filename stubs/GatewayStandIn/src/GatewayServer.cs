@@ -150,7 +150,35 @@ namespace GatewayStandIn
                 new XElement("lastname", card.LastName),
                 new XElement("cashback", Field(form, "cashback")),
                 new XElement("tip", Field(form, "gratuity")));
+            string arqc = EmvTag(Field(form, "emvtags"), "9F26");
+            if (arqc != null)
+            {
+                // The issuer's answer for the card: ARC "00" and the authentication data (91),
+                // made from the card's cryptogram and the auth code.
+                string arpc = string.Concat(arqc.Zip((sale.AuthCode + "0000000000").Select(c => (int)c),
+                    (a, b) => ((Convert.ToInt32(a.ToString(), 16) ^ b) & 0xF).ToString("X")));
+                reply.Add(new XElement("emvreplytags", "8A023030" + "910A" + arpc.Substring(0, 16) + "3030"));
+            }
             return reply;
+        }
+
+        /// <summary>The hex value of a tag in a BER-TLV list (hex), or null.</summary>
+        private static string EmvTag(string tlv, string tag)
+        {
+            int i = 0;
+            while (i + 4 <= tlv.Length)
+            {
+                int tagLength = (Convert.ToByte(tlv.Substring(i, 2), 16) & 0x1F) == 0x1F ? 4 : 2;
+                string id = tlv.Substring(i, tagLength);
+                i += tagLength;
+                int length = Convert.ToByte(tlv.Substring(i, 2), 16);
+                i += 2;
+                if (length == 0x81) { length = Convert.ToByte(tlv.Substring(i, 2), 16); i += 2; }
+                if (i + length * 2 > tlv.Length) return null;
+                if (id.Equals(tag, StringComparison.OrdinalIgnoreCase)) return tlv.Substring(i, length * 2);
+                i += length * 2;
+            }
+            return null;
         }
 
         private XElement Void(Dictionary<string, string> form)
@@ -357,9 +385,8 @@ namespace GatewayStandIn
         }
 
         /// <summary>
-        /// The card from trackdata (track 1 or 2, also as hex of the track text), from the track 2
-        /// equivalent data (57) in emvtags, or from cardnumber with expmonth/expyear; null when
-        /// there is none.
+        /// The card from trackdata (track 1 or 2, also as hex of the track text) or from
+        /// cardnumber with expmonth/expyear; null when there is none.
         /// </summary>
         private static Card ReadCard(Dictionary<string, string> form)
         {
@@ -370,24 +397,8 @@ namespace GatewayStandIn
             }
             if (track == "")
             {
-                // A chip card: its track 2 equivalent data (tag 57) among the EMV tags.
-                string tags = Field(form, "emvtags");
-                for (int pos = 0; pos + 4 <= tags.Length;)
-                {
-                    // A tag goes on past a first byte ending in 1F, and past each later byte with
-                    // its top bit set.
-                    int tagLength = 2;
-                    if ((Convert.ToByte(tags.Substring(pos, 2), 16) & 0x1F) == 0x1F)
-                        while (pos + tagLength + 2 <= tags.Length && (Convert.ToByte(tags.Substring(pos + (tagLength += 2) - 2, 2), 16) & 0x80) != 0) { }
-                    if (pos + tagLength + 2 > tags.Length) break;
-                    string tag = tags.Substring(pos, tagLength);
-                    int length = Convert.ToByte(tags.Substring(pos + tagLength, 2), 16);
-                    if (length == 0x81 && pos + tagLength + 4 <= tags.Length)
-                        length = Convert.ToByte(tags.Substring(pos + (tagLength += 2), 2), 16);
-                    if (tag == "57" && pos + tagLength + 2 + length * 2 <= tags.Length)
-                        track = tags.Substring(pos + tagLength + 2, length * 2).ToUpperInvariant().TrimEnd('F');
-                    pos += tagLength + 2 + length * 2;
-                }
+                // A chip card's data comes in its EMV tags: the track 2 equivalent (57).
+                track = EmvTag(Field(form, "emvtags"), "57") ?? "";
             }
             Match track1 = Regex.Match(track, @"B(\d{12,19})\^([^^]*)\^(\d{2})(\d{2})");
             if (track1.Success)
