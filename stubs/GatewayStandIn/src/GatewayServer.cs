@@ -168,7 +168,12 @@ namespace GatewayStandIn
             int i = 0;
             while (i + 4 <= tlv.Length)
             {
-                int tagLength = (Convert.ToByte(tlv.Substring(i, 2), 16) & 0x1F) == 0x1F ? 4 : 2;
+                // A tag goes on past a first byte ending in 1F, and past each later byte with its
+                // top bit set (9F26 has two bytes, 9FA006 three).
+                int tagLength = 2;
+                if ((Convert.ToByte(tlv.Substring(i, 2), 16) & 0x1F) == 0x1F)
+                    while (i + tagLength + 2 <= tlv.Length && (Convert.ToByte(tlv.Substring(i + (tagLength += 2) - 2, 2), 16) & 0x80) != 0) { }
+                if (i + tagLength + 2 > tlv.Length) return null;
                 string id = tlv.Substring(i, tagLength);
                 i += tagLength;
                 int length = Convert.ToByte(tlv.Substring(i, 2), 16);
