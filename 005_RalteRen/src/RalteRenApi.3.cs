@@ -11,7 +11,6 @@ namespace RalteRen
 
     using DeviceFramework.Data;
 
-    using DeviceFramework.Logging;
 
     using FenviLin;
 
@@ -45,7 +44,7 @@ namespace RalteRen
                 {
                     Result = ResultType.Completed,
                     Encryption = encryptionType,
-                    ReturnedDataType = EncryptionDataType.Data,
+                    ReturnedDataType = EncryptionDataType.EmvData,
                     Blob1 = keyedData.Blob,
                     IsBlobContainEncryptedData = !String.IsNullOrEmpty(keyedData.Blob)
                 };
@@ -56,15 +55,15 @@ namespace RalteRen
 
             switch (reply.PosEntryMode)
             {
-                case CardEntryMode.Chip:
-                case CardEntryMode.Contactless:
+                case CardEntryMode.ContactEmv:
+                case CardEntryMode.ContactlessEmv:
                     {
                         List<Parameter> tags = reply.ResponseList;
 
                         Parameter[] encDataTags;
                         // Ingenico DUKPT carries the encrypted card data in tag FF1F, other
                         // encryption types in FF21. Only the first matching tag is used.
-                        if (encryptionType == EncryptionType.IngenicoDukpt)
+                        if (encryptionType == EncryptionType.IngenicoTDES)
                         {
                             if (tags == null ||
                                 (encDataTags = tags.Where(tag => tag.Id == "FF1F").ToArray()).Length == 0)
@@ -107,16 +106,16 @@ namespace RalteRen
 
                         // Chip and contactless data is reported as Track2, swipe and fallback as
                         // Track1, with the blob taken from Track3.
-                        returnedDataType = EncryptionDataType.Track2;
+                        returnedDataType = EncryptionDataType.TrackData;
                     }
                     break;
-                case CardEntryMode.Swipe:
+                case CardEntryMode.Msr:
                     encryptedData = reply.Track3;
-                    returnedDataType = EncryptionDataType.Track1;
+                    returnedDataType = EncryptionDataType.TrackData;
                     break;
-                case CardEntryMode.Fallback:
+                case CardEntryMode.Unknown:
                     encryptedData = reply.Track3;
-                    returnedDataType = EncryptionDataType.Track1;
+                    returnedDataType = EncryptionDataType.TrackData;
 
                     // Fallback merges the collected EMV tags into the card-entry response list;
                     // this throws if ResponseList is null.
@@ -154,40 +153,40 @@ namespace RalteRen
                 byte[] tvr;
                 // TVR, TSI and CID are required only for sale. Other transaction types go on with
                 // null values.
-                if (param == null || param.Value.Value == null)
+                if (param == null || param.Value == null)
                 {
                     if (isSale)
-                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidData, "TVR tag 95 is missing in the 1st GEN AC results", l.TransactionError, l);
+                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, "TVR tag 95 is missing in the 1st GEN AC results", l.TransactionError, l);
 
                     tvr = null;
                 }
                 else
-                    tvr = (byte[])param.Value.Value;
+                    tvr = (byte[])param.Value;
 
                 // Check whether Transaction Status Information is received
                 param = tags.GetParameter("9B");
                 byte[] tsi;
-                if (param == null || param.Value.Value == null)
+                if (param == null || param.Value == null)
                 {
                     if (isSale)
-                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidData, "TSI tag 9B is missing in the 1st GEN AC results", l.TransactionError, l);
+                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, "TSI tag 9B is missing in the 1st GEN AC results", l.TransactionError, l);
 
                     tsi = null;
                 }
                 else
-                    tsi = (byte[])param.Value.Value;
+                    tsi = (byte[])param.Value;
 
                 param = tags.GetParameter("9F27");
                 byte[] cid;
-                if (param == null || param.Value.Value == null)
+                if (param == null || param.Value == null)
                 {
                     if (isSale)
-                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidData, "CID tag 9F27 is missing in the 1st GEN AC results", l.TransactionError, l);
+                        return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, "CID tag 9F27 is missing in the 1st GEN AC results", l.TransactionError, l);
 
                     cid = null;
                 }
                 else
-                    cid = (byte[])param.Value.Value;
+                    cid = (byte[])param.Value;
 
                 // Set PIN status (in case the cardholder verification method is online PIN)
                 PinResultType pinStatus = GetPinStatus(tags);
@@ -220,7 +219,7 @@ namespace RalteRen
                 return new TransactionInitiationResponse
                 {
                     Result = ResultType.Completed,
-                    ResponseCode = CardReadResultType.CardRead,
+                    ResponseCode = CardReadResultType.Success,
                     SignatureFlag = sigFlag,
                     LanguageCode = langCode,
                     PinResult = pinStatus,
@@ -236,7 +235,7 @@ namespace RalteRen
             {
                 // Any exception here, including bad tag casts, is turned into an InvalidData
                 // response after the device recovery steps.
-                return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidData, ex.Message, l.TransactionError, l);
+                return ProcessFirstGenAcError(cardData, CommandStatusType.InvalidResponse, ex.Message, l.TransactionError, l);
             }
         }
 
@@ -276,7 +275,7 @@ namespace RalteRen
             {
                 // Only inserted chip cards wait for removal; tapped or swiped cards have nothing
                 // left in the reader.
-                if (cardData != null && cardData.PosEntryMode == CardEntryMode.Chip)
+                if (cardData != null && cardData.PosEntryMode == CardEntryMode.ContactEmv)
                     rt = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
 
                 if (rt.IsCompleted)
@@ -289,14 +288,14 @@ namespace RalteRen
                 return new TransactionInitiationResponse
                 {
                     Result = rt,
-                    ResponseCode = CardReadResultType.CardReadProcessingError
+                    ResponseCode = CardReadResultType.Error
                 };
             }
 
             return new TransactionInitiationResponse
             {
                 Result = new ResultType { Code = code, Message = posMessage },
-                ResponseCode = CardReadResultType.CardReadProcessingError
+                ResponseCode = CardReadResultType.Error
             };
         }
 
@@ -307,12 +306,12 @@ namespace RalteRen
             ResultType result;
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: Starting.");
+                Log.WriteTrace("RalteRenApi.TransactionCompletion: Starting.");
 
                 var locale = txnData.SelectedLocale;
                 Parameter[] oldTags = null;
 
-                if (transactionResult == TransactionResult.PartiallyApproved &&
+                if (transactionResult == TransactionResult.ApprovedPartially &&
                     (result = ProcessPartialApproval(approvedAmount, locale)).IsNotCompleted)
                 {
                     return new TransactionCompletionResponse { Result = result };
@@ -333,14 +332,14 @@ namespace RalteRen
                 // full EMV refund flow or when the card was tapped; other credits skip the
                 // authorization response step.
                 if (isSale || isAuth || isLoad ||
-                    isCredit && (!refundNonEmvFlow || cardData.PosEntryMode == CardEntryMode.Contactless))
+                    isCredit && (!refundNonEmvFlow || cardData.PosEntryMode == CardEntryMode.ContactlessEmv))
                 {
                     if (tagsFromHost == null)
                         tagsFromHost = new List<Parameter>();
 
                     AddModifiedArcIngenicoTag(cardData, transactionResult, tagsFromHost);
 
-                    TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: SendAuthResponseToTerminal.");
+                    Log.WriteTrace("RalteRenApi.TransactionCompletion: SendAuthResponseToTerminal.");
                     lock (TransactionContextLock)
                     {
                         // Non-blocking check: if the auth confirmation was already signalled by an
@@ -373,21 +372,21 @@ namespace RalteRen
 
                     if (rtAuth.IsNotCompleted)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: SendAuthResponseToTerminal failed; " + rtAuth);
+                        Log.WriteTrace("RalteRenApi.TransactionCompletion: SendAuthResponseToTerminal failed; " + rtAuth);
                         return new TransactionCompletionResponse { Result = rtAuth };
                     }
 
-                    TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: TransactionContext.AuthConfirmEvent.Wait.");
+                    Log.WriteTrace("RalteRenApi.TransactionCompletion: TransactionContext.AuthConfirmEvent.Wait.");
                     // Blocks until the terminal confirms the authorization response; connection
                     // loss and cancellation are checked only after this wait returns.
                     WaitForEvent(TransactionContext.AuthConfirmEvent, "TransactionContext.AuthConfirmEvent");
-                    TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: TransactionContext.AuthConfirmEvent.Wait finished.");
+                    Log.WriteTrace("RalteRenApi.TransactionCompletion: TransactionContext.AuthConfirmEvent.Wait finished.");
 
                     if (!Comm.IsConnected || IsConnectionError)
                     {
                         return new TransactionCompletionResponse
                         {
-                            Result = new ResultType {Code = CommandStatusType.LostDeviceConnection, Message = locale.PosDeviceConnectionLost}
+                            Result = new ResultType {Code = CommandStatusType.ConnectionLost, Message = locale.PosDeviceConnectionLost}
                         };
                     }
 
@@ -402,7 +401,7 @@ namespace RalteRen
 
                 // Contactless always resumes the kernel after the host answer, even when the
                 // host-response branch above was skipped.
-                if (cardData.PosEntryMode == CardEntryMode.Contactless && (result = OnClessEmvStepU(cardData, transactionResult)).IsNotCompleted)
+                if (cardData.PosEntryMode == CardEntryMode.ContactlessEmv && (result = OnClessEmvStepU(cardData, transactionResult)).IsNotCompleted)
                 {
                     return new TransactionCompletionResponse { Result = result };
                 }
@@ -424,7 +423,7 @@ namespace RalteRen
                     {
                         return new TransactionCompletionResponse
                         {
-                            Result = new ResultType { Code = CommandStatusType.Error, Message = "Error code " + TransactionContext.ReadCardExitType }
+                            Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Error code " + TransactionContext.ReadCardExitType }
                         };
                     }
                 }
@@ -474,12 +473,12 @@ namespace RalteRen
             {
                 return new TransactionCompletionResponse
                 {
-                    Result = new ResultType { Code = CommandStatusType.InvalidData, Message = ex.Message }
+                    Result = new ResultType { Code = CommandStatusType.InvalidResponse, Message = ex.Message }
                 };
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.TransactionCompletion: Finished.");
+                Log.WriteTrace("RalteRenApi.TransactionCompletion: Finished.");
             }
         }
 
@@ -488,7 +487,7 @@ namespace RalteRen
             // Discover with ErrorSeePhone skips the built-in screen only when the Z3 check shows
             // its own message. Otherwise non-approved results run the built-in screen and approved
             // ones skip it.
-            TagDataCommandType tagDataCommandType = transactionResult == TransactionResult.ErrorSeePhone &&
+            TagDataCommandType tagDataCommandType = transactionResult == TransactionResult.VoiceReferral &&
                                                     cardData.CardBrand == Brand.Discover &&
                                                     OnClessEmvStepUDiscoverZ3(cardData.SelectedLocale)
                 ? TagDataCommandType.ResumeAndSkipBuiltInScreen
@@ -568,10 +567,10 @@ namespace RalteRen
         {
             Parameter? parameter = tags.GetParameter(tagId);
             if (parameter != null)
-                return parameter.Value.Value as byte[];
+                return parameter.Value as byte[];
 
             if (errorMessage != null)
-                Log.Write($"GetTagValue: Warning: {errorMessage}.", LogLevel.Information);
+                Log.Write($"GetTagValue: Warning: {errorMessage}.", Logger.RecordType.Information);
 
             return null;
         }
@@ -589,18 +588,18 @@ namespace RalteRen
             if (param8A == null)
             {
                 // Add my own tag in case host did not return 8A.
-                tagsFromHost.Add(transactionResult == TransactionResult.ErrorSeePhone
+                tagsFromHost.Add(transactionResult == TransactionResult.VoiceReferral
                     ? new Parameter("1004", new byte[1])
                     : new Parameter("1011", transactionResult.ToArcBytes()));
             }
             else
             {
                 // Handle 8A as I will be changing it.
-                tag8A = param8A.Value.Value as byte[];
+                tag8A = param8A.Value as byte[];
             }
 
             // Contactless cards and a null cardData keep the host's 8A unchanged.
-            if (cardData == null || cardData.PosEntryMode == CardEntryMode.Contactless)
+            if (cardData == null || cardData.PosEntryMode == CardEntryMode.ContactlessEmv)
                 return;
 
             // For chip and swipe entry, an ASCII ARC "55" is rewritten in place to "05"; other
@@ -616,7 +615,7 @@ namespace RalteRen
         {
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.ProcessTransactionResult: Starting.");
+                Log.WriteTrace("RalteRenApi.ProcessTransactionResult: Starting.");
 
                 var locale = txnData.SelectedLocale;
                 // Captured before the finish sequence and beep so the later delay counts from the
@@ -637,14 +636,14 @@ namespace RalteRen
 
                 if (IsBeepOnResult(txnData, cardData, txnResult, emvFlowBypassedToCapturePin))
                 {
-                    result = SoundTone(txnResult.IsApproved() ? ToneType.Correct : ToneType.Error);
+                    result = SoundTone(txnResult.IsApproved() ? ToneType.Approval : ToneType.Error);
                     if (result.IsNotCompleted)
                         return result;
                 }
 
                 // Tapped cards that are not quick chip leave the screen to the kernel unless the
                 // result is Error, which shows the status after a delay.
-                if (posEntryMode == CardEntryMode.Contactless && !cardData.IsQuickChip)
+                if (posEntryMode == CardEntryMode.ContactlessEmv && !cardData.IsQuickChip)
                 {
                     if (txnResult != TransactionResult.Error)
                         return ResultType.Completed;
@@ -652,7 +651,7 @@ namespace RalteRen
                     DelayAfterShowingTxnStatus(endCardReadTime);
                 }
 
-                if (posEntryMode == CardEntryMode.Chip && !cardData.IsQuickChip)
+                if (posEntryMode == CardEntryMode.ContactEmv && !cardData.IsQuickChip)
                 {
                     // A chip card stays in the reader for approvals and is only waited out on
                     // Error or Declined, before the status is shown.
@@ -670,7 +669,7 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.ProcessTransactionResult: Finished.");
+                Log.WriteTrace("RalteRenApi.ProcessTransactionResult: Finished.");
             }
         }
 
@@ -681,7 +680,7 @@ namespace RalteRen
 
             switch (cardData.PosEntryMode)
             {
-                case CardEntryMode.Chip:
+                case CardEntryMode.ContactEmv:
                     if (cardData.IsQuickChip)
                     {
                         // Beep all time for quick chip
@@ -698,14 +697,14 @@ namespace RalteRen
                         : !txnData.IsFullEmvRefundFlowOnCredit;
 
                     return refundNonEmvFlow;
-                case CardEntryMode.Contactless:
-                    return txnResult == TransactionResult.OfflineApproved
-                           || txnResult == TransactionResult.PartiallyApproved
-                           || txnResult == TransactionResult.ErrorSeePhone
+                case CardEntryMode.ContactlessEmv:
+                    return txnResult == TransactionResult.ApprovedByChip
+                           || txnResult == TransactionResult.ApprovedPartially
+                           || txnResult == TransactionResult.VoiceReferral
                            || emvFlowBypassedToCapturePin;
-                case CardEntryMode.Swipe:
-                case CardEntryMode.Manual:
-                case CardEntryMode.Fallback:
+                case CardEntryMode.Msr:
+                case CardEntryMode.Keyed:
+                case CardEntryMode.Unknown:
                     return true;
                 default:
                     return false;

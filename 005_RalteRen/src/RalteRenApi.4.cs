@@ -9,7 +9,6 @@ using FenviLin;
 using DeviceFramework;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 
 namespace RalteRen
 {
@@ -21,7 +20,7 @@ namespace RalteRen
 		{
 			// An offline chip decline already ended on the card, so there is nothing to complete
 			// or reset.
-			if(cardData.PosEntryMode == CardEntryMode.Contact && cardData.IsOfflineChipDecline)
+			if(cardData.PosEntryMode == CardEntryMode.ContactEmv && cardData.IsOfflineChipDecline)
 				return ResultType.Completed;
 
 			var paymentType = CardTypeToPaymentType(cardData.DetectedCardType);
@@ -34,9 +33,9 @@ namespace RalteRen
 
 			// Contact and swiped cards outside the refund flow need no completion step here; only
 			// a quick chip partial approval still has work to do.
-			if(cardData.PosEntryMode != CardEntryMode.Contactless && !refundFlow)
+			if(cardData.PosEntryMode != CardEntryMode.ContactlessEmv && !refundFlow)
 			{
-				if(!cardData.IsQuickChip || txnResult != TransactionResult.ApprovedWithPartialAmount)
+				if(!cardData.IsQuickChip || txnResult != TransactionResult.ApprovedPartially)
 					return ResultType.Completed;
 
 				decimal approvedAmount;
@@ -55,7 +54,7 @@ namespace RalteRen
 
 			// When PIN capture bypassed the EMV flow, or a non-contactless refund is in progress,
 			// the kernel has no transaction to complete, so only a status screen is shown.
-			if(emvFlowBypassedToCapturePin || (refundFlow && cardData.PosEntryMode != CardEntryMode.Contactless))
+			if(emvFlowBypassedToCapturePin || (refundFlow && cardData.PosEntryMode != CardEntryMode.ContactlessEmv))
 			{
 				var locale = txnData.SelectedLocale;
 
@@ -74,14 +73,14 @@ namespace RalteRen
 
 				if(response.Result.IsNotCompleted)
 				{
-					Log.Write("FinishSequence: Error. Failed to finish the transaction. " + response.Result, LogLevel.Error);
+					Log.Write("FinishSequence: Error. Failed to finish the transaction. " + response.Result, Logger.RecordType.Error);
 					return response.Result;
 				}
 				else
 					Log.Write(
 						string.Format("FinishSequence: Transaction finished. CID: '{0}', TSI: '{1}', TVR: '{2}', ARC: '{3}', Scripts: {4}.",
 						response.CID.ToHex(), response.TSI.ToHex() ?? "[null]", response.TVR.ToHex(), response.ARC.ToAsciiString(),
-						response.ScriptResults != null), LogLevel.Info);
+						response.ScriptResults != null), Logger.RecordType.Information);
 			}
 
 			// The line items are cleared first; if that fails, the stop reset is not attempted and
@@ -90,7 +89,7 @@ namespace RalteRen
 
 			if(resetResult.IsNotCompleted)
 			{
-				Log.Write("Error. Failed to clear the screen after the transaction cancellation.", LogLevel.Error);
+				Log.Write("Error. Failed to clear the screen after the transaction cancellation.", Logger.RecordType.Error);
 				return resetResult;
 			}
 
@@ -99,7 +98,7 @@ namespace RalteRen
 			resetResult = SoftReset(SoftResetType.StopActionDoNotDisplayOffline);
 
 			if(resetResult.IsNotCompleted)
-				Log.Write("Error. Failed to reset after the transaction cancellation.", LogLevel.Error);
+				Log.Write("Error. Failed to reset after the transaction cancellation.", Logger.RecordType.Error);
 
 			return resetResult;
 		}
@@ -124,7 +123,7 @@ namespace RalteRen
 			}
 			catch(Exception ex)
 			{
-				return new ResultType(CommandStatusType.UnknownError, ex.Message);
+				return new ResultType(CommandStatusType.InternalFailure, ex.Message);
 			}
 		}
 
@@ -132,13 +131,13 @@ namespace RalteRen
 		{
 			try
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.RemoveCard: Starting.", LogLevel.All);
+				Log.WriteTrace("RalteRenApi.RemoveCard: Starting.", Logger.RecordType.Trace);
 				var result = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
 				return result;
 			}
 			finally
 			{
-				TraceLog.WriteTrace(Log, "RalteRenApi.RemoveCard: Finished.", LogLevel.All);
+				Log.WriteTrace("RalteRenApi.RemoveCard: Finished.", Logger.RecordType.Trace);
 			}
 		}
 
@@ -150,7 +149,7 @@ namespace RalteRen
 
 			// A timed-out read is retried exactly once; any other result, including a second
 			// timeout, is returned as is.
-			return result.Result.Code != CommandStatusType.TimedOut
+			return result.Result.Code != CommandStatusType.NoResponse
 				? result
 				: GetTagsAttempt(tags, locale);
 		}
@@ -169,7 +168,7 @@ namespace RalteRen
 			// the error can arrive before the exit type is checked.
 			if(result.IsNotCompleted && !result.IsCancelled)
 			{
-				Log.Write($"RalteRenApi.GetTags: Wait possible card removal event after error: {1000:N0} ms.", LogLevel.Warning);
+				Log.Write($"RalteRenApi.GetTags: Wait possible card removal event after error: {1000:N0} ms.", Logger.RecordType.Warning);
 				TransactionContext.CardRemovedEvent.WaitOne(1000);
 			}
 
@@ -192,15 +191,15 @@ namespace RalteRen
 
 				switch(cardData.PosEntryMode)
 				{
-				case CardEntryMode.Contact:
+				case CardEntryMode.ContactEmv:
 					return GetContactEmvPinData(locale, hostTags);
 
-				case CardEntryMode.Contactless:
+				case CardEntryMode.ContactlessEmv:
 					return GetContactlessPin(cardData, pinPrompt, locale);
 
-				case CardEntryMode.MSR:
-				case CardEntryMode.ManualMSR:
-				case CardEntryMode.CheckReader:
+				case CardEntryMode.Msr:
+				case CardEntryMode.Keyed:
+				case CardEntryMode.ContactlessMsd:
 					return GetPinDataUsingForms(cardData, pinPrompt, locale);
 
 				default:
@@ -209,7 +208,7 @@ namespace RalteRen
 			}
 			catch(Exception ex)
 			{
-				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.GeneralError, Message = "Failed to obtain PIN. " + ex.Message } };
+				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = "Failed to obtain PIN. " + ex.Message } };
 			}
 		}
 
@@ -223,13 +222,13 @@ namespace RalteRen
 			// Only the first status check uses the tag snapshot taken under the lock; the online
 			// branch reads TransactionContext.EmvTags again unlocked, so it can see a newer tag
 			// set than the one that chose the branch.
-			return pinStatus == PinResultType.NotEntered ? GetPinDataUsingForms(cardData, pinPrompt, locale) :
+			return pinStatus == PinResultType.PinNotEntered ? GetPinDataUsingForms(cardData, pinPrompt, locale) :
 				GetOnlinePinDataFromTags(GetPinStatus(TransactionContext.EmvTags), TransactionContext.EmvTags);
 		}
 
 		private EncryptedPinData GetContactEmvPinData(Locale locale, List<Parameter> hostTags)
 		{
-			TraceLog.WriteTrace(Log, "RalteRenApi.AcceptAndEncryptPin: TransactionContext.AuthRequestOrError.Reset.", LogLevel.All);
+			Log.WriteTrace("RalteRenApi.AcceptAndEncryptPin: TransactionContext.AuthRequestOrError.Reset.", Logger.RecordType.Trace);
 			// The event must be reset before the auth response is sent, otherwise a signal left
 			// from an earlier step would let the wait below return at once.
 			TransactionContext.AuthRequestOrError.Reset();
@@ -239,7 +238,7 @@ namespace RalteRen
 
 			// Tag 1011 is always sent with the same two-byte value, replacing any value supplied
 			// by the host.
-			if(hostTags.GetParameter("1011").HasValue)
+			if((hostTags.GetParameter("1011") != null))
 				hostTags = hostTags.MergeParameters(new[] { new Parameter("1011", new byte[] { 0x35, 0x35 }) });
 			else
 				hostTags.Add(new Parameter("1011", new byte[] { 0x35, 0x35 }));
@@ -263,7 +262,7 @@ namespace RalteRen
 			// The wait can end because the connection dropped, so the link is checked before any
 			// context state is trusted.
 			if(!Comm.IsConnected || IsConnectionError)
-				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.CommError, Message = locale.PosDeviceConnectionLost } };
+				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.ConnectionLost, Message = locale.PosDeviceConnectionLost } };
 
 			lock(TransactionContextLock)
 				exitType = TransactionContext.ReadCardExitType;
@@ -272,7 +271,7 @@ namespace RalteRen
 				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosCardRemoved } };
 
 			if(TransactionContext.IsCancellationRequested)
-				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.Aborted, Message = locale.PosTransactionCancelledByAttendant } };
+				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByAttendant } };
 
 			exitType = GetExitType();
 
@@ -299,26 +298,26 @@ namespace RalteRen
 				return ReadCardExitType.GoodRead;
 
 			var exitTypeTag = emvTags.GetParameter("1010");
-			return exitTypeTag.HasValue ? GetReadCardExitType(System.Text.Encoding.ASCII.GetString((byte[])exitTypeTag.Value.Value)) : ReadCardExitType.GoodRead;
+			return (exitTypeTag != null) ? GetReadCardExitType(System.Text.Encoding.ASCII.GetString((byte[])exitTypeTag.Value)) : ReadCardExitType.GoodRead;
 		}
 
 		private static EncryptedPinData GetOnlinePinDataFromTags(PinResultType pinResult, Parameter[] tags)
 		{
-			if(pinResult == PinResultType.NoPinEntryRequired)
+			if(pinResult == PinResultType.PinBypassed)
 				return new EncryptedPinData { Result = ResultType.Completed, PinKsn = String.Empty, PinBlock = String.Empty };
 
-			if(pinResult == PinResultType.Fail)
-				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.TimedOut, Message = "PIN entry failed" } };
+			if(pinResult == PinResultType.PinFailed)
+				return new EncryptedPinData { Result = new ResultType { Code = CommandStatusType.NoResponse, Message = "PIN entry failed" } };
 
-			if(pinResult == PinResultType.NotEntered || tags == null)
+			if(pinResult == PinResultType.PinNotEntered || tags == null)
 				return null;
 
 			var ksnPinBlockTag = tags.GetParameter("99");
 
-			if(!ksnPinBlockTag.HasValue)
+			if(!(ksnPinBlockTag != null))
 				return null;
 
-			var data = ksnPinBlockTag.Value.Value as byte[];
+			var data = ksnPinBlockTag.Value as byte[];
 
 			// Anything shorter than 16 bytes cannot hold the PIN block, so it is rejected before
 			// Substring would throw.
@@ -328,7 +327,7 @@ namespace RalteRen
 				       {
 					       Result = new ResultType
 					                {
-						                Code = CommandStatusType.InvalidData,
+						                Code = CommandStatusType.InvalidResponse,
 						                Message = "The terminal has returned the PIN data in an invalid format, the value is too small, parsing failed"
 					                }
 				       }
@@ -338,7 +337,7 @@ namespace RalteRen
 			string value;
 			try
 			{
-				value = System.Text.Encoding.ASCII.GetString((byte[])ksnPinBlockTag.Value.Value);
+				value = System.Text.Encoding.ASCII.GetString((byte[])ksnPinBlockTag.Value);
 			}
 			catch(Exception ex)
 			{
@@ -346,7 +345,7 @@ namespace RalteRen
 				       {
 					       Result = new ResultType
 					                {
-						                Code = CommandStatusType.InvalidData,
+						                Code = CommandStatusType.InvalidResponse,
 						                Message = "The terminal has returned the PIN data in an invalid format, parsing failed. " + ex.Message
 					                }
 				       };
@@ -371,23 +370,23 @@ namespace RalteRen
 			// Tag 1001 is preferred and 101B is the fallback; a first byte of ASCII '1' means a
 			// PIN was entered.
 			var pinEnteredStatus = tags.GetParameter("1001") ?? tags.GetParameter("101B");
-			if(pinEnteredStatus.HasValue && pinEnteredStatus.Value.Value != null && ((byte[])pinEnteredStatus.Value.Value).Length > 0)
+			if((pinEnteredStatus != null) && pinEnteredStatus.Value != null && ((byte[])pinEnteredStatus.Value).Length > 0)
 			{
 				// '1' if PIN entered
-				pinPresent = ((byte[])pinEnteredStatus.Value.Value)[0] == 0x31;
+				pinPresent = ((byte[])pinEnteredStatus.Value)[0] == 0x31;
 			}
 
 			if(!pinPresent)
-				return PinResultType.NotEntered;
+				return PinResultType.PinNotEntered;
 
 			// A present, non-empty bypass tag whose first byte is not '1' means a PIN was entered
 			// yet none is required; a missing or empty tag counts as success.
 			var pinBypassStatus = tags.GetParameter("100F");
 
-			return pinBypassStatus.HasValue && pinBypassStatus.Value.Value != null &&
-					((byte[])pinBypassStatus.Value.Value).Length > 0 && ((byte[])pinBypassStatus.Value.Value)[0] != 0x31
-				? PinResultType.NoPinEntryRequired
-				: PinResultType.Success;
+			return (pinBypassStatus != null) && pinBypassStatus.Value != null &&
+					((byte[])pinBypassStatus.Value).Length > 0 && ((byte[])pinBypassStatus.Value)[0] != 0x31
+				? PinResultType.PinBypassed
+				: PinResultType.PinSuccess;
 		}
 
 		private EncryptedPinData GetPinDataUsingForms(CardData cardData, string pinPrompt, Locale locale)
@@ -396,7 +395,7 @@ namespace RalteRen
 			// next PIN request.
 			if(pinPrompt == locale.EnterPinLast || pinPrompt == locale.EnterPinLastCanBypass)
 			{
-				Log.Write($@"DisplayForm: {locale.FormSeveralLines}; {pinPrompt.Replace("\n", "\\n")}", LogLevel.Info);
+				Log.Write($@"DisplayForm: {locale.FormSeveralLines}; {pinPrompt.Replace("\n", "\\n")}", Logger.RecordType.Information);
 
 				var displayFormResponse =
 					DisplayForm(locale.FormSeveralLines, false, false, locale, new FormElement(FormElementType.Text, "PROMPTLINE1", pinPrompt));
@@ -407,7 +406,7 @@ namespace RalteRen
 				}
 				else
 				{
-					Log.Write($"Error. Failed to display the authorization wait form {locale.FormSeveralLines}.", LogLevel.Error);
+					Log.Write($"Error. Failed to display the authorization wait form {locale.FormSeveralLines}.", Logger.RecordType.Error);
 				}
 			}
 
@@ -416,7 +415,7 @@ namespace RalteRen
 			if(pinStatusResult.Result.IsNotCompleted)
 				return pinStatusResult;
 
-			Log.Write($@"DisplayForm: {locale.FormSeveralLines}; 309", LogLevel.Info);
+			Log.Write($@"DisplayForm: {locale.FormSeveralLines}; 309", Logger.RecordType.Information);
 			var displayResponse = DisplayForm(locale.FormSeveralLines, false, false, locale, new FormElement(FormElementType.Text, "PROMPTLINE1", "309"));
 
 			// The PIN is returned only if the follow-up form shows; a display failure discards the
@@ -424,13 +423,13 @@ namespace RalteRen
 			if(displayResponse.Result.IsCompleted)
 				return pinStatusResult;
 
-			Log.Write($"Error. Failed to display the authorization wait form {locale.FormSeveralLines}.", LogLevel.Error);
+			Log.Write($"Error. Failed to display the authorization wait form {locale.FormSeveralLines}.", Logger.RecordType.Error);
 			return new EncryptedPinData { Result = displayResponse.Result };
 		}
 
 		public override ResultType OnUpdatedTotal(TransactionStep step, TransactionData txnData, CardData cardData = null)
 		{
-			Log.Write(string.Format("OnUpdatedTotal: Step: {0}", step), LogLevel.Info);
+			Log.Write(string.Format("OnUpdatedTotal: Step: {0}", step), Logger.RecordType.Information);
 			// Without card data, the screen is left unchanged when amounts are deferred or when
 			// neither tip nor cashback is collected before card entry.
 			return cardData == null && (txnData.IsDeferredAmounts ||
@@ -441,16 +440,16 @@ namespace RalteRen
 
 		private ResultType UpdateListOfCharges(TransactionData txnData)
 		{
-			Log.Write($"UpdateListOfCharges: Starting.", LogLevel.Info);
+			Log.Write($"UpdateListOfCharges: Starting.", Logger.RecordType.Information);
 
-			TraceLog.WriteTrace(Log, "RalteRenApi.UpdateListOfCharges: SoftReset. ClearLineItem.", LogLevel.All);
+			Log.WriteTrace("RalteRenApi.UpdateListOfCharges: SoftReset. ClearLineItem.", Logger.RecordType.Trace);
 			// The existing lines are cleared first so the new list does not append to the old one.
 			var result = SoftReset(SoftResetType.ClearLineItem);
 
 			if(result.IsNotCompleted)
 				return result;
 
-			TraceLog.WriteTrace(Log, "RalteRenApi.UpdateListOfCharges: SetListOrChargesOnCardReadScreen.", LogLevel.All);
+			Log.WriteTrace("RalteRenApi.UpdateListOfCharges: SetListOrChargesOnCardReadScreen.", Logger.RecordType.Trace);
 			return SetListOrChargesOnCardReadScreen(txnData);
 		}
 

@@ -5,7 +5,6 @@ using System.Text;
 using DeviceFramework;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 using FenviLin;
 
 namespace RalteRen
@@ -47,8 +46,8 @@ namespace RalteRen
         /// </summary>
         private ResultType TerminatePreviousTransaction()
         {
-            TraceLog.WriteTrace(Log, "FenviLin.TerminatePreviousTransaction: WaitForCardRemoval.",
-                LogLevel.Verbose);
+            Log.WriteTrace("FenviLin.TerminatePreviousTransaction: WaitForCardRemoval.",
+                Logger.RecordType.Trace);
             ResultType rt = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
 
             if (rt.IsNotCompleted)
@@ -61,8 +60,8 @@ namespace RalteRen
                 TransactionContext.AuthConfirmEvent.Reset();
                 TransactionContext.AuthRequestOrError.Reset();
                 TransactionContext.TxnInitFinished.Reset();
-                TransactionContext.State.CardStatus = CardStatusType.NoCard;
-                TransactionContext.ReadCardExitType = ReadCardExitType.Unknown;
+                TransactionContext.State.CardStatus = CardStatusType.NotInserted;
+                TransactionContext.ReadCardExitType = ReadCardExitType.UnknownFailure;
                 // This starts as Accepted so that flows which never run a total confirmation read
                 // as accepted.
                 TransactionContext.TotalConfirmStatus = ConfirmStatus.Accepted;
@@ -99,15 +98,15 @@ namespace RalteRen
                     return ResultType.Completed;
 
                 case ConfirmStatus.Cancelled:
-                    txnData.StatusUpdate(locale.PosTransactionCancelledByCustomer);
+                    txnData.StatusUpdate.Invoke(locale.PosTransactionCancelledByCustomer);
                     rt = ShowStatusAndDelay(locale.FormSeveralLines, locale.TransactionCancelled, locale);
                     return rt.IsCompleted ? 
                         new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByCustomer } : rt;
             }
 
-            txnData.StatusUpdate(locale.PosTransactionError);
+            txnData.StatusUpdate.Invoke(locale.PosTransactionError);
             rt = ShowStatusAndDelay(locale.FormSeveralLines, locale.TransactionCancelled, locale);
-            return rt.IsCompleted ? new ResultType { Code = CommandStatusType.Error, Message = locale.TransactionError } : rt;
+            return rt.IsCompleted ? new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.TransactionError } : rt;
         }
 
         private ResultType OnConfirmSurchargeEvent(TransactionData txnData, CardData cardData)
@@ -152,7 +151,7 @@ namespace RalteRen
                 return rt;
 
             if (chargeName == null)
-                return new ResultType { Code = CommandStatusType.InvalidParameter, Message = "The provided name of the charge is null" };
+                return new ResultType { Code = CommandStatusType.InvalidRequest, Message = "The provided name of the charge is null" };
 
             if (chargeName.EndsWith(":"))
                 chargeName = chargeName.TrimEnd(':');
@@ -191,24 +190,24 @@ namespace RalteRen
                     return ResultType.Completed;
 
                 case ConfirmStatus.Declined:
-                    txnData.StatusUpdate(rejectionPosMessage);
+                    txnData.StatusUpdate.Invoke(rejectionPosMessage);
                     rt = ShowStatusAndDelay(locale.FormSeveralLines, rejectionDeviceMessage, locale);
                     return rt.IsCompleted
                         ? new ResultType { Code = CommandStatusType.Cancelled, Message = rejectionPosMessage }
                         : rt;
 
                 case ConfirmStatus.Cancelled:
-                    txnData.StatusUpdate(locale.PosTransactionCancelledByCustomer);
+                    txnData.StatusUpdate.Invoke(locale.PosTransactionCancelledByCustomer);
                     rt = ShowStatusAndDelay(locale.FormSeveralLines, locale.TransactionCancelled, locale);
                     return rt.IsCompleted
                         ? new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByCustomer }
                         : rt;
             }
 
-            txnData.StatusUpdate(locale.PosTransactionError);
+            txnData.StatusUpdate.Invoke(locale.PosTransactionError);
             rt = ShowStatusAndDelay(locale.FormSeveralLines, locale.TransactionCancelled, locale);
             return rt.IsCompleted
-                ? new ResultType { Code = CommandStatusType.Error, Message = locale.TransactionError }
+                ? new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.TransactionError }
                 : rt;
         }
 
@@ -288,7 +287,7 @@ namespace RalteRen
             // The status is stored in the transaction context so later steps, such as
             // GetConfirmResponseEmv, can read it.
             TransactionContext.TotalConfirmStatus = confirmStatus;
-            Log.Write($"Total amount confirmation status: {confirmStatus}", LogLevel.Info);
+            Log.Write($"Total amount confirmation status: {confirmStatus}", Logger.RecordType.Information);
 
             switch (confirmStatus)
             {
@@ -296,7 +295,7 @@ namespace RalteRen
                     return ResultType.Completed;
 
                 case ConfirmStatus.Declined:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosTotalRejected };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosTotalRejected };
 
                 case ConfirmStatus.Cancelled:
                     return new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByCustomer };
@@ -305,13 +304,13 @@ namespace RalteRen
                     return new ResultType { Code = CommandStatusType.CancelledByAttendant, Message = locale.PosTransactionCancelledByAttendant };
 
                 case ConfirmStatus.CardRemoved:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosCardRemoved };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosCardRemoved };
 
                 case ConfirmStatus.Timeout:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosTimeoutError };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosTimeoutError };
             }
 
-            return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosTransactionError };
+            return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosTransactionError };
         }
 
         private void SetCardDataOfflineChipIndicators(CardData cardData)
@@ -327,11 +326,11 @@ namespace RalteRen
             {
                 // Tag 8A is the EMV authorisation response code. Only a two-byte value is decoded
                 // as ASCII; any other length leaves both offline flags unchanged.
-                var tempValue = param1.Value.Value as byte[];
+                var tempValue = param1.Value as byte[];
 
                 if (tempValue?.Length == 2)
                 {
-                    string arc = Encoding.ASCII.GetString((byte[])param1.Value.Value);
+                    string arc = Encoding.ASCII.GetString((byte[])param1.Value);
 
                     // Z1 and Y1 mark an offline decline or approval in every case. Z3 and Y3 count
                     // only outside QuickChip, where the card finished its own decision.
@@ -351,7 +350,7 @@ namespace RalteRen
 
             if (param2 != null)
             {
-                if (param2.Value.Value is byte[] tag9F27 && tag9F27.Length == 1)
+                if (param2.Value is byte[] tag9F27 && tag9F27.Length == 1)
                 {
                     var cid = new CID(tag9F27[0]);
 
@@ -367,19 +366,19 @@ namespace RalteRen
         {
             switch (posEntryModeCode)
             {
-                case CardEntryMode.EmvContact:
+                case CardEntryMode.ContactEmv:
                     return CardSource.ContactEmv;
 
-                case CardEntryMode.Contactless:
+                case CardEntryMode.ContactlessEmv:
                     return CardSource.ContactlessEmv;
 
                 case CardEntryMode.ContactlessMsd:
                     return CardSource.ContactlessMsd;
 
-                case CardEntryMode.Manual:
+                case CardEntryMode.Keyed:
                     return CardSource.Keyed;
 
-                case CardEntryMode.MagStripe:
+                case CardEntryMode.Msr:
                     return CardSource.Msr;
 
                 default:
@@ -391,19 +390,19 @@ namespace RalteRen
             TransactionData txnData, CardData cardData, Locale locale)
         {
             ResultType rt = SetPaymentType(
-                CardTypeToPaymentType(cardData.DetectedCardType), ForcePaymentType.ForceCardProcessing, null);
+                CardTypeToPaymentType(cardData.DetectedCardType), ForcePaymentType.Unconditional, null);
 
             // The card-removed check comes before the result check. A card pulled during a device
             // command must be reported as a removal even when the command itself also failed.
             if (TransactionContext.ReadCardExitType == ReadCardExitType.CardRemoved)
             {
-                Log.Write("ConfirmAmountEmvSequence: Error. Card removed while setting payment type.", LogLevel.Error);
+                Log.Write("ConfirmAmountEmvSequence: Error. Card removed while setting payment type.", Logger.RecordType.Error);
                 return new ConfirmResponse() { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosCardRemoved } };
             }
 
             if (rt.IsNotCompleted)
             {
-                Log.Write($"ConfirmAmountEmvSequence: Error. Failed to set the payment type. {rt}", LogLevel.Error);
+                Log.Write($"ConfirmAmountEmvSequence: Error. Failed to set the payment type. {rt}", Logger.RecordType.Error);
                 return new ConfirmResponse()
                 {
                     Result = new ResultType { Code = rt.Code, Message = $"Failed to set the card type. {rt.Message}" }
@@ -418,7 +417,7 @@ namespace RalteRen
             {
                 Log.Write(
                     "ConfirmAmountEmvSequence: Error. Card removed while setting transaction status variable '25'.",
-                    LogLevel.Error);
+                    Logger.RecordType.Error);
                 return new ConfirmResponse() { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosCardRemoved } };
             }
 
@@ -426,14 +425,14 @@ namespace RalteRen
             {
                 Log.Write(
                     $"ConfirmAmountEmvSequence: Error. Failed to set the transaction status user variable '25'. {rt}",
-                    LogLevel.Error);
+                    Logger.RecordType.Error);
                 return new ConfirmResponse()
                 {
                     Result = new ResultType { Code = rt.Code, Message = $"Failed to set the transaction status. {rt.Message}" }
                 };
             }
 
-            TraceLog.WriteTrace(Log, "RalteRenApi.ConfirmAmountEmvSequence: SetAmount.", LogLevel.Verbose);
+            Log.WriteTrace("RalteRenApi.ConfirmAmountEmvSequence: SetAmount.", Logger.RecordType.Trace);
             // Example: total 50.00 with cashback 10.00 sends 40.00 as the amount and 10.00 as
             // cashback. A null cashback counts as zero.
             rt = SetAmount(
@@ -448,13 +447,13 @@ namespace RalteRen
                 // For refunds the card-removed check is skipped here; a removal during a
                 // non-full-EMV refund is handled below by waiting for removal and turning a
                 // CardRemoved confirm status back into Accepted.
-                Log.Write("ConfirmAmountEmvSequence: Error. Card removed while setting the transaction amount.", LogLevel.Error);
+                Log.Write("ConfirmAmountEmvSequence: Error. Card removed while setting the transaction amount.", Logger.RecordType.Error);
                 return new ConfirmResponse() { Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosCardRemoved } };
             }
 
             if (rt.IsNotCompleted)
             {
-                Log.Write($"ConfirmAmountEmvSequence: Error. Failed to set the transaction amount. {rt}", LogLevel.Error);
+                Log.Write($"ConfirmAmountEmvSequence: Error. Failed to set the transaction amount. {rt}", Logger.RecordType.Error);
                 return new ConfirmResponse() { Result = rt };
             }
 
@@ -489,7 +488,7 @@ namespace RalteRen
             {
                 Log.Write(
                     "ConfirmAmountEmvSequence: Error. Connection lost while waiting for authorization response from " +
-                    "the device.", LogLevel.Error);
+                    "the device.", Logger.RecordType.Error);
                 return new ConfirmResponse()
                 {
                     Result = new ResultType { Code = CommandStatusType.ConnectionLost, Message = locale.PosDeviceConnectionLost }
@@ -509,7 +508,7 @@ namespace RalteRen
                 case CardType.Debit:
                     return PaymentType.Debit;
 
-                case CardType.Ebt:
+                case CardType.EbtFood:
                     return PaymentType.EbtFoodStamps;
 
                 case CardType.EbtCash:
@@ -558,8 +557,8 @@ namespace RalteRen
                     return new ConfirmResponse() { Result = ResultType.Completed, ConfirmStatus = confirmStatus };
             }
 
-            statusUpdate(locale.PosRemoveCard);
-            Log.Write($"GetConfirmResponse: Error. {posErrText}.", LogLevel.Error);
+            statusUpdate.Invoke(locale.PosRemoveCard);
+            Log.Write($"GetConfirmResponse: Error. {posErrText}.", Logger.RecordType.Error);
             // The card has to come out before the PIN-timeout text is shown; otherwise the removal
             // prompt and the error would compete on screen.
             ResultType rt = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
@@ -575,7 +574,7 @@ namespace RalteRen
                     return new ConfirmResponse() { Result = rt, ConfirmStatus = confirmStatus };
             }
 
-            return new ConfirmResponse() { Result = new ResultType { Code = CommandStatusType.Failed, Message = posErrText }, ConfirmStatus = confirmStatus };
+            return new ConfirmResponse() { Result = new ResultType { Code = CommandStatusType.Rejected, Message = posErrText }, ConfirmStatus = confirmStatus };
         }
 
         private ResultType OnSubmitTransactionEvent(TransactionData txnData, CardData cardData)
@@ -593,13 +592,13 @@ namespace RalteRen
             // replaced by the wait-cashier screen, keep the device's own screen. Every other case
             // shows message 309.
             if (
-                cardData.PosEntryMode == CardEntryMode.EmvContact &&
+                cardData.PosEntryMode == CardEntryMode.ContactEmv &&
                 txnData.TransactionType != "credit" &&
                 !cardData.IsQuickChip ||
-                cardData.PosEntryMode == CardEntryMode.Contactless && !ctlsProcessingMessageOverridden)
+                cardData.PosEntryMode == CardEntryMode.ContactlessEmv && !ctlsProcessingMessageOverridden)
                 return ResultType.Completed;
 
-            Log.Write($"DisplayForm: {locale.FormSeveralLines}; 309", LogLevel.Info);
+            Log.Write($"DisplayForm: {locale.FormSeveralLines}; 309", Logger.RecordType.Information);
             // The form is sent at once only for QuickChip and refunds; otherwise it is queued with
             // sendFormNow false.
             bool sendFormNow = cardData.IsQuickChip || txnData.TransactionType == "credit";
@@ -609,7 +608,7 @@ namespace RalteRen
         }
 
         private ResultType OnInvalidPinEvent(
-            TransactionData txnData, CardData cardData, string deviceMessage, bool isLastTry, bool isDeclined)
+            TransactionData txnData, CardData cardData, string deviceMessage, bool isLastTry = false, bool isDeclined = false)
         {
             if (cardData?.CardEntryData == null)
                 return ResultType.Completed;
@@ -619,7 +618,7 @@ namespace RalteRen
 
             // In contactless, terminate the transaction. The emv kernel doesn't behave well otherwise and
             // questions might be displayed on the device after getting the transaction result.
-            if (cardData.PosEntryMode == CardEntryMode.Contactless)
+            if (cardData.PosEntryMode == CardEntryMode.ContactlessEmv)
             {
                 // Under contactless the transaction is ended as declined with a zero amount. Field
                 // 1011 carries the two bytes given here.
@@ -655,7 +654,7 @@ namespace RalteRen
 
             // The invalid-PIN message is shown again only on the last contactless try, because
             // completion already replaced the screen.
-            if (cardData.PosEntryMode != CardEntryMode.Contactless || !isLastTry)
+            if (cardData.PosEntryMode != CardEntryMode.ContactlessEmv || !isLastTry)
                 return rt;
 
             rt = ShowStatus(locale.FormSingleLine, deviceMessage, locale);
@@ -671,7 +670,7 @@ namespace RalteRen
         {
             // Full contact EMV is skipped because the kernel owns the screen there. A null card
             // also needs no wait screen.
-            if (cardData == null || cardData.PosEntryMode == CardEntryMode.EmvContact && !cardData.IsQuickChip)
+            if (cardData == null || cardData.PosEntryMode == CardEntryMode.ContactEmv && !cardData.IsQuickChip)
                 return ResultType.Completed;
 
             var locale = txnData.SelectedLocale;

@@ -3,20 +3,13 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Tasks;
-using RalteRen.BinaryMessages;
 using DeviceFramework;
 using DeviceFramework.CommonTypes;
-using DeviceFramework.CommunicationProtocol;
-using DeviceFramework.CommunicationProtocol.Template;
-using DeviceFramework.DeviceProtocol;
-using DeviceFramework.DeviceSetting;
-using DeviceFramework.Logging;
 using System.Linq;
 using DeviceFramework.CommandProcessing;
+using CommandProcessing = DeviceFramework.CommandProcessing;
 using DeviceFramework.BinaryParser;
 using System.Diagnostics;
-using DeviceFramework.ConfigurationFile;
-using DeviceFramework.Xml;
 using NorlaZa;
 
 namespace RalteRen
@@ -24,7 +17,7 @@ namespace RalteRen
     /// <summary>Class containing methods to handle Ingenico devices using the UPP communication standard protocol.</summary>
     public partial class RalteRenApi : DeviceBase
     {
-        private TransactionContext TransactionContext { get; }
+        private TransactionContext TransactionContext { get; } = new TransactionContext();
 
         /// <summary>
         /// Maps the terminal's exit code text to an exit type. Matching is exact and
@@ -87,53 +80,53 @@ namespace RalteRen
                 case ReadCardExitType.GoodRead:
                     return ResultType.Completed;
                 case ReadCardExitType.BadRead:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.BadCardRead };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.BadCardRead };
                 case ReadCardExitType.Cancelled:
                     return new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByCustomer };
                 case ReadCardExitType.ButtonPressed:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError + ". Button pressed" };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError + ". Button pressed" };
                 case ReadCardExitType.BrandCtlsLimitExceeded:
                 case ReadCardExitType.MaxCtlsLimitExceeded:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosCtlsTxnLimitExceeded };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosCtlsTxnLimitExceeded };
                 case ReadCardExitType.InvalidPrompt:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError + ". Invalid prompt" };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError + ". Invalid prompt" };
                 case ReadCardExitType.EncryptionFailed:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosEncryptionError };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosEncryptionError };
                 case ReadCardExitType.BadKeyCard:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosBadCard };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosBadCard };
                 case ReadCardExitType.InvalidRequest:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError + ". Invalid request" };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError + ". Invalid request" };
                 case ReadCardExitType.ApplicationBlocked:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosDeclinedAppBlocked };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosDeclinedAppBlocked };
                 case ReadCardExitType.InvalidForm:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError + ". Invalid form" };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError + ". Invalid form" };
                 case ReadCardExitType.TryAnotherInterface:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TryAnotherInterface };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TryAnotherInterface };
                 case ReadCardExitType.CandidatesListEmpty:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosCandidatesListEmpty };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosCandidatesListEmpty };
                 case ReadCardExitType.DisabledReader:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError + ". Disabled reader" };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError + ". Disabled reader" };
                 case ReadCardExitType.CardBlocked:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosDeclinedAppBlocked };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosDeclinedAppBlocked };
                 // A PIN that was not entered is reported as Completed, not Failed, so callers
                 // carry on with the transaction. The message still records the outcome.
                 case ReadCardExitType.PinNotEntered:
                     return new ResultType { Code = CommandStatusType.Completed, Message = "PIN not entered" };
                 case ReadCardExitType.CardRemoved:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosCardRemoved };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosCardRemoved };
                 case ReadCardExitType.CardExpired:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosCardExpired };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosCardExpired };
                 case ReadCardExitType.CardDataInvalid:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosBadCard };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosBadCard };
                 case ReadCardExitType.Timeout:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosTimeoutError };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosTimeoutError };
                 case ReadCardExitType.Track2ConsistencyFailed:
-                    return new ResultType { Code = CommandStatusType.Failed, Message = locale.PosBadCard };
+                    return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosBadCard };
             }
 
             // Exit types with no case here, such as UnknownFailure, get a Failed result with the
             // generic transaction-error message.
-            return new ResultType { Code = CommandStatusType.Failed, Message = locale.TransactionError };
+            return new ResultType { Code = CommandStatusType.Rejected, Message = locale.TransactionError };
         }
 
         /// <summary>
@@ -167,7 +160,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.GetTagDataAsync: Starting.");
+                Log.WriteTrace("RalteRenApi.GetTagDataAsync: Starting.");
 
                 var parameters = new List<Parameter>
                 {
@@ -186,8 +179,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.GetTagDataAsync: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.GetTagDataAsync: Finished.");
+                Log.WriteTrace($"RalteRenApi.GetTagDataAsync: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.GetTagDataAsync: Finished.");
             }
         }
 
@@ -241,7 +234,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRen.OnGetTagDataResponse: Starting.");
+                Log.WriteTrace("RalteRen.OnGetTagDataResponse: Starting.");
 
                 command = CommandProcessing.CommandUtility.UnboxCommand(sender);
                 var messageTemplate = CommandProcessing.CommandUtility.GetLastResponseMessageTemplate(command);
@@ -250,16 +243,16 @@ namespace RalteRen
                 // a different request and is rejected as an Error.
                 if (messageTemplate.Id != command.Name)
                 {
-                    throw new ResultException(CommandStatusType.Error, $"The id of the response '{messageTemplate.Id}' does not match the name of the command '{command.Name}'.");
+                    throw new ResultException(CommandStatusType.InternalFailure, $"The id of the response '{messageTemplate.Id}' does not match the name of the command '{command.Name}'.");
                 }
 
                 var status = GetStatusCode(messageTemplate, "P33_10_RES_STATUS");
-                if (status != StatusCode.Okay)
+                if (status != StatusCode.Ok)
                 {
-                    throw new ResultException(CommandStatusType.Failed, "Failed to obtain the tags");
+                    throw new ResultException(CommandStatusType.Rejected, "Failed to obtain the tags");
                 }
 
-                var tags = Tlv.ParseIngenico(messageTemplate.RootNode.GetValueList<string>("P33_10_RES_EMV_TAG")).ToArray();
+                var tags = Tlv.ParseIngenico(messageTemplate.RootNode.GetValueList<string>("P33_10_RES_EMV_TAG").Where(tag => !string.IsNullOrEmpty(tag))).ToArray();
                 // The parsed tags are stored as the command's response before finalizing, so
                 // GetTagDataAsync can read them with GetLastResponse once the command is
                 // Completed.
@@ -271,19 +264,19 @@ namespace RalteRen
                 // Exceptions that are not ResultException become UnknownError results. If the
                 // command could not be unboxed, nothing can be finalized, so the error is only
                 // logged.
-                var resultException = e as ResultException ?? new ResultException(CommandStatusType.UnknownError, e.Message);
+                var resultException = e as ResultException ?? new ResultException(CommandStatusType.InternalFailure, e.Message);
                 if (command != null)
                 {
                     command.SetFinalized(resultException.Code, resultException.Message);
                 }
                 else
                 {
-                    Log.Write("RalteRen.OnGetTagDataResponse: Error. " + resultException, Logging.LogLevel.Error);
+                    Log.Write("RalteRen.OnGetTagDataResponse: Error. " + resultException, Logger.RecordType.Error);
                 }
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRen.OnGetTagDataResponse: Finished.");
+                Log.WriteTrace("RalteRen.OnGetTagDataResponse: Finished.");
             }
         }
 
@@ -312,7 +305,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.SetTagDataAsync: Starting.");
+                Log.WriteTrace("RalteRenApi.SetTagDataAsync: Starting.");
                 var parameters = new List<Parameter>
                 {
                     new Parameter("P33_09_REQ_COMMAND_TYPE", GetCommandType(cmdType, fallbackType)),
@@ -325,8 +318,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.SetTagDataAsync: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.SetTagDataAsync: Finished.");
+                Log.WriteTrace($"RalteRenApi.SetTagDataAsync: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.SetTagDataAsync: Finished.");
             }
         }
 
@@ -336,7 +329,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRen.OnSetTagDataResponse: Starting.");
+                Log.WriteTrace("RalteRen.OnSetTagDataResponse: Starting.");
 
                 command = CommandProcessing.CommandUtility.UnboxCommand(sender);
                 var messageTemplate = CommandProcessing.CommandUtility.GetLastResponseMessageTemplate(command);
@@ -345,32 +338,32 @@ namespace RalteRen
                 // same rule as for get-data.
                 if (messageTemplate.Id != command.Name)
                 {
-                    throw new ResultException(CommandStatusType.Error, $"The id of the response '{messageTemplate.Id}' does not match the name of the command '{command.Name}'.");
+                    throw new ResultException(CommandStatusType.InternalFailure, $"The id of the response '{messageTemplate.Id}' does not match the name of the command '{command.Name}'.");
                 }
 
                 var status = GetStatusCode(messageTemplate, "P33_09_RES_STATUS");
-                if (status != StatusCode.Okay)
+                if (status != StatusCode.Ok)
                 {
-                    throw new ResultException(CommandStatusType.Failed, "Transaction initiation failed");
+                    throw new ResultException(CommandStatusType.Rejected, "Transaction initiation failed");
                 }
 
                 command.SetFinalized(CommandStatusType.Completed);
             }
             catch (Exception e)
             {
-                var resultException = e as ResultException ?? new ResultException(CommandStatusType.UnknownError, e.Message);
+                var resultException = e as ResultException ?? new ResultException(CommandStatusType.InternalFailure, e.Message);
                 if (command != null)
                 {
                     command.SetFinalized(resultException.Code, resultException.Message);
                 }
                 else
                 {
-                    Log.Write("RalteRen.OnSetTagDataResponse: Error. " + resultException, Logging.LogLevel.Error);
+                    Log.Write("RalteRen.OnSetTagDataResponse: Error. " + resultException, Logger.RecordType.Error);
                 }
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRen.OnSetTagDataResponse: Finished.");
+                Log.WriteTrace("RalteRen.OnSetTagDataResponse: Finished.");
             }
         }
 
@@ -411,7 +404,7 @@ namespace RalteRen
             }
             catch (AggregateException e)
             {
-                response = new ResultType { Code = CommandStatusType.UnknownError, Message = e.Flatten().InnerExceptions[0].Message };
+                response = new ResultType { Code = CommandStatusType.InternalFailure, Message = e.Flatten().InnerExceptions[0].Message };
             }
 
             return response;
@@ -423,7 +416,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.AuthorizationResponseToTerminalAsync: Starting.");
+                Log.WriteTrace("RalteRenApi.AuthorizationResponseToTerminalAsync: Starting.");
                 // Every tag uses the same parameter id, with no separate first-tag id. A null tags
                 // sequence throws inside the async method and reaches the caller as an
                 // UnknownError result through SendAuthResponseToTerminal.
@@ -435,8 +428,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.AuthorizationResponseToTerminalAsync: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.AuthorizationResponseToTerminalAsync: Finished.");
+                Log.WriteTrace($"RalteRenApi.AuthorizationResponseToTerminalAsync: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.AuthorizationResponseToTerminalAsync: Finished.");
             }
         }
 
@@ -446,7 +439,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemoval: Starting.");
+                Log.WriteTrace("RalteRenApi.WaitForCardRemoval: Starting.");
 
                 // The first wait uses the whole interval. After a beep, the time the beep took is
                 // taken off the next wait so each cycle stays close to statusCheckInterval. For
@@ -471,7 +464,7 @@ namespace RalteRen
 
                     if (cardRemovedEvent)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemoval: Card removal detected.");
+                        Log.WriteTrace("RalteRenApi.WaitForCardRemoval: Card removal detected.");
                         return ResultType.Completed;
                     }
 
@@ -485,12 +478,12 @@ namespace RalteRen
 
                     var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 
-                    TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemoval: BeepMessage.");
+                    Log.WriteTrace("RalteRenApi.WaitForCardRemoval: BeepMessage.");
                     var beepResult = BeepMessage(ToneFrequency.LowTone4200Hz, ToneDuration.Short500Ms);
 
                     if (beepResult.IsNotCompleted)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemoval: Beep failed. Breaking the wait for the card removal.");
+                        Log.WriteTrace("RalteRenApi.WaitForCardRemoval: Beep failed. Breaking the wait for the card removal.");
                         return beepResult;
                     }
 
@@ -504,8 +497,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.WaitForCardRemoval: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemoval: Finished.");
+                Log.WriteTrace($"RalteRenApi.WaitForCardRemoval: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.WaitForCardRemoval: Finished.");
             }
         }
 
@@ -521,7 +514,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemovedStatus: Starting.");
+                Log.WriteTrace("RalteRenApi.WaitForCardRemovedStatus: Starting.");
                 while (true)
                 {
                     var stopwatch = System.Diagnostics.Stopwatch.StartNew();
@@ -534,7 +527,7 @@ namespace RalteRen
                         return cardStatus.Result;
                     }
 
-                    TraceLog.WriteTrace(Log, $"RalteRenApi.WaitForCardRemovedStatus: Card Status: {cardStatus.CardStatus}");
+                    Log.WriteTrace($"RalteRenApi.WaitForCardRemovedStatus: Card Status: {cardStatus.CardStatus}");
 
                     // Only the status "I" keeps the loop going. Any other value, including an
                     // empty or unexpected one, ends the wait as Completed.
@@ -551,7 +544,7 @@ namespace RalteRen
                         // without sound.
                         if (beepResult.IsNotCompleted)
                         {
-                            TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemovedStatus: Beep failed. Breaking the wait for the card removal.");
+                            Log.WriteTrace("RalteRenApi.WaitForCardRemovedStatus: Beep failed. Breaking the wait for the card removal.");
                             return beepResult;
                         }
                     }
@@ -564,7 +557,7 @@ namespace RalteRen
 
                     if (delay > 0)
                     {
-                        TraceLog.WriteTrace(Log, $"RalteRenApi.WaitForCardRemovedStatus: Delay {delay}ms after beep.");
+                        Log.WriteTrace($"RalteRenApi.WaitForCardRemovedStatus: Delay {delay}ms after beep.");
                         using (var t = Task.Delay(delay))
                         {
                             t.Wait();
@@ -572,15 +565,15 @@ namespace RalteRen
                     }
                     else
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemovedStatus: Delay skipped.");
+                        Log.WriteTrace("RalteRenApi.WaitForCardRemovedStatus: Delay skipped.");
                     }
 
                 }
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.WaitForCardRemovedStatus: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.WaitForCardRemovedStatus: Finished.");
+                Log.WriteTrace($"RalteRenApi.WaitForCardRemovedStatus: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.WaitForCardRemovedStatus: Finished.");
             }
         }
 
@@ -603,7 +596,7 @@ namespace RalteRen
             {
                 response = new GetCardStatusResponse
                 {
-                    Result = new ResultType { Code = CommandStatusType.UnknownError, Message = e.Flatten().InnerExceptions[0].Message }
+                    Result = new ResultType { Code = CommandStatusType.InternalFailure, Message = e.Flatten().InnerExceptions[0].Message }
                 };
 
             }
@@ -617,7 +610,7 @@ namespace RalteRen
 
             try
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.GetCardStatusAsync: Starting.");
+                Log.WriteTrace("RalteRenApi.GetCardStatusAsync: Starting.");
 
                 var command = await ProcessCommand("GetCardStatusAsync", "M33_01_EMV_STATUS", OnGetCardStatusResponse, retryCounter: 0);
 
@@ -629,8 +622,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, $"RalteRenApi.GetCardStatusAsync: {execTime.Elapsed()}", Logging.LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.GetCardStatusAsync: Finished.");
+                Log.WriteTrace($"RalteRenApi.GetCardStatusAsync: {execTime.Elapsed()}", Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.GetCardStatusAsync: Finished.");
             }
         }
     }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using DeviceFramework.CommonTypes;
 using DeviceFramework.Data;
-using DeviceFramework.Logging;
 using FenviLin;
 
 namespace RalteRen
@@ -37,7 +36,7 @@ namespace RalteRen
                     TransactionContext.OnStatusUpdate = txnData.StatusUpdate;
                 }
 
-                TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardImpl: Starting.", LogLevel.Verbose);
+                Log.WriteTrace("RalteRenApi.ReadCardImpl: Starting.", Logger.RecordType.Trace);
 
                 // indicates whether the `Please Insert...` prompt has been displayed before, in which case `Please Swipe...` must not ne displayed.
                 var isInsertPromptDisplayed = false;
@@ -50,7 +49,7 @@ namespace RalteRen
                 var entryModes = GetEntryModes(txnData, fallback, RalteRenConfig.IsCombinedReader, isKeyedEntry);
 
                 CardEntryMode? badReadEntryMode = null;
-                CardReadResultType cardReadResult = CardReadResultType.NoResult;
+                CardReadResultType cardReadResult = CardReadResultType.Error;
                 bool badReadHappened = false;
 
                 ReadCardResponse readResult;
@@ -61,9 +60,9 @@ namespace RalteRen
                 while (true)
                 {
                     if (posCardEntryMessage != string.Empty)
-                        statusUpdate(posCardEntryMessage);
+                        statusUpdate.Invoke(posCardEntryMessage);
 
-                    TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardImpl: TransactionContext.CardRemovedEvent.Reset.", LogLevel.Verbose);
+                    Log.WriteTrace("RalteRenApi.ReadCardImpl: TransactionContext.CardRemovedEvent.Reset.", Logger.RecordType.Trace);
                     lock (TransactionContextLock)
                     {
                         TransactionContext.CardRemovedEvent.Reset();
@@ -78,12 +77,12 @@ namespace RalteRen
                     // the terminal again before the next read. The value sent excludes cashback,
                     // for example a total of 50.00 with 10.00 cashback sends 40.00 and 10.00. A
                     // null cashback counts as zero.
-                    if (badReadHappened || fallback == FallbackType.Swipe)
+                    if (badReadHappened || fallback == FallbackType.FallbackMSR)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.ReadCardImpl: SetAmount.", LogLevel.Verbose);
+                        Log.WriteTrace("RalteRenApi.ReadCardImpl: SetAmount.", Logger.RecordType.Trace);
                         var result = SetAmount(txnData.TotalAmount - (txnData.CashbackAmount ?? 0.0M), txnData.CashbackAmount);
                         if (result.IsNotCompleted)
-                            return GetCardEntryResult(new ReadCardResponse { Result = result }, CardReadResultType.NoResult, locale, result);
+                            return GetCardEntryResult(new ReadCardResponse { Result = result }, CardReadResultType.Error, locale, result);
                     }
 
                     // With no fallback the prompt can change once the insert prompt has been
@@ -105,7 +104,7 @@ namespace RalteRen
                     Delay(RalteRenConfig.DelayAfterReadingCard, "RalteRenApi.ReadCardImpl: After card reading");
 
                     if (readResult.Result.IsNotCompleted)
-                        return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, readResult.Result);
+                        return GetCardEntryResult(readResult, CardReadResultType.Error, locale, readResult.Result);
 
                     lock (TransactionContextLock)
                         exitType = readResult.ExitType;
@@ -127,10 +126,10 @@ namespace RalteRen
                         // A bad keyed entry is never retried here. It goes straight to the
                         // fallback result, whatever retries remain.
                         if (chipReadAttemptsBeforeFallback <= 0 || posEntryMode == CardEntryMode.Keyed)
-                            return GetCardEntryResult(readResult, CardReadResultType.FallbackNoResult, locale, ResultType.Completed);
+                            return GetCardEntryResult(readResult, CardReadResultType.ChipError, locale, ResultType.Completed);
 
                         // Fallback is allowed, however, try reading again at most ChipReadAttemptsBeforeFallback times.
-                        Log.Write("Error. Unable to read the card. Try again.", LogLevel.Warning);
+                        Log.Write("Error. Unable to read the card. Try again.", Logger.RecordType.Warning);
                         // This remembers the mode of this failure so the next bad read can tell
                         // whether the customer changed entry method.
                         badReadEntryMode = posEntryMode;
@@ -162,7 +161,7 @@ namespace RalteRen
                             card = trackData != null ? trackData.Item1 : string.Empty;
                         }
                         else
-                            cardReadResult = CardReadResultType.GoodMsrRead;
+                            cardReadResult = CardReadResultType.Success;
 
                         // Swiped, contactless MSD and keyed cards are fully handled inside the
                         // loop and return from here. Only a good chip read, contact or contactless
@@ -177,10 +176,10 @@ namespace RalteRen
                                 {
                                     // Service Code read from Track 2 is empty.
                                     var result = ShowStatusAndDelay(locale.FormSeveralLines, locale.BadCard, locale);
-                                    return GetCardEntryResult(readResult, CardReadResultType.TrackNoChecksMatch, locale,
+                                    return GetCardEntryResult(readResult, CardReadResultType.BadTrackData, locale,
                                         !result.IsCompleted
                                             ? result
-                                            : new ResultType { Code = CommandStatusType.Failed, Message = locale.BadCard }
+                                            : new ResultType { Code = CommandStatusType.Rejected, Message = locale.BadCard }
                                        );
 
                                 }
@@ -196,10 +195,10 @@ namespace RalteRen
                                 {
                                     // bad service code
                                     var result = ShowStatusAndDelay(locale.FormSeveralLines, locale.BadCard, locale);
-                                    return GetCardEntryResult(readResult, CardReadResultType.TrackNoChecksMatch, locale,
+                                    return GetCardEntryResult(readResult, CardReadResultType.BadTrackData, locale,
                                         !result.IsCompleted
                                             ? result
-                                            : new ResultType { Code = CommandStatusType.Failed, Message = locale.BadCard }
+                                            : new ResultType { Code = CommandStatusType.Rejected, Message = locale.BadCard }
                                        );
 
                                 }
@@ -221,17 +220,17 @@ namespace RalteRen
                                                 PAN = card,
                                                 ServiceCode = serviceCode,
                                                 CardReadTime = readResult.ResponseTime,
-                                                CardReadResult = CardReadResultType.MsrFallback,
+                                                CardReadResult = CardReadResultType.PromptContactEntry,
                                                 PosEntryMode = GetPosEntryModeCode(CardSource.Msr),
                                                 Track1 = readResult.Track1,
                                                 Track2 = readResult.Track2,
                                                 Track3 = readResult.Track3
                                             };
 
-                                        Log.Write("Chip card swiped. Prompting to insert.", LogLevel.Warning);
+                                        Log.Write("Chip card swiped. Prompting to insert.", Logger.RecordType.Warning);
                                         var result = ShowStatusAndDelay(locale.FormSeveralLines, locale.ChipCardSwiped, locale, Config.TransConfig.DelayAfterChipCardSwiped, "DelayAfterChipCardSwiped");
                                         if (result.IsNotCompleted)
-                                            return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, result);
+                                            return GetCardEntryResult(readResult, CardReadResultType.Error, locale, result);
 
                                         isInsertPromptDisplayed = true;
                                         continue; // try to read the card again
@@ -242,16 +241,16 @@ namespace RalteRen
                                     var getVariableResponse = GetVariable("605");
                                     var result = getVariableResponse.Result;
                                     if (result.IsNotCompleted)
-                                        return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, getVariableResponse.Result);
+                                        return GetCardEntryResult(readResult, CardReadResultType.Error, locale, getVariableResponse.Result);
 
                                     byte[] ctlsMsdAidBytes;
                                     // The value must be non-empty, even in length and valid hex
                                     // before it is used as the AID bytes.
                                     if (string.IsNullOrEmpty(getVariableResponse.Value) || getVariableResponse.Value.Length % 2 != 0 || !getVariableResponse.Value.TryParseHex(out ctlsMsdAidBytes))
-                                        return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
+                                        return GetCardEntryResult(readResult, CardReadResultType.Error, locale,
                                             new ResultType
                                             {
-                                                Code = CommandStatusType.Failed,
+                                                Code = CommandStatusType.Rejected,
                                                 Message = "The terminal returned an invalid application id"
                                             }
                                         );
@@ -270,14 +269,14 @@ namespace RalteRen
                                     // configured, every AID is accepted.
                                     if (!string.IsNullOrEmpty(ctlsMsdAid) && rawCtlsMsdAidsAllowed != null && rawCtlsMsdAidsAllowed.All(aid => !ctlsMsdAid.StartsWith(aid, StringComparison.OrdinalIgnoreCase)))
                                     {
-                                        Log.Write("RalteRenApi.ReadCardImpl: Contactless MSD is not supported for the card AID.", LogLevel.Warning);
+                                        Log.Write("RalteRenApi.ReadCardImpl: Contactless MSD is not supported for the card AID.", Logger.RecordType.Warning);
                                         return ProcessNotGoodRead(readResult, ReadCardExitType.CandidatesListEmpty, statusUpdate, locale);
                                     }
                                 }
 
                                 // When gift or loyalty only forces the track path, this line is
                                 // skipped, but the result was already set to GoodMsrRead before.
-                                cardReadResult = CardReadResultType.GoodMsrRead;
+                                cardReadResult = CardReadResultType.Success;
                             }
 
                             var cardEntryResult = new CardEntryResult
@@ -321,7 +320,7 @@ namespace RalteRen
                         // A lost connection or timeout is returned as it is. Any other failure
                         // resets the terminal, waits for card removal and shows the status, and
                         // that result is returned.
-                        var result = initTransactionResult.Code == CommandStatusType.NotConnected || initTransactionResult.Code == CommandStatusType.Timeout
+                        var result = initTransactionResult.Code == CommandStatusType.ConnectionLost || initTransactionResult.Code == CommandStatusType.NoResponse
                             ? initTransactionResult
                             : ResetWaitCardRemovalShowStatus(locale);
 
@@ -329,7 +328,7 @@ namespace RalteRen
                         {
                             Result = result,
                             CardReadTime = readResult.ResponseTime,
-                            CardReadResult = CardReadResultType.NoResult,
+                            CardReadResult = CardReadResultType.Error,
                             PosEntryMode = GetPosEntryModeCode(cardSource),
                             Track1 = readResult.Track1,
                             Track2 = readResult.Track2,
@@ -346,7 +345,7 @@ namespace RalteRen
                     return
                         new CardEntryResult
                         {
-                            Result = new ResultType { Code = CommandStatusType.NotConnected, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
+                            Result = new ResultType { Code = CommandStatusType.ConnectionLost, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
                             PosEntryMode = GetPosEntryModeCode(cardSource),
                             CardReadTime = readResult.ResponseTime,
                             Track1 = readResult.Track1,
@@ -359,14 +358,14 @@ namespace RalteRen
                 if (TransactionContext.IsCancellationRequested)
                     return GetCardEntryResult(
                         readResult,
-                        CardReadResultType.CancelledByAttendant,
+                        CardReadResultType.CancelledByCustomer,
                         locale,
                         new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByAttendant }
                     );
 
                 if (cardSource == CardSource.ContactlessEmv)
                 {
-                    TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: TransactionContext.AuthRequestOrError.Wait.", LogLevel.Verbose);
+                    Log.WriteTrace("RalteRenApi.AcceptCardImpl: TransactionContext.AuthRequestOrError.Wait.", Logger.RecordType.Trace);
                     // Contactless EMV must also wait for the authorization request or an error
                     // before its tags and outcome can be read.
                     WaitForEvent(TransactionContext.AuthRequestOrError, "TransactionContext.AuthRequestOrError", Timeout.Infinite);
@@ -374,7 +373,7 @@ namespace RalteRen
                     if (!Comm.IsConnected || IsConnectionError)
                         return new CardEntryResult
                         {
-                            Result = new ResultType { Code = CommandStatusType.NotConnected, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
+                            Result = new ResultType { Code = CommandStatusType.ConnectionLost, Message = txnData.SelectedLocale.PosDeviceConnectionLost },
                             CardReadTime = readResult.ResponseTime
                         };
                 }
@@ -382,7 +381,7 @@ namespace RalteRen
                 if (TransactionContext.IsCancellationRequested)
                     return GetCardEntryResult(
                         readResult,
-                        CardReadResultType.CancelledByAttendant,
+                        CardReadResultType.CancelledByCustomer,
                         locale,
                         new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByAttendant }
                     );
@@ -394,7 +393,7 @@ namespace RalteRen
                 // ran, not from the read response.
                 if (exitType != ReadCardExitType.GoodRead)
                 {
-                    TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCard: TxnInitFinished. TransactionContext.ReadCardExitType: " + exitType, LogLevel.Verbose);
+                    Log.WriteTrace("RalteRenApi.AcceptCard: TxnInitFinished. TransactionContext.ReadCardExitType: " + exitType, Logger.RecordType.Trace);
                     cardReadResult = GetCardReadResult(exitType);
                     var cardReadResultAndResult = ReadCardExitTypeToResultType(cardReadResult, posEntryMode, locale);
 
@@ -405,7 +404,7 @@ namespace RalteRen
                     {
                         var result = cardReadResultAndResult = ProcessBadCard(posEntryMode, locale.BadCard, statusUpdate, locale);
                         if (result.IsNotCompleted)
-                            return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, cardReadResultAndResult);
+                            return GetCardEntryResult(readResult, CardReadResultType.Error, locale, cardReadResultAndResult);
                     }
 
                     var res = GetCardEntryResult(readResult, cardReadResult, locale, cardReadResultAndResult);
@@ -421,19 +420,19 @@ namespace RalteRen
                         // and then the Activate command to the view manager application would send decide PIN command with the data from the Resume command.
                         var result = cardReadResultAndResult = SetTagData(TagDataCommandType.ResumeAndRunBuiltInScreen);
                         if (result.IsNotCompleted)
-                            return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, cardReadResultAndResult);
+                            return GetCardEntryResult(readResult, CardReadResultType.Error, locale, cardReadResultAndResult);
                     }
 
                     // A contact card still in the reader is waited on until removed before
                     // returning. This is skipped when the exit was card removal itself.
-                    if (posEntryMode == CardEntryMode.Contact && exitType != ReadCardExitType.CardRemoved)
+                    if (posEntryMode == CardEntryMode.ContactEmv && exitType != ReadCardExitType.CardRemoved)
                     {
-                        TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: WaitForCardRemoval.", LogLevel.Verbose);
+                        Log.WriteTrace("RalteRenApi.AcceptCardImpl: WaitForCardRemoval.", Logger.RecordType.Trace);
 
                         var result = cardReadResultAndResult = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
 
                         if (result.IsNotCompleted)
-                            return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale, cardReadResultAndResult);
+                            return GetCardEntryResult(readResult, CardReadResultType.Error, locale, cardReadResultAndResult);
                     }
 
                     return res;
@@ -452,10 +451,10 @@ namespace RalteRen
                 // Tag 84 is required because SelectedAid is built from its bytes, written as hex
                 // with no dashes.
                 if (selectedAidTagOpt == null)
-                    return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
+                    return GetCardEntryResult(readResult, CardReadResultType.Error, locale,
                         new ResultType
                         {
-                            Code = CommandStatusType.Failed,
+                            Code = CommandStatusType.Rejected,
                             Message = "Unable to locate the Selected AID tag 84"
                         }
                     );
@@ -465,19 +464,19 @@ namespace RalteRen
                 // PAN is mandatory for financial transactions. Card expiration date is mandatory if at least one of the "Expiration Date Check" CVM or
                 // "Enciphered PIN Verified Online" CVM is supported. 
                 if (trackParameters.Pan == null)
-                    return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
+                    return GetCardEntryResult(readResult, CardReadResultType.Error, locale,
                         new ResultType
                         {
-                            Code = CommandStatusType.Failed,
+                            Code = CommandStatusType.Rejected,
                             Message = "Unable to locate the PAN"
                         }
                     );
 
                 if (trackParameters.ExpiryDate == null)
-                    return GetCardEntryResult(readResult, CardReadResultType.NoResult, locale,
+                    return GetCardEntryResult(readResult, CardReadResultType.Error, locale,
                         new ResultType
                         {
-                            Code = CommandStatusType.Failed,
+                            Code = CommandStatusType.Rejected,
                             Message = "Unable to locale the card expiration date"
                         }
                     );
@@ -493,7 +492,7 @@ namespace RalteRen
                     // For contactless EMV, a normal decline outcome still counts as a good read,
                     // so the decline result goes back with the card data.
                     cardReadResult = contactlessOutcome == ContactlessOutcome.NormalDecline
-                        ? CardReadResultType.GoodRead
+                        ? CardReadResultType.Success
                         : GetCardReadResult(readResult.ExitType);
                 }
                 else
@@ -508,7 +507,7 @@ namespace RalteRen
                     PAN = trackParameters.Pan,
                     ServiceCode = trackParameters.ServiceCode,
                     PosEntryMode = posEntryMode,
-                    SelectedAid = BitConverter.ToString((byte[])selectedAidTagOpt.Value.Value).Replace("-", string.Empty),
+                    SelectedAid = BitConverter.ToString((byte[])selectedAidTagOpt.Value).Replace("-", string.Empty),
                     Track1 = readResult.Track1,
                     Track2 = readResult.Track2,
                     Track3 = readResult.Track3,
@@ -519,8 +518,8 @@ namespace RalteRen
             }
             finally
             {
-                TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: " + elapsedTime.Elapsed(), LogLevel.Timing);
-                TraceLog.WriteTrace(Log, "RalteRenApi.AcceptCardImpl: Finished.", LogLevel.Verbose);
+                Log.WriteTrace("RalteRenApi.AcceptCardImpl: " + elapsedTime.Elapsed(), Logger.RecordType.ExecTime);
+                Log.WriteTrace("RalteRenApi.AcceptCardImpl: Finished.", Logger.RecordType.Trace);
             }
         }
         /// <summary>
@@ -536,7 +535,7 @@ namespace RalteRen
             // The POS message comes from the exit type. The terminal message and the final result
             // may differ from it.
             var result = ReadCardExitTypeToResultType(exitType, locale);
-            statusUpdate(result.Message);
+            statusUpdate.Invoke(result.Message);
 
             string deviceMessage = GetDeviceErrorMessage(exitType, locale);
 
@@ -572,25 +571,18 @@ namespace RalteRen
             // message for the Online entry mode. Any unlisted result becomes a generic error.
             switch (cardReadResult)
             {
-                case CardReadResultType.GoodMsrRead:
+                case CardReadResultType.Success:
                     return ResultType.Completed;
                 case CardReadResultType.CardRemoved:
-                    return new ResultType { Code = CommandStatusType.Error, Message = locale.PosCardRemoved };
-                case CardReadResultType.GoodChipRead:
-                case CardReadResultType.FallbackSwipe:
-                case CardReadResultType.OnlinePinBlockNotSupported:
-                case CardReadResultType.ReadWarning:
-                case CardReadResultType.Warning104:
-                    return ResultType.Completed;
-                case CardReadResultType.TrackNoChecksMatch:
-                case CardReadResultType.EmvNoChecksMatchTrack2NoChecksMatch:
+                    return new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.PosCardRemoved };
+                case CardReadResultType.BadTrackData:
                     return new ResultType { Code = CommandStatusType.Rejected, Message = locale.PosBadCard };
-                case CardReadResultType.Cancelled:
-                    return new ResultType { Code = CommandStatusType.Aborted, Message = entryMode == CardEntryMode.Online
+                case CardReadResultType.CancelledByCustomer:
+                    return new ResultType { Code = CommandStatusType.Cancelled, Message = entryMode == CardEntryMode.Unknown
                         ? locale.PosTransactionCancelledOrTimeout
                         : locale.PosTransactionCancelledByCustomer };
                 default:
-                    return new ResultType { Code = CommandStatusType.Error, Message = locale.TransactionError };
+                    return new ResultType { Code = CommandStatusType.InternalFailure, Message = locale.TransactionError };
             }
         }
 
@@ -611,35 +603,35 @@ namespace RalteRen
             switch (readCardResponse.CardSource)
             {
                 case CardSource.ContactEmv:
-                    statusUpdate(locale.PosBadCardRead + ". " + locale.PosRemoveCard);
+                    statusUpdate.Invoke(locale.PosBadCardRead + ". " + locale.PosRemoveCard);
 
                     var showStatusResponse = result = ShowStatus(locale.FormSeveralLines, deviceMessage + "\n" + locale.RemoveCard, locale);
                     if (showStatusResponse.IsNotCompleted)
-                        return GetCardEntryResult(readCardResponse, CardReadResultType.NoResult, locale, result);
+                        return GetCardEntryResult(readCardResponse, CardReadResultType.Error, locale, result);
 
                     var waitCardRemovalResult = result = WaitForCardRemoval(true, Config.TransConfig.CardRemovalStatusCheckInterval);
                     if (waitCardRemovalResult.IsNotCompleted)
-                        return GetCardEntryResult(readCardResponse, CardReadResultType.NoResult, locale, result);
+                        return GetCardEntryResult(readCardResponse, CardReadResultType.Error, locale, result);
                     break;
 
                 case CardSource.ContactlessMsd:
-                    statusUpdate(locale.PosBadCardRead);
+                    statusUpdate.Invoke(locale.PosBadCardRead);
                     DelayAfterShowingTxnStatus();
                     break;
 
                 case CardSource.Msr:
-                    statusUpdate(locale.PosBadCardRead);
+                    statusUpdate.Invoke(locale.PosBadCardRead);
 
                     var acceptCardErrorStatus = result = ShowStatus(locale.FormSeveralLines, deviceMessage, locale);
                     if (acceptCardErrorStatus.IsNotCompleted)
-                        return GetCardEntryResult(readCardResponse, CardReadResultType.NoResult, locale, result);
+                        return GetCardEntryResult(readCardResponse, CardReadResultType.Error, locale, result);
 
                     // Give the customer time to eventually read the prompt
                     DelayAfterShowingTxnStatus();
                     break;
 
                 default:
-                    statusUpdate(locale.PosBadCardRead);
+                    statusUpdate.Invoke(locale.PosBadCardRead);
                     break;
             }
 
@@ -661,15 +653,15 @@ namespace RalteRen
             ResultType result;
 
             // A contact card is removed before the bad card message is shown on the terminal.
-            if (entryMode == CardEntryMode.Contact)
+            if (entryMode == CardEntryMode.ContactEmv)
             {
-                statusUpdate(locale.PosBadCard + ". " + locale.PosRemoveCard);
+                statusUpdate.Invoke(locale.PosBadCard + ". " + locale.PosRemoveCard);
                 var waitCardRemoval = result = WaitForCardRemoval(false, Config.TransConfig.CardRemovalStatusCheckInterval);
                 if (waitCardRemoval.IsNotCompleted)
                     return result;
             }
             else
-                statusUpdate(locale.PosBadCard);
+                statusUpdate.Invoke(locale.PosBadCard);
 
             var displayStatus = result = ShowStatus(locale.FormSeveralLines, deviceMessage, locale);
             if (displayStatus.IsNotCompleted)
