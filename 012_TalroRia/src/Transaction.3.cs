@@ -1313,10 +1313,10 @@ namespace TalroRia
                                     }
                                 }
 
-                                // Only quick chip contact reads and this reader source move
-                                // straight to the authorization step. Other reads wait for the
-                                // kernel.
-                                if ((_state.CardSource == CardSource.ICC_CONTACT_SLOT && _state.DoQuickChip) ||
+                                // Contact reads (quick chip or full EMV) and this reader source
+                                // move straight to the authorization step. Other reads wait for
+                                // the kernel.
+                                if (_state.CardSource == CardSource.ICC_CONTACT_SLOT ||
                                     _state.CardSource == CardSource.USB_CONTACTLESS_CARD_READER)
                                 {
                                     _state.NextStep = new StateMachine.Data { NextStep = "EMVAuthorizationRequest" };

@@ -50,6 +50,7 @@ namespace RBA_SDK
         private Reply _reply = new Reply();
         private string _fileName;
         private int _cardRead;
+        private string _pan;
         private decimal _amount;
 
         internal Pad(RBA_API.RBASDK sdk)
@@ -293,7 +294,7 @@ namespace RBA_SDK
             if (_variables.TryGetValue(id, out value)) return value;
             switch (id)
             {
-                case 401: return Setting("Card", "PAN");
+                case 401: return _pan ?? Setting("Card", "PAN");
                 case 413: return Setting("Card", "ServiceCode", "101");
             }
             return "";
@@ -351,7 +352,12 @@ namespace RBA_SDK
                 Thread.Sleep(delay);
                 if (read != _cardRead) return;
                 var reply = new Reply();
-                if (devices.Length > 0 && !devices.Contains(source))
+                // Manual entry: the keyed number, expiry (YYMM) and CVV in track 2 form.
+                _pan = devices.Contains("H") && !devices.Contains(source) ? Setting("Keys", "CardNumber") : null;
+                if (_pan != null)
+                    reply.Add(PARAMETER_ID.PID_CARD_READ_RESULT, "0").Add(PARAMETER_ID.PID_CARD_SOURCE, "H").Add(PARAMETER_ID.PID_TRACK1_DATA_EX, "")
+                         .Add(PARAMETER_ID.PID_TRACK2_DATA_EX, _pan + "=" + Setting("Keys", "Expiry") + "000000" + Setting("Keys", "CVV") + "000").Add(PARAMETER_ID.PID_TRACK3_DATA_EX, "");
+                else if (devices.Length > 0 && !devices.Contains(source))
                     reply.Add(PARAMETER_ID.PID_CARD_READ_RESULT, "2").Add(PARAMETER_ID.PID_CARD_SOURCE, source);
                 else
                     reply.Add(PARAMETER_ID.PID_CARD_READ_RESULT, "0").Add(PARAMETER_ID.PID_CARD_SOURCE, source)
@@ -433,7 +439,7 @@ namespace RBA_SDK
         private Reply Confirmation(string decision, string code)
         {
             return new Reply().Add(PARAMETER_ID.P506_TIMEOUT, "0").Add(PARAMETER_ID.P507_OPTIONS, "0").Add(PARAMETER_ID.P508_CONFIRMATION_CODE, decision)
-                .Tag(0x1003, Hex(decision)).Tag(0x1010, Hex(decision == "D" ? "DECLN" : "APPRV")).Tag(0x8A, Hex(code)).Tag(0x95, "0000000000").Tag(0x9F27, decision == "A" ? "40" : decision == "C" ? "80" : "00").Tag(0x9A, DateTime.Now.ToString("yyMMdd"));
+                .Tag(0x1003, Hex(decision)).Tag(0x1010, Hex(decision == "D" ? "DECLN" : "APPRV")).Tag(0x8A, Hex(code)).Tag(0x95, "0000000000").Tag(0x9F26, ((long)(_amount * 100)).ToString("X16")).Tag(0x9F27, decision == "A" ? "40" : decision == "C" ? "80" : "00").Tag(0x9A, DateTime.Now.ToString("yyMMdd"));
         }
 
         /// <summary>
@@ -447,6 +453,8 @@ namespace RBA_SDK
             var code = tags.Where(t => t.Key == 0x8A).Select(t => Encoding.ASCII.GetString(t.Value)).FirstOrDefault() ?? "";
             bool approved = code == "00";
             Raise(MESSAGE_ID.MSG_EMV_EVENT_STATUS_68, Confirmation(approved ? "A" : "D", code.PadLeft(2, 'Z')));
+            // Then the customer takes the card out.
+            Raise(MESSAGE_ID.MSG_SERIAL_PC_CMD_TRANSACT, new Reply().Add(PARAMETER_ID.PID_CARD_STATUS, "R").Add(PARAMETER_ID.PID_OVERALL_STATUS_EX, "0"));
         }
 
         #endregion

@@ -73,6 +73,25 @@ namespace Tests.Ingenico
         }
 
         [Fact]
+        public void FullEmvChipSaleIsApproved()
+        {
+            var reply = Connect("S").Sale("21.00");
+            Assert.True(reply[0] == "Success", reply[1]);
+            Assert.Equal("Y", reply[2]);
+            Assert.Equal("21.00", reply[3]);
+        }
+
+        [Fact]
+        public void KeyedSaleIsApproved()
+        {
+            var reply = Connect().KeyedSale("9.99");
+            Assert.True(reply[0] == "Success", reply[1]);
+            Assert.Equal("Y", reply[2]);
+            Assert.Equal("9.99", reply[3]);
+            Assert.Equal("5454", reply[4]);
+        }
+
+        [Fact]
         public void SaleTheGatewayRefusesIsDeclined()
         {
             var reply = Connect("M").Sale("0.00");
@@ -163,6 +182,11 @@ namespace Tests.Ingenico
             public string[] Sale(string amount, bool quickChip = false)
             {
                 return Fields(_hardware.ProcessTransaction(Config(quickChip), new DeviceTransactionRequest { transtype = "SALE", amount = amount }));
+            }
+
+            public string[] KeyedSale(string amount)
+            {
+                return Fields(_hardware.ProcessKeyedTransaction(new DeviceKeyedTransactionConfig { cfg_credit = "1" }, new DeviceTransactionRequest { transtype = "Sale", amount = amount }));
             }
 
             public string[] SaleCancelledAfter(int milliseconds)
