@@ -355,7 +355,8 @@ namespace RalteRenDevice
         /// <summary>The card's decision (33.05): approved (TC) when the host answered "00", else declined (AAC); then the card is removed (09).</summary>
         private void Confirm(bool decline = false)
         {
-            bool approved = !decline && _tags.TryGetValue("8A", out string arc) && arc == "3030";
+            bool approved = !decline && _tags.TryGetValue("8A", out string arc) && arc == "3030"
+                && !Setting("Card", "Decision").Equals("Decline", StringComparison.OrdinalIgnoreCase);
             _tags["9F27"] = approved ? "40" : "00";
             _tags["9F26"] = Cryptogram(_tags["9F27"]);
             _tags["1003"] = approved ? "41" : "44";

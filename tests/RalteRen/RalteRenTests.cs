@@ -111,6 +111,46 @@ namespace Tests.RalteRen
             Assert.Contains("T8A:02:h3030", authorizationResponse);
             Assert.Contains("T91:0A:h", authorizationResponse);
         }
+
+        [Fact]
+        public void SwipeSaleApproved()
+        {
+            StartTerminal("Card/Entry=Swipe");
+            string result = Run("sale");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.Contains(_terminal.Received, m => m.StartsWith("23."));
+            Assert.DoesNotContain(_terminal.Received, m => m.StartsWith("33.00."));
+        }
+
+        [Fact]
+        public void CardDeclinesAnApprovedSale()
+        {
+            StartTerminal("Card/Decision=Decline");
+            string result = Run("sale");
+            Assert.DoesNotContain("/Y/", result.Split('\n')[1]);
+        }
+
+        [Fact]
+        public void ResetRebootConfigure()
+        {
+            StartTerminal();
+            Assert.StartsWith("Success", Run("reset").Split('\n')[1]);
+            StartTerminal();
+            Assert.StartsWith("Success", Run("reboot").Split('\n')[1]);
+            Assert.Contains("97.", _terminal.Received);
+            StartTerminal();
+            Assert.StartsWith("Success", Run("configure").Split('\n')[1]);
+            Assert.Contains("60.0014\u001C0004\u001CAcmeProcessor", _terminal.Received);
+        }
+
+        [Fact]
+        public void ShowsAForm()
+        {
+            StartTerminal();
+            string result = Run("form");
+            Assert.StartsWith("Success", result.Split('\n')[1]);
+            Assert.Contains(_terminal.Received, m => m.StartsWith("24.CONFIRM.K3Z"));
+        }
     }
 
     /// <summary>The jobs the window runs after connecting, by name.</summary>
@@ -130,6 +170,30 @@ namespace Tests.RalteRen
                     };
                     var reply = hardware.ProcessTransaction(cfg, new DeviceTransactionRequest { transtype = "sale", amount = "12.34" });
                     return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description;
+                case "reset":
+                    var reset = hardware.Reset();
+                    return reset.response + "/" + reset.description;
+                case "reboot":
+                    var reboot = hardware.Reboot();
+                    return reboot.response + "/" + reboot.description;
+                case "configure":
+                    // A configuration write (60) sent through to the terminal.
+                    string command = string.Concat(System.Text.Encoding.ASCII.GetBytes("60.0014\u001C0004\u001CAcmeProcessor").Select(b => b.ToString("X2")));
+                    var configure = hardware.Configure("<TaldeToTerminalConfig><INGENICO><Commands><Command action=\"Send\">" + command +
+                                                       "</Command></Commands></INGENICO></TaldeToTerminalConfig>");
+                    return configure.response + "/" + configure.description;
+                case "form":
+                    string formReply = null;
+                    var done = new System.Threading.ManualResetEvent(false);
+                    hardware.ProcessFormStart(new DeviceFormRequest
+                    {
+                        FormName = "CONFIRM.K3Z",
+                        Prompts = new[] { new FormPrompt { Id = "PROMPTLINE1", Text = "Agree?" } },
+                        Buttons = new[] { new FormButton { Id = "btnY", Text = "Yes" } }
+                    }, reply => { formReply = reply.response + "/" + reply.description; done.Set(); });
+                    done.WaitOne(10000);
+                    hardware.ProcessFormEnd(reply => { });
+                    return formReply;
                 default:
                     return "";
             }
