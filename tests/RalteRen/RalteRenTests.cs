@@ -115,7 +115,7 @@ namespace Tests.RalteRen
         [Fact]
         public void SwipeSaleApproved()
         {
-            StartTerminal("Card/Entry=Swipe");
+            StartTerminal("Card/Entry=Swipe", "Card/ServiceCode=101");
             string result = Run("sale");
             Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
             Assert.Contains(_terminal.Received, m => m.StartsWith("23."));
@@ -148,7 +148,7 @@ namespace Tests.RalteRen
         {
             StartTerminal();
             string result = Run("form");
-            Assert.StartsWith("Success", result.Split('\n')[1]);
+            Assert.StartsWith("SUCCESS/CONFIRM.K3Z", result.Split('\n')[1]);
             Assert.Contains(_terminal.Received, m => m.StartsWith("24.CONFIRM.K3Z"));
         }
     }
@@ -189,7 +189,8 @@ namespace Tests.RalteRen
                     {
                         FormName = "CONFIRM.K3Z",
                         Prompts = new[] { new FormPrompt { Id = "PROMPTLINE1", Text = "Agree?" } },
-                        Buttons = new[] { new FormButton { Id = "btnY", Text = "Yes" } }
+                        Buttons = new[] { new FormButton { Id = "btnY", Text = "Yes" } },
+                        Inputs = new FormInput[0], CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0]
                     }, reply => { formReply = reply.response + "/" + reply.description; done.Set(); });
                     done.WaitOne(10000);
                     hardware.ProcessFormEnd(reply => { });
