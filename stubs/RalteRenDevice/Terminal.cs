@@ -103,7 +103,7 @@ namespace RalteRenDevice
                     lock (Received) Received.Add(message);
                     _lastHostFrame = DateTime.UtcNow;
                     Interlocked.Increment(ref _pendingAnswers);
-                    ThreadPool.QueueUserWorkItem(_ => Answer(message));
+                    new Thread(() => Answer(message)) { IsBackground = true }.Start();
                     while (buffer.Count > 0 && (buffer[0] == Codec.Ack || buffer[0] == Codec.Nak))
                     {
                         _nakReceived = buffer[0] == Codec.Nak;
@@ -130,7 +130,7 @@ namespace RalteRenDevice
             {
                 _notifications.Enqueue(Codec.Join(id, fields));
                 if (_notifications.Count == 1)
-                    ThreadPool.QueueUserWorkItem(_ => SendNotifications());
+                    new Thread(SendNotifications) { IsBackground = true }.Start();
             }
         }
 

@@ -12,6 +12,12 @@ using Xunit;
 
 namespace Tests.RalteRen
 {
+    /// <summary>The RalteRen tests run alone: their terminal exchanges are timed.</summary>
+    [CollectionDefinition("RalteRen", DisableParallelization = true)]
+    public class RalteRenCollection
+    {
+    }
+
     /// <summary>
     /// The RalteRen plug-in through ObteVex.Hardware as the window calls it, loaded from its config
     /// entry in its own AppDomain, against the terminal stand-in (and the gateway stand-in) on free
@@ -31,6 +37,8 @@ namespace Tests.RalteRen
 
         public RalteRenTests()
         {
+            // The plug-in blocks pool threads on its commands: enough of them from the start.
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
             _gateway.Start(_gatewayPort);
         }
 
