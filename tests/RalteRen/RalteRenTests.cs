@@ -95,6 +95,7 @@ namespace Tests.RalteRen
             if (connect.response == "Success")
                 result += "\n" + Jobs.Run(hardware, settings[2]);
             hardware.Disconnect();
+            hardware.Dispose();
             return result;
         }
 
