@@ -75,10 +75,10 @@ namespace Exerciser_for_Hardware
     {
       CleanUpGlobalHardwareObject();
 
-      // The gateway addresses come from the exe's appSettings; a missing one keeps Hardware's own.
+      // Null keeps Hardware's own gateway addresses, which it reads from the exe's TransUrl and
+      // StatsUrl settings.
       Hardware = new Hardware();
-      Hardware.DeviceInitialize(System.Configuration.ConfigurationManager.AppSettings["StatsUrl"],
-        System.Configuration.ConfigurationManager.AppSettings["TransUrl"], null);
+      Hardware.DeviceInitialize(null, null, null);
 
       // Built as on the quick tab: 0 TCP/IP, 1 the INI file, higher a serial port. Unchecked
       // boxes leave auto detect and SSL to the INI file.
