@@ -487,8 +487,9 @@ namespace DeviceFramework.Communications
                 // next command.
                 if (!this.CurrentCommand.IsCommandWithResponse)
                 {
-                    this.CurrentCommand.SetFinalized(CommandStatusType.Completed, null);
+                    var item = this.CurrentCommand;
                     Reset();
+                    item.SetFinalized(CommandStatusType.Completed, null);
                 }
 
                 return new ControlMessageResult()
@@ -510,9 +511,10 @@ namespace DeviceFramework.Communications
                 }
                 else
                 {
-                    this.CurrentCommand.SetFinalized(CommandStatusType.Rejected,
-                        String.Format("The maximum count of {0} NAKs received to the command retries has been reached", Config.NakReceivedCountToError));
+                    var item = this.CurrentCommand;
                     this.Reset();
+                    item.SetFinalized(CommandStatusType.Rejected,
+                        String.Format("The maximum count of {0} NAKs received to the command retries has been reached", Config.NakReceivedCountToError));
                 }
 
                 return new ControlMessageResult()
@@ -615,9 +617,10 @@ namespace DeviceFramework.Communications
         /// <param name="message">Message to the caller.</param>
         private void ProcessResponseError(String callerName, CommandStatusType responseCode, String message)
         {
-            if (this.CurrentCommand != null)
-                this.CurrentCommand.SetFinalized(responseCode, message);
+            var item = this.CurrentCommand;
             this.Reset();
+            if (item != null)
+                item.SetFinalized(responseCode, message);
         }
         
         /// <summary>
