@@ -304,6 +304,9 @@ namespace RalteRenDevice
 
         private void ReadCard(string enabledDevices)
         {
+            // No card presented: the read waits until the host ends it (a cancel's soft reset).
+            if (Setting("Card", "Entry").Equals("None", StringComparison.OrdinalIgnoreCase))
+                return;
             string pan = Setting("Card", "Pan"), expiry = Setting("Card", "Expiry"), service = Setting("Card", "ServiceCode");
             bool chip = Setting("Card", "Entry").Equals("Chip", StringComparison.OrdinalIgnoreCase) && enabledDevices.Contains("S");
             if (chip)

@@ -140,6 +140,18 @@ namespace Tests.RalteRen
         }
 
         [Fact]
+        public void CancelWhileTheTerminalWaitsForTheCard()
+        {
+            StartTerminal("Card/Entry=None");
+            var result = Run("cancel").Split('\n')[1];
+            // The cancel succeeded; the sale ended as cancelled.
+            Assert.StartsWith("Success/Error/Cancel", result);
+            // The card read was sent, and the cancel reset the terminal after it.
+            int cardRead = _terminal.Received.FindIndex(m => m.StartsWith("23."));
+            Assert.True(cardRead >= 0 && _terminal.Received.FindLastIndex(m => m.StartsWith("15.")) > cardRead);
+        }
+
+        [Fact]
         public void ResetRebootConfigure()
         {
             StartTerminal();
@@ -165,20 +177,30 @@ namespace Tests.RalteRen
     /// <summary>The jobs the window runs after connecting, by name.</summary>
     internal static class Jobs
     {
+        private static DeviceTransactionConfig SaleConfig => new DeviceTransactionConfig
+        {
+            cfg_credit = "1", cfg_gift = "0", cfg_loyalty = "0", cfg_EBT = "0", cfg_FoodStamps = "0", cfg_WIC = "0", cfg_tip = "0",
+            cfg_surcharge = "0", cfg_convenienceFee = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0", cfg_requireEncryption = "0",
+            cfg_PINdebit = "0", cfg_emvEnabled = "1", cfg_swipeEnabled = "1", cfg_contactlessMode = "0", cfg_cashback = "0",
+            cfg_deferredAmount = "0", cfg_quickchip = "0", cfg_emvConnectivityStatus = "1", cfg_emvMerchantDecision = "0"
+        };
+
         public static string Run(Hardware hardware, string job)
         {
             switch (job)
             {
                 case "sale":
-                    var cfg = new DeviceTransactionConfig
-                    {
-                        cfg_credit = "1", cfg_gift = "0", cfg_loyalty = "0", cfg_EBT = "0", cfg_FoodStamps = "0", cfg_WIC = "0", cfg_tip = "0",
-                        cfg_surcharge = "0", cfg_convenienceFee = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0", cfg_requireEncryption = "0",
-                        cfg_PINdebit = "0", cfg_emvEnabled = "1", cfg_swipeEnabled = "1", cfg_contactlessMode = "0", cfg_cashback = "0",
-                        cfg_deferredAmount = "0", cfg_quickchip = "0", cfg_emvConnectivityStatus = "1", cfg_emvMerchantDecision = "0"
-                    };
-                    var reply = hardware.ProcessTransaction(cfg, new DeviceTransactionRequest { transtype = "sale", amount = "12.34" });
+                    var reply = hardware.ProcessTransaction(SaleConfig, new DeviceTransactionRequest { transtype = "sale", amount = "12.34" });
                     return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description;
+                case "cancel":
+                    // A sale cancelled while the terminal waits for the card.
+                    DeviceTransactionReply cancelled = null;
+                    var ended = new System.Threading.ManualResetEvent(false);
+                    hardware.ProcessTransaction(SaleConfig, new DeviceTransactionRequest { transtype = "sale", amount = "12.34" }, r => { cancelled = r; ended.Set(); }, _ => { });
+                    System.Threading.Thread.Sleep(3000);
+                    var cancel = hardware.TransactionCancel();
+                    ended.WaitOne(20000);
+                    return cancel.response + "/" + cancelled?.response + "/" + cancelled?.description;
                 case "reset":
                     var reset = hardware.Reset();
                     return reset.response + "/" + reset.description;

@@ -90,9 +90,11 @@ namespace DeviceFramework.Communications
                     if (Comm == null)
                         return false;
                     // Poll with SelectRead also reports true when the peer has closed or reset the
-                    // link; true together with nothing Available means the link is gone. Poll
-                    // waits at most 1 microsecond.
-                    return !(Comm.Client.Poll(1, SelectMode.SelectRead) && Comm.Client.Available == 0);
+                    // link; true together with nothing Available means the link is gone. The
+                    // receiving task may take arriving bytes between the two calls, so a gone link
+                    // is confirmed by a second look. Poll waits at most 1 microsecond.
+                    return !(Comm.Client.Poll(1, SelectMode.SelectRead) && Comm.Client.Available == 0
+                             && Comm.Client.Poll(1, SelectMode.SelectRead) && Comm.Client.Available == 0);
                 }
                 catch (SocketException)
                 {
