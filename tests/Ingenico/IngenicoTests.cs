@@ -48,7 +48,7 @@ namespace Tests.Ingenico
             _url = "http://127.0.0.1:" + port + "/";
             var reply = _host.Connect(_url);
             Assert.True(reply[0] == "Success", reply[1]);
-            Assert.Equal("INGENICO", reply[2]);
+            Assert.Equal("INGNAR", reply[2]);
             Assert.Equal("iPP350", reply[3]);
             return _host;
         }

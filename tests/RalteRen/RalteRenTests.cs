@@ -210,8 +210,8 @@ namespace Tests.RalteRen
                 case "configure":
                     // A configuration write (60) sent through to the terminal.
                     string command = string.Concat(System.Text.Encoding.ASCII.GetBytes("60.0014\u001C0004\u001CAcmeProcessor").Select(b => b.ToString("X2")));
-                    var configure = hardware.Configure("<TaldeToTerminalConfig><INGENICO><Commands><Command action=\"Send\">" + command +
-                                                       "</Command></Commands></INGENICO></TaldeToTerminalConfig>");
+                    var configure = hardware.Configure("<TaldeToTerminalConfig><INGNAR><Commands><Command action=\"Send\">" + command +
+                                                       "</Command></Commands></INGNAR></TaldeToTerminalConfig>");
                     return configure.response + "/" + configure.description;
                 case "form":
                     string formReply = null;

@@ -348,7 +348,8 @@ namespace GatewayStandIn
 
         /// <summary>
         /// The window's Retrieve Config: a TaldeToTerminalConfig for the make asked, carried as
-        /// text in reply/datablock. Ingenico gets a Config section of GGGG_IIII=value lines; any
+        /// text in reply/datablock. Ingenico gets a Config section of GGGG_IIII=value lines; RalteRen
+        /// a section named by the make its terminal reports (INGNAR) with a configuration write; any
         /// other make gets Commands whose Send bodies are the hex of "NAME=value" texts.
         /// </summary>
         private XElement GenerateConfiguration(Dictionary<string, string> form)
@@ -366,6 +367,14 @@ namespace GatewayStandIn
             {
                 section = new XElement("Ingenico",
                     new XElement("Config", "0007_0001=" + processor + "\n0091_0001=" + serial));
+            }
+            else if (make.Equals("RalteRen", StringComparison.OrdinalIgnoreCase))
+            {
+                // A RalteRen terminal is an Ingenico one: its plug-in reads the section of the make the
+                // terminal reports, whose Send bodies are terminal messages, here a configuration
+                // write (60) of the processor.
+                section = new XElement("INGNAR", new XElement("Commands",
+                    new XElement("Command", new XAttribute("action", "Send"), Hex("60.0014\u001C0004\u001C" + processor))));
             }
             else
             {

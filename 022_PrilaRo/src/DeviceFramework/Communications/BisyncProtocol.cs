@@ -258,19 +258,20 @@ namespace DeviceFramework.Communications
                 // For example, PacketLengthSize 2 gives 3 bytes, and the predicate given to
                 // SendData is met once that many bytes are buffered.
                 Int32 ctrlMsgSize = Config.PacketLengthSize + 1;
-                // Holding the AckWaitTimer lock across the send and the Start keeps OnDataReceived
-                // from seeing a stopped timer when an ACK arrives immediately.
+                // Holding the AckWaitTimer lock across the send, the Start and the sent mark keeps
+                // OnDataReceived from seeing a stopped timer or an unsent command when the ACK and
+                // the response arrive immediately.
                 lock (this.AckWaitTimer)
                 {
                     Comm.SendData(msg, data => ((LockingList<Byte>)data).Count >= ctrlMsgSize);
                     TimeSinceDataReceived.Restart();
                     AckWaitTimer.Start();
-                }
 
-                // This null check covers the case where CurrentCommand has been cleared by the
-                // time the send completes.
-                if (this.CurrentCommand != null)
-                    this.CurrentCommand.OnCommandSent();
+                    // This null check covers the case where CurrentCommand has been cleared by the
+                    // time the send completes.
+                    if (this.CurrentCommand != null)
+                        this.CurrentCommand.OnCommandSent();
+                }
             }
         }
         #endregion Communication with the device
