@@ -5,7 +5,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using DeviceFramework;
 using DeviceFramework.BinaryParser;
 using DeviceFramework.CommandProcessing;
@@ -161,13 +160,14 @@ namespace Tests.DeviceFramework
             {
                 var command = SendCommand(device, "ABC", false, out var finalized);
                 // The protocol is ready for the next command when the command's handlers run.
-                var readyWhenFinalized = new TaskCompletionSource<bool>();
-                command.Finalized += (s, e) => readyWhenFinalized.TrySetResult(device.Protocol.ReadyForCommand.WaitOne(0));
+                bool? readyWhenFinalized = null;
+                command.Finalized += (s, e) => readyWhenFinalized = device.Protocol.ReadyForCommand.WaitOne(0);
                 Assert.Equal(new byte[] { 0x02, (byte)'A', (byte)'B', (byte)'C', 0x03, 'A' ^ 'B' ^ 'C' ^ 0x03 }, device.Read(6));
                 device.Send(0x06);
                 Assert.True(finalized.Wait(5000));
                 Assert.Equal(CommandStatusType.Completed, command.Result.Code);
-                Assert.True(readyWhenFinalized.Task.Result);
+                Assert.True(SpinWait.SpinUntil(() => readyWhenFinalized != null, 5000));
+                Assert.True(readyWhenFinalized);
             }
         }
 
