@@ -1,13 +1,7 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Threading;
-using GatewayStandIn;
-using IxdaRaDevice;
 using NorlaZa;
 using ObteVex;
 using Xunit;
@@ -19,41 +13,10 @@ namespace Tests.IxdaRa
     /// stand-in and the gateway stand-in, both started here on free ports. IxlaLor loads one plug-in
     /// per process, so the window's calls run in an AppDomain of their own.
     /// </summary>
-    public class IxdaRaTests : IDisposable
+    public class IxdaRaTests : TerminalTests
     {
-        private static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
-        private readonly GatewayServer _gateway = new GatewayServer();
-        private readonly string _url;
-        private readonly string _settingsFile = Path.GetTempFileName();
-        private DeviceServer _device;
-
-        public IxdaRaTests()
+        public IxdaRaTests() : base("IxdaRaDevice.ini")
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _gateway.Start(port);
-            _url = "http://127.0.0.1:" + port;
-        }
-
-        public void Dispose()
-        {
-            _gateway.Stop();
-            _device?.Stop();
-            File.Delete(_settingsFile);
-        }
-
-        /// <summary>Starts the terminal with the shipped settings, changed as given ("Key=Value").</summary>
-        private int Device(params string[] changes)
-        {
-            string settings = File.ReadAllText(Path.Combine(Bin, "IxdaRaDevice.ini"));
-            foreach (string change in changes)
-                settings = Regex.Replace(settings, "(?m)^" + change.Split('=')[0] + "=.*$", change);
-            File.WriteAllText(_settingsFile, settings);
-            _device = new DeviceServer(_settingsFile);
-            _device.Start(0);
-            return _device.Port;
         }
 
         private T InWindow<T>(int port, Func<Window, T> run)
@@ -70,8 +33,6 @@ namespace Tests.IxdaRa
                 AppDomain.Unload(domain);
             }
         }
-
-        private string[] Received() { lock (_device.Received) return _device.Received.ToArray(); }
 
         [Fact]
         public void ConnectAsksTheTerminalWhoItIs()

@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using GatewayStandIn;
+using IxdaRaDevice;
+
+namespace Tests.IxdaRa
+{
+    /// <summary>
+    /// The IxdaRa terminal stand-in, with the settings file named, and the gateway stand-in, both on
+    /// free ports: what the IxdaRa and the Ixdara tests run against.
+    /// </summary>
+    public abstract class TerminalTests : IDisposable
+    {
+        protected static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        private readonly GatewayServer _gateway = new GatewayServer();
+        private readonly string _settingsName;
+        private readonly string _settingsFile = Path.GetTempFileName();
+        protected readonly string _url;
+        protected DeviceServer _device;
+
+        protected TerminalTests(string settingsName)
+        {
+            _settingsName = settingsName;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _gateway.Start(port);
+            _url = "http://127.0.0.1:" + port;
+        }
+
+        public void Dispose()
+        {
+            _gateway.Stop();
+            _device?.Stop();
+            File.Delete(_settingsFile);
+        }
+
+        /// <summary>Starts the terminal with its settings, changed as given ("Key=Value").</summary>
+        protected int Device(params string[] changes)
+        {
+            string settings = File.ReadAllText(Path.Combine(Bin, _settingsName));
+            foreach (string change in changes)
+                settings = Regex.Replace(settings, "(?m)^" + change.Split('=')[0] + "=.*$", change);
+            File.WriteAllText(_settingsFile, settings);
+            _device = new DeviceServer(_settingsFile);
+            _device.Start(0);
+            return _device.Port;
+        }
+
+        protected string[] Received() { lock (_device.Received) return _device.Received.ToArray(); }
+    }
+}
