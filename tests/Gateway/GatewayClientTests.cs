@@ -2,10 +2,9 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using GatewayStandIn;
 using TaldeTo;
+using Tests.StartChain;
 using Xunit;
 
 namespace Tests.Gateway
@@ -20,10 +19,7 @@ namespace Tests.Gateway
 
         public GatewayClientTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Ports.Free();
             _server.Start(port);
             _url = "http://127.0.0.1:" + port;
         }

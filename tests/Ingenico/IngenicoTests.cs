@@ -1,12 +1,11 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using GatewayStandIn;
 using NorlaZa;
 using ObteVex;
+using Tests.StartChain;
 using Xunit;
 
 namespace Tests.Ingenico
@@ -38,10 +37,7 @@ namespace Tests.Ingenico
         private Host Connect(string card = "M", int cardDelay = 300)
         {
             File.WriteAllText(PadSettings, Regex.Replace(Regex.Replace(_settings, "(?m)^Source=.*$", "Source=" + card), "(?m)^Delay=.*$", "Delay=" + cardDelay));
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Ports.Free();
             _gateway.Start(port);
             _domain = AppDomain.CreateDomain("Ingenico", null, new AppDomainSetup { ApplicationBase = Bin });
             _host = (Host)_domain.CreateInstanceAndUnwrap(typeof(Host).Assembly.FullName, typeof(Host).FullName);

@@ -1,11 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using GatewayStandIn;
 using IxdaRaDevice;
+using Tests.StartChain;
 
 namespace Tests.IxdaRa
 {
@@ -25,10 +24,7 @@ namespace Tests.IxdaRa
         protected TerminalTests(string settingsName)
         {
             _settingsName = settingsName;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Ports.Free();
             _gateway.Start(port);
             _url = "http://127.0.0.1:" + port;
         }

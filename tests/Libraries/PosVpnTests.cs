@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using LanbeNix;
 using NorlaZa;
 using ObviRio;
 using PosVpnStandIn;
+using Tests.StartChain;
 using Xunit;
 
 namespace Tests.Libraries
@@ -15,7 +14,7 @@ namespace Tests.Libraries
     /// <summary>Both POS VPN clients (013) against the POS VPN stand-in.</summary>
     public class PosVpnTests : IDisposable
     {
-        readonly PosVpnServer _server = new PosVpnServer(FreePort());
+        readonly PosVpnServer _server = new PosVpnServer(Ports.Free());
         readonly PosVpnApi _api;
         readonly ElleLio _elle;
         readonly DeviceConnectRequest _connect = new DeviceConnectRequest
@@ -31,15 +30,6 @@ namespace Tests.Libraries
         }
 
         public void Dispose() => _server.Dispose();
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         static DeviceTransactionConfig Config()
         {

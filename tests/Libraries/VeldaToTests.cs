@@ -1,11 +1,10 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using GatewayStandIn;
 using TaldeTo;
 using VeldaTo;
+using Tests.StartChain;
 using Xunit;
 
 namespace Tests.Libraries
@@ -16,10 +15,7 @@ namespace Tests.Libraries
         [Fact]
         public void DroppedRequestGetsItsAnswerFile()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Ports.Free();
             string url = "http://127.0.0.1:" + port;
             var gateway = new GatewayServer();
             gateway.Start(port);

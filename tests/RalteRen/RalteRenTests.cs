@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using IxlaLor;
 using NorlaZa;
 using ObteVex;
@@ -31,7 +29,7 @@ namespace Tests.RalteRen
             "<iniFiles><iniFile fileName=\"RalteRen.ini\" menuName=\"RalteRen (TCP/IP)\" /></iniFiles></device>");
 
         private readonly GatewayStandIn.GatewayServer _gateway = new GatewayStandIn.GatewayServer();
-        private readonly int _gatewayPort = FreePort();
+        private readonly int _gatewayPort = Ports.Free();
         private Terminal _terminal;
         private int _terminalPort;
 
@@ -46,15 +44,6 @@ namespace Tests.RalteRen
         {
             _terminal?.Stop();
             _gateway.Stop();
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         /// <summary>Starts the terminal stand-in with its settings, a setting changed where asked ("Card/Entry=Swipe").</summary>

@@ -1,12 +1,11 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using GatewayStandIn;
 using NorlaZa;
 using ObteVex;
+using Tests.StartChain;
 using Xunit;
 
 namespace Tests.UniMag
@@ -26,10 +25,7 @@ namespace Tests.UniMag
 
         public UniMagTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Ports.Free();
             _gateway.Start(port);
             _url = "http://127.0.0.1:" + port;
         }
