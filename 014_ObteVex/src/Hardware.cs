@@ -266,6 +266,7 @@ namespace ObteVex
                             || !File.Exists(iniFileName))
                                ? null
                                : new IniFile(iniFileName);
+         Ini = iniFile;
 
          // With no configfile the make comes from the DLL class name. With a configfile the make
          // must come from the [Device] "make" key, so a config file lacking that key fails the
@@ -693,8 +694,7 @@ namespace ObteVex
          DeviceCapabilitiesReply.DeviceCaps._customform = GetIniOptionState("TransactionFlow", "CustomForm", OptionState.Unknown);
          DeviceCapabilitiesReply.DeviceCaps._customprompt = GetIniOptionState("TransactionFlow", "CustomPrompt", OptionState.Unknown);
          DeviceCapabilitiesReply.DeviceCaps._customsignature = GetIniOptionState("TransactionFlow", "CustomSignature", OptionState.Unknown);
-         // Ini is only cleared by Dispose in the shown code and never assigned the file read in
-         // Connect, so when it is null every capability comes from the defaults.
+         // Ini is the file Connect read; when it is null every capability comes from the defaults.
          DeviceCapabilitiesReply.DeviceCaps._carddata = Ini != null ? Ini.GetProfileString("Encryption", "CardData", "None") : "None";
 
          return new DeviceCapabilitiesReply

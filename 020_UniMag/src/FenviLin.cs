@@ -833,18 +833,21 @@ namespace UniMag
         {
         }
 
+        // The reader has no reset, reboot or forms: each is refused with an error reply, as a keyed
+        // transaction is, so a caller waiting for the reply gets one.
         public DeviceResetReply Reset()
         {
-            return null;
+            return new DeviceResetReply { response = "Error", responsecode = "2", description = "Reset cannot be performed on this device." };
         }
 
         public DeviceRebootReply Reboot()
         {
-            return null;
+            return new DeviceRebootReply { response = "Error", responsecode = "2", description = "Reboot cannot be performed on this device." };
         }
 
         public void DeviceProcessFormStart(DeviceFormRequest formRequest, Action<DeviceFormReplyBase> formCallback)
         {
+            formCallback(new DeviceFormReplyBase { response = "Error", responsecode = "2", description = "Forms cannot be shown on this device." });
         }
 
         public void DeviceProcessFormUpdate(DeviceFormRequest formRequest)

@@ -92,6 +92,31 @@ namespace Tests.UniMag
             Assert.Equal(new[] { "Error", "2", "Unable to Swipe Card" }, new[] { reply[0], reply[1], reply[2] });
         }
 
+        [Fact]
+        public void ResetAndRebootAreRefusedWithAReply()
+        {
+            string reply = InWindow(w => { w.Connect(_url, ""); return w.ResetAndReboot(); });
+
+            Assert.Equal("Error|Reset cannot be performed on this device.|Error|Reboot cannot be performed on this device.", reply);
+        }
+
+        [Fact]
+        public void CapabilitiesFollowTheIniOfTheConnect()
+        {
+            string ini = Path.Combine(Path.GetTempPath(), "UniMag-" + Guid.NewGuid().ToString("N") + ".ini");
+            File.WriteAllText(ini, File.ReadAllText(Path.Combine(Bin, "UniMag.ini")) + "\r\n[PaymentTypes]\r\nDebit=Required\r\n[EntryTypes]\r\nSwiped=2\r\n");
+            try
+            {
+                string caps = InWindow(w => { w.Connect(_url, "", ini); return w.Capabilities(); });
+
+                Assert.Equal("Required|AlwaysOn", caps);
+            }
+            finally
+            {
+                File.Delete(ini);
+            }
+        }
+
         /// <summary>The window's calls, made in the test's AppDomain.</summary>
         public class Window : MarshalByRefObject
         {
@@ -100,12 +125,25 @@ namespace Tests.UniMag
 
             public string Log { get { lock (_log) return _log.ToString(); } }
 
-            public string Connect(string gatewayUrl, string autodetect)
+            public string Connect(string gatewayUrl, string autodetect, string configfile = "UniMag.ini")
             {
                 IxlaLor.DeviceAssembly.SelectedDeviceName = "UniMag";
                 _hardware.DeviceInitialize(gatewayUrl, gatewayUrl, m => { lock (_log) _log.AppendLine(m); });
-                var reply = _hardware.Connect(new DeviceConnectRequest { DLLclass = "UniMag", configfile = "UniMag.ini", autodetect = autodetect });
+                var reply = _hardware.Connect(new DeviceConnectRequest { DLLclass = "UniMag", configfile = configfile, autodetect = autodetect });
                 return reply.response + "|" + reply.description;
+            }
+
+            public string Capabilities()
+            {
+                _hardware.GetDeviceCapabilities();
+                return DeviceCapabilitiesReply.DeviceCaps._debit + "|" + DeviceCapabilitiesReply.DeviceCaps._swiped;
+            }
+
+            public string ResetAndReboot()
+            {
+                DeviceResetReply reset = _hardware.Reset();
+                DeviceRebootReply reboot = _hardware.Reboot();
+                return reset.response + "|" + reset.description + "|" + reboot.response + "|" + reboot.description;
             }
 
             public string[] Sale(string amount)
