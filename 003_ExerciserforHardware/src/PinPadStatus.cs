@@ -108,7 +108,9 @@ namespace Exerciser_for_Hardware
                 Location = new System.Drawing.Point(Location.X + Size.Width + 3, Location.Y)
             };
             DeferredAmountForm = f;
-            DeferredAmountForm.Show(this);
+            // Shown once the dialog's modal loop runs: under Mono a form shown while ShowDialog
+            // starts takes no input for as long as the dialog is modal.
+            BeginInvoke(new Action(() => DeferredAmountForm.Show(this)));
         }
 
         private FormDeferredAmount DeferredAmountForm { get; set; }
