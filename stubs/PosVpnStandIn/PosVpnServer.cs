@@ -280,12 +280,10 @@ namespace PosVpnStandIn
 
         static void Main(string[] args)
         {
-            using (var server = new PosVpnServer(args.Length > 0 ? int.Parse(args[0]) : 8088, args.Length > 1 ? args[1] : null))
-            {
-                server.Start();
-                Console.WriteLine("POS VPN stand-in on " + server.BaseUrl + " - press Enter to stop");
-                Console.ReadLine();
-            }
+            var server = new PosVpnServer(args.Length > 0 ? int.Parse(args[0]) : 8088, args.Length > 1 ? args[1] : null);
+            server.Start();
+            Console.WriteLine("POS VPN stand-in on " + server.BaseUrl);
+            Thread.Sleep(Timeout.Infinite);
         }
     }
 }
