@@ -32,6 +32,7 @@ namespace RalteRenDevice
         private DateTime _lastHostFrame = DateTime.UtcNow;
         private bool _cardInserted;
         private string _emvStage = "";
+        private string _paymentType = "";
         private int _swipes, _inserts;
 
         /// <summary>The messages received, in order, for a look from a test or the console.</summary>
@@ -193,6 +194,7 @@ namespace RalteRenDevice
                     Send("00.", "1");
                     break;
                 case "04.": // payment type
+                    _paymentType = F(1);
                     Send("04.", F(0), F(1));
                     break;
                 case "07.": // unit data
@@ -353,6 +355,15 @@ namespace RalteRenDevice
             _emvStage = "authorization";
             var sent = new[] { "9F02", "9F03", "9F26", "9F27", "95", "9B", "9F10", "9F36", "9F37", "9A", "9C", "5F2A", "9F1A", "82" };
             Notify("33.03.", new[] { "0" }.Concat(sent.Where(_tags.ContainsKey).Select(t => Codec.Tag(t, _tags[t]))).ToArray());
+            // A refund outside the full EMV refund flow (configuration 11, index 1 for debit, 2 for
+            // the others: character 55 not "1") ends on the card's data: the customer takes the card out.
+            _config.TryGetValue(_paymentType == "A" ? "0011_0001" : "0011_0002", out string flow);
+            if (_tags["9C"] == "20" && (flow == null || flow.Length < 55 || flow[54] != '1'))
+            {
+                _emvStage = "";
+                _cardInserted = false;
+                Notify("09.", "R");
+            }
         }
 
         /// <summary>The card's decision (33.05): approved (TC) when the host answered "00", else declined (AAC); then the card is removed (09).</summary>

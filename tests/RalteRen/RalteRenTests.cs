@@ -111,6 +111,16 @@ namespace Tests.RalteRen
         }
 
         [Fact]
+        public void ChipRefundApprovedOnceTheCardIsTakenOut()
+        {
+            StartTerminal();
+            string result = Run("credit");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.EndsWith("/12.34", result);
+            Assert.DoesNotContain(_terminal.Received, m => m.StartsWith("33.04."));
+        }
+
+        [Fact]
         public void SwipeSaleApproved()
         {
             StartTerminal("Card/Entry=Swipe", "Card/ServiceCode=101");
@@ -179,8 +189,13 @@ namespace Tests.RalteRen
             switch (job)
             {
                 case "sale":
-                    var reply = hardware.ProcessTransaction(SaleConfig, new DeviceTransactionRequest { transtype = "sale", amount = "12.34" });
-                    return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description;
+                case "credit":
+                    // Asynchronously, so that a flow that never ends fails the test instead of hanging it.
+                    DeviceTransactionReply reply = null;
+                    var replied = new System.Threading.ManualResetEvent(false);
+                    hardware.ProcessTransaction(SaleConfig, new DeviceTransactionRequest { transtype = job, amount = "12.34" }, r => { reply = r; replied.Set(); }, _ => { });
+                    if (!replied.WaitOne(30000)) return "no reply";
+                    return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description + "/" + reply.approvedamt;
                 case "cancel":
                     // A sale cancelled while the terminal waits for the card.
                     DeviceTransactionReply cancelled = null;
