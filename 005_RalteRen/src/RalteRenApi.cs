@@ -631,7 +631,11 @@ namespace RalteRen
             }
         }
 
-        private AmountResponse EnterTipAmount(TransactionData txnData)
+        /// <summary>
+        /// The cash back form: the first four non-zero preset amounts on btn1 to btn4, the customer's
+        /// key the slot number, "O" another amount keyed in cents, "N" none and Escape a cancel.
+        /// </summary>
+        public override AmountResponse GetCashback(TransactionData txnData)
         {
             Locale locale = txnData.SelectedLocale;
 
@@ -640,7 +644,50 @@ namespace RalteRen
                 TransactionContext.ProcessingMessageOverriden = true;
             }
 
-            NumericInputResponse response = GetNumericInput(locale.FormTipEntryOther, locale.TipEntryPrompt, null, null, null, locale.TipEntryFormat);
+            int[] amounts = Config.TransConfig.CashbackPresetAmounts.Where(amount => amount != 0).Take(4).ToArray();
+            var formElements = new List<FormElement> { new FormElement(FormElementType.Text, "PROMPT15", locale.CashbackSelectPrompt) };
+            for (var i = 1; i < 5; i++)
+            {
+                if (i <= amounts.Length)
+                    formElements.Add(new FormElement(FormElementType.Button, "btn" + i, $"${amounts[i - 1]}"));
+                formElements.Add(new FormElement(FormElementType.Button, "btn" + i, i <= amounts.Length ? "S" : "H"));
+            }
+
+            // Before the card is read (cash back asked first) the form has no cancel, as the tip's.
+            DisplayFormResponse response = DisplayForm(locale.FormCashback, true, Config.ProcessorConfig.CashbackBeforeCardEntry, locale, formElements.ToArray());
+            if (response.Result.IsNotCompleted)
+                return new AmountResponse { Result = response.Result };
+
+            var key = response.ButtonsStates?.FirstOrDefault()?.Value as string;
+            switch (key)
+            {
+                case "N":
+                    return new AmountResponse { Result = ResultType.Completed };
+                case "\u001B":
+                    return new AmountResponse
+                    {
+                        Result = new ResultType { Code = CommandStatusType.Cancelled, Message = locale.PosTransactionCancelledByCustomer }
+                    };
+                case "O":
+                    return EnterTipAmount(txnData, locale.FormCashbackOther, locale.CashbackEntryPrompt, locale.CashbackEntryFormat);
+            }
+
+            return int.TryParse(key, out var slot) && slot >= 1 && slot <= amounts.Length
+                ? new AmountResponse { Result = ResultType.Completed, Amount = amounts[slot - 1] }
+                : new AmountResponse { Result = new ResultType { Code = CommandStatusType.InvalidResponse, Message = "Cashback selection is invalid" } };
+        }
+
+        /// <summary>An amount keyed in cents on the tip's entry form, or on the form, prompt and format given.</summary>
+        private AmountResponse EnterTipAmount(TransactionData txnData, string formName = null, string prompt = null, string format = null)
+        {
+            Locale locale = txnData.SelectedLocale;
+
+            lock (TransactionContextLock)
+            {
+                TransactionContext.ProcessingMessageOverriden = true;
+            }
+
+            NumericInputResponse response = GetNumericInput(formName ?? locale.FormTipEntryOther, prompt ?? locale.TipEntryPrompt, null, null, null, format ?? locale.TipEntryFormat);
             ResultType result = response.Result;
 
             if (result.IsNotCompleted)

@@ -213,8 +213,8 @@ namespace RalteRenDevice
                 case "14.": // transaction type
                     _tags["9C"] = F(0) == "03" ? "20" : "00";
                     break;
-                case "15.": // soft reset
-                    _emvStage = "";
+                case "15.": // soft reset; clearing the line items (8) leaves the transaction going
+                    if (F(0) != "8") _emvStage = "";
                     break;
                 case "20.": // signature: blocks made of the cardholder name's strokes
                     var blocks = SignatureBlocks();

@@ -116,8 +116,19 @@ namespace Tests.RalteRen
             StartTerminal();
             string result = Run("credit");
             Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
-            Assert.EndsWith("/12.34", result);
+            Assert.EndsWith("/12.34/0.00", result);
             Assert.DoesNotContain(_terminal.Received, m => m.StartsWith("33.04."));
+        }
+
+        [Fact]
+        public void ChipSaleWithCashBackChosenOnThePad()
+        {
+            // A common debit card whose usage control allows cash back; the customer picks another
+            // amount on the cash back form and keys 5.00.
+            StartTerminal("Card/Aid=A0000000980840", "Tags/9F07=FFC0");
+            string result = Run("cashback");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.EndsWith("/17.34/5.00", result);
         }
 
         [Fact]
@@ -190,12 +201,15 @@ namespace Tests.RalteRen
             {
                 case "sale":
                 case "credit":
+                case "cashback":
                     // Asynchronously, so that a flow that never ends fails the test instead of hanging it.
                     DeviceTransactionReply reply = null;
                     var replied = new System.Threading.ManualResetEvent(false);
-                    hardware.ProcessTransaction(SaleConfig, new DeviceTransactionRequest { transtype = job, amount = "12.34" }, r => { reply = r; replied.Set(); }, _ => { });
+                    var config = SaleConfig;
+                    config.cfg_cashback = job == "cashback" ? "1" : "0";
+                    hardware.ProcessTransaction(config, new DeviceTransactionRequest { transtype = job == "credit" ? job : "sale", amount = "12.34" }, r => { reply = r; replied.Set(); }, _ => { });
                     if (!replied.WaitOne(30000)) return "no reply";
-                    return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description + "/" + reply.approvedamt;
+                    return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description + "/" + reply.approvedamt + "/" + reply.cashback;
                 case "cancel":
                     // A sale cancelled while the terminal waits for the card.
                     DeviceTransactionReply cancelled = null;
