@@ -75,6 +75,16 @@ namespace Tests.Ixdara
         }
 
         [Fact]
+        public void CashBackChosenOnThePadIsInTheSale()
+        {
+            // A debit card whose AID and usage control allow cash back; the customer keys 5.00.
+            string[] reply = InWindow(Device("ChipAid=A0000000042203", "ChipAuc=FFC0", "CashbackCents=500"), w => w.Sale("SALE", "20.00", "1"));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "25.00" }, reply.Take(4).ToArray());
+            Assert.Equal("5.00", reply.Last());
+        }
+
+        [Fact]
         public void CancelWhileWaitingForTheCardEndsTheSale()
         {
             string[] reply = InWindow(Device("CardDelayMs=15000"), w =>
@@ -125,12 +135,12 @@ namespace Tests.Ixdara
             Assert.Equal("XCLS", sent.Last());
         }
 
-        private static DeviceTransactionConfig Config()
+        private static DeviceTransactionConfig Config(string cashback)
         {
             return new DeviceTransactionConfig
             {
                 cfg_credit = "1", cfg_PINdebit = "0", cfg_gift = "0", cfg_loyalty = "0", cfg_emvEnabled = "1", cfg_swipeEnabled = "1",
-                cfg_contactlessMode = "None", cfg_cashback = "0", cfg_tip = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0",
+                cfg_contactlessMode = "None", cfg_cashback = cashback, cfg_tip = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0",
                 cfg_surcharge = "0", cfg_requireEncryption = "0", cfg_emvMerchantDecision = "0", cfg_emvConnectivityStatus = ""
             };
         }
@@ -150,22 +160,22 @@ namespace Tests.Ixdara
                 return reply.response + "|" + reply.deviceMake + "|" + reply.deviceModel + (reply.response == "Success" ? "" : "|" + reply.description);
             }
 
-            public void StartSale(string transtype, string amount)
+            public void StartSale(string transtype, string amount, string cashback = "0")
             {
                 _done.Reset();
-                _hardware.ProcessTransaction(Config(), new DeviceTransactionRequest { transtype = transtype, amount = amount },
+                _hardware.ProcessTransaction(Config(cashback), new DeviceTransactionRequest { transtype = transtype, amount = amount },
                     r => { _reply = r; _done.Set(); }, s => { });
             }
 
             public string[] WaitSale()
             {
                 _done.WaitOne(30000);
-                return _reply == null ? new string[0] : new[] { _reply.response, _reply.responsecode, _reply.approved, _reply.approvedamt, _reply.last4, _reply.description };
+                return _reply == null ? new string[0] : new[] { _reply.response, _reply.responsecode, _reply.approved, _reply.approvedamt, _reply.last4, _reply.description, _reply.cashback };
             }
 
-            public string[] Sale(string transtype, string amount)
+            public string[] Sale(string transtype, string amount, string cashback = "0")
             {
-                StartSale(transtype, amount);
+                StartSale(transtype, amount, cashback);
                 return WaitSale();
             }
 

@@ -282,14 +282,15 @@ namespace PrilaRo.DeviceApi
         /// Displays amount entry on the screen and waits for a sequence of digits.
         /// </summary>
         /// <param name="promptText">Prompt to be displayed.</param>
+        /// <param name="mode">The amount asked for: "010" cash back, "020" a tip.</param>
         /// <returns>Result with amount entered by user.</returns>
-        public async Task<Tuple<ResultType, decimal>> PromptAmountEntryXpiAsync(string promptText)
+        public async Task<Tuple<ResultType, decimal>> PromptAmountEntryXpiAsync(string promptText, string mode = "020")
         {
             try
             {
                 var command = await ProcessCommand("PromptAmountEntryXpiAsync", "S21_AMOUNT_ENTRY", OnCodeResponse, waitForAllResponses: false, timeoutDelayAfterXpiResult: 0,
                     commands: new[] { BinaryParser.CreateCommand("S00", new CommandParams(new Parameter("ScreenDirective", ScreenDirectiveType.SECURITY_LEVEL_2), new Parameter("EmvFallbackMode", EmvFallbackModeType.Normal))) },
-                    parameters: new Parameter[] { new Parameter("PromptText", promptText) }).ConfigureAwait(false);
+                    parameters: new Parameter[] { new Parameter("Mode", mode), new Parameter("PromptText", promptText) }).ConfigureAwait(false);
 
                 var result = command.Result;
 

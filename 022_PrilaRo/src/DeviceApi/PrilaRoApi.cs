@@ -328,7 +328,7 @@ namespace PrilaRo.DeviceApi
         public async Task<decimal> GetCashbackXpiAsync(int[] presetAmounts, Locale locale)
         {
             // Get the cashback amount.
-            var values = await PromptAmountEntryXpiAsync(locale.CashbackEntryPrompt);
+            var values = await PromptAmountEntryXpiAsync(locale.CashbackEntryPrompt, "010");
             values.Item1.ThrowIfResultNotCompleted(locale);
             return values.Item2;
         }

@@ -143,7 +143,7 @@ namespace PrilaRo.DeviceApi
             Command("S14", Head("S14"), Field("Timeout", optional: true), Field("Line1"), Field("Line2"), Field("Line3", optional: true), Field("Line4", optional: true)),
             Command("S13", Head("S13"), Field("Line1"), Field("Line2"), Field("Choice1"), Field("Choice2"), Field("Choice3"), Field("Choice4"), Field("DoNotReturnToIdle", optional: true)),
             Response("S13", new[] { "S13" }, Field("ResponseCode", false, 2)),
-            Command("S21_AMOUNT_ENTRY", Head("S210"), new VariableNode { Id = "Mode", Tag = new VariableItem { Size = 1, Value = "\x1C" }, Variable = new VariableItem { Size = 3, Value = "020" } }, Field("PromptText")),
+            Command("S21_AMOUNT_ENTRY", Head("S210"), Field("Mode", size: 3), Field("PromptText")),
             Response("S21_AMOUNT_ENTRY", new[] { "S21_AMOUNT_ENTRY" }, Field("Status", false, 2), Field("ResponseCode")),
             Command("S11", Head("S11"), Field("Line1"), Field("Line2"), Field("Line3"), Field("Line4")),
             Response("S11", new[] { "S11" }, Field("ResponseCode", false)),

@@ -362,7 +362,7 @@ namespace IxdaRaDevice
                 { "5F24", ChipExpiry() + "31" }, { "5F20", Hex(Setting("ChipName")) }, { "5F2A", "0840" }, { "5F34", "01" }, { "82", "5C00" },
                 { "84", Setting("ChipAid") }, { "95", "0000008000" }, { "9A", DateTime.Now.ToString("yyMMdd") }, { "9C", "00" }, { "9F1A", "0840" },
                 { "9F36", atc.ToString("X4") }, { "9F37", (Setting("Serial") + "00000000").Substring(0, 8) },
-                { "9F07", "FF00" }, { "5F28", "0840" }, { "5F2D", Hex("en") }, { "9F33", "E0F8C8" }, { "9F40", "F000F0A001" }
+                { "9F07", Setting("ChipAuc") }, { "5F28", "0840" }, { "5F2D", Hex("en") }, { "9F33", "E0F8C8" }, { "9F40", "F000F0A001" }
             };
             StringBuilder tlv = new StringBuilder();
             for (int pos = 0; pos + 2 <= hex.Length;)
