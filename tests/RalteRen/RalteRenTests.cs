@@ -111,6 +111,27 @@ namespace Tests.RalteRen
         }
 
         [Fact]
+        public void ChipRefundApprovedOnceTheCardIsTakenOut()
+        {
+            StartTerminal();
+            string result = Run("credit");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.EndsWith("/12.34/0.00", result);
+            Assert.DoesNotContain(_terminal.Received, m => m.StartsWith("33.04."));
+        }
+
+        [Fact]
+        public void ChipSaleWithCashBackChosenOnThePad()
+        {
+            // A common debit card whose usage control allows cash back; the customer picks another
+            // amount on the cash back form and keys 5.00.
+            StartTerminal("Card/Aid=A0000000980840", "Tags/9F07=FFC0");
+            string result = Run("cashback");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.EndsWith("/17.34/5.00", result);
+        }
+
+        [Fact]
         public void SwipeSaleApproved()
         {
             StartTerminal("Card/Entry=Swipe", "Card/ServiceCode=101");
@@ -179,8 +200,16 @@ namespace Tests.RalteRen
             switch (job)
             {
                 case "sale":
-                    var reply = hardware.ProcessTransaction(SaleConfig, new DeviceTransactionRequest { transtype = "sale", amount = "12.34" });
-                    return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description;
+                case "credit":
+                case "cashback":
+                    // Asynchronously, so that a flow that never ends fails the test instead of hanging it.
+                    DeviceTransactionReply reply = null;
+                    var replied = new System.Threading.ManualResetEvent(false);
+                    var config = SaleConfig;
+                    config.cfg_cashback = job == "cashback" ? "1" : "0";
+                    hardware.ProcessTransaction(config, new DeviceTransactionRequest { transtype = job == "credit" ? job : "sale", amount = "12.34" }, r => { reply = r; replied.Set(); }, _ => { });
+                    if (!replied.WaitOne(30000)) return "no reply";
+                    return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description + "/" + reply.approvedamt + "/" + reply.cashback;
                 case "cancel":
                     // A sale cancelled while the terminal waits for the card.
                     DeviceTransactionReply cancelled = null;
