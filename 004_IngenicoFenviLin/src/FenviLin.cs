@@ -424,9 +424,13 @@ namespace IngenicoFenviLin
             }
         }
 
+        /// <summary>
+        /// Hands the cashier's amount to the running sale, which waits for it; with no sale running
+        /// it does nothing.
+        /// </summary>
         public void DeviceSetDeferredAmount(DeviceDeferredAmountRequest deferredAmount)
         {
-            throw new NotImplementedException();
+            _transaction?.SetDeferredAmount(deferredAmount);
         }
 
         public DevicePassThroughReply DevicePassThrough(string command, Action<string> responseCallback)

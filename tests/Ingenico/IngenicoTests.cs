@@ -106,6 +106,15 @@ namespace Tests.Ingenico
         }
 
         [Fact]
+        public void DeferredAmountSetWhileTheSaleWaitsIsApproved()
+        {
+            var reply = Connect("M").DeferredSale("15.00");
+            Assert.True(reply[0] == "Success", reply[1]);
+            Assert.Equal("Y", reply[2]);
+            Assert.Equal("15.00", reply[3]);
+        }
+
+        [Fact]
         public void FormIsStartedAnsweredAndEnded()
         {
             var host = Connect();
@@ -194,6 +203,23 @@ namespace Tests.Ingenico
                 var cancel = _hardware.TransactionCancel();
                 done.WaitOne(10000);
                 return Fields(result, cancel.response);
+            }
+
+            /// <summary>
+            /// A deferred-amount sale: the cashier's amount is set once the sale waits for it.
+            /// </summary>
+            public string[] DeferredSale(string amount)
+            {
+                DeviceTransactionReply result = null;
+                var done = new ManualResetEvent(false);
+                var waiting = new ManualResetEvent(false);
+                var config = Config();
+                config.cfg_deferredAmount = "1";
+                _hardware.ProcessTransaction(config, new DeviceTransactionRequest { transtype = "SALE", amount = "0.00" }, r => { result = r; done.Set(); }, s => { if (s.EndsWith("Waiting for Cashier")) waiting.Set(); });
+                waiting.WaitOne(10000);
+                _hardware.DeviceSetDeferredAmount(new DeviceDeferredAmountRequest { amount = amount });
+                done.WaitOne(10000);
+                return Fields(result);
             }
 
             public string[] NumericForm(string formName, string prompt)
