@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
 using GatewayStandIn;
 using NorlaZa;
 using ObteVex;
@@ -135,6 +138,20 @@ namespace Tests.Ingenico
             Assert.True(connected[0] == "Success", connected[1]);
             Assert.Equal("Hard Reset", host.Reset());
             Assert.Equal("Rebooting", host.Reboot());
+        }
+
+        [Fact]
+        public void RetrievedConfigurationIsConfigured()
+        {
+            var host = Connect();
+            string retrieved = new WebClient().UploadString(_url + "device.asmx/GenerateConfiguration", "deviceMake=Ingenico&terminalSerialNumber=T100&processorName=FirstData");
+            var configured = host.Configure(XElement.Parse(retrieved).Element("datablock").Value);
+            Assert.True(configured[0] == "Success", configured[1]);
+            Assert.Equal("Items configured: Config", configured[1]);
+            // The pad holds the values sent, and its configuration still serves a sale.
+            var sale = Task.Run(() => host.Sale("1.00"));
+            Assert.True(sale.Wait(30000), "The sale after the configuration never ended");
+            Assert.True(sale.Result[0] == "Success", sale.Result[1]);
         }
 
         /// <summary>

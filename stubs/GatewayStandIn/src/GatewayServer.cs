@@ -348,7 +348,7 @@ namespace GatewayStandIn
 
         /// <summary>
         /// The window's Retrieve Config: a TaldeToTerminalConfig for the make asked, carried as
-        /// text in reply/datablock. Ingenico gets a Config section of GGGG_IIII=value lines; RalteRen
+        /// text in reply/datablock. Ingenico gets a Config section of "group,index,value" lines; RalteRen
         /// a section named by the make its terminal reports (INGNAR) with a configuration write; any
         /// other make gets Commands whose Send bodies are the hex of "NAME=value" texts.
         /// </summary>
@@ -365,8 +365,8 @@ namespace GatewayStandIn
             XElement section;
             if (make.Equals("Ingenico", StringComparison.OrdinalIgnoreCase))
             {
-                section = new XElement("Ingenico",
-                    new XElement("Config", "0007_0001=" + processor + "\n0091_0001=" + serial));
+                // The pad keeps the processor's name in user variable 4 (DFS 0014_0004).
+                section = new XElement("Ingenico", new XElement("Config", "0014,0004," + processor));
             }
             else if (make.Equals("RalteRen", StringComparison.OrdinalIgnoreCase))
             {
