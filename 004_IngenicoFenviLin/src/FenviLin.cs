@@ -228,6 +228,9 @@ namespace IngenicoFenviLin
             {
                 try
                 {
+                    // The queue is stopped first: its thread sends what is still queued (a sale's
+                    // closing reset and Offline) while the pad is connected.
+                    _commands.Stop();
                     _commands.Disconnect();
                     _commands.Dispose();
                     reply.response = "Success";

@@ -63,6 +63,20 @@ namespace Tests.Ingenico
         }
 
         [Fact]
+        public void QuickSalesInARowEndOnTheConnectedPad()
+        {
+            var host = Connect("M");
+            for (int i = 0; i < 2; i++)
+            {
+                // The pad is slow over the sale's closing reset; the Offline queued behind it still
+                // reaches the pad before the one-shot flow disconnects.
+                var reply = host.QuickSale(_url, "12.34", 300);
+                Assert.True(reply[0] == "Success", reply[1]);
+                Assert.Equal("1", reply[5]);
+            }
+        }
+
+        [Fact]
         public void ChipSaleIsApproved()
         {
             var reply = Connect("S").Sale("20.00", quickChip: true);
@@ -186,19 +200,29 @@ namespace Tests.Ingenico
 
             /// <summary>
             /// The quick tab's one-shot sale: connect, sale and disconnect on a new Hardware, with only the
-            /// switches that tab sets.
+            /// switches that tab sets. The pad's trace of each message it takes is logged while it works on
+            /// it: a slow log makes a pad that takes resetMilliseconds over each reset, and the last field
+            /// counts the Offline messages the pad took.
             /// </summary>
-            public string[] QuickSale(string url, string amount)
+            public string[] QuickSale(string url, string amount, int resetMilliseconds = 0)
             {
                 _hardware.Disconnect();
+                int offline = 0;
+                var hardware = new Hardware();
+                hardware.DeviceInitialize(url, url, m =>
+                {
+                    if (m.Contains("==> M15_SOFT_RESET")) Thread.Sleep(resetMilliseconds);
+                    if (m.Contains("==> MSG_OFFLINE_CMDS")) offline++;
+                });
                 var config = new DeviceTransactionConfig { cfg_emvEnabled = "1", cfg_swipeEnabled = "1", cfg_cashback = "0", cfg_contactlessMode = "None", cfg_credit = "1", cfg_PINdebit = "1", cfg_gift = "0", cfg_totals = "1", cfg_signature = "1" };
                 var request = new DeviceTransactionRequest { transtype = "Sale", amount = amount, allow_duplicates = "1" };
-                return Fields(new Hardware { TransUrl = url, StatsUrl = url }.ProcessTransaction(new DeviceConnectRequest { DLLclass = "Ingenico", configfile = "Ingenico.ini" }, config, request));
+                var reply = hardware.ProcessTransaction(new DeviceConnectRequest { DLLclass = "Ingenico", configfile = "Ingenico.ini" }, config, request);
+                return Fields(reply, offline.ToString());
             }
 
-            private static string[] Fields(DeviceTransactionReply r, string cancel = null)
+            private static string[] Fields(DeviceTransactionReply r, string extra = null)
             {
-                return new[] { r.response, r.description, r.approved, r.approvedamt, r.last4, cancel };
+                return new[] { r.response, r.description, r.approved, r.approvedamt, r.last4, extra };
             }
 
             public string[] Sale(string amount, bool quickChip = false)
