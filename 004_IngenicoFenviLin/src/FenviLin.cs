@@ -228,6 +228,9 @@ namespace IngenicoFenviLin
             {
                 try
                 {
+                    // The queue is stopped first: its thread sends what is still queued (a sale's
+                    // closing reset and Offline) while the pad is connected.
+                    _commands.Stop();
                     _commands.Disconnect();
                     _commands.Dispose();
                     reply.response = "Success";
@@ -424,9 +427,13 @@ namespace IngenicoFenviLin
             }
         }
 
+        /// <summary>
+        /// Hands the cashier's amount to the running sale, which waits for it; with no sale running
+        /// it does nothing.
+        /// </summary>
         public void DeviceSetDeferredAmount(DeviceDeferredAmountRequest deferredAmount)
         {
-            throw new NotImplementedException();
+            _transaction?.SetDeferredAmount(deferredAmount);
         }
 
         public DevicePassThroughReply DevicePassThrough(string command, Action<string> responseCallback)

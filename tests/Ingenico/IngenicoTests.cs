@@ -1,7 +1,10 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Xml.Linq;
 using GatewayStandIn;
 using NorlaZa;
 using ObteVex;
@@ -60,6 +63,20 @@ namespace Tests.Ingenico
         }
 
         [Fact]
+        public void QuickSalesInARowEndOnTheConnectedPad()
+        {
+            var host = Connect("M");
+            for (int i = 0; i < 2; i++)
+            {
+                // The pad is slow over the sale's closing reset; the Offline queued behind it still
+                // reaches the pad before the one-shot flow disconnects.
+                var reply = host.QuickSale(_url, "12.34", 300);
+                Assert.True(reply[0] == "Success", reply[1]);
+                Assert.Equal("1", reply[5]);
+            }
+        }
+
+        [Fact]
         public void ChipSaleIsApproved()
         {
             var reply = Connect("S").Sale("20.00", quickChip: true);
@@ -106,6 +123,15 @@ namespace Tests.Ingenico
         }
 
         [Fact]
+        public void DeferredAmountSetWhileTheSaleWaitsIsApproved()
+        {
+            var reply = Connect("M").DeferredSale("15.00");
+            Assert.True(reply[0] == "Success", reply[1]);
+            Assert.Equal("Y", reply[2]);
+            Assert.Equal("15.00", reply[3]);
+        }
+
+        [Fact]
         public void FormIsStartedAnsweredAndEnded()
         {
             var host = Connect();
@@ -126,6 +152,20 @@ namespace Tests.Ingenico
             Assert.True(connected[0] == "Success", connected[1]);
             Assert.Equal("Hard Reset", host.Reset());
             Assert.Equal("Rebooting", host.Reboot());
+        }
+
+        [Fact]
+        public void RetrievedConfigurationIsConfigured()
+        {
+            var host = Connect();
+            string retrieved = new WebClient().UploadString(_url + "device.asmx/GenerateConfiguration", "deviceMake=Ingenico&terminalSerialNumber=T100&processorName=FirstData");
+            var configured = host.Configure(XElement.Parse(retrieved).Element("datablock").Value);
+            Assert.True(configured[0] == "Success", configured[1]);
+            Assert.Equal("Items configured: Config", configured[1]);
+            // The pad holds the values sent, and its configuration still serves a sale.
+            var sale = Task.Run(() => host.Sale("1.00"));
+            Assert.True(sale.Wait(30000), "The sale after the configuration never ended");
+            Assert.True(sale.Result[0] == "Success", sale.Result[1]);
         }
 
         /// <summary>
@@ -160,19 +200,29 @@ namespace Tests.Ingenico
 
             /// <summary>
             /// The quick tab's one-shot sale: connect, sale and disconnect on a new Hardware, with only the
-            /// switches that tab sets.
+            /// switches that tab sets. The pad's trace of each message it takes is logged while it works on
+            /// it: a slow log makes a pad that takes resetMilliseconds over each reset, and the last field
+            /// counts the Offline messages the pad took.
             /// </summary>
-            public string[] QuickSale(string url, string amount)
+            public string[] QuickSale(string url, string amount, int resetMilliseconds = 0)
             {
                 _hardware.Disconnect();
+                int offline = 0;
+                var hardware = new Hardware();
+                hardware.DeviceInitialize(url, url, m =>
+                {
+                    if (m.Contains("==> M15_SOFT_RESET")) Thread.Sleep(resetMilliseconds);
+                    if (m.Contains("==> MSG_OFFLINE_CMDS")) offline++;
+                });
                 var config = new DeviceTransactionConfig { cfg_emvEnabled = "1", cfg_swipeEnabled = "1", cfg_cashback = "0", cfg_contactlessMode = "None", cfg_credit = "1", cfg_PINdebit = "1", cfg_gift = "0", cfg_totals = "1", cfg_signature = "1" };
                 var request = new DeviceTransactionRequest { transtype = "Sale", amount = amount, allow_duplicates = "1" };
-                return Fields(new Hardware { TransUrl = url, StatsUrl = url }.ProcessTransaction(new DeviceConnectRequest { DLLclass = "Ingenico", configfile = "Ingenico.ini" }, config, request));
+                var reply = hardware.ProcessTransaction(new DeviceConnectRequest { DLLclass = "Ingenico", configfile = "Ingenico.ini" }, config, request);
+                return Fields(reply, offline.ToString());
             }
 
-            private static string[] Fields(DeviceTransactionReply r, string cancel = null)
+            private static string[] Fields(DeviceTransactionReply r, string extra = null)
             {
-                return new[] { r.response, r.description, r.approved, r.approvedamt, r.last4, cancel };
+                return new[] { r.response, r.description, r.approved, r.approvedamt, r.last4, extra };
             }
 
             public string[] Sale(string amount, bool quickChip = false)
@@ -194,6 +244,23 @@ namespace Tests.Ingenico
                 var cancel = _hardware.TransactionCancel();
                 done.WaitOne(10000);
                 return Fields(result, cancel.response);
+            }
+
+            /// <summary>
+            /// A deferred-amount sale: the cashier's amount is set once the sale waits for it.
+            /// </summary>
+            public string[] DeferredSale(string amount)
+            {
+                DeviceTransactionReply result = null;
+                var done = new ManualResetEvent(false);
+                var waiting = new ManualResetEvent(false);
+                var config = Config();
+                config.cfg_deferredAmount = "1";
+                _hardware.ProcessTransaction(config, new DeviceTransactionRequest { transtype = "SALE", amount = "0.00" }, r => { result = r; done.Set(); }, s => { if (s.EndsWith("Waiting for Cashier")) waiting.Set(); });
+                waiting.WaitOne(10000);
+                _hardware.DeviceSetDeferredAmount(new DeviceDeferredAmountRequest { amount = amount });
+                done.WaitOne(10000);
+                return Fields(result);
             }
 
             public string[] NumericForm(string formName, string prompt)
