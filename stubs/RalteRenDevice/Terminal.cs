@@ -310,6 +310,12 @@ namespace RalteRenDevice
             if (Setting("Card", "Entry").Equals("None", StringComparison.OrdinalIgnoreCase))
                 return;
             string pan = Setting("Card", "Pan"), expiry = Setting("Card", "Expiry"), service = Setting("Card", "ServiceCode");
+            // Keyed entry only: the customer keys the card's number and expiry, sent in track 2 form with no service code of its own.
+            if (enabledDevices == "H")
+            {
+                Send("23.", "0", "H", "", pan + "=" + expiry + "000", "");
+                return;
+            }
             bool chip = Setting("Card", "Entry").Equals("Chip", StringComparison.OrdinalIgnoreCase) && enabledDevices.Contains("S");
             if (chip)
             {

@@ -132,6 +132,16 @@ namespace Tests.RalteRen
         }
 
         [Fact]
+        public void KeyedSaleApprovedWithTheKeyedCard()
+        {
+            StartTerminal();
+            string result = Run("keyed");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.Contains("/Keyed/", result);
+            Assert.Contains(_terminal.Received, m => m.StartsWith("23.") && m.EndsWith("\u001CH"));
+        }
+
+        [Fact]
         public void SwipeSaleApproved()
         {
             StartTerminal("Card/Entry=Swipe", "Card/ServiceCode=101");
@@ -202,12 +212,18 @@ namespace Tests.RalteRen
                 case "sale":
                 case "credit":
                 case "cashback":
+                case "keyed":
                     // Asynchronously, so that a flow that never ends fails the test instead of hanging it.
                     DeviceTransactionReply reply = null;
                     var replied = new System.Threading.ManualResetEvent(false);
                     var config = SaleConfig;
                     config.cfg_cashback = job == "cashback" ? "1" : "0";
-                    hardware.ProcessTransaction(config, new DeviceTransactionRequest { transtype = job == "credit" ? job : "sale", amount = "12.34" }, r => { reply = r; replied.Set(); }, _ => { });
+                    var request = new DeviceTransactionRequest { transtype = job == "credit" ? job : "sale", amount = "12.34" };
+                    Action<DeviceTransactionReply> done = r => { reply = r; replied.Set(); };
+                    if (job == "keyed")
+                        hardware.ProcessKeyedTransaction(new DeviceKeyedTransactionConfig { cfg_cvv2prompt = "1" }, request, done, _ => { });
+                    else
+                        hardware.ProcessTransaction(config, request, done, _ => { });
                     if (!replied.WaitOne(30000)) return "no reply";
                     return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description + "/" + reply.approvedamt + "/" + reply.cashback;
                 case "cancel":

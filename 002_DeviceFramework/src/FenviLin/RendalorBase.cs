@@ -267,14 +267,14 @@ namespace FenviLin
             else deviceTxnReply.cashback = "0.00";
 
             deviceTxnReply.keyed = "No";
-            // Entry mode is mapped only without fallback. Keyed entries are reported with the EMV
+            // Entry mode is mapped only without fallback. Keyed entries are reported with the keyed
             // entry mode and keyed "yes"; unmapped modes report "Unknown" for both fields.
             if (fallback == FallbackType.None)
             {
                 switch (cardData.PosEntryMode)
                 {
                     case CardEntryMode.Keyed:
-                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.ChipRead);
+                        deviceTxnReply.entrymode = Converters.FromEnumToString(EntryMode.Keyed);
                         deviceTxnReply.keyed = "yes";
                         break;
                     case CardEntryMode.Msr:
