@@ -34,7 +34,7 @@ namespace RalteRen
             config.TransConfig.ChipReadAttemptsBeforeFallback = 3;
 
             // Set the cashback preset amounts to the 2.0 value if the framework value is unchanged by the client application
-            if (config.TransConfig.CashbackPresetAmounts == config.TransConfig.DefaultCashbackAmounts)
+            if (config.TransConfig.CashbackPresetAmounts.SequenceEqual(config.TransConfig.DefaultCashbackAmounts))
                 config.TransConfig.CashbackPresetAmounts = new[] { 20, 40, 80, 100, 0 };
         }
 

@@ -132,6 +132,16 @@ namespace Tests.RalteRen
         }
 
         [Fact]
+        public void ChipSaleWithTheThirdCashBackPresetChosen()
+        {
+            // RalteRen's presets are $20, $40, $80 and $100: the third gives 80.00 cash back.
+            StartTerminal("Card/Aid=A0000000980840", "Tags/9F07=FFC0", "Forms/CASHB.K3Z=3");
+            string result = Run("cashback");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.EndsWith("/92.34/80.00", result);
+        }
+
+        [Fact]
         public void KeyedSaleApprovedWithTheKeyedCard()
         {
             StartTerminal();
