@@ -152,6 +152,15 @@ namespace Tests.RalteRen
         }
 
         [Fact]
+        public void DeferredAmountApproved()
+        {
+            StartTerminal();
+            string result = Run("deferred");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.EndsWith("/9.99/0.00", result);
+        }
+
+        [Fact]
         public void SwipeSaleApproved()
         {
             StartTerminal("Card/Entry=Swipe", "Card/ServiceCode=101");
@@ -222,18 +231,26 @@ namespace Tests.RalteRen
                 case "sale":
                 case "credit":
                 case "cashback":
+                case "deferred":
                 case "keyed":
                     // Asynchronously, so that a flow that never ends fails the test instead of hanging it.
                     DeviceTransactionReply reply = null;
                     var replied = new System.Threading.ManualResetEvent(false);
                     var config = SaleConfig;
                     config.cfg_cashback = job == "cashback" ? "1" : "0";
+                    config.cfg_deferredAmount = job == "deferred" ? "1" : "0";
                     var request = new DeviceTransactionRequest { transtype = job == "credit" ? job : "sale", amount = "12.34" };
                     Action<DeviceTransactionReply> done = r => { reply = r; replied.Set(); };
                     if (job == "keyed")
                         hardware.ProcessKeyedTransaction(new DeviceKeyedTransactionConfig { cfg_cvv2prompt = "1" }, request, done, _ => { });
                     else
                         hardware.ProcessTransaction(config, request, done, _ => { });
+                    if (job == "deferred")
+                    {
+                        // The host sends the amount once it knows it, while the card is read.
+                        System.Threading.Thread.Sleep(2000);
+                        hardware.DeviceSetDeferredAmount(new DeviceDeferredAmountRequest { amount = "9.99" });
+                    }
                     if (!replied.WaitOne(30000)) return "no reply";
                     return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description + "/" + reply.approvedamt + "/" + reply.cashback;
                 case "cancel":
