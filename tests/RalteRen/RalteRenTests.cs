@@ -132,6 +132,35 @@ namespace Tests.RalteRen
         }
 
         [Fact]
+        public void ChipSaleWithTheThirdCashBackPresetChosen()
+        {
+            // RalteRen's presets are $20, $40, $80 and $100: the third gives 80.00 cash back.
+            StartTerminal("Card/Aid=A0000000980840", "Tags/9F07=FFC0", "Forms/CASHB.K3Z=3");
+            string result = Run("cashback");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.EndsWith("/92.34/80.00", result);
+        }
+
+        [Fact]
+        public void KeyedSaleApprovedWithTheKeyedCard()
+        {
+            StartTerminal();
+            string result = Run("keyed");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.Contains("/Keyed/", result);
+            Assert.Contains(_terminal.Received, m => m.StartsWith("23.") && m.EndsWith("\u001CH"));
+        }
+
+        [Fact]
+        public void DeferredAmountApproved()
+        {
+            StartTerminal();
+            string result = Run("deferred");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.EndsWith("/9.99/0.00", result);
+        }
+
+        [Fact]
         public void SwipeSaleApproved()
         {
             StartTerminal("Card/Entry=Swipe", "Card/ServiceCode=101");
@@ -202,12 +231,26 @@ namespace Tests.RalteRen
                 case "sale":
                 case "credit":
                 case "cashback":
+                case "deferred":
+                case "keyed":
                     // Asynchronously, so that a flow that never ends fails the test instead of hanging it.
                     DeviceTransactionReply reply = null;
                     var replied = new System.Threading.ManualResetEvent(false);
                     var config = SaleConfig;
                     config.cfg_cashback = job == "cashback" ? "1" : "0";
-                    hardware.ProcessTransaction(config, new DeviceTransactionRequest { transtype = job == "credit" ? job : "sale", amount = "12.34" }, r => { reply = r; replied.Set(); }, _ => { });
+                    config.cfg_deferredAmount = job == "deferred" ? "1" : "0";
+                    var request = new DeviceTransactionRequest { transtype = job == "credit" ? job : "sale", amount = "12.34" };
+                    Action<DeviceTransactionReply> done = r => { reply = r; replied.Set(); };
+                    if (job == "keyed")
+                        hardware.ProcessKeyedTransaction(new DeviceKeyedTransactionConfig { cfg_cvv2prompt = "1" }, request, done, _ => { });
+                    else
+                        hardware.ProcessTransaction(config, request, done, _ => { });
+                    if (job == "deferred")
+                    {
+                        // The host sends the amount once it knows it, while the card is read.
+                        System.Threading.Thread.Sleep(2000);
+                        hardware.DeviceSetDeferredAmount(new DeviceDeferredAmountRequest { amount = "9.99" });
+                    }
                     if (!replied.WaitOne(30000)) return "no reply";
                     return reply.response + "/" + reply.approved + "/" + reply.authcode + "/" + reply.entrymode + "/" + reply.description + "/" + reply.approvedamt + "/" + reply.cashback;
                 case "cancel":
