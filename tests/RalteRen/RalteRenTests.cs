@@ -240,11 +240,11 @@ namespace Tests.RalteRen
                     config.cfg_cashback = job == "cashback" ? "1" : "0";
                     config.cfg_deferredAmount = job == "deferred" ? "1" : "0";
                     var request = new DeviceTransactionRequest { transtype = job == "credit" ? job : "sale", amount = "12.34" };
-                    Action<DeviceTransactionReply> done = r => { reply = r; replied.Set(); };
+                    Action<DeviceTransactionReply> onReply = r => { reply = r; replied.Set(); };
                     if (job == "keyed")
-                        hardware.ProcessKeyedTransaction(new DeviceKeyedTransactionConfig { cfg_cvv2prompt = "1" }, request, done, _ => { });
+                        hardware.ProcessKeyedTransaction(new DeviceKeyedTransactionConfig { cfg_cvv2prompt = "1" }, request, onReply, _ => { });
                     else
-                        hardware.ProcessTransaction(config, request, done, _ => { });
+                        hardware.ProcessTransaction(config, request, onReply, _ => { });
                     if (job == "deferred")
                     {
                         // The host sends the amount once it knows it, while the card is read.
