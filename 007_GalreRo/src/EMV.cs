@@ -87,6 +87,15 @@ namespace GalreRo
             byte[] c31;
             obbebex915DLLBase.obbebex915ErrorType result = SendEMV("C30", Tlv("C1", Ascii(init.timeOut)) + Tlv("C2", Ascii(init.language)) + Tlv("C3", Ascii(init.merchantType))
                 + Tlv("5F2A", init.currencyCode) + Tlv("9F02", init.xactAmount) + Tlv("9F03", init.xactAmountOther) + Tlv("9C", init.ctlessTransType), "C31", out c31);
+            // A card swiped at the chip prompt goes on as a magstripe sale, its tracks read with S20.
+            mbase.swipedC30 = result == obbebex915DLLBase.obbebex915ErrorType.SWIPE_TAP_SUCCESS;
+            if (mbase.swipedC30)
+            {
+                result = trans.SwipeTransaction(cfg, req, replyCallback, statusCallback, iiasCallback, isIiasServerCheck);
+                mbase.swipedC30 = false;
+                dll.errorVerbage = mbase.errorAsVerbage(result);
+                return result;
+            }
             if (result != obbebex915DLLBase.obbebex915ErrorType.SUCCESS)
                 return EndWithError(cfg, result, false);
 
@@ -94,7 +103,6 @@ namespace GalreRo
             StoreTags(c31Tags);
             mglobals.Contactcard = true;
             mglobals.posEntryMode = mglobals.contactMode;
-            mbase.swipedC30 = false;
 
             // The track 2 equivalent (57) is kept in the card buffer in the "81." layout, so the
             // request is built from it as from a swipe.
@@ -300,7 +308,8 @@ namespace GalreRo
 
         /// <summary>
         /// Sends an EMV command and waits for its answer in the EMV buffer. A two-character
-        /// status frame in its place means cancel (03), time-out (02), fallback (11) or failure.
+        /// status frame in its place means cancel (03), time-out (02), fallback (11), a swiped
+        /// card (21) or failure.
         /// </summary>
         private obbebex915DLLBase.obbebex915ErrorType SendEMV(string command, string tlv, string answer, out byte[] buf)
         {
@@ -329,6 +338,7 @@ namespace GalreRo
                 case "11":
                     mglobals.C30FallbackType = "1";
                     return obbebex915DLLBase.obbebex915ErrorType.FALLBACK_REQUIRED;
+                case "21": return obbebex915DLLBase.obbebex915ErrorType.SWIPE_TAP_SUCCESS;
                 default: return obbebex915DLLBase.obbebex915ErrorType.UNSUCCESSFUL;
             }
         }

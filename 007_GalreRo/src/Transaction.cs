@@ -253,7 +253,7 @@ namespace GalreRo
                 return mbase.obbebex915AppTransactionSendCancelCallback();
 
             obbebex915DLLBase.obbebex915ErrorType result;
-            if (cfg.cfg_contactlessMode.ToLower() == "none")
+            if (cfg.cfg_contactlessMode.ToLower() == "none" && !mbase.swipedC30)
             {
                 cC.Log("<---- S T E P ---->");
                 if (cfg.cfg_manualEnabled == "1" || cfg.cfg_manualEnabled.ToLower() == "yes")

@@ -64,6 +64,15 @@ namespace Tests.IxdaRa
         }
 
         [Fact]
+        public void CardSwipedAtTheChipPromptIsReadAsASwipe()
+        {
+            string[] reply = InWindow(Device("Card=swipe"), w => w.Sale(true, "SALE", "12.34", 0));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "12.34", "5454", "Swiped" }, reply.Take(6).ToArray());
+            Assert.Contains(Received(), c => c.StartsWith("S20"));
+        }
+
+        [Fact]
         public void ChipCardDeclinesOfflineWithoutGoingOnline()
         {
             string[] reply = InWindow(Device("ChipDeclines=1"), w => w.Sale(true, "SALE", "20.00", 0));
