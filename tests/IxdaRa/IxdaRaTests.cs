@@ -138,6 +138,15 @@ namespace Tests.IxdaRa
         }
 
         [Fact]
+        public void SignatureBoxOnAFormGetsTheSignature()
+        {
+            string log = InWindow(Device(), w => w.Form(signature: true));
+
+            Assert.StartsWith("SUCCESS|'GetSignatureData'", log);
+            Assert.Contains("Received: S02", log);
+        }
+
+        [Fact]
         public void FormIsShownItsButtonReportedItsLinesAddedAndItEnds()
         {
             string log = InWindow(Device(), w => w.Form());
@@ -247,7 +256,7 @@ namespace Tests.IxdaRa
                 return reply.response + "|" + reply.description;
             }
 
-            public string Form()
+            public string Form(bool signature = false)
             {
                 DeviceFormReplyBase started = null;
                 using (var shown = new ManualResetEvent(false))
@@ -256,11 +265,12 @@ namespace Tests.IxdaRa
                     {
                         FormName = "ORDER", Prompts = new[] { new FormPrompt { Id = "title", Text = "Your order", Visible = true } },
                         Buttons = new[] { new FormButton { Id = "1", Text = "OK", Visible = true } },
-                        CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0]
+                        CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0],
+                        Inputs = signature ? new[] { new FormInput { IsSignature = true } } : null
                     }, r => { started = r; shown.Set(); });
                     shown.WaitOne(10000);
                 }
-                Thread.Sleep(1500);     // the customer presses the button
+                Thread.Sleep(1500);     // the customer presses the button, or signs
                 _hardware.ProcessFormLineItem(new DeviceFormLineItemRequest { ControlId = "list", LineItems = new[] { new FormLineItem { LineNumber = 1, Text = "Coffee 2.50" } } }, r => { });
                 Thread.Sleep(1000);
                 _hardware.ProcessFormEnd(r => { });

@@ -149,7 +149,8 @@ namespace PrilaRo.DeviceApi
         }
 
         /// <summary>
-        /// A session that passes each form event the device sends to the callback until disposed.
+        /// A session that passes each form event the device sends (a touch, a signature whole
+        /// after its last S02 packet) to the callback until disposed.
         /// </summary>
         public ResponseSession CreateFormSession(Action<DeviceFormReply> deviceFormReplyCallback)
         {
@@ -159,6 +160,7 @@ namespace PrilaRo.DeviceApi
         private class FormSession : ResponseSession
         {
             private readonly PrilaRoApi _api;
+            private readonly List<byte> _signature = new List<byte>();
 
             public FormSession(PrilaRoApi api, Action<DeviceFormReply> callback)
                 : base(api.CmdQueue, reply => callback((DeviceFormReply)reply), api.Log)
@@ -168,6 +170,15 @@ namespace PrilaRo.DeviceApi
 
             protected override object ProcessMessage(MessageTemplate respData)
             {
+                if (respData.Id == "S02")
+                {
+                    _signature.AddRange(respData.RootNode.GetVariableNodeValueRef<byte[]>("Data", false) ?? new byte[0]);
+                    if (respData.RootNode.GetVariableNodeValueRef<string>("More") != "N")
+                        return null;
+                    var signature = System.Text.Encoding.ASCII.GetString(_signature.ToArray());
+                    _signature.Clear();
+                    return new DeviceFormReply { responsecode = "0", response = "SUCCESS", description = "Signature", Signature = signature };
+                }
                 if (respData.Id != "XEVT")
                     return null;
                 var formEvent = _api.GetFormEventData(respData.RootNode);

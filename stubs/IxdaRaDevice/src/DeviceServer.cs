@@ -169,7 +169,11 @@ namespace IxdaRaDevice
             else if (cmd == "XVER")
                 Later("XVER" + FS + "MODEL=" + Setting("Model") + FS + "OS=QT5000/RFS30100/X" + FS + "frmAgent:20102" + FS, false);
             else if (cmd.StartsWith("XBATCH"))
+            {
                 Later("XBATCH" + FS + string.Join(RS.ToString(), cmd.Substring(7).Split(RS).Select(c => FormAnswer(c))), false);
+                if (cmd.Contains(RS + "S03"))
+                    Signature();    // a form that captures the signature itself (S03 and S04 in its batch)
+            }
             else if (cmd.StartsWith("XIFM") || cmd.StartsWith("XSPV") || cmd.StartsWith("XATT") || cmd.StartsWith("XCTT") || cmd.StartsWith("XALI") || cmd.StartsWith("XSFM") || cmd.StartsWith("XCLS"))
                 Later(FormAnswer(cmd), false);
             else if (cmd.StartsWith("D"))
@@ -191,8 +195,8 @@ namespace IxdaRaDevice
             else if (cmd == "S00")
             {
                 pending++;
-                if (lastCommand.StartsWith("S03"))
-                    Signature();
+                if (lastCommand.StartsWith("S03") || lastCommand.StartsWith("S04"))
+                    Signature();    // S00 after the signature's parameters (S03) and box (S04)
             }
             else if (cmd == "E00")
                 Later("E01" + Setting("EncryptionStatus"), false);
@@ -304,15 +308,16 @@ namespace IxdaRaDevice
         }
 
         /// <summary>
-        /// S01 (5-digit size, 4-digit packet size, format, endian, 3-digit resolution), then the
-        /// signature in S02 packets: More flag, 4-digit length, data.
+        /// Once the customer has signed: S01 (5-digit size, 4-digit packet size, format, endian,
+        /// 3-digit resolution), then the signature in S02 packets: More flag, 4-digit length, data.
         /// </summary>
         void Signature()
         {
             string sig = "SIG:" + Setting("ChipName");
-            Later("S01" + sig.Length.ToString("D5") + "0100" + "1" + "0" + "100", false);
             new Thread(() =>
             {
+                Thread.Sleep(int.Parse(Setting("CardDelayMs")) + 500);
+                SendFrame("S01" + sig.Length.ToString("D5") + "0100" + "1" + "0" + "100");
                 Thread.Sleep(400);
                 SendFrame("S02N" + sig.Length.ToString("D4") + sig);
             }) { IsBackground = true }.Start();
