@@ -45,7 +45,7 @@ namespace Exerciser_for_Hardware
         combo.SelectedIndex = 0;
       }
 
-      cmbMake.Items.AddRange(new object[] { "Ingenico", "IxdaRa", "RalteRen" });
+      cmbMake.Items.AddRange(new object[] { "Ingenico", "IxdaRa", "Ixdara", "RalteRen" });
       cmbRetrieveConfigProcessor.Items.AddRange(new object[] { "FirstData", "Vantiv", "TSYS", "Elavon" });
     }
 

@@ -138,6 +138,16 @@ namespace Tests.IxdaRa
         }
 
         [Fact]
+        public void ConfigurationRetrievedFromTheGatewayIsApplied()
+        {
+            string xml = RetrieveConfig("IxdaRa");
+            string reply = InWindow(Device(), w => w.Configure(xml));
+
+            Assert.Equal("Success|OK", reply);
+            Assert.Contains(Received(), c => c.StartsWith("D22\x1A\0TSYS"));
+        }
+
+        [Fact]
         public void SignatureBoxOnAFormGetsTheSignature()
         {
             string log = InWindow(Device(), w => w.Form(signature: true));

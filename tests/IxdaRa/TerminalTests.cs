@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using GatewayStandIn;
 using IxdaRaDevice;
 using Tests.StartChain;
@@ -49,5 +51,16 @@ namespace Tests.IxdaRa
         }
 
         protected string[] Received() { lock (_device.Received) return _device.Received.ToArray(); }
+
+        /// <summary>The window's Retrieve Config: the configuration the gateway gives for the make.</summary>
+        protected string RetrieveConfig(string make)
+        {
+            using (var web = new WebClient())
+            {
+                web.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                string reply = web.UploadString(_url + "/device.asmx/GenerateConfiguration", "deviceMake=" + make + "&terminalSerialNumber=19283746&processorName=TSYS");
+                return XDocument.Parse(reply).Root.Element("datablock").Value;
+            }
+        }
     }
 }

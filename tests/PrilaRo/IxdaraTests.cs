@@ -103,6 +103,16 @@ namespace Tests.Ixdara
         }
 
         [Fact]
+        public void ConfigurationRetrievedFromTheGatewayIsApplied()
+        {
+            string xml = RetrieveConfig("Ixdara");
+            string reply = InWindow(Device(), w => w.Configure(xml));
+
+            Assert.Equal("Success", reply);
+            Assert.Contains(Received(), c => c.StartsWith("D22\x1A\0TSYS"));
+        }
+
+        [Fact]
         public void ResetRestartsTheApplication()
         {
             string reset = InWindow(Device(), w => w.Reset());
@@ -179,6 +189,13 @@ namespace Tests.Ixdara
             {
                 var reply = _hardware.Reset();
                 return reply.responsecode + "|" + reply.description;
+            }
+
+            /// <summary>Configure, given 30 s: a command the terminal never answers holds the plug-in.</summary>
+            public string Configure(string xml)
+            {
+                var job = System.Threading.Tasks.Task.Run(() => _hardware.Configure(xml));
+                return !job.Wait(30000) ? "No reply" : job.Result.response + (job.Result.response == "Success" ? "" : "|" + job.Result.description);
             }
 
             /// <summary>Configure (a command sent as hex), download (name length, name), a pass-through with its answer, then reboot.</summary>

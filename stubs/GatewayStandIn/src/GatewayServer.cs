@@ -349,8 +349,9 @@ namespace GatewayStandIn
         /// <summary>
         /// The window's Retrieve Config: a TaldeToTerminalConfig for the make asked, carried as
         /// text in reply/datablock. Ingenico gets a Config section of GGGG_IIII=value lines; RalteRen
-        /// a section named by the make its terminal reports (INGNAR) with a configuration write; any
-        /// other make gets Commands whose Send bodies are the hex of "NAME=value" texts.
+        /// a section named by the make its terminal reports (INGNAR) with a configuration write; IxdaRa
+        /// and Ixdara a D command their terminals answer; any other make gets Commands whose Send
+        /// bodies are the hex of "NAME=value" texts.
         /// </summary>
         private XElement GenerateConfiguration(Dictionary<string, string> form)
         {
@@ -375,6 +376,16 @@ namespace GatewayStandIn
                 // write (60) of the processor.
                 section = new XElement("INGNAR", new XElement("Commands",
                     new XElement("Command", new XAttribute("action", "Send"), Hex("60.0014\u001C0004\u001C" + processor))));
+            }
+            else if (make == "IxdaRa" || make == "Ixdara")
+            {
+                // The IxdaRa and Ixdara terminals take D commands, each answered "Dxx00": here D22,
+                // whose 20 bytes of merchant custom data carry the processor (its torn-transaction
+                // and balance-read settings 0). The IxdaRa plug-in answers Success at a Reboot
+                // action, so its section ends with one.
+                section = new XElement(make, new XElement("Commands",
+                    new XElement("Command", new XAttribute("action", "Send"), Hex("D22\u001A\0" + processor.PadRight(20, '\0').Substring(0, 20) + "\0\0\0\0" + "00")),
+                    make == "IxdaRa" ? new XElement("Command", new XAttribute("action", "Reboot")) : null));
             }
             else
             {
