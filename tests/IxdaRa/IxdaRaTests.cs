@@ -140,11 +140,7 @@ namespace Tests.IxdaRa
         [Fact]
         public void ConfigurationRetrievedFromTheGatewayIsApplied()
         {
-            string xml = RetrieveConfig("IxdaRa");
-            string reply = InWindow(Device(), w => w.Configure(xml));
-
-            Assert.Equal("Success|OK", reply);
-            Assert.Contains(Received(), c => c.StartsWith("D22\x1A\0TSYS"));
+            ConfigureAsRetrieved("IxdaRa", (port, xml) => InWindow(port, w => w.Configure(xml)), "Success|OK");
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using System.Xml.Linq;
 using GatewayStandIn;
 using IxdaRaDevice;
 using Tests.StartChain;
+using Xunit;
 
 namespace Tests.IxdaRa
 {
@@ -52,15 +53,22 @@ namespace Tests.IxdaRa
 
         protected string[] Received() { lock (_device.Received) return _device.Received.ToArray(); }
 
-        /// <summary>The window's Retrieve Config: the configuration the gateway gives for the make.</summary>
-        protected string RetrieveConfig(string make)
+        /// <summary>
+        /// The window's Retrieve Config for the make (processor TSYS), then Configure with it:
+        /// the reply expected, and the processor's D22 reaches the terminal.
+        /// </summary>
+        protected void ConfigureAsRetrieved(string make, Func<int, string, string> configure, string expected)
         {
+            string xml;
             using (var web = new WebClient())
             {
                 web.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 string reply = web.UploadString(_url + "/device.asmx/GenerateConfiguration", "deviceMake=" + make + "&terminalSerialNumber=19283746&processorName=TSYS");
-                return XDocument.Parse(reply).Root.Element("datablock").Value;
+                xml = XDocument.Parse(reply).Root.Element("datablock").Value;
             }
+
+            Assert.Equal(expected, configure(Device(), xml));
+            Assert.Contains(Received(), c => c.StartsWith("D22\x1A\0TSYS"));
         }
     }
 }

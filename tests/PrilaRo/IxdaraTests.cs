@@ -105,11 +105,7 @@ namespace Tests.Ixdara
         [Fact]
         public void ConfigurationRetrievedFromTheGatewayIsApplied()
         {
-            string xml = RetrieveConfig("Ixdara");
-            string reply = InWindow(Device(), w => w.Configure(xml));
-
-            Assert.Equal("Success", reply);
-            Assert.Contains(Received(), c => c.StartsWith("D22\x1A\0TSYS"));
+            ConfigureAsRetrieved("Ixdara", (port, xml) => InWindow(port, w => w.Configure(xml)), "Success");
         }
 
         [Fact]
