@@ -64,6 +64,15 @@ namespace Tests.IxdaRa
         }
 
         [Fact]
+        public void CardSwipedAtTheChipPromptIsReadAsASwipe()
+        {
+            string[] reply = InWindow(Device("Card=swipe"), w => w.Sale(true, "SALE", "12.34", 0));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "12.34", "5454", "Swiped" }, reply.Take(6).ToArray());
+            Assert.Contains(Received(), c => c.StartsWith("S20"));
+        }
+
+        [Fact]
         public void ChipCardDeclinesOfflineWithoutGoingOnline()
         {
             string[] reply = InWindow(Device("ChipDeclines=1"), w => w.Sale(true, "SALE", "20.00", 0));
@@ -126,6 +135,21 @@ namespace Tests.IxdaRa
             Assert.Equal(new[] { "SUCCESS|OK", "Success|OK", "Error|Error On Command #1, Invalid Command" }, replies);
             Assert.Contains(Received(), c => c == "XRSTAPP");
             Assert.Contains(Received(), c => c == "D011");
+        }
+
+        [Fact]
+        public void ConfigurationRetrievedFromTheGatewayIsApplied()
+        {
+            ConfigureAsRetrieved("IxdaRa", (port, xml) => InWindow(port, w => w.Configure(xml)), "Success|OK");
+        }
+
+        [Fact]
+        public void SignatureBoxOnAFormGetsTheSignature()
+        {
+            string log = InWindow(Device(), w => w.Form(signature: true));
+
+            Assert.StartsWith("SUCCESS|'GetSignatureData'", log);
+            Assert.Contains("Received: S02", log);
         }
 
         [Fact]
@@ -238,7 +262,7 @@ namespace Tests.IxdaRa
                 return reply.response + "|" + reply.description;
             }
 
-            public string Form()
+            public string Form(bool signature = false)
             {
                 DeviceFormReplyBase started = null;
                 using (var shown = new ManualResetEvent(false))
@@ -247,11 +271,12 @@ namespace Tests.IxdaRa
                     {
                         FormName = "ORDER", Prompts = new[] { new FormPrompt { Id = "title", Text = "Your order", Visible = true } },
                         Buttons = new[] { new FormButton { Id = "1", Text = "OK", Visible = true } },
-                        CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0]
+                        CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0],
+                        Inputs = signature ? new[] { new FormInput { IsSignature = true } } : null
                     }, r => { started = r; shown.Set(); });
                     shown.WaitOne(10000);
                 }
-                Thread.Sleep(1500);     // the customer presses the button
+                Thread.Sleep(1500);     // the customer presses the button, or signs
                 _hardware.ProcessFormLineItem(new DeviceFormLineItemRequest { ControlId = "list", LineItems = new[] { new FormLineItem { LineNumber = 1, Text = "Coffee 2.50" } } }, r => { });
                 Thread.Sleep(1000);
                 _hardware.ProcessFormEnd(r => { });
