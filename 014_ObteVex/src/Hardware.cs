@@ -1398,7 +1398,7 @@ namespace ObteVex
       {
          Task.Run(() =>
             {
-               DeviceFormReplyBase result = ProcessFormStartInternal(req);
+               DeviceFormReplyBase result = ProcessFormStartInternal(req, callback);
                if (Debug) WriteLogXml(result);
                if (callback != null) callback(result);
             });
@@ -1408,8 +1408,9 @@ namespace ObteVex
       /// Processes the internal.
       /// </summary>
       /// <param name="request">The request.</param>
+      /// <param name="laterReplies">Gets the driver's replies after the first one (the form's events).</param>
       /// <returns></returns>
-      private DeviceFormReplyBase ProcessFormStartInternal(DeviceFormRequest request)
+      private DeviceFormReplyBase ProcessFormStartInternal(DeviceFormRequest request, Action<DeviceFormReplyBase> laterReplies)
       {
          if (DeviceInterface == null)
             return new DeviceFormReplyBase { response = "Error", responsecode = "2", description = ERROR_NOT_CONNECTED };
@@ -1419,11 +1420,21 @@ namespace ObteVex
             using (var t = new ValueAwaiter<DeviceFormReplyBase>())
             {
                if (Debug) WriteLogXml(request);
-               this.DeviceInterface.DeviceProcessFormStart(request, t.Set);
+               // The first reply is waited for; the driver's later ones, such as a key pressed or a
+               // signature on the form, go to the caller as they come.
+               bool waiting = true;
+               this.DeviceInterface.DeviceProcessFormStart(request, reply =>
+                  {
+                     lock (t)
+                        if (waiting) { waiting = false; t.Set(reply); return; }
+                     laterReplies?.Invoke(reply);
+                  });
 
                // Form start is the only form call that waits for a driver reply; the update,
                // line-item and end calls are fire-and-forget.
-               if (!t.WaitForValue(5000))
+               bool replied = t.WaitForValue(5000);
+               lock (t) waiting = false;
+               if (!replied)
                   return new DeviceFormReplyBase { response = "Error", responsecode = "2", description = ERROR_REPLY_TIMEOUT };
                else
                   return t.Value;

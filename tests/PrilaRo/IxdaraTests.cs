@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -128,14 +129,23 @@ namespace Tests.Ixdara
         }
 
         [Fact]
+        public void SignatureBoxOnAFormGetsTheSignature()
+        {
+            string replies = InWindow(Device(), w => w.Form(signature: true));
+
+            Assert.Contains("|signature", replies);
+        }
+
+        [Fact]
         public void FormIsShownThenEndedAfterTheCustomersTouch()
         {
             string started = InWindow(Device(), w => w.Form());
 
-            // The start reply carries the batch's results; the customer's touch (XEVT) comes later
-            // and the end clears the screen.
+            // The start reply carries the batch's results; the customer's touch (XEVT) comes later,
+            // as a reply of its own with the button pressed, and the end clears the screen.
             Assert.StartsWith("0|", started);
             Assert.Contains("ShowForm\t: 1", started);
+            Assert.Contains("\n0|2|1=1", started);
             string[] sent = Received();
             Assert.Contains(sent, c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER"));
             Assert.Equal("XCLS", sent.Last());
@@ -219,23 +229,24 @@ namespace Tests.Ixdara
                 return new[] { configure.response + "|" + configure.description, download.response + "|" + download.description, passThrough, reboot.responsecode + "|" + reboot.description };
             }
 
-            public string Form()
+            public string Form(bool signature = false)
             {
-                DeviceFormReplyBase started = null;
-                using (var shown = new ManualResetEvent(false))
+                // Every reply to the form start, the customer's touch that comes later too.
+                var replies = new List<string>();
+                var shown = new ManualResetEvent(false);
+                _hardware.ProcessFormStart(new DeviceFormRequest
                 {
-                    _hardware.ProcessFormStart(new DeviceFormRequest
-                    {
-                        FormName = "ORDER", Prompts = new[] { new FormPrompt { Id = "title", Text = "Your order", Visible = true } },
-                        Buttons = new[] { new FormButton { Id = "1", Text = "OK", Visible = true } },
-                        CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0]
-                    }, r => { started = r; shown.Set(); });
-                    shown.WaitOne(10000);
-                }
+                    FormName = "ORDER", Prompts = new[] { new FormPrompt { Id = "title", Text = "Your order", Visible = true } },
+                    Buttons = new[] { new FormButton { Id = "1", Text = "OK", Visible = true } },
+                    CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0],
+                    Inputs = signature ? new[] { new FormInput { IsSignature = true } } : null
+                }, r => { lock (replies) replies.Add(r.responsecode + "|" + (r as DeviceFormReply)?.ExitType + "|" + string.Join(",", ((r as DeviceFormReply)?.ButtonStates ?? new FormButtonState[0]).Select(b => b.Id + "=" + b.Checked)) +
+                                                     (string.IsNullOrEmpty((r as DeviceFormReply)?.Signature) ? "" : "|signature")); shown.Set(); });
+                shown.WaitOne(10000);
                 Thread.Sleep(1500);     // the customer touches the button
                 _hardware.ProcessFormEnd(r => { });     // replies only on an error
                 Thread.Sleep(1000);
-                return started?.responsecode + "|" + (started as DeviceFormReply)?.ExitType;
+                lock (replies) return string.Join("\n", replies);
             }
         }
     }

@@ -287,9 +287,11 @@ namespace IxdaRaDevice
             string[] f = command.Split(FS);
             if (f[0] == "XIFM" && f.Length > 1)
                 formName = f[1];
+            if (f[0] == "XSFM" && Setting("TickCheckBox") != "")
+                Later("XEVT" + FS + "6" + FS + Setting("TickCheckBox") + FS + "1" + FS + formName, true);
             if (f[0] == "XSFM" && Setting("PressButton") != "")
             {
-                // The customer presses the button the settings name.
+                // The customer presses the button the settings name (after ticking the check box they name).
                 string evt = "XEVT" + FS + "2" + FS + Setting("PressButton") + FS + Setting("PressValue") + FS + formName;
                 Later(evt, true);
             }
