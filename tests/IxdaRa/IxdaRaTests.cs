@@ -150,7 +150,7 @@ namespace Tests.IxdaRa
             string log = InWindow(Device(), w => w.Form(signature: true));
 
             // The signature comes to the host after the form's own replies.
-            Assert.Contains("SUCCESS|'GetSignatureData'", log);
+            Assert.Contains("|SUCCESS|'GetSignatureData'|", log);
             Assert.Contains("|signature\n", log);
         }
 
@@ -160,9 +160,9 @@ namespace Tests.IxdaRa
             string log = InWindow(Device("TickCheckBox=2"), w => w.Form());
 
             // The batch's reply first; the customer's check box and button press (XEVT) reach the host later.
-            Assert.StartsWith("SUCCESS|'CommandBatch'", log);
-            Assert.Contains("\nSUCCESS|ORDER|2=1\n", log);
-            Assert.Contains("\nSUCCESS|ORDER|1=1\n", log);
+            Assert.StartsWith("0|SUCCESS|'CommandBatch'", log);
+            Assert.Contains("|SUCCESS|ORDER||2=1\n", log);
+            Assert.Contains("|SUCCESS|ORDER||1=1\n", log);
             string[] sent = Received();
             Assert.Contains(sent, c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER"));
             Assert.Contains("XALI\x1Clist\x1C" + "1\x1C" + "Coffee 2.50\x1C" + "1", sent);
@@ -268,31 +268,13 @@ namespace Tests.IxdaRa
 
             public string Form(bool signature = false)
             {
-                // Every reply to the form start, its later ones (the button pressed, the signature) too.
-                var replies = new List<string>();
-                var shown = new ManualResetEvent(false);
-                _hardware.ProcessFormStart(new DeviceFormRequest
-                {
-                    FormName = "ORDER", Prompts = new[] { new FormPrompt { Id = "title", Text = "Your order", Visible = true } },
-                    Buttons = new[] { new FormButton { Id = "1", Text = "OK", Visible = true } },
-                    CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0],
-                    Inputs = signature ? new[] { new FormInput { IsSignature = true } } : null
-                }, r => { lock (replies) replies.Add(Describe(r)); shown.Set(); });
-                shown.WaitOne(10000);
+                List<string> replies = StartForm(_hardware, signature);
                 Thread.Sleep(1500);     // the customer presses the button, or signs
                 _hardware.ProcessFormLineItem(new DeviceFormLineItemRequest { ControlId = "list", LineItems = new[] { new FormLineItem { LineNumber = 1, Text = "Coffee 2.50" } } }, r => { });
                 Thread.Sleep(1000);
                 _hardware.ProcessFormEnd(r => { });
                 Thread.Sleep(1000);
                 lock (_log) lock (replies) return string.Join("\n", replies) + "\n" + _log;
-            }
-
-            /// <summary>A form reply as the window shows it: its buttons' states and whether it has a signature.</summary>
-            private static string Describe(DeviceFormReplyBase reply)
-            {
-                var form = reply as DeviceFormReply;
-                return reply.response + "|" + reply.description + "|" + string.Join(",", (form?.ButtonStates ?? new FormButtonState[0]).Select(b => b.Id + "=" + b.Checked)) +
-                       (string.IsNullOrEmpty(form?.Signature) ? "" : "|signature");
             }
         }
     }

@@ -1,11 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Xml.Linq;
 using GatewayStandIn;
 using IxdaRaDevice;
+using NorlaZa;
+using ObteVex;
 using Tests.StartChain;
 using Xunit;
 
@@ -52,6 +56,34 @@ namespace Tests.IxdaRa
         }
 
         protected string[] Received() { lock (_device.Received) return _device.Received.ToArray(); }
+
+        /// <summary>
+        /// Starts the ORDER form (a button, and a signature box if asked) as the window does, and gathers
+        /// every reply to it, the later ones (a touch, a signature) too, each as
+        /// "responsecode|response|description|ExitType|buttons" and "|signature" when it has one.
+        /// </summary>
+        protected static List<string> StartForm(Hardware hardware, bool signature)
+        {
+            var replies = new List<string>();
+            var shown = new ManualResetEvent(false);
+            hardware.ProcessFormStart(new DeviceFormRequest
+            {
+                FormName = "ORDER", Prompts = new[] { new FormPrompt { Id = "title", Text = "Your order", Visible = true } },
+                Buttons = new[] { new FormButton { Id = "1", Text = "OK", Visible = true } },
+                CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0],
+                Inputs = signature ? new[] { new FormInput { IsSignature = true } } : null
+            }, reply =>
+            {
+                var form = reply as DeviceFormReply;
+                lock (replies)
+                    replies.Add(reply.responsecode + "|" + reply.response + "|" + reply.description + "|" + form?.ExitType + "|" +
+                                string.Join(",", (form?.ButtonStates ?? new FormButtonState[0]).Select(b => b.Id + "=" + b.Checked)) +
+                                (string.IsNullOrEmpty(form?.Signature) ? "" : "|signature"));
+                shown.Set();
+            });
+            shown.WaitOne(10000);
+            return replies;
+        }
 
         /// <summary>
         /// The window's Retrieve Config for the make (processor TSYS), then Configure with it:

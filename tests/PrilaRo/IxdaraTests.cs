@@ -145,7 +145,7 @@ namespace Tests.Ixdara
             // as a reply of its own with the button pressed, and the end clears the screen.
             Assert.StartsWith("0|", started);
             Assert.Contains("ShowForm\t: 1", started);
-            Assert.Contains("\n0|2|1=1", started);
+            Assert.Contains("|2|1=1", started);
             string[] sent = Received();
             Assert.Contains(sent, c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER"));
             Assert.Equal("XCLS", sent.Last());
@@ -231,18 +231,7 @@ namespace Tests.Ixdara
 
             public string Form(bool signature = false)
             {
-                // Every reply to the form start, the customer's touch that comes later too.
-                var replies = new List<string>();
-                var shown = new ManualResetEvent(false);
-                _hardware.ProcessFormStart(new DeviceFormRequest
-                {
-                    FormName = "ORDER", Prompts = new[] { new FormPrompt { Id = "title", Text = "Your order", Visible = true } },
-                    Buttons = new[] { new FormButton { Id = "1", Text = "OK", Visible = true } },
-                    CheckBoxes = new FormCheckBox[0], RadioButtons = new FormRadioButton[0], TextBoxes = new FormTextBox[0],
-                    Inputs = signature ? new[] { new FormInput { IsSignature = true } } : null
-                }, r => { lock (replies) replies.Add(r.responsecode + "|" + (r as DeviceFormReply)?.ExitType + "|" + string.Join(",", ((r as DeviceFormReply)?.ButtonStates ?? new FormButtonState[0]).Select(b => b.Id + "=" + b.Checked)) +
-                                                     (string.IsNullOrEmpty((r as DeviceFormReply)?.Signature) ? "" : "|signature")); shown.Set(); });
-                shown.WaitOne(10000);
+                List<string> replies = StartForm(_hardware, signature);
                 Thread.Sleep(1500);     // the customer touches the button
                 _hardware.ProcessFormEnd(r => { });     // replies only on an error
                 Thread.Sleep(1000);
