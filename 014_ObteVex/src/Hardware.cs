@@ -1426,7 +1426,9 @@ namespace ObteVex
                this.DeviceInterface.DeviceProcessFormStart(request, reply =>
                   {
                      lock (t)
+                     {
                         if (waiting) { waiting = false; t.Set(reply); return; }
+                     }
                      laterReplies?.Invoke(reply);
                   });
 
