@@ -219,9 +219,9 @@ namespace DerivedControls
             {
                 if (_value.HasValue)
                 {
-                    // Digits fill in from the right: 293 then pressing 9 gives 2939, shown as
-                    // 29.39 at scale 100.
-                    _value = _value.Value * 10 + decimal.Parse(new String(e.KeyChar, 1));
+                    // Digits fill in from the right with the value's sign: 293 then pressing 9
+                    // gives 2939, shown as 29.39 at scale 100; -293 gives -2939.
+                    _value = _value.Value * 10 + (_value.Value < 0 ? -1 : 1) * decimal.Parse(new String(e.KeyChar, 1));
                 }
                 else
                 {

@@ -212,7 +212,6 @@ namespace Tests.IxdaRa
 
             public string Connect(string gatewayUrl, int port)
             {
-                IxlaLor.DeviceAssembly.SelectedDeviceName = "IxdaRa";
                 _hardware.DeviceInitialize(gatewayUrl, gatewayUrl, m => { lock (_log) _log.AppendLine(m); });
                 var reply = _hardware.Connect(new DeviceConnectRequest { DLLclass = "IxdaRa", configfile = "IxdaRa.ini", ip = "127.0.0.1", port = port });
                 return reply.response + "|" + reply.description + "|" + reply.deviceModel;

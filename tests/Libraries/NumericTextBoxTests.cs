@@ -34,6 +34,8 @@ namespace Tests.Libraries
                         Assert.Equal("-12.34", box.Type("-"));
                         Assert.Equal(Color.Red, box.ForeColor);
                         Assert.Equal("-1.23", box.Type("\b"));
+                        Assert.Equal("-12.35", box.Type("5"));
+                        Assert.Equal("-1.23", box.Type("\b"));
                         Assert.Equal("1.23", box.Type("+"));
                         Assert.Equal("0.00", box.Type("\b\b\b\b"));
                     }

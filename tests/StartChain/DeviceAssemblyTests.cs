@@ -37,7 +37,6 @@ namespace Tests.StartChain
                     var reply = new Hardware().Connect(request);
                     return reply.response + "/" + reply.responsecode + "/" + reply.description;
                 };
-                DeviceAssembly.SelectedDeviceName = " ";
                 string empty = connect(new DeviceConnectRequest());
                 DeviceAssembly.SelectedDeviceName = "Acme Pad";
                 return empty + "\n" +

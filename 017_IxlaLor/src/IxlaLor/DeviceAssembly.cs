@@ -48,7 +48,7 @@ namespace IxlaLor
         {
             get
             {
-                return _deviceElement.Name;
+                return _deviceElement?.Name;
             }
 
             // Once the plugin assembly has been loaded, the device can no longer change. Setting
@@ -69,8 +69,8 @@ namespace IxlaLor
                 }
 
                 // The indexer returns null for a name that is not in the section, so an unknown
-                // device name throws below. Until this setter runs, _deviceElement is null and
-                // both the getter and Instance fail.
+                // device name throws below. Until this setter runs, _deviceElement is null: the
+                // getter answers null and Instance fails.
                 _deviceElement = _deviceAssemblySection.Devices[value];
                 if (_deviceElement is null)
                 {
