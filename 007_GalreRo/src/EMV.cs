@@ -448,7 +448,7 @@ namespace GalreRo
                 decimal.TryParse(req.gratuity, out tip);
                 if (!(cfg.cfg_surcharge == "1" || (cfg.cfg_surcharge ?? "").ToLower() == "yes") || !decimal.TryParse(req.surcharge, out surcharge))
                     surcharge = 0m;
-                DeviceTransactionRequest total = new DeviceTransactionRequest(req) { amount = (amount + tip + surcharge + trans.cashbackAmount).ToString("0.00") };
+                DeviceTransactionRequest total = new DeviceTransactionRequest(req) { amount = (amount + tip + surcharge).ToString("0.00") };
                 obbebex915DLLBase.obbebex915ErrorType result = trans.MSRAcceptTotal((double)(amount + tip + surcharge), cfg, total);
                 if (result != obbebex915DLLBase.obbebex915ErrorType.SUCCESS)
                     return result;

@@ -1064,8 +1064,8 @@ namespace GalreRo
                 {
                     int.TryParse(buttonEvent.controlID, out trans.cashbackAmount);
                 }
-                // req.amount now includes cashback here. SubmitTransaction adds cashbackAmount
-                // again when it builds the gateway amount.
+                // req.amount now includes cashback here; SubmitTransaction sends it as the gateway
+                // amount.
                 req.amount = (double.Parse(req.amount) + trans.cashbackAmount).ToString("0.00");
                 cC.Log("==========>Customer: Cash back request $" + cashbackAmount.ToString() + "<========");
             }
@@ -1314,9 +1314,9 @@ namespace GalreRo
                 request.version += "E";
             if (req.transtype.ToUpper() == "CREDIT" || req.transtype.ToUpper() == "VOID" || req.transtype.ToUpper() == "FORCE")
                 request.gateid = req.gateid;
-            // The gateway amount includes cashback. For example, amount 20.00 plus cashbackAmount
-            // 40 is sent as "60.00".
-            request.amount = (amount + cashbackAmount).ToString("F2");
+            // The gateway amount includes cashback, which the cashback prompt already added to
+            // req.amount. For example, 20.00 with cashbackAmount 40 is sent as "60.00".
+            request.amount = amount.ToString("F2");
             request.postype = req.postype;
 
             // FallbackMSR is changed according to the first six digits. BINs in the listed 51-55

@@ -65,6 +65,14 @@ namespace Tests.IxdaRa
         }
 
         [Fact]
+        public void CashBackChosenOnThePadIsCountedOnce()
+        {
+            string[] reply = InWindow(Device("ChipAid=A0000000042203", "ChipAuc=FFC0", "CashbackCents=500"), w => w.Sale(true, "SALE", "20.00", 0, cashback: true));
+
+            Assert.Equal(new[] { "Success", "0", "Y", "25.00" }, reply.Take(4).ToArray());
+        }
+
+        [Fact]
         public void CardSwipedAtTheChipPromptIsReadAsASwipe()
         {
             string[] reply = InWindow(Device("Card=swipe"), w => w.Sale(true, "SALE", "12.34", 0));
@@ -192,12 +200,12 @@ namespace Tests.IxdaRa
             Assert.Equal(new[] { "Error", "2" }, replies[1].Take(2).ToArray());
         }
 
-        private static DeviceTransactionConfig Config(bool emv, bool debit = false, bool tap = false)
+        private static DeviceTransactionConfig Config(bool emv, bool debit = false, bool tap = false, bool cashback = false)
         {
             return new DeviceTransactionConfig
             {
                 cfg_credit = "1", cfg_PINdebit = debit ? "1" : "0", cfg_gift = "0", cfg_loyalty = "0", cfg_emvEnabled = emv ? "1" : "0", cfg_swipeEnabled = "1",
-                cfg_contactlessMode = tap ? "MSD" : "None", cfg_cashback = "0", cfg_tip = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0",
+                cfg_contactlessMode = tap ? "MSD" : "None", cfg_cashback = cashback ? "1" : "0", cfg_tip = "0", cfg_totals = "0", cfg_signature = "0", cfg_receipt = "0",
                 cfg_surcharge = "0", cfg_requireEncryption = "0", cfg_emvMerchantDecision = "0", cfg_emvConnectivityStatus = ""
             };
         }
@@ -218,11 +226,11 @@ namespace Tests.IxdaRa
                 return reply.response + "|" + reply.description + "|" + reply.deviceModel;
             }
 
-            public void StartSale(bool emv, string transtype, string amount, int gateid = 0, bool debit = false, string iias = null, bool tap = false)
+            public void StartSale(bool emv, string transtype, string amount, int gateid = 0, bool debit = false, string iias = null, bool tap = false, bool cashback = false)
             {
                 _done.Reset();
                 _reply = null;
-                _hardware.ProcessTransaction(Config(emv, debit, tap), new DeviceTransactionRequest { transtype = transtype, amount = amount, gateid = gateid },
+                _hardware.ProcessTransaction(Config(emv, debit, tap, cashback), new DeviceTransactionRequest { transtype = transtype, amount = amount, gateid = gateid },
                     r => { _reply = r; _done.Set(); }, s => { },
                     iias == null ? null : (Func<string, System.Collections.Generic.Dictionary<string, string>>)(bin => iias.Split(',').ToDictionary(p => p.Split('=')[0], p => p.Split('=')[1])), null);
             }
@@ -233,9 +241,9 @@ namespace Tests.IxdaRa
                 return _reply == null ? new string[0] : new[] { _reply.response, _reply.responsecode, _reply.approved, _reply.approvedamt, _reply.last4, _reply.entrymode, _reply.keyed, _reply.pindebit };
             }
 
-            public string[] Sale(bool emv, string transtype, string amount, int gateid, bool debit = false, string iias = null, bool tap = false)
+            public string[] Sale(bool emv, string transtype, string amount, int gateid, bool debit = false, string iias = null, bool tap = false, bool cashback = false)
             {
-                StartSale(emv, transtype, amount, gateid, debit, iias, tap);
+                StartSale(emv, transtype, amount, gateid, debit, iias, tap, cashback);
                 return WaitSale();
             }
 
