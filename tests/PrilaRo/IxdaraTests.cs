@@ -129,6 +129,24 @@ namespace Tests.Ixdara
         }
 
         [Fact]
+        public void SaleAfterResetIsAnsweredThatTheDeviceIsNotConnected()
+        {
+            // Reset leaves the terminal disconnected until the host connects again.
+            string[] reply = InWindow(Device(), w => { w.Reset(); return w.Sale("SALE", "20.00"); });
+
+            Assert.Equal(new[] { "Error", "2", "E" }, reply.Take(3).ToArray());
+            Assert.Equal("The device is not connected", reply[5]);
+        }
+
+        [Fact]
+        public void SingleLineItemIsAddedToTheForm()
+        {
+            string replies = InWindow(Device(), w => w.Form(lineItem: true));
+
+            Assert.Contains("AddListBoxItem\t: 1", replies);
+        }
+
+        [Fact]
         public void SignatureBoxOnAFormGetsTheSignature()
         {
             string replies = InWindow(Device(), w => w.Form(signature: true));
@@ -229,9 +247,11 @@ namespace Tests.Ixdara
                 return new[] { configure.response + "|" + configure.description, download.response + "|" + download.description, passThrough, reboot.responsecode + "|" + reboot.description };
             }
 
-            public string Form(bool signature = false)
+            public string Form(bool signature = false, bool lineItem = false)
             {
                 List<string> replies = StartForm(_hardware, signature);
+                if (lineItem)
+                    _hardware.ProcessFormLineItem(new DeviceFormLineItemRequest { ControlId = "list", LineItems = new[] { new FormLineItem { LineNumber = 1, Text = "Coffee 2.50" } } }, r => { });
                 Thread.Sleep(1500);     // the customer touches the button
                 _hardware.ProcessFormEnd(r => { });     // replies only on an error
                 Thread.Sleep(1000);

@@ -92,13 +92,13 @@ namespace FenviLin
                 try
                 {
                     // Prepare and validate transaction.
-                    var prepareResult = BeginTransaction(txnData);
+                    var prepareResult = PrepareAndValidate(txnData);
                     if (prepareResult.IsNotCompleted)
                     {
                         FinalizeWithError(statusUpdate, returnReply, prepareResult.Message);
                         return;
                     }
-                    prepareResult = PrepareAndValidate(txnData);
+                    prepareResult = BeginTransaction(txnData);
                     if (prepareResult.IsNotCompleted)
                     {
                         FinalizeWithError(statusUpdate, returnReply, prepareResult.Message);

@@ -236,11 +236,14 @@ namespace PrilaRo.DeviceApi
                 Field("StartX", prefix: "\x1ES04"), Field("StartY"), Field("EndX"), Field("EndY"), Field("ClearAreaFlag"),
                 new VariableNode { Id = "Show", Variable = new VariableItem { Size = 7, Value = "\u001EXSFM\u001C1" } }),
             Command("UPDATE_PROPERTIES", Head("XBATCH"), FormProperties()),
+            // The answers after the first: a list the parser skips at the message's end keeps its
+            // unread Response (null), so a batch of one command is answered by the template after.
             Response("XBATCH", new[] { "XBATCH", "UPDATE_PROPERTIES_CAPTURE_SIGNATURE", "UPDATE_PROPERTIES" }, Head("XBATCH"), Field("FirstResponse", stop: Rs), new ListNode
             {
-                Id = "Responses", Optional = "", RepeatContent = -1,
+                Id = "Responses", RepeatContent = -1,
                 TemplateNodes = new List<TemplateNode> { Field("Response", prefix: "\x1E", stop: Rs) }
             }),
+            Response("XBATCH", new[] { "XBATCH", "UPDATE_PROPERTIES_CAPTURE_SIGNATURE", "UPDATE_PROPERTIES" }, Head("XBATCH"), Field("FirstResponse", stop: Rs)),
             Unsolicited("XEVT", Head("XEVT"), Field("ControlType"), Field("ControlId"), Field("ControlData", optional: true), Field("FormName", optional: true), Field("LastParam", optional: true)),
 
             // Raw commands the host passes through.
