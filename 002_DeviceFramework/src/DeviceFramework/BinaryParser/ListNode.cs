@@ -144,7 +144,7 @@ namespace DeviceFramework.BinaryParser {
             if (this.Tag != null) {
                 var result = this.Tag.ParseAndSet(data, offset, lengths);
                 if (result.IsError)
-                    result.PrependMessage(string.Format("Tag of the list, node Id '{0:s}'.", this.Id));
+                    return result.PrependMessage(string.Format("Tag of the list, node Id '{0:s}'.", this.Id));
                 parsedLength += (int)result.Data;
             }
 
@@ -153,7 +153,7 @@ namespace DeviceFramework.BinaryParser {
             if (this.Length != null) {
                 var result = this.Length.ParseAndSet(data, offset + parsedLength, lengths);
                 if (result.IsError)
-                    result.PrependMessage(string.Format("Length of the list, node Id '{0:s}'.", this.Id));
+                    return result.PrependMessage(string.Format("Length of the list, node Id '{0:s}'.", this.Id));
                 parsedLength += (int)result.Data;
                 if (!DataConverters.TryObjectToInt(this.Length.Value, out listLen))
                     return ParsingResults.Failed(string.Format(
@@ -366,12 +366,15 @@ namespace DeviceFramework.BinaryParser {
                     ++itemsCount;
                 }
 
+                if (isBreakNow) {
+                    if (indx > 0 && this.ElementsSeparator != null && this.ElementsSeparator.Length > 0)
+                        data = data.Take(data.Length - this.ElementsSeparator.Length).ToArray();
+                    break;
+                }
+
                 // add elements separator
                 if (this.ElementsSeparator != null && this.ElementsSeparator.Length > 0 && !lastIter)
                     data = data.Concat(this.ElementsSeparator).ToArray();
-
-                if (isBreakNow)
-                    break;
             }
 
             var lengthLen = 0;
@@ -404,14 +407,14 @@ namespace DeviceFramework.BinaryParser {
                     contentLen = this.CountBuiltSizeById(this.TargetId, this.WhatToCount);
                 }
 
+                if (contentLen == -1)
+                    return ParsingResults.Invalid(string.Format(
+                        "Building Length of the List node Id '{0:s}'. Encountered a node that wasn't built while trying to determine the list length value with the TargetId specified.",
+                        this.Id));
                 var result = this.Length.BuildAndSet(contentLen);
                 if (result.IsError)
                     return result.PrependMessage(string.Format("Building Length of the List node Id '{0:s}'.", this.Id));
                 lengthLen = (int)result.Data;
-                if (lengthLen == -1)
-                    return ParsingResults.Invalid(string.Format(
-                        "Building Length of the List node Id '{0:s}'. Encountered a node that wasn't built while trying to determine the list length value with the TargetId specified.",
-                        this.Id));
             }
 
             var listData = new byte[0];
