@@ -121,7 +121,7 @@ namespace DeviceFramework
                     DataReadTimeout		 = Ini.GetInt("TCPIP", "DataReadTimeout",   0),
                     Encryption			 = (req.ssl == false) 
                                                ? SslProtocols.None 
-                                               : GetSslProtocolFromStr(Ini.GetString("TCPIP", "Encryption", "None")),
+                                               : GetSslProtocolFromStr(Ini.GetString("TCPIP", "Encryption", "tls12")),
                     CertificateName		 = Ini.GetString("TCPIP", "CertificateName", "").Trim(),
                     IgnoreCertErrors	 = Ini.GetString("TCPIP", "IgnoreCertErrors", "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(GetSslErrorFromStr).ToArray(),
                     ReceiveBufferSize    = Ini.GetInt("TCPIP", "ReceiveBufferSize", 4096),
