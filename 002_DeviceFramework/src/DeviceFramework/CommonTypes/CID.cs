@@ -26,7 +26,7 @@ namespace DeviceFramework.CommonTypes
         {
             get
             {
-                return (Cid & 0x08) == 0;
+                return (Cid & 0x08) != 0;
             }
         }
 
