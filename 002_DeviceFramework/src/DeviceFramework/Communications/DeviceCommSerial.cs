@@ -830,29 +830,35 @@ namespace DeviceFramework.Communications
         // ReceivedDataBuffer, because OnDataReceivedDuringFlush reads them instead.
         this.UnsubscribeSerialEvents();
 
-        // Stop silence timer if it is running
-        this.Log.WriteTrace($"{this.SerialConfig.PortName}: DeviceCommSerial.Flush: SerialSilenceTimer. Stop.",
-                            Logger.RecordType.Trace);
-        // The timer is stopped while the semaphore is held and IsFlushingData is set. A silence
-        // tick that still fires is dropped by the Wait(0) in OnSerialSilenceOccured or by the
-        // IsFlushingData check in DataReceivedInvoke, so the old buffer is not delivered.
-        this.SerialSilenceTimer.Stop(true);
+        try
+        {
+          // Stop silence timer if it is running
+          this.Log.WriteTrace($"{this.SerialConfig.PortName}: DeviceCommSerial.Flush: SerialSilenceTimer. Stop.",
+                              Logger.RecordType.Trace);
+          // The timer is stopped while the semaphore is held and IsFlushingData is set. A silence
+          // tick that still fires is dropped by the Wait(0) in OnSerialSilenceOccured or by the
+          // IsFlushingData check in DataReceivedInvoke, so the old buffer is not delivered.
+          this.SerialSilenceTimer.Stop(true);
 
-        this.DiscardDataWaitForSilence();
+          this.DiscardDataWaitForSilence();
 
-        this.Log.WriteTrace(
-          $"{this.SerialConfig.PortName}: DeviceCommSerial.Flush: Flushing the serial port buffers.",
-          Logger.RecordType.Trace);
-        this.ComPort.BaseStream.Flush();
-        this.ComPort.DiscardInBuffer();
-        this.ComPort.DiscardOutBuffer();
-        this.Log.WriteTrace(
-          $"{this.SerialConfig.PortName}: DeviceCommSerial.Flush: Subscribing serial port events.",
-          Logger.RecordType.Trace);
-        // Bytes that arrive after this resubscription reach DataReceivedHandler, which blocks on
-        // DataReceivedSemaphore until the finally below releases it. They are therefore appended
-        // after the Clear below and are not lost.
-        this.SubscribeSerialEvents();
+          this.Log.WriteTrace(
+            $"{this.SerialConfig.PortName}: DeviceCommSerial.Flush: Flushing the serial port buffers.",
+            Logger.RecordType.Trace);
+          this.ComPort.BaseStream.Flush();
+          this.ComPort.DiscardInBuffer();
+          this.ComPort.DiscardOutBuffer();
+        }
+        finally
+        {
+          this.Log.WriteTrace(
+            $"{this.SerialConfig.PortName}: DeviceCommSerial.Flush: Subscribing serial port events.",
+            Logger.RecordType.Trace);
+          // Bytes that arrive after this resubscription reach DataReceivedHandler, which blocks on
+          // DataReceivedSemaphore until the finally below releases it. They are therefore appended
+          // after the Clear below and are not lost.
+          this.SubscribeSerialEvents();
+        }
 
         // Clear self buffer.
         this.Log.WriteTrace(
