@@ -218,11 +218,13 @@ namespace DeviceFramework.Communications
             finally
             {
                 // Unsubscribing, clearing and resetting the signal keeps leftovers out of the next
-                // call on this instance.
+                // call on this instance; the event is replaced so that a waiter left behind by a
+                // timeout cannot take a later signal.
                 Comm.DataReceived -= OnResponseReceived;
                 // Cleanup all received data.
                 Comm.ClearReceivedData(int.MaxValue);
                 Response.Reset();
+                Response = new AsyncAutoResetEvent("NetLoaderProtocol.Response", Log);
             }
 
             return result;
@@ -512,7 +514,10 @@ namespace DeviceFramework.Communications
                 // buffer.
                 Comm.ClearReceivedData((object)receivedBytes.Length);
                 Log.WriteTrace("NetLoaderProtocol.OnResponseReceived: Setting Response event.", Logger.RecordType.Trace);
-                Response.Set();
+                // The signal is set only when a chunk ends with a reply terminator, so a reply
+                // split over several chunks wakes the waiting step once it is whole.
+                if (receivedBytes.Length > 0 && (receivedBytes[receivedBytes.Length - 1] == 0 || receivedBytes[receivedBytes.Length - 1] == 21))
+                    Response.Set();
             }
             finally
             {
