@@ -98,6 +98,14 @@ namespace Tests.DeviceFramework
 
             Assert.Equal(bytes, tags.ToTlvBytes());
         }
+
+        [Fact]
+        public void EscapedTextKeepsALiteralAngleBracket()
+        {
+            // The text "a<CR>b" itself, not a carriage return.
+            var bytes = Encoding.ASCII.GetBytes("a<CR>b");
+            Assert.Equal(bytes, bytes.ToEscapedString().EscapedStringToByteArray());
+        }
     }
 
     /// <summary>

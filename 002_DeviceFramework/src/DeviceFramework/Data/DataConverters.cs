@@ -614,7 +614,7 @@ namespace DeviceFramework.Data
                     str.AppendFormat(EscapedSymbolBegin + CharNames[sc] + EscapedSymbolEnd);
                 else if (sc == 127)
                     str.Append(EscapedSymbolBegin + "DEL" + EscapedSymbolEnd);
-                else if (sc > 127)
+                else if (sc > 127 || sc == EscapedSymbolBegin)
                     str.AppendFormat(EscapedSymbolBegin + "{0:X2}" + EscapedSymbolEnd, sc);
                 else
                     str.Append(Convert.ToChar(sc));
@@ -702,13 +702,11 @@ namespace DeviceFramework.Data
         /// <returns>Returns the loaded image.</returns>
         public static Image ToImage(this byte[] imageBytes)
         {
-            // GDI+ needs the stream for as long as the Image is alive. Because the stream is
-            // disposed here, some formats and operations can fail later.
-            using (var ms = new MemoryStream(imageBytes))
-            {
-                // Convert the byte array to memory stream and load the image
-                return Image.FromStream(ms);
-            }
+            // GDI+ needs the stream for as long as the Image is alive, so the stream is left
+            // open here and is collected together with the image.
+            var ms = new MemoryStream(imageBytes);
+            // Convert the byte array to memory stream and load the image
+            return Image.FromStream(ms);
         }
 
         #region Image to binary bitmap conversion
