@@ -62,7 +62,14 @@ namespace DeviceFramework.Data
 				case DataEncodingType.Base64:
 					// The bytes are read as ASCII Base64 text and decoded back to raw bytes, the
 					// reverse of GetEncodedBase64.
-					return ParsingResults.Complete(Convert.FromBase64String(Encoding.ASCII.GetString(data)));
+					try
+					{
+						return ParsingResults.Complete(Convert.FromBase64String(Encoding.ASCII.GetString(data)));
+					}
+					catch (FormatException ex)
+					{
+						return ParsingResults.Failed(string.Format("Decoding Base64 failed. Error: {0}", ex.Message));
+					}
 
 				default:
 					return ParsingResults.Invalid(string.Format("The data encoding '{0}' is not implemented. "
