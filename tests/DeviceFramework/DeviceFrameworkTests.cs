@@ -84,6 +84,15 @@ namespace Tests.DeviceFramework
         }
 
         [Fact]
+        public void ParsingAPaddedFieldStripsThePaddingItsBuildAdded()
+        {
+            // Right alignment, the default, pads on the left, so "12300" is sent as "012300".
+            var field = new VariableItem { Size = 6, PaddingByte = (byte)'0' };
+            Assert.True(field.ParseAndSet(Encoding.ASCII.GetBytes("012300"), 0, new LengthCounters()).IsComplete);
+            Assert.Equal("12300", field.Value);
+        }
+
+        [Fact]
         public void ParsesAndWritesBerTlv()
         {
             // 9F27 (two-byte tag) with one byte, 5A with four, and a 0x81-form length of 130 bytes.

@@ -232,11 +232,10 @@ namespace DeviceFramework.Data
               return  DeviceFramework.BinaryParser.ParsingResults.Invalid("The provided value is null.");
 
             var byteValue = value as byte[];
-            // Each byte is written as its decimal text with no padding, so { 1, 12 } becomes
-            // "112"; bytes of 0 to 9 give one digit and the length check below may then add a
-            // single zero.
+            // Each byte is written as its decimal text padded to two digits, so { 1, 12 } becomes
+            // "0112"; bytes of 0 to 9 give two digits with a leading zero.
             if (byteValue != null)
-                value = byteValue.Aggregate("", (current, next) => current + next.ToString()); 
+                value = byteValue.Aggregate("", (current, next) => current + next.ToString("D2")); 
 
             // Only int and decimal are turned into text; other numeric types such as long or byte
             // fall through and are rejected as unsupported.
@@ -422,13 +421,13 @@ namespace DeviceFramework.Data
             if (paddingByte.HasValue == false)
                 return data;
 
-            // Left alignment strips leading padding bytes and right alignment strips trailing
+            // Left alignment strips trailing padding bytes and right alignment strips leading
             // ones; every matching byte on that side is removed, including one that belongs to the
             // data, so a value of all padding bytes becomes empty.
             return
                 alignValue == Align.Left
-                    ? data.SkipWhile(bt => bt == paddingByte.Value).ToArray()
-                    : data.Reverse().SkipWhile(bt => bt == paddingByte.Value).Reverse().ToArray();
+                    ? data.Reverse().SkipWhile(bt => bt == paddingByte.Value).Reverse().ToArray()
+                    : data.SkipWhile(bt => bt == paddingByte.Value).ToArray();
         }
 
         /// <summary>
