@@ -208,10 +208,12 @@ namespace DeviceFramework
             IsAllowConvFeeOnCtls = ini.GetBoolean("Device", "AllowConvFeeOnCtls", true);
             IsSoundOnTransactionResult = ini.GetBoolean("Device", "SoundOnTransactionResult", true);
             AllowItemizedTotalConfirm = ini.GetBoolean("Device", "AllowItemizedTotalConfirm", true);
-            // This reads the QuickChipConfirmTotal key, the same key as the next line, but with
-            // default false. A set key drives both properties, while an absent key leaves the two
+            // A CtlsConfirmTotal key takes precedence. Without it, this falls back to the
+            // QuickChipConfirmTotal key, the same key as the next line, but with default false.
+            // A set fallback key drives both properties, while an absent one leaves the two
             // different.
-            CtlsConfirmTotal = ini.GetBoolean("Device", "QuickChipConfirmTotal", false);
+            CtlsConfirmTotal = ini.GetBoolean("Device", "CtlsConfirmTotal",
+                ini.GetBoolean("Device", "QuickChipConfirmTotal", false));
             QuickChipConfirmTotal = ini.GetBoolean("Device", "QuickChipConfirmTotal", true);
             QuickChipConfirmSurcharge = ini.GetBoolean("Device", "QuickChipConfirmSurcharge", true);
             QuickChipConfirmConvenienceFee = ini.GetBoolean("Device", "QuickChipConfirmConvenienceFee", true);
