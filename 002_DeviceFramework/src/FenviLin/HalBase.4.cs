@@ -267,7 +267,10 @@ namespace FenviLin
             {
                 // declined offline by Chip, transaction was approved/partially-approved on the base
                 if (Emv.IsApproved(transactionResult) && cid != null && cid.IsAAC)
+                {
                     serverResponse = VoidTransactionAfterCompletion(cardData, txnData, emvTags, txnCompletionResult, serverResponse, "OfflineChip", gateId, locale);
+                    transactionResult = TransactionResult.DeclinedByChip;
+                }
                 // timeout, transaction may have been approved on the base
                 else if (transactionResult == TransactionResult.UnableToConnect)
                     serverResponse = VoidTransactionAfterCompletion(cardData, txnData, emvTags, txnCompletionResult, serverResponse, "TimeoutReversal", gateId, locale);
@@ -297,7 +300,7 @@ namespace FenviLin
             // A signature is needed when the card asked for one, or the CVM is "1E", and the card
             // returned a TC. It is also needed when a bypassed common debit PIN is configured to
             // fall back to a signature.
-            if (((txnInitRes.SignatureFlag || cvmMethod == "1E") && cid.IsTC) ||
+            if (((txnInitRes.SignatureFlag || cvmMethod == "1E") && cid != null && cid.IsTC) ||
                 (isPinBypassed && Config.ProcessorConfig.IsCommonDebitPinBypassToSignature))
             {
                 // If signature capture is disabled, the need is still recorded as No_DataCapture
