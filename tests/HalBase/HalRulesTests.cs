@@ -118,6 +118,22 @@ namespace Tests.Hal
             }
         }
 
+        [Fact]
+        public void HealthCardPartialApprovalFromThePosIsTurnedOff()
+        {
+            using (var hal = new NoDeviceHal())
+            {
+                var txnData = HealthSale(hal, "55.00");
+                var amounts = (IiasAmountsData)GetIiasAmounts(hal, txnData, new Dictionary<string, string>
+                {
+                    { "AmtHealth4S", "40.00" }, { "allow_partial", "1" }
+                });
+
+                Assert.Equal(new[] { "AmtHealth4S=40.00", "allow_partial=0" },
+                    amounts.IndustrySpecificParams.ConvertAll(p => p.Key + "=" + p.Value).ToArray());
+            }
+        }
+
         [Theory]
         [InlineData("40.00", "30.00", "15.00", "Invalid FSA card usage, itemized sum is greater than the total.")]
         [InlineData("40.00", "abc", "15.00", "Invalid amount 'abc' provided in the IIAS response parameter AmtPrescr4U.")]

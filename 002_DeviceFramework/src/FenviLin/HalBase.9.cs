@@ -66,10 +66,10 @@ namespace FenviLin
                     "E");
             }
 
-            // This forces partial approval off for health card sales. Add mutates the dictionary
-            // the callback returned. It throws if that dictionary already holds the exact key
-            // "allow_partial".
-            iiasResult.Add("allow_partial", "0");
+            // This forces partial approval off for health card sales. The indexer mutates the
+            // dictionary the callback returned. It overwrites any value already held under the
+            // exact key "allow_partial".
+            iiasResult["allow_partial"] = "0";
 
             var iiasAmounts = new List<KeyValuePair<string, string>>();
 
