@@ -455,7 +455,8 @@ namespace FenviLin
             {
                 Log.Write("AcceptKeyedCard: Error. Wait for the deferred amounts has failed. " + result, Logger.RecordType.Error);
                 Log.WriteTrace("FenviLin.AcceptKeyedCard: OnTransactionResult. AcceptCardEnd.", Logger.RecordType.Trace);
-                result = DeviceApi.OnTransactionResult(TransactionStep.ReadCardEnd, result, GetDeviceErrorMessage(result.Code, locale), txnData, null);
+                var reportResult = DeviceApi.OnTransactionResult(TransactionStep.ReadCardEnd, result, GetDeviceErrorMessage(result.Code, locale), txnData, null);
+                if (reportResult.IsNotCompleted) result = reportResult;
                 throw new ErrorException("2", "Error", result.Message, result.Code, null, "E");
             }
 
@@ -495,7 +496,8 @@ namespace FenviLin
             {
                 Log.Write("AcceptCardImpl: Error. Wait for the deferred amounts has failed. " + result, Logger.RecordType.Error);
                 Log.WriteTrace("FenviLin.AcceptCardImpl: OnTransactionResult. ReadCardEnd.", Logger.RecordType.Trace);
-                result = DeviceApi.OnTransactionResult(TransactionStep.ReadCardEnd, result, GetDeviceErrorMessage(result.Code, locale), txnData, null);
+                var reportResult = DeviceApi.OnTransactionResult(TransactionStep.ReadCardEnd, result, GetDeviceErrorMessage(result.Code, locale), txnData, null);
+                if (reportResult.IsNotCompleted) result = reportResult;
                 throw new ErrorException("2", "Error", result.Message, result.Code, null, "E");
             }
             return cardData;
