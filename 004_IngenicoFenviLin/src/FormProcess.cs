@@ -82,12 +82,12 @@ namespace IngenicoFenviLin
 			else if (req.Inputs[0].IsNumeric) //numeric input
 			{
 				_commands.NumericInputRequest(new String(req.Inputs[0].CharacterMask, 1), req.Inputs[0].MinLength, req.Inputs[0].MaxLength,
-											  req.Prompts.Length > 0 ? req.Prompts[0].Text : "", req.Inputs[0].FormatSpecifier, req.FormName);
+											  req.Prompts != null && req.Prompts.Length > 0 ? req.Prompts[0].Text : "", req.Inputs[0].FormatSpecifier, req.FormName);
 			}
 			else if (req.Inputs[0].IsAlphaNumeric) //alpha-numeric input
 			{
 				_commands.AlphaInputRequest(new String(req.Inputs[0].CharacterMask, 1), req.Inputs[0].MinLength, req.Inputs[0].MaxLength,
-											  req.Prompts.Length > 0 ? req.Prompts[0].Text : "", req.Inputs[0].FormatSpecifier, req.FormName);
+											  req.Prompts != null && req.Prompts.Length > 0 ? req.Prompts[0].Text : "", req.Inputs[0].FormatSpecifier, req.FormName);
 			}
 			else if (req.Inputs[0].IsTC) //terms and cond input
 			{
@@ -98,7 +98,7 @@ namespace IngenicoFenviLin
 			}
 			else if (req.Inputs[0].IsSignature) //signature input
 			{
-				_commands.SignatureRequest(req.Prompts[0].Text, req.FormName);
+				_commands.SignatureRequest(req.Prompts != null && req.Prompts.Length > 0 ? req.Prompts[0].Text : "", req.FormName);
 			}
 		}
 		
