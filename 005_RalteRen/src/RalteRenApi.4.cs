@@ -572,8 +572,8 @@ namespace RalteRen
 		}
 
 		/// <summary>
-		/// Sums cashback, both tips and both surcharges, with null parts counting as zero;
-		/// convenience fees are not included.
+		/// Sums cashback, both tips, both surcharges and both convenience fees, with null parts
+		/// counting as zero.
 		/// </summary>
 		private static decimal GetTotalOtherAmount(TransactionData txnData)
 		{
@@ -592,6 +592,12 @@ namespace RalteRen
 
 			if(txnData.RequestSurchargeAmount != null)
 				result += txnData.RequestSurchargeAmount.Value;
+
+			if(txnData.ServerConvFeeAmount != null)
+				result += txnData.ServerConvFeeAmount.Value;
+
+			if(txnData.RequestConvFeeAmount != null)
+				result += txnData.RequestConvFeeAmount.Value;
 
 			return result;
 		}
