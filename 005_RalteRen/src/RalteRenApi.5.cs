@@ -116,7 +116,7 @@ namespace RalteRen
                         // pad width is smaller than the string, PadLeft returns it unchanged.
                         displayLine += maxLength >= rightLength
                             ? rightString.PadLeft(printableArea - totalIndent - displayLine.Length)
-                            : rightString.Substring(0, screenWidth);
+                            : rightString.Substring(0, maxLength);
                     }
                     if (lineIndent > 0)
                         displayLine = new string(' ', lineIndent) + displayLine;

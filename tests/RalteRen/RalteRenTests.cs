@@ -171,6 +171,16 @@ namespace Tests.RalteRen
         }
 
         [Fact]
+        public void ChipSaleShowsAFeeMessageCutToThePrintableWidth()
+        {
+            // The M5000's screen is 25 wide with 22 printable: the fee's message, 24 long, is cut to 22.
+            StartTerminal();
+            string result = Run("fee");
+            Assert.StartsWith("Success/Y/", result.Split('\n')[1]);
+            Assert.Contains(_terminal.Received, m => m.StartsWith("28.") && m.EndsWith("Card fee of 1.00 appli"));
+        }
+
+        [Fact]
         public void CardDeclinesAnApprovedSale()
         {
             StartTerminal("Card/Decision=Decline");
@@ -233,6 +243,7 @@ namespace Tests.RalteRen
                 case "cashback":
                 case "deferred":
                 case "keyed":
+                case "fee":
                     // Asynchronously, so that a flow that never ends fails the test instead of hanging it.
                     DeviceTransactionReply reply = null;
                     var replied = new System.Threading.ManualResetEvent(false);
@@ -240,6 +251,11 @@ namespace Tests.RalteRen
                     config.cfg_cashback = job == "cashback" ? "1" : "0";
                     config.cfg_deferredAmount = job == "deferred" ? "1" : "0";
                     var request = new DeviceTransactionRequest { transtype = job == "credit" ? job : "sale", amount = "12.34" };
+                    if (job == "fee")
+                    {
+                        config.cfg_convenienceFeeLabel = "Fee|Card fee of 1.00 applies";
+                        request.conveniencefee = "1.00";
+                    }
                     Action<DeviceTransactionReply> onReply = r => { reply = r; replied.Set(); };
                     if (job == "keyed")
                         hardware.ProcessKeyedTransaction(new DeviceKeyedTransactionConfig { cfg_cvv2prompt = "1" }, request, onReply, _ => { });
