@@ -285,7 +285,7 @@ namespace RalteRen
                     {
                         Result = DeviceFramework.CommonTypes.ResultType.Completed,
                         CardType = !selectCardTypeFormUseList
-                            ? GetCardTypeById(code, txnData.IsGiftCardEnabled)
+                            ? GetCardTypeById(code, txnData.IsGiftCardEnabled && !txnData.IsLoyaltyCardEnabled)
                             : GetCardTypeByListItemNumber(orderedCardTypes, (string)response.ButtonsStates[1].Value
                         )
                     };
@@ -412,7 +412,7 @@ namespace RalteRen
                 case "B": return CardType.Credit;
                 case "C": return CardType.EbtCash;
                 case "D": return CardType.EbtFood;
-                // "E" maps to Gift when gift cards are enabled, otherwise to Loyalty. This matches
+                // "E" maps to Gift when giftCardEnabled is set, otherwise to Loyalty. This matches
                 // the single btne button, which is labelled Loyalty first and Gift only when
                 // loyalty is off.
                 case "E": return giftCardEnabled ? CardType.Gift : CardType.Loyalty;
