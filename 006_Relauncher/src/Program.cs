@@ -9,11 +9,12 @@ namespace Relauncher
     {
         static int Main(string[] args)
         {
-            // Everything after args[0] is joined by single spaces; {"a.exe","x","y"} gives "x y".
+            // Everything after args[0] is joined by single spaces, quoting any argument that holds a
+            // space or tab; {"a.exe","x","y"} gives "x y".
             string argsList = "";
             if (args.Length > 1)
                 for (int i = 1; i < args.Length; i++)
-                    argsList += (i > 1 ? " " : "") + args[i];
+                    argsList += (i > 1 ? " " : "") + (args[i].IndexOfAny(new char[] { ' ', '\t' }) >= 0 ? "\"" + args[i] + (args[i].EndsWith("\\") ? "\\" : "") + "\"" : args[i]);
 
             if (File.Exists(args[0]))
             {

@@ -39,6 +39,23 @@ namespace Tests.Relauncher
         }
 
         [Fact]
+        public void KeepsAnArgumentWithASpaceWhole()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string script = Path.Combine(dir, "target.sh"), mark = Path.Combine(dir, "args.txt");
+            File.WriteAllText(script, "#!/bin/sh\nprintf '%s|' \"$@\" > " + mark + "\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+
+            var (code, _) = Run(script, "\"/tmp/my file.txt\"", "two");
+
+            Assert.Equal(0, code);
+            for (int i = 0; i < 50 && !File.Exists(mark); i++) System.Threading.Thread.Sleep(100);
+            System.Threading.Thread.Sleep(100);
+            Assert.Equal("/tmp/my file.txt|two|", File.ReadAllText(mark).Trim());
+        }
+
+        [Fact]
         public void ReportsAMissingFile()
         {
             var (code, output) = Run("/no/such/file", "x");
