@@ -536,9 +536,9 @@ namespace GalreRo
             string Checksum = "";
             string ExpDate = "";
             int temppos = 3;
-            // Reads the single byte at offset 3 as hex. It is not used afterwards, but it moves
-            // the position to where the RID length begins.
-            temppos = ByteArraySegment2Hex(ba, temppos, 1, out cmd);
+            // Reads the two length bytes at offsets 3 and 4 as hex. They are not used afterwards,
+            // but this moves the position to where the RID length begins.
+            temppos = ByteArraySegment2Hex(ba, temppos, 2, out cmd);
             temppos = ByteArraySegment2Ascii(ba, temppos, 3, out len);
             int ilen = 0;
             if (Int32.TryParse(len, out ilen))
@@ -844,7 +844,7 @@ namespace GalreRo
             i = ByteArraySegment2Ascii(ba, i, 3, out PINMacroNumber);
             i = ByteArraySegment2Ascii(ba, i, 2, out PINDevriKeyFlg);
             i = ByteArraySegment2Ascii(ba, i, 3, out PINDevriMacroNum);
-            i = ByteArraySegment2Ascii(ba, i, 8, out CardStatDisplayFlg);
+            i = ByteArraySegment2Ascii(ba, i, 2, out CardStatDisplayFlg);
             TermCurrExp = ByteArray2short(ba, i);
             i += 2;
             IssAcqFlag = ByteArray2short(ba, i);
@@ -974,7 +974,7 @@ namespace GalreRo
             j = MergeByteArrays(retval, j, AsciiStr2ByteArray_ZeroPadRight(req.PINMacroNumber, 3));
             j = MergeByteArrays(retval, j, AsciiStr2ByteArray_ZeroPadRight(req.PINDevriKeyFlg, 2));
             j = MergeByteArrays(retval, j, AsciiStr2ByteArray_ZeroPadRight(req.PINDevriMacroNum, 3));
-            // The card status display flag is written as 2 bytes but read as 8 by ParseD14.
+            // The card status display flag is written as 2 bytes and read as 2 by ParseD14.
             j = MergeByteArrays(retval, j, AsciiStr2ByteArray_ZeroPadRight(req.CardStatDisplayFlg, 2));
             j = MergeByteArrays(retval, j, short2ByteArray(req.TermCurrExp));
             j = MergeByteArrays(retval, j, short2ByteArray(req.IssAcqFlag));
@@ -1327,7 +1327,7 @@ namespace GalreRo
         public byte[] FormatD26(D26Req req)
         {
             byte[] retval;
-            const int MessageLength = 16;
+            int MessageLength = 10 + req.AID.Length;
             retval = CreateHeader("D26");
 
             int j = retval.Length;
