@@ -715,6 +715,15 @@ namespace GalreRo
                                     }
                                 }
                             }
+
+                            reply.response = "Success";
+                            reply.responsecode = "0";
+                            reply.description = "OK";
+
+                            if (responseCallback != null)
+                            {
+                                responseCallback(reply);
+                            }
                         }
                         else
                         {

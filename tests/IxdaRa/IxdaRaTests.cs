@@ -147,6 +147,14 @@ namespace Tests.IxdaRa
         }
 
         [Fact]
+        public void ConfigurationOfSendsOnlyIsAnswered()
+        {
+            string reply = InWindow(Device(), w => w.Configure("<TaldeToTerminalConfig><IxdaRa><Commands><Command action=\"Send\">44303131</Command></Commands></IxdaRa></TaldeToTerminalConfig>"));
+
+            Assert.Equal("Success|OK", reply);
+        }
+
+        [Fact]
         public void ConfigurationRetrievedFromTheGatewayIsApplied()
         {
             ConfigureAsRetrieved("IxdaRa", (port, xml) => InWindow(port, w => w.Configure(xml)), "Success|OK");
