@@ -241,8 +241,8 @@ namespace GalreRo
         }
 
         // Unlike the base class, this keeps the two trailing bytes, so they end up in the last
-        // field. Substring counts characters, so multibyte UTF-8 input can make it throw.
-        string temp = System.Text.Encoding.UTF8.GetString(value).Substring(_cmdName.Length + 1, value.Length - _cmdName.Length - 1);
+        // field. The byte range is decoded directly, so multibyte UTF-8 input is handled.
+        string temp = System.Text.Encoding.UTF8.GetString(value, _cmdName.Length + 1, value.Length - _cmdName.Length - 1);
         String[] temp1 = temp.Split((char)0x1c); //Fieldseparator
 
         // Groups the fields into triples, rounding up. Example: 7 fields make 3 groups, and the
