@@ -35,9 +35,9 @@ namespace GalreRo
             if (formEvent == null) { throw new ArgumentNullException("formEvent"); }
             if (formEvent.Length == 0) { throw new ArgumentException("Empty form event."); }
 
-            // The last two bytes are dropped before splitting. RemoveEmptyEntries also removes
-            // empty fields, which moves the later fields down by one.
-            string[] arrStrFormEventParts = Encoding.UTF8.GetString(formEvent, 0, formEvent.Length - 2).Split(new char[] { '\u001C' }, StringSplitOptions.RemoveEmptyEntries);
+            // The last two bytes are dropped before splitting. Empty fields are kept so that
+            // later fields stay in their positions.
+            string[] arrStrFormEventParts = Encoding.UTF8.GetString(formEvent, 0, formEvent.Length - 2).Split(new char[] { '\u001C' }, StringSplitOptions.None);
 
             if (arrStrFormEventParts.Length == 0 || !(arrStrFormEventParts[0].Equals("XEVT"))) { throw new ArgumentException("Missing or invalid 'XEVT' identifier.", "formEvent"); }
             if (arrStrFormEventParts.Length == 1) { throw new ArgumentException("Missing control type.", "formEvent"); }

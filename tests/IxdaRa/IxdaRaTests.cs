@@ -186,6 +186,14 @@ namespace Tests.IxdaRa
         }
 
         [Fact]
+        public void ButtonPressedWithNoValueStillNamesTheForm()
+        {
+            string log = InWindow(Device("PressValue="), w => w.Form());
+
+            Assert.Contains("|SUCCESS|ORDER||1=\n", log);
+        }
+
+        [Fact]
         public void DebitChosenAtTheMenuAsksForThePin()
         {
             string[] reply = InWindow(Device("MenuKey=12"), w => w.Sale(false, "SALE", "7.00", 0, debit: true));
