@@ -435,7 +435,7 @@ namespace GalreRo
 					}
 					catch (AmbiguousMatchException)
 					{
-						propInfoResponse = typeFormCommand.GetProperty("Response", BindingFlags.DeclaredOnly);
+						propInfoResponse = typeFormCommand.GetProperty("Response", BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public);
 					}
 
 					PropertyInfo propInfoResponseCommandAsHexString = null;
@@ -445,7 +445,7 @@ namespace GalreRo
 					}
 					catch (AmbiguousMatchException)
 					{
-						propInfoResponseCommandAsHexString = typeFormCommand.GetProperty("ResponseAsHexString", BindingFlags.DeclaredOnly);
+						propInfoResponseCommandAsHexString = typeFormCommand.GetProperty("ResponseAsHexString", BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public);
 					}
 
 					PropertyInfo propInfoReturnValue = null;
@@ -455,9 +455,9 @@ namespace GalreRo
 					}
 					catch (AmbiguousMatchException)
 					{
-						propInfoReturnValue = typeFormCommand.GetProperty("ReturnValue", BindingFlags.DeclaredOnly);
+						propInfoReturnValue = typeFormCommand.GetProperty("ReturnValue", BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public);
 
-						// CommandBatch still has no match after DeclaredOnly, so its ReturnValue
+						// Should DeclaredOnly still find nothing, a CommandBatch's ReturnValue
 						// is looked up by its String[] return type.
 						if (propInfoReturnValue == null && cmdName.Equals("CommandBatch"))
 							propInfoReturnValue = typeFormCommand.GetProperty("ReturnValue", typeof(String[]));
