@@ -234,7 +234,7 @@ namespace GalreRo
         {
             if (dll.MODEL_NO == "MX915")
             {
-                xactFormData.swipeCardForm = !String.IsNullOrWhiteSpace(formArray.swipeCardForm) ? formArray.swipeCardForm : "_OBBEBEX_FASLIDECARD";
+                xactFormData.swipeCardForm = !String.IsNullOrWhiteSpace(formArray.swipeCardForm) ? formArray.swipeCardForm : "915_OBBEBEX_FASLIDECARD";
                 xactFormData.creditDebitForm = !String.IsNullOrWhiteSpace(formArray.creditDebitForm) ? formArray.creditDebitForm : "915_OBBEBEX_FACD";
                 xactFormData.enterPINForm = !String.IsNullOrWhiteSpace(formArray.enterPINForm) ? formArray.enterPINForm : "915_OBBEBEX_FAGETPIN";
                 xactFormData.cashBackForm = !String.IsNullOrWhiteSpace(formArray.cashBackForm) ? formArray.cashBackForm : "915_OBBEBEX_FACBYN";
@@ -257,7 +257,7 @@ namespace GalreRo
                 xactFormData.enterPINForm = !String.IsNullOrWhiteSpace(formArray.enterPINForm) ? formArray.enterPINForm : "925_OBBEBEX_FAGETPIN";
                 xactFormData.cashBackForm = !String.IsNullOrWhiteSpace(formArray.cashBackForm) ? formArray.cashBackForm : "925_OBBEBEX_FACBYN";
                 xactFormData.cashbackAmountForm = !String.IsNullOrWhiteSpace(formArray.cashbackAmountForm) ? formArray.cashbackAmountForm : "925_OBBEBEX_FACBAMT";
-                xactFormData.tipAmountForm = !String.IsNullOrWhiteSpace(formArray.tipAmountForm) ? formArray.tipAmountForm : "915_OBBEBEX_FATIPYN";
+                xactFormData.tipAmountForm = !String.IsNullOrWhiteSpace(formArray.tipAmountForm) ? formArray.tipAmountForm : "925_OBBEBEX_FATIPYN";
                 xactFormData.getTipAmountForm = !String.IsNullOrWhiteSpace(formArray.getTipAmountForm) ? formArray.getTipAmountForm : "925_OBBEBEX_FAAMOUNT";
                 xactFormData.totalAmountForm = !String.IsNullOrWhiteSpace(formArray.totalAmountForm) ? formArray.totalAmountForm : "925_OBBEBEX_FATOTYN";
                 xactFormData.processingForm = !String.IsNullOrWhiteSpace(formArray.processingForm) ? formArray.processingForm : "925_OBBEBEX_FAPROC";
@@ -690,10 +690,11 @@ namespace GalreRo
             if (message != string.Empty)
             {
                 cC.Log("Executing <RequestTrackData>");
+                mbase.PrepPrivateCardData();
                 result = sph.SendAndWait(message, string.Empty);
-                // The card buffer count is reset after the send, so a reply that has already
-                // arrived is ignored and the wait goes on for a new one.
-                buf = mbase.GetBufferPrivateCardData();
+                // The card buffer count is reset before the send, so a reply that arrives
+                // quickly is still seen by the wait.
+                buf = mbase.GetExistingBufferCardData();
                 dll.errorVerbage = mbase.errorAsVerbage(result);
             }
             else
@@ -1075,10 +1076,8 @@ namespace GalreRo
                         deviceInfo.CoreLibVersion = fld.Substring(0, 9).TrimEnd();
                     if (fld.Length >= 19)
                         deviceInfo.EMVKernelVersion = fld.Substring(9, 9).TrimEnd();
-                    // The serial slice starts at 18 and needs 34 characters, but the guard only
-                    // checks for 25. A field between 25 and 33 characters makes Substring throw
-                    // here.
-                    if (fld.Length >= 25)
+                    // The serial slice starts at 18 and needs 34 characters.
+                    if (fld.Length >= 34)
                         deviceInfo.SerialNumber = fld.Substring(18, 16).TrimEnd();
                 }
                 else if (fldCnt == 3)
@@ -1669,6 +1668,7 @@ namespace GalreRo
 
             //Close port 
             
+            bool wasInitialized = mbase.isInitialized;
             mbase.PortClose();
 
             //Invoke downloader send file
@@ -1695,7 +1695,8 @@ namespace GalreRo
             }
 
             // PortClose clears isInitialized, and PortOpen refuses to run when that flag is false,
-            // so this reopen depends on the caller's state.
+            // so the flag is restored before the reopen.
+            mbase.isInitialized = wasInitialized;
             mbase.PortOpen(req);
             dll.errorVerbage = mbase.errorAsVerbage(result);
 
