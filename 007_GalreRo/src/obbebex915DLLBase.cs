@@ -815,12 +815,11 @@ namespace GalreRo
 
 		public obbebex915ErrorType obbebex915DoClearScreenDisplayText(string textStr)
 		{
-			obbebex915ErrorType err = obbebex915ErrorType.SUCCESS;
+			obbebex915ErrorType err = obbebex915DoClearDisplay();
 
-			// err is always SUCCESS at this point, so textStr is always sent unchanged as a raw
-			// command.
+			// The text is shown only when the display was cleared.
 			if (err == obbebex915ErrorType.SUCCESS)
-				err = sph.SendAndWait(textStr, "");
+				err = obbebex915DisplayMessage(textStr);
 
 			return err;
 		}
