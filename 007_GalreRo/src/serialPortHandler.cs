@@ -273,6 +273,17 @@ namespace GalreRo
             }
             return numBytes;
         }
+
+        private int ReadByteWait(ref byte b)
+        {
+            int numBytes = ReadByte(ref b);
+            for (int numtries = 0; numBytes == 0 && numtries <= 30; numtries++)
+            {
+                Thread.Sleep(100);
+                numBytes = ReadByte(ref b);
+            }
+            return numBytes;
+        }
         #endregion
 
         #region GetMessageHeader        
@@ -289,13 +300,14 @@ namespace GalreRo
             headerString = System.Convert.ToChar(b).ToString();
             while (numBytes < HEADER_LEN+1)
             {
-                bytesRead = ReadByte(ref b);
+                bytesRead = ReadByteWait(ref b);
                 if (bytesRead > 0)
                 {
                     numBytes++;
                     results += System.Convert.ToChar(b);
                     cC.Log("Header = " + results);
                 }
+                else break;
             }
             return results;
         }
@@ -323,8 +335,8 @@ namespace GalreRo
                 case "U01":
                     lengthChar1 = 0;
                     lengthChar2 = 0;
-                    bytesRead = ReadByte(ref lengthChar1);
-                    bytesRead = ReadByte(ref lengthChar2);
+                    bytesRead = ReadByteWait(ref lengthChar1);
+                    bytesRead = ReadByteWait(ref lengthChar2);
                     len = (lengthChar1 * 256) + lengthChar2;
                     string strMessageEMV = string.Empty;
                     if (len > 0)
@@ -333,12 +345,13 @@ namespace GalreRo
                     }
                     while (len > 0)
                     {
-                        bytesRead = ReadByte(ref lengthChar1);
+                        bytesRead = ReadByteWait(ref lengthChar1);
                         if (bytesRead > 0)
                         {
                             strMessageEMV += System.Convert.ToChar(lengthChar1);
                             len--;
                         }
+                        else return;
                     }
                     mglobals.msgBufferPrivateEMV = StrToBA(strMessageEMV);
                     mglobals.bufferCountPrivateEMV = mglobals.msgBufferPrivateEMV.Length;
@@ -641,7 +654,7 @@ namespace GalreRo
                             if (mglobals.SwipeTapManualSent == true)
                             {
                                 mglobals.SwipeTapManualSent = false;
-                                msgBufferPrivateCard = System.Text.Encoding.UTF8.GetBytes(inDataStream);
+                                msgBufferPrivateCard = StrToBA(inDataStream, false);
                                 mglobals.bufferCountPrivateCard = msgBufferPrivateCard.Length;
                                 cC.Log("DORMEVEX: Stored data in msgBufferPrivateCard");
                                 cC.Log("Private length = " + msgBufferPrivateCard.Length);
@@ -719,12 +732,12 @@ namespace GalreRo
                     if (cbytes < adjusted_len)
                     {
 
-                        numBytes = ReadByte(ref b);
+                        numBytes = ReadByteWait(ref b);
                         if (numBytes > 0)
                         {
                             cbytes++;
                             inDataStream += System.Convert.ToChar(b);
-                            if (b == (byte)0x03)
+                            if (b == (byte)0x03 && (header == "S02" || inDataStream.Length < 6))
                             {
                                 cC.Log("ETX, header=" + header + ", length=" + inDataStream.Length);
                                 SendACK(9);
@@ -761,6 +774,7 @@ namespace GalreRo
                                 return;
                             }
                         }
+                        else return;
                     }
                     else
                     {
@@ -781,12 +795,13 @@ namespace GalreRo
                 {
                     while (cbytes < length + adjusted_len + 2)
                     {
-                        numBytes = ReadByte(ref b);
+                        numBytes = ReadByteWait(ref b);
                         if (numBytes > 0)
                         {
                             cbytes++;
                             inDataStream += System.Convert.ToChar(b);
                         }
+                        else return;
                     }
                     frameComplete = true;
                     SendACK(9);
@@ -803,7 +818,7 @@ namespace GalreRo
                         if (inDataStream.Substring(0, 4) == "S02N")
                         {
 
-                            msgBufferPublic = Encoding.ASCII.GetBytes(sigStr);
+                            msgBufferPublic = StrToBA(sigStr, false);
                             cC.Log("DORMEVEX: Stored data in msgBufferPublic");
                             mglobals.bufferCountPublic = mglobals.bufferCountPublicSig;
                             sigStr = null;
