@@ -182,7 +182,7 @@ namespace TaldeTo.Devices
                     if (!IsAllDigits(value)) {
                         throw new ArgumentException("Must contain only digits.", "NumberOfBytesInSignaturBlock");
                     }
-                    if (int.Parse(value) > 65000) {
+                    if (int.Parse(value) < 1 || int.Parse(value) > 1000) {
                         throw new ArgumentException("Value must be between 1 and 1000, inclusive.", "NumberOfBytesInSignaturBlock");
                     }
                 }
