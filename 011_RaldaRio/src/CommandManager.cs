@@ -397,9 +397,9 @@ namespace RaldaRio
                             ? string.Format("CommandManager.ProcessRequestQueue: Command taken: Name: '{0}'; FromTo: {1}; HasCallback: {2}", cmd.Name ?? "[null]", cmd.FromTo, cmd.Callback != null)
                             : "CommandManager.ProcessRequestQueue: Error. The command that is taken is null.");
 
-                        // A null command throws here and ends up in the general catch, which ends
-                        // this thread. A ToService command must be a ServiceRequest, or the cast
-                        // below throws and the thread ends the same way.
+                        // A null command throws here and ends up in the general catch, which reports
+                        // it and goes on with the next command. A ToService command must be a
+                        // ServiceRequest, or the cast below throws and is handled the same way.
                         if (cmd.FromTo == CommandDirection.Message)
                         {
                             Log(cmd);
@@ -456,7 +456,15 @@ namespace RaldaRio
                             else
                             {
                                 Log(cmd);
-                                Execute(cmd);
+                                try
+                                {
+                                    Execute(cmd);
+                                }
+                                catch (Exception ex)
+                                {
+                                    WriteLog("RaldaRio.ProcessRequestQueue: Exception while draining: " + ex);
+                                    continue;
+                                }
 
                                 if (cmd.HasSynchronousResponse) //synchronous response
                                 {
@@ -473,8 +481,8 @@ namespace RaldaRio
                     }
                     catch (Exception e)
                     {
-                        // Any other exception ends this thread for good. Later requests stay
-                        // queued unprocessed and IsRunning turns false.
+                        // Any other exception is reported and the thread goes on with the next
+                        // queued request.
                         WriteLog("RaldaRio.ProcessRequestQueue: Exception: " + e);
 
                         EnqueueResponse(new LogMessage("In ProcessRequestQueue()  (" + requestQueue.Count.ToString() + " unprocessed command(s))", false));
@@ -490,7 +498,7 @@ namespace RaldaRio
                             EnqueueResponse(new ExceptionThrown(e, cmd));
                         }
 
-                        break;
+                        continue;
                     }
                 }
             }
