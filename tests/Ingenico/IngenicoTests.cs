@@ -37,9 +37,9 @@ namespace Tests.Ingenico
             File.WriteAllText(PadSettings, _settings);
         }
 
-        private Host Connect(string card = "M", int cardDelay = 300)
+        private Host Connect(string card = "M", int cardDelay = 300, string cashbackKey1 = "1000")
         {
-            File.WriteAllText(PadSettings, Regex.Replace(Regex.Replace(_settings, "(?m)^Source=.*$", "Source=" + card), "(?m)^Delay=.*$", "Delay=" + cardDelay));
+            File.WriteAllText(PadSettings, Regex.Replace(Regex.Replace(Regex.Replace(_settings, "(?m)^Source=.*$", "Source=" + card), "(?m)^Delay=.*$", "Delay=" + cardDelay), "(?m)^0002_0004=.*$", "0002_0004=" + cashbackKey1));
             int port = Ports.Free();
             _gateway.Start(port);
             _domain = AppDomain.CreateDomain("Ingenico", null, new AppDomainSetup { ApplicationBase = Bin });
@@ -92,6 +92,15 @@ namespace Tests.Ingenico
             Assert.True(reply[0] == "Success", reply[1]);
             Assert.Equal("Y", reply[2]);
             Assert.Equal("21.00", reply[3]);
+        }
+
+        [Fact]
+        public void SaleOnAPadHoldingACashbackKeyItCannotTakeEnds()
+        {
+            // The pad's first cashback key holds a decimal point, which its setting refuses.
+            var host = Connect("M", cashbackKey1: "10.00");
+            var sale = Task.Run(() => host.Sale("1.00"));
+            Assert.True(sale.Wait(30000), "The sale never ended");
         }
 
         [Fact]

@@ -252,6 +252,8 @@ namespace RaldaRio.Configuration
             if (commandObj.FromTo == CommandDirection.ToDevice)
                 return;
 
+            try
+            {
             if (commandObj is ConfigurationRead)
             {
                 List<ReadOnlyDFSParameter> dfsParametersBuilder = new List<ReadOnlyDFSParameter>(commandObj.ResponseParameterList.Count);
@@ -275,8 +277,7 @@ namespace RaldaRio.Configuration
                             string index = Int32.Parse(commandParameter.Value).ToString("D4");
                             dfsParameter.Index = index;
                             // In group form the returned index must be a registered key. An
-                            // unknown index throws KeyNotFoundException and the caller is never
-                            // released.
+                            // unknown index throws KeyNotFoundException.
                             dfsParameter.Name = _isDFSItem ? "" : _properties[index].Name;
                             dfsParameter.Description = _isDFSItem ? "" : _properties[index].Description;
                             break;
@@ -305,8 +306,11 @@ namespace RaldaRio.Configuration
                 // Current is replaced only after the whole response has parsed successfully.
                 Current = new ReadOnlyCollection<ReadOnlyDFSParameter>(dfsParametersBuilder);
             }
-
-            _waitForCompletion.Set();
+            }
+            finally
+            {
+                _waitForCompletion.Set();
+            }
         }
 
         private Object GetProperty(String DFSIndex)
