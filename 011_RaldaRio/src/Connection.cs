@@ -118,6 +118,21 @@ namespace RaldaRio
                 // Dispose sets WriteLog to null, so a no-op logger is used after that.
                 Action<string> writeLog = WriteLog ?? new Action<string>(x => { });
 
+                // A mutex held from an earlier connect on this instance is let go before a new one is taken.
+                if(ConnectionMutex != null)
+                {
+                    try
+                    {
+                        ConnectionMutex.ReleaseMutex();
+                    }
+                    catch(Exception ex)
+                    {
+                        writeLog($"Connection.Connect: Mutex release exception. Mutex Name: '{ConnectionMutexName}'. Exception: {ex}");
+                    }
+                    ConnectionMutex.Dispose();
+                    ConnectionMutex = null;
+                }
+
                 // The Local\ prefix scopes the name to the current session. Connections using the
                 // same identity share one mutex, and so exclude each other.
                 ConnectionMutexName = @"Local\RBA22:" + identity;
@@ -378,14 +393,15 @@ namespace RaldaRio
         private void GetDeviceHealthStats()
         {
             Commands.Command command = new Commands.HealthStat(HealthStatRequestType.Retrieve);
+            DeviceHealthStats.Clear();
             _commandManager.Execute(command);
             foreach(var response in command.ResponseParameterList)
             {
                 string item = response.ParameterId.ToString();
 
                 // This strips everything up to and including "RES_", so RES_MANUFACTURE_DATE
-                // becomes MANUFACTURE_DATE. Dictionary.Add throws on a key already present, so
-                // these dictionaries can be filled only once per instance.
+                // becomes MANUFACTURE_DATE. These dictionaries are cleared before they are
+                // filled, so each connect refills them.
                 int indexOfRES = item.IndexOf("RES_") + "RES_".Length;
 
                 DeviceHealthStats.Add(item.Substring(indexOfRES), response.Value);
@@ -395,6 +411,7 @@ namespace RaldaRio
         private void GetDeviceCaracteristics()
         {
             Commands.Command command = new Commands.UnitDataRequest();
+            DeviceCaracteristics.Clear();
             _commandManager.Execute(command);
             foreach(var response in command.ResponseParameterList)
             {
@@ -460,6 +477,7 @@ namespace RaldaRio
         /// </summary>
         private void GetDeviceCapabilities()
         {
+            DeviceCapabilities.Clear();
             if(DeviceCaracteristics["MOB_DEV_BATTERY_LEVEL"].Equals("N/A"))
             {
                 DeviceCapabilities.Add("Mobile", false.ToString());
