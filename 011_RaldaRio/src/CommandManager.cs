@@ -992,7 +992,7 @@ namespace RaldaRio
 
                         logMsg.Append(string.Format("  {0}={1}", 
                             emvTag.TagId, 
-                            (isEmvPciData ? new string('*', emvTag.ValueAsHex.Length) : emvTag.ValueAsHex)));
+                            (isEmvPciData ? new string('*', (emvTag.ValueAsHex ?? "").Length) : emvTag.ValueAsHex)));
 
                         if (emvTag.ValueFormatIsASCII && !isEmvPciData)
                             logMsg.Append(string.Format(" [{0}]", emvTag.Value));

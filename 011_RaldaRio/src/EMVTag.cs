@@ -87,7 +87,7 @@ namespace RaldaRio
                 if(ValueFormatIsASCII)
                 {
                     string tmp = null;
-                    for(int i = 0; i < _value.Length; i++)
+                    for(int i = 0; _value != null && i < _value.Length; i++)
                     {
                         tmp = tmp + ((byte)_value[i]).ToString("X2");
                     }
@@ -101,7 +101,7 @@ namespace RaldaRio
         {
             get
             {
-                string hexString = ValueAsHex;
+                string hexString = ValueAsHex ?? "";
                 // Relies on ValueAsHex having an even length. A trailing odd digit would be
                 // dropped.
                 byte[] data = new byte[hexString.Length / 2];
@@ -556,8 +556,8 @@ namespace RaldaRio
             int nextByteHasData = 0;
 
             // Each pass moves the lowest byte of the remainder to the front of the result. Once
-            // the remainder fits in one byte, it is written with the count prefix and the loop
-            // ends.
+            // the remainder fits in one byte, it is written (unless it is zero) with the count
+            // prefix and the loop ends.
             do
             {
                 beyondALLRNum += 1;
@@ -565,7 +565,11 @@ namespace RaldaRio
                 berEncodedLength = nextByteHasData.ToString("X2") + berEncodedLength;
                 remainder = remainder / 256;
 
-                if (remainder < 256)
+                if (remainder == 0)
+                {
+                    berEncodedLength = (beyondALLRNum | 128).ToString("X2") + berEncodedLength;
+                }
+                else if (remainder < 256)
                 {
                     beyondALLRNum += 1;
                     beyondALLRNum = beyondALLRNum | 128;
