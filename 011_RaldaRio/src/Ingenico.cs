@@ -98,7 +98,8 @@ namespace RaldaRio
 
         public static void EnableTraceLog(bool enabled = true)
         {
-            RBA_API.SetDefaultLogLevel(LOG_LEVEL.TRACE);
+            if (enabled)
+                RBA_API.SetDefaultLogLevel(LOG_LEVEL.TRACE);
         }
 
         /// <summary>

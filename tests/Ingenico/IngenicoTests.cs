@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -223,6 +224,8 @@ namespace Tests.Ingenico
                     if (m.Contains("==> M15_SOFT_RESET")) Thread.Sleep(resetMilliseconds);
                     if (m.Contains("==> MSG_OFFLINE_CMDS")) offline++;
                 });
+                // The pad's trace is written only when asked for.
+                AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "RaldaRio").GetType("RaldaRio.Ingenico").GetMethod("EnableTraceLog").Invoke(null, new object[] { true });
                 var config = new DeviceTransactionConfig { cfg_emvEnabled = "1", cfg_swipeEnabled = "1", cfg_cashback = "0", cfg_contactlessMode = "None", cfg_credit = "1", cfg_PINdebit = "1", cfg_gift = "0", cfg_totals = "1", cfg_signature = "1" };
                 var request = new DeviceTransactionRequest { transtype = "Sale", amount = amount, allow_duplicates = "1" };
                 var reply = hardware.ProcessTransaction(new DeviceConnectRequest { DLLclass = "Ingenico", configfile = "Ingenico.ini" }, config, request);
