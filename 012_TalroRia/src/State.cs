@@ -404,7 +404,7 @@ namespace TalroRia
             GatewayRequest.emvmode = "";
             GatewayRequest.encryption_type = "";
 
-            if (DoKeyedEntry)
+            if (ctx.TransactionConfiguration.cfg_manualEnabled.Equals("Yes", StringComparison.InvariantCultureIgnoreCase) || ctx.TransactionConfiguration.cfg_manualEnabled.Equals("1"))
                 GatewayRequest.cardpresent = "no";
             else
                 GatewayRequest.cardpresent = "yes";
