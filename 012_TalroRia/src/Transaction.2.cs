@@ -555,8 +555,10 @@ namespace TalroRia
             //no call back, go directly to IIAS and establish process
             else if (_ctx.IIASCallback != null)
             {
-                // Substring(0, 6) throws if Pan is null or shorter than six characters.
-                IIASLocalProcess(_state.Pan.Substring(0, 6));
+                // Without a PAN the BIN comes from EMV tag 57 (Track 2 Equivalent Data).
+                IIASLocalProcess(string.IsNullOrWhiteSpace(_state.Pan)
+                    ? _state.EMVTrack2EquivalentData.First(x => x.TagId.Equals("57")).Value.Substring(0, 6)
+                    : _state.Pan.Substring(0, 6));
             }
 
             // Set even when no callback is configured, so the options flow moves past IIAS and
