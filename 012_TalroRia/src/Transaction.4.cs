@@ -341,7 +341,8 @@ namespace TalroRia
 
             if (_state.IsMSREBTAllowed)
             {
-                CardStructure eb = new CardStructure(cards.Current[2].Value);
+                string ebValue = list.Where(x => x.Index.Equals("0003")).Select(x => x.Value).DefaultIfEmpty(cards.Current[2].Value).First();
+                CardStructure eb = new CardStructure(ebValue);
                 if (_ctx.TransactionConfiguration.cfg_EBT.Equals("CB", StringComparison.InvariantCultureIgnoreCase))
                 {
                     eb.CashbackLimit = "10000";
@@ -350,6 +351,8 @@ namespace TalroRia
                 {
                     eb.CashbackLimit = "0";
                 }
+                list.RemoveAll(x => x.Index.Equals("0003"));
+                list.Add(new DFSParameter() { Group = cards.DFSGroup, Index = "0003", Value = eb.ToString() });
             }
             cards.Update(list);
             cards.Write(_cmdMgr, false);
