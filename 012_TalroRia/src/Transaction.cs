@@ -291,7 +291,7 @@ namespace TalroRia
         {
             SendStatus("Processing ... Offline Chip Declined Service");
 
-            if (_state.CardSource == CardSource.CL_EMV)
+            if (_state.CardSource != CardSource.CL_EMV)
             {
                 _multipleEventWait = new MultipleEventWait(
                     new string[] {
