@@ -111,6 +111,18 @@ namespace Tests.Libraries
         }
 
         [Fact]
+        public void CancelEndsAnAsyncKeyedSaleAsCustomerCancelled()
+        {
+            DeviceTransactionReply result = null;
+            var done = new ManualResetEventSlim();
+            _elle.ProcessKeyedTransactionAsync(_connect, new DeviceKeyedTransactionConfig(), Sale("9.99"), 30, r => { result = r; done.Set(); });
+            _elle.CancelTransaction(new DeviceCancelTransactionRequest { guid = _elle.ProcessTransactionAsyncInternalReply.guid, vpn_username = "merchant1" });
+
+            Assert.True(done.Wait(15000));
+            Assert.Equal(("FAIL", "CUSTOMER CANCELLED"), (result.response, result.description));
+        }
+
+        [Fact]
         public void FormShowsLineItemsAndGivesTheCustomersReply()
         {
             var guid = new transReqGUID { guid = "f0f0" };

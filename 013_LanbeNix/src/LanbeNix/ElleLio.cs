@@ -957,10 +957,10 @@ namespace LanbeNix
                     checkStatusRequest.vpn_username = connectConfig.vpn_username;
                     checkStatusRequest.vpn_password = connectConfig.vpn_password;
                     DeviceTransactionStatusReply checkStatusReply = CheckTransactionStatus(checkStatusRequest);
-                    // Here any FAIL whose description mentions a cancel keeps polling, including
-                    // cancels made by the customer.
+                    // Here any FAIL whose description mentions a cancel keeps polling, unless the
+                    // cancel was made by the customer.
                     if (checkStatusReply.response.ToUpper().Contains("STATUS") ||
-                        (checkStatusReply.response.ToUpper().Contains("FAIL") && checkStatusReply.description.ToUpper().Contains("CANCEL")))
+                        (checkStatusReply.response.ToUpper().Contains("FAIL") && checkStatusReply.description.ToUpper().Contains("CANCEL") && !checkStatusReply.description.ToUpper().Contains("CUSTOMER CANCELLED")))
                     {
                         Log("CheckTransactionStatus returned STATUS");
                         if (statusCallback != null)
