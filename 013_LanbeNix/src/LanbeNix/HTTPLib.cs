@@ -271,6 +271,9 @@ namespace LanbeNix
                         // Reaching "</" stores the field, so each name/value pair is added when
                         // its closing tag starts. Dictionary.Add throws on a repeated name, and a
                         // name in fields2skip must be listed in upper case to match.
+                        case HTTPLib.parse_mode.body:
+                            bucket2 += c;
+                            break;
                         case HTTPLib.parse_mode.probation:
                             m = HTTPLib.parse_mode.endtag;
                             if (!fields2skip.Contains(bucket.ToUpper()))
@@ -480,14 +483,14 @@ namespace LanbeNix
         /// <summary>
         /// Cuts to the given places instead of rounding: 12.349 becomes 1234.9, then 1234, then
         /// "12.34". Scaling in double may cut one unit low when the product lands just under a
-        /// whole number. N format adds group separators set by the current culture.
+        /// whole number. F format with the invariant culture gives no group separators and a '.' mark.
         /// </summary>
         private static string DecimalPlaceNoRounding(double d, int decimalPlaces = 2)
         {
             d *= Math.Pow(10, decimalPlaces);
             d = Math.Truncate(d);
             d /= Math.Pow(10, decimalPlaces);
-            return String.Format("{0:N" + Math.Abs(decimalPlaces) + "}", d);
+            return String.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F" + Math.Abs(decimalPlaces) + "}", d);
         }
         // safe_str_to_amount(f.AMOUNT.ToString(), "0.00")
         public static string safe_str_to_amount(string s, string dflt)
