@@ -34,6 +34,8 @@ namespace VeldaTo
 
         public cFileProcessingQueue RequestQueue = new cFileProcessingQueue();
         public bool TransactionInProcess = false;
+        [ThreadStatic]
+        private static bool KeepTransactionLock;
         public bool ProtectAgainstSimultaneousFileDrops = true;
 
 
@@ -302,7 +304,7 @@ namespace VeldaTo
                                     {
                                         this.Log("Request File : " + newfilename + " : Load Error : " + loaderror, false);
 
-                                        this.GenerateErrorAnswerFile(newfilename, "OnRename() : " + loaderror, false);
+                                        this.GenerateUnqueuedErrorAnswerFile(newfilename, "OnRename() : " + loaderror);
                                     }
                                 }
                                 else
@@ -318,7 +320,10 @@ namespace VeldaTo
                                 this.Log("OnFileRenameEvent - Request File : " + System.IO.Path.Combine(this.Watcher.Path, e.Name) + " does not exist at time of loading into the queue (rename).", false);
                                 // The error answer is named after the request's original name,
                                 // because no rename happened.
-                                this.GenerateErrorAnswerFile(System.IO.Path.Combine(this.Watcher.Path, e.Name), "OnRename() : request file does not exist", false);
+                                if (cXMLLogon.NewTrxHasSameCrentialsAsPreviousTrx(this.XMLLogon_Filename, this.InstanceClientId, this.InstanceUserName, this.Log))
+                                {
+                                    this.GenerateUnqueuedErrorAnswerFile(System.IO.Path.Combine(this.Watcher.Path, e.Name), "OnRename() : request file does not exist");
+                                }
                             }
                         }
                         else
@@ -431,13 +436,13 @@ namespace VeldaTo
                                     this.Log("OnFileEvent - Request File : " + System.IO.Path.Combine(this.Watcher.Path, e.Name) + " : Load Error : " + loaderror, false);
                                     // This error answer uses the original request name rather than
                                     // the .yyy name that was actually loaded.
-                                    this.GenerateErrorAnswerFile(System.IO.Path.Combine(this.Watcher.Path, e.Name), "OnFileEvent() : " + loaderror, false);
+                                    this.GenerateUnqueuedErrorAnswerFile(System.IO.Path.Combine(this.Watcher.Path, e.Name), "OnFileEvent() : " + loaderror);
                                 }
                             }
                             else
                             {
                                 this.Log("OnFileEvent - Request File : " + System.IO.Path.Combine(this.Watcher.Path, e.Name) + " does not exist at time of loading into the queue.", false);
-                                this.GenerateErrorAnswerFile(System.IO.Path.Combine(this.Watcher.Path, e.Name), "OnFileEvent() : request file does not exist", false);
+                                this.GenerateUnqueuedErrorAnswerFile(System.IO.Path.Combine(this.Watcher.Path, e.Name), "OnFileEvent() : request file does not exist");
                             }
                         }
                         else
@@ -579,7 +584,7 @@ namespace VeldaTo
 
                 // The finally block releases the lock on both success and failure, so the timer
                 // can hand out the next request.
-                if (this.ProtectAgainstSimultaneousFileDrops || this.MaxQueueDepth == 1)
+                if ((this.ProtectAgainstSimultaneousFileDrops || this.MaxQueueDepth == 1) && !KeepTransactionLock)
                 {
                     this.Log("Setting Simultaneous Transaction Lock to False", false);
                     this.TransactionInProcess = false;
@@ -673,7 +678,7 @@ namespace VeldaTo
                                             else
                                             {
                                                 this.Log("Request File : " + newfilename + " : Load Error : " + loaderror, false);
-                                                this.GenerateErrorAnswerFile(newfilename, "Forced_File_Detection() : " + loaderror, false);
+                                                this.GenerateUnqueuedErrorAnswerFile(newfilename, "Forced_File_Detection() : " + loaderror);
 
                                             }
 
@@ -688,7 +693,7 @@ namespace VeldaTo
                                         else
                                         {
                                             this.Log("Request File : " + filename + " does not exist at time of loading into the queue (forced).", false);
-                                            this.GenerateErrorAnswerFile(filename, "Forced_File_Detection() : request file does not exist", false);
+                                            this.GenerateUnqueuedErrorAnswerFile(filename, "Forced_File_Detection() : request file does not exist");
                                         }
                                     }
                                     i++;
@@ -770,6 +775,23 @@ namespace VeldaTo
 
 
         /// <summary>
+        /// Writes an error answer for a request that was never handed to OnRequest, leaving the
+        /// lock of any running transaction untouched.
+        /// </summary>
+        private void GenerateUnqueuedErrorAnswerFile(string requestfilename, string reason)
+        {
+            KeepTransactionLock = true;
+            try
+            {
+                this.GenerateErrorAnswerFile(requestfilename, reason, false);
+            }
+            finally
+            {
+                KeepTransactionLock = false;
+            }
+        }
+
+        /// <summary>
         /// Returns null when the folder has no matching files, because First throws and the
         /// exception is caught.
         /// </summary>
@@ -802,7 +824,7 @@ namespace VeldaTo
         /// </summary>
         public void GenerateErrorAnswerFile(string requestfilename, string reason, bool SuppressOnResponseCall = false)
         {
-            if(!reason.ToUpper().Contains("BUSY"))
+            if(!reason.ToUpper().Contains("BUSY") && !KeepTransactionLock)
             {
                 if (this.ProtectAgainstSimultaneousFileDrops || this.MaxQueueDepth == 1)
                 {

@@ -67,5 +67,42 @@ namespace Tests.Libraries
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void BlankRequestIsAnsweredWithoutFreeingTheRunningSale()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string logonFile = Path.Combine(dir, "XMLLogon.xml");
+                File.WriteAllText(logonFile, "<tblXMLLogon><username>merchant1</username><clientid>12</clientid><password>pw</password>"
+                    + "<autoscan>1</autoscan><scansubfolder>scans</scansubfolder><infile_ext>req</infile_ext><outfile_ext>ans</outfile_ext></tblXMLLogon>");
+                delLog log = (msg, clear) => { };
+                var logon = new cXMLLogon(log);
+                Assert.True(logon.Load(logonFile, false));
+                string scans = FileProcessing.ScanFolderPath(logon);
+
+                // The host is still running the first sale: it has not answered it yet.
+                var handed = new ManualResetEventSlim();
+                var watcher = new cTaldeToFileWatcher(logonFile, logon, logon.username, logon.clientid, true,
+                    (file, l, request) => handed.Set(), () => { }, 3, 1, 3, 10, 0, log);
+
+                File.WriteAllText(Path.Combine(scans, "order1.req"), "<XMLVPOS><amount>30.00</amount><transtype>SALE</transtype></XMLVPOS>");
+                Assert.True(handed.Wait(10000));
+                File.WriteAllText(Path.Combine(scans, "order2.req"), "");
+                string answerFile = Path.Combine(scans, "order2.ans");
+                for (int i = 0; i < 100 && !File.Exists(answerFile); i++) Thread.Sleep(100);
+                watcher.Watcher.EnableRaisingEvents = false;
+                watcher.FileHandler.Enabled = false;
+
+                Assert.True(File.Exists(answerFile));
+                Assert.True(watcher.TransactionInProcess);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
