@@ -293,8 +293,8 @@ namespace VeldaTo
                     FullXMLContents = XMLContents;
                     this.Log("XMLLogon:\r\n" + MaskPassword(XMLContents));
                     // delete_on_load is still "0" from Clear() here, because FromXML has not run
-                    // yet, so only DeleteAfterLoading can trigger this delete.
-                    if ((DeleteAfterLoading)||(cUtilities.safe_str_to_bool(delete_on_load, false)))
+                    // yet, so the setting is read straight from the file contents.
+                    if ((DeleteAfterLoading)||(cUtilities.safe_str_to_bool(cUtilities.XMLExtract(XMLContents, "delete_on_load", ""), false)))
                     {
                         // A failed delete turns the return value false even though Exists is true
                         // and the contents were cached and get parsed below.
