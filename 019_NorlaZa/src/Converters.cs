@@ -197,6 +197,8 @@ namespace NorlaZa
                         // so each property is written once rather than twice.
                         if (((FieldInfo) member).GetCustomAttribute(typeof(CompilerGeneratedAttribute)) != null)
                             break;
+                        if (((FieldInfo) member).IsStatic && ((FieldInfo) member).FieldType == myType)
+                            break;
                         element = new XElement(((FieldInfo) member).Name);
 
                         // An array of Nullable has the Name "Nullable`1[]" and no generic
@@ -215,6 +217,9 @@ namespace NorlaZa
                         root.Add(element);
                         break;
                     case MemberTypes.Property:
+                        if (((PropertyInfo) member).GetMethod != null && ((PropertyInfo) member).GetMethod.IsStatic
+                            && ((PropertyInfo) member).PropertyType == myType)
+                            break;
                         element = new XElement(((PropertyInfo) member).Name);
 
                         if (((PropertyInfo) member).PropertyType.Name.Equals("Nullable`1[]"))
@@ -337,7 +342,7 @@ namespace NorlaZa
                             item = value;
                             counter++;
                         if (item == null)
-                            xElement.Add(new XElement("Item", new XAttribute("Type",memberType.GetElementType().Name), new XAttribute("Value","null")));
+                            xElement.Add(new XElement("Item", new XAttribute("Type",(memberType.GetElementType() ?? typeof(Object)).Name), new XAttribute("Value","null")));
                         else
                         {
                             Type
