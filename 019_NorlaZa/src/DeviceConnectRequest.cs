@@ -64,6 +64,7 @@ namespace NorlaZa
             ip = source.ip;
             port = source.port;
             ssl = source.ssl;
+            mac_address = source.mac_address;
             profile = source.profile;
             vpn_id = source.vpn_id;
             vpn_username = source.vpn_username;
