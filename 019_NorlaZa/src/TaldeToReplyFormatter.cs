@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -143,7 +144,7 @@ namespace NorlaZa
             bool isIDictionary = false;
 
             // We need to know if this type is an enumerable
-            if (rootType.FullName.Equals("System.Array"))
+            if (rootType.FullName.Equals("System.Array") || rootType.IsArray)
             {
                 isArray = true;
             }
@@ -271,7 +272,7 @@ namespace NorlaZa
                     var mytype = rootType.MakeGenericType(myReplacmentGenericArguments);
                     enumerableType = Activator.CreateInstance(mytype);
                 }
-                typeMembers = rootType.GetMembers(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static);
+                typeMembers = enumerableType.GetType().GetMembers(BindingFlags.Instance | BindingFlags.Public | BindingFlags.Static);
                 var objIEnum = elements.GetEnumerator();
                 try
                 {
@@ -360,7 +361,12 @@ namespace NorlaZa
                 case "System.Nullable`1[]":
                     return Deserialize(typeof(System.Array), element);
                 default:
-                    return Deserialize(GetTypeFromName(typeName), element);
+                    var resolvedType = GetTypeFromName(typeName);
+                    if (resolvedType != null && resolvedType.IsEnum)
+                    {
+                        return System.Enum.Parse(resolvedType, element.Value);
+                    }
+                    return Deserialize(resolvedType, element);
             }
         }
 
@@ -389,7 +395,7 @@ namespace NorlaZa
                         isNull = true;
                         break;
                     case "GenericTypeArguments":
-                        genericTypeArgument = attrib.Value.Split(',');
+                        genericTypeArgument = attrib.Value.Split(',').Select(s => s.Trim()).ToArray();
                         break;
                     default:
                         continue;
@@ -422,11 +428,11 @@ namespace NorlaZa
                 case "System.UInt64":
                     return System.UInt64.Parse(stringValue);
                 case "System.Single":
-                    return System.Single.Parse(stringValue);
+                    return System.Single.Parse(stringValue, CultureInfo.InvariantCulture);
                 case "System.Double":
-                    return System.Double.Parse(stringValue);
+                    return System.Double.Parse(stringValue, CultureInfo.InvariantCulture);
                 case "System.Decimal":
-                    return System.Decimal.Parse(stringValue);
+                    return System.Decimal.Parse(stringValue, CultureInfo.InvariantCulture);
                 case "System.Boolean":
                     return System.Boolean.Parse(stringValue);
                 case "System.DateTime":
@@ -483,7 +489,7 @@ namespace NorlaZa
             {
                 return null;
             }
-            return generictype.Value.Split(new char[] { ',' });
+            return generictype.Value.Split(new char[] { ',' }).Select(s => s.Trim()).ToArray();
         }
 
         /// <summary>
@@ -518,7 +524,8 @@ namespace NorlaZa
                     switch (typeMember.MemberType)
                     {
                         case MemberTypes.Field:
-                            if (((FieldInfo)typeMember).GetCustomAttribute(typeof(CompilerGeneratedAttribute)) == null)
+                            if (((FieldInfo)typeMember).GetCustomAttribute(typeof(CompilerGeneratedAttribute)) == null
+                                && !(((FieldInfo)typeMember).IsStatic && ((FieldInfo)typeMember).FieldType == objType))
                             {
                                 xElement = new XElement(((FieldInfo)typeMember).Name);
                                 if (((FieldInfo)typeMember).FieldType.Name.Equals("Nullable`1[]"))
@@ -540,6 +547,9 @@ namespace NorlaZa
                             }
                             break;
                         case MemberTypes.Property:
+                            if (((PropertyInfo)typeMember).GetMethod != null && ((PropertyInfo)typeMember).GetMethod.IsStatic
+                                && ((PropertyInfo)typeMember).PropertyType == objType)
+                                break;
                             xElement = new XElement(((PropertyInfo)typeMember).Name);
                             if (((PropertyInfo)typeMember).PropertyType.Name.Equals("Nullable`1[]"))
                             {
@@ -637,13 +647,13 @@ namespace NorlaZa
                         if (val == null)
                         {
                             xElement.Add(new XElement("Item", new XAttribute("Type", TypeName(memberType)),
-                                new XAttribute("GenericTypeArguments", GenericArgumentTypeName(memberType.GetGenericArguments())),
+                                new XAttribute("GenericTypeArguments", GenericArgumentTypeName(memberType.GetElementType().GetGenericArguments())),
                                 new XAttribute("Value", "null")));
                         }
                         else
                         {
                             xElement.Add(new XElement("Item", new XAttribute("Type", TypeName(memberType)),
-                                new XAttribute("GenericTypeArguments", GenericArgumentTypeName(memberType.GetGenericArguments())), val));
+                                new XAttribute("GenericTypeArguments", GenericArgumentTypeName(memberType.GetElementType().GetGenericArguments())), val));
                         }
                     }
                     xElement.SetAttributeValue("Count", i.ToString());
@@ -666,7 +676,7 @@ namespace NorlaZa
                         // for .net types, just emit to same level as name/value for this type, plus generic arguments if any because we shouldn't need it for anything else
                         if (val == null)
                         {
-                            xElement.Add(new XElement("Item", new XAttribute("Type", TypeName(memberType.GetElementType())),
+                            xElement.Add(new XElement("Item", new XAttribute("Type", TypeName(memberType.GetElementType() ?? typeof(object))),
                                 new XAttribute("Value", "null")));
                         }
                         else
