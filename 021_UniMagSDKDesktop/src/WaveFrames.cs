@@ -315,6 +315,8 @@ namespace UniMagSDK_Desktop
                                             break;
                                         }
                                     }
+                                    if (i > 0)
+                                        break;
                                 }
                                 else
                                 {
@@ -375,6 +377,8 @@ namespace UniMagSDK_Desktop
                                             break;
                                         }
                                     }
+                                    if (i > 0)
+                                        break;
                                 }
                                 else
                                 {
