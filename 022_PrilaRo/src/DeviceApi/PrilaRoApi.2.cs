@@ -136,9 +136,9 @@ namespace PrilaRo.DeviceApi
                 // value throws here.
                 var amountString = tipEntryResult.ControlData.Substring(1).TrimStart();
 
-                // The amount is parsed with the current culture, so the decimal separator depends
-                // on the host settings.
-                var parsed = decimal.TryParse(amountString, out tipAmount);
+                // The amount is parsed with the invariant culture, so the decimal separator does
+                // not depend on the host settings.
+                var parsed = decimal.TryParse(amountString, NumberStyles.Number, CultureInfo.InvariantCulture, out tipAmount);
 
                 if(!parsed)
                 {
