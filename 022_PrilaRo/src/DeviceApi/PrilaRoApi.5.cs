@@ -258,7 +258,7 @@ namespace PrilaRo.DeviceApi
                0,
                null,
                new Parameter("ScriptId", scriptId),
-               new Parameter("ClearFlag", appendScript ? "1" : "0"),
+               new Parameter("ClearFlag", appendScript ? "0" : "1"),
                new Parameter("ScriptData", scriptData)
             );
 
@@ -408,9 +408,9 @@ namespace PrilaRo.DeviceApi
                // RFIDFW is added only when the terminal name starts with "VX", ignoring case.
                if (terminalname.StartsWith("VX", StringComparison.OrdinalIgnoreCase))
                   ers.Add(new Parameter("RFIDFW", snb.CtlsFirmwareVersion.Trim()));
-               // This branch returns before the clock step below, so doSyncTime only takes effect
-               // in the forms path.
-               return new Tuple<ResultType, List<Parameter>>(ResultType.Completed, ers);
+               // This branch falls through to the clock step below, so doSyncTime takes effect
+               // in both paths.
+               tr = new Tuple<ResultType, List<Parameter>>(ResultType.Completed, ers);
             }
             catch (Exception exc)
             {
