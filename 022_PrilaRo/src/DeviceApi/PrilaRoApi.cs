@@ -316,9 +316,9 @@ namespace PrilaRo.DeviceApi
             // Convert response string to a number.
             decimal cashBackAmount;
             // The first character of ControlData is dropped, the rest is trimmed of leading spaces
-            // and parsed with the current culture. A non-numeric remainder is reported as an
+            // and parsed with the invariant culture. A non-numeric remainder is reported as an
             // invalid response.
-            if (!decimal.TryParse(eventData.ControlData.Substring(1).TrimStart(), out cashBackAmount)) throw new ErrorException("2", "Error", "The device returned cashback amount that cannot be parsed to a number.", CommandStatusType.InvalidResponse, locale.TransactionError, "E");
+            if (!decimal.TryParse(eventData.ControlData.Substring(1).TrimStart(), NumberStyles.Number, CultureInfo.InvariantCulture, out cashBackAmount)) throw new ErrorException("2", "Error", "The device returned cashback amount that cannot be parsed to a number.", CommandStatusType.InvalidResponse, locale.TransactionError, "E");
             return cashBackAmount;
         }
         
