@@ -110,11 +110,10 @@ namespace PrilaRo.DeviceFramework.BinaryParser
             {
                 // Parsing tag
                 var tagResult = Tag.ParseAndSet(data, offset, lengths);
-                // The tag error only gets a prefix here; parsing continues and the size is still
-                // taken from tagResult.Data.
+                // The tag error gets a prefix and is returned.
                 if (tagResult.IsError)
                 {
-                    tagResult.PrependMessage($"Tag of the list, node Id '{this.Id}'.");
+                    return tagResult.PrependMessage($"Tag of the list, node Id '{this.Id}'.");
                 }
 
                 // Size holds the bytes consumed so far, so the length and the children are read
@@ -131,7 +130,7 @@ namespace PrilaRo.DeviceFramework.BinaryParser
                 var lenResult = Length.ParseAndSet(data, offset + size, lengths);
                 if (lenResult.IsError)
                 {
-                    lenResult.PrependMessage($"Length of the list, node Id '{this.Id}'.");
+                    return lenResult.PrependMessage($"Length of the list, node Id '{this.Id}'.");
                 }
 
                 size += (int)lenResult.Data;
@@ -547,9 +546,9 @@ namespace PrilaRo.DeviceFramework.BinaryParser
                 
                 lengthSize = (int)lengthResult.Data;
 
-                // Compares the built length size with -1, the value CountBuiltSizeById returns for
+                // Compares the length value with -1, the value CountBuiltSizeById returns for
                 // an unbuilt target node.
-                if (lengthSize == -1)
+                if (lengthVal == -1)
                 {
                     return ParsingResults.Invalid(string.Format("Building Length of the List node Id '{0}'. Encountered a node that wasn't built while trying to determine the list length value with the TargetId specified.", this.Id));
                 }
