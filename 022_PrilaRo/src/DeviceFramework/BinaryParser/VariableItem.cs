@@ -413,7 +413,7 @@ namespace DeviceFramework.BinaryParser
             //Value check for each specific type
             if (Value is byte[] templateBytes)
             {
-                if (!templateBytes.SequenceEqual((byte[])respValue))
+                if (respValue == null || !templateBytes.SequenceEqual((byte[])respValue))
                 {
                     return ParsingResults.Failed($"Byte[] variable content doesn't match, the value set in the template '{Value.ObjectToString()}' does not " +
                         $"match the value received in the response '{respValue.ObjectToString()}'.");
