@@ -917,7 +917,7 @@ namespace PrilaRo.DeviceFramework.CommonTypes
                 case "9F33": return ParseTermCap(data);
                 case "9F34": return ParseCvmResult(data);
                 case "9F40": return ParseAddTermCap(data);
-                case "MsrTrack1": return ParseAddTermCap(data);
+                case "MsrTrack1": return ParseAscii(data);
                 default: return new List<string>();
             }
         }
