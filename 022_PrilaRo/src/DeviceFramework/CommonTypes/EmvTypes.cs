@@ -198,9 +198,9 @@ namespace PrilaRo.DeviceFramework.CommonTypes
 
         public bool IsAdviceRequired
         {
-            // The advice bit set means advice is required, so this property reads the inverse of
-            // that bit.
-            get { return (Cid & 0x08) == 0; }
+            // The advice bit set means advice is required, so this property reads that bit
+            // directly.
+            get { return (Cid & 0x08) != 0; }
         }
 
         public CidType OfType
