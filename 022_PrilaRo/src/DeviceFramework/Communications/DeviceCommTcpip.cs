@@ -255,7 +255,14 @@ namespace DeviceFramework.Communications
 
                     // While Flush is waiting for silence, bytes are still read from the link to
                     // keep it drained, but they are dropped instead of buffered.
-                    if (FlushDataDetected == null)
+                    var flushEvent = FlushDataDetected;
+                    if (flushEvent != null)
+                    {
+                        // Tells Flush that the line is not yet silent.
+                        try { flushEvent.Set(); }
+                        catch (ObjectDisposedException) { }
+                    }
+                    else
                     {
                         if (DataReceivedProgress != null)
                             DataReceivedProgress(this, new DataReceivedProgressEventArgs(buffer.Length, ReceivedDataBuffer.Count));
@@ -278,8 +285,15 @@ namespace DeviceFramework.Communications
             catch (OperationCanceledException)	//	Task was canceled.
             {
             }
-            catch (IOException)
+            catch (IOException ex)
             {
+                Log.Write(string.Format("{0}DeviceCommTcpip.DataReceivedTaskHandler: IOException: {1}", LogPrefix, ex.Message));
+
+                if (ConnectionStatusChanged != null)
+                    ConnectionStatusChanged(this, new ConnectionStatusEventArgs(ConnectionStatusType.Disconnected, "Lost connection."));
+
+                if (ConnectionError != null)
+                    ConnectionError(this, new ConnectionErrorEventArgs(ConnectionErrorType.ConnectionFailure, ex.Message));
             }
             catch (SocketException se)
             {
@@ -628,7 +642,8 @@ namespace DeviceFramework.Communications
                 return true;
 
             // Ignore if all the known error sources are in the accepted list
-            if (Config.IgnoreCertErrors != null && chain.ChainStatus.All(error => Config.IgnoreCertErrors.Any(errorToIgnore => error.Status == errorToIgnore)))
+            if (Config.IgnoreCertErrors != null && (sslPolicyErrors & ~SslPolicyErrors.RemoteCertificateChainErrors) == SslPolicyErrors.None
+                && chain.ChainStatus.All(error => Config.IgnoreCertErrors.Any(errorToIgnore => error.Status == errorToIgnore)))
                 return true;
 
             // Other errors: report them
