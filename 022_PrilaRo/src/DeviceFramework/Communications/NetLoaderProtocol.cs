@@ -159,11 +159,14 @@ namespace PrilaRo.DeviceFramework.Communications
             finally
             {
                 // This runs on every return path, including early failures. It detaches the
-                // handler, drops leftover bytes and clears any pending signal so the next upload
-                // starts clean.
+                // handler, drops leftover bytes, clears any pending signal and replaces the event
+                // so a waiter left behind by a timeout cannot take a later signal, and the next
+                // upload starts clean.
                 Comm.DataReceived -= OnResponseReceived;
                 Comm.ClearReceivedData(int.MaxValue);
+                ReceivedBytes.TakeAll().ToArray();
                 Response.Reset();
+                Response = new AsyncAutoResetEvent("NetLoaderProtocol.Response", Log);
             }
         }
 
@@ -383,7 +386,10 @@ namespace PrilaRo.DeviceFramework.Communications
                 var receivedData = (byte[])e.ReceivedData;
                 ReceivedBytes.AddRange(receivedData);
                 Comm.ClearReceivedData(receivedData.Length);
-                Response.Set();
+                // The signal is set only once a chunk ends with a reply terminator, so a reply
+                // split over several chunks wakes the reader only when it is complete.
+                if (receivedData.Length > 0 && (receivedData[receivedData.Length - 1] == 0x00 || receivedData[receivedData.Length - 1] == 0x15))
+                    Response.Set();
             }
             finally
             {
