@@ -63,7 +63,14 @@ namespace PrilaRo.DeviceFramework.Data
                 case DataEncodingType.Base64:
                     // The bytes are read as ASCII Base64 text, and the result is the decoded
                     // bytes.
-                    return ParsingResults.Complete(Convert.FromBase64String(Encoding.ASCII.GetString(data)));
+                    try
+                    {
+                        return ParsingResults.Complete(Convert.FromBase64String(Encoding.ASCII.GetString(data)));
+                    }
+                    catch (FormatException e)
+                    {
+                        return ParsingResults.Failed(string.Format("Decoding Base64 failed. Error: {0}", e.Message));
+                    }
                 default:
                     return ParsingResults.Invalid(string.Format("The data encoding '{0}' is not implemented. Unable to extract the data from bytes.", dataEncoding));
             }
