@@ -67,9 +67,8 @@ namespace PrilaRo.DeviceFramework.Data
                     ParsingResults.Complete(new Parameter(name: singleValueTrimmed, value: null));
             }
 
-            // Adding 1 assumes a one-character divisor. A longer divisor would leave its tail at
-            // the start of the value.
-            var valueStartIndex = index + 1;
+            // The value starts right after the whole divisor, whatever its length.
+            var valueStartIndex = index + divisor.Length;
             var paramName = valueStr.Substring(0, index).Trim();
             var paramValue = valueStartIndex < valueStr.Length ? valueStr.Substring(valueStartIndex, valueStr.Length - valueStartIndex).Trim() : "";
 
@@ -209,7 +208,7 @@ namespace PrilaRo.DeviceFramework.Data
             var valueByteArray = value as byte[];
             if (valueByteArray != null)
             {
-                value = valueByteArray.Aggregate("", (current, next) => current + next.ToString());
+                value = valueByteArray.Aggregate("", (current, next) => current + next.ToString("D2"));
             }
 
             if (value is int || value is decimal)
@@ -363,7 +362,7 @@ namespace PrilaRo.DeviceFramework.Data
         }
 
         /// <summary>
-        /// Strips leading padding for Align.Left and trailing padding otherwise. A field made only
+        /// Strips trailing padding for Align.Left and leading padding otherwise. A field made only
         /// of padding returns an empty array. A value whose own edge bytes equal the padding byte
         /// loses them too.
         /// </summary>
@@ -373,7 +372,7 @@ namespace PrilaRo.DeviceFramework.Data
             {
                 return data;
             }
-            return (alignValue == Align.Left) ? data.SkipWhile(bt => bt == paddingByte.Value).ToArray() :
+            return (alignValue != Align.Left) ? data.SkipWhile(bt => bt == paddingByte.Value).ToArray() :
                 data.Reverse().SkipWhile(bt => bt == paddingByte.Value).Reverse().ToArray();
         }
 
