@@ -74,12 +74,12 @@ namespace PrilaRo
 
                     // The keys are matched without regard to case, but the culture-sensitive
                     // ToUpper means the matching depends on the current culture. Each amount uses
-                    // decimal.TryParse with the current culture, and any value that cannot be
+                    // decimal.TryParse with the invariant culture, and any value that cannot be
                     // parsed rejects the whole transaction.
                     switch (kvp.Key.ToUpper())
                     {
                         case "AMTHEALTH4S":
-                            if (!decimal.TryParse(kvp.Value, out d))
+                            if (!decimal.TryParse(kvp.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
                             {
                                 throw new ErrorException(
                                     "2", "Error",
@@ -91,7 +91,7 @@ namespace PrilaRo
                             break;
 
                         case "AMOUNT":
-                            if (!decimal.TryParse(kvp.Value, out d))
+                            if (!decimal.TryParse(kvp.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
                             {
                                 throw new ErrorException(
                                     "2", "Error",
@@ -102,7 +102,7 @@ namespace PrilaRo
                             break;
 
                         case "SALESTAX":
-                            if (!decimal.TryParse(kvp.Value, out d))
+                            if (!decimal.TryParse(kvp.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
                             {
                                 throw new ErrorException(
                                     "2", "Error",
@@ -113,7 +113,7 @@ namespace PrilaRo
                             break;
 
                         case "AMTPRESCR4U":
-                            if (!decimal.TryParse(kvp.Value, out d))
+                            if (!decimal.TryParse(kvp.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
                             {
                                 throw new ErrorException(
                                     "2", "Error",
@@ -125,7 +125,7 @@ namespace PrilaRo
                             break;
 
                         case "AMTVISION4V":
-                            if (!decimal.TryParse(kvp.Value, out d))
+                            if (!decimal.TryParse(kvp.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
                             {
                                 throw new ErrorException(
                                     "2", "Error",
@@ -137,7 +137,7 @@ namespace PrilaRo
                             break;
 
                         case "AMTDENTAL4X":
-                            if (!decimal.TryParse(kvp.Value, out d))
+                            if (!decimal.TryParse(kvp.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
                             {
                                 throw new ErrorException(
                                     "2", "Error",
@@ -149,7 +149,7 @@ namespace PrilaRo
                             break;
 
                         case "AMTCLINIC4W":
-                            if (!decimal.TryParse(kvp.Value, out d))
+                            if (!decimal.TryParse(kvp.Value, NumberStyles.Number, CultureInfo.InvariantCulture, out d))
                             {
                                 throw new ErrorException(
                                     "2", "Error",
