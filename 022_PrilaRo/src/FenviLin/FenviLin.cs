@@ -522,7 +522,7 @@ namespace FenviLin
             statusCallbackTask.Invoke("Success. File uploaded.");
             // The success reply goes straight to the caller's callback, not through the wrapper
             // used elsewhere in this method.
-            responseCallback(new DeviceDataReply
+            responseCallback?.Invoke(new DeviceDataReply
             {
                 responsecode = "0",
                 response = "Success",
