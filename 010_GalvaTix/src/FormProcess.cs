@@ -54,9 +54,9 @@ namespace GalvaTix
                 DisplayFormWithoutInputs(request);
             }
             else if (request.Inputs[0].IsNumeric)
-                CmdManager.EnqueueRequest(new NumericInputRequest(new string(request.Inputs[0].CharacterMask, 1), request.Inputs[0].MinLength, request.Inputs[0].MaxLength, request.Prompts.Length > 0 ? request.Prompts[0].Text : "", request.Inputs[0].FormatSpecifier, request.FormName));
+                CmdManager.EnqueueRequest(new NumericInputRequest(new string(request.Inputs[0].CharacterMask, 1), request.Inputs[0].MinLength, request.Inputs[0].MaxLength, request.Prompts?.Length > 0 ? request.Prompts[0].Text : "", request.Inputs[0].FormatSpecifier, request.FormName));
             else if (request.Inputs[0].IsAlphaNumeric)
-                CmdManager.EnqueueRequest(new AlphaInputRequest(new string(request.Inputs[0].CharacterMask, 1), request.Inputs[0].MinLength, request.Inputs[0].MaxLength, request.Prompts.Length > 0 ? request.Prompts[0].Text : "", request.Inputs[0].FormatSpecifier, request.FormName));
+                CmdManager.EnqueueRequest(new AlphaInputRequest(new string(request.Inputs[0].CharacterMask, 1), request.Inputs[0].MinLength, request.Inputs[0].MaxLength, request.Prompts?.Length > 0 ? request.Prompts[0].Text : "", request.Inputs[0].FormatSpecifier, request.FormName));
             else if (request.Inputs[0].IsTC)
             {
                 // int.Parse throws on a null or non-numeric TCFile, so a terms-and-conditions
@@ -66,7 +66,7 @@ namespace GalvaTix
             }
             else if (request.Inputs[0].IsSignature)
             {
-                string promptText = request.Prompts.Length > 0 ? request.Prompts[0].Text : "";
+                string promptText = request.Prompts?.Length > 0 ? request.Prompts[0].Text : "";
                 // An empty or missing first prompt falls back to the string "165" as the prompt
                 // argument.
                 CaptureSignature = new SignatureCapture(CmdManager, request.FormName, !String.IsNullOrEmpty(promptText) ? promptText : "165");
