@@ -387,6 +387,11 @@ namespace VeldaTo
                 {
                     switch (mode)
                     {
+                        case parse_mode.body:
+                            {
+                                xmlbody += c;
+                                break;
+                            }
                         case parse_mode.probation:
                             {
                                 mode = parse_mode.endtag;
