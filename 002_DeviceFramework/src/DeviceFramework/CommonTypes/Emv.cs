@@ -832,10 +832,8 @@ namespace DeviceFramework.CommonTypes
                     return ParseCvmResult(data);
                 case "9F40":
                     return ParseAddTermCap(data);
-                // This tag is routed to the additional-capabilities decoder, which returns nothing
-                // unless the data is exactly five bytes.
                 case "MsrTrack1":
-                    return ParseAddTermCap(data);
+                    return ParseAscii(data);
                 // Unknown tags give an empty list rather than throwing, the same as bad-length
                 // data in the decoders.
                 default:
