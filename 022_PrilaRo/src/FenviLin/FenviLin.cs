@@ -648,7 +648,7 @@ namespace FenviLin
                 Welcome = "WELCOME\nPlease wait for cashier",
                 EnterPin = "ENTER PIN",
                 EnterPinCanBypass = "ENTER PIN OR PRESS ENTER TO CONTINUE",
-                EnterPinLast = "ENTER PIN OR PRESS ENTER TO CONTINUE",
+                EnterPinLast = "ENTER PIN, LAST TRY",
                 EnterPinLastCanBypass = "ENTER PIN OR PRESS ENTER TO CONTINUE, LAST TRY",
                 EnterPinProcessing = "",
                 ConfirmSale = "Sale",
