@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -37,9 +38,9 @@ namespace Tests.Ingenico
             File.WriteAllText(PadSettings, _settings);
         }
 
-        private Host Connect(string card = "M", int cardDelay = 300)
+        private Host Connect(string card = "M", int cardDelay = 300, string cashbackKey1 = "1000")
         {
-            File.WriteAllText(PadSettings, Regex.Replace(Regex.Replace(_settings, "(?m)^Source=.*$", "Source=" + card), "(?m)^Delay=.*$", "Delay=" + cardDelay));
+            File.WriteAllText(PadSettings, Regex.Replace(Regex.Replace(Regex.Replace(_settings, "(?m)^Source=.*$", "Source=" + card), "(?m)^Delay=.*$", "Delay=" + cardDelay), "(?m)^0002_0004=.*$", "0002_0004=" + cashbackKey1));
             int port = Ports.Free();
             _gateway.Start(port);
             _domain = AppDomain.CreateDomain("Ingenico", null, new AppDomainSetup { ApplicationBase = Bin });
@@ -92,6 +93,15 @@ namespace Tests.Ingenico
             Assert.True(reply[0] == "Success", reply[1]);
             Assert.Equal("Y", reply[2]);
             Assert.Equal("21.00", reply[3]);
+        }
+
+        [Fact]
+        public void SaleOnAPadHoldingACashbackKeyItCannotTakeEnds()
+        {
+            // The pad's first cashback key holds a decimal point, which its setting refuses.
+            var host = Connect("M", cashbackKey1: "10.00");
+            var sale = Task.Run(() => host.Sale("1.00"));
+            Assert.True(sale.Wait(30000), "The sale never ended");
         }
 
         [Fact]
@@ -214,6 +224,8 @@ namespace Tests.Ingenico
                     if (m.Contains("==> M15_SOFT_RESET")) Thread.Sleep(resetMilliseconds);
                     if (m.Contains("==> MSG_OFFLINE_CMDS")) offline++;
                 });
+                // The pad's trace is written only when asked for.
+                AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "RaldaRio").GetType("RaldaRio.Ingenico").GetMethod("EnableTraceLog").Invoke(null, new object[] { true });
                 var config = new DeviceTransactionConfig { cfg_emvEnabled = "1", cfg_swipeEnabled = "1", cfg_cashback = "0", cfg_contactlessMode = "None", cfg_credit = "1", cfg_PINdebit = "1", cfg_gift = "0", cfg_totals = "1", cfg_signature = "1" };
                 var request = new DeviceTransactionRequest { transtype = "Sale", amount = amount, allow_duplicates = "1" };
                 var reply = hardware.ProcessTransaction(new DeviceConnectRequest { DLLclass = "Ingenico", configfile = "Ingenico.ini" }, config, request);

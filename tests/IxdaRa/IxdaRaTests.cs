@@ -147,6 +147,14 @@ namespace Tests.IxdaRa
         }
 
         [Fact]
+        public void ConfigurationOfSendsOnlyIsAnswered()
+        {
+            string reply = InWindow(Device(), w => w.Configure("<TaldeToTerminalConfig><IxdaRa><Commands><Command action=\"Send\">44303131</Command></Commands></IxdaRa></TaldeToTerminalConfig>"));
+
+            Assert.Equal("Success|OK", reply);
+        }
+
+        [Fact]
         public void ConfigurationRetrievedFromTheGatewayIsApplied()
         {
             ConfigureAsRetrieved("IxdaRa", (port, xml) => InWindow(port, w => w.Configure(xml)), "Success|OK");
@@ -175,6 +183,14 @@ namespace Tests.IxdaRa
             Assert.Contains(sent, c => c.StartsWith("XBATCH\x1CXIFM\x1C" + "ORDER"));
             Assert.Contains("XALI\x1Clist\x1C" + "1\x1C" + "Coffee 2.50\x1C" + "1", sent);
             Assert.Equal("XCLS", sent.Last());
+        }
+
+        [Fact]
+        public void ButtonPressedWithNoValueStillNamesTheForm()
+        {
+            string log = InWindow(Device("PressValue="), w => w.Form());
+
+            Assert.Contains("|SUCCESS|ORDER||1=\n", log);
         }
 
         [Fact]

@@ -522,7 +522,7 @@ namespace FenviLin
             statusCallbackTask.Invoke("Success. File uploaded.");
             // The success reply goes straight to the caller's callback, not through the wrapper
             // used elsewhere in this method.
-            responseCallback(new DeviceDataReply
+            responseCallback?.Invoke(new DeviceDataReply
             {
                 responsecode = "0",
                 response = "Success",
@@ -648,7 +648,7 @@ namespace FenviLin
                 Welcome = "WELCOME\nPlease wait for cashier",
                 EnterPin = "ENTER PIN",
                 EnterPinCanBypass = "ENTER PIN OR PRESS ENTER TO CONTINUE",
-                EnterPinLast = "ENTER PIN OR PRESS ENTER TO CONTINUE",
+                EnterPinLast = "ENTER PIN, LAST TRY",
                 EnterPinLastCanBypass = "ENTER PIN OR PRESS ENTER TO CONTINUE, LAST TRY",
                 EnterPinProcessing = "",
                 ConfirmSale = "Sale",
