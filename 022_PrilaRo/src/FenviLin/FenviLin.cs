@@ -636,7 +636,7 @@ namespace FenviLin
                }
         }
 
-        // An older twin of HalBase.3's DefineLocale, which is the one built.
+        // An older twin of the DefineLocale in HalBase.Locale.cs, which is the one built.
 #if PRILARO_FENVILIN_LOCALE
         /// <summary>
         /// Only the "en" locale is defined. Prompts split lines with '\n'.
