@@ -1,9 +1,19 @@
+using System;
+
 namespace DeviceFramework.Data
 {
     /// <summary>
-    /// Handler of the CountChanged event.
+    /// The number of items in a list changed: Added items were added, Count are held now.
     /// </summary>
-    /// <param name="sender">Event sender object.</param>
-    /// <param name="changedEventArgs">Event arguments object.</param>
-    public delegate void CountChangedHandler(object sender, CountChangedEventArgs changedEventArgs);
+    public class CountChangedEventArgs : EventArgs
+    {
+        public int Added { get; private set; }
+        public int Count { get; private set; }
+
+        public CountChangedEventArgs(int added, int count)
+        {
+            Added = added;
+            Count = count;
+        }
+    }
 }
