@@ -1,5 +1,5 @@
 // Stand-in for the POS VPN service (wsdevice.asmx), which ran sales on a remote PIN pad for the
-// clients in 013 (LanbeNix.ElleLio, ObviRio.PosVpnApi). An HTTP server on 127.0.0.1 that answers
+// clients in LanbeNix (LanbeNix.ElleLio, ObviRio.PosVpnApi). An HTTP server on 127.0.0.1 that answers
 // each call with XML built from the request and from its settings file, PosVpnStandIn.xml (VPN
 // boxes and pads per user, the status lines of an async sale, the card the pad "reads").
 // Run: mono PosVpnStandIn.exe [port] [settings file]; clients use http://127.0.0.1:port/.

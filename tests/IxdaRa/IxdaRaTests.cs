@@ -10,7 +10,7 @@ using Xunit;
 namespace Tests.IxdaRa
 {
     /// <summary>
-    /// The IxdaRa plug-in (007) through ObteVex.Hardware as the window calls it, on the terminal
+    /// The IxdaRa plug-in (GalreRo) through ObteVex.Hardware as the window calls it, on the terminal
     /// stand-in and the gateway stand-in, both started here on free ports. IxlaLor loads one plug-in
     /// per process, so the window's calls run in an AppDomain of their own.
     /// </summary>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests.Libraries
 {
-    /// <summary>The updater's settings (016); its class is internal, so it is reached by reflection.</summary>
+    /// <summary>The updater's settings (LordaNia); its class is internal, so it is reached by reflection.</summary>
     public class LordaNiaTests
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests.Libraries
 {
-    /// <summary>NumericTextBox (001): keystrokes as the control gets them, on an STA thread.</summary>
+    /// <summary>NumericTextBox (DerivedControls): keystrokes as the control gets them, on an STA thread.</summary>
     public class NumericTextBoxTests
     {
         class TypedBox : NumericTextBox

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Tests.Libraries
 {
-    /// <summary>Both POS VPN clients (013) against the POS VPN stand-in.</summary>
+    /// <summary>Both POS VPN clients (LanbeNix) against the POS VPN stand-in.</summary>
     public class PosVpnTests : IDisposable
     {
         readonly PosVpnServer _server = new PosVpnServer(Ports.Free());

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests.Libraries
 {
-    /// <summary>The file-drop interface (015): a cashier program's request file gets its answer file.</summary>
+    /// <summary>The file-drop interface (VeldaTo): a cashier program's request file gets its answer file.</summary>
     public class VeldaToTests
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests.Libraries
 {
-    /// <summary>The recurring-billing requests and replies (018).</summary>
+    /// <summary>The recurring-billing requests and replies (VelriDor).</summary>
     public class VelriDorTests
     {
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 namespace Tests.Ixdara
 {
     /// <summary>
-    /// The Ixdara plug-in (022, PrilaRoHal over PrilaRoApi) through ObteVex.Hardware as the window
+    /// The Ixdara plug-in (PrilaRo, PrilaRoHal over PrilaRoApi) through ObteVex.Hardware as the window
     /// calls it, on the terminal stand-in (with its Ixdara settings) and the gateway stand-in, both
     /// started here on free ports. IxlaLor loads one plug-in per process, so the window's calls run
     /// in an AppDomain of their own.

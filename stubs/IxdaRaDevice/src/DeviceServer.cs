@@ -1,4 +1,4 @@
-// Stand-in for the IxdaRa payment terminal (and the Ixdara of the same family, 022, with its own
+// Stand-in for the IxdaRa payment terminal (and the Ixdara of the same family, PrilaRo's, with its own
 // settings file), for runs and tests on this machine: a TCP server on
 // 127.0.0.1 that speaks the terminal's framing (2-byte length prefix, then STX + payload + ETX +
 // LRC, or a lone ACK/NAK) and answers each command from what the command carries and from its

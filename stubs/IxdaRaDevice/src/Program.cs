@@ -1,7 +1,7 @@
 // Stand-in for the IxdaRa payment terminal, for runs and tests on this machine. It listens on
 // 127.0.0.1 at the port given as the first argument (default 9001) and reads the card, keys and
 // terminal identity from the settings file given as the second (default IxdaRaDevice.ini beside it;
-// IxdaraTerminal.ini makes it the Ixdara make of 022).
+// IxdaraTerminal.ini makes it the Ixdara make of PrilaRo).
 using System;
 using System.IO;
 using System.Threading;
