@@ -5,9 +5,9 @@ namespace GalreRo
     /// </summary>
     public class Command
     {
-        private FenviLin.SU x;
+        private FenviLin.SharedUnits x;
 
-        public void setupParms(FenviLin.SU s)
+        public void setupParms(FenviLin.SharedUnits s)
         {
             x = s;
         }

@@ -15,7 +15,7 @@ namespace GalreRo
         public const byte GS = 29;
         public const byte RS = 30;
 
-        FenviLin.SU x;
+        FenviLin.SharedUnits x;
 
         #region "BYTE ARRAY BUILDING UTILS"
         /// <summary>
@@ -450,7 +450,7 @@ namespace GalreRo
         /// Sets the shared objects used
         /// to send the commands
         /// </summary>
-        public void setupParms(FenviLin.SU s)
+        public void setupParms(FenviLin.SharedUnits s)
         {
             x = s;
         }

@@ -36,7 +36,7 @@ namespace GalreRo
             public List<KeyValuePair<string, string>> IndustrySpecificParams = new List<KeyValuePair<string, string>>();
         }
 
-        private FenviLin.SU x;
+        private FenviLin.SharedUnits x;
         private msgGlobals mglobals { get { return x.mglobals; } }
         private msgBase mbase { get { return x.mbase; } }
         private serialPortHandler sph { get { return x.sph; } }
@@ -47,7 +47,7 @@ namespace GalreRo
         private DeviceDataLists dataLists = new DeviceDataLists();
         private string c31Tags = string.Empty;
 
-        public void setupParms(FenviLin.SU s)
+        public void setupParms(FenviLin.SharedUnits s)
         {
             x = s;
         }

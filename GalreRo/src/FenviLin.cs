@@ -11,9 +11,9 @@ namespace GalreRo
     {
         /// <summary>
         /// Shared bag of component references handed to each component and to FormProcess.
-        /// GetPointers exposes this same instance, so changes made through it affect this adapter.
+        /// GetSharedUnits exposes this same instance, so changes made through it affect this adapter.
         /// </summary>
-        public class SU
+        public class SharedUnits
         {
             public EMV emv;
             public obbebex915DLLBase dll;
@@ -26,12 +26,12 @@ namespace GalreRo
             public Command command;
             public DCommands dcommands;
 
-            public SU()
+            public SharedUnits()
             {
 
             }
         };
-        SU s = new SU();
+        SharedUnits s = new SharedUnits();
 
         internal Action<string> loggingCallback = null;
 
@@ -64,7 +64,7 @@ namespace GalreRo
             s.command = new Command();
             s.dcommands = new DCommands();
 
-            // Every holder gets the same SU instance so the components can reach each other; all
+            // Every holder gets the same SharedUnits instance so the components can reach each other; all
             // of them must be created above before any setupParms call.
             s.mbase.setupParms(s);
             s.emv.setupParms(s);
@@ -79,7 +79,7 @@ namespace GalreRo
 
         }
 
-        public SU GetPointers()
+        public SharedUnits GetSharedUnits()
         {
             return s;
         }

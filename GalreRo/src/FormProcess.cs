@@ -22,9 +22,9 @@ namespace GalreRo
 			set { _clientFormCallback = value; }
 		}
 
-		private FenviLin.SU _obbebex915;
+		private FenviLin.SharedUnits _obbebex915;
 
-		internal FenviLin.SU Obbebex915
+		internal FenviLin.SharedUnits Obbebex915
 		{
 			get { return _obbebex915; }
 			set { _obbebex915 = value; }

@@ -12,7 +12,7 @@ namespace GalreRo
     public class transaction
     {
         internal bool? xactApprovedFlag;
-        private FenviLin.SU shared;
+        private FenviLin.SharedUnits shared;
 
         private msgGlobals mglobals
         {
@@ -54,7 +54,7 @@ namespace GalreRo
             get { return shared.cC; }
         }
 
-        public void setupParms(FenviLin.SU sharedUnits)
+        public void setupParms(FenviLin.SharedUnits sharedUnits)
         {
             shared = sharedUnits;
         }

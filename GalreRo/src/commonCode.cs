@@ -9,14 +9,14 @@ namespace GalreRo
     /// </summary>
     public class commonCode
     {
-        private FenviLin.SU x;
+        private FenviLin.SharedUnits x;
         private msgBase mbase { get { return x.mbase; } }
         private obbebex915DLLBase dll { get { return x.dll; } }
         private transaction trans { get { return x.transact; } }
         private signatureHandler sH { get { return x.sH; } }
         private msgGlobals mglobals { get { return x.mglobals; } }
 
-        public void setupParms(FenviLin.SU s)
+        public void setupParms(FenviLin.SharedUnits s)
         {
             x = s;
         }

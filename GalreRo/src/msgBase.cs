@@ -64,7 +64,7 @@ namespace GalreRo
 
         internal Action<Byte[]> _formAgentEventHandler = null;
 
-        FenviLin.SU x;
+        FenviLin.SharedUnits x;
         msgGlobals mglobals { get { return x.mglobals; } }
         transaction trans { get { return x.transact; } }
         serialPortHandler sph { get { return x.sph; } }
@@ -73,7 +73,7 @@ namespace GalreRo
         msgBase mbase { get { return x.mbase; } }
         commonCode cC { get { return x.cC; } }
 
-        public void setupParms(FenviLin.SU s)
+        public void setupParms(FenviLin.SharedUnits s)
         {
             this.x = s;
         }

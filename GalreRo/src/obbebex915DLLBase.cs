@@ -24,7 +24,7 @@ namespace GalreRo
 		// all other properties to be loaded manually.
 		// set LIB_TYPE to VX or MX
 
-		private FenviLin.SU x ;
+		private FenviLin.SharedUnits x ;
 		
 		/// <summary>
 		/// Each accessor reads through x on every use. Until setupParms has been called, any method
@@ -43,7 +43,7 @@ namespace GalreRo
 		private obbebex915DLLBase dll { get { return x.dll; } }
 		private commonCode cC { get { return x.cC; } }
 
-		public void setupParms( FenviLin.SU s)
+		public void setupParms( FenviLin.SharedUnits s)
 		{
 			// This replaces every dependency at once. All accessors above resolve through the new
 			// value from the next call onward.

@@ -10,7 +10,7 @@ namespace GalreRo
     public class serialPortHandler
     {
         #region Globals 
-        private FenviLin.SU x;
+        private FenviLin.SharedUnits x;
         private msgGlobals mglobals {get{ return x.mglobals; }}
         private msgBase mbase {get { return x.mbase; }}
         private obbebex915DLLBase dll {get { return x.dll; }}
@@ -37,7 +37,7 @@ namespace GalreRo
         #endregion
         #region Public Methods
 
-        public void setupParms(FenviLin.SU s){ x = s; }
+        public void setupParms(FenviLin.SharedUnits s){ x = s; }
 
 
         #endregion

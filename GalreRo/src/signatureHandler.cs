@@ -13,7 +13,7 @@ namespace GalreRo
     public class signatureHandler
     {
         string signatureUploadData;
-        private FenviLin.SU x;
+        private FenviLin.SharedUnits x;
         private string ixdaraFileType = "2";
 
         public signatureHandler()
@@ -41,7 +41,7 @@ namespace GalreRo
         /// Must be called before any other member, since every helper property reads through the
         /// stored object and fails while it is null.
         /// </summary>
-        public void setupParms(FenviLin.SU s)
+        public void setupParms(FenviLin.SharedUnits s)
         {
             x = s;
         }
