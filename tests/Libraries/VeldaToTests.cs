@@ -12,6 +12,16 @@ namespace Tests.Libraries
     /// <summary>The file-drop interface (VeldaTo): a cashier program's request file gets its answer file.</summary>
     public class VeldaToTests
     {
+        /// <summary>The host's logon file: requests in the "scans" subfolder, answered as .ans files.</summary>
+        private static cXMLLogon Logon(string logonFile, delLog log)
+        {
+            File.WriteAllText(logonFile, "<tblXMLLogon><username>merchant1</username><clientid>12</clientid><password>pw</password>"
+                + "<autoscan>1</autoscan><scansubfolder>scans</scansubfolder><infile_ext>req</infile_ext><outfile_ext>ans</outfile_ext></tblXMLLogon>");
+            var logon = new cXMLLogon(log);
+            Assert.True(logon.Load(logonFile, false));
+            return logon;
+        }
+
         [Fact]
         public void DroppedRequestGetsItsAnswerFile()
         {
@@ -24,11 +34,8 @@ namespace Tests.Libraries
             try
             {
                 string logonFile = Path.Combine(dir, "XMLLogon.xml");
-                File.WriteAllText(logonFile, "<tblXMLLogon><username>merchant1</username><clientid>12</clientid><password>pw</password>"
-                    + "<autoscan>1</autoscan><scansubfolder>scans</scansubfolder><infile_ext>req</infile_ext><outfile_ext>ans</outfile_ext></tblXMLLogon>");
                 delLog log = (msg, clear) => { };
-                var logon = new cXMLLogon(log);
-                Assert.True(logon.Load(logonFile, false));
+                var logon = Logon(logonFile, log);
                 string scans = FileProcessing.ScanFolderPath(logon);
 
                 // The cashier host: each request runs as a sale on the gateway and is answered.
@@ -76,11 +83,8 @@ namespace Tests.Libraries
             try
             {
                 string logonFile = Path.Combine(dir, "XMLLogon.xml");
-                File.WriteAllText(logonFile, "<tblXMLLogon><username>merchant1</username><clientid>12</clientid><password>pw</password>"
-                    + "<autoscan>1</autoscan><scansubfolder>scans</scansubfolder><infile_ext>req</infile_ext><outfile_ext>ans</outfile_ext></tblXMLLogon>");
                 delLog log = (msg, clear) => { };
-                var logon = new cXMLLogon(log);
-                Assert.True(logon.Load(logonFile, false));
+                var logon = Logon(logonFile, log);
                 string scans = FileProcessing.ScanFolderPath(logon);
 
                 // The host is still running the first sale: it has not answered it yet.

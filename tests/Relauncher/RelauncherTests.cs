@@ -26,33 +26,17 @@ namespace Tests.Relauncher
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string script = Path.Combine(dir, "target.sh"), mark = Path.Combine(dir, "args.txt");
-            File.WriteAllText(script, "#!/bin/sh\necho \"$@\" > " + mark + "\n");
+            File.WriteAllText(script, "#!/bin/sh\nprintf '%s|' \"$@\" > " + mark + "\n");
             Process.Start("chmod", "+x " + script).WaitForExit();
 
-            var (code, output) = Run(script, "one", "two");
+            // An argument with a space reaches the file whole.
+            var (code, output) = Run(script, "one", "\"two three\"");
 
             Assert.Equal(0, code);
             Assert.Contains("Launching target.sh", output);
             for (int i = 0; i < 50 && !File.Exists(mark); i++) System.Threading.Thread.Sleep(100);
             System.Threading.Thread.Sleep(100);
-            Assert.Equal("one two", File.ReadAllText(mark).Trim());
-        }
-
-        [Fact]
-        public void KeepsAnArgumentWithASpaceWhole()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string script = Path.Combine(dir, "target.sh"), mark = Path.Combine(dir, "args.txt");
-            File.WriteAllText(script, "#!/bin/sh\nprintf '%s|' \"$@\" > " + mark + "\n");
-            Process.Start("chmod", "+x " + script).WaitForExit();
-
-            var (code, _) = Run(script, "\"/tmp/my file.txt\"", "two");
-
-            Assert.Equal(0, code);
-            for (int i = 0; i < 50 && !File.Exists(mark); i++) System.Threading.Thread.Sleep(100);
-            System.Threading.Thread.Sleep(100);
-            Assert.Equal("/tmp/my file.txt|two|", File.ReadAllText(mark).Trim());
+            Assert.Equal("one|two three|", File.ReadAllText(mark).Trim());
         }
 
         [Fact]
