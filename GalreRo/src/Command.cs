@@ -5,11 +5,11 @@ namespace GalreRo
     /// </summary>
     public class Command
     {
-        private FenviLin.SharedUnits x;
+        private FenviLin.SharedUnits shared;
 
         public void setupParms(FenviLin.SharedUnits s)
         {
-            x = s;
+            shared = s;
         }
     }
 }

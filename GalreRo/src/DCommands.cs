@@ -15,7 +15,7 @@ namespace GalreRo
         public const byte GS = 29;
         public const byte RS = 30;
 
-        FenviLin.SharedUnits x;
+        FenviLin.SharedUnits shared;
 
         #region "BYTE ARRAY BUILDING UTILS"
         /// <summary>
@@ -438,13 +438,13 @@ namespace GalreRo
 
 
         /// <summary>
-        /// All of these go through x, so setupParms must be called before any Send_ method, or x is
+        /// All of these go through shared, so setupParms must be called before any Send_ method, or shared is
         /// null and they throw.
         /// </summary>
-        serialPortHandler sph { get { return x.sph; } }
-        msgBase mbase { get { return x.mbase; } }
-        msgGlobals mglobals { get { return x.mglobals; } }
-        obbebex915DLLBase dll { get { return x.dll; } }
+        serialPortHandler sph { get { return shared.sph; } }
+        msgBase mbase { get { return shared.mbase; } }
+        msgGlobals mglobals { get { return shared.mglobals; } }
+        obbebex915DLLBase dll { get { return shared.dll; } }
 
         /// <summary>
         /// Sets the shared objects used
@@ -452,7 +452,7 @@ namespace GalreRo
         /// </summary>
         public void setupParms(FenviLin.SharedUnits s)
         {
-            x = s;
+            shared = s;
         }
 
         /// <summary>

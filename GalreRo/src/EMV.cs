@@ -36,20 +36,20 @@ namespace GalreRo
             public List<KeyValuePair<string, string>> IndustrySpecificParams = new List<KeyValuePair<string, string>>();
         }
 
-        private FenviLin.SharedUnits x;
-        private msgGlobals mglobals { get { return x.mglobals; } }
-        private msgBase mbase { get { return x.mbase; } }
-        private serialPortHandler sph { get { return x.sph; } }
-        private obbebex915DLLBase dll { get { return x.dll; } }
-        private transaction trans { get { return x.transact; } }
-        private commonCode cC { get { return x.cC; } }
+        private FenviLin.SharedUnits shared;
+        private msgGlobals mglobals { get { return shared.mglobals; } }
+        private msgBase mbase { get { return shared.mbase; } }
+        private serialPortHandler sph { get { return shared.sph; } }
+        private obbebex915DLLBase dll { get { return shared.dll; } }
+        private transaction trans { get { return shared.transact; } }
+        private commonCode cC { get { return shared.cC; } }
 
         private DeviceDataLists dataLists = new DeviceDataLists();
         private string c31Tags = string.Empty;
 
         public void setupParms(FenviLin.SharedUnits s)
         {
-            x = s;
+            shared = s;
         }
 
         public void setDataLists(DeviceDataLists lists)

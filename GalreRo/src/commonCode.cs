@@ -9,16 +9,16 @@ namespace GalreRo
     /// </summary>
     public class commonCode
     {
-        private FenviLin.SharedUnits x;
-        private msgBase mbase { get { return x.mbase; } }
-        private obbebex915DLLBase dll { get { return x.dll; } }
-        private transaction trans { get { return x.transact; } }
-        private signatureHandler sH { get { return x.sH; } }
-        private msgGlobals mglobals { get { return x.mglobals; } }
+        private FenviLin.SharedUnits shared;
+        private msgBase mbase { get { return shared.mbase; } }
+        private obbebex915DLLBase dll { get { return shared.dll; } }
+        private transaction trans { get { return shared.transact; } }
+        private signatureHandler sH { get { return shared.sH; } }
+        private msgGlobals mglobals { get { return shared.mglobals; } }
 
         public void setupParms(FenviLin.SharedUnits s)
         {
-            x = s;
+            shared = s;
         }
 
         /// <summary>

@@ -64,18 +64,18 @@ namespace GalreRo
 
         internal Action<Byte[]> _formAgentEventHandler = null;
 
-        FenviLin.SharedUnits x;
-        msgGlobals mglobals { get { return x.mglobals; } }
-        transaction trans { get { return x.transact; } }
-        serialPortHandler sph { get { return x.sph; } }
-        obbebex915DLLBase dll { get { return x.dll; } }
-        EMV emv { get { return x.emv; } }
-        msgBase mbase { get { return x.mbase; } }
-        commonCode cC { get { return x.cC; } }
+        FenviLin.SharedUnits shared;
+        msgGlobals mglobals { get { return shared.mglobals; } }
+        transaction trans { get { return shared.transact; } }
+        serialPortHandler sph { get { return shared.sph; } }
+        obbebex915DLLBase dll { get { return shared.dll; } }
+        EMV emv { get { return shared.emv; } }
+        msgBase mbase { get { return shared.mbase; } }
+        commonCode cC { get { return shared.cC; } }
 
         public void setupParms(FenviLin.SharedUnits s)
         {
-            this.x = s;
+            this.shared = s;
         }
 
         /// <summary>

@@ -24,30 +24,30 @@ namespace GalreRo
 		// all other properties to be loaded manually.
 		// set LIB_TYPE to VX or MX
 
-		private FenviLin.SharedUnits x ;
+		private FenviLin.SharedUnits shared ;
 		
 		/// <summary>
-		/// Each accessor reads through x on every use. Until setupParms has been called, any method
+		/// Each accessor reads through shared on every use. Until setupParms has been called, any method
 		/// that uses one of them throws NullReferenceException.
 		/// </summary>
-		private signatureHandler sH {get {  return x.sH;} }
-		private EMV emv {get {  return x.emv;} }
-		private msgGlobals mglobals {get {  return x.mglobals;} }
-		private msgBase mbase {get { return x.mbase; } }
-		private transaction trans {get { return x.transact; } }
-		private serialPortHandler sph { get { return x.sph; } }
+		private signatureHandler sH {get {  return shared.sH;} }
+		private EMV emv {get {  return shared.emv;} }
+		private msgGlobals mglobals {get {  return shared.mglobals;} }
+		private msgBase mbase {get { return shared.mbase; } }
+		private transaction trans {get { return shared.transact; } }
+		private serialPortHandler sph { get { return shared.sph; } }
 		/// <summary>
 		/// Display checks such as obbebex915DisplayMenu read LIB_TYPE through this accessor rather than
 		/// through this instance's own field, so the two can differ if they are different objects.
 		/// </summary>
-		private obbebex915DLLBase dll { get { return x.dll; } }
-		private commonCode cC { get { return x.cC; } }
+		private obbebex915DLLBase dll { get { return shared.dll; } }
+		private commonCode cC { get { return shared.cC; } }
 
 		public void setupParms( FenviLin.SharedUnits s)
 		{
 			// This replaces every dependency at once. All accessors above resolve through the new
 			// value from the next call onward.
-			x = s;
+			shared = s;
 		}
 
 		public void UpdateURLs(bool debug, string statsURL, string transURL, bool usePreconfigProxy = false,

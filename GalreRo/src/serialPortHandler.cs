@@ -10,12 +10,12 @@ namespace GalreRo
     public class serialPortHandler
     {
         #region Globals 
-        private FenviLin.SharedUnits x;
-        private msgGlobals mglobals {get{ return x.mglobals; }}
-        private msgBase mbase {get { return x.mbase; }}
-        private obbebex915DLLBase dll {get { return x.dll; }}
-        private serialPortHandler sph {get { return x.sph; }}
-        private commonCode cC {get { return x.cC; }}
+        private FenviLin.SharedUnits shared;
+        private msgGlobals mglobals {get{ return shared.mglobals; }}
+        private msgBase mbase {get { return shared.mbase; }}
+        private obbebex915DLLBase dll {get { return shared.dll; }}
+        private serialPortHandler sph {get { return shared.sph; }}
+        private commonCode cC {get { return shared.cC; }}
         bool foundACK = false;
         bool foundNAK = false;
         bool serialTimeout = false;
@@ -37,7 +37,7 @@ namespace GalreRo
         #endregion
         #region Public Methods
 
-        public void setupParms(FenviLin.SharedUnits s){ x = s; }
+        public void setupParms(FenviLin.SharedUnits s){ shared = s; }
 
 
         #endregion
@@ -688,16 +688,16 @@ namespace GalreRo
 
                 }
             }
-            if ((s01Count <= 1) && (x.mbase._formAgentEventHandler != null))
+            if ((s01Count <= 1) && (shared.mbase._formAgentEventHandler != null))
             {
                 if (inDataStream.StartsWith("S01"))
                 {
-                    x.mbase._formAgentEventHandler(StrToBA(inDataStream));
+                    shared.mbase._formAgentEventHandler(StrToBA(inDataStream));
                     cC.Log("DORMEVEX: Stored data in inDataStream and sent to FA");
                 }
                 else if (inDataStream.StartsWith("XEVT"))
                 {
-                    x.mbase._formAgentEventHandler(msgBufferPublic);
+                    shared.mbase._formAgentEventHandler(msgBufferPublic);
                     cC.Log("DORMEVEX: Stored data in msgBufferPublic and sent to FA");
                 }
             }
@@ -826,9 +826,9 @@ namespace GalreRo
                             cC.Log("Sig buffer: " + sph.BAtoStr(msgBufferPublic));
                             cC.Log("Finished Signature");
                         }
-                        if (x.mbase._formAgentEventHandler != null)
+                        if (shared.mbase._formAgentEventHandler != null)
                         {
-                            x.mbase._formAgentEventHandler(StrToBA(inDataStream));
+                            shared.mbase._formAgentEventHandler(StrToBA(inDataStream));
                             cC.Log("DORMEVEX: Stored data in inDataStream and sent to FA");
                         }
                     }

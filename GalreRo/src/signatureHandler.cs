@@ -13,7 +13,7 @@ namespace GalreRo
     public class signatureHandler
     {
         string signatureUploadData;
-        private FenviLin.SharedUnits x;
+        private FenviLin.SharedUnits shared;
         private string ixdaraFileType = "2";
 
         public signatureHandler()
@@ -23,19 +23,19 @@ namespace GalreRo
 
         private serialPortHandler sph
         {
-            get { return x.sph; }
+            get { return shared.sph; }
         }
         private msgBase mbase
         {
-            get { return x.mbase; }
+            get { return shared.mbase; }
         }
         private msgGlobals mglobals
         {
-            get { return x.mglobals; }
+            get { return shared.mglobals; }
         }
         private commonCode cC
         {
-            get { return x.cC; }
+            get { return shared.cC; }
         }
         /// <summary>
         /// Must be called before any other member, since every helper property reads through the
@@ -43,7 +43,7 @@ namespace GalreRo
         /// </summary>
         public void setupParms(FenviLin.SharedUnits s)
         {
-            x = s;
+            shared = s;
         }
 
         #region UtilityMethods
