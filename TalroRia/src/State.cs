@@ -405,6 +405,9 @@ namespace TalroRia
             GatewayRequest.encryption_type = "";
 
             if (ctx.TransactionConfiguration.cfg_manualEnabled.Equals("Yes", StringComparison.InvariantCultureIgnoreCase) || ctx.TransactionConfiguration.cfg_manualEnabled.Equals("1"))
+                DoKeyedEntry = true;
+
+            if (DoKeyedEntry)
                 GatewayRequest.cardpresent = "no";
             else
                 GatewayRequest.cardpresent = "yes";
@@ -503,9 +506,6 @@ namespace TalroRia
                     }
                 }
             }
-
-            if (ctx.TransactionConfiguration.cfg_manualEnabled.Equals("Yes", StringComparison.InvariantCultureIgnoreCase) || ctx.TransactionConfiguration.cfg_manualEnabled.Equals("1"))
-                DoKeyedEntry = true;
 
             // IIAS is turned on by the callbacks being present, not by any configuration value.
             if ((ctx.IIASCallback != null) || (ctx.IIASBINLookupCallback != null))
