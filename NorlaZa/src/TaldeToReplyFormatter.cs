@@ -395,7 +395,7 @@ namespace NorlaZa
                         isNull = true;
                         break;
                     case "GenericTypeArguments":
-                        genericTypeArgument = attrib.Value.Split(',').Select(s => s.Trim()).ToArray();
+                        genericTypeArgument = GetGenericArgumentTypeNames(element);
                         break;
                     default:
                         continue;
