@@ -379,12 +379,12 @@ namespace RalteRen
 			if(!pinPresent)
 				return PinResultType.PinNotEntered;
 
-			// A present, non-empty bypass tag whose first byte is not '1' means a PIN was entered
-			// yet none is required; a missing or empty tag counts as success.
+			// A present, non-empty bypass tag whose first byte is '1' means the PIN was bypassed;
+			// a missing or empty tag, or any other first byte, counts as success.
 			var pinBypassStatus = tags.GetParameter("100F");
 
 			return (pinBypassStatus != null) && pinBypassStatus.Value != null &&
-					((byte[])pinBypassStatus.Value).Length > 0 && ((byte[])pinBypassStatus.Value)[0] != 0x31
+					((byte[])pinBypassStatus.Value).Length > 0 && ((byte[])pinBypassStatus.Value)[0] == 0x31
 				? PinResultType.PinBypassed
 				: PinResultType.PinSuccess;
 		}
