@@ -398,13 +398,13 @@ namespace RalteRen
                     var cardReadResultAndResult = ReadCardExitTypeToResultType(cardReadResult, posEntryMode, locale);
 
                     // For invalid card data or a failed Track 2 consistency check, the bad card
-                    // message replaces the mapped result. A contact card must be removed before
-                    // that message is shown.
+                    // message is shown and the mapped result kept. A contact card must be removed
+                    // before that message is shown.
                     if (exitType == ReadCardExitType.CardDataInvalid || exitType == ReadCardExitType.Track2ConsistencyFailed)
                     {
-                        var result = cardReadResultAndResult = ProcessBadCard(posEntryMode, locale.BadCard, statusUpdate, locale);
+                        var result = ProcessBadCard(posEntryMode, locale.BadCard, statusUpdate, locale);
                         if (result.IsNotCompleted)
-                            return GetCardEntryResult(readResult, CardReadResultType.Error, locale, cardReadResultAndResult);
+                            return GetCardEntryResult(readResult, CardReadResultType.Error, locale, result);
                     }
 
                     var res = GetCardEntryResult(readResult, cardReadResult, locale, cardReadResultAndResult);
