@@ -800,8 +800,8 @@ namespace PrilaRo.DeviceApi
                 param.Add(new Parameter("Endianness", isLittleEndian ? "1" : "0"));
                 param.Add(new Parameter("Resolution", signResolution));
                 param.Add(new Parameter("SaveMode", (int)signFormat));
-                // signBox is read here without a null check, so a null box throws
-                // NullReferenceException despite the documented default.
+                // A null box takes the default signature box.
+                signBox = signBox ?? SignatureBox();
                 param.Add(new Parameter("StartX", signBox.StartX));
                 param.Add(new Parameter("StartY", signBox.StartY));
                 param.Add(new Parameter("EndX", signBox.EndX));
