@@ -516,8 +516,8 @@ namespace VeldaTo
 
         /// <summary>
         /// Writes the answer to a .zzz temp file and then moves it to the answer name, so readers
-        /// never see a partly written answer. The answer file is deleted first because File.Move
-        /// fails if the target exists.
+        /// never see a partly written answer. The answer file is deleted once the temp file is
+        /// written, because File.Move fails if the target exists.
         /// </summary>
         public void OnResponse(string filename, cXMLAnswer answer, string reqfilename)
         {
@@ -552,6 +552,11 @@ namespace VeldaTo
 
 
 
+                this.Log("Saving Answer to Temp File", false);
+                answer.Save(tempfilename);
+                this.Log("Temp File Saved", false);
+
+
                 this.Log("Answer File : " + filename, false);
                 if (System.IO.File.Exists(filename))
                 {
@@ -559,11 +564,6 @@ namespace VeldaTo
                     System.IO.File.Delete(filename);
                     this.Log("Answer File Deleted", false);
                 }
-
-
-                this.Log("Saving Answer to Temp File", false);
-                answer.Save(tempfilename);
-                this.Log("Temp File Saved", false);
 
 
                 this.Log("Renaming TempFilename [" + tempfilename + "] to [" + filename + "]", false);

@@ -475,13 +475,6 @@ namespace VeldaTo
 
             string tempFile = Path.ChangeExtension(filename, "TMP");
 
-            // File.Move on this framework fails if the destination exists, so the old file has to
-            // be removed before the rename.
-            if (File.Exists(filename))
-            {
-                File.Delete(filename);
-            }
-
             // Removes a side file left behind by an earlier save so the write starts from nothing.
             if (File.Exists(tempFile))
             {
@@ -489,6 +482,13 @@ namespace VeldaTo
             }
 
             File.WriteAllText(tempFile, xml);
+
+            // File.Move on this framework fails if the destination exists, so the old file has to
+            // be removed before the rename, once the side file is written.
+            if (File.Exists(filename))
+            {
+                File.Delete(filename);
+            }
 
             File.Move(tempFile, filename);
         }

@@ -76,6 +76,37 @@ namespace Tests.Libraries
         }
 
         [Fact]
+        public void AnswerThatCannotBeWrittenKeepsTheEarlierAnswer()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string logonFile = Path.Combine(dir, "XMLLogon.xml");
+                delLog log = (msg, clear) => { };
+                var logon = Logon(logonFile, log);
+                string scans = FileProcessing.ScanFolderPath(logon);
+                var watcher = new cTaldeToFileWatcher(logonFile, logon, logon.username, logon.clientid, true, (file, l, request) => { }, () => { }, 3, 1, 3, 10, 0, log);
+                watcher.Watcher.EnableRaisingEvents = false;
+                watcher.FileHandler.Enabled = false;
+
+                // An earlier answer not yet collected, and a side file that cannot be written (a folder holds its name).
+                string answerFile = Path.Combine(scans, "order1.ans");
+                File.WriteAllText(answerFile, "earlier answer");
+                Directory.CreateDirectory(Path.Combine(scans, "order1.TMP"));
+
+                Assert.ThrowsAny<Exception>(() => new cXMLAnswer { approved = "Y" }.Save(answerFile));
+                Assert.Equal("earlier answer", File.ReadAllText(answerFile));
+                Assert.ThrowsAny<Exception>(() => watcher.OnResponse(answerFile, new cXMLAnswer { approved = "Y" }, Path.Combine(scans, "order1.req")));
+                Assert.Equal("earlier answer", File.ReadAllText(answerFile));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void BlankRequestIsAnsweredWithoutFreeingTheRunningSale()
         {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
