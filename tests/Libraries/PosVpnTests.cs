@@ -144,6 +144,8 @@ namespace Tests.Libraries
             Assert.Equal(new[] { "BTN_OK" }, oldReplies.replies);
             Assert.Equal("SUCCESS", end.response);
             Assert.Equal("ERROR", _api.ProcessFormEnd(guid, CancellationToken.None).response);
+            var ended = _elle.ProcessFormEnd(guid);
+            Assert.Equal(("ERROR", "9", "No form is shown for f0f0"), (ended.response, ended.responsecode, ended.description));
         }
 
         [Fact]

@@ -1397,8 +1397,8 @@ namespace LanbeNix
         // ----------------------------------------------------------------------------------------
         public ProcessFormStartReply ProcessFormStart(formRequest fReq, int Timeout = 0)
         {
-            // If the response is Error, this freshly constructed reply is returned without server
-            // data.
+            // If the response is Error, this freshly constructed reply carries only the server's
+            // response, code and description.
             ProcessFormStartReply reply = new ProcessFormStartReply();
             try
             {
@@ -1416,6 +1416,9 @@ namespace LanbeNix
                     SendData = rep.senddata;
                     RcvData = rep.recvdata;
                 }
+                reply.response = rep.response;
+                reply.responsecode = rep.responsecode;
+                reply.description = rep.description;
                 if (rep.response.Trim().ToUpper() != "ERROR")
                 {
                     // On success the server XML replaces the reply object entirely, so no field
@@ -1450,6 +1453,9 @@ namespace LanbeNix
                     SendData = rep.senddata;
                     RcvData = rep.recvdata;
                 }
+                reply.response = rep.response;
+                reply.responsecode = rep.responsecode;
+                reply.description = rep.description;
                 if (rep.response.Trim().ToUpper() != "ERROR")
                 {
                     // On success the whole reply is replaced by the deserialised object.
@@ -1466,7 +1472,8 @@ namespace LanbeNix
         // ----------------------------------------------------------------------------------------
         public ProcessFormUpdateReply ProcessFormUpdate(formRequestGUID fReqGUID, int Timeout = 0)
         {
-            // If the response is Error, an empty reply object is returned.
+            // If the response is Error, a reply with only the response, code and description is
+            // returned.
             ProcessFormUpdateReply reply = new ProcessFormUpdateReply();
             try
             {
@@ -1482,6 +1489,9 @@ namespace LanbeNix
                     SendData = rep.senddata;
                     RcvData = rep.recvdata;
                 }
+                reply.response = rep.response;
+                reply.responsecode = rep.responsecode;
+                reply.description = rep.description;
                 if (rep.response.Trim().ToUpper() != "ERROR")
                 {
                     // A body that does not match ProcessFormUpdateReply throws, and the exception
@@ -1499,7 +1509,8 @@ namespace LanbeNix
         // ----------------------------------------------------------------------------------------
         public ProcessFormLineItemReply ProcessFormLineItem(formLineItemRequest fLineItemReq, int Timeout = 0)
         {
-            // If the response is Error, an empty reply object is returned.
+            // If the response is Error, a reply with only the response, code and description is
+            // returned.
             ProcessFormLineItemReply reply = new ProcessFormLineItemReply();
             try
             {
@@ -1515,6 +1526,9 @@ namespace LanbeNix
                     SendData = rep.senddata;
                     RcvData = rep.recvdata;
                 }
+                reply.response = rep.response;
+                reply.responsecode = rep.responsecode;
+                reply.description = rep.description;
                 if (rep.response.Trim().ToUpper() != "ERROR")
                 {
                     // On success the reply is replaced by the deserialised line-item result.
@@ -1531,8 +1545,8 @@ namespace LanbeNix
         // ----------------------------------------------------------------------------------------
         public ProcessFormEndReply ProcessFormEnd(transReqGUID tReqGUID, int Timeout = 0)
         {
-            // The form is ended by transaction guid, and an empty reply is returned if the
-            // response is Error.
+            // The form is ended by transaction guid, and a reply with only the response, code and
+            // description is returned if the response is Error.
             ProcessFormEndReply reply = new ProcessFormEndReply();
             try
             {
@@ -1548,6 +1562,9 @@ namespace LanbeNix
                     SendData = rep.senddata;
                     RcvData = rep.recvdata;
                 }
+                reply.response = rep.response;
+                reply.responsecode = rep.responsecode;
+                reply.description = rep.description;
                 if (rep.response.Trim().ToUpper() != "ERROR")
                 {
                     // On success the whole reply is replaced by the deserialised object.
@@ -1564,8 +1581,8 @@ namespace LanbeNix
         // ----------------------------------------------------------------------------------------
         public GetFormRepliesReply GetFormReplies(transReqGUID tReqGUID, int Timeout = 0)
         {
-            // Form replies are fetched by transaction guid, and an empty reply is returned if the
-            // response is Error.
+            // Form replies are fetched by transaction guid, and a reply with only the response, code
+            // and description is returned if the response is Error.
             GetFormRepliesReply reply = new GetFormRepliesReply();
             try
             {
@@ -1581,6 +1598,9 @@ namespace LanbeNix
                     SendData = rep.senddata;
                     RcvData = rep.recvdata;
                 }
+                reply.response = rep.response;
+                reply.responsecode = rep.responsecode;
+                reply.description = rep.description;
                 if (rep.response.Trim().ToUpper() != "ERROR")
                 {
                     // On success the reply is replaced by the deserialised list of form replies.
