@@ -564,7 +564,7 @@ namespace ObteVex
             request.productid = ini != null ? ini.GetProfileString("[USB]", "ProductID", "") : "";
 
          if (string.IsNullOrWhiteSpace(request.ip))
-            request.vendorid = ini != null ? ini.GetProfileString("[USB]", "Identity", "") : "";
+            request.ip = ini != null ? ini.GetProfileString("[USB]", "Identity", "") : "";
       }
 
       /// <summary>

@@ -50,5 +50,18 @@ namespace Tests.StartChain
             Assert.EndsWith("nomake.ini", lines[1]);
             Assert.StartsWith("Error/2/Unrecognized value of \"Pigeon\" for \"connectiontype=\" in [Device] section of ", lines[2]);
         }
+
+        [Fact]
+        public void UsbConnectKeepsTheVendorIdAndTakesTheIdentityFromTheIni()
+        {
+            string usb = IsolatedDomain.Run(Config, () =>
+            {
+                var request = new DeviceConnectRequest { DLLclass = "Acme Pad", configfile = "AcmeUsb.ini", vendorid = "0B00" };
+                new Hardware().Connect(request);
+                return request.vendorid + "/" + request.productid + "/" + request.ip;
+            }, ("AcmeUsb.ini", "[Device]\nmake=Acme\nConnectionType=USB\n[USB]\nVendorID=0C00\nProductID=0062\nIdentity=LANE1\n"));
+
+            Assert.Equal("0B00/0062/LANE1", usb);
+        }
     }
 }
