@@ -81,10 +81,9 @@ namespace DeviceFramework
             if (CvmByAidCtlsEmv == null) CvmByAidCtlsEmv = Ini.GetKeyDecimalPairs(processorName, "CtlsEmvCvmLimitsByAid", processorDefaults.CtlsEmvCvmLimitsByAidDefault);
             if (CvmByBin == null) CvmByBin = Ini.GetKeyDecimalPairs(processorName, "SwipeCvmLimitsByBin", "*,0.00");
 
-            // Reads the "CtlsPinBypassAllowedForAID" key, the same key that fills
-            // CtlsPinBypassAllowedForAID above, so one ini entry drives both lists; only when that
-            // key is absent does the processor default apply here.
-            CtlsMsdAllowedForAid = Ini.GetStringArray(processorName, "CtlsPinBypassAllowedForAID", processorDefaults.CtlsMsdAllowedForAid).ToArray();
+            // Reads its own "CtlsMsdAllowedForAid" key; when that key is absent the processor
+            // default applies.
+            CtlsMsdAllowedForAid = Ini.GetStringArray(processorName, "CtlsMsdAllowedForAid", processorDefaults.CtlsMsdAllowedForAid).ToArray();
             CtlsMsdDualAidCardType = GetCtlsMsdDualAidCardType(Ini, processorName);
             IsCtlsMsdDetectCardTypeByAid = Ini.GetBoolean(processorName, "CtlsMsdDetectCardTypeByAid", true);
 

@@ -117,6 +117,28 @@ namespace Tests.DeviceFramework
         }
     }
 
+    public class ProcessorConfigTests
+    {
+        [Fact]
+        public void ContactlessMsdAidsAndPinBypassAidsAreSetApart()
+        {
+            var file = System.IO.Path.GetTempFileName();
+            try
+            {
+                System.IO.File.WriteAllText(file, "[TSYS]\nCtlsPinBypassAllowedForAID=A000000003\nCtlsMsdAllowedForAid=A000000004\n");
+                var config = new ProcessorConfig(Logger.ToVoid);
+                config.InitializeProcessorConfig(new IniConfig(file), null, "TSYS");
+
+                Assert.Equal(new[] { "A000000004" }, config.CtlsMsdAllowedForAid);
+                Assert.True(config.IsPinBypassAllowedForAID("A0000000031010", false));
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+            }
+        }
+    }
+
     /// <summary>
     /// A device on a loopback TCP connection: the test reads what the framework sends and answers
     /// byte by byte.
