@@ -374,7 +374,8 @@ namespace DeviceFramework.Communications
                         }
                     }
                 }
-                // Any response data, valid or not, ends the wait for a response.
+                // Any response data, valid or not, stops the wait for a response; a packet that is
+                // still arriving starts it again below.
                 if (this.ResponseWaitTimer.IsStarted)
                     this.ResponseWaitTimer.Stop(true);
 
@@ -408,13 +409,27 @@ namespace DeviceFramework.Communications
                     case UnpackResult.EtxIsAbsent:
                         {
                             // Without a length prefix, a bad LRC or missing ETX may only mean the
-                            // packet is still arriving, so the code waits for more data. With a
-                            // prefix, the length was already satisfied, so the packet is treated
-                            // as invalid.
+                            // packet is still arriving, so the code waits for more data, with the
+                            // response wait started again so that a packet that never completes
+                            // times out. With a prefix, the length was already satisfied, so the
+                            // packet is treated as invalid.
                             if (this.Config.PacketLengthSize == 0)
+                            {
+                                if (this.CurrentCommand != null && this.CurrentCommand.ResponseTimeout != 0)
+                                    this.ResponseWaitTimer.Start(this.CurrentCommand.ResponseTimeout);
                                 return;
+                            }
 
                             this.ProcessInvalidResponse(CommandStatusType.InvalidResponse);
+                            break;
+                        }
+
+                    case UnpackResult.DataTooShort:
+                        {
+                            // The packet is still arriving; the response wait is started again
+                            // so that one that never completes times out.
+                            if (this.CurrentCommand != null && this.CurrentCommand.ResponseTimeout != 0)
+                                this.ResponseWaitTimer.Start(this.CurrentCommand.ResponseTimeout);
                             break;
                         }
 

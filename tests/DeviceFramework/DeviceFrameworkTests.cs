@@ -247,6 +247,29 @@ namespace Tests.DeviceFramework
                 Assert.Equal("RESP", Encoding.ASCII.GetString((byte[])evaluated));
             }
         }
+
+        [Theory]
+        [InlineData(0)] // a whole frame with a bad LRC, which could still be arriving
+        [InlineData(2)] // a length field larger than the frame
+        public void NaksAResponseThatNeverCompletes(int packetLengthSize)
+        {
+            using (var device = new LoopbackDevice(packetLengthSize))
+            {
+                var prefix = packetLengthSize != 0;
+                object evaluated = null;
+                var received = new ManualResetEventSlim(false);
+                device.Protocol.EvaluateResponse += (s, e) => { evaluated = e.Response; received.Set(); };
+                SendCommand(device, "Q", true, out _, 500);
+                device.Read(prefix ? 6 : 4);
+                device.Send(prefix ? new byte[] { 0, 1, 0x06 } : new byte[] { 0x06 });
+                Thread.Sleep(200);
+                device.Send(prefix ? new byte[] { 0, 20 }.Concat(Messages.Frame("RESP")).ToArray() : Messages.Frame("RESP", badLrc: true));
+                Assert.Equal(prefix ? new byte[] { 0, 1, 0x15 } : new byte[] { 0x15 }, device.Read(prefix ? 3 : 1));
+                device.Send(Messages.Frame("RESP", lengthPrefix: prefix));
+                Assert.True(received.Wait(5000));
+                Assert.Equal("RESP", Encoding.ASCII.GetString((byte[])evaluated));
+            }
+        }
     }
 
     public class CommandQueueTests
