@@ -755,8 +755,16 @@ namespace DeviceFramework.Communications
                 return;
             }
 
+            // Short of the final answer, a NAK counts like the protocol's own, and the wait for
+            // the next response starts again.
             if (!isFinal)
+            {
+                if (respChar == ControlCharacters.NAK)
+                    this.NakSentCounter++;
+                if (this.CurrentCommand != null && this.CurrentCommand.ResponseTimeout != 0)
+                    this.ResponseWaitTimer.Start(this.CurrentCommand.ResponseTimeout);
                 return;
+            }
 
             Reset();
         }

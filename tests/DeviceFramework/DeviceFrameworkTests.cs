@@ -172,6 +172,8 @@ namespace Tests.DeviceFramework
 
         public void Send(params byte[] data) => _device.Send(data);
 
+        public int Available => _device.Available;
+
         public void Dispose()
         {
             Protocol.Dispose();
@@ -268,6 +270,31 @@ namespace Tests.DeviceFramework
                 device.Send(Messages.Frame("RESP", lengthPrefix: prefix));
                 Assert.True(received.Wait(5000));
                 Assert.Equal("RESP", Encoding.ASCII.GetString((byte[])evaluated));
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ANonFinalAnswerLeavesTheResponseTimed(bool accept)
+        {
+            using (var device = new LoopbackDevice())
+            {
+                device.Protocol.EvaluateResponse += (s, e) =>
+                {
+                    if (accept) device.Protocol.OnResponseAccepted(false);
+                    else device.Protocol.OnResponseRejected(false);
+                };
+                var command = SendCommand(device, "Q", true, out var finalized, 300);
+                device.Read(4);
+                device.Send(0x06);
+                Thread.Sleep(200);
+                device.Send(Messages.Frame("RESP"));
+                Assert.Equal(accept ? 0x06 : 0x15, device.Read(1)[0]);
+                Assert.True(finalized.Wait(5000));
+                Assert.Equal(CommandStatusType.NoResponse, command.Result.Code);
+                // NakSentCountToError (3) NAKs in all, a rejection's own included.
+                Assert.Equal(Enumerable.Repeat((byte)0x15, accept ? 3 : 2), device.Read(device.Available));
             }
         }
     }
