@@ -2612,6 +2612,10 @@ namespace TalroRia
                                     _state.Reply.responsecode = "2";
                                     _state.Reply.description = exName + Environment.NewLine + myMsg;
                                     _state.NextStep = new StateMachine.Data { NextStep = "End" };                                    
+                                    if (_multipleEventWait != null)
+                                    {
+                                        _multipleEventWait.Set("EMVOfflineChipDeclinedSvcResult");
+                                    }
                                     break;
                                 }
                                 else
@@ -2718,8 +2722,8 @@ namespace TalroRia
                                 }
                             }
 
-                            // Runs for every outcome of the offline decline post, including
-                            // errors, so the waiter is always released.
+                            // Runs for every reply of the offline decline post; an error
+                            // releases the waiter above, so the waiter is always released.
                             if (_multipleEventWait != null)
                             {
                                 _multipleEventWait.Set("EMVOfflineChipDeclinedSvcResult");

@@ -414,13 +414,22 @@ namespace RBA_SDK
 
         /// <summary>
         /// Once the host lets the kernel go on: amount confirmation (step I), then the authorization
-        /// request (the card's cryptogram over the amount), then the wait for the host (step R).
+        /// request (the card's cryptogram over the amount), then the wait for the host (step R); or,
+        /// for a card set to decline offline, its decline.
         /// </summary>
         private void EmvAuthorization()
         {
             if (_emvStep != 1) return;
             _emvStep = 2;
             Raise(MESSAGE_ID.MSG_EMV_EVENT_STATUS_34, Status("I"));
+            if (Setting("Card", "Cryptogram", "ARQC") == "AAC")
+            {
+                // The chip declines offline; the customer takes the card out half a second later.
+                Raise(MESSAGE_ID.MSG_EMV_EVENT_STATUS_68, Confirmation("D", "Z1"));
+                Raise(() => Thread.Sleep(500));
+                Raise(MESSAGE_ID.MSG_SERIAL_PC_CMD_TRANSACT, new Reply().Add(PARAMETER_ID.PID_CARD_STATUS, "R").Add(PARAMETER_ID.PID_OVERALL_STATUS_EX, "0"));
+                return;
+            }
             if (_quickChip)
                 Raise(MESSAGE_ID.MSG_EMV_EVENT_STATUS_68, Confirmation("C", "Z3"));
             Raise(() =>

@@ -38,9 +38,9 @@ namespace Tests.Ingenico
             File.WriteAllText(PadSettings, _settings);
         }
 
-        private Host Connect(string card = "M", int cardDelay = 300, string cashbackKey1 = "1000")
+        private Host Connect(string card = "M", int cardDelay = 300, string cashbackKey1 = "1000", string cryptogram = "ARQC")
         {
-            File.WriteAllText(PadSettings, Regex.Replace(Regex.Replace(Regex.Replace(_settings, "(?m)^Source=.*$", "Source=" + card), "(?m)^Delay=.*$", "Delay=" + cardDelay), "(?m)^0002_0004=.*$", "0002_0004=" + cashbackKey1));
+            File.WriteAllText(PadSettings, Regex.Replace(Regex.Replace(Regex.Replace(Regex.Replace(_settings, "(?m)^Source=.*$", "Source=" + card), "(?m)^Delay=.*$", "Delay=" + cardDelay), "(?m)^0002_0004=.*$", "0002_0004=" + cashbackKey1), "(?m)^Cryptogram=.*$", "Cryptogram=" + cryptogram));
             int port = Ports.Free();
             _gateway.Start(port);
             _domain = AppDomain.CreateDomain("Ingenico", null, new AppDomainSetup { ApplicationBase = Bin });
@@ -102,6 +102,23 @@ namespace Tests.Ingenico
             var host = Connect("M", cashbackKey1: "10.00");
             var sale = Task.Run(() => host.Sale("1.00"));
             Assert.True(sale.Wait(30000), "The sale never ended");
+        }
+
+        [Fact]
+        public void OfflineDeclinedChipSaleEndsWhenItsPostFails()
+        {
+            var host = Connect("S", cryptogram: "AAC");
+            // The gateway now answers each request two seconds late, with no XML.
+            _gateway.Stop();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(_url);
+            listener.Start();
+            Task.Run(() => { while (true) { var context = listener.GetContext(); Thread.Sleep(2000); context.Response.Close(new byte[] { 0x3F }, false); } });
+            var sale = Task.Run(() => host.Sale("22.00"));
+            Assert.True(sale.Wait(30000), "The sale never ended");
+            listener.Stop();
+            // The post's failure is the reply.
+            Assert.Equal("Error", sale.Result[0]);
         }
 
         [Fact]
