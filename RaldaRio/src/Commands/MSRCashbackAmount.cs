@@ -6,14 +6,14 @@ using MESSAGE_ID = RBA_SDK.MESSAGE_ID;
 namespace RaldaRio.Commands
 {
     /// <summary>
-    /// Reads variable 305 with the variable-read message.
+    /// Reads variable 305, the cashback amount, with the variable-read message.
     /// </summary>
     public class MSRCashbackAmount: Command
     {
         public MSRCashbackAmount() : base(MESSAGE_ID.M29_GET_VARIABLE_REQ, true, direction: CommandDirection.ToDevice)
         {
             RequestParameterList = new List<CommandParameter>();
-            // This is the same variable id that MSRPaymentType sends, "000305".
+            // "000305" (VariableId.CASHBACK_AMOUNT); MSRPaymentType reads "000404", the payment type.
             RequestParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P187_VAR_ID, Value = 305.ToString("D6") });
             ResponseParameterList = new List<CommandParameter>();
             // Its response layout matches GetVariableRequest.

@@ -6,16 +6,15 @@ using MESSAGE_ID = RBA_SDK.MESSAGE_ID;
 namespace RaldaRio.Commands
 {
     /// <summary>
-    /// Reads variable 305 with the variable-read message.
+    /// Reads variable 404, the payment type, with the variable-read message.
     /// </summary>
     public class MSRPaymentType: Command
     {
         public MSRPaymentType() : base(MESSAGE_ID.M29_GET_VARIABLE_REQ, true, direction: CommandDirection.ToDevice)
         {
             RequestParameterList = new List<CommandParameter>();
-            // It sends the same "000305" id as MSRCashbackAmount, so both requests get the same
-            // value back.
-            RequestParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P187_VAR_ID, Value = 305.ToString("D6") });
+            // "000404" (VariableId.PAYMENT_TYPE); MSRCashbackAmount reads "000305", the cashback amount.
+            RequestParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P187_VAR_ID, Value = 404.ToString("D6") });
             ResponseParameterList = new List<CommandParameter>();
             // Its response fields are id, success flag and value.
             ResponseParameterList.Add(new CommandParameter { ParameterId = PARAMETER_ID.P188_GET_VAR_RESP_ID });
