@@ -107,20 +107,18 @@ namespace GalvaTix
             foreach (var parameter in deviceResponse.ResponseParameterList)
             {
                 // Empty values are skipped before the switch, so an empty state never clears
-                // Checked and an empty index or description adds no button.
+                // Checked and an empty index adds no button.
                 if (string.IsNullOrEmpty(parameter.Value))
                     continue;
 
                 switch (parameter.ParameterId)
                 {
                     case PARAMETER_ID.ACTION_OPTION_INDEX:
-                        // Index and description parameters each start a new button, so a reply
-                        // carrying both for one button yields two entries, and the following state
-                        // goes only to the second.
+                        // Each index starts a new button, with the index as its id.
                         states.Add(new FormButtonState {Id = parameter.Value});
                         break;
                     case PARAMETER_ID.ACTION_OPTION_DESC:
-                        states.Add(new FormButtonState { Id = parameter.Value });
+                        // A description belongs to the button its index started and adds none.
                         break;
                     case PARAMETER_ID.ACTION_OPTION_STATE:
                         // A state with no button before it in the reply is dropped; otherwise it
