@@ -113,7 +113,8 @@ namespace DerivedControls
         {
             if(e.KeyChar == (char)0x03) // C Implies copy
             {
-                Clipboard.SetText(Text);
+                // An empty box has nothing to copy, and SetText refuses empty text.
+                if (Text.Length != 0) Clipboard.SetText(Text);
                 e.Handled = true;
             }
             else if(e.KeyChar == (char)0x16) // V Implies paste

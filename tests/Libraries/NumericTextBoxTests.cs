@@ -47,5 +47,25 @@ namespace Tests.Libraries
             thread.Join();
             Assert.Null(failure);
         }
+
+        [Fact]
+        public void EmptyOrUnsetBoxTakesKeysWithoutThrowing()
+        {
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    // Ctrl+C on an empty box that allows empty copies nothing.
+                    using (var box = new TypedBox { DecimalPositions = 2, AllowEmpty = true })
+                        Assert.Equal("", box.Type("\x03"));
+                }
+                catch (Exception e) { failure = e; }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            Assert.Null(failure);
+        }
     }
 }
