@@ -25,8 +25,9 @@ namespace DerivedControls
         /// <summary> The scaled value to use for all manipulations </summary>
         private decimal? _value;
 
-        /// <summary> The scale to use to change the displayed value </summary>
-        private int _scale;
+        /// <summary> The scale to use to change the displayed value; 1 (no decimal positions) until
+        /// DecimalPositions is set </summary>
+        private int _scale = 1;
 
         /// <summary> The string to use for formatting purposes </summary>
         private string _format;

@@ -59,6 +59,9 @@ namespace Tests.Libraries
                     // Ctrl+C on an empty box that allows empty copies nothing.
                     using (var box = new TypedBox { DecimalPositions = 2, AllowEmpty = true })
                         Assert.Equal("", box.Type("\x03"));
+                    // DecimalPositions left unset counts as 0 places.
+                    using (var box = new TypedBox { AllowEmpty = false })
+                        Assert.Equal("5", box.Type("5"));
                 }
                 catch (Exception e) { failure = e; }
             });
