@@ -177,12 +177,12 @@ namespace DerivedControls
                         {
                             ForeColor = SystemColors.WindowText;
                         }
-                        Text = _allowEmpty.Value ? "" : 0m.ToString(_format);
+                        Text = AllowEmpty ? "" : 0m.ToString(_format);
                     }
                     else if (evaluator.Length == 0)
                     {
                         _value = 0;
-                        Text = _allowEmpty.Value ? "" : 0m.ToString(_format);
+                        Text = AllowEmpty ? "" : 0m.ToString(_format);
                     }
                     else
                     {
@@ -197,7 +197,7 @@ namespace DerivedControls
                             {
                                 ForeColor = SystemColors.WindowText;
                             }
-                            if (_allowEmpty.Value)
+                            if (AllowEmpty)
                             {
                                 Text = "";
                             }

@@ -59,9 +59,11 @@ namespace Tests.Libraries
                     // Ctrl+C on an empty box that allows empty copies nothing.
                     using (var box = new TypedBox { DecimalPositions = 2, AllowEmpty = true })
                         Assert.Equal("", box.Type("\x03"));
-                    // DecimalPositions left unset counts as 0 places.
+                    // DecimalPositions left unset counts as 0 places, AllowEmpty as false.
                     using (var box = new TypedBox { AllowEmpty = false })
                         Assert.Equal("5", box.Type("5"));
+                    using (var box = new TypedBox { DecimalPositions = 2 })
+                        Assert.Equal("0.00", box.Type("5\b"));
                 }
                 catch (Exception e) { failure = e; }
             });
