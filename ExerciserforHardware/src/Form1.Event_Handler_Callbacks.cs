@@ -269,17 +269,26 @@ namespace Exerciser_for_Hardware
             // The body is form-urlencoded to match the content type given to PostAsync.
             string submit = $"deviceMake={cmbMake.Items[cmbMake.SelectedIndex]}&terminalSerialNumber={txtSerialNumber.Text}&processorName={cmbRetrieveConfigProcessor.Items[cmbRetrieveConfigProcessor.SelectedIndex]}";
 
+            btnRetrieveConfig.Enabled = false;
             var task = Http.PostAsync(System.Configuration.ConfigurationManager.AppSettings["RetrieveConfigUrl"], submit, CancellationToken.None, "application/x-www-form-urlencoded");
 
-            // Polls every 10 ms and pumps messages so the window stays responsive; other handlers,
-            // this one included, can run while the request is pending.
-            while (!task.Wait(10))
+            // Polls every 10 ms and pumps messages so the window stays responsive; other handlers
+            // can run while the request is pending, but not this one, whose button is disabled.
+            // Wait rethrows any failure of the request; it is shown instead of a reply.
+            try
             {
-                Application.DoEvents();
-            }
+                while (!task.Wait(10))
+                {
+                    Application.DoEvents();
+                }
 
-            // Result rethrows any failure of the request here.
-            richTextBoxConfigure.Text = task.Result;
+                richTextBoxConfigure.Text = task.Result;
+            }
+            catch (AggregateException exception)
+            {
+                MessageBox.Show("Unable to Retrieve Config : " + exception.InnerException.Message);
+            }
+            btnRetrieveConfig.Enabled = true;
             btnConfigure.Enabled = true;
         }
 

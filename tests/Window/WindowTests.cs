@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -18,7 +20,7 @@ namespace Tests.Window
     {
         const string Device = "IxdaRa Test";
 
-        static string[] Run(string scenario)
+        static string[] Run(string scenario, int port = 9)
         {
             Assert.True(Environment.OSVersion.Platform == PlatformID.Win32NT || Environment.GetEnvironmentVariable("DISPLAY") != null,
                 "The window tests need a display: run dotnet test under xvfb-run -a.");
@@ -33,11 +35,13 @@ namespace Tests.Window
                 "<iniFiles><iniFile fileName=\"Test.ini\" menuName=\"Test\" /></iniFiles></device></devices></deviceAssemblySection></configuration>");
             File.WriteAllText(Path.Combine(dir, "Test.ini"), "[Device]\r\nmake=IxdaRa\r\nConnectionType=TCPIP\r\n[TCPIP]\r\nIP=127.0.0.1\r\nPORT=9\r\n");
 
-            AppDomain domain = AppDomain.CreateDomain("window", null, new AppDomainSetup { ApplicationBase = dir });
+            File.WriteAllText(Path.Combine(dir, "window.config"), "<configuration><appSettings><add key=\"RetrieveConfigUrl\" value=\"http://127.0.0.1:" +
+                port + "/device.asmx/GenerateConfiguration\" /></appSettings></configuration>");
+            AppDomain domain = AppDomain.CreateDomain("window", null, new AppDomainSetup { ApplicationBase = dir, ConfigurationFile = Path.Combine(dir, "window.config") });
             try
             {
                 var runner = (WindowRunner)domain.CreateInstanceFromAndUnwrap(Path.Combine(dir, "Tests.dll"), typeof(WindowRunner).FullName);
-                return runner.Run(scenario);
+                return runner.Run(scenario, port);
             }
             finally
             {
@@ -77,18 +81,29 @@ namespace Tests.Window
             Assert.Equal("Transaction", result[0]);
             Assert.Contains("Operation Canceled", result[1]);
         }
+
+        [Fact]
+        public void RetrieveConfigShowsAFailedRequestOnce()
+        {
+            // The gateway takes the request and drops it; a second click while it is pending does
+            // nothing, and the failure is one message, not a crash.
+            string[] result = Run("retrieve", StartChain.Ports.Free());
+            Assert.Equal(2, result.Length);
+            Assert.Contains("Unable to Retrieve Config", result[0]);
+            Assert.Equal("", result[1]);
+        }
     }
 
     /// <summary>Runs inside the window's AppDomain, on an STA thread as Program.Main does.</summary>
     public class WindowRunner : MarshalByRefObject
     {
-        public string[] Run(string scenario)
+        public string[] Run(string scenario, int port)
         {
             string[] result = null;
             Exception error = null;
             var thread = new Thread(() =>
             {
-                try { result = RunOnSta(scenario); }
+                try { result = RunOnSta(scenario, port); }
                 catch (Exception e) { error = e; }
             });
             thread.SetApartmentState(ApartmentState.STA);
@@ -102,7 +117,7 @@ namespace Tests.Window
         static T Get<T>(Form form, string name) =>
             (T)form.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
 
-        static string[] RunOnSta(string scenario)
+        static string[] RunOnSta(string scenario, int port)
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
@@ -124,6 +139,34 @@ namespace Tests.Window
                         Get<ComboBox>(form, "cmbDevice").SelectedIndex = 0;
                         Get<Button>(form, "btnReconnect").PerformClick();
                         return new[] { (string)Get<ComboBox>(form, "cmbINI").SelectedItem, label.Text };
+                    case "retrieve":
+                        // Each message box shown is read (Mono keeps its text in msgbox_text) and
+                        // closed; the first tick drops the pending request and clicks Retrieve again.
+                        var gateway = new TcpListener(IPAddress.Loopback, port);
+                        gateway.Start();
+                        var retrieve = Get<Button>(form, "btnRetrieveConfig");
+                        var shown = new System.Collections.Generic.List<string>();
+                        var ticks = new System.Windows.Forms.Timer { Interval = 200 };
+                        ticks.Tick += (s, e) =>
+                        {
+                            foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray())
+                            {
+                                shown.Add(open.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(open) as string);
+                                open.Close();
+                            }
+                            if (gateway == null) return;
+                            gateway.Stop();
+                            gateway = null;
+                            form.BeginInvoke((Action)retrieve.PerformClick);
+                        };
+                        Get<ComboBox>(form, "cmbMake").SelectedIndex = 0;
+                        Get<ComboBox>(form, "cmbRetrieveConfigProcessor").SelectedIndex = 0;
+                        Get<TabControl>(form, "tabControl1").SelectedTab = Get<TabPage>(form, "tabPageConfigure");
+                        ticks.Start();
+                        retrieve.PerformClick();
+                        for (int i = 0; i < 10; i++) { Thread.Sleep(50); Application.DoEvents(); }
+                        ticks.Stop();
+                        return shown.Concat(new[] { Get<RichTextBox>(form, "richTextBoxConfigure").Text }).ToArray();
                     default:
                         // The refusal is a message box; a timer on this thread reads its caption and
                         // closes it.
