@@ -26,6 +26,8 @@ namespace PosVpnStandIn
         }
 
         readonly HttpListener _listener = new HttpListener();
+        readonly ManualResetEvent _stopped = new ManualResetEvent(false);
+        Thread _acceptThread;
         readonly XElement _settings;
         readonly Dictionary<string, Job> _jobs = new Dictionary<string, Job>();
         readonly Dictionary<string, List<string>> _forms = new Dictionary<string, List<string>>();
@@ -43,19 +45,30 @@ namespace PosVpnStandIn
         public void Start()
         {
             _listener.Start();
-            new Thread(() =>
+            _acceptThread = new Thread(() =>
             {
-                while (_listener.IsListening)
+                // Under Mono, IsListening stays true after Close and a GetContext that races Close
+                // can wait forever, so the loop waits for either a request or Dispose, and ends.
+                while (true)
                 {
-                    try { var context = _listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => Handle(context)); }
+                    IAsyncResult pending;
+                    try { pending = _listener.BeginGetContext(null, null); }
+                    catch (Exception) { return; }
+                    if (WaitHandle.WaitAny(new[] { pending.AsyncWaitHandle, _stopped }) == 1)
+                        return;
+                    try { var context = _listener.EndGetContext(pending); ThreadPool.QueueUserWorkItem(_ => Handle(context)); }
                     catch (Exception) { }
                 }
-            }) { IsBackground = true }.Start();
+            }) { IsBackground = true };
+            _acceptThread.Start();
         }
 
+        /// <summary>Stops listening and returns once the accept thread has ended.</summary>
         public void Dispose()
         {
+            _stopped.Set();
             _listener.Close();
+            _acceptThread?.Join();
         }
 
         void Handle(HttpListenerContext context)
