@@ -345,6 +345,7 @@ namespace UniMag
                     try
                     {
                         loggingCallback("starting AutoConfig task");
+                        Profile oldProfile = _um.Profile;
                         _um.UniMag_StartAutoConfig();
                         AutoConfigInProgress = true;
                         // This blocks the caller until AutoConfigTaskEvent clears the flag on
@@ -355,11 +356,11 @@ namespace UniMag
                             Thread.Sleep(500); // millisecond
                         }
 
-                        // After a timeout, _um.Profile is unchanged, yet bProfileLoaded is still
-                        // set and the connect is still attempted.
+                        // Only a Success applies a new profile. After a timeout, _um.Profile is
+                        // unchanged, so no profile is loaded and the AutoConfig failure is replied.
                         req.profile = CreateProfileString(_um.Profile);
 
-                        bProfileLoaded = true;
+                        bProfileLoaded = _um.Profile != oldProfile;
 
                     }
                     catch (Exception ex)

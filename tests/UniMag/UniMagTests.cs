@@ -74,6 +74,15 @@ namespace Tests.UniMag
             Assert.Contains("\"Baud\":4800,", log);
         }
 
+        [Theory]
+        [InlineData("yes", "Error|Connection Failed : Autoconfig  Failed.")]
+        public void ConnectWithoutTheReaderInTheJackFails(string autodetect, string expected)
+        {
+            Reader("Attached", "0");
+
+            Assert.Equal(expected, InWindow(w => w.Connect(_url, autodetect)));
+        }
+
         [Fact]
         public void SwipedSaleIsApprovedWithTheCardsLastFour()
         {
