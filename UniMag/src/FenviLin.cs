@@ -130,8 +130,8 @@ namespace UniMag
         }
         /// <summary>
         /// On Success with the reader connected, the active profile is saved. On failure or
-        /// timeout, AutoConfig is restarted on a new thread so this SDK callback is not blocked. In
-        /// every case the connection wait in DeviceConnect is released.
+        /// timeout, AutoConfig is restarted on a new thread so this SDK callback is not blocked. Every
+        /// event but Started ends the task and releases the connection wait in DeviceConnect.
         /// </summary>
         private void ConnectTaskEvent(TaskEventArgs args)
         {
@@ -168,7 +168,7 @@ namespace UniMag
                     break;
             }
 
-            ConnectionInProgress = false;
+            if (args.EventType != TaskEventType.Started) ConnectionInProgress = false;
         }
 
         void SetProfile(string strLine)
@@ -411,16 +411,25 @@ namespace UniMag
                         loggingCallback("starting connect task");
                         _um.UniMag_StartConnect();
                         ConnectionInProgress = true;
-                        // ConnectTaskEvent clears this flag on every connect event. Success here
-                        // means the connect task ended, not that the reader is connected.
+                        // ConnectTaskEvent clears this flag when the connect task ends. The reply
+                        // is Success only when the reader is then connected.
                         while (ConnectionInProgress)
                         {
                             Thread.Sleep(500); // millisecond
                         }
 
-                        r.response = "Success";
-                        r.responsecode = "0";
-                        r.description = "Connected to UniMag";
+                        if (_um.IsConnected)
+                        {
+                            r.response = "Success";
+                            r.responsecode = "0";
+                            r.description = "Connected to UniMag";
+                        }
+                        else
+                        {
+                            r.response = "Error";
+                            r.responsecode = "2";
+                            r.description = "Connection Failed : The reader did not answer.";
+                        }
                     }
                     catch (Exception ex)
                     {

@@ -75,6 +75,7 @@ namespace Tests.UniMag
         }
 
         [Theory]
+        [InlineData("", "Error|Connection Failed : The reader did not answer.")]
         [InlineData("yes", "Error|Connection Failed : Autoconfig  Failed.")]
         public void ConnectWithoutTheReaderInTheJackFails(string autodetect, string expected)
         {
