@@ -325,9 +325,9 @@ namespace UniMag
                     break;
             }
 
-            // This is cleared for every AutoConfig event, which also releases the wait in
-            // DeviceConnect and allows cancels again.
-            AutoConfigInProgress = false;
+            // This is cleared for every AutoConfig event but Started, which also releases the wait
+            // in DeviceConnect and allows cancels again.
+            if (args.EventType != TaskEventType.Started) AutoConfigInProgress = false;
         }
 
         #region ITaldeToDevice Members
