@@ -346,8 +346,8 @@ namespace UniMag
                     {
                         loggingCallback("starting AutoConfig task");
                         Profile oldProfile = _um.Profile;
-                        _um.UniMag_StartAutoConfig();
                         AutoConfigInProgress = true;
+                        _um.UniMag_StartAutoConfig();
                         // This blocks the caller until AutoConfigTaskEvent clears the flag on
                         // Success or Timeout. An AutoConfig event of any other type leaves the
                         // flag set and keeps this loop waiting.
@@ -409,8 +409,8 @@ namespace UniMag
                     {
                         _um.LogFile = false;
                         loggingCallback("starting connect task");
-                        _um.UniMag_StartConnect();
                         ConnectionInProgress = true;
+                        _um.UniMag_StartConnect();
                         // ConnectTaskEvent clears this flag when the connect task ends. The reply
                         // is Success only when the reader is then connected.
                         while (ConnectionInProgress)
@@ -664,11 +664,10 @@ namespace UniMag
                     // cannot carry over into this one.
                     CardSwipedSuccessfully = false;
                     loggingCallback("starting Swipe card task");
-                    _um.UniMag_SwipeCard();
-                    // The flag is raised after the swipe task starts. An event that fires before
-                    // this line would be overwritten, and the wait would run until the countdown
-                    // ends.
+                    // The flag is raised before the swipe task starts, so an event that fires at
+                    // once still ends the wait.
                     CardSwipingInProgress = true;
+                    _um.UniMag_SwipeCard();
                   
                     // 120 polls of 500 ms give a 60-second swipe window. The status text shows
                     // loop / 2 as seconds left, so it counts 60, 59, 59, 58 and so on, because
